@@ -1,0 +1,8 @@
+using System;
+namespace ZALVIFEN {
+    [Serializable]
+    public class ItemData {
+        public string localisationKey;
+        public UnityEngine.Sprite icon;
+    }
+}

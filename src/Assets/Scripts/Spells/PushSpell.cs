@@ -1,0 +1,10 @@
+using Mirror;
+using UnityEngine;
+
+namespace ZALVIFEN
+{
+    public class PushSpell : SpawnableObjectSpell<ProjectilePush>
+    {
+
+    }
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class ShopListing : MonoBehaviour
+{
+    public Transform point => transform;
+    public GameObject soldOutObj;
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+using Mirror;
+
+namespace ZALVIFEN
+{
+    public class AchooSpell : SpawnableObjectSpell<ProjectileSpawnFollower>
+    {
+
+    }
+}

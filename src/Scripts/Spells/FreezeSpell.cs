@@ -1,0 +1,10 @@
+using UnityEngine;
+using Mirror;
+
+namespace ZALVIFEN
+{
+    public class FreezeSpell : SpawnableObjectSpell<ProjectileFreeze>
+    {
+
+    }
+}

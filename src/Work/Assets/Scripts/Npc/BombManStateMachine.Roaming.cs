@@ -1,0 +1,69 @@
+using UnityEngine;
+
+namespace ZALVIFEN.Npc.BombMan
+{
+    public static class Roaming
+    {
+        public static void Build(BombManStateMachine sm, Settings settings)
+        {
+            sm.RegisterState(new IdleState(sm)
+                .AddComponent(new StateWaitRangeComponent(settings.idleDurationRange, sm.EnqueueTransition<WanderState>))
+                .AddComponent(new StateNpcOnTargetFoundComponent(sm._npcBehaviour.targeting, sm.EnqueueTransition<Alert.SpottedState>))
+                .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour, sm.EnqueueTransition<Caution.NoticedState>)));
+
+            sm.RegisterState(new WanderState(sm)
+                .AddComponent(new StateNpcVisitNodesComponent(sm._npcBehaviour, settings.roamingSettings, null))
+                .AddComponent(new StateNpcOnTargetFoundComponent(sm._npcBehaviour.targeting, sm.EnqueueTransition<Alert.SpottedState>))
+                .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour, sm.EnqueueTransition<Caution.NoticedState>)));
+        }
+
+        [System.Serializable]
+        public class Settings
+        {
+            [BoxArea] [Space(5)]
+            public Utilities.RangeFloat idleDurationRange;
+            [BoxArea] [Space(5)]
+            public StateNpcVisitNodesComponent.Settings roamingSettings;
+        }
+
+        public class IdleState : NpcState
+        {
+            private BombManStateMachine _sm;
+            public IdleState(BombManStateMachine sm) => _sm = sm;
+
+            public override void EnterState(IState fromState)
+            {
+                base.EnterState(fromState);
+                if (!isServer) return;
+                _sm.isSuspicious  = false;
+                _sm.isAlerted     = false;
+                _sm.waitRetreatComp.DoReset();
+                _sm._roamingEventPlay.enabled = true;
+            }
+
+            public override void ExitState(IState toState)
+            {
+                base.ExitState(toState);
+                _sm._roamingEventPlay.enabled = false;
+            }
+        }
+
+        public class WanderState : NpcState
+        {
+            private BombManStateMachine _sm;
+            public WanderState(BombManStateMachine sm) => _sm = sm;
+
+            public override void EnterState(IState fromState)
+            {
+                base.EnterState(fromState);
+                _sm.waitRetreatComp.DoReset();
+            }
+
+            public override void ExitState(IState toState)
+            {
+                base.ExitState(toState);
+                _sm._roamingEventPlay.enabled = false;
+            }
+        }
+    }
+}

@@ -1,0 +1,112 @@
+using UnityEngine;
+using FMODUnity;
+
+namespace ZALVIFEN.Npc.BombMan
+{
+    /// <summary>
+    /// Caution state used when BombMan notices something suspicious.
+    /// </summary>
+    public static class Caution
+    {
+        public static void Build(BombManStateMachine sm, Settings settings)
+        {
+            sm.RegisterState(new NoticedState(sm)
+                .AddComponent(new StateNpcLookAtTargetPositionComponent(sm._npcBehaviour))
+                .AddComponent(new StateSfxEventCdComponent(sm._npcBehaviour, settings._noticedSettings.alertedSfx, settings._noticedSettings.alertedAudioCd))
+                .AddComponent(new StateNpcActivityAlertLevelComponent(sm._npcBehaviour, settings._noticedSettings.alertLevelIncrease))
+                .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour))
+                .AddComponent(new StateWaitComponent(settings._noticedSettings.duration, sm.EnqueueTransition<SearchState>)));
+
+            sm.RegisterState(new SearchState()
+                .AddComponent(new StateWaitRangeComponent(settings.searchDurationRange, sm.EnqueueTransition<SearchEndState>))
+                .AddComponent(new StateNpcFollowPositionComponent(sm._npcBehaviour, sm.EnqueueTransition<SearchEndState>))
+                .AddComponent(new StateNpcOnTargetFoundComponent(sm._npcBehaviour.targeting, sm.EnqueueTransition<Alert.SpottedState>))
+                .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour, sm.EnqueueTransition<NoticedState>)));
+
+            sm.RegisterState(new SearchEndState(settings._searchEndSettings)
+                .AddComponent(new StateWaitRangeComponent(settings._searchEndSettings.durationRange, sm.EnqueueTransition<Roaming.IdleState>))
+                .AddComponent(new StateNpcOnTargetFoundComponent(sm._npcBehaviour.targeting, sm.EnqueueTransition<Roaming.IdleState>))
+                .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour, sm.EnqueueTransition<NoticedState>)));
+
+            sm.RegisterState(new RetreatState()
+                .AddComponent(new StateWaitRangeComponent(settings.retreatSettings.maxDurationRange, sm.EnqueueTransition<Roaming.IdleState>))
+                .AddComponent(new StateNpcTargetingOverrideComponent(sm._npcBehaviour, settings._retreatTargetingOverrideSettings))
+                .AddComponent(new StateNpcWanderingComponent(sm._npcBehaviour, settings.retreatSettings, sm.EnqueueTransition<Roaming.IdleState>)));
+        }
+
+        [System.Serializable]
+        public class Settings
+        {
+            [BoxArea] [Space(5)]
+            public NoticedState.Settings _noticedSettings;
+            [BoxArea] [Space(5)]
+            public Utilities.RangeFloat searchDurationRange;
+            [BoxArea] [Space(5)]
+            public SearchEndState.Settings _searchEndSettings;
+            [BoxArea] [Space(5)]
+            public StateNpcTargetingOverrideComponent.Settings _retreatTargetingOverrideSettings;
+            [BoxArea] [Space(5)]
+            public StateNpcWanderingComponent.Settings retreatSettings;
+        }
+
+        public class NoticedState : NpcState
+        {
+            private BombManStateMachine _sm;
+            public NoticedState(BombManStateMachine sm) => _sm = sm;
+
+            public override void EnterState(IState fromState)
+            {
+                base.EnterState(fromState);
+                if (!isServer) return;
+                _sm.isSuspicious = true;
+            }
+
+            [System.Serializable]
+            public class Settings
+            {
+                public float duration;
+                public EventReference alertedSfx;
+                public float alertedAudioCd;
+                public float alertLevelIncrease;
+            }
+        }
+
+        public class SearchState : NpcState
+        {
+            public SearchState() { }
+        }
+
+        public class SearchEndState : NpcState
+        {
+            private Settings _settings;
+            public SearchEndState(Settings settings) => _settings = settings;
+
+            public override void EnterState(IState fromState)
+            {
+                base.EnterState(fromState);
+                if (!isServer) return;
+                npcBehaviour.RpcPlayAnimation(_settings.animState);
+            }
+
+            public override void ExitState(IState fromState)
+            {
+                base.ExitState(fromState);
+                if (!isServer) return;
+                npcBehaviour.RpcPlayAnimation(_settings.idleAnimState);
+            }
+
+            [System.Serializable]
+            public class Settings
+            {
+                public Utilities.RangeFloat durationRange;
+                public string animState;
+                public string idleAnimState;
+            }
+        }
+
+        public class RetreatState : NpcState
+        {
+            public RetreatState() { }
+        }
+    }
+}
