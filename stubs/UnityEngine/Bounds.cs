@@ -1,0 +1,158 @@
+// Stand-in for Unity's Bounds (UnityEngine).
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Bounds : IEquatable<Bounds>
+    {
+        private Vector3 m_Center;
+        private Vector3 m_Extents;
+
+        public Bounds(Vector3 center, Vector3 size)
+        {
+            m_Center = center;
+            m_Extents = size * 0.5f;
+        }
+
+        public Vector3 center
+        {
+            get => m_Center;
+            set => m_Center = value;
+        }
+
+        public Vector3 size
+        {
+            get => m_Extents * 2f;
+            set => m_Extents = value * 0.5f;
+        }
+
+        public Vector3 extents
+        {
+            get => m_Extents;
+            set => m_Extents = value;
+        }
+
+        public Vector3 min
+        {
+            get => m_Center - m_Extents;
+            set => SetMinMax(value, max);
+        }
+
+        public Vector3 max
+        {
+            get => m_Center + m_Extents;
+            set => SetMinMax(min, value);
+        }
+
+        public void SetMinMax(Vector3 min, Vector3 max)
+        {
+            m_Extents = (max - min) * 0.5f;
+            m_Center = min + m_Extents;
+        }
+
+        public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+
+        public void Encapsulate(Bounds bounds)
+        {
+            Encapsulate(bounds.center - bounds.extents);
+            Encapsulate(bounds.center + bounds.extents);
+        }
+
+        public void Expand(float amount)
+        {
+            amount *= 0.5f;
+            m_Extents += new Vector3(amount, amount, amount);
+        }
+
+        public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
+
+        public bool Intersects(Bounds bounds)
+        {
+            Vector3 aMin = min, aMax = max, bMin = bounds.min, bMax = bounds.max;
+            return aMin.x <= bMax.x && aMax.x >= bMin.x && aMin.y <= bMax.y && aMax.y >= bMin.y && aMin.z <= bMax.z && aMax.z >= bMin.z;
+        }
+
+        public bool Contains(Vector3 point)
+        {
+            Vector3 aMin = min, aMax = max;
+            return point.x >= aMin.x && point.x <= aMax.x && point.y >= aMin.y && point.y <= aMax.y && point.z >= aMin.z && point.z <= aMax.z;
+        }
+
+        public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
+
+        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
+
+        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
+
+        public bool IntersectRay(Ray ray, out float distance)
+        {
+            float tMin = float.NegativeInfinity;
+            float tMax = float.PositiveInfinity;
+            Vector3 bMin = min, bMax = max;
+            for (int i = 0; i < 3; i++)
+            {
+                float o = ray.origin[i];
+                float d = ray.direction[i];
+                if (Math.Abs(d) < 1E-12f)
+                {
+                    if (o < bMin[i] || o > bMax[i])
+                    {
+                        distance = 0f;
+                        return false;
+                    }
+                    continue;
+                }
+                float t1 = (bMin[i] - o) / d;
+                float t2 = (bMax[i] - o) / d;
+                if (t1 > t2)
+                {
+                    (t1, t2) = (t2, t1);
+                }
+                tMin = Math.Max(tMin, t1);
+                tMax = Math.Min(tMax, t2);
+                if (tMin > tMax)
+                {
+                    distance = 0f;
+                    return false;
+                }
+            }
+            if (tMax < 0f)
+            {
+                distance = 0f;
+                return false;
+            }
+            distance = tMin < 0f ? 0f : tMin;
+            return true;
+        }
+
+        public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
+        public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
+
+        public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
+        public override bool Equals(object other) => other is Bounds b && Equals(b);
+        public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
+        public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
+    }
+
+    [Serializable]
+    public struct BoundsInt
+    {
+        public Vector3Int position;
+        public Vector3Int size;
+
+        public BoundsInt(Vector3Int position, Vector3Int size)
+        {
+            this.position = position;
+            this.size = size;
+        }
+
+        public Vector3Int min => position;
+        public Vector3Int max => position + size;
+
+        public bool Contains(Vector3Int p)
+        {
+            return p.x >= position.x && p.y >= position.y && p.z >= position.z && p.x < position.x + size.x && p.y < position.y + size.y && p.z < position.z + size.z;
+        }
+    }
+}

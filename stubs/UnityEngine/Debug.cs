@@ -1,0 +1,144 @@
+// Stand-in for Unity's Debug (UnityEngine): writes to the console, draws nothing.
+using System;
+
+namespace UnityEngine
+{
+    public static class Debug
+    {
+        public static bool isDebugBuild => true;
+        public static ILogger unityLogger { get; } = new Logger();
+
+        private static void Write(LogType type, object message, Object context)
+        {
+            string prefix = type == LogType.Log ? string.Empty : "[" + type + "] ";
+            string ctx = context != null ? " (" + context.name + ")" : string.Empty;
+            Console.WriteLine(prefix + (message ?? "Null") + ctx);
+            Application.RaiseLog(message?.ToString() ?? "Null", string.Empty, type);
+        }
+
+        public static void Log(object message) => Write(LogType.Log, message, null);
+        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
+        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
+        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), context);
+        public static void LogWarning(object message) => Write(LogType.Warning, message, null);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
+        public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), context);
+        public static void LogError(object message) => Write(LogType.Error, message, null);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
+        public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args), context);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
+        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
+
+        public static void LogAssertion(object message) => Write(LogType.Assert, message, null);
+
+        public static void Assert(bool condition)
+        {
+            if (!condition)
+            {
+                Write(LogType.Assert, "Assertion failed", null);
+            }
+        }
+
+        public static void Assert(bool condition, object message)
+        {
+            if (!condition)
+            {
+                Write(LogType.Assert, message, null);
+            }
+        }
+
+        public static void Assert(bool condition, object message, Object context)
+        {
+            if (!condition)
+            {
+                Write(LogType.Assert, message, context);
+            }
+        }
+
+        public static void Assert(bool condition, string message)
+        {
+            if (!condition)
+            {
+                Write(LogType.Assert, message, null);
+            }
+        }
+
+        public static void AssertFormat(bool condition, string format, params object[] args)
+        {
+            if (!condition)
+            {
+                Write(LogType.Assert, string.Format(format, args), null);
+            }
+        }
+
+        public static void DrawLine(Vector3 start, Vector3 end)
+        {
+        }
+
+        public static void DrawLine(Vector3 start, Vector3 end, Color color)
+        {
+        }
+
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration)
+        {
+        }
+
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest)
+        {
+        }
+
+        public static void DrawRay(Vector3 start, Vector3 dir)
+        {
+        }
+
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color)
+        {
+        }
+
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration)
+        {
+        }
+
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest)
+        {
+        }
+
+        public static void Break()
+        {
+        }
+
+        private sealed class Logger : ILogger
+        {
+            public bool logEnabled { get; set; } = true;
+            public LogType filterLogType { get; set; } = LogType.Log;
+
+            public void Log(object message) => Debug.Log(message);
+            public void Log(LogType logType, object message) => Write(logType, message, null);
+            public void LogWarning(string tag, object message) => Debug.LogWarning(tag + ": " + message);
+            public void LogError(string tag, object message) => Debug.LogError(tag + ": " + message);
+            public void LogException(Exception exception) => Debug.LogException(exception);
+        }
+    }
+
+    public interface ILogger
+    {
+        bool logEnabled { get; set; }
+        LogType filterLogType { get; set; }
+        void Log(object message);
+        void Log(LogType logType, object message);
+        void LogWarning(string tag, object message);
+        void LogError(string tag, object message);
+        void LogException(Exception exception);
+    }
+
+    public enum LogType
+    {
+        Error = 0,
+        Assert = 1,
+        Warning = 2,
+        Log = 3,
+        Exception = 4
+    }
+}
