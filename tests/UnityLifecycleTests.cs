@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
+[Collection("UnityPlayerLoop")]
 public class UnityLifecycleTests
 {
     private sealed class Mover : MonoBehaviour

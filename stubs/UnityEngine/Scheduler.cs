@@ -241,7 +241,7 @@ namespace UnityEngine
                         }
                         break;
                     case WaitKind.Seconds:
-                        if (Time.frameCount >= co.ResumeFrame && Time.TimeD >= co.ResumeTime - 1e-9)
+                        if (Time.frameCount >= co.ResumeFrame && Time.TimeD >= co.ResumeTime - 1e-5)
                         {
                             Resume(co);
                         }
@@ -318,7 +318,7 @@ namespace UnityEngine
         {
             foreach (InvokeEntry e in _invokes.ToArray())
             {
-                if (e.Cancelled || Time.TimeD < e.Due - 1e-9)
+                if (e.Cancelled || Time.TimeD < e.Due - 1e-5)
                 {
                     continue;
                 }

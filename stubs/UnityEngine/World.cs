@@ -124,7 +124,7 @@ namespace UnityEngine
             }
             foreach (PendingDestroy p in _pending.ToArray())
             {
-                if (p.Due <= Time.TimeD + 1e-9)
+                if (p.Due <= Time.TimeD + 1e-5)
                 {
                     _pending.Remove(p);
                     DestroyNow(p.Target);
