@@ -50,7 +50,10 @@ namespace UnityEngine
                 try
                 {
                     Broadcast("FixedUpdate");
-                    Physics.StepSimulation((float)fixedStep);
+                    if (Physics.simulationMode == SimulationMode.FixedUpdate)
+                    {
+                        Physics.StepSimulation((float)fixedStep);
+                    }
                     Scheduler.RunKind(Scheduler.WaitKind.FixedUpdate);
                 }
                 finally

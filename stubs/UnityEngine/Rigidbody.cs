@@ -1,0 +1,410 @@
+// Stand-in for Unity's Rigidbody (UnityEngine): integrates velocity, forces, gravity and damping each fixed step; no contact solver.
+using System;
+
+namespace UnityEngine
+{
+    public class Rigidbody : Component
+    {
+        [SerializeField] private float m_Mass = 1f;
+        [SerializeField] private float m_LinearDamping;
+        [SerializeField] private float m_AngularDamping = 0.05f;
+        [SerializeField] private bool m_UseGravity = true;
+        [SerializeField] private bool m_IsKinematic;
+        [SerializeField] private RigidbodyConstraints m_Constraints;
+        [SerializeField] private RigidbodyInterpolation m_Interpolation;
+        [SerializeField] private CollisionDetectionMode m_CollisionDetection;
+        [SerializeField] private float m_MaxAngularVelocity = 7f;
+        [SerializeField] private float m_MaxLinearVelocity = 1E+16f;
+        [SerializeField] private float m_MaxDepenetrationVelocity = 1E+32f;
+        [SerializeField] private bool m_DetectCollisions = true;
+
+        private Vector3 _velocity;
+        private Vector3 _angularVelocity;
+        private Vector3 _accelerationAccum;
+        private Vector3 _velocityChangeAccum;
+        private Vector3 _angularAccelerationAccum;
+        private Vector3 _angularVelocityChangeAccum;
+        private Vector3? _movePosition;
+        private Quaternion? _moveRotation;
+        private bool _sleeping;
+        private Vector3? _centerOfMass;
+
+        public float mass
+        {
+            get => m_Mass;
+            set => m_Mass = Math.Max(1E-07f, value);
+        }
+
+        public float linearDamping
+        {
+            get => m_LinearDamping;
+            set => m_LinearDamping = Math.Max(0f, value);
+        }
+
+        public float drag
+        {
+            get => m_LinearDamping;
+            set => linearDamping = value;
+        }
+
+        public float angularDamping
+        {
+            get => m_AngularDamping;
+            set => m_AngularDamping = Math.Max(0f, value);
+        }
+
+        public float angularDrag
+        {
+            get => m_AngularDamping;
+            set => angularDamping = value;
+        }
+
+        public bool useGravity
+        {
+            get => m_UseGravity;
+            set => m_UseGravity = value;
+        }
+
+        public bool isKinematic
+        {
+            get => m_IsKinematic;
+            set
+            {
+                m_IsKinematic = value;
+                if (value)
+                {
+                    _velocity = Vector3.zero;
+                    _angularVelocity = Vector3.zero;
+                }
+            }
+        }
+
+        public RigidbodyConstraints constraints
+        {
+            get => m_Constraints;
+            set => m_Constraints = value;
+        }
+
+        public bool freezeRotation
+        {
+            get => (m_Constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
+            set => m_Constraints = value ? m_Constraints | RigidbodyConstraints.FreezeRotation : m_Constraints & ~RigidbodyConstraints.FreezeRotation;
+        }
+
+        public RigidbodyInterpolation interpolation
+        {
+            get => m_Interpolation;
+            set => m_Interpolation = value;
+        }
+
+        public CollisionDetectionMode collisionDetectionMode
+        {
+            get => m_CollisionDetection;
+            set => m_CollisionDetection = value;
+        }
+
+        public float maxAngularVelocity
+        {
+            get => m_MaxAngularVelocity;
+            set => m_MaxAngularVelocity = value;
+        }
+
+        public float maxLinearVelocity
+        {
+            get => m_MaxLinearVelocity;
+            set => m_MaxLinearVelocity = value;
+        }
+
+        public float maxDepenetrationVelocity
+        {
+            get => m_MaxDepenetrationVelocity;
+            set => m_MaxDepenetrationVelocity = value;
+        }
+
+        public bool detectCollisions
+        {
+            get => m_DetectCollisions;
+            set => m_DetectCollisions = value;
+        }
+
+        public int solverIterations { get; set; } = 6;
+        public int solverVelocityIterations { get; set; } = 1;
+        public float sleepThreshold { get; set; } = 0.005f;
+        public bool automaticCenterOfMass { get; set; } = true;
+        public bool automaticInertiaTensor { get; set; } = true;
+        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
+        public LayerMask includeLayers { get; set; }
+        public LayerMask excludeLayers { get; set; }
+
+        public Vector3 velocity
+        {
+            get => _velocity;
+            set
+            {
+                _velocity = value;
+                _sleeping = false;
+            }
+        }
+
+        public Vector3 linearVelocity
+        {
+            get => _velocity;
+            set => velocity = value;
+        }
+
+        public Vector3 angularVelocity
+        {
+            get => _angularVelocity;
+            set
+            {
+                _angularVelocity = value;
+                _sleeping = false;
+            }
+        }
+
+        public Vector3 position
+        {
+            get => transform.position;
+            set => transform.position = value;
+        }
+
+        public Quaternion rotation
+        {
+            get => transform.rotation;
+            set => transform.rotation = value;
+        }
+
+        public Vector3 centerOfMass
+        {
+            get => _centerOfMass ?? Vector3.zero;
+            set
+            {
+                _centerOfMass = value;
+                automaticCenterOfMass = false;
+            }
+        }
+
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+
+        public void ResetCenterOfMass()
+        {
+            _centerOfMass = null;
+            automaticCenterOfMass = true;
+        }
+
+        public void ResetInertiaTensor() => inertiaTensor = Vector3.one;
+
+        public bool IsSleeping() => _sleeping;
+        public void Sleep()
+        {
+            _sleeping = true;
+            _velocity = Vector3.zero;
+            _angularVelocity = Vector3.zero;
+        }
+
+        public void WakeUp() => _sleeping = false;
+
+        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            if (m_IsKinematic)
+            {
+                return;
+            }
+            _sleeping = false;
+            switch (mode)
+            {
+                case ForceMode.Force:
+                    _accelerationAccum += force / m_Mass;
+                    break;
+                case ForceMode.Acceleration:
+                    _accelerationAccum += force;
+                    break;
+                case ForceMode.Impulse:
+                    _velocityChangeAccum += force / m_Mass;
+                    break;
+                case ForceMode.VelocityChange:
+                    _velocityChangeAccum += force;
+                    break;
+            }
+        }
+
+        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
+        public void AddForce(float x, float y, float z, ForceMode mode) => AddForce(new Vector3(x, y, z), mode);
+        public void AddRelativeForce(Vector3 force) => AddForce(transform.TransformDirection(force), ForceMode.Force);
+        public void AddRelativeForce(Vector3 force, ForceMode mode) => AddForce(transform.TransformDirection(force), mode);
+
+        public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
+
+        public void AddTorque(Vector3 torque, ForceMode mode)
+        {
+            if (m_IsKinematic)
+            {
+                return;
+            }
+            _sleeping = false;
+            switch (mode)
+            {
+                case ForceMode.Force:
+                    _angularAccelerationAccum += torque / m_Mass;
+                    break;
+                case ForceMode.Acceleration:
+                    _angularAccelerationAccum += torque;
+                    break;
+                case ForceMode.Impulse:
+                    _angularVelocityChangeAccum += torque / m_Mass;
+                    break;
+                case ForceMode.VelocityChange:
+                    _angularVelocityChangeAccum += torque;
+                    break;
+            }
+        }
+
+        public void AddTorque(float x, float y, float z) => AddTorque(new Vector3(x, y, z), ForceMode.Force);
+        public void AddTorque(float x, float y, float z, ForceMode mode) => AddTorque(new Vector3(x, y, z), mode);
+        public void AddRelativeTorque(Vector3 torque) => AddTorque(transform.TransformDirection(torque), ForceMode.Force);
+        public void AddRelativeTorque(Vector3 torque, ForceMode mode) => AddTorque(transform.TransformDirection(torque), mode);
+
+        public void AddForceAtPosition(Vector3 force, Vector3 position) => AddForceAtPosition(force, position, ForceMode.Force);
+
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
+        {
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
+        }
+
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius) => AddExplosionForce(explosionForce, explosionPosition, explosionRadius, 0f, ForceMode.Force);
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier) => AddExplosionForce(explosionForce, explosionPosition, explosionRadius, upwardsModifier, ForceMode.Force);
+
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier, ForceMode mode)
+        {
+            Vector3 center = worldCenterOfMass;
+            Vector3 origin = explosionPosition - Vector3.up * upwardsModifier;
+            Vector3 dir = center - origin;
+            float dist = dir.magnitude;
+            if (explosionRadius > 0f && dist > explosionRadius)
+            {
+                return;
+            }
+            float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
+            Vector3 n = dist > 1e-6f ? dir / dist : Vector3.up;
+            AddForce(n * explosionForce * falloff, mode);
+        }
+
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => _velocity + Vector3.Cross(_angularVelocity, worldPoint - worldCenterOfMass);
+        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
+
+        public Vector3 ClosestPointOnBounds(Vector3 position)
+        {
+            Collider c = GetComponentInChildren<Collider>();
+            return c != null ? c.ClosestPointOnBounds(position) : transform.position;
+        }
+
+        public void MovePosition(Vector3 position)
+        {
+            _movePosition = position;
+            _sleeping = false;
+        }
+
+        public void MoveRotation(Quaternion rot)
+        {
+            _moveRotation = rot;
+            _sleeping = false;
+        }
+
+        public void Move(Vector3 position, Quaternion rotation)
+        {
+            MovePosition(position);
+            MoveRotation(rotation);
+        }
+
+        public bool SweepTest(Vector3 direction, out RaycastHit hitInfo) => SweepTest(direction, out hitInfo, float.PositiveInfinity, QueryTriggerInteraction.UseGlobal);
+        public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance) => SweepTest(direction, out hitInfo, maxDistance, QueryTriggerInteraction.UseGlobal);
+
+        public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            hitInfo = default;
+            bool found = false;
+            foreach (Collider own in GetComponentsInChildren<Collider>())
+            {
+                if (own.attachedRigidbody != this || !own.IsLive)
+                {
+                    continue;
+                }
+                if (Physics.SweepCollider(own, direction, maxDistance, queryTriggerInteraction, this, out RaycastHit h) && (!found || h.distance < hitInfo.distance))
+                {
+                    hitInfo = h;
+                    found = true;
+                }
+            }
+            return found;
+        }
+
+        internal override void OnStandInAdded() => Physics.Register(this);
+        internal override void OnStandInRemoved() => Physics.Unregister(this);
+
+        internal void Integrate(float dt, Vector3 gravity)
+        {
+            Transform t = RawGameObject.RawTransform;
+            if (_movePosition.HasValue)
+            {
+                t.position = _movePosition.Value;
+                _movePosition = null;
+            }
+            if (_moveRotation.HasValue)
+            {
+                t.rotation = _moveRotation.Value;
+                _moveRotation = null;
+            }
+            if (m_IsKinematic)
+            {
+                ClearAccumulators();
+                return;
+            }
+            if (_sleeping)
+            {
+                ClearAccumulators();
+                return;
+            }
+            Vector3 accel = _accelerationAccum + (m_UseGravity ? gravity : Vector3.zero);
+            _velocity += accel * dt + _velocityChangeAccum;
+            _angularVelocity += _angularAccelerationAccum * dt + _angularVelocityChangeAccum;
+            ClearAccumulators();
+            _velocity *= Math.Max(0f, 1f - m_LinearDamping * dt);
+            _angularVelocity *= Math.Max(0f, 1f - m_AngularDamping * dt);
+            _velocity = Vector3.ClampMagnitude(_velocity, m_MaxLinearVelocity);
+            _angularVelocity = Vector3.ClampMagnitude(_angularVelocity, m_MaxAngularVelocity);
+            ApplyConstraints();
+            if (_velocity.sqrMagnitude > 0f)
+            {
+                t.position += _velocity * dt;
+            }
+            float angle = _angularVelocity.magnitude;
+            if (angle > 1e-9f)
+            {
+                t.rotation = Quaternion.AngleAxis(angle * dt * Mathf.Rad2Deg, _angularVelocity / angle) * t.rotation;
+            }
+        }
+
+        private void ApplyConstraints()
+        {
+            RigidbodyConstraints c = m_Constraints;
+            if ((c & RigidbodyConstraints.FreezePositionX) != 0) _velocity.x = 0f;
+            if ((c & RigidbodyConstraints.FreezePositionY) != 0) _velocity.y = 0f;
+            if ((c & RigidbodyConstraints.FreezePositionZ) != 0) _velocity.z = 0f;
+            if ((c & RigidbodyConstraints.FreezeRotationX) != 0) _angularVelocity.x = 0f;
+            if ((c & RigidbodyConstraints.FreezeRotationY) != 0) _angularVelocity.y = 0f;
+            if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) _angularVelocity.z = 0f;
+        }
+
+        private void ClearAccumulators()
+        {
+            _accelerationAccum = Vector3.zero;
+            _velocityChangeAccum = Vector3.zero;
+            _angularAccelerationAccum = Vector3.zero;
+            _angularVelocityChangeAccum = Vector3.zero;
+        }
+    }
+}
