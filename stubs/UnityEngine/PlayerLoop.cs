@@ -27,7 +27,22 @@ namespace UnityEngine
         // Stand-in only: one frame. Time advances by FrameDeltaTime; pending scene loads; Start; FixedUpdate
         // (+ physics step and trigger/collision messages, WaitForFixedUpdate); Update; Invoke and coroutines;
         // LateUpdate; end of frame (WaitForEndOfFrame, then objects Destroyed this frame go).
+        internal static bool InFrame;
+
         public static void Step()
+        {
+            InFrame = true;
+            try
+            {
+                RunFrame();
+            }
+            finally
+            {
+                InFrame = false;
+            }
+        }
+
+        private static void RunFrame()
         {
             float unscaled = _frameDeltaTime;
             float scaled = Math.Min(unscaled * Time.timeScale, Time.maximumDeltaTime);
@@ -68,6 +83,9 @@ namespace UnityEngine
             Scheduler.RunFrame();
             PreLateUpdate?.Invoke();
             Broadcast("LateUpdate");
+            ParticleSystem.UpdateAll();
+            AudioSource.UpdateAll();
+            CullingGroup.UpdateAll();
             PostLateUpdate?.Invoke();
 
             Scheduler.RunKind(Scheduler.WaitKind.EndOfFrame);
@@ -92,6 +110,7 @@ namespace UnityEngine
             SceneManager.Reset();
             Physics.ResetState();
             Time.ResetAll();
+            Input.Reset();
             Resetting?.Invoke();
         }
 
