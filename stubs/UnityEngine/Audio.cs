@@ -103,6 +103,7 @@ namespace UnityEngine
         public int priority { get => m_Priority; set => m_Priority = value; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get => m_OutputGroup; set => m_OutputGroup = value; }
         public AudioRolloffMode rolloffMode { get; set; }
+        public bool spatialize { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
         public bool bypassEffects { get; set; }
