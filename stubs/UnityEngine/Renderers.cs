@@ -29,6 +29,13 @@ namespace UnityEngine.Rendering
         Simple = 3
     }
 
+    public enum CullMode
+    {
+        Off = 0,
+        Front = 1,
+        Back = 2
+    }
+
     public enum RenderQueue
     {
         Background = 1000,
