@@ -5,39 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType
-    {
-        Float = 1,
-        Int = 3,
-        Bool = 4,
-        Trigger = 9
-    }
-
-    public enum AnimatorCullingMode
-    {
-        AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2
-    }
-
-    public enum AnimatorUpdateMode
-    {
-        Normal = 0,
-        AnimatePhysics = 1,
-        Fixed = 1,
-        UnscaledTime = 2
-    }
-
-    public class AnimatorControllerParameter
-    {
-        public string name { get; set; }
-        public int nameHash => Animator.StringToHash(name);
-        public AnimatorControllerParameterType type { get; set; }
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
-    }
-
     public struct AnimatorStateInfo
     {
         internal int m_Name;
@@ -45,79 +12,25 @@ namespace UnityEngine
         internal float m_NormalizedTime;
         internal float m_Length;
         internal float m_Speed;
-        internal bool m_Loop;
 
         public int shortNameHash => m_Name;
         public int fullPathHash => m_FullPath;
-        public int nameHash => m_FullPath;
         public float normalizedTime => m_NormalizedTime;
         public float length => m_Length;
         public float speed => m_Speed;
-        public float speedMultiplier => 1f;
-        public bool loop => m_Loop;
-        public int tagHash => 0;
 
         public bool IsName(string name)
         {
             int hash = Animator.StringToHash(name);
             return hash == m_Name || hash == m_FullPath;
         }
-
-        public bool IsTag(string tag) => false;
     }
 
-    public class Motion : Object
-    {
-        public float averageDuration => 1f;
-        public bool isLooping => false;
-    }
-
-    public enum AnimationEventMessageOptions
-    {
-        RequireReceiver = 0,
-        DontRequireReceiver = 1
-    }
-
-    public sealed class AnimationEvent
-    {
-        public float time { get; set; }
-        public string functionName { get; set; }
-        public string stringParameter { get; set; }
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
-        public Object objectReferenceParameter { get; set; }
-        public AnimationEventMessageOptions messageOptions { get; set; }
-    }
-
-    public sealed class AnimationClip : Motion
+    public sealed class AnimationClip : Object
     {
         [SerializeField] private float m_Length = 1f;
-        [SerializeField] private float m_FrameRate = 60f;
-        [SerializeField] private bool m_Loop;
-        private readonly List<AnimationEvent> _events = new List<AnimationEvent>();
 
         public float length { get => m_Length; set => m_Length = value; }
-        public float frameRate { get => m_FrameRate; set => m_FrameRate = value; }
-        public WrapMode wrapMode { get; set; }
-        public bool legacy { get; set; }
-        public bool empty => false;
-        public new bool isLooping { get => m_Loop; set => m_Loop = value; }
-        public Bounds localBounds { get; set; }
-        public AnimationEvent[] events
-        {
-            get => _events.ToArray();
-            set
-            {
-                _events.Clear();
-                _events.AddRange(value ?? new AnimationEvent[0]);
-            }
-        }
-
-        public void AddEvent(AnimationEvent evt) => _events.Add(evt);
-
-        public void SampleAnimation(GameObject go, float time)
-        {
-        }
     }
 
     public class RuntimeAnimatorController : Object
@@ -134,34 +47,6 @@ namespace UnityEngine
         internal List<string> Layers => m_Layers;
     }
 
-    public class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        private readonly Dictionary<AnimationClip, AnimationClip> _overrides = new Dictionary<AnimationClip, AnimationClip>();
-
-        public AnimatorOverrideController()
-        {
-        }
-
-        public AnimatorOverrideController(RuntimeAnimatorController controller)
-        {
-            runtimeAnimatorController = controller;
-        }
-
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-
-        public AnimationClip this[AnimationClip clip]
-        {
-            get => _overrides.TryGetValue(clip, out AnimationClip o) ? o : clip;
-            set => _overrides[clip] = value;
-        }
-    }
-
-    public sealed class Avatar : Object
-    {
-        public bool isValid => true;
-        public bool isHuman { get; set; }
-    }
-
     public class Animator : Behaviour
     {
         private sealed class LayerState
@@ -171,43 +56,18 @@ namespace UnityEngine
             public int StateHash;
             public string StateName;
             public double StateStartTime;
-            public int NextStateHash;
             public double TransitionEnd;
         }
 
         private static readonly Dictionary<int, string> _names = new Dictionary<int, string>();
 
         [SerializeField] private RuntimeAnimatorController m_Controller;
-        [SerializeField] private Avatar m_Avatar;
-        [SerializeField] private bool m_ApplyRootMotion;
-        [SerializeField] private AnimatorCullingMode m_CullingMode;
-        [SerializeField] private AnimatorUpdateMode m_UpdateMode;
         [SerializeField] private float m_Speed = 1f;
         private readonly Dictionary<int, object> _parameters = new Dictionary<int, object>();
         private readonly List<LayerState> _layers = new List<LayerState>();
 
         public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set => m_Controller = value; }
-        public Avatar avatar { get => m_Avatar; set => m_Avatar = value; }
-        public bool applyRootMotion { get => m_ApplyRootMotion; set => m_ApplyRootMotion = value; }
-        public AnimatorCullingMode cullingMode { get => m_CullingMode; set => m_CullingMode = value; }
-        public AnimatorUpdateMode updateMode { get => m_UpdateMode; set => m_UpdateMode = value; }
         public float speed { get => m_Speed; set => m_Speed = value; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool writeDefaultValuesOnDisable { get; set; }
-        public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
-        public bool isInitialized => true;
-        public bool isHuman => m_Avatar != null && m_Avatar.isHuman;
-        public bool hasBoundPlayables => m_Controller != null;
-        public float humanScale => 1f;
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
-        public Vector3 velocity => Vector3.zero;
-        public Vector3 angularVelocity => Vector3.zero;
-        public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
-        public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 bodyPosition { get; set; }
-        public Quaternion bodyRotation { get; set; } = Quaternion.identity;
 
         public static int StringToHash(string name)
         {
@@ -258,8 +118,6 @@ namespace UnityEngine
 
         public int layerCount => Layers.Count;
 
-        public string GetLayerName(int layerIndex) => layerIndex >= 0 && layerIndex < Layers.Count ? Layers[layerIndex].Name : null;
-
         // Layers come from the controller asset, which is not here: a layer name not yet known joins as a new layer.
         public int GetLayerIndex(string layerName)
         {
@@ -288,41 +146,6 @@ namespace UnityEngine
                 Layers[layerIndex].Weight = weight;
             }
         }
-
-        public AnimatorControllerParameter[] parameters
-        {
-            get
-            {
-                var list = new List<AnimatorControllerParameter>();
-                foreach (KeyValuePair<int, object> kv in _parameters)
-                {
-                    var p = new AnimatorControllerParameter { name = NameOf(kv.Key) ?? kv.Key.ToString() };
-                    switch (kv.Value)
-                    {
-                        case float f:
-                            p.type = AnimatorControllerParameterType.Float;
-                            p.defaultFloat = f;
-                            break;
-                        case int i:
-                            p.type = AnimatorControllerParameterType.Int;
-                            p.defaultInt = i;
-                            break;
-                        case TriggerValue t:
-                            p.type = AnimatorControllerParameterType.Trigger;
-                            p.defaultBool = t.Set;
-                            break;
-                        case bool b:
-                            p.type = AnimatorControllerParameterType.Bool;
-                            p.defaultBool = b;
-                            break;
-                    }
-                    list.Add(p);
-                }
-                return list.ToArray();
-            }
-        }
-
-        public int parameterCount => _parameters.Count;
 
         private sealed class TriggerValue
         {
@@ -364,8 +187,6 @@ namespace UnityEngine
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => _parameters[id] = new TriggerValue { Set = false };
 
-        public bool IsParameterControlledByCurve(string name) => false;
-
         private LayerState LayerAt(int layer)
         {
             if (layer < 0)
@@ -395,8 +216,6 @@ namespace UnityEngine
         public void Play(int stateNameHash) => Play(stateNameHash, -1, float.NegativeInfinity);
         public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, float.NegativeInfinity);
         public void Play(int stateNameHash, int layer, float normalizedTime) => EnterState(stateNameHash, null, layer, 0.0);
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) => EnterState(StringToHash(stateName), stateName, layer, 0.0);
-        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = float.NegativeInfinity) => EnterState(stateNameHash, null, layer, 0.0);
 
         public void CrossFade(string stateName, float normalizedTransitionDuration) => CrossFade(stateName, normalizedTransitionDuration, -1, float.NegativeInfinity);
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => CrossFade(stateName, normalizedTransitionDuration, layer, float.NegativeInfinity);
@@ -418,8 +237,6 @@ namespace UnityEngine
         // Stand-in only: the name of the state last played or cross-faded to on a layer.
         public string GetCurrentStateName(int layerIndex) => LayerAt(layerIndex).StateName;
 
-        public bool HasState(int layerIndex, int stateID) => true;
-
         public bool IsInTransition(int layerIndex) => Time.timeAsDouble < LayerAt(layerIndex).TransitionEnd;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
@@ -428,8 +245,6 @@ namespace UnityEngine
             float elapsed = (float)(Time.timeAsDouble - l.StateStartTime) * m_Speed;
             return new AnimatorStateInfo { m_Name = l.StateHash, m_FullPath = l.StateHash, m_NormalizedTime = elapsed, m_Length = 1f, m_Speed = m_Speed };
         }
-
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
 
         public void Rebind()
         {
@@ -440,43 +255,5 @@ namespace UnityEngine
         public void Update(float deltaTime)
         {
         }
-
-        public void WriteDefaultValues()
-        {
-        }
-
-        public void StartPlayback()
-        {
-        }
-
-        public void StopPlayback()
-        {
-        }
-
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
-    }
-
-    public enum HumanBodyBones
-    {
-        Hips = 0,
-        LeftUpperLeg = 1,
-        RightUpperLeg = 2,
-        LeftLowerLeg = 3,
-        RightLowerLeg = 4,
-        LeftFoot = 5,
-        RightFoot = 6,
-        Spine = 7,
-        Chest = 8,
-        Neck = 9,
-        Head = 10,
-        LeftShoulder = 11,
-        RightShoulder = 12,
-        LeftUpperArm = 13,
-        RightUpperArm = 14,
-        LeftLowerArm = 15,
-        RightLowerArm = 16,
-        LeftHand = 17,
-        RightHand = 18,
-        LastBone = 55
     }
 }

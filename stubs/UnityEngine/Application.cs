@@ -17,21 +17,6 @@ namespace UnityEngine
         WebGLPlayer = 17
     }
 
-    public enum ThreadPriority
-    {
-        Low = 0,
-        BelowNormal = 1,
-        Normal = 2,
-        High = 4
-    }
-
-    public enum NetworkReachability
-    {
-        NotReachable = 0,
-        ReachableViaCarrierDataNetwork = 1,
-        ReachableViaLocalAreaNetwork = 2
-    }
-
     public static class Application
     {
         private static string _dataFolder = Path.Combine(Path.GetTempPath(), "unity-standin-data");
@@ -39,7 +24,6 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
         public static event Action<bool> focusChanged;
@@ -71,37 +55,12 @@ namespace UnityEngine
             }
         }
 
-        public static string temporaryCachePath
-        {
-            get
-            {
-                string p = Path.Combine(DataFolder, "cache");
-                Directory.CreateDirectory(p);
-                return p;
-            }
-        }
-
-        public static string dataPath => Path.Combine(DataFolder, "Data");
-        public static string streamingAssetsPath => Path.Combine(DataFolder, "StreamingAssets");
-
         public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool isFocused { get; internal set; } = true;
-        public static bool isBatchMode => true;
-        public static bool runInBackground { get; set; } = true;
-        public static bool isMobilePlatform => false;
-        public static bool isConsolePlatform => false;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string version { get; set; } = "1.0";
-        public static string productName { get; set; } = "ZALVIFEN";
-        public static string companyName { get; set; } = "ZALVIFEN";
-        public static string identifier { get; set; } = "com.zalvifen.game";
-        public static string unityVersion => "6000.0.0f1";
-        public static string buildGUID => "standin";
         public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
         public static int targetFrameRate { get; set; } = -1;
-        public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.Normal;
 
         // Stand-in only: true once Application.Quit was called; the host ends its loop when it sees it.
         public static bool QuitRequested { get; private set; }
@@ -124,15 +83,9 @@ namespace UnityEngine
             quitting?.Invoke();
         }
 
-        public static void OpenURL(string url)
-        {
-            Debug.Log("OpenURL: " + url);
-        }
-
         internal static void RaiseLog(string message, string stackTrace, LogType type)
         {
             logMessageReceived?.Invoke(message, stackTrace, type);
-            logMessageReceivedThreaded?.Invoke(message, stackTrace, type);
         }
 
         internal static void RaiseFocus(bool focus)

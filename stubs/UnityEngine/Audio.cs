@@ -15,13 +15,6 @@ namespace UnityEngine
         BlackmanHarris = 5
     }
 
-    public enum AudioRolloffMode
-    {
-        Logarithmic = 0,
-        Linear = 1,
-        Custom = 2
-    }
-
     public sealed class AudioClip : Object
     {
         private float[] _data;
@@ -34,7 +27,6 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public bool preloadAudioData => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -66,9 +58,6 @@ namespace UnityEngine
             }
             return true;
         }
-
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
     }
 
     public sealed class AudioSource : Behaviour
@@ -78,11 +67,7 @@ namespace UnityEngine
         [SerializeField] private float m_Pitch = 1f;
         [SerializeField] private bool m_Loop;
         [SerializeField] private bool m_PlayOnAwake = true;
-        [SerializeField] private bool m_Mute;
         [SerializeField] private float m_SpatialBlend;
-        [SerializeField] private float m_MinDistance = 1f;
-        [SerializeField] private float m_MaxDistance = 500f;
-        [SerializeField] private int m_Priority = 128;
         [SerializeField] private Audio.AudioMixerGroup m_OutputGroup;
         private bool _playing;
         private bool _paused;
@@ -96,19 +81,9 @@ namespace UnityEngine
         public float pitch { get => m_Pitch; set => m_Pitch = value; }
         public bool loop { get => m_Loop; set => m_Loop = value; }
         public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
-        public bool mute { get => m_Mute; set => m_Mute = value; }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
-        public float minDistance { get => m_MinDistance; set => m_MinDistance = value; }
-        public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = value; }
-        public int priority { get => m_Priority; set => m_Priority = value; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get => m_OutputGroup; set => m_OutputGroup = value; }
-        public AudioRolloffMode rolloffMode { get; set; }
         public bool spatialize { get; set; }
-        public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
-        public bool bypassEffects { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
         public bool isPlaying => (_playing && !_paused) || _oneShots.Count > 0;
 
         public float time
@@ -149,10 +124,6 @@ namespace UnityEngine
 
         public void Play(ulong delay) => Play();
 
-        public void PlayDelayed(float delay) => Play();
-
-        public void PlayScheduled(double time) => Play();
-
         public void Stop()
         {
             _playing = false;
@@ -162,8 +133,6 @@ namespace UnityEngine
         }
 
         public void Pause() => _paused = true;
-
-        public void UnPause() => _paused = false;
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
@@ -175,27 +144,7 @@ namespace UnityEngine
             }
         }
 
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            if (clip == null)
-            {
-                return;
-            }
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            AudioSource source = go.AddComponent<AudioSource>();
-            source.clip = clip;
-            source.volume = volume;
-            source.spatialBlend = 1f;
-            source.Play();
-            Destroy(go, clip.length);
-        }
-
         public void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples, 0, samples.Length);
-
-        public void GetOutputData(float[] samples, int channel) => Array.Clear(samples, 0, samples.Length);
 
         private void Advance(float dt)
         {
@@ -240,27 +189,9 @@ namespace UnityEngine
         }
     }
 
-    public sealed class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
-
-    public enum AudioSpeakerMode
-    {
-        Mono = 1,
-        Stereo = 2,
-        Quad = 3,
-        Surround = 4,
-        Mode5point1 = 5,
-        Mode7point1 = 6
-    }
-
     public static class AudioSettings
     {
         public static int outputSampleRate { get; set; } = 48000;
-        public static AudioSpeakerMode speakerMode { get; set; } = AudioSpeakerMode.Stereo;
-        public static double dspTime => Time.unscaledTimeAsDouble;
     }
 
     public static class Microphone
@@ -313,12 +244,6 @@ namespace UnityEngine
             long pos = (long)((Time.unscaledTimeAsDouble - r.Start) * r.Clip.frequency);
             return r.Loop ? (int)(pos % r.Clip.samples) : (int)Math.Min(pos, r.Clip.samples);
         }
-
-        public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq)
-        {
-            minFreq = 0;
-            maxFreq = 0;
-        }
     }
 }
 
@@ -343,28 +268,7 @@ namespace UnityEngine.Audio
             return true;
         }
 
-        public bool ClearFloat(string name) => _parameters.Remove(name);
-
         // Stand-in only: adds a group to the mixer, as the mixer asset would hold it.
-        public AudioMixerGroup AddGroup(string path)
-        {
-            var g = new AudioMixerGroup(this, path);
-            _groups.Add(g);
-            return g;
-        }
-
-        public AudioMixerGroup[] FindMatchingGroups(string subPath)
-        {
-            var list = new List<AudioMixerGroup>();
-            foreach (AudioMixerGroup g in _groups)
-            {
-                if (string.IsNullOrEmpty(subPath) || g.RawName.Contains(subPath))
-                {
-                    list.Add(g);
-                }
-            }
-            return list.ToArray();
-        }
     }
 
     public class AudioMixerGroup : Object

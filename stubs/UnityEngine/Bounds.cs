@@ -134,25 +134,4 @@ namespace UnityEngine
         public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
         public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
     }
-
-    [Serializable]
-    public struct BoundsInt
-    {
-        public Vector3Int position;
-        public Vector3Int size;
-
-        public BoundsInt(Vector3Int position, Vector3Int size)
-        {
-            this.position = position;
-            this.size = size;
-        }
-
-        public Vector3Int min => position;
-        public Vector3Int max => position + size;
-
-        public bool Contains(Vector3Int p)
-        {
-            return p.x >= position.x && p.y >= position.y && p.z >= position.z && p.x < position.x + size.x && p.y < position.y + size.y && p.z < position.z + size.z;
-        }
-    }
 }

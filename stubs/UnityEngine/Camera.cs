@@ -4,15 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags
-    {
-        Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
-    }
-
     [Flags]
     public enum CameraType
     {
@@ -23,15 +14,6 @@ namespace UnityEngine
         Reflection = 16
     }
 
-    [Flags]
-    public enum DepthTextureMode
-    {
-        None = 0,
-        Depth = 1,
-        DepthNormals = 2,
-        MotionVectors = 4
-    }
-
     public class Camera : Behaviour
     {
         [SerializeField] private float m_FieldOfView = 60f;
@@ -39,10 +21,6 @@ namespace UnityEngine
         [SerializeField] private float m_FarClipPlane = 1000f;
         [SerializeField] private bool m_Orthographic;
         [SerializeField] private float m_OrthographicSize = 5f;
-        [SerializeField] private float m_Depth;
-        [SerializeField] private int m_CullingMask = -1;
-        [SerializeField] private CameraClearFlags m_ClearFlags = CameraClearFlags.Skybox;
-        [SerializeField] private Color m_BackgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
         [SerializeField] private Rect m_NormalizedViewPortRect = new Rect(0f, 0f, 1f, 1f);
         [SerializeField] private RenderTexture m_TargetTexture;
         private float? _aspect;
@@ -66,26 +44,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera current { get; internal set; }
-
-        public static Camera[] allCameras
-        {
-            get
-            {
-                var list = new List<Camera>();
-                foreach (Camera c in _cameras)
-                {
-                    if (c.isActiveAndEnabled)
-                    {
-                        list.Add(c);
-                    }
-                }
-                return list.ToArray();
-            }
-        }
-
-        public static int allCamerasCount => allCameras.Length;
-
         internal override void OnStandInAdded() => _cameras.Add(this);
         internal override void OnStandInRemoved() => _cameras.Remove(this);
 
@@ -94,27 +52,9 @@ namespace UnityEngine
         public float farClipPlane { get => m_FarClipPlane; set => m_FarClipPlane = value; }
         public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
         public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
-        public float depth { get => m_Depth; set => m_Depth = value; }
-        public int cullingMask { get => m_CullingMask; set => m_CullingMask = value; }
-        public CameraClearFlags clearFlags { get => m_ClearFlags; set => m_ClearFlags = value; }
-        public Color backgroundColor { get => m_BackgroundColor; set => m_BackgroundColor = value; }
         public Rect rect { get => m_NormalizedViewPortRect; set => m_NormalizedViewPortRect = value; }
         public RenderTexture targetTexture { get => m_TargetTexture; set => m_TargetTexture = value; }
         public CameraType cameraType { get; set; } = CameraType.Game;
-        public bool useOcclusionCulling { get; set; } = true;
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
-        public int targetDisplay { get; set; }
-        public int eventMask { get; set; } = -1;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
-        public bool usePhysicalProperties { get; set; }
-        public float focalLength { get; set; } = 50f;
-        public Vector2 sensorSize { get; set; } = new Vector2(36f, 24f);
-        public Vector2 lensShift { get; set; }
-        public ulong overrideSceneCullingMask { get; set; }
 
         public Rect pixelRect
         {
@@ -134,16 +74,12 @@ namespace UnityEngine
 
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
 
         public float aspect
         {
             get => _aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f);
             set => _aspect = value;
         }
-
-        public void ResetAspect() => _aspect = null;
 
         public Matrix4x4 projectionMatrix
         {
@@ -152,8 +88,6 @@ namespace UnityEngine
                 : Matrix4x4.Perspective(m_FieldOfView, aspect, m_NearClipPlane, m_FarClipPlane));
             set => _projection = value;
         }
-
-        public void ResetProjectionMatrix() => _projection = null;
 
         public Matrix4x4 worldToCameraMatrix
         {
@@ -170,11 +104,7 @@ namespace UnityEngine
             set => _worldToCamera = value;
         }
 
-        public void ResetWorldToCameraMatrix() => _worldToCamera = null;
-
         public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-
-        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -263,25 +193,6 @@ namespace UnityEngine
                 return false;
             }
             return true;
-        }
-
-        public void CalculateFrustumCorners(Rect viewport, float z, MonoOrStereoscopicEye eye, Vector3[] outCorners)
-        {
-            outCorners[0] = ViewportToCameraLocal(new Vector3(viewport.xMin, viewport.yMin, z));
-            outCorners[1] = ViewportToCameraLocal(new Vector3(viewport.xMin, viewport.yMax, z));
-            outCorners[2] = ViewportToCameraLocal(new Vector3(viewport.xMax, viewport.yMax, z));
-            outCorners[3] = ViewportToCameraLocal(new Vector3(viewport.xMax, viewport.yMin, z));
-        }
-
-        public void Render()
-        {
-        }
-
-        public enum MonoOrStereoscopicEye
-        {
-            Left = 0,
-            Right = 1,
-            Mono = 2
         }
     }
 }

@@ -147,13 +147,9 @@ namespace UnityEngine
 
         private static bool IsSerializedField(FieldInfo f)
         {
-            if (f.IsStatic || f.IsInitOnly || f.IsLiteral || f.IsNotSerialized)
+            if (f.IsStatic || f.IsInitOnly || f.IsLiteral || (f.Attributes & FieldAttributes.NotSerialized) != 0)
             {
                 return false;
-            }
-            if (f.IsDefined(typeof(SerializeReference), true))
-            {
-                return true;
             }
             if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true))
             {

@@ -47,10 +47,6 @@ namespace UnityEngine
             set => m_Material = value;
         }
 
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
-        public bool providesContacts { get; set; }
-
         public Rigidbody attachedRigidbody => RawGameObject == null ? null : RawGameObject.GetComponentInParent<Rigidbody>(true);
 
         public Bounds bounds => IsLive ? WorldShape().WorldBounds : new Bounds(transform.position, Vector3.zero);

@@ -14,14 +14,6 @@ namespace UnityEngine
         Clamp = 1
     }
 
-    public enum WeightedMode
-    {
-        None = 0,
-        In = 1,
-        Out = 2,
-        Both = 3
-    }
-
     [Serializable]
     public struct Keyframe
     {
@@ -29,9 +21,6 @@ namespace UnityEngine
         [SerializeField] private float m_Value;
         [SerializeField] private float m_InTangent;
         [SerializeField] private float m_OutTangent;
-        [SerializeField] private float m_InWeight;
-        [SerializeField] private float m_OutWeight;
-        [SerializeField] private WeightedMode m_WeightedMode;
 
         public Keyframe(float time, float value) : this(time, value, 0f, 0f)
         {
@@ -43,24 +32,13 @@ namespace UnityEngine
             m_Value = value;
             m_InTangent = inTangent;
             m_OutTangent = outTangent;
-            m_InWeight = 1f / 3f;
-            m_OutWeight = 1f / 3f;
-            m_WeightedMode = WeightedMode.None;
         }
 
-        public Keyframe(float time, float value, float inTangent, float outTangent, float inWeight, float outWeight) : this(time, value, inTangent, outTangent)
-        {
-            m_InWeight = inWeight;
-            m_OutWeight = outWeight;
-        }
 
         public float time { get => m_Time; set => m_Time = value; }
         public float value { get => m_Value; set => m_Value = value; }
         public float inTangent { get => m_InTangent; set => m_InTangent = value; }
         public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
-        public float inWeight { get => m_InWeight; set => m_InWeight = value; }
-        public float outWeight { get => m_OutWeight; set => m_OutWeight = value; }
-        public WeightedMode weightedMode { get => m_WeightedMode; set => m_WeightedMode = value; }
     }
 
     [Serializable]
@@ -131,31 +109,6 @@ namespace UnityEngine
             m_Keys.Add(key);
             m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
             return m_Keys.IndexOf(key);
-        }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            m_Keys.RemoveAt(index);
-            return AddKey(key);
-        }
-
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-
-        public void ClearKeys() => m_Keys.Clear();
-
-        public void SmoothTangents(int index, float weight)
-        {
-            if (index <= 0 || index >= m_Keys.Count - 1)
-            {
-                return;
-            }
-            Keyframe prev = m_Keys[index - 1];
-            Keyframe next = m_Keys[index + 1];
-            Keyframe k = m_Keys[index];
-            float slope = (next.value - prev.value) / (next.time - prev.time);
-            k.inTangent = slope;
-            k.outTangent = slope;
-            m_Keys[index] = k;
         }
 
         private static float Wrap(float t, float start, float end, WrapMode mode)

@@ -5,8 +5,6 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static bool isDebugBuild => true;
-        public static ILogger unityLogger { get; } = new Logger();
 
         private static void Write(LogType type, object message, Object context)
         {
@@ -30,8 +28,6 @@ namespace UnityEngine
         public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args), context);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
-
-        public static void LogAssertion(object message) => Write(LogType.Assert, message, null);
 
         public static void Assert(bool condition)
         {
@@ -62,14 +58,6 @@ namespace UnityEngine
             if (!condition)
             {
                 Write(LogType.Assert, message, null);
-            }
-        }
-
-        public static void AssertFormat(bool condition, string format, params object[] args)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, string.Format(format, args), null);
             }
         }
 
@@ -104,33 +92,6 @@ namespace UnityEngine
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest)
         {
         }
-
-        public static void Break()
-        {
-        }
-
-        private sealed class Logger : ILogger
-        {
-            public bool logEnabled { get; set; } = true;
-            public LogType filterLogType { get; set; } = LogType.Log;
-
-            public void Log(object message) => Debug.Log(message);
-            public void Log(LogType logType, object message) => Write(logType, message, null);
-            public void LogWarning(string tag, object message) => Debug.LogWarning(tag + ": " + message);
-            public void LogError(string tag, object message) => Debug.LogError(tag + ": " + message);
-            public void LogException(Exception exception) => Debug.LogException(exception);
-        }
-    }
-
-    public interface ILogger
-    {
-        bool logEnabled { get; set; }
-        LogType filterLogType { get; set; }
-        void Log(object message);
-        void Log(LogType logType, object message);
-        void LogWarning(string tag, object message);
-        void LogError(string tag, object message);
-        void LogException(Exception exception);
     }
 
     public enum LogType

@@ -251,8 +251,6 @@ namespace UnityEngine
             return Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
         }
 
-        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
-
         public static int NextPowerOfTwo(int value)
         {
             int p = 1;
@@ -263,18 +261,7 @@ namespace UnityEngine
             return p;
         }
 
-        public static int ClosestPowerOfTwo(int value)
-        {
-            int next = NextPowerOfTwo(value);
-            int prev = next >> 1;
-            return value - prev < next - value ? prev : next;
-        }
-
-        public static float GammaToLinearSpace(float value) => value <= 0.04045f ? value / 12.92f : Pow((value + 0.055f) / 1.055f, 2.4f);
-        public static float LinearToGammaSpace(float value) => value <= 0.0031308f ? value * 12.92f : 1.055f * Pow(value, 1f / 2.4f) - 0.055f;
-
         public static float PerlinNoise(float x, float y) => Perlin.Noise(x, y);
-        public static float PerlinNoise1D(float x) => Perlin.Noise(x, 0f);
     }
 
     internal static class Perlin

@@ -27,16 +27,9 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
         public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
         public static int defaultSolverIterations { get; set; } = 6;
         public static int defaultSolverVelocityIterations { get; set; } = 1;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
-        public static float defaultMaxAngularSpeed { get; set; } = 50f;
 
         internal static void Register(Collider c) => _colliders.Add(c);
         internal static void Unregister(Collider c) => _colliders.Remove(c);
@@ -373,10 +366,6 @@ namespace UnityEngine
         }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => _ignoredLayers[layer1, layer2];
-
-        public static void SyncTransforms()
-        {
-        }
 
         public static void Simulate(float step) => StepSimulation(step);
 

@@ -76,8 +76,6 @@ namespace UnityEngine
             }
         }
 
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
-
         public Vector3 point
         {
             get => m_Point;
@@ -95,11 +93,6 @@ namespace UnityEngine
             get => m_Distance;
             set => m_Distance = value;
         }
-
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
-        public Vector2 lightmapCoord => Vector2.zero;
     }
 
     public struct ContactPoint

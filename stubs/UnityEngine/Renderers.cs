@@ -13,22 +13,6 @@ namespace UnityEngine.Rendering
         ShadowsOnly = 3
     }
 
-    public enum LightProbeUsage
-    {
-        Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
-    }
-
-    public enum ReflectionProbeUsage
-    {
-        Off = 0,
-        BlendProbes = 1,
-        BlendProbesAndSkybox = 2,
-        Simple = 3
-    }
-
     public enum CullMode
     {
         Off = 0,
@@ -49,34 +33,6 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode
-    {
-        Camera = 0,
-        Object = 1,
-        ForceNoMotion = 2
-    }
-
-    public enum SpriteDrawMode
-    {
-        Simple = 0,
-        Sliced = 1,
-        Tiled = 2
-    }
-
-    public enum LineAlignment
-    {
-        View = 0,
-        TransformZ = 1
-    }
-
-    public enum LineTextureMode
-    {
-        Stretch = 0,
-        Tile = 1,
-        DistributePerSegment = 2,
-        RepeatPerSegment = 3
-    }
-
     public class Renderer : Component
     {
         [SerializeField] private bool m_Enabled = true;
@@ -98,17 +54,7 @@ namespace UnityEngine
             set => m_Enabled = value;
         }
 
-        public bool isVisible => m_Enabled && RawGameObject != null && RawGameObject.activeInHierarchy && !forceRenderingOff;
-        public bool forceRenderingOff { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool staticShadowCaster { get; set; }
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public Transform probeAnchor { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public int sortingLayerID { get; set; }
-        public int rendererPriority { get; set; }
+        public bool isVisible => m_Enabled && RawGameObject != null && RawGameObject.activeInHierarchy;
 
         public ShadowCastingMode shadowCastingMode
         {
@@ -205,21 +151,6 @@ namespace UnityEngine
             }
         }
 
-        public void GetMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(materials);
-        }
-
-        public void GetSharedMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(m_Materials);
-        }
-
-        public void SetSharedMaterials(List<Material> materials) => sharedMaterials = materials.ToArray();
-        public void SetMaterials(List<Material> materials) => this.materials = materials.ToArray();
-
         public Bounds localBounds
         {
             get => m_HasLocalBounds ? m_LocalBounds : LocalMeshBounds();
@@ -229,8 +160,6 @@ namespace UnityEngine
                 m_HasLocalBounds = true;
             }
         }
-
-        public void ResetLocalBounds() => m_HasLocalBounds = false;
 
         internal virtual Bounds LocalMeshBounds()
         {
@@ -288,14 +217,10 @@ namespace UnityEngine
                 b.CopyInto(properties);
             }
         }
-
-        public bool HasPropertyBlock() => (_block != null && !_block.isEmpty) || _blocks.Count > 0;
     }
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex => 0;
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -330,9 +255,6 @@ namespace UnityEngine
             set => m_UpdateWhenOffscreen = value;
         }
 
-        public SkinQuality quality { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
-
         internal override Bounds LocalMeshBounds() => m_Mesh != null ? m_Mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
 
         public float GetBlendShapeWeight(int index) => index >= 0 && index < m_BlendShapeWeights.Count ? m_BlendShapeWeights[index] : 0f;
@@ -349,42 +271,17 @@ namespace UnityEngine
             }
             m_BlendShapeWeights[index] = value;
         }
-
-        public void BakeMesh(Mesh mesh)
-        {
-            if (m_Mesh != null)
-            {
-                mesh.vertices = m_Mesh.vertices;
-                mesh.triangles = m_Mesh.triangles;
-            }
-        }
-
-        public void BakeMesh(Mesh mesh, bool useScale) => BakeMesh(mesh);
-    }
-
-    public enum SkinQuality
-    {
-        Auto = 0,
-        Bone1 = 1,
-        Bone2 = 2,
-        Bone4 = 4
     }
 
     public sealed class SpriteRenderer : Renderer
     {
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Color m_Color = Color.white;
-        [SerializeField] private bool m_FlipX;
-        [SerializeField] private bool m_FlipY;
         [SerializeField] private Vector2 m_Size = Vector2.one;
-        [SerializeField] private SpriteDrawMode m_DrawMode;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Color color { get => m_Color; set => m_Color = value; }
-        public bool flipX { get => m_FlipX; set => m_FlipX = value; }
-        public bool flipY { get => m_FlipY; set => m_FlipY = value; }
         public Vector2 size { get => m_Size; set => m_Size = value; }
-        public SpriteDrawMode drawMode { get => m_DrawMode; set => m_DrawMode = value; }
 
         internal override Bounds LocalMeshBounds() => m_Sprite != null ? m_Sprite.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }
@@ -432,25 +329,11 @@ namespace UnityEngine
             }
         }
 
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Count);
-            for (int i = 0; i < n; i++)
-            {
-                positions[i] = m_Positions[i];
-            }
-            return n;
-        }
-
         public bool useWorldSpace { get => m_UseWorldSpace; set => m_UseWorldSpace = value; }
         public bool loop { get => m_Loop; set => m_Loop = value; }
         public AnimationCurve widthCurve { get => m_WidthCurve; set => m_WidthCurve = value; }
         public float widthMultiplier { get => m_WidthMultiplier; set => m_WidthMultiplier = value; }
         public Gradient colorGradient { get => m_ColorGradient; set => m_ColorGradient = value; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
 
         public float startWidth
         {
@@ -486,8 +369,6 @@ namespace UnityEngine
     public sealed class TrailRenderer : Renderer
     {
         [SerializeField] private float m_Time = 5f;
-        [SerializeField] private float m_MinVertexDistance = 0.1f;
-        [SerializeField] private bool m_Autodestruct;
         [SerializeField] private bool m_Emitting = true;
         [SerializeField] private AnimationCurve m_WidthCurve = new AnimationCurve(new Keyframe(0f, 1f));
         [SerializeField] private float m_WidthMultiplier = 1f;
@@ -495,8 +376,6 @@ namespace UnityEngine
         private readonly List<Vector3> _points = new List<Vector3>();
 
         public float time { get => m_Time; set => m_Time = value; }
-        public float minVertexDistance { get => m_MinVertexDistance; set => m_MinVertexDistance = value; }
-        public bool autodestruct { get => m_Autodestruct; set => m_Autodestruct = value; }
         public bool emitting { get => m_Emitting; set => m_Emitting = value; }
         public AnimationCurve widthCurve { get => m_WidthCurve; set => m_WidthCurve = value; }
         public float widthMultiplier { get => m_WidthMultiplier; set => m_WidthMultiplier = value; }
@@ -528,8 +407,6 @@ namespace UnityEngine
         }
 
         public void Clear() => _points.Clear();
-
-        public void AddPosition(Vector3 position) => _points.Add(position);
 
         public Vector3 GetPosition(int index) => _points[index];
     }

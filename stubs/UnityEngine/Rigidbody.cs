@@ -115,27 +115,13 @@ namespace UnityEngine
             set => m_MaxLinearVelocity = value;
         }
 
-        public float maxDepenetrationVelocity
-        {
-            get => m_MaxDepenetrationVelocity;
-            set => m_MaxDepenetrationVelocity = value;
-        }
-
         public bool detectCollisions
         {
             get => m_DetectCollisions;
             set => m_DetectCollisions = value;
         }
 
-        public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
-        public float sleepThreshold { get; set; } = 0.005f;
         public bool automaticCenterOfMass { get; set; } = true;
-        public bool automaticInertiaTensor { get; set; } = true;
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
 
         public Vector3 velocity
         {
@@ -187,14 +173,6 @@ namespace UnityEngine
 
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
-        public void ResetCenterOfMass()
-        {
-            _centerOfMass = null;
-            automaticCenterOfMass = true;
-        }
-
-        public void ResetInertiaTensor() => inertiaTensor = Vector3.one;
-
         public bool IsSleeping() => _sleeping;
         public void Sleep()
         {
@@ -233,8 +211,6 @@ namespace UnityEngine
 
         public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
         public void AddForce(float x, float y, float z, ForceMode mode) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force) => AddForce(transform.TransformDirection(force), ForceMode.Force);
-        public void AddRelativeForce(Vector3 force, ForceMode mode) => AddForce(transform.TransformDirection(force), mode);
 
         public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
 
@@ -264,8 +240,6 @@ namespace UnityEngine
 
         public void AddTorque(float x, float y, float z) => AddTorque(new Vector3(x, y, z), ForceMode.Force);
         public void AddTorque(float x, float y, float z, ForceMode mode) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque) => AddTorque(transform.TransformDirection(torque), ForceMode.Force);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode) => AddTorque(transform.TransformDirection(torque), mode);
 
         public void AddForceAtPosition(Vector3 force, Vector3 position) => AddForceAtPosition(force, position, ForceMode.Force);
 
@@ -275,26 +249,7 @@ namespace UnityEngine
             AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
         }
 
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius) => AddExplosionForce(explosionForce, explosionPosition, explosionRadius, 0f, ForceMode.Force);
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier) => AddExplosionForce(explosionForce, explosionPosition, explosionRadius, upwardsModifier, ForceMode.Force);
-
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier, ForceMode mode)
-        {
-            Vector3 center = worldCenterOfMass;
-            Vector3 origin = explosionPosition - Vector3.up * upwardsModifier;
-            Vector3 dir = center - origin;
-            float dist = dir.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius)
-            {
-                return;
-            }
-            float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            Vector3 n = dist > 1e-6f ? dir / dist : Vector3.up;
-            AddForce(n * explosionForce * falloff, mode);
-        }
-
         public Vector3 GetPointVelocity(Vector3 worldPoint) => _velocity + Vector3.Cross(_angularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
 
         public Vector3 ClosestPointOnBounds(Vector3 position)
         {
@@ -312,12 +267,6 @@ namespace UnityEngine
         {
             _moveRotation = rot;
             _sleeping = false;
-        }
-
-        public void Move(Vector3 position, Quaternion rotation)
-        {
-            MovePosition(position);
-            MoveRotation(rotation);
         }
 
         public bool SweepTest(Vector3 direction, out RaycastHit hitInfo) => SweepTest(direction, out hitInfo, float.PositiveInfinity, QueryTriggerInteraction.UseGlobal);

@@ -18,14 +18,10 @@ namespace UnityEngine
         public static float unscaledTime => (float)UnscaledTimeD;
         public static double unscaledTimeAsDouble => UnscaledTimeD;
         public static float fixedTime => (float)FixedTimeD;
-        public static double fixedTimeAsDouble => FixedTimeD;
         public static float realtimeSinceStartup => (float)RealtimeD;
-        public static double realtimeSinceStartupAsDouble => RealtimeD;
         public static float timeSinceLevelLoad => (float)(TimeD - LevelLoadTime);
         public static float deltaTime => InFixedStep ? _fixedDeltaTime * 1f : FrameDelta;
         public static float unscaledDeltaTime => UnscaledFrameDelta;
-        public static float fixedUnscaledDeltaTime => _timeScale > 0f ? _fixedDeltaTime / _timeScale : _fixedDeltaTime;
-        public static float smoothDeltaTime => FrameDelta;
         public static int frameCount { get; internal set; }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         internal static double LevelLoadTime;

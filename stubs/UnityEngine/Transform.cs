@@ -22,8 +22,6 @@ namespace UnityEngine
         internal List<Transform> ChildrenRaw => _children;
 
         public bool hasChanged { get; set; } = true;
-        public int hierarchyCapacity { get; set; } = 64;
-        public int hierarchyCount => CountTree(this);
 
         private static int CountTree(Transform t)
         {
@@ -252,12 +250,6 @@ namespace UnityEngine
         {
             position = this.position;
             rotation = this.rotation;
-        }
-
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation)
-        {
-            localPosition = m_LocalPosition;
-            localRotation = m_LocalRotation;
         }
 
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);

@@ -12,41 +12,6 @@ namespace UnityEngine
             Color32 c = color;
             return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
         }
-
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            Color32 c = color;
-            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2") + c.a.ToString("X2");
-        }
-
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = Color.white;
-            if (string.IsNullOrEmpty(htmlString))
-            {
-                return false;
-            }
-            string s = htmlString.StartsWith("#") ? htmlString.Substring(1) : htmlString;
-            if (s.Length == 3 || s.Length == 4)
-            {
-                string expanded = string.Empty;
-                foreach (char ch in s)
-                {
-                    expanded += new string(ch, 2);
-                }
-                s = expanded;
-            }
-            if ((s.Length != 6 && s.Length != 8) || !uint.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v))
-            {
-                return false;
-            }
-            if (s.Length == 6)
-            {
-                v = (v << 8) | 0xFF;
-            }
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
     }
 
     public static class SystemInfo
@@ -55,12 +20,6 @@ namespace UnityEngine
 
         public static bool supportsComputeShaders => false;
         public static int graphicsShaderLevel => 50;
-        public static string deviceName => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 8192;
-        public static string graphicsDeviceName => "Stand-in (no GPU)";
-        public static int graphicsMemorySize => 0;
 
         public static string deviceUniqueIdentifier
         {
