@@ -1,0 +1,227 @@
+// Stand-in for Unity's NavMeshAgent (UnityEngine.AI): each frame it moves its transform straight toward its destination at its speed.
+namespace UnityEngine.AI
+{
+    public class NavMeshAgent : Behaviour
+    {
+        private const float ArriveEpsilon = 0.001f;
+
+        private readonly NavMeshPath _path = new NavMeshPath();
+        private Vector3 _destination;
+        private Vector3 _velocity;
+        private Vector3 _nextPosition;
+        private bool _hasPath;
+        private bool _isStopped;
+
+        public float speed { get; set; } = 3.5f;
+
+        public float angularSpeed { get; set; } = 120f;
+
+        public float acceleration { get; set; } = 8f;
+
+        public float stoppingDistance { get; set; }
+
+        public bool autoBraking { get; set; } = true;
+
+        public float radius { get; set; } = 0.5f;
+
+        public float height { get; set; } = 2f;
+
+        public int avoidancePriority { get; set; } = 50;
+
+        public int areaMask { get; set; } = NavMesh.AllAreas;
+
+        public int agentTypeID { get; set; }
+
+        public bool updatePosition { get; set; } = true;
+
+        public bool updateRotation { get; set; } = true;
+
+        public bool isOnNavMesh => enabled && gameObject != null && gameObject.activeInHierarchy;
+
+        public bool pathPending => false;
+
+        public bool hasPath => _hasPath;
+
+        public NavMeshPathStatus pathStatus => _hasPath ? _path.status : NavMeshPathStatus.PathInvalid;
+
+        public Vector3 destination
+        {
+            get { return _hasPath ? _destination : transform.position; }
+            set { SetDestination(value); }
+        }
+
+        public Vector3 pathEndPosition => _hasPath ? _destination : transform.position;
+
+        public Vector3 steeringTarget => _hasPath ? _destination : transform.position;
+
+        public Vector3 nextPosition
+        {
+            get { return updatePosition ? transform.position : _nextPosition; }
+            set { _nextPosition = value; }
+        }
+
+        public float remainingDistance => _hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
+
+        public Vector3 desiredVelocity
+        {
+            get
+            {
+                if (!_hasPath || _isStopped || remainingDistance <= stoppingDistance)
+                {
+                    return Vector3.zero;
+                }
+
+                return (_destination - transform.position).normalized * speed;
+            }
+        }
+
+        public Vector3 velocity
+        {
+            get { return _velocity; }
+            set { _velocity = value; }
+        }
+
+        public bool isStopped
+        {
+            get { return _isStopped; }
+            set
+            {
+                _isStopped = value;
+                if (value)
+                {
+                    _velocity = Vector3.zero;
+                }
+            }
+        }
+
+        public NavMeshPath path
+        {
+            get
+            {
+                var copy = new NavMeshPath();
+                if (_hasPath)
+                {
+                    copy.SetStraight(transform.position, _destination);
+                }
+
+                return copy;
+            }
+            set { SetPath(value); }
+        }
+
+        public bool SetDestination(Vector3 target)
+        {
+            if (!isOnNavMesh)
+            {
+                Debug.LogError("\"SetDestination\" can only be called on an active agent that has been placed on a NavMesh.");
+                return false;
+            }
+
+            _destination = target;
+            _path.SetStraight(transform.position, target);
+            _hasPath = true;
+            return true;
+        }
+
+        public bool SetPath(NavMeshPath path)
+        {
+            if (!isOnNavMesh || path == null || path.IsEmpty || path.status == NavMeshPathStatus.PathInvalid)
+            {
+                ResetPath();
+                return false;
+            }
+
+            return SetDestination(path.End);
+        }
+
+        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
+        {
+            if (!isOnNavMesh)
+            {
+                return false;
+            }
+
+            return NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path);
+        }
+
+        public void ResetPath()
+        {
+            _hasPath = false;
+            _path.ClearCorners();
+            _velocity = Vector3.zero;
+        }
+
+        public bool Warp(Vector3 newPosition)
+        {
+            ResetPath();
+            transform.position = newPosition;
+            _nextPosition = newPosition;
+            return true;
+        }
+
+        public void Move(Vector3 offset)
+        {
+            if (!isOnNavMesh)
+            {
+                return;
+            }
+
+            transform.position = transform.position + offset;
+        }
+
+        private void Update()
+        {
+            Step(Time.deltaTime);
+        }
+
+        private void Step(float deltaTime)
+        {
+            if (!isOnNavMesh || !_hasPath || _isStopped || deltaTime <= 0f)
+            {
+                _velocity = Vector3.zero;
+                return;
+            }
+
+            Vector3 position = updatePosition ? transform.position : _nextPosition;
+            Vector3 toTarget = _destination - position;
+            float distance = toTarget.magnitude;
+            if (distance <= ArriveEpsilon)
+            {
+                _velocity = Vector3.zero;
+                _hasPath = false;
+                return;
+            }
+
+            if (distance <= stoppingDistance)
+            {
+                _velocity = Vector3.zero;
+                return;
+            }
+
+            float travel = speed * deltaTime;
+            if (travel > distance - stoppingDistance && stoppingDistance > 0f)
+            {
+                travel = distance - stoppingDistance;
+            }
+
+            Vector3 next = Vector3.MoveTowards(position, _destination, travel);
+            _velocity = (next - position) / deltaTime;
+            _nextPosition = next;
+            if (updatePosition)
+            {
+                transform.position = next;
+            }
+
+            Vector3 flat = new Vector3(toTarget.x, 0f, toTarget.z);
+            if (updateRotation && flat.sqrMagnitude > 1e-8f)
+            {
+                transform.rotation = Quaternion.LookRotation(flat);
+            }
+
+            if (Vector3.Distance(next, _destination) <= ArriveEpsilon)
+            {
+                _hasPath = false;
+            }
+        }
+    }
+}
