@@ -7,7 +7,9 @@ namespace Unity.AI.Navigation
     {
         public static AsyncOperation Create()
         {
-            return new AsyncOperation { isDone = true };
+            var operation = new AsyncOperation();
+            operation.Complete();
+            return operation;
         }
     }
 }

@@ -1,9 +1,19 @@
-// Stand-in for Unity's NavMeshAgent (UnityEngine.AI): each frame it moves its transform straight toward its destination at its speed.
+// Stand-in for Unity's NavMeshAgent (UnityEngine.AI): each frame, after Update, it moves its transform straight toward its destination at its speed.
+using System.Collections.Generic;
+
 namespace UnityEngine.AI
 {
     public class NavMeshAgent : Behaviour
     {
         private const float ArriveEpsilon = 0.001f;
+
+        private static readonly List<NavMeshAgent> s_Active = new List<NavMeshAgent>();
+
+        static NavMeshAgent()
+        {
+            PlayerLoop.PreLateUpdate += StepAll;
+            PlayerLoop.Resetting += s_Active.Clear;
+        }
 
         private readonly NavMeshPath _path = new NavMeshPath();
         private Vector3 _destination;
@@ -169,9 +179,30 @@ namespace UnityEngine.AI
             transform.position = transform.position + offset;
         }
 
-        private void Update()
+        internal override void OnStandInEnable()
         {
-            Step(Time.deltaTime);
+            if (!s_Active.Contains(this))
+            {
+                s_Active.Add(this);
+            }
+        }
+
+        internal override void OnStandInDisable()
+        {
+            s_Active.Remove(this);
+            _velocity = Vector3.zero;
+        }
+
+        private static void StepAll()
+        {
+            float deltaTime = Time.deltaTime;
+            foreach (NavMeshAgent agent in s_Active.ToArray())
+            {
+                if (agent != null)
+                {
+                    agent.Step(deltaTime);
+                }
+            }
         }
 
         private void Step(float deltaTime)

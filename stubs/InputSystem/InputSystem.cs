@@ -1,4 +1,5 @@
 // Stand-in for the Input System's InputSystem (UnityEngine.InputSystem), with the stand-in-only entry points the host uses as the player's devices.
+// Like Unity's input update, what the host sends is queued and reaches the actions at the start of the next frame (PlayerLoop.EarlyUpdate).
 using System;
 using System.Collections.Generic;
 
@@ -9,29 +10,37 @@ namespace UnityEngine.InputSystem
         internal const float ButtonPressPoint = 0.5f;
 
         private static readonly List<InputAction> s_EnabledActions = new List<InputAction>();
+        private static readonly List<(string actionName, Action<InputAction> drive)> s_Queued = new List<(string, Action<InputAction>)>();
 
         public static event Action<object, InputActionChange> onActionChange;
 
+        static InputSystem()
+        {
+            PlayerLoop.EarlyUpdate += ProcessQueued;
+            PlayerLoop.Resetting += s_Queued.Clear;
+        }
+
         internal static int CurrentFrame => Time.frameCount;
 
-        // Stand-in only: presses every enabled action called actionName ("Action" or "Map/Action") with the value 1:
-        // fires started (if not in progress) and performed. Returns how many actions it reached.
+        // Stand-in only: presses every enabled action called actionName ("Action" or "Map/Action") with the value 1 next frame:
+        // started (if not in progress), then performed. Returns how many enabled actions have that name now.
         public static int Press(string actionName)
         {
-            return Drive(actionName, action => action.HostPress(1f));
+            return Queue(actionName, action => action.HostPress(1f));
         }
 
-        // Stand-in only: releases every enabled action called actionName: fires canceled. Returns how many actions it reached.
+        // Stand-in only: releases every enabled action called actionName next frame: canceled. Returns how many enabled actions have that name now.
         public static int Release(string actionName)
         {
-            return Drive(actionName, action => action.HostRelease());
+            return Queue(actionName, action => action.HostRelease());
         }
 
-        // Stand-in only: sets the value of every enabled action called actionName (float, bool, Vector2, ...).
-        // A non-zero value fires started (if not in progress) and performed; zero or null fires canceled. Returns how many actions it reached.
+        // Stand-in only: sets the value (float, bool, Vector2, ...) of every enabled action called actionName next frame.
+        // A non-zero value gives started (if not in progress) and performed; zero or null gives canceled.
+        // Returns how many enabled actions have that name now.
         public static int SetValue(string actionName, object value)
         {
-            return Drive(actionName, action => action.HostSetValue(value));
+            return Queue(actionName, action => action.HostSetValue(value));
         }
 
         // Stand-in only: finishes the interactive rebind in progress by binding it to controlPath (e.g. "<Keyboard>/f"). Returns false if none is waiting.
@@ -64,19 +73,40 @@ namespace UnityEngine.InputSystem
             onActionChange?.Invoke(actionOrMapOrAsset, change);
         }
 
-        private static int Drive(string actionName, Action<InputAction> drive)
+        private static int Queue(string actionName, Action<InputAction> drive)
         {
-            int reached = 0;
-            foreach (InputAction action in s_EnabledActions.ToArray())
+            s_Queued.Add((actionName, drive));
+            int matching = 0;
+            foreach (InputAction action in s_EnabledActions)
             {
-                if (action.enabled && action.Matches(actionName))
+                if (action.Matches(actionName))
                 {
-                    drive(action);
-                    reached++;
+                    matching++;
                 }
             }
 
-            return reached;
+            return matching;
+        }
+
+        private static void ProcessQueued()
+        {
+            if (s_Queued.Count == 0)
+            {
+                return;
+            }
+
+            var queued = s_Queued.ToArray();
+            s_Queued.Clear();
+            foreach ((string actionName, Action<InputAction> drive) in queued)
+            {
+                foreach (InputAction action in s_EnabledActions.ToArray())
+                {
+                    if (action.enabled && action.Matches(actionName))
+                    {
+                        drive(action);
+                    }
+                }
+            }
         }
     }
 }
