@@ -24,25 +24,9 @@ namespace UnityEngine.AI
 
         public float speed { get; set; } = 3.5f;
 
-        public float angularSpeed { get; set; } = 120f;
-
-        public float acceleration { get; set; } = 8f;
-
         public float stoppingDistance { get; set; }
 
-        public bool autoBraking { get; set; } = true;
-
-        public float radius { get; set; } = 0.5f;
-
-        public float height { get; set; } = 2f;
-
         public int avoidancePriority { get; set; } = 50;
-
-        public int areaMask { get; set; } = NavMesh.AllAreas;
-
-        public int agentTypeID { get; set; }
-
-        public bool updatePosition { get; set; } = true;
 
         public bool updateRotation { get; set; } = true;
 
@@ -66,24 +50,11 @@ namespace UnityEngine.AI
 
         public Vector3 nextPosition
         {
-            get { return updatePosition ? transform.position : _nextPosition; }
+            get { return _nextPosition; }
             set { _nextPosition = value; }
         }
 
         public float remainingDistance => _hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
-
-        public Vector3 desiredVelocity
-        {
-            get
-            {
-                if (!_hasPath || _isStopped || remainingDistance <= stoppingDistance)
-                {
-                    return Vector3.zero;
-                }
-
-                return (_destination - transform.position).normalized * speed;
-            }
-        }
 
         public Vector3 velocity
         {
@@ -104,21 +75,6 @@ namespace UnityEngine.AI
             }
         }
 
-        public NavMeshPath path
-        {
-            get
-            {
-                var copy = new NavMeshPath();
-                if (_hasPath)
-                {
-                    copy.SetStraight(transform.position, _destination);
-                }
-
-                return copy;
-            }
-            set { SetPath(value); }
-        }
-
         public bool SetDestination(Vector3 target)
         {
             if (!isOnNavMesh)
@@ -133,17 +89,6 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public bool SetPath(NavMeshPath path)
-        {
-            if (!isOnNavMesh || path == null || path.IsEmpty || path.status == NavMeshPathStatus.PathInvalid)
-            {
-                ResetPath();
-                return false;
-            }
-
-            return SetDestination(path.End);
-        }
-
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
         {
             if (!isOnNavMesh)
@@ -151,7 +96,7 @@ namespace UnityEngine.AI
                 return false;
             }
 
-            return NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path);
+            return NavMesh.CalculatePath(transform.position, targetPosition, NavMesh.AllAreas, path);
         }
 
         public void ResetPath()
@@ -177,6 +122,7 @@ namespace UnityEngine.AI
             }
 
             transform.position = transform.position + offset;
+            _nextPosition = transform.position;
         }
 
         internal override void OnStandInEnable()
@@ -213,7 +159,7 @@ namespace UnityEngine.AI
                 return;
             }
 
-            Vector3 position = updatePosition ? transform.position : _nextPosition;
+            Vector3 position = transform.position;
             Vector3 toTarget = _destination - position;
             float distance = toTarget.magnitude;
             if (distance <= ArriveEpsilon)
@@ -238,10 +184,7 @@ namespace UnityEngine.AI
             Vector3 next = Vector3.MoveTowards(position, _destination, travel);
             _velocity = (next - position) / deltaTime;
             _nextPosition = next;
-            if (updatePosition)
-            {
-                transform.position = next;
-            }
+            transform.position = next;
 
             Vector3 flat = new Vector3(toTarget.x, 0f, toTarget.z);
             if (updateRotation && flat.sqrMagnitude > 1e-8f)

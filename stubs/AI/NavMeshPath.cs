@@ -18,13 +18,6 @@ namespace UnityEngine.AI
 
         public NavMeshPathStatus status { get; private set; } = NavMeshPathStatus.PathInvalid;
 
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int count = Math.Min(results.Length, _corners.Length);
-            Array.Copy(_corners, results, count);
-            return count;
-        }
-
         public void ClearCorners()
         {
             _corners = Array.Empty<Vector3>();
@@ -36,9 +29,5 @@ namespace UnityEngine.AI
             _corners = new[] { from, to };
             status = NavMeshPathStatus.PathComplete;
         }
-
-        internal Vector3 End => _corners.Length > 0 ? _corners[_corners.Length - 1] : Vector3.zero;
-
-        internal bool IsEmpty => _corners.Length == 0;
     }
 }

@@ -36,16 +36,6 @@ namespace UnityEngine.InputSystem
                 return InputAction.Convert<TValue>(_value);
             }
 
-            public object ReadValueAsObject()
-            {
-                return _value;
-            }
-
-            public bool ReadValueAsButton()
-            {
-                return InputAction.Magnitude(_value) >= InputSystem.ButtonPressPoint;
-            }
-
             public override string ToString()
             {
                 return $"{{ action={_action} phase={_phase} value={_value} }}";
@@ -69,8 +59,6 @@ namespace UnityEngine.InputSystem
         private object _value;
         private bool _pressed;
         private int _pressFrame = int.MinValue;
-        private int _releaseFrame = int.MinValue;
-        private int _performFrame = int.MinValue;
 
         public event Action<CallbackContext> started;
 
@@ -102,10 +90,6 @@ namespace UnityEngine.InputSystem
         public bool enabled => _enabled;
 
         public InputActionPhase phase => _phase;
-
-        public bool inProgress => _phase == InputActionPhase.Started || _phase == InputActionPhase.Performed;
-
-        public bool triggered => WasPerformedThisFrame();
 
         public void Enable()
         {
@@ -145,19 +129,9 @@ namespace UnityEngine.InputSystem
             return Convert<TValue>(_enabled ? _value : null);
         }
 
-        public object ReadValueAsObject()
-        {
-            return _enabled ? _value : null;
-        }
-
         public bool IsPressed()
         {
             return _enabled && _pressed;
-        }
-
-        public bool IsInProgress()
-        {
-            return inProgress;
         }
 
         public bool WasPressedThisFrame()
@@ -165,21 +139,13 @@ namespace UnityEngine.InputSystem
             return _enabled && _pressFrame == InputSystem.CurrentFrame;
         }
 
-        public bool WasReleasedThisFrame()
-        {
-            return _enabled && _releaseFrame == InputSystem.CurrentFrame;
-        }
-
-        public bool WasPerformedThisFrame()
-        {
-            return _enabled && _performFrame == InputSystem.CurrentFrame;
-        }
-
         public override string ToString()
         {
             string actionName = m_Name ?? "<Unnamed>";
             return _map != null ? _map.name + "/" + actionName : actionName;
         }
+
+        private bool inProgress => _phase == InputActionPhase.Started || _phase == InputActionPhase.Performed;
 
         internal bool Matches(string actionPath)
         {
@@ -239,7 +205,6 @@ namespace UnityEngine.InputSystem
                 _pressFrame = InputSystem.CurrentFrame;
             }
 
-            _performFrame = InputSystem.CurrentFrame;
             Fire(InputActionPhase.Performed);
         }
 
@@ -250,11 +215,7 @@ namespace UnityEngine.InputSystem
                 return;
             }
 
-            if (_pressed)
-            {
-                _pressed = false;
-                _releaseFrame = InputSystem.CurrentFrame;
-            }
+            _pressed = false;
 
             Cancel();
         }
@@ -284,13 +245,8 @@ namespace UnityEngine.InputSystem
             {
                 _pressFrame = InputSystem.CurrentFrame;
             }
-            else if (!nowPressed && _pressed)
-            {
-                _releaseFrame = InputSystem.CurrentFrame;
-            }
 
             _pressed = nowPressed;
-            _performFrame = InputSystem.CurrentFrame;
             Fire(InputActionPhase.Performed);
         }
 
@@ -308,17 +264,14 @@ namespace UnityEngine.InputSystem
             {
                 case InputActionPhase.Started:
                     started?.Invoke(context);
-                    _map?.RaiseActionTriggered(context);
                     InputSystem.NotifyChange(this, InputActionChange.ActionStarted);
                     break;
                 case InputActionPhase.Performed:
                     performed?.Invoke(context);
-                    _map?.RaiseActionTriggered(context);
                     InputSystem.NotifyChange(this, InputActionChange.ActionPerformed);
                     break;
                 case InputActionPhase.Canceled:
                     canceled?.Invoke(context);
-                    _map?.RaiseActionTriggered(context);
                     InputSystem.NotifyChange(this, InputActionChange.ActionCanceled);
                     _phase = _enabled ? InputActionPhase.Waiting : InputActionPhase.Disabled;
                     break;

@@ -28,8 +28,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
-
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
             foreach (InputActionMap map in _maps)

@@ -18,8 +18,6 @@ namespace UnityEngine.InputSystem
         internal readonly List<InputAction> _actions = new List<InputAction>();
         internal InputActionAsset _asset;
 
-        public event Action<InputAction.CallbackContext> actionTriggered;
-
         public InputActionMap(string name = null)
         {
             m_Name = name;
@@ -49,8 +47,6 @@ namespace UnityEngine.InputSystem
                 return false;
             }
         }
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -128,11 +124,6 @@ namespace UnityEngine.InputSystem
             action._map = this;
             _actions.Add(action);
             return action;
-        }
-
-        internal void RaiseActionTriggered(InputAction.CallbackContext context)
-        {
-            actionTriggered?.Invoke(context);
         }
     }
 }

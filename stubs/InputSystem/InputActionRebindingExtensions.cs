@@ -1,6 +1,7 @@
 // Stand-in for the Input System's InputActionRebindingExtensions (UnityEngine.InputSystem): binding overrides kept as data.
 using System;
 using System.Collections.Generic;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -16,8 +17,6 @@ namespace UnityEngine.InputSystem
             private int _bindingIndex = -1;
             private Action<RebindingOperation> _onComplete;
             private Action<RebindingOperation> _onCancel;
-            private readonly List<string> _excluded = new List<string>();
-            private string _cancelPath;
 
             public InputAction action => _action;
 
@@ -26,8 +25,6 @@ namespace UnityEngine.InputSystem
             public bool completed { get; private set; }
 
             public bool canceled { get; private set; }
-
-            public string selectedControlPath { get; private set; }
 
             public RebindingOperation WithAction(InputAction action)
             {
@@ -38,18 +35,6 @@ namespace UnityEngine.InputSystem
             public RebindingOperation WithTargetBinding(int bindingIndex)
             {
                 _bindingIndex = bindingIndex;
-                return this;
-            }
-
-            public RebindingOperation WithControlsExcluding(string path)
-            {
-                _excluded.Add(path);
-                return this;
-            }
-
-            public RebindingOperation WithCancelingThrough(string binding)
-            {
-                _cancelPath = binding;
                 return this;
             }
 
@@ -119,18 +104,6 @@ namespace UnityEngine.InputSystem
                     return false;
                 }
 
-                if (controlPath == operation._cancelPath)
-                {
-                    operation.Cancel();
-                    return true;
-                }
-
-                if (operation._excluded.Contains(controlPath))
-                {
-                    return false;
-                }
-
-                operation.selectedControlPath = controlPath;
                 int index = operation._bindingIndex >= 0 ? operation._bindingIndex : 0;
                 operation._action.ApplyBindingOverride(index, controlPath);
                 operation.completed = true;
@@ -270,7 +243,7 @@ namespace UnityEngine.InputSystem
                 }
             }
 
-            return new JsonObject { ["bindings"] = list }.ToJsonString();
+            return new JsonObject { ["bindings"] = list }.ToJsonString(new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
 
         public static void LoadBindingOverridesFromJson(this IInputActionCollection2 actions, string json, bool removeExisting = true)

@@ -7,17 +7,10 @@ namespace UnityEngine.InputSystem
 
         public InputAction action => _action;
 
-        public InputActionAsset asset => _action?.actionMap?.asset;
-
         public void Set(InputAction action)
         {
             _action = action;
             name = action?.ToString();
-        }
-
-        public void Set(InputActionAsset asset, string mapName, string actionName)
-        {
-            Set(asset.FindActionMap(mapName, true).FindAction(actionName, true));
         }
 
         public static InputActionReference Create(InputAction action)
@@ -30,11 +23,6 @@ namespace UnityEngine.InputSystem
             var reference = CreateInstance<InputActionReference>();
             reference.Set(action);
             return reference;
-        }
-
-        public static implicit operator InputAction(InputActionReference reference)
-        {
-            return reference?.action;
         }
 
         public override string ToString()

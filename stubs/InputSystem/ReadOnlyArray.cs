@@ -53,17 +53,6 @@ namespace UnityEngine.InputSystem.Utilities
             return -1;
         }
 
-        public TValue[] ToArray()
-        {
-            var result = new TValue[_length];
-            if (_length > 0)
-            {
-                Array.Copy(_array, _start, result, 0, _length);
-            }
-
-            return result;
-        }
-
         public IEnumerator<TValue> GetEnumerator()
         {
             for (int i = 0; i < _length; i++)

@@ -35,16 +35,6 @@ namespace UnityEngine.Rendering
             return item;
         }
 
-        public T GetOrCreate<T>() where T : ContextItem, new()
-        {
-            return Contains<T>() ? Get<T>() : Create<T>();
-        }
-
-        public bool Contains<T>() where T : ContextItem, new()
-        {
-            return _items.ContainsKey(typeof(T));
-        }
-
         public void Dispose()
         {
             foreach (ContextItem item in _items.Values)

@@ -11,20 +11,15 @@ namespace UnityEngine.Rendering
             this.name = name ?? texture?.name;
         }
 
-        public string name { get; private set; }
-
-        public Texture externalTexture => _texture is RenderTexture ? null : _texture;
+        public string name { get; }
 
         public RenderTexture rt => _texture as RenderTexture;
+
+        internal Texture texture => _texture;
 
         public void Release()
         {
             _texture = null;
-        }
-
-        public static implicit operator Texture(RTHandle handle)
-        {
-            return handle?._texture;
         }
     }
 
@@ -33,11 +28,6 @@ namespace UnityEngine.Rendering
         public static RTHandle Alloc(Texture texture)
         {
             return new RTHandle(texture, null);
-        }
-
-        public static void Release(RTHandle handle)
-        {
-            handle?.Release();
         }
     }
 }

@@ -103,13 +103,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
 
         private readonly List<Pass> _passes = new List<Pass>();
 
-        public string name { get; }
-
-        public RenderGraph(string name = "RenderGraph")
-        {
-            this.name = name;
-        }
-
         internal IReadOnlyList<Pass> passes => _passes;
 
         public TextureHandle CreateTexture(in TextureDesc desc)

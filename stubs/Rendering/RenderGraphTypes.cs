@@ -27,16 +27,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
         public bool clearBuffer;
         public Color clearColor;
         public string name;
-
-        public TextureDesc(int width, int height)
-            : this()
-        {
-            this.width = width;
-            this.height = height;
-            slices = 1;
-            dimension = TextureDimension.Tex2D;
-            msaaSamples = MSAASamples.None;
-        }
     }
 
     public struct RenderTargetInfo
@@ -80,11 +70,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
         }
 
         public static implicit operator RTHandle(TextureHandle texture)
-        {
-            return texture.resource?.handle;
-        }
-
-        public static implicit operator Texture(TextureHandle texture)
         {
             return texture.resource?.handle;
         }

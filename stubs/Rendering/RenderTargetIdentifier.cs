@@ -6,18 +6,10 @@ namespace UnityEngine.Rendering
     public struct RenderTargetIdentifier
     {
         private readonly Texture _texture;
-        private readonly int _nameID;
 
         public RenderTargetIdentifier(Texture texture)
         {
             _texture = texture;
-            _nameID = -1;
-        }
-
-        public RenderTargetIdentifier(int nameID)
-        {
-            _texture = null;
-            _nameID = nameID;
         }
 
         public static implicit operator RenderTargetIdentifier(Texture texture)
@@ -25,14 +17,9 @@ namespace UnityEngine.Rendering
             return new RenderTargetIdentifier(texture);
         }
 
-        public static implicit operator RenderTargetIdentifier(int nameID)
-        {
-            return new RenderTargetIdentifier(nameID);
-        }
-
         public static implicit operator RenderTargetIdentifier(RTHandle handle)
         {
-            return handle?.rt != null ? new RenderTargetIdentifier(handle.rt) : new RenderTargetIdentifier(-1);
+            return new RenderTargetIdentifier(handle?.texture);
         }
 
         public static implicit operator RenderTargetIdentifier(TextureHandle handle)
@@ -42,7 +29,7 @@ namespace UnityEngine.Rendering
 
         public override string ToString()
         {
-            return _texture != null ? _texture.name : "nameID " + _nameID;
+            return _texture != null ? _texture.name : "(no texture)";
         }
     }
 }

@@ -40,9 +40,7 @@ namespace UnityEngine.Rendering.Universal
     {
         public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
 
-        public ScriptableRenderPassInput input { get; private set; }
-
-        public ProfilingSampler profilingSampler { get; set; }
+        internal ScriptableRenderPassInput input { get; private set; }
 
         public void ConfigureInput(ScriptableRenderPassInput passInput)
         {

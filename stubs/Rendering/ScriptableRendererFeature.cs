@@ -34,16 +34,7 @@ namespace UnityEngine.Rendering.Universal
 
     public class FullScreenPassRendererFeature : ScriptableRendererFeature
     {
-        public enum InjectionPoint
-        {
-            BeforeRenderingTransparents = RenderPassEvent.BeforeRenderingTransparents,
-            BeforeRenderingPostProcessing = RenderPassEvent.BeforeRenderingPostProcessing,
-            AfterRenderingPostProcessing = RenderPassEvent.AfterRenderingPostProcessing
-        }
-
-        public InjectionPoint injectionPoint = InjectionPoint.AfterRenderingPostProcessing;
         public Material passMaterial;
-        public int passIndex;
 
         public override void Create()
         {

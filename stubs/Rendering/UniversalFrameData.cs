@@ -21,14 +21,11 @@ namespace UnityEngine.Rendering.Universal
     {
         public TextureHandle activeColorTexture { get; set; }
 
-        public TextureHandle activeDepthTexture { get; set; }
-
         public bool isActiveTargetBackBuffer { get; set; }
 
         public override void Reset()
         {
             activeColorTexture = TextureHandle.nullHandle;
-            activeDepthTexture = TextureHandle.nullHandle;
             isActiveTargetBackBuffer = false;
         }
     }

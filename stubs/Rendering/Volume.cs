@@ -6,7 +6,7 @@ namespace UnityEngine.Rendering
 {
     public abstract class VolumeParameter
     {
-        public bool overrideState { get; set; }
+        public bool overrideState;
     }
 
     public class VolumeParameter<T> : VolumeParameter
@@ -29,16 +29,6 @@ namespace UnityEngine.Rendering
             set { m_Value = value; }
         }
 
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
-
-        public static implicit operator T(VolumeParameter<T> prop)
-        {
-            return prop.m_Value;
-        }
     }
 
     public class FloatParameter : VolumeParameter<float>
@@ -66,25 +56,6 @@ namespace UnityEngine.Rendering
         }
     }
 
-    public class ClampedFloatParameter : FloatParameter
-    {
-        public float min;
-        public float max;
-
-        public ClampedFloatParameter(float value, float min, float max, bool overrideState = false)
-            : base(value, overrideState)
-        {
-            this.min = min;
-            this.max = max;
-        }
-
-        public override float value
-        {
-            get { return m_Value; }
-            set { m_Value = Math.Clamp(value, min, max); }
-        }
-    }
-
     public class VolumeComponent : ScriptableObject
     {
         public bool active = true;
@@ -96,7 +67,7 @@ namespace UnityEngine.Rendering
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
-            if (Has<T>())
+            if (TryGet(out T _))
             {
                 throw new InvalidOperationException("Component already exists in the volume");
             }
@@ -104,11 +75,6 @@ namespace UnityEngine.Rendering
             var component = CreateInstance<T>();
             components.Add(component);
             return component;
-        }
-
-        public bool Has<T>() where T : VolumeComponent
-        {
-            return TryGet(out T _);
         }
 
         public bool TryGet<T>(out T component) where T : VolumeComponent
@@ -130,28 +96,14 @@ namespace UnityEngine.Rendering
     public class Volume : MonoBehaviour
     {
         [SerializeField]
-        private VolumeProfile m_SharedProfile;
+        private VolumeProfile m_Profile;
 
-        private VolumeProfile _profile;
-
-        public bool isGlobal = true;
         public float weight = 1f;
-        public float priority;
-
-        public VolumeProfile sharedProfile
-        {
-            get { return m_SharedProfile; }
-            set
-            {
-                m_SharedProfile = value;
-                _profile = null;
-            }
-        }
 
         public VolumeProfile profile
         {
-            get { return _profile ?? m_SharedProfile; }
-            set { _profile = value; }
+            get { return m_Profile; }
+            set { m_Profile = value; }
         }
     }
 }

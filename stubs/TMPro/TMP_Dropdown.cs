@@ -1,22 +1,20 @@
-// Stand-in for TextMeshPro's TMP_Dropdown (TMPro).
+// Stand-in for TextMeshPro's TMP_Dropdown (TMPro): keeps its options and value; a submit opens its list (Show) until Hide.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_Dropdown : Selectable
+    public class TMP_Dropdown : Selectable, ISubmitHandler
     {
         [Serializable]
         public class OptionData
         {
             [SerializeField]
             private string m_Text;
-
-            [SerializeField]
-            private Sprite m_Image;
 
             public OptionData()
             {
@@ -27,27 +25,10 @@ namespace TMPro
                 m_Text = text;
             }
 
-            public OptionData(Sprite image)
-            {
-                m_Image = image;
-            }
-
-            public OptionData(string text, Sprite image)
-            {
-                m_Text = text;
-                m_Image = image;
-            }
-
             public string text
             {
                 get { return m_Text; }
                 set { m_Text = value; }
-            }
-
-            public Sprite image
-            {
-                get { return m_Image; }
-                set { m_Image = value; }
             }
         }
 
@@ -67,16 +48,10 @@ namespace TMPro
 
         private bool _expanded;
 
-        public TMP_Text captionText;
-
         public List<OptionData> options
         {
             get { return m_Options; }
-            set
-            {
-                m_Options = value ?? new List<OptionData>();
-                RefreshShownValue();
-            }
+            set { m_Options = value ?? new List<OptionData>(); }
         }
 
         public int value
@@ -107,25 +82,15 @@ namespace TMPro
             }
 
             m_Value = clamped;
-            RefreshShownValue();
             if (sendCallback)
             {
                 m_OnValueChanged.Invoke(m_Value);
             }
         }
 
-        public void RefreshShownValue()
-        {
-            if (captionText != null)
-            {
-                captionText.text = m_Value >= 0 && m_Value < m_Options.Count ? m_Options[m_Value].text ?? string.Empty : string.Empty;
-            }
-        }
-
         public void AddOptions(List<OptionData> options)
         {
             m_Options.AddRange(options);
-            RefreshShownValue();
         }
 
         public void AddOptions(List<string> options)
@@ -134,15 +99,12 @@ namespace TMPro
             {
                 m_Options.Add(new OptionData(option));
             }
-
-            RefreshShownValue();
         }
 
         public void ClearOptions()
         {
             m_Options.Clear();
             m_Value = 0;
-            RefreshShownValue();
         }
 
         public void Show()
@@ -156,6 +118,11 @@ namespace TMPro
         public void Hide()
         {
             _expanded = false;
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData)
+        {
+            Show();
         }
     }
 }

@@ -10,9 +10,6 @@ namespace TMPro
         protected string m_text = string.Empty;
 
         [SerializeField]
-        protected float m_fontSize = 36f;
-
-        [SerializeField]
         protected Material m_sharedMaterial;
 
         protected Material m_fontMaterial;
@@ -21,12 +18,6 @@ namespace TMPro
         {
             get { return m_text; }
             set { m_text = value ?? string.Empty; }
-        }
-
-        public float fontSize
-        {
-            get { return m_fontSize; }
-            set { m_fontSize = value; }
         }
 
         public Material fontMaterial

@@ -17,11 +17,7 @@ namespace UnityEngine.EventSystems
 
         public bool sendNavigationEvents { get; set; } = true;
 
-        public GameObject firstSelectedGameObject { get; set; }
-
         public GameObject currentSelectedGameObject => _currentSelected;
-
-        public bool alreadySelecting => _selecting;
 
         public void SetSelectedGameObject(GameObject selected)
         {

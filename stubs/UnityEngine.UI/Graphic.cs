@@ -12,9 +12,6 @@ namespace UnityEngine.UI
         [SerializeField]
         private Material m_Material;
 
-        [SerializeField]
-        private bool m_RaycastTarget = true;
-
         public virtual Color color
         {
             get { return m_Color; }
@@ -27,17 +24,10 @@ namespace UnityEngine.UI
             set { m_Material = value; }
         }
 
-        public virtual bool raycastTarget
-        {
-            get { return m_RaycastTarget; }
-            set { m_RaycastTarget = value; }
-        }
-
         public RectTransform rectTransform => transform as RectTransform;
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 }

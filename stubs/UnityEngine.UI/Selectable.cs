@@ -12,9 +12,6 @@ namespace UnityEngine.UI
         [SerializeField]
         private Navigation m_Navigation = Navigation.defaultNavigation;
 
-        [SerializeField]
-        private Graphic m_TargetGraphic;
-
         public bool interactable
         {
             get { return m_Interactable; }
@@ -27,31 +24,9 @@ namespace UnityEngine.UI
             set { m_Navigation = value; }
         }
 
-        public Graphic targetGraphic
-        {
-            get { return m_TargetGraphic; }
-            set { m_TargetGraphic = value; }
-        }
-
-        public Image image
-        {
-            get { return m_TargetGraphic as Image; }
-            set { m_TargetGraphic = value; }
-        }
-
         public virtual bool IsInteractable()
         {
             return m_Interactable;
-        }
-
-        public virtual void Select()
-        {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting)
-            {
-                return;
-            }
-
-            EventSystem.current.SetSelectedGameObject(gameObject);
         }
 
         public virtual void OnSelect(BaseEventData eventData)

@@ -50,12 +50,6 @@ namespace UnityEngine.UI
             set { Set(value, true); }
         }
 
-        public float normalizedValue
-        {
-            get { return Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value); }
-            set { this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value); }
-        }
-
         public SliderEvent onValueChanged
         {
             get { return m_OnValueChanged; }
