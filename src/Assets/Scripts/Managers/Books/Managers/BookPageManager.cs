@@ -1,5 +1,4 @@
 using System;
-using kcp2k;
 using Mirror;
 using UnityEngine;
 

@@ -1,0 +1,10 @@
+// Stand-in for Mirror's SceneOperation (Mirror).
+namespace Mirror
+{
+    public enum SceneOperation : byte
+    {
+        Normal,
+        LoadAdditive,
+        UnloadAdditive
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for Mirror's SyncDirection (Mirror).
+namespace Mirror
+{
+    public enum SyncDirection
+    {
+        ServerToClient,
+        ClientToServer
+    }
+}
