@@ -215,7 +215,7 @@ namespace Mirror
 
         internal static void SpawnHostObject(NetworkIdentity identity)
         {
-            if (!active || IsSpawned(identity))
+            if (!active || identity.serverOnly || IsSpawned(identity))
             {
                 return;
             }

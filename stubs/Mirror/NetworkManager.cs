@@ -11,7 +11,6 @@ namespace Mirror
 
         public bool dontDestroyOnLoad = true;
         public string networkAddress = "localhost";
-        public int maxConnections = 100;
         public Transport transport;
         public GameObject playerPrefab;
         public bool autoCreatePlayer = true;

@@ -55,7 +55,7 @@ namespace Mirror
             {
                 return;
             }
-            bool callHooks = identity.isClient;
+            bool callHooks = identity.isClient || (NetworkClient.active && NetworkClient.isHostClient && identity.isServer);
             foreach (NetworkBehaviour behaviour in identity.NetworkBehaviours)
             {
                 if (behaviour == null || behaviour.syncVarSnapshot == null)
