@@ -208,6 +208,18 @@ namespace Mirror
             }
         }
 
+        internal static void ResetStatics()
+        {
+            spawned.Clear();
+            _handlers.Clear();
+            _disconnecting = false;
+            localPlayer = null;
+            ready = false;
+            isConnected = false;
+            connection = null;
+            active = false;
+        }
+
         internal static bool IsSpawned(NetworkIdentity identity)
         {
             return identity.netId != 0 && spawned.TryGetValue(identity.netId, out NetworkIdentity found) && ReferenceEquals(found, identity);

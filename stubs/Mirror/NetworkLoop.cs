@@ -1,11 +1,11 @@
-// Part of the Mirror stand-in (Mirror): a hidden object whose frame updates run the network's pending events and SyncVar checks.
+// Part of the Mirror stand-in (Mirror): runs the network's pending events and SyncVar checks from the player loop's hooks.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace Mirror
 {
-    internal sealed class NetworkLoop : MonoBehaviour
+    internal static class NetworkLoop
     {
         private struct Pending
         {
@@ -14,18 +14,18 @@ namespace Mirror
         }
 
         private static readonly List<Pending> _pending = new List<Pending>();
-        private static NetworkLoop _instance;
-        private static int _lastTickFrame = -1;
+        private static bool _hooked;
 
         internal static void Ensure()
         {
-            if (_instance != null)
+            if (_hooked)
             {
                 return;
             }
-            GameObject go = new GameObject("[Mirror NetworkLoop]");
-            DontDestroyOnLoad(go);
-            _instance = go.AddComponent<NetworkLoop>();
+            _hooked = true;
+            PlayerLoop.EarlyUpdate += EarlyUpdate;
+            PlayerLoop.PostLateUpdate += SyncVarTracker.CheckAll;
+            PlayerLoop.Resetting += Reset;
         }
 
         internal static void Defer(Action action)
@@ -34,15 +34,9 @@ namespace Mirror
             _pending.Add(new Pending { Frame = Time.frameCount, Action = action });
         }
 
-        internal static void Tick()
+        private static void EarlyUpdate()
         {
-            int frame = Time.frameCount;
-            if (frame == _lastTickFrame)
-            {
-                return;
-            }
-            _lastTickFrame = frame;
-            RunPending(frame);
+            RunPending(Time.frameCount);
             SyncVarTracker.CheckAll();
         }
 
@@ -74,22 +68,13 @@ namespace Mirror
             }
         }
 
-        private void Update()
+        private static void Reset()
         {
-            Tick();
-        }
-
-        private void LateUpdate()
-        {
-            SyncVarTracker.CheckAll();
-        }
-
-        private void OnDestroy()
-        {
-            if (ReferenceEquals(_instance, this))
-            {
-                _instance = null;
-            }
+            _pending.Clear();
+            NetworkClient.ResetStatics();
+            NetworkServer.ResetStatics();
+            NetworkManager.ResetStatics();
+            Transport.active = null;
         }
     }
 }

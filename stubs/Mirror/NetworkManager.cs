@@ -29,7 +29,6 @@ namespace Mirror
 
         public virtual void Update()
         {
-            NetworkLoop.Tick();
         }
 
         private bool InitializeSingleton()
@@ -203,6 +202,12 @@ namespace Mirror
                 return;
             }
             OnServerAddPlayer(conn);
+        }
+
+        internal static void ResetStatics()
+        {
+            singleton = null;
+            _startPositions.Clear();
         }
 
         internal static void RegisterStartPosition(Transform start)

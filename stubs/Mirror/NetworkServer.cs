@@ -105,6 +105,17 @@ namespace Mirror
             }
         }
 
+        internal static void ResetStatics()
+        {
+            SceneManager.sceneLoaded -= OnSceneLoaded;
+            spawned.Clear();
+            connections.Clear();
+            _handlers.Clear();
+            localConnection = null;
+            active = false;
+            _nextNetId = 1;
+        }
+
         internal static void AddLocalConnection(LocalConnectionToClient conn)
         {
             localConnection = conn;
