@@ -231,6 +231,7 @@ namespace Mirror
             {
                 return;
             }
+            SyncVarTracker.Check(identity);
             spawned[identity.netId] = identity;
             identity.Invoke(b => b.OnStartClient());
             if (!IsSpawned(identity))
@@ -260,6 +261,10 @@ namespace Mirror
             if (ReferenceEquals(localPlayer, identity))
             {
                 localPlayer = null;
+            }
+            if (connection != null && ReferenceEquals(connection.identity, identity))
+            {
+                connection.identity = null;
             }
         }
     }

@@ -163,6 +163,11 @@ namespace Mirror
                 Debug.LogError($"SpawnObject {obj} has no NetworkIdentity. Please add a NetworkIdentity to {obj}");
                 return;
             }
+            if (UnityEngine.Object.IsPrefab(obj))
+            {
+                Debug.LogError($"GameObject {obj.name} is a prefab, it can't be spawned. Instantiate it first.");
+                return;
+            }
             if (IsSpawned(identity))
             {
                 Debug.LogWarning($"{identity.name} [netId={identity.netId}] was already spawned.");
@@ -213,6 +218,10 @@ namespace Mirror
             if (ReferenceEquals(conn, localConnection))
             {
                 NetworkClient.localPlayer = identity;
+                if (NetworkClient.connection != null)
+                {
+                    NetworkClient.connection.identity = identity;
+                }
             }
             SetClientReady(conn);
             SpawnIdentity(identity, conn);
@@ -293,6 +302,10 @@ namespace Mirror
 
         internal static void Unspawn(NetworkIdentity identity)
         {
+            if (identity != null)
+            {
+                SyncVarTracker.Check(identity);
+            }
             NetworkClient.UnspawnHostObject(identity);
             if (IsSpawned(identity))
             {
