@@ -8,7 +8,7 @@ namespace Mirror
         public readonly int connectionId;
         public bool isAuthenticated;
         public object authenticationData;
-        public bool isReady;
+        internal bool isReady;
         public readonly HashSet<NetworkIdentity> owned = new HashSet<NetworkIdentity>();
 
         protected NetworkConnection(int connectionId)

@@ -15,7 +15,7 @@ namespace Mirror
 
         public int Position { get; set; }
 
-        public int Remaining => _buffer.Length - Position;
+        internal int Remaining => _buffer.Length - Position;
 
         internal ArraySegment<byte> ReadBytesSegment(int count)
         {
