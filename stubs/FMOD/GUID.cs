@@ -1,0 +1,64 @@
+// Stand-in for FMOD's GUID (FMOD).
+using System;
+
+namespace FMOD
+{
+    public struct GUID : IEquatable<GUID>
+    {
+        public int Data1;
+        public int Data2;
+        public int Data3;
+        public int Data4;
+
+        public GUID(Guid guid)
+        {
+            byte[] bytes = guid.ToByteArray();
+            Data1 = BitConverter.ToInt32(bytes, 0);
+            Data2 = BitConverter.ToInt32(bytes, 4);
+            Data3 = BitConverter.ToInt32(bytes, 8);
+            Data4 = BitConverter.ToInt32(bytes, 12);
+        }
+
+        public bool IsNull => Data1 == 0 && Data2 == 0 && Data3 == 0 && Data4 == 0;
+
+        public bool Equals(GUID other)
+        {
+            return Data1 == other.Data1 && Data2 == other.Data2 && Data3 == other.Data3 && Data4 == other.Data4;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is GUID other && Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(Data1, Data2, Data3, Data4);
+        }
+
+        public static bool operator ==(GUID a, GUID b)
+        {
+            return a.Equals(b);
+        }
+
+        public static bool operator !=(GUID a, GUID b)
+        {
+            return !a.Equals(b);
+        }
+
+        private static Guid ToSystemGuid(GUID guid)
+        {
+            var bytes = new byte[16];
+            BitConverter.GetBytes(guid.Data1).CopyTo(bytes, 0);
+            BitConverter.GetBytes(guid.Data2).CopyTo(bytes, 4);
+            BitConverter.GetBytes(guid.Data3).CopyTo(bytes, 8);
+            BitConverter.GetBytes(guid.Data4).CopyTo(bytes, 12);
+            return new Guid(bytes);
+        }
+
+        public override string ToString()
+        {
+            return ToSystemGuid(this).ToString("B");
+        }
+    }
+}
