@@ -31,5 +31,10 @@ namespace FMOD
         {
             _objects.Remove(handle);
         }
+
+        public static void Clear()
+        {
+            _objects.Clear();
+        }
     }
 }

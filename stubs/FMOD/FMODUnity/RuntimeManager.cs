@@ -22,6 +22,11 @@ namespace FMODUnity
         private static bool _banksLoaded;
         private static readonly List<Attachment> _attachments = new List<Attachment>();
 
+        static RuntimeManager()
+        {
+            PlayerLoop.Resetting += OnPlayerLoopReset;
+        }
+
         public static FMOD.Studio.System StudioSystem
         {
             get
@@ -79,6 +84,14 @@ namespace FMODUnity
                     LoadBank(bank);
                 }
             }
+        }
+
+        private static void OnPlayerLoopReset()
+        {
+            _instance = null;
+            _banksLoaded = false;
+            _attachments.Clear();
+            StudioState.Clear();
         }
 
         private static IEnumerable<string> BanksToLoad()

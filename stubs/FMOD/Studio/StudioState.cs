@@ -13,7 +13,7 @@ namespace FMOD.Studio
         private static readonly List<BankState> _banks = new List<BankState>();
         private static readonly Dictionary<string, float> _globalParameters = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
 
-        public static readonly IntPtr SystemHandle = Handles.Add(new object());
+        public static IntPtr SystemHandle { get; private set; } = Handles.Add(new object());
 
         public static double Clock { get; private set; }
 
@@ -27,6 +27,17 @@ namespace FMOD.Studio
             {
                 Clock += seconds;
             }
+        }
+
+        public static void Clear()
+        {
+            Handles.Clear();
+            _descriptions.Clear();
+            _pathToGuid.Clear();
+            _banks.Clear();
+            _globalParameters.Clear();
+            Clock = 0;
+            SystemHandle = Handles.Add(new object());
         }
 
         public static GUID GuidForPath(string path)
