@@ -1,8 +1,7 @@
-using ExitGames.Client.Photon;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
 using FMODUnity;
 using Photon.Realtime;
 using Photon.Voice;
-using Photon.Voice.PUN;
 using Photon.Voice.Unity;
 using System;
 using System.Collections;

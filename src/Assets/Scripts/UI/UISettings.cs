@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using FMODUnity;
 using Mirror;
-using Photon.Pun;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Audio;

@@ -4,7 +4,6 @@ using Pawn;
 using RootMotion.Dynamics;
 using UnityEngine;
 using UnityEngine.Serialization;
-using YarnCompiler;
 
 namespace ZALVIFEN
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
-using YarnCompiler;
 
 namespace ZALVIFEN
 {

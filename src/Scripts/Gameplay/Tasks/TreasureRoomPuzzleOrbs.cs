@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Mirror;
-using Runemark.Common.Gameplay;
 using UnityEngine;
 using Utilities;
 using Utility = Utilities.Utility;

@@ -1,13 +1,11 @@
 using System;
 using System.Linq;
-using BehaviorDesigner.Runtime.Tasks.Unity.UnityAnimator;
 using Mirror;
 using RootMotion.Dynamics;
 using RootMotion.FinalIK;
 using UnityEngine;
 using UnityEngine.Serialization;
 using static ZALVIFEN.PawnController;
-using YarnClips.Runtime;
 using ZALVIFEN.Utility;
 
 namespace ZALVIFEN

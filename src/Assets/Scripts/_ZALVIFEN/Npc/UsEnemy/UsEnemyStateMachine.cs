@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BAP.FSM;
 using FMODUnity;
-using fts;
 using Mirror;
 using Serialization;
 using SimpleDebugMenu.Effects;

@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using Mirror;
 using TMPro;
-using UnityEngine.SocialPlatforms;
 using UnityEngine.UI;
 
 namespace ZALVIFEN

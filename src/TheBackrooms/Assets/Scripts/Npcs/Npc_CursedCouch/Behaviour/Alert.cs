@@ -1,6 +1,5 @@
 using System;
 using FMODUnity;
-using Pathfinding;
 using UnityEngine;
 using UnityEngine.Serialization;
 using Utilities;

@@ -1,6 +1,4 @@
 using System;
-using Pathfinding;
-using Pathfinding.Examples;
 using UnityEngine;
 using UnityEngine.AI;
 using Utilities;

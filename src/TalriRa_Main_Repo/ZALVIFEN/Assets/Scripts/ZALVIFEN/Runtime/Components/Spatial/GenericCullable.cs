@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.Rendering;
-using RootMotion; // For SolverManager
+using RootMotion.FinalIK; // For SolverManager
 
 namespace ZALVIFEN.Utilities
 {
