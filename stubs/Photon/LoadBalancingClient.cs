@@ -104,6 +104,14 @@ namespace Photon.Realtime
             _pending.Add(() => CompleteDisconnect(DisconnectCause.DisconnectByClientLogic));
         }
 
+        // The connection is gone at once (its owner is destroyed): the server drops the player, and no callbacks follow.
+        internal void DropConnection()
+        {
+            _pending.Clear();
+            LeaveCurrentRoom();
+            State = ClientState.Disconnected;
+        }
+
         public void Service()
         {
             for (int round = 0; round < 16 && _pending.Count > 0; round++)

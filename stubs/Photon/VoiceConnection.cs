@@ -82,11 +82,7 @@ namespace Photon.Voice.Unity
 
         protected virtual void OnDestroy()
         {
-            if (Client.IsConnected)
-            {
-                Client.Disconnect();
-                Client.Service();
-            }
+            Client.DropConnection();
 
             foreach (Recorder rec in ActiveRecorders())
             {
