@@ -3,7 +3,6 @@ using FMOD.Studio;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
-using YarnCompiler;
 
 namespace ZALVIFEN
 {
