@@ -6,7 +6,7 @@ using System;
 using FMODUnity;
 using FMOD.Studio;
 
-using State = BAP.HFSM.IState;
+using State = ZALVIFEN.IState;
 
 namespace ZALVIFEN.Npc.Mimic
 {
