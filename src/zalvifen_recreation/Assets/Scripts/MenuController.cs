@@ -11,7 +11,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.Rendering;
-using Service = ServiceLocator.Service;
 
 namespace ZALVIFEN
 {

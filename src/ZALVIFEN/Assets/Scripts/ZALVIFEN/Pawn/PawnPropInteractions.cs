@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using Mirror;
 using Utilities;
-using Service = Utilities.Service;
 using Utilities.Tools;
 using RootMotion.Dynamics;
 using FMODUnity;
