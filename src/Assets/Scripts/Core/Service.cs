@@ -3,7 +3,8 @@ using System.Collections.Generic;
 
 namespace ZALVIFEN
 {
-    // The game's service locator: one instance of each service, looked up by type.
+    // The game's service locator: one instance of each service type; a lookup by a base type or
+    // interface finds the service that derives from it.
     public static class Service
     {
         private static readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
@@ -13,11 +14,7 @@ namespace ZALVIFEN
             if (service == null)
                 return;
 
-            _services[typeof(T)] = service;
-
-            Type runtimeType = service.GetType();
-            if (runtimeType != typeof(T))
-                _services[runtimeType] = service;
+            _services[service.GetType()] = service;
         }
 
         public static bool Get<T>(out T service) where T : class
