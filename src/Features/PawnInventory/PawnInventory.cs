@@ -1,6 +1,5 @@
 using System;
 using Mirror;
-using ZALVIFEN.SteamManagement;
 
 namespace ZALVIFEN
 {

@@ -27,6 +27,7 @@ namespace ZALVIFEN
         [Header("Config")]
         [SerializeField] public string[] defaultPlayerNames;
         [NonSerialized] public string PlayerId;
+        [NonSerialized] public string playerName;
         private readonly HashSet<ulong> _kickBlacklist = new();
         private readonly Dictionary<int, float> _authConnectionTimes = new();
         private const float AUTH_TIMEOUT = 10f;
