@@ -3,7 +3,6 @@ using Mirror;
 using ZALVIFEN.Navigation;
 using ZALVIFEN.Npc;
 using ZALVIFEN.Npc.Slime;
-using ZALVIFEN.StateMachines;
 
 namespace ZALVIFEN.Npc.Slime
 {
@@ -29,6 +28,7 @@ namespace ZALVIFEN.Npc.Slime
         [System.NonSerialized]
         [SyncVar(hook = nameof(OnAlertedChanged))]
         public bool isAlerted;
+        public bool NetworkisAlerted { get => isAlerted; set => isAlerted = value; }
 
         [System.NonSerialized]
         [SyncVar(hook = nameof(OnIsPlayerControlledChanged))]

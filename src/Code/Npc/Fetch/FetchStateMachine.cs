@@ -43,8 +43,11 @@ namespace ZALVIFEN.Npc.Fetch
         #region SyncVar
         
         [NonSerialized, SyncVar(hook = nameof(OnIsSuspiciousChanged))] public bool isSuspicious;
+        public bool NetworkisSuspicious { get => isSuspicious; set => isSuspicious = value; }
         [NonSerialized, SyncVar(hook = nameof(OnIsAlertedChanged))] public bool isAlerted;
+        public bool NetworkisAlerted { get => isAlerted; set => isAlerted = value; }
         [NonSerialized, SyncVar(hook = nameof(OnIsAttackingChanged))] public bool isAttacking;
+        public bool NetworkisAttacking { get => isAttacking; set => isAttacking = value; }
         [NonSerialized, SyncVar(hook = nameof(OnCostumeThemeIdChanged))] public int costumeThemeId;
         [NonSerialized, SyncVar(hook = nameof(OnPlayerNameChanged))] public string playerName;
         

@@ -7,19 +7,17 @@ using FMOD.Studio;
 using MagicaCloth2;
 using UnityEngine;
 using BAP.HFSM;
-using BAP.Components;
-using ZALVIFEN.Npc.Gargoyle.States;
 
 namespace ZALVIFEN.Npc.Gargoyle
 {
-    using static Gargoyle.States.Idle;
-    using static Gargoyle.States.Spotted;
-    using static Gargoyle.States.Chase;
-    using static Gargoyle.States.TryGrab;
-    using static Gargoyle.States.Grab;
-    using static Gargoyle.States.Drop;
-    using static Gargoyle.States.Return;
-    using static Gargoyle.States.TeleportStuck;
+    using static Gargoyle.Idle;
+    using static Gargoyle.Spotted;
+    using static Gargoyle.Chase;
+    using static Gargoyle.TryGrab;
+    using static Gargoyle.Grab;
+    using static Gargoyle.Drop;
+    using static Gargoyle.Return;
+    using static Gargoyle.TeleportStuck;
 
     public class GargoyleStateMachine : NetworkStateMachine<IState>
     {
@@ -35,6 +33,7 @@ namespace ZALVIFEN.Npc.Gargoyle
         private static readonly int EmissionColorProperty = Shader.PropertyToID("_Emission");
 
         [SyncVar(hook = nameof(OnIsInactiveChanged))] private bool _isInactive;
+        public bool Network_isInactive { get => _isInactive; set => _isInactive = value; }
         private bool _lerpingInactiveWeight;
         private float _inactiveWeightTimer;
 
@@ -108,8 +107,10 @@ namespace ZALVIFEN.Npc.Gargoyle
         [SerializeField] private GameObject teleportVfxPrefab;
 
         [NonSerialized, SyncVar(hook = nameof(OnIsFlyingChanged))] public bool isFlying;
+        public bool NetworkisFlying { get => isFlying; set => isFlying = value; }
         [NonSerialized, SyncVar(hook = nameof(OnCurrentTargetNetIdChanged))] public uint currentTargetNetId;
         [NonSerialized, SyncVar] public bool hasGrabbedTarget;
+        public bool NetworkhasGrabbedTarget { get => hasGrabbedTarget; set => hasGrabbedTarget = value; }
 
         public Pawn GrabbedPawn
         {

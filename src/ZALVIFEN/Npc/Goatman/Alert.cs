@@ -3,7 +3,6 @@ using UnityEngine;
 using ZALVIFEN.GameSystems;
 using ZALVIFEN.Npc;
 using ZALVIFEN.Npc.Goatman;
-using ZALVIFEN.Npc.Roaming;
 using FMODUnity;
 
 namespace ZALVIFEN.Npc.Goatman

@@ -1,7 +1,6 @@
 using System;
 using Mirror;
 using UnityEngine;
-using ZALVIFEN.Npc.Roaming;
 using ZALVIFEN.Npc.Goatman;
 using FMODUnity;
 using FMOD.Studio;

@@ -2,7 +2,6 @@ using Mirror;
 using System;
 using UnityEngine;
 using ZALVIFEN.GameSystems;
-using ZALVIFEN.Npc.Roaming;
 using FMODUnity;
 
 namespace ZALVIFEN.Npc.Goblin

@@ -33,8 +33,10 @@ namespace ZALVIFEN.Npc.Angel {
         [Header("FX")] [SerializeField] private float _appearRendererDuration = 1f;
         
         [NonSerialized] [SyncVar(hook = nameof(OnIsWaitingChanged))] public bool isWaiting;
+        public bool NetworkisWaiting { get => isWaiting; set => isWaiting = value; }
         
         [NonSerialized] [SyncVar(hook = nameof(OnAlertedChanged))] public bool isAlerted;
+        public bool NetworkisAlerted { get => isAlerted; set => isAlerted = value; }
         
         private bool _animateAppear;
         private bool _isAppearing;

@@ -30,8 +30,10 @@ namespace ZALVIFEN.Npc.KnightBlind
 
         [NonSerialized] [SyncVar(hook = nameof(OnAlertedChanged))]
         public bool isAlerted;
+        public bool NetworkisAlerted { get => isAlerted; set => isAlerted = value; }
         [NonSerialized] [SyncVar(hook = nameof(OnEscalatedChanged))]
         public bool isEscalated;
+        public bool NetworkisEscalated { get => isEscalated; set => isEscalated = value; }
 
         public StateWaitPersistentComponent waitRetreatComp;
 

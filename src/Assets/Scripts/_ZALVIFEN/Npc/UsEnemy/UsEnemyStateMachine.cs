@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using BAP.FSM;
 using FMODUnity;
 using fts;
 using Mirror;
@@ -47,10 +46,13 @@ namespace ZALVIFEN.Npc.UsEnemy
         [SerializeField, BoxAreaContainer(""), Space(12)] private Squad.Settings _squadSettings;
 
         [NonSerialized, Header("Squad Config")] [SyncVar] public bool isFleeing;
+        public bool NetworkisFleeing { get => isFleeing; set => isFleeing = value; }
         [NonSerialized, SyncVar] public bool isInCombat;
+        public bool NetworkisInCombat { get => isInCombat; set => isInCombat = value; }
         [NonSerialized, SyncVar] public int selectedPuzzleId = -1;
         [NonSerialized, SyncVar] public string selectedPuzzleCommandKey = "";
         [NonSerialized, SyncVar] public NetworkIdentity lastTargetPlayer;
+        public NetworkIdentity NetworklastTargetPlayer { get => lastTargetPlayer; set => lastTargetPlayer = value; }
 
         [NonSerialized, SyncVar(hook = nameof(OnSkinIdChanged))]
         public int skinId;

@@ -4,10 +4,6 @@ using Mirror;
 using UnityEngine;
 using UnityEngine.Events;
 using Utilities;
-using ZALVIFEN.Npc.AiStates;
-using ZALVIFEN.Npc.Guard.States;
-using ZALVIFEN.Npc.Guard.States.Alert;
-using ZALVIFEN.Npc.Guard.States.Idle;
 
 namespace ZALVIFEN.Npc.Guard
 {
@@ -69,12 +65,15 @@ namespace ZALVIFEN.Npc.Guard
 
         [SyncVar(hook = nameof(OnIsSuspiciousChanged))]
         [NonSerialized] public bool isSuspicious;
+        public bool NetworkisSuspicious { get => isSuspicious; set => isSuspicious = value; }
 
         [SyncVar(hook = nameof(OnAlertedChanged))]
         [NonSerialized] public bool isAlerted;
+        public bool NetworkisAlerted { get => isAlerted; set => isAlerted = value; }
 
         [SyncVar(hook = nameof(OnIsChasingChanged))]
         [NonSerialized] public bool isChasing;
+        public bool NetworkisChasing { get => isChasing; set => isChasing = value; }
 
         [SyncVar(hook = nameof(OnCurrentTargetNetIdChanged))]
         [NonSerialized] public uint currentTargetNetId;

@@ -43,10 +43,12 @@ namespace ZALVIFEN.Npc.Fairy
         [SyncVar]
         [NonSerialized]
         public bool isActive;
+        public bool NetworkisActive { get => isActive; set => isActive = value; }
 
         [SyncVar]
         [NonSerialized]
         public NetworkIdentity casterIdentity;
+        public NetworkIdentity NetworkcasterIdentity { get => casterIdentity; set => casterIdentity = value; }
 
         [Header("Point Light Settings")]
         [SerializeField]
@@ -58,10 +60,12 @@ namespace ZALVIFEN.Npc.Fairy
         [SyncVar(hook = nameof(OnWingsBrokenChanged))]
         [NonSerialized]
         public bool wingsBroken;
+        public bool NetworkwingsBroken { get => wingsBroken; set => wingsBroken = value; }
 
         [SyncVar]
         [NonSerialized]
         public bool hasCollidedOnce;
+        public bool NetworkhasCollidedOnce { get => hasCollidedOnce; set => hasCollidedOnce = value; }
 
         public FairySummonSpell SummoningSpell => _summoningSpell;
         public Transform FollowTransform => _followTransform;

@@ -57,9 +57,11 @@ namespace ZALVIFEN.Npc.HealFairy
         [System.NonSerialized]
         [SyncVar]
         public bool isActive;
+        public bool NetworkisActive { get => isActive; set => isActive = value; }
         [System.NonSerialized]
         [SyncVar]
         public NetworkIdentity casterIdentity;
+        public NetworkIdentity NetworkcasterIdentity { get => casterIdentity; set => casterIdentity = value; }
         [System.NonSerialized]
         [SyncVar(hook = nameof(OnWingsBrokenChanged))]
         public bool wingsBroken;

@@ -67,18 +67,22 @@ namespace ZALVIFEN.Npc.Eye
         [NonSerialized]
         [SyncVar(hook = nameof(OnIsWaitingChanged))]
         public bool isWaiting;
+        public bool NetworkisWaiting { get => isWaiting; set => isWaiting = value; }
 
         [NonSerialized]
         [SyncVar(hook = nameof(OnWatchingChanged))]
         public bool isWatching;
+        public bool NetworkisWatching { get => isWatching; set => isWatching = value; }
 
         [NonSerialized]
         [SyncVar(hook = nameof(OnAlertedChanged))]
         public bool isAlerted;
+        public bool NetworkisAlerted { get => isAlerted; set => isAlerted = value; }
 
         [NonSerialized]
         [SyncVar(hook = nameof(OnTargetedPawnChanged))]
         public Pawn targetedPawn;
+        public Pawn NetworktargetedPawn { get => targetedPawn; set => targetedPawn = value; }
 
         private bool _animateAppear;
         private bool _isAppearing;

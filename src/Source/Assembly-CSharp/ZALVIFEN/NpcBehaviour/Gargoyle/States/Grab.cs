@@ -1,7 +1,6 @@
 using Mirror;
 using UnityEngine;
 using UnityEngine.Serialization;
-using ZALVIFEN.NpcHfsm.Components;
 
 namespace ZALVIFEN.Npc.Gargoyle
 {

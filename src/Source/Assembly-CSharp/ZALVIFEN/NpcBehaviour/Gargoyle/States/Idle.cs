@@ -1,7 +1,6 @@
 using System;
 using Mirror;
 using UnityEngine;
-using ZALVIFEN.NpcHfsm.Components;
 using Random = UnityEngine.Random;
 
 namespace ZALVIFEN.Npc.Gargoyle

@@ -1,5 +1,4 @@
 using UnityEngine;
-using ZALVIFEN.NpcHfsm.Components;
 
 namespace ZALVIFEN.Npc.Gargoyle
 {
