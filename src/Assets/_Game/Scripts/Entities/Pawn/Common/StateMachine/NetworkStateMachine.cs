@@ -27,10 +27,6 @@ namespace ZALVIFEN
 			InitializeStates();
 		}
 
-		protected virtual void OnValidate()
-		{
-		}
-
 		protected abstract T GetInitialState();
 
 		protected virtual void OnInitializeCustomStates()
