@@ -1,6 +1,5 @@
 using UnityEngine;
 using Mirror;
-using ZALVIFEN.Navigation;
 using ZALVIFEN.Npc;
 using ZALVIFEN.Npc.Slime;
 using ZALVIFEN.StateMachines;

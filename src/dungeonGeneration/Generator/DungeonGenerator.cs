@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using ZALVIFEN;
-using ZALVIFEN.DungeonManager;
+using static ZALVIFEN.DungeonManager;
 using Random = System.Random;
 
 namespace DungeonGeneration

@@ -180,7 +180,7 @@ namespace DungeonGeneration
 
             // Sort by template ID and perform weighted selection
             weightedRules.Sort((a, b) => ruleToTemplate[a.rule].TemplateID.CompareTo(ruleToTemplate[b.rule].TemplateID));
-            return PerformGenericWeightedSelection(weightedRules).Select(x => x.rule).ToList();
+            return PerformGenericWeightedSelection(weightedRules).Select(x => x.item).ToList();
         }
 
         public float GetTierProbability(RoomTier tier)

@@ -376,7 +376,7 @@ namespace ZALVIFEN
                 stateMachine.StartMachine();
             }
 
-            if (DungeonManager.Instance == null || DungeonManager.Instance.CurrentDungeonState != DungeonManager.DungeonState.Lobby)
+            if (DungeonManager.Instance == null || DungeonManager.Instance.CurrentDungeonState != DungeonManager.DungeonState.Waiting)
             {
                 OnAlertLevelChanged(GameManager.AlertLevel.Normal, GameManager.Instance.CurrentAlertLevel);
             }

@@ -36,7 +36,7 @@ namespace DungeonGeneration {
         }
 
         public void AddRoomVoxels( IRoom room, Vector3 position, float rotation ) {
-            List<Vector3> localVoxels = room.GetLocalVoxels();
+            IEnumerable<Vector3> localVoxels = room.GetLocalVoxels();
             foreach( Vector3 localVoxel in localVoxels ) {
                 Vector3 rotatedLocalPos = DungeonGeneratorUtils.GetVoxelWorldPos( localVoxel, rotation );
                 Vector3 worldPos = rotatedLocalPos + position;

@@ -55,7 +55,7 @@ namespace ZALVIFEN.Npc.Angel {
         }
         
         public override void OnStartServer() {
-            if (DungeonManager.Instance is not {CurrentDungeonState: DungeonState.Idle}) {
+            if (DungeonManager.Instance is not {CurrentDungeonState: DungeonManager.DungeonState.Waiting}) {
                 OnAlertLevelChanged(GameManager.AlertLevel.Normal, GameManager.Instance.CurrentAlertLevel);
             }
         }

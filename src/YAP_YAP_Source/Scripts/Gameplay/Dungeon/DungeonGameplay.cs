@@ -127,7 +127,7 @@ namespace ZALVIFEN
 			RoomPoint[] array = spawnRoom.points;
 			foreach (RoomPoint roomPoint in array)
 			{
-				if (roomPoint != null && roomPoint.pointType == PointType.Spawn)
+				if (roomPoint != null && roomPoint.pointType == RoomPoint.PointType.Entity)
 				{
 					list.Add(roomPoint.transform);
 					roomPoint.gameObject.AddComponent<NetworkStartPosition>();
@@ -200,7 +200,7 @@ namespace ZALVIFEN
 					{
 						foreach(RoomPoint point in component.points)
 						{
-							if(point != null && point.pointType == PointType.Spawn)
+							if(point != null && point.pointType == RoomPoint.PointType.Entity)
 							{
 								list.Add(point.transform);
 							}

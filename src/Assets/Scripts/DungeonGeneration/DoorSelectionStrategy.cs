@@ -1,0 +1,10 @@
+namespace DungeonGeneration
+{
+    public enum DoorSelectionStrategy
+    {
+        Shuffle,
+        LowDepthFirst,
+        HighDepthFirst,
+        LowDistanceFirst
+    }
+}

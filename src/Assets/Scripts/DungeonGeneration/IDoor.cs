@@ -1,0 +1,7 @@
+namespace DungeonGeneration
+{
+    public interface IDoor
+    {
+        DoorType DoorType { get; }
+    }
+}

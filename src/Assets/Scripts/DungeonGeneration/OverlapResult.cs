@@ -1,0 +1,9 @@
+namespace DungeonGeneration
+{
+    public enum OverlapResult
+    {
+        None,
+        BodyOverlap,
+        BlocksExistingDoor
+    }
+}

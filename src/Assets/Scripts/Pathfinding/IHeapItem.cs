@@ -1,0 +1,9 @@
+using System;
+
+namespace DungeonGeneration
+{
+    public interface IHeapItem<T> : IComparable<T>
+    {
+        int HeapIndex { get; set; }
+    }
+}

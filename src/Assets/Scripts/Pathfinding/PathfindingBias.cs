@@ -1,0 +1,11 @@
+namespace DungeonGeneration
+{
+    public enum PathfindingBias
+    {
+        None,
+        PreferVertical,
+        PreferHorizontal,
+        AvoidVertical,
+        PreferDiagonal
+    }
+}

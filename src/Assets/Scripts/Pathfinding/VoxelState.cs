@@ -1,0 +1,8 @@
+namespace DungeonGeneration
+{
+    public enum VoxelState
+    {
+        Air,
+        Obstacle
+    }
+}

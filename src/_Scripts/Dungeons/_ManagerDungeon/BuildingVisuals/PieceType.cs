@@ -1,0 +1,12 @@
+namespace DungeonGeneration
+{
+    public enum PieceType
+    {
+        Wall,
+        Floor,
+        Ceiling,
+        Door,
+        Pillar,
+        Window
+    }
+}

@@ -1,0 +1,7 @@
+namespace DungeonGeneration
+{
+    public enum GenerationMode
+    {
+        Backtracking
+    }
+}
