@@ -176,6 +176,7 @@ namespace DungeonGeneration
                 finalizer.FinalizeLayout(context, false);
             }
 
+            SealUnconnectedDoors();
             RecalculateDepths();
             DungeonDebug.Log($"BaseDungeonLogic: Layout has {blueprint.PlacedRoomCount} rooms ({backtracks} backtracks, " +
                              $"{context.OverlapChecks} overlap checks, {context.PlacementsRejected} rejected)");
@@ -556,6 +557,35 @@ namespace DungeonGeneration
                 DungeonDebug.Log($"BaseDungeonLogic: Removed {unreachable.Count} rooms cut off from the spawn room");
             }
             return unreachable.Count;
+        }
+
+        /// <summary>
+        /// Doors left without a connection (the extra doors of cap rooms) get dead-end doors.
+        /// </summary>
+        private void SealUnconnectedDoors()
+        {
+            var usedDoors = new HashSet<(int, int)>();
+            foreach (PlacedConnection connection in blueprint.connections)
+            {
+                usedDoors.Add((connection.NodeA.PlacedRoom.RoomId, connection.DoorAIndex));
+                usedDoors.Add((connection.NodeB.PlacedRoom.RoomId, connection.DoorBIndex));
+            }
+            foreach (OpenDoor door in blueprint.openDoors.Concat(blueprint.deadEndDoors))
+            {
+                usedDoors.Add((door.PlacedParentRoom.RoomId, door.DoorIndex));
+            }
+
+            foreach (PlacedRoom room in blueprint.roomsById.Values.OrderBy(r => r.RoomId).ToList())
+            {
+                PlacedNode node = blueprint.GetNodeForRoom(room);
+                foreach (DoorTemplate door in room.RoomTemplate.Doors)
+                {
+                    if (!usedDoors.Contains((room.RoomId, door.DoorIndex)))
+                    {
+                        blueprint.AddToDeadEndDoors(new OpenDoor(room, door, node));
+                    }
+                }
+            }
         }
 
         private void RecalculateDepths()
