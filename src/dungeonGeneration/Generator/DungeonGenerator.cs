@@ -87,9 +87,9 @@ namespace DungeonGeneration
         public bool drawKeyLocksLabels;
 
         // Delegate to state for accessors
-        public List<GameObject> AllRooms => dungeonState?.AllRooms ?? new List<GameObject>();
+        [HideInInspector] public List<GameObject> AllRooms => dungeonState?.AllRooms ?? new List<GameObject>();
 
-        public List<Door> AllDoorsData => dungeonState?.AllDoorsData ?? new List<Door>();
+        [HideInInspector] public List<Door> AllDoorsData => dungeonState?.AllDoorsData ?? new List<Door>();
         public DungeonState DungeonState => dungeonState;
         public List<GraphNode> DungeonGraph => dungeonState?.GraphManager.DungeonGraph ?? new List<GraphNode>();
 
