@@ -1,0 +1,245 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace Host
+{
+    // What Unity's scene and prefab loading does: creates GameObjects, adds the scripts a scene names
+    // and writes their serialized fields. Game scripts are named, as a scene file names them: a script
+    // that is not in the game's build is reported missing and the object loads without it.
+    public static class Build
+    {
+        private static readonly Assembly _game = Assembly.Load("Assembly-CSharp");
+        private static readonly Dictionary<string, Type> _scripts = new Dictionary<string, Type>();
+
+        public static GameObject Object(string name, GameObject parent = null)
+        {
+            GameObject go = new GameObject(name);
+            if (parent != null)
+            {
+                go.transform.SetParent(parent.transform, false);
+            }
+            return go;
+        }
+
+        public static GameObject Object(string name, GameObject parent, Vector3 localPosition)
+        {
+            GameObject go = Object(name, parent);
+            go.transform.localPosition = localPosition;
+            return go;
+        }
+
+        // A prefab asset: out of the scene, cloned by Instantiate.
+        public static GameObject Prefab(string name)
+        {
+            GameObject go = new GameObject(name);
+            UnityEngine.Object.MarkAsPrefab(go);
+            return go;
+        }
+
+        public static T Add<T>(GameObject go) where T : Component
+        {
+            return go.GetComponent<T>() ?? go.AddComponent<T>();
+        }
+
+        // Adds the game script of that class name (with or without its namespace).
+        public static Component Script(GameObject go, string typeName)
+        {
+            Type type = ScriptType(typeName);
+            if (type == null)
+            {
+                Debug.LogWarning($"The referenced script ({typeName}) on this Behaviour (Game Object '{go.name}') is missing!");
+                return null;
+            }
+            Component existing = go.GetComponent(type);
+            if (existing != null)
+            {
+                return existing;
+            }
+            Component script = go.AddComponent(type);
+            FillSerialized(script, 0);
+            return script;
+        }
+
+        public static ScriptableObject Asset(string typeName, string name = null)
+        {
+            Type type = ScriptType(typeName);
+            if (type == null || !typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                Debug.LogWarning($"The referenced script ({typeName}) on this asset is missing!");
+                return null;
+            }
+            ScriptableObject asset = ScriptableObject.CreateInstance(type);
+            asset.name = name ?? type.Name;
+            FillSerialized(asset, 0);
+            return asset;
+        }
+
+        public static Type ScriptType(string typeName)
+        {
+            if (_scripts.TryGetValue(typeName, out Type cached))
+            {
+                return cached;
+            }
+            Type type = _game.GetType(typeName)
+                ?? _game.GetTypes().FirstOrDefault(t => t.FullName == "ZALVIFEN." + typeName)
+                ?? _game.GetTypes().FirstOrDefault(t => t.Name == typeName && !t.IsNested);
+            _scripts[typeName] = type;
+            return type;
+        }
+
+        // Writes a serialized field as the loader does. A missing script (null target) is skipped; a name
+        // that is not a field of the script is reported.
+        public static void Set(object target, string field, object value)
+        {
+            if (target == null || (target is UnityEngine.Object unityObject && unityObject == null))
+            {
+                return;
+            }
+            FieldInfo info = FindField(target.GetType(), field);
+            if (info == null)
+            {
+                Debug.LogWarning($"[Host] {target.GetType().Name} has no field '{field}'");
+                return;
+            }
+            info.SetValue(target, Convert(value, info.FieldType));
+        }
+
+        // Several entries of an array or list field.
+        public static void SetList(object target, string field, params object[] values)
+        {
+            Set(target, field, values);
+        }
+
+        // A field of a [Serializable] class or struct held in a field: reads it, writes into it, writes it back.
+        public static void SetIn(object target, string field, string innerField, object value)
+        {
+            if (target == null || (target is UnityEngine.Object unityObject && unityObject == null))
+            {
+                return;
+            }
+            FieldInfo info = FindField(target.GetType(), field);
+            if (info == null)
+            {
+                Debug.LogWarning($"[Host] {target.GetType().Name} has no field '{field}'");
+                return;
+            }
+            object inner = info.GetValue(target) ?? Activator.CreateInstance(info.FieldType, true);
+            Set(inner, innerField, value);
+            info.SetValue(target, inner);
+        }
+
+        // A loaded script never holds null in a serialized string, array, list or [Serializable] class field.
+        private static void FillSerialized(object target, int depth)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            for (Type t = target.GetType(); t != null && t.Assembly == _game; t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(flags))
+                {
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)
+                        || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) || f.GetValue(target) != null)
+                    {
+                        continue;
+                    }
+                    Type type = f.FieldType;
+                    if (type == typeof(string))
+                    {
+                        f.SetValue(target, string.Empty);
+                    }
+                    else if (type.IsArray && type.GetArrayRank() == 1 && IsSerializable(type.GetElementType()))
+                    {
+                        f.SetValue(target, Array.CreateInstance(type.GetElementType(), 0));
+                    }
+                    else if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && IsSerializable(type.GetGenericArguments()[0]))
+                    {
+                        f.SetValue(target, Activator.CreateInstance(type));
+                    }
+                    else if (depth < 7 && type.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(type) && IsSerializable(type))
+                    {
+                        object inner = Activator.CreateInstance(type, true);
+                        FillSerialized(inner, depth + 1);
+                        f.SetValue(target, inner);
+                    }
+                }
+            }
+        }
+
+        private static bool IsSerializable(Type type)
+        {
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || typeof(UnityEngine.Object).IsAssignableFrom(type)
+                || (!type.IsAbstract && !type.IsInterface && !type.IsGenericTypeDefinition && !typeof(Delegate).IsAssignableFrom(type)
+                    && type.IsDefined(typeof(SerializableAttribute), false) && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null);
+        }
+
+        private static FieldInfo FindField(Type type, string name)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, flags) ?? t.GetField($"<{name}>k__BackingField", flags);
+                if (f != null)
+                {
+                    return f;
+                }
+            }
+            return null;
+        }
+
+        private static object Convert(object value, Type type)
+        {
+            if (value == null || type.IsInstanceOfType(value))
+            {
+                return value;
+            }
+            if (value is IEnumerable items && !(value is string))
+            {
+                List<object> list = items.Cast<object>().ToList();
+                if (type.IsArray)
+                {
+                    Type element = type.GetElementType();
+                    Array array = Array.CreateInstance(element, list.Count);
+                    for (int i = 0; i < list.Count; i++)
+                    {
+                        array.SetValue(Convert(list[i], element), i);
+                    }
+                    return array;
+                }
+                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                {
+                    Type element = type.GetGenericArguments()[0];
+                    IList result = (IList)Activator.CreateInstance(type);
+                    foreach (object item in list)
+                    {
+                        result.Add(Convert(item, element));
+                    }
+                    return result;
+                }
+            }
+            if (value is Component component && typeof(GameObject).IsAssignableFrom(type))
+            {
+                return component.gameObject;
+            }
+            if (value is GameObject go && typeof(Component).IsAssignableFrom(type))
+            {
+                return go.GetComponent(type);
+            }
+            if (value is Component other && typeof(Component).IsAssignableFrom(type))
+            {
+                return other.GetComponent(type);
+            }
+            if (type.IsEnum && value is string enumName)
+            {
+                return Enum.Parse(type, enumName);
+            }
+            if (value is IConvertible && (type.IsPrimitive || type.IsEnum))
+            {
+                return type.IsEnum ? Enum.ToObject(type, value) : System.Convert.ChangeType(value, type);
+            }
+            return value;
+        }
+    }
+}
