@@ -1,0 +1,13 @@
+using System;
+using UnityEngine;
+
+[AttributeUsage(AttributeTargets.Field)]
+public class NamedArrayAttribute : PropertyAttribute
+{
+    public readonly string[] names;
+
+    public NamedArrayAttribute(Type enumType)
+    {
+        names = Enum.GetNames(enumType);
+    }
+}

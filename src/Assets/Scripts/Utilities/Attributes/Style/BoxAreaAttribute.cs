@@ -1,0 +1,9 @@
+using System;
+
+namespace ZALVIFEN.Utilities.Style
+{
+    [AttributeUsage(AttributeTargets.Field)]
+    public class BoxAreaAttribute : global::BoxAreaAttribute
+    {
+    }
+}

@@ -1,0 +1,5 @@
+public interface IWeightedEntry
+{
+    float Weight { get; }
+    bool IsValid { get; }
+}
