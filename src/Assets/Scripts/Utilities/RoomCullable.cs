@@ -4,7 +4,6 @@ using Mirror;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering;
-using ZALVIFEN.Data;
 
 namespace ZALVIFEN.Utilities
 {

@@ -300,7 +300,7 @@ namespace ZALVIFEN.Npc.Mimic
             [BoxArea, Space(5)] public RevealState.Settings _spottedSettings;
             [BoxArea, Space(5)] public StateNpcFollowTargetComponent.Settings targetFollowSettings;
             [BoxArea, Space(5)] public StateRandomTriggerComponent.Settings triggerRetreatSettings;
-            [BoxArea, Space(5)] public Utilities.RangeFloat stopChaseDurationRange;
+            [BoxArea, Space(5)] public global::Utilities.RangeFloat stopChaseDurationRange;
             [BoxArea, Space(5)] public StateNpcOnTargetDistTriggerComponent.Settings distanceToTargetTransitionSettings;
             [BoxArea, Space(5)] public StateNpcGrabComponent.Settings _grabSettings;
             [BoxArea, Space(5)] public StateNpcEatingComponent.Settings _eatingSettings;

@@ -1,7 +1,6 @@
 using Mirror;
 using UnityEngine;
 using Utilities;
-using Utilities.Style;
 
 namespace ZALVIFEN.Npc.BombMan {
     public class BombManStateMachine : NetworkStateMachine<IState>, IPlayerControllableNpc {

@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.Serialization;
 using static ZALVIFEN.PawnController;
 using YarnClips.Runtime;
-using ZALVIFEN.Utility;
 
 namespace ZALVIFEN
 {

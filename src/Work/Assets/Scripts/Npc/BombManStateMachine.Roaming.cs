@@ -21,7 +21,7 @@ namespace ZALVIFEN.Npc.BombMan
         public class Settings
         {
             [BoxArea] [Space(5)]
-            public Utilities.RangeFloat idleDurationRange;
+            public global::Utilities.RangeFloat idleDurationRange;
             [BoxArea] [Space(5)]
             public StateNpcVisitNodesComponent.Settings roamingSettings;
         }

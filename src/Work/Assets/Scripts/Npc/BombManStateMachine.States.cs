@@ -40,7 +40,7 @@ namespace ZALVIFEN.Npc.BombMan
             [BoxArea] [Space(5)]
             public NoticedState.Settings _noticedSettings;
             [BoxArea] [Space(5)]
-            public Utilities.RangeFloat searchDurationRange;
+            public global::Utilities.RangeFloat searchDurationRange;
             [BoxArea] [Space(5)]
             public SearchEndState.Settings _searchEndSettings;
             [BoxArea] [Space(5)]
@@ -98,7 +98,7 @@ namespace ZALVIFEN.Npc.BombMan
             [System.Serializable]
             public class Settings
             {
-                public Utilities.RangeFloat durationRange;
+                public global::Utilities.RangeFloat durationRange;
                 public string animState;
                 public string idleAnimState;
             }

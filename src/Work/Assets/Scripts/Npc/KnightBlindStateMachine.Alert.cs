@@ -56,13 +56,13 @@ namespace ZALVIFEN.Npc.KnightBlind
             [BoxArea] [Space(5)]
             public StateNpcOnTargetDistTriggerComponent.Settings distanceToTargetTransitionSettings;
             [BoxArea] [Space(5)]
-            public Utilities.RangeFloat waitEscalatedDurationRange;
+            public global::Utilities.RangeFloat waitEscalatedDurationRange;
             [BoxArea] [Space(5)]
-            public Utilities.RangeFloat stopChaseDurationRange;
+            public global::Utilities.RangeFloat stopChaseDurationRange;
             [BoxArea] [Space(5)]
             public StateNpcAttackComponent.Settings _attackSettings;
             [BoxArea] [Space(5)]
-            public Utilities.RangeFloat searchStateDurationRange;
+            public global::Utilities.RangeFloat searchStateDurationRange;
             [BoxArea] [Space(5)]
             public SearchEndState.Settings _searchEndSettings;
         }
@@ -133,7 +133,7 @@ namespace ZALVIFEN.Npc.KnightBlind
             [System.Serializable]
             public class Settings
             {
-                public Utilities.RangeFloat durationRange;
+                public global::Utilities.RangeFloat durationRange;
                 public string animState;
                 public string idleAnimState;
             }

@@ -39,7 +39,7 @@ namespace ZALVIFEN.Npc.KnightBlind
             [BoxArea] [Space(5)]
             public NoticedState.Settings _noticedSettings;
             [BoxArea] [Space(5)]
-            public Utilities.RangeFloat searchDurationRange;
+            public global::Utilities.RangeFloat searchDurationRange;
             [BoxArea] [Space(5)]
             public SearchEndState.Settings _searchEndSettings;
             [BoxArea] [Space(5)]
@@ -122,7 +122,7 @@ namespace ZALVIFEN.Npc.KnightBlind
             [System.Serializable]
             public class Settings
             {
-                public Utilities.RangeFloat durationRange;
+                public global::Utilities.RangeFloat durationRange;
                 public string animState;
                 public string idleAnimState;
             }

@@ -24,7 +24,7 @@ namespace ZALVIFEN.Npc.KnightBlind
         [SerializeField] [BoxAreaContainer("")] [Space(12)]
         private Escalated.Settings _escalatedSettings;
         [SerializeField] [BoxAreaContainer("")] [Space(12)]
-        private Utilities.RangeFloat _maxTimeRetreatDurationRange;
+        private global::Utilities.RangeFloat _maxTimeRetreatDurationRange;
         [SerializeField] [BoxAreaContainer("")] [Space(12)]
         private NpcStateStunned.Settings _stunnedSettings;
 

@@ -1,5 +1,4 @@
 using System;
-using ZALVIFEN.PerlinNoise;
 using UnityEngine;
 using BAP.HFSM;
 using FMODUnity;

@@ -2,7 +2,6 @@ using System;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
-using Utilities.Style;
 
 namespace ZALVIFEN.Npc.BombMan {
 

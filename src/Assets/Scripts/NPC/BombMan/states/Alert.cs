@@ -2,7 +2,6 @@ using System;
 using FMODUnity;
 using UnityEngine;
 using Utilities;
-using Utilities.Style;
 
 namespace ZALVIFEN.Npc.BombMan {
     public static class Alert {

@@ -7,7 +7,6 @@ using FMODUnity;
 using fts;
 using Mirror;
 using Serialization;
-using SimpleDebugMenu.Effects;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

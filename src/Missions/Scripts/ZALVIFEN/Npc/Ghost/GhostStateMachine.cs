@@ -1,6 +1,5 @@
 using Mirror;
 using UnityEngine;
-using UnityExtensions;
 using Utilities;
 using ZALVIFEN;
 using FMODUnity;

@@ -1,5 +1,4 @@
 using System.Collections;
-using DebugUtilities;
 using Mirror;
 using UnityEngine;
 using UnityEngine.AI;

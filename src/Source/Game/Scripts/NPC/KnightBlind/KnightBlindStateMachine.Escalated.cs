@@ -61,7 +61,7 @@ namespace ZALVIFEN.Npc.KnightBlind {
             
             [BoxArea]
             [Space(5)]
-            public Utilities.RangeFloat searchStateDurationRange;
+            public global::Utilities.RangeFloat searchStateDurationRange;
             
             [BoxArea]
             [Space(5)]
@@ -102,7 +102,7 @@ namespace ZALVIFEN.Npc.KnightBlind {
             
             [Serializable]
             public class Settings {
-                public Utilities.RangeFloat durationRange;
+                public global::Utilities.RangeFloat durationRange;
                 public string animState;
                 public string idleAnimState;
             }

@@ -23,7 +23,7 @@ namespace ZALVIFEN.Npc.KnightBlind {
         public class Settings {
             [BoxArea]
             [Space(5)]
-            public Utilities.RangeFloat idleDurationRange;
+            public global::Utilities.RangeFloat idleDurationRange;
 
             [BoxArea]
             [Space(5)]

@@ -3,7 +3,6 @@ using UnityEngine;
 using Mirror;
 using Utilities;
 using Service = Utilities.Service;
-using Utilities.Tools;
 using RootMotion.Dynamics;
 using FMODUnity;
 

@@ -74,7 +74,7 @@ namespace ZALVIFEN
         [System.Serializable]
         public class Settings
         {
-            public Utilities.RangeFloat maxDurationRange = new Utilities.RangeFloat(8f, 16f);
+            public global::Utilities.RangeFloat maxDurationRange = new global::Utilities.RangeFloat(8f, 16f);
             [Min(0f)] public float minWanderRadius = 1f;
             [Min(0f)] public float wanderRadius = 15f;
 
