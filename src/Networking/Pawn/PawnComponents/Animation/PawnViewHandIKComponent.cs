@@ -6,7 +6,6 @@ using RootMotion.FinalIK;
 using UnityEngine;
 using UnityEngine.Serialization;
 using static ZALVIFEN.PawnController;
-using ZALVIFEN.Utility;
 
 namespace ZALVIFEN
 {
