@@ -28,6 +28,9 @@ namespace ZALVIFEN
         [SyncVar] private float startTime;
         [SyncVar(hook = nameof(OnTargetPawnNetIdChanged))]
         private uint targetPawnNetId;
+        public float Networkduration { get => duration; set => duration = value; }
+        public float NetworkstartTime { get => startTime; set => startTime = value; }
+        public uint NetworktargetPawnNetId { get => targetPawnNetId; set => targetPawnNetId = value; }
 
         private bool isInitialized = false;
         private Vector3 currentRawInput = Vector3.zero;

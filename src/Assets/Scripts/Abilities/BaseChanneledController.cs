@@ -30,6 +30,9 @@ namespace ZALVIFEN
         [SyncVar(hook = nameof(OnIsActiveChanged))]
         protected bool isActive;
 
+        public NetworkIdentity Networkcaster { get => caster; set => caster = value; }
+        public Spell Networkspell { get => spell; set => spell = value; }
+
         #endregion
 
         protected NetworkPuppetWandProp wandProp;

@@ -13,6 +13,7 @@ namespace ZALVIFEN
     {
         [Header("Settings")]
         [SyncVar] public Quaternion localRotationOffset = Quaternion.identity;
+        public Quaternion NetworklocalRotationOffset { get => localRotationOffset; set => localRotationOffset = value; }
 
         [Header("References")]
         [SerializeField] protected ChanneledStreamView streamVFX;

@@ -46,6 +46,7 @@ namespace ZALVIFEN {
 
         [SyncVar]
         private Spell currentSpell;
+        public Spell NetworkcurrentSpell { get => currentSpell; set => currentSpell = value; }
 
         /// <summary>
         /// Stores <see cref="Spell"/>[] spells AND linked <see cref="VoiceSpell"/>[] spells EVEN IF the instance [this] is not actively held OR two <see cref="VoiceSpell"/>s exist in the inventory.    

@@ -42,6 +42,7 @@ namespace ZALVIFEN
 
         [SyncVar(hook = nameof(OnUpdraftActiveChanged))]
         private bool syncedUpdraftActive;
+        public bool NetworksyncedUpdraftActive { get => syncedUpdraftActive; set => syncedUpdraftActive = value; }
 
         public override bool IsInstantCast => true;
 

@@ -64,6 +64,8 @@ namespace ZALVIFEN
         private bool isActiveAstralEyeSpell;
 
         [SyncVar] private double activationTime;
+        public bool NetworkisActiveAstralEyeSpell { get => isActiveAstralEyeSpell; set => isActiveAstralEyeSpell = value; }
+        public double NetworkactivationTime { get => activationTime; set => activationTime = value; }
 
         public static System.Action<List<UnityEngine.Renderer>> OnAstralEyeCollectRenderers;
 

@@ -35,6 +35,11 @@ namespace ZALVIFEN
         [SyncVar(hook = nameof(OnCasterIdentityChanged))] protected NetworkIdentity casterIdentity;
         [SyncVar] protected bool isWandActive;
 
+        public double NetworklastCastTime { get => lastCastTime; set => lastCastTime = value; }
+        public int NetworkcurrentCharges { get => currentCharges; set => currentCharges = value; }
+        public bool NetworkisCasting { get => isCasting; set => isCasting = value; }
+        public NetworkIdentity NetworkcasterIdentity { get => casterIdentity; set => casterIdentity = value; }
+
         protected Pawn casterPawn;
 
         protected bool isInitialized = false;

@@ -1,0 +1,8 @@
+namespace ZALVIFEN
+{
+    public interface IChanneledSpellSpawnable : ISpellSpawnable
+    {
+        void StartController();
+        void StopController();
+    }
+}

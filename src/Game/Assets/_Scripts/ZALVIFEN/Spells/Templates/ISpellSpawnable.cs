@@ -1,0 +1,9 @@
+using Mirror;
+
+namespace ZALVIFEN
+{
+    public interface ISpellSpawnable
+    {
+        void Initialize(NetworkIdentity caster, Spell ownerSpell);
+    }
+}

@@ -1,0 +1,11 @@
+namespace ZALVIFEN
+{
+    public enum SpellEffectType
+    {
+        Cast,
+        Spawn,
+        End,
+        Impact,
+        Destroy
+    }
+}
