@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Pickup_Drop;
 using FMODUnity;
 using System.Runtime.CompilerServices;
 using Utilities;

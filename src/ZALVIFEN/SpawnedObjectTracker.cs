@@ -32,7 +32,7 @@ namespace ZALVIFEN
                 if (obj == null) continue;
                 if (obj.TryGetComponent<NetworkPuppetProp>(out var prop))
                 {
-                    if ((prop.CurrentState.state != (byte)NetworkPuppetProp.State.Falling) || GameManager.Instance.IsPositionInHub(obj.transform.position))
+                    if ((prop.CurrentState.state != PropState.Idle) || GameManager.Instance.IsPositionInHub(obj.transform.position))
                     {
                         spawnedObjects.Add(obj);
                         continue;

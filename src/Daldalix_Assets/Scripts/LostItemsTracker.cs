@@ -120,7 +120,7 @@ namespace ZALVIFEN
                 // Try to use the existing instance first
                 if (entry.PropInstance != null && entry.PropInstance.gameObject != null)
                 {
-                    if (entry.PropInstance.CurrentState.state == NetworkPuppetProp.State.Grounded)
+                    if (entry.PropInstance.CurrentState.state == PropState.Idle)
                     {
                         Vector3 spawnPosition = droppedItemsSpawnPosition.position;
                         SvMovePropToLobby(entry.PropInstance, spawnPosition);

@@ -27,6 +27,7 @@ namespace ZALVIFEN
 		[SerializeField] private EventReference cloggedSfx;
 
 		[SyncVar(hook = nameof(OnIsCloggedChanged))] private bool isClogged = false;
+		public bool NetworkisClogged { get => isClogged; set => isClogged = value; }
 		private Rigidbody targetRigidbody = null;
 		private bool isFlushing = false;
 		private Coroutine flushCoroutine;

@@ -36,6 +36,9 @@ namespace ZALVIFEN
 		[SyncVar] private float duration;
 		[SyncVar] private float explodeTimer;
 		[SyncVar(hook = nameof(OnIsLitChanged))] private bool isLit;
+		public float Networkduration { get => duration; set => duration = value; }
+		public float NetworkexplodeTimer { get => explodeTimer; set => explodeTimer = value; }
+		public bool NetworkisLit { get => isLit; set => isLit = value; }
 
 		private NetworkIdentity _owner;
 		private Color bombNormalColor;

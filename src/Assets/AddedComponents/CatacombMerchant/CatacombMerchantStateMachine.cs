@@ -189,7 +189,7 @@ namespace ZALVIFEN.Npc.CatacombMerchant
             if (!item.TryGetComponent<NetworkPuppetProp>(out var puppetProp) ||
                 !item.TryGetComponent<ValuableObject>(out var valuable)) // General rejection case. Only accept puppet props. May remove in the future
                 return false;
-            if (puppetProp != null && puppetProp.CurrentState.state != NetworkPuppetProp.NetworkPuppetPropState.INTACT) // Reject weaponized puppet prop
+            if (puppetProp != null && puppetProp.CurrentState.state != PropState.Idle) // Reject weaponized puppet prop
                 return false;
             if (item.TryGetComponent<NetworkPhysicsPropDestroy>(out var propDestroy) && propDestroy.invincible) // Reject item that we need to wait to accept
                 return false;

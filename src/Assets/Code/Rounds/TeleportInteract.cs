@@ -16,6 +16,7 @@ namespace ZALVIFEN {
     [OverrideInstanceField]
     [SyncVar(hook = nameof(OnIsActiveChanged))]
     [SerializeField] private bool isActive = true;
+    public bool NetworkisActive { get => isActive; set => isActive = value; }
 
     [Header("Cooldown")]
     [SerializeField, Min(0f)] private float interactCooldown = 1f;

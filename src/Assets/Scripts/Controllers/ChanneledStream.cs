@@ -5,7 +5,6 @@ using FMOD.Studio;
 using FMOD;
 using Mirror;
 using UnityEngine;
-using ZALVIFEN.Props;
 
 namespace ZALVIFEN
 {

@@ -13,6 +13,7 @@ namespace ZALVIFEN
         [SerializeField]
         [SyncVar]
         public bool allowRiding = true;
+        public bool NetworkallowRiding { get => allowRiding; set => allowRiding = value; }
 
         [Header("Fish Settings")]
         [SerializeField] private SkinnedMeshRenderer fishSkinnedMeshRenderer;
@@ -79,6 +80,9 @@ namespace ZALVIFEN
         [SyncVar] private uint currentDriverNetId = 0;
         private Pawn currentDriver;
         [NonSerialized][SyncVar] public bool isGrabbed;
+        public byte NetworkfishSkinId { get => fishSkinId; set => fishSkinId = value; }
+        public uint NetworkcurrentDriverNetId { get => currentDriverNetId; set => currentDriverNetId = value; }
+        public bool NetworkisGrabbed { get => isGrabbed; set => isGrabbed = value; }
 
         public uint CurrentDriverNetId => currentDriverNetId;
         private bool IsBeingDriven => currentDriverNetId != 0;
@@ -88,6 +92,7 @@ namespace ZALVIFEN
         private Coroutine jumpCoroutine;
         private float spawnTime;
         [SyncVar] private float timeToLive;
+        public float NetworktimeToLive { get => timeToLive; set => timeToLive = value; }
 
         private static readonly int EmissionColorId = Shader.PropertyToID("_Emission");
         private bool isBlinking;

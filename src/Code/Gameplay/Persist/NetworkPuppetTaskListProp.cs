@@ -24,6 +24,7 @@ namespace ZALVIFEN
 
         [SyncVar(hook = nameof(OnTaskListOpenChanged))]
         private bool isTaskListOpen;
+        public bool NetworkisTaskListOpen { get => isTaskListOpen; set => isTaskListOpen = value; }
 
         public override bool IsUsable => true;
 

@@ -23,6 +23,7 @@ namespace ZALVIFEN
         [SyncVar(hook = nameof(OnLitStateChanged))]
         [SerializeField]
         private bool isLit;
+        public bool NetworkisLit { get => isLit; set => isLit = value; }
 
         [Header("Steering Light Settings")]
         [SerializeField]

@@ -33,6 +33,7 @@ namespace ZALVIFEN
         [NonSerialized]
         [SyncVar(hook = nameof(OnSpellCastingChanged))]
         private bool isCastingSpell;
+        public bool NetworkisCastingSpell { get => isCastingSpell; set => isCastingSpell = value; }
 
         private bool _castWhileHeld;
 

@@ -134,7 +134,7 @@ namespace ZALVIFEN.Npc.Fetch
                 _heldPropInstance = GameManager.SpawnNetworkPrefab(networkIdentity, transform.position, transform.rotation, spawnAsChild: true);
                 if (_heldPropInstance.TryGetComponent<NetworkPuppetProp>(out var puppetProp))
                 {
-                    puppetProp.ServerHandleHeld(_pawn.PropInteractions, forceMatch: true);
+                    puppetProp.ServerHandleHeld(_pawn.PropInteractions, true);
                 }
                 
                 RpcAddHeldPropToToggler(_heldPropInstance);

@@ -35,6 +35,7 @@ namespace ZALVIFEN
         [SerializeField]
         [SyncVar(hook = nameof(OnIsActiveChanged))]
         private bool isActive = true;
+        public bool NetworkisActive { get => isActive; set => isActive = value; }
         public bool IsActive
         {
             get => isActive;

@@ -26,6 +26,7 @@ namespace ZALVIFEN
         [SerializeField]
         [SyncVar]
         private bool isClosed = false;
+        public bool NetworkisClosed { get => isClosed; set => isClosed = value; }
         [SerializeField]
         private bool onlyPlayOnce = false;
 

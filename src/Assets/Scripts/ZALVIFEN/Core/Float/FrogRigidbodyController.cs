@@ -90,7 +90,7 @@ namespace ZALVIFEN
 
         private void OnGrabRelease(NetworkIdentity identity)
         {
-            if (_propInteractable.CurrentState.state == PropState.Inactive)
+            if (_propInteractable.CurrentState.state == PropState.Idle)
             {
                 _heldClothSimObj.SetActive(false);
             }
@@ -107,7 +107,7 @@ namespace ZALVIFEN
 
                 _heldClothSimObj.SetActive(true);
             }
-            else if (newState.state == PropState.Inactive)
+            else if (newState.state == PropState.Idle)
             {
                 if (isClient)
                 {

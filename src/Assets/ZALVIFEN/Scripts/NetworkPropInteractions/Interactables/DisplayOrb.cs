@@ -3,7 +3,6 @@ using Mirror;
 using TMPro;
 using System;
 using System.Collections;
-using ZALVIFEN.Ability;
 using System.Collections.Generic;
 
 namespace ZALVIFEN

@@ -162,7 +162,7 @@ namespace ZALVIFEN.Npc.HealFairy
             }
             if (base.isServer && networkPuppetProp != null && networkPuppetProp.gameObject != null && networkPuppetProp.enabled && networkPuppetProp.CurrentState.state == PropState.BeingHeld)
             {
-                networkPuppetProp.ServerHandleDrop(dropInTether: false, default(Vector3));
+                networkPuppetProp.ServerHandleDrop(false, default(Vector3));
             }
         }
 

@@ -258,7 +258,7 @@ namespace ZALVIFEN
         bool IsValidIngredient(NetworkIdentity entity)
         {
             // You cant add objects with items inside of it
-            if (entity.TryGetComponent(out NetworkPuppetProp prop) && prop.CurrentState.state != ZALVIFEN.PuppetProp.StateType.Free)
+            if (entity.TryGetComponent(out NetworkPuppetProp prop) && prop.CurrentState.state != PropState.Idle)
                 return false;
 
             return true;

@@ -396,7 +396,7 @@ namespace ZALVIFEN
         }
 
         [Server]
-        public virtual void ServerHandleHeld(PawnPropInteractions newOwner, bool rightHand)
+        public virtual void ServerHandleHeld(PawnPropInteractions newOwner, bool rightHand = false)
         {
             if (newOwner == null)
             {

@@ -1,0 +1,9 @@
+namespace ZALVIFEN
+{
+    public enum PropState : byte
+    {
+        Idle,
+        BeingHeld,
+        InInventory
+    }
+}

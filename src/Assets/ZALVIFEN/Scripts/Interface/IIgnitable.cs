@@ -1,0 +1,7 @@
+namespace ZALVIFEN
+{
+    public interface IIgnitable
+    {
+        public bool SetIgnited(bool ignited);
+    }
+}
