@@ -3,9 +3,9 @@ using UnityEngine;
 
 namespace ZALVIFEN
 {
-    public enum ApproachSide { Left, Right, Both }
+    public enum ApproachSide { Front, Back, Both }
 
-    public enum LockType { LockAndKey, RightUnlockLeftLock }
+    public enum LockType { LockAndKey, Slider }
 
     [System.Serializable]
     public struct LockStateData

@@ -943,16 +943,16 @@ namespace ZALVIFEN
 
             // Initialize with proper state - don't rely on SetLockState logic, set directly
             lockState = new LockStateData(
-                isLockable: false,
-                isLocked: isLocked,
-                isUnlocking: false,
-                isLocking: false,
-                needsKey: needsKey,
-                lockType: lockType,
-                approachSide: actualApproachSide,
-                isApproachSideValid: false,
-                requiresCorrectSide: lockType == LockType.Slider,
-                requiresSpecificAngle: true
+                false,
+                isLocked,
+                false,
+                false,
+                needsKey,
+                lockType,
+                actualApproachSide,
+                false,
+                lockType == LockType.Slider,
+                true
             );
             
             // Force the visual state update
@@ -964,16 +964,16 @@ namespace ZALVIFEN
             // Apply startLocked logic only for lockable doors
             bool shouldBeLocked = lockable && startLocked;
             lockState = new LockStateData(
-                isLockable: lockable,
-                isLocked: shouldBeLocked,
-                isUnlocking: false,
-                isLocking: false,
-                needsKey: needsKey,
-                lockType: LockType.LockAndKey,
-                approachSide: ApproachSide.Both,
-                isApproachSideValid: false,
-                requiresCorrectSide: false,
-                requiresSpecificAngle: shouldBeLocked
+                lockable,
+                shouldBeLocked,
+                false,
+                false,
+                needsKey,
+                LockType.LockAndKey,
+                ApproachSide.Both,
+                false,
+                false,
+                shouldBeLocked
             );
             OnLockStateChanged(lockState, lockState);
         }
@@ -991,16 +991,16 @@ namespace ZALVIFEN
             
             // Create new lock state using the struct constructor
             lockState = new LockStateData(
-                isLockable: lockable,
-                isLocked: locked,
-                isUnlocking: unlocking,
-                isLocking: locking,
-                needsKey: lockState.needsKey,
-                lockType: lockState.lockType,
-                approachSide: lockState.approachSide,
-                isApproachSideValid: lockState.isApproachSideValid,
-                requiresCorrectSide: lockState.requiresCorrectSide,
-                requiresSpecificAngle: lockState.requiresSpecificAngle
+                lockable,
+                locked,
+                unlocking,
+                locking,
+                lockState.needsKey,
+                lockState.lockType,
+                lockState.approachSide,
+                lockState.isApproachSideValid,
+                lockState.requiresCorrectSide,
+                lockState.requiresSpecificAngle
             );
             
             IsGrabable = !locked;
