@@ -1,6 +1,5 @@
 using FMODUnity;
 using Mirror;
-using Pawn;
 using RootMotion.Dynamics;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -222,7 +222,7 @@ namespace ZALVIFEN
             }
             else
             {
-                Debug.LogWarning($"FireSelfSpell: {spellData.Name} - hitboxPrefab doesn't have a HitboxBase component!");
+                Debug.LogWarning($"FireSelfSpell: {spellData.spellName} - hitboxPrefab doesn't have a HitboxBase component!");
             }
 
             NetworkServer.Spawn(spawnedHitbox);

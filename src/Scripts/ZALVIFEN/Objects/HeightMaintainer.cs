@@ -27,12 +27,12 @@ namespace ZALVIFEN
                 return;
             }
 
-            if (!Physics.Raycast(_rigidBody.position, Vector3.down, out RaycastHit hit, maxGroundDistance, groundLayers, QueryTriggerInteraction.Ignore))
+            if (!TryGetGroundDistance(out float groundDistance))
             {
                 return;
             }
 
-            float heightError = targetHeight - hit.distance;
+            float heightError = targetHeight - groundDistance;
             float verticalVelocity = _rigidBody.linearVelocity.y;
             float acceleration = heightError * springStrength - verticalVelocity * damping;
 
@@ -42,6 +42,20 @@ namespace ZALVIFEN
             }
 
             _rigidBody.AddForce(Vector3.up * acceleration, ForceMode.Acceleration);
+        }
+
+        private bool TryGetGroundDistance(out float distance)
+        {
+            distance = float.MaxValue;
+            foreach (RaycastHit hit in Physics.RaycastAll(_rigidBody.position, Vector3.down, maxGroundDistance, groundLayers, QueryTriggerInteraction.Ignore))
+            {
+                if (hit.collider.attachedRigidbody != _rigidBody && hit.distance < distance)
+                {
+                    distance = hit.distance;
+                }
+            }
+
+            return distance < float.MaxValue;
         }
     }
 }

@@ -3,7 +3,6 @@ using FMODUnity;
 using Mirror;
 using UnityEngine;
 using ZALVIFEN;
-using Menu.Options;
 
 namespace ZALVIFEN
 {

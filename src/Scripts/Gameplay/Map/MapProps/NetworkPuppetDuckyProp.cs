@@ -1,5 +1,4 @@
 using FMODUnity;
-using Menu.Options;
 using Mirror;
 using UnityEngine;
 using ZALVIFEN;

@@ -8,7 +8,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using Utilities;
-using ZALVIFEN.FMODHelper;
 
 namespace ZALVIFEN
 {
