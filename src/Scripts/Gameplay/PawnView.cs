@@ -1,14 +1,11 @@
 using System;
 using FMODUnity;
-using LightSide;
 using Mirror;
 using RootMotion.Dynamics;
 using RootMotion.FinalIK;
 using TMPro;
 using UnityEngine;
 using Utilities;
-using ZALVIFEN.Weapons;
-using ZALVIFEN.Weapons.Visual;
 
 namespace ZALVIFEN;
 

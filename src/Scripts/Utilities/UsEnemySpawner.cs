@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Mirror;
-using CustomPhysics;
 using Utilities;
 using ZALVIFEN.Npc.UsEnemy;
 

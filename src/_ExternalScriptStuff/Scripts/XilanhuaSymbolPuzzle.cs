@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
-using VehicleBehaviour;
 
 namespace ZALVIFEN {
     [Serializable]

@@ -162,7 +162,7 @@ namespace ZALVIFEN
             SetCameraMode(currentViewMode, lastViewMode, false);
         }
 
-        public void SetOverrideForceViewMode(ViewMode? mode)
+        public void SetOverrideForceViewMode(ViewMode? mode = null)
         {
             overrideForceViewMode = mode;
             if (pawn.HasViewAuthority)

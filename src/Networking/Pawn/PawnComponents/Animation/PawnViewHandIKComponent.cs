@@ -5,7 +5,6 @@ using RootMotion.Dynamics;
 using RootMotion.FinalIK;
 using UnityEngine;
 using UnityEngine.Serialization;
-using static ZALVIFEN.PawnController;
 using ZALVIFEN.Utility;
 
 namespace ZALVIFEN

@@ -18,7 +18,11 @@ namespace ZALVIFEN
 
         Waiting,             // Holds current position for a duration before transitioning
 
-        Focused
+        Focused,
+
+        Holding,
+        Priming,
+        PostCast
     }
 
     /// <summary>
@@ -28,7 +32,17 @@ namespace ZALVIFEN
     {
         None,
         Charge,
-        Shoot
+        Shoot,
+        CastForward,
+        CastAcross,
+        CastSummon,
+        CastEat,
+        CastPotion,
+        CastPotionEmpty,
+        ThrowCharge,
+        ThrowRelease,
+        Pickup,
+        PlayLute
     }
 
     /// <summary>
@@ -41,7 +55,11 @@ namespace ZALVIFEN
         Firing,
         // Extinguisher Loop
         Pumping,
-        Extinguishing
+        Extinguishing,
+        CastLoopCrotch,
+        CastLoopPoint,
+        ThrowLoop,
+        PlayFlute
     }
 
     /// <summary>
@@ -51,7 +69,8 @@ namespace ZALVIFEN
     {
         None,
         Punch,
-        GrabberUseStart
+        GrabberUseStart,
+        Grabbing
     }
 
     /// <summary>

@@ -43,6 +43,18 @@ public class PawnPropInteractions : NetworkBehaviour
     [SyncVar(hook = nameof(OnRightHandPropChanged))]
     [ReadOnly] public NetworkPuppetProp CurrentRightHandNetworkProp;
 
+    public NetworkPuppetProp NetworkCurrentLeftHandNetworkProp
+    {
+        get => CurrentLeftHandNetworkProp;
+        set => CurrentLeftHandNetworkProp = value;
+    }
+
+    public NetworkPuppetProp NetworkCurrentRightHandNetworkProp
+    {
+        get => CurrentRightHandNetworkProp;
+        set => CurrentRightHandNetworkProp = value;
+    }
+
     public Action<NetworkPuppetProp> OnLeftHandChanged;
     public Action<NetworkPuppetProp> OnRightHandChanged;
     public Action<NetworkPuppetProp, NetworkPuppetProp> OnHandPropsChanged;

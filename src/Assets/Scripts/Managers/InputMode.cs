@@ -1,0 +1,8 @@
+namespace ZALVIFEN
+{
+    public enum InputMode
+    {
+        KBM,
+        Gamepad
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZALVIFEN
+{
+    public enum HandSide
+    {
+        Left,
+        Right
+    }
+}
