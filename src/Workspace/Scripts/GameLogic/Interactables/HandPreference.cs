@@ -1,6 +1,6 @@
 namespace ZALVIFEN
 {
-    // Which of a player's hands reaches for a door's lock; NoHand when both are busy.
+    // Which of the pawn's hands reaches for an interaction point.
     public enum HandPreference
     {
         LeftHand,
