@@ -5,7 +5,6 @@ using FMOD.Studio;
 using FMOD;
 using Mirror;
 using UnityEngine;
-using ZALVIFEN.Props;
 
 namespace ZALVIFEN
 {
@@ -13,6 +12,7 @@ namespace ZALVIFEN
     {
         [Header("Settings")]
         [SyncVar] public Quaternion localRotationOffset = Quaternion.identity;
+        public Quaternion NetworklocalRotationOffset { get => localRotationOffset; set => localRotationOffset = value; }
 
         [Header("References")]
         [SerializeField] protected ChanneledStreamView streamVFX;
