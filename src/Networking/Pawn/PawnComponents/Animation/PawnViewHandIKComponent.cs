@@ -6,7 +6,11 @@ using RootMotion.FinalIK;
 using UnityEngine;
 using UnityEngine.Serialization;
 using static ZALVIFEN.PawnController;
+<<<<<<< HEAD
 using ZALVIFEN.Utility;
+=======
+using YarnClips.Runtime;
+>>>>>>> utilities
 
 namespace ZALVIFEN
 {
