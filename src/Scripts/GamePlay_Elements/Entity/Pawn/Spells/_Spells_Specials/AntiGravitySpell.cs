@@ -4,7 +4,6 @@ using System.Linq;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
-using ZALVIFEN.Tags;
 
 namespace ZALVIFEN
 {

@@ -1,0 +1,11 @@
+namespace ZALVIFEN
+{
+    public enum PhonemeType
+    {
+        None,
+        Tongue,
+        EE,
+        OO,
+        UU
+    }
+}

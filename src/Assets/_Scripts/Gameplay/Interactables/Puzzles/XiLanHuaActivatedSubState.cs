@@ -1,0 +1,9 @@
+namespace ZALVIFEN
+{
+    public enum XiLanHuaActivatedSubState
+    {
+        Listening,
+        Processing,
+        Cooldown
+    }
+}

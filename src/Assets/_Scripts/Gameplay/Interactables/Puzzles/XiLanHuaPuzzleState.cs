@@ -1,0 +1,10 @@
+namespace ZALVIFEN
+{
+    public enum XiLanHuaPuzzleState
+    {
+        Idle,
+        Activated,
+        Open,
+        Closed
+    }
+}
