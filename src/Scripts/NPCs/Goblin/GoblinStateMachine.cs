@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
-using NpcStates;
 using RootMotion.Dynamics;
 using UnityEngine;
 using UnityEngine.AI;

@@ -1,0 +1,10 @@
+namespace ZALVIFEN
+{
+    public enum InterestEventType
+    {
+        None,
+        Noise,
+        Vandalized,
+        Activated
+    }
+}
