@@ -3,7 +3,6 @@ using UnityEngine;
 using BAP.HFSM;
 using FMODUnity;
 using Mirror;
-using ZALVIFEN.Waypoint;
 
 namespace ZALVIFEN.Npc.Jester
 {
