@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using ZALVIFEN.GameSystems;
 using ZALVIFEN.Npc;
 using ZALVIFEN.Npc.Goatman;
 using FMODUnity;
@@ -246,7 +245,7 @@ namespace ZALVIFEN.Npc.Goatman
                 {
                     // Get NetId of owner
                     uint ownerNetId = eventCaster.OwnerNetId;
-                    if (ownerNetId != 0 && ZALVIFEN.GameSystems.GameManager.Instance.playersByPlayerId.TryGetValue((int)ownerNetId, out Pawn targetPawn) && targetPawn != null)
+                    if (ownerNetId != 0 && GameManager.Instance.playersByPlayerId.TryGetValue((int)ownerNetId, out Pawn targetPawn) && targetPawn != null)
                     {
                         _npcBehaviour.targeting.SetTarget(targetPawn.transform);
                     }

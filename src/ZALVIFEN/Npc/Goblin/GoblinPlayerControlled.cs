@@ -1,7 +1,6 @@
 using Mirror;
 using System;
 using UnityEngine;
-using ZALVIFEN.GameSystems;
 using FMODUnity;
 
 namespace ZALVIFEN.Npc.Goblin

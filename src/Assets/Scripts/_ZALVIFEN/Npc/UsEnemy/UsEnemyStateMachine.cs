@@ -4,11 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using FMODUnity;
 using Mirror;
-using Serialization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
-using ZALVIFEN.NPC;
 using Random = UnityEngine.Random;
 
 namespace ZALVIFEN.Npc.UsEnemy

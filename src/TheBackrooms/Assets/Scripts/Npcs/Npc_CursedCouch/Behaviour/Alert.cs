@@ -3,7 +3,6 @@ using FMODUnity;
 using UnityEngine;
 using UnityEngine.Serialization;
 using Utilities;
-using ZALVIFEN.Npc.Berry.Behaviour;
 using ZALVIFEN.Npc.Eye;
 
 namespace ZALVIFEN.Npc.CursedCouch
