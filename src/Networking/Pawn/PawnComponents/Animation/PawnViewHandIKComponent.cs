@@ -5,12 +5,6 @@ using RootMotion.Dynamics;
 using RootMotion.FinalIK;
 using UnityEngine;
 using UnityEngine.Serialization;
-using static ZALVIFEN.PawnController;
-<<<<<<< HEAD
-using ZALVIFEN.Utility;
-=======
-using YarnClips.Runtime;
->>>>>>> utilities
 
 namespace ZALVIFEN
 {
