@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Components.Interactables;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Animations.Rigging;

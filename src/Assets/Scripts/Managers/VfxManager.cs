@@ -59,6 +59,8 @@ namespace ZALVIFEN
             return SpawnVfx(vfxById[id], position, rotation, parent, destroyDelay);
         }
 
+        public GameObject SpawnVfx(GameObject vfxPrefab, Vector3 position) => SpawnVfx(vfxPrefab, position, Quaternion.identity);
+
         /// <summary>
         /// Spawns a vfx instance at the specified position
         /// </summary>

@@ -131,7 +131,7 @@ namespace ZALVIFEN.Npc.Fetch
 
             if (randomProp != null && randomProp.TryGetComponent<NetworkIdentity>(out var networkIdentity))
             {
-                _heldPropInstance = GameManager.SpawnNetworkPrefab(networkIdentity, transform.position, transform.rotation, spawnAsChild: true);
+                _heldPropInstance = GameManager.SpawnNetworkPrefab(networkIdentity, transform.position, transform.rotation);
                 if (_heldPropInstance.TryGetComponent<NetworkPuppetProp>(out var puppetProp))
                 {
                     puppetProp.ServerHandleHeld(_pawn.PropInteractions, true);

@@ -11,11 +11,11 @@ namespace ZALVIFEN
     private float _minTimeUntilTransition = 0f;
     private float _enterTime = 0;
 
-    public StateNpcOnTargetFoundComponent(NpcTargeting targeting, System.Action transitionAction, float minTimeUntilTransition = 0f)
+    public StateNpcOnTargetFoundComponent(NpcTargeting targeting, System.Action foundTargetTransition, float minTime = 0f)
     {
       _targeting = targeting;
-      _transitionAction = transitionAction;
-      _minTimeUntilTransition = minTimeUntilTransition;
+      _transitionAction = foundTargetTransition;
+      _minTimeUntilTransition = minTime;
     }
 
     public override void OnEnterState(IState fromState = null)

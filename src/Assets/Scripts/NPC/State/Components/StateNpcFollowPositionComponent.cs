@@ -10,9 +10,12 @@ namespace ZALVIFEN
 
         float _minAngleFromTarget;
         float _stopDistance;
+        float _alwaysUpdateInterval;
+        float _nextUpdateTime;
 
-        public StateNpcFollowPositionComponent(NpcBehaviour npcBehaviour, Action transitionAction, float minAngleFromTarget = 45, float stopDistance = 0.5f)
+        public StateNpcFollowPositionComponent(NpcBehaviour npcBehaviour, Action transitionAction, float minAngleFromTarget = 45, float stopDistance = 0.5f, float alwaysUpdateInterval = 0f)
         {
+            _alwaysUpdateInterval = alwaysUpdateInterval;
             _npcBehaviour = npcBehaviour;
             _transitionAction = transitionAction;
             _minAngleFromTarget = minAngleFromTarget;
@@ -25,12 +28,20 @@ namespace ZALVIFEN
                 return;
 
             _npcBehaviour.SetDestination(_npcBehaviour.CurrentTargetPosition);
+            _nextUpdateTime = Time.time + _alwaysUpdateInterval;
         }
 
         public override void FixedUpdateComponent()
         {
             if (!_npcBehaviour.isServer)
                 return;
+
+            // Follow a target position that keeps moving (a patrol point, a retreat spot).
+            if (_alwaysUpdateInterval > 0f && Time.time >= _nextUpdateTime)
+            {
+                _nextUpdateTime = Time.time + _alwaysUpdateInterval;
+                _npcBehaviour.SetDestination(_npcBehaviour.CurrentTargetPosition);
+            }
             
             if (_npcBehaviour.HasPath)
             {

@@ -9,10 +9,10 @@ namespace ZALVIFEN
         protected Action _transitionAction;
         protected Func<bool> _canTransition;
 
-        public StateNpcOnAggroComponent(NpcBehaviour npcBehaviour, Action transitionAction = null, Func<bool> canTransition = null)
+        public StateNpcOnAggroComponent(NpcBehaviour npcBehaviour, Action onAggroAction = null, Func<bool> canTransition = null)
         {
             _npcBehaviour = npcBehaviour;
-            _transitionAction = transitionAction;
+            _transitionAction = onAggroAction;
             _canTransition = canTransition;
         }
 

@@ -239,7 +239,7 @@ namespace ZALVIFEN
 
             if (currentMoveInput == Vector3.zero)
             {
-                targetFacingDirection = lookDirection.y(0);
+                targetFacingDirection = new Vector3(lookDirection.x, 0f, lookDirection.z);
             }
 
             // We override ExecuteJump to update facing direction

@@ -284,7 +284,7 @@ namespace ZALVIFEN.Npc.Guard
 
             helmetRemoveTriggerObj.SetActive(false);
 
-            NetworkIdentity spawnedIceCube = GameManager.SpawnNetworkPrefab(helmetPrefab, helmetSpawnTransform.position, helmetSpawnTransform.rotation);
+            GameObject spawnedIceCube = GameManager.SpawnNetworkPrefab(helmetPrefab, helmetSpawnTransform.position, helmetSpawnTransform.rotation);
             spawnedIceCube.GetComponent<Rigidbody>().AddForce(helmetSpawnTransform.forward * helmetSpawnForce, ForceMode.Impulse);
 
             if (helmetRemoveAddScore != 0)

@@ -28,14 +28,14 @@ namespace ZALVIFEN.Npc.Goatman
             StateNpcAttackComponent attackComponent = null;
 
             // Charging state: run towards target at charge speed
-            ChargingState chargingState = new ChargingState(sm, settings._chargingSettings, settings.chargeSpeed)
+            ChargingState chargingState = (ChargingState)new ChargingState(sm, settings._chargingSettings, settings.chargeSpeed)
                 .AddComponent(onTargetPosWithinDistanceForMinDurationTrigger)
                 .AddComponent(onInterestEventComponent)
                 .AddComponent(new StateNpcSprintComponent(sm._npcBehaviour));
             sm.RegisterState(chargingState);
 
             // Attack state: play vocalization and attack at attack speed
-            AttackState attackState = new AttackState(
+            AttackState attackState = (AttackState)new AttackState(
                 settings.attackSpeed,
                 settings._attackSettings.hitboxCastTime,
                 settings._attackSettings.attackSfxEvent)
@@ -45,7 +45,7 @@ namespace ZALVIFEN.Npc.Goatman
             sm.RegisterState(attackState);
 
             // Recovery state: wait for duration to get up, then transition to alerted state
-            RecoveryState recoveryState = new RecoveryState(settings._recoverySettings)
+            RecoveryState recoveryState = (RecoveryState)new RecoveryState(settings._recoverySettings)
                 .AddComponent(new StateWaitComponent(settings._recoverySettings.duration, sm.EnqueueTransition<Alert.AlertedState>));
             sm.RegisterState(recoveryState);
         }

@@ -210,7 +210,7 @@ namespace ZALVIFEN.Npc.Goatman
         public static void Build(GoatmanStateMachine sm, Settings settings, EventReference? chargeRecoverySfx = null)
         {
             // Movement state: WASD control with speed override
-            MovementState movementState = new MovementState(sm, settings)
+            MovementState movementState = (MovementState)new MovementState(sm, settings)
                 .AddComponent(new GoatmanPlayerMoveComponent(sm._npcBehaviour, settings.moveSettings, settings.playerControlledSpeed));
             
             sm.RegisterState(movementState);
@@ -222,7 +222,7 @@ namespace ZALVIFEN.Npc.Goatman
                     ? chargeRecoverySfx.Value 
                     : settings.recoverySfx;
                     
-                AttackState attackState = new AttackState(sm, settings.attackMoveLockDuration, settings.attackMoveLockTime, recoverySfxToUse)
+                AttackState attackState = (AttackState)new AttackState(sm, settings.attackMoveLockDuration, settings.attackMoveLockTime, recoverySfxToUse)
                     .AddComponent(new StateSfxEventComponent(sm._npcBehaviour, settings.attackStartSfx))
                     .AddComponent(new GoatmanPlayerMoveComponent(sm._npcBehaviour, settings.moveSettings, settings.playerControlledSpeed))
                     .AddComponent(new StateNpcAttackComponent(sm._npcBehaviour, settings.attackSettings, sm.EnqueueTransition<MovementState>));

@@ -18,7 +18,7 @@ namespace ZALVIFEN.Npc.KnightBlind {
             sm.RegisterState(new ChaseState()
                 .AddComponent(new StateNpcOnTargetDistTriggerComponent(sm._npcBehaviour.targeting, settings.distanceToTargetTransitionSettings, sm.EnqueueTransition<AttackState>, () => attackState.IsAbleToAttack))
                 .AddComponent(new StateNpcSprintComponent(sm._npcBehaviour))
-                .AddComponent(new StateNpcFollowPositionComponent(sm._npcBehaviour, sm.EnqueueTransition<AttackState>, followSpeed: 45, stopDistance: 0.5f))
+                .AddComponent(new StateNpcFollowPositionComponent(sm._npcBehaviour, sm.EnqueueTransition<AttackState>, minAngleFromTarget: 45, stopDistance: 0.5f))
             );
 
             sm.RegisterState(new AttackState()
@@ -29,7 +29,7 @@ namespace ZALVIFEN.Npc.KnightBlind {
             sm.RegisterState(new SearchState()
                 .AddComponent(sm.waitRetreatComp)
                 .AddComponent(new StateNpcSprintComponent(sm._npcBehaviour))
-                .AddComponent(new StateNpcFollowPositionComponent(sm._npcBehaviour, sm.EnqueueTransition<SearchEndState>, followSpeed: 45, stopDistance: 0.5f))
+                .AddComponent(new StateNpcFollowPositionComponent(sm._npcBehaviour, sm.EnqueueTransition<SearchEndState>, minAngleFromTarget: 45, stopDistance: 0.5f))
                 .AddComponent(new StateNpcOnTargetFoundComponent(sm._npcBehaviour.targeting, sm.EnqueueTransition<ChaseState>))
                 .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour, sm.EnqueueTransition<ChaseState>))
                 .AddComponent(new StateWaitRangeComponent(settings.searchStateDurationRange, sm.EnqueueTransition<SearchEndState>))

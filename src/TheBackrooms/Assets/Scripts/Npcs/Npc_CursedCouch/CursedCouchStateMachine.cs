@@ -31,6 +31,7 @@ namespace ZALVIFEN.Npc.CursedCouch
 
         [NonSerialized, SyncVar(hook = nameof(OnIsPlayerControlledChanged))]
         public bool isPlayerControlled = false;
+        public bool NetworkisPlayerControlled { get => isPlayerControlled; set => isPlayerControlled = value; }
 
         public bool IsPlayerControlled => isPlayerControlled;
         

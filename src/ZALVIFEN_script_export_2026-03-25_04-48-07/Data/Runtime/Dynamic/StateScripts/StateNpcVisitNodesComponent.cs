@@ -35,7 +35,7 @@ namespace ZALVIFEN
 
         public bool IsBlocked => _state == State.Blocked;
 
-        public StateNpcVisitNodesComponent(NpcBehaviour npcBehaviour, Settings settings, System.Action onAllNodesVisited)
+        public StateNpcVisitNodesComponent(NpcBehaviour npcBehaviour, Settings settings, System.Action onAllNodesVisited = null)
         {
             _npc = npcBehaviour;
             _settings = settings;

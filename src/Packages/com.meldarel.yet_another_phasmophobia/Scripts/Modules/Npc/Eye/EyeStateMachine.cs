@@ -113,7 +113,7 @@ namespace ZALVIFEN.Npc.Eye
 
         public override void OnStartServer()
         {
-            if (DungeonManager.Instance?.CurrentDungeonState != GameState.Inactive)
+            if (DungeonManager.Instance?.CurrentDungeonState != DungeonManager.DungeonState.Waiting)
             {
                 OnAlertLevelChanged(GameManager.AlertLevel.Normal, GameManager.Instance.CurrentAlertLevel);
             }
