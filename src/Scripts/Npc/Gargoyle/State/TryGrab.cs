@@ -3,8 +3,8 @@ using UnityEngine;
 
 namespace ZALVIFEN.Npc.Gargoyle
 {
-    // The swoop: the gargoyle dives straight at its target and grabs it once close enough. A swoop
-    // that takes too long goes back to the chase; a lost, ignored or shrunk-away target ends it.
+    // The swoop at the target once the chase gets close: the gargoyle dives straight at it, grabs it when its
+    // grab point comes within reach, and goes back to chasing if the swoop runs out first.
     public static class TryGrab
     {
         public static void Build(GargoyleStateMachine sm, Settings settings)
@@ -15,31 +15,31 @@ namespace ZALVIFEN.Npc.Gargoyle
         [Serializable]
         public class Settings
         {
-            [Tooltip("Speed of the swoop (Grab's flySpeed should match it)")]
+            [Header("Swoop")]
+            [Tooltip("Speed of the swoop (Grab starts its follow-through at this speed)")]
             public float flySpeed = 12f;
-
-            [Tooltip("Rotation speed during the swoop")]
-            public float rotationSpeed = 8f;
-
-            [Tooltip("How quickly the swoop direction follows the target")]
+            [Tooltip("How quickly the swoop turns towards the moving target")]
             public float directionSmoothSpeed = 8f;
-
-            [Tooltip("Offset from the target position to aim at (in world space)")]
+            [Tooltip("Offset from the target's position to swoop at (in world space)")]
             public Vector3 targetPositionOffset = new Vector3(0f, 1f, 0f);
+            public float rotationSpeed = 10f;
 
-            [Tooltip("Distance to the aim point at which the target is grabbed")]
-            public float grabDistance = 1.5f;
+            [Header("Grab")]
+            [Tooltip("Distance from the grab point to the target at which it is grabbed")]
+            public float grabRadius = 1.5f;
+            [Tooltip("Seconds before a swoop that has not reached the target counts as a miss")]
+            public float maxSwoopDuration = 1.5f;
 
-            [Tooltip("Longest swoop before going back to the chase")]
-            public float maxSwoopDuration = 2f;
+            [Header("Animation")]
+            public string swoopAnimState = "TryGrab";
         }
 
         public class TryGrabState : NpcState
         {
-            private GargoyleStateMachine _sm;
-            private Settings _settings;
-            private Vector3 _smoothedDirection;
-            private float _swoopEndTime;
+            private readonly GargoyleStateMachine _sm;
+            private readonly Settings _settings;
+            private Vector3 _direction;
+            private float _startTime;
 
             public TryGrabState(GargoyleStateMachine sm, Settings settings)
             {
@@ -50,63 +50,62 @@ namespace ZALVIFEN.Npc.Gargoyle
             public override void EnterState(IState fromState)
             {
                 base.EnterState(fromState);
+                if (!isServer) return;
 
-                if (!isServer)
-                    return;
-
+                _startTime = Time.time;
                 _sm.NetworkisFlying = true;
+
+                if (_sm._npcBehaviour.Rigidbody != null)
+                    _sm._npcBehaviour.IsKinematic = true;
+
+                Transform target = _sm._npcBehaviour.CurrentTarget;
+                Vector3 toTarget = target != null ? target.position + _settings.targetPositionOffset - transform.position : transform.forward;
+                _direction = toTarget.sqrMagnitude > 0.001f ? toTarget.normalized : transform.forward;
+
+                if (!string.IsNullOrEmpty(_settings.swoopAnimState))
+                    _sm._npcBehaviour.RpcPlayAnimation(_settings.swoopAnimState);
+
                 _sm._npcBehaviour.RpcSetAnimationBool("HasTarget", true);
-                _swoopEndTime = Time.time + _settings.maxSwoopDuration;
-                _smoothedDirection = _sm.currentFlyDirection.sqrMagnitude > 0.001f ? _sm.currentFlyDirection.normalized : transform.forward;
             }
 
             public override void FixedUpdateState()
             {
                 base.FixedUpdateState();
-
-                if (!isServer)
-                    return;
+                if (!isServer) return;
 
                 Transform target = _sm._npcBehaviour.CurrentTarget;
-                if (target == null || _sm.IsTargetIgnored(target) || _sm._npcBehaviour.IsShrunk)
-                {
-                    _sm._npcBehaviour.RpcSetAnimationBool("HasTarget", false);
-                    _sm.EnqueueTransition<Return.ReturnState>();
-                    return;
-                }
-
-                Vector3 aimPoint = target.position + _settings.targetPositionOffset;
-                Vector3 toTarget = aimPoint - transform.position;
-                if (toTarget.magnitude <= _settings.grabDistance)
-                {
-                    _sm.EnqueueTransition<Grab.GrabState>();
-                    return;
-                }
-
-                if (Time.time >= _swoopEndTime)
+                if (target == null || _sm._npcBehaviour.IsShrunk || _sm.IsTargetIgnored(target))
                 {
                     _sm.EnqueueTransition<Chase.ChaseState>();
                     return;
                 }
 
-                Vector3 direction = toTarget.normalized;
-                _smoothedDirection = Vector3.Lerp(_smoothedDirection, direction, _settings.directionSmoothSpeed * Time.fixedDeltaTime);
-                if (_smoothedDirection.sqrMagnitude < 0.001f)
+                Vector3 aimPoint = target.position + _settings.targetPositionOffset;
+                Vector3 grabPosition = _sm.grabPoint != null ? _sm.grabPoint.position : transform.position;
+                if (Vector3.Distance(grabPosition, aimPoint) <= _settings.grabRadius)
                 {
-                    _smoothedDirection = direction;
+                    _sm.EnqueueTransition<Grab.GrabState>();
+                    return;
                 }
 
-                float step = Mathf.Min(_settings.flySpeed * Time.fixedDeltaTime, toTarget.magnitude);
-                transform.position += _smoothedDirection.normalized * step;
-
-                _sm.currentFlyDirection = _smoothedDirection.normalized;
-                _sm.currentFlySpeed = _settings.flySpeed;
-
-                Vector3 flat = new Vector3(direction.x, 0f, direction.z);
-                if (flat.sqrMagnitude > 0.001f)
+                if (Time.time - _startTime >= _settings.maxSwoopDuration)
                 {
-                    transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(flat.normalized),
-                        _settings.rotationSpeed * Time.fixedDeltaTime);
+                    _sm.EnqueueTransition<Chase.ChaseState>();
+                    return;
+                }
+
+                Vector3 toTarget = aimPoint - transform.position;
+                if (toTarget.sqrMagnitude > 0.001f)
+                    _direction = Vector3.Lerp(_direction, toTarget.normalized, _settings.directionSmoothSpeed * Time.fixedDeltaTime).normalized;
+
+                float step = Mathf.Min(_settings.flySpeed * Time.fixedDeltaTime, toTarget.magnitude);
+                transform.position += _direction * step;
+
+                Vector3 horizontal = new Vector3(_direction.x, 0f, _direction.z);
+                if (horizontal.sqrMagnitude > 0.001f)
+                {
+                    Quaternion desired = Quaternion.LookRotation(horizontal.normalized);
+                    transform.rotation = Quaternion.Slerp(transform.rotation, desired, _settings.rotationSpeed * Time.fixedDeltaTime);
                 }
             }
         }
