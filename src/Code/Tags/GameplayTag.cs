@@ -10,6 +10,8 @@ namespace ZALVIFEN
         [Tooltip("Bit of the tag in a TaggableObject's bitmask (0-63). -1 lets the registry pick a free one.")]
         [SerializeField] private int _tagID = -1;
         [SerializeField] private GameplayTag _parent;
+        [Tooltip("Rank of this tag's material, overlay, vfx and audio overrides on an object: lower ranks come first")]
+        [SerializeField] private int _priority;
 
         [Header("Behaviours")]
         [SerializeField] private List<TagBehaviourSO> _behaviors = new List<TagBehaviourSO>();
@@ -24,6 +26,7 @@ namespace ZALVIFEN
             get => _parent;
             set => _parent = value;
         }
+        public int Priority => _priority;
         public List<TagBehaviourSO> Behaviors => _behaviors;
         public List<GameplayTag> ConflictingTags => _conflictingTags;
 
