@@ -45,6 +45,8 @@ namespace UnityEngine
             }
         }
 
+        public static string streamingAssetsPath => Path.Combine(DataFolder, "StreamingAssets");
+
         public static string persistentDataPath
         {
             get

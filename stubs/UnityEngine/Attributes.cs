@@ -1,4 +1,4 @@
-// Stand-in for Unity's script attributes (UnityEngine, UnityEngine.Serialization).
+// Stand-in for Unity's script attributes (UnityEngine, UnityEngine.Serialization, UnityEngine.Scripting).
 using System;
 
 namespace UnityEngine
@@ -202,5 +202,13 @@ namespace UnityEngine.Serialization
         }
 
         public string oldName { get; }
+    }
+}
+
+namespace UnityEngine.Scripting
+{
+    [AttributeUsage(AttributeTargets.All, Inherited = false)]
+    public class PreserveAttribute : Attribute
+    {
     }
 }

@@ -47,6 +47,8 @@ namespace UnityEngine
             set => m_Material = value;
         }
 
+        public LayerMask excludeLayers { get; set; }
+
         public Rigidbody attachedRigidbody => RawGameObject == null ? null : RawGameObject.GetComponentInParent<Rigidbody>(true);
 
         public Bounds bounds => IsLive ? WorldShape().WorldBounds : new Bounds(transform.position, Vector3.zero);

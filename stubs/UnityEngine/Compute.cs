@@ -1,10 +1,18 @@
-// Stand-in for Unity's GPU buffers and compute (UnityEngine, UnityEngine.Rendering): GraphicsBuffer keeps its data on the CPU,
+// Stand-in for Unity's Graphics, GPU buffers and compute (UnityEngine, UnityEngine.Rendering): GraphicsBuffer keeps its data on the CPU,
 // ComputeShader keeps its kernels and bindings and runs nothing, AsyncGPUReadback reads back what the buffer holds.
 using System;
 using System.Collections.Generic;
+using Unity.Collections;
 
 namespace UnityEngine
 {
+    public static class Graphics
+    {
+        public static void ExecuteCommandBuffer(UnityEngine.Rendering.CommandBuffer buffer)
+        {
+        }
+    }
+
     public sealed class GraphicsBuffer : IDisposable
     {
         [Flags]
@@ -145,7 +153,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public partial struct AsyncGPUReadbackRequest
+    public struct AsyncGPUReadbackRequest
     {
         private readonly Array _data;
         private readonly int _frame;
@@ -166,6 +174,22 @@ namespace UnityEngine.Rendering
         public int height => 1;
 
         public void WaitForCompletion() => _forced = true;
+
+        public NativeArray<T> GetData<T>(int layer = 0) where T : struct
+        {
+            if (_data is T[] same)
+            {
+                return new NativeArray<T>(same, Allocator.Temp);
+            }
+            if (_data != null && _data.GetType().GetElementType().IsPrimitive && typeof(T).IsPrimitive)
+            {
+                int bytes = Buffer.ByteLength(_data);
+                var converted = new T[bytes / System.Runtime.InteropServices.Marshal.SizeOf<T>()];
+                Buffer.BlockCopy(_data, 0, converted, 0, Buffer.ByteLength(converted));
+                return new NativeArray<T>(converted, Allocator.Temp);
+            }
+            return new NativeArray<T>(0, Allocator.Temp);
+        }
 
         public void Update()
         {

@@ -37,8 +37,18 @@ namespace UnityEngine
         ForceSoftware = 1
     }
 
+    public enum CursorLockMode
+    {
+        None = 0,
+        Locked = 1,
+        Confined = 2
+    }
+
     public static class Cursor
     {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+
         public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode)
         {
         }
@@ -47,6 +57,7 @@ namespace UnityEngine
     public static class Gizmos
     {
         public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
         public static void DrawLine(Vector3 from, Vector3 to)
         {
@@ -107,6 +118,8 @@ namespace UnityEngine
         public TextAnchor alignment { get; set; }
         public bool richText { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public RectOffset padding { get; set; } = new RectOffset();
+        public RectOffset margin { get; set; } = new RectOffset();
     }
 
     public sealed class GUISkin : ScriptableObject

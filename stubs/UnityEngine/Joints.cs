@@ -167,7 +167,18 @@ namespace UnityEngine
     {
     }
 
+    [Serializable]
+    public struct SoftJointLimit
+    {
+        public float limit;
+        public float bounciness;
+        public float contactDistance;
+    }
+
     public class ConfigurableJoint : Joint
     {
+        [SerializeField] private SoftJointLimit m_LinearLimit;
+
+        public SoftJointLimit linearLimit { get => m_LinearLimit; set => m_LinearLimit = value; }
     }
 }

@@ -13,6 +13,12 @@ namespace UnityEngine.Rendering
         ShadowsOnly = 3
     }
 
+    public enum IndexFormat
+    {
+        UInt16 = 0,
+        UInt32 = 1
+    }
+
     public enum CullMode
     {
         Off = 0,

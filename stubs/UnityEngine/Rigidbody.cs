@@ -122,6 +122,7 @@ namespace UnityEngine
         }
 
         public bool automaticCenterOfMass { get; set; } = true;
+        public Vector3 inertiaTensor { get; set; } = Vector3.one;
 
         public Vector3 velocity
         {

@@ -9,6 +9,14 @@ namespace UnityEngine
         Windowed = 3
     }
 
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+
+        public override string ToString() => width + " x " + height;
+    }
+
     public static class Screen
     {
         private static int _width = 1920;
@@ -18,6 +26,9 @@ namespace UnityEngine
         public static int height => _height;
         public static bool fullScreen { get; set; } = true;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+
+        // The one display mode there is: the current screen size.
+        public static Resolution[] resolutions => new[] { new Resolution { width = _width, height = _height } };
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
