@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Components.Interactables;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Animations.Rigging;
@@ -189,7 +188,7 @@ namespace ZALVIFEN.Npc.CatacombMerchant
             if (!item.TryGetComponent<NetworkPuppetProp>(out var puppetProp) ||
                 !item.TryGetComponent<ValuableObject>(out var valuable)) // General rejection case. Only accept puppet props. May remove in the future
                 return false;
-            if (puppetProp != null && puppetProp.CurrentState.state != NetworkPuppetProp.NetworkPuppetPropState.INTACT) // Reject weaponized puppet prop
+            if (puppetProp != null && puppetProp.CurrentState.state != PropState.Idle) // Reject weaponized puppet prop
                 return false;
             if (item.TryGetComponent<NetworkPhysicsPropDestroy>(out var propDestroy) && propDestroy.invincible) // Reject item that we need to wait to accept
                 return false;

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using Mirror;
 using Utilities;
-using Utilities.Tools;
 using RootMotion.Dynamics;
 using FMODUnity;
 
@@ -42,6 +41,18 @@ public class PawnPropInteractions : NetworkBehaviour
     [ReadOnly] public NetworkPuppetProp CurrentLeftHandNetworkProp;
     [SyncVar(hook = nameof(OnRightHandPropChanged))]
     [ReadOnly] public NetworkPuppetProp CurrentRightHandNetworkProp;
+
+    public NetworkPuppetProp NetworkCurrentLeftHandNetworkProp
+    {
+        get => CurrentLeftHandNetworkProp;
+        set => CurrentLeftHandNetworkProp = value;
+    }
+
+    public NetworkPuppetProp NetworkCurrentRightHandNetworkProp
+    {
+        get => CurrentRightHandNetworkProp;
+        set => CurrentRightHandNetworkProp = value;
+    }
 
     public Action<NetworkPuppetProp> OnLeftHandChanged;
     public Action<NetworkPuppetProp> OnRightHandChanged;
