@@ -40,9 +40,9 @@ namespace Host
                 SteamAPI.SetLocalUser(steamUser, 0);
             }
 
-            SceneManager.RegisterScene(BootstrapSceneName, BootstrapScene.Build);
-            SceneManager.RegisterScene(MenuSceneName, MenuScene.Build);
-            SceneManager.RegisterScene(GameSceneName, GameScene.Build);
+            SceneManager.RegisterScene(BootstrapSceneName, BootstrapScene.Create);
+            SceneManager.RegisterScene(MenuSceneName, MenuScene.Create);
+            SceneManager.RegisterScene(GameSceneName, GameScene.Create);
             SceneManager.LoadScene(BootstrapSceneName);
         }
 

@@ -114,8 +114,8 @@ namespace Host
             Set(target, field, values);
         }
 
-        // A field of a [Serializable] class or struct held in a field: reads it, writes into it, writes it back.
-        public static void SetIn(object target, string field, string innerField, object value)
+        // Adds an entry of a [Serializable] class or struct to an array or list field, with its fields.
+        public static void Append(object target, string field, params (string name, object value)[] entryFields)
         {
             if (target == null || (target is UnityEngine.Object unityObject && unityObject == null))
             {
@@ -127,9 +127,25 @@ namespace Host
                 Debug.LogWarning($"[Host] {target.GetType().Name} has no field '{field}'");
                 return;
             }
-            object inner = info.GetValue(target) ?? Activator.CreateInstance(info.FieldType, true);
-            Set(inner, innerField, value);
-            info.SetValue(target, inner);
+            Type element = info.FieldType.IsArray ? info.FieldType.GetElementType() : info.FieldType.GetGenericArguments()[0];
+            object entry = Activator.CreateInstance(element, true);
+            if (!element.IsValueType)
+            {
+                FillSerialized(entry, 1);
+            }
+            foreach ((string name, object value) in entryFields)
+            {
+                FieldInfo inner = FindField(element, name);
+                if (inner == null)
+                {
+                    Debug.LogWarning($"[Host] {element.Name} has no field '{name}'");
+                    continue;
+                }
+                inner.SetValue(entry, Convert(value, inner.FieldType));
+            }
+            List<object> entries = ((IEnumerable)info.GetValue(target))?.Cast<object>().ToList() ?? new List<object>();
+            entries.Add(entry);
+            info.SetValue(target, Convert(entries, info.FieldType));
         }
 
         // A loaded script never holds null in a serialized string, array, list or [Serializable] class field.

@@ -1,0 +1,59 @@
+using Photon.Voice.Unity;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+
+namespace Host
+{
+    // The first scene: the managers that live for the whole run, and FsmBootstrap with its YapFsm asset,
+    // which loads the menu and game scenes by name. FsmBootstrap comes last so the managers are awake
+    // when the machine enters its first state.
+    public static class BootstrapScene
+    {
+        public const int MaxPlayers = 4;
+
+        public static void Create()
+        {
+            Build.Add<EventSystem>(Build.Object("EventSystem"));
+
+            GameObject input = Build.Object("InputManager");
+            Component inputManager = Build.Script(input, "InputManager");
+            InputActionAsset actions = InputActions.Asset;
+            Build.Set(inputManager, "_inputActions", actions);
+            Build.Set(inputManager, "_inputMappings", InputActions.Mappings(actions));
+
+            GameObject services = Build.Object("Services");
+            Component audio = Build.Script(services, "AudioManager");
+            Component save = Build.Script(services, "SaveManager");
+            Component localisation = Build.Script(services, "LocalisationManager");
+            Component voice = Voice(services);
+            Component installer = Build.Script(services, "SceneServiceInstaller");
+            Build.SetList(installer, "_services", audio, save, localisation, voice);
+
+            GameObject bootstrap = Build.Object("FsmBootstrap");
+            Component fsmBootstrap = Build.Script(bootstrap, "FsmBootstrap");
+            ScriptableObject fsm = Build.Asset("YapFsm");
+            Build.Set(fsm, "_bootstrapScene", GamePlayer.BootstrapSceneName);
+            Build.Set(fsm, "_menuScene", GamePlayer.MenuSceneName);
+            Build.Set(fsm, "_gameScene", GamePlayer.GameSceneName);
+            Build.Set(fsm, "_maxPlayers", MaxPlayers);
+            Build.Set(fsmBootstrap, "_fsm", fsm);
+        }
+
+        // The voice chat connection with its microphone recorder and the speech recogniser it feeds.
+        private static Component Voice(GameObject services)
+        {
+            GameObject go = Build.Object("Voice", services);
+            Recorder recorder = Build.Add<Recorder>(go);
+            VoskSpeechToText vosk = Build.Add<VoskSpeechToText>(go);
+
+            ScriptableObject english = Build.Asset("VoskLocalisation", "English");
+            Component voice = Build.Script(go, "VoiceManager");
+            Build.Set(voice, "primaryRecorder", recorder);
+            Build.Set(voice, "_voskSpeechToText", vosk);
+            Build.Set(voice, "_defaultVoskLocalisation", english);
+            Build.SetList(voice, "_voskLocalisations", english);
+            return voice;
+        }
+    }
+}

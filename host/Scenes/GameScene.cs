@@ -1,0 +1,9 @@
+namespace Host
+{
+    public static class GameScene
+    {
+        public static void Create()
+        {
+        }
+    }
+}
