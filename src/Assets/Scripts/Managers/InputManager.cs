@@ -31,6 +31,7 @@ namespace ZALVIFEN
         [SerializeField] private float _lookSensitivity = 1f;
 
         private readonly List<object> _inputFocusStack = new List<object>();
+        private readonly Dictionary<InputTarget, InputMapping> _mappingsByTarget = new Dictionary<InputTarget, InputMapping>();
 
         public static InputManager Instance { get; private set; }
 
@@ -159,15 +160,33 @@ namespace ZALVIFEN
         #endregion
 
         #region Mappings
+        // The serialized mapping of the target; a target without one uses the asset's action of the same name.
         public InputMapping GetInputMappingByTarget(InputTarget target)
         {
+            if (_mappingsByTarget.TryGetValue(target, out InputMapping cached))
+                return cached;
+
+            InputMapping found = null;
             foreach (InputMapping mapping in _inputMappings)
             {
                 if (mapping != null && mapping.Target == target)
-                    return mapping;
+                {
+                    found = mapping;
+                    break;
+                }
             }
 
-            return null;
+            if (found == null && _inputActions != null)
+            {
+                InputAction action = _inputActions.FindAction(target.ToString());
+                if (action != null)
+                    found = new InputMapping(target, InputActionReference.Create(action));
+            }
+
+            if (found != null)
+                _mappingsByTarget[target] = found;
+
+            return found;
         }
 
         public InputAction GetActionByInputTarget(InputTarget target)

@@ -63,6 +63,10 @@ namespace ZALVIFEN
             if (trigger == null || Pawn == null || !Pawn.HasAuthority)
                 return;
 
+            // Already playing at this trigger (the pawn's emotes echo the trigger back to the state).
+            if (Controller.CurrentState == this && _trigger == trigger)
+                return;
+
             _pendingTrigger = trigger;
             _pendingEmoteHash = string.IsNullOrEmpty(trigger.EmoteAnimState) ? 0 : Animator.StringToHash(trigger.EmoteAnimState);
             BeginTransition();
@@ -123,7 +127,8 @@ namespace ZALVIFEN
 
             if (_trigger != null)
             {
-                Pawn.Emotes.EmoteInteractTrigger = _trigger;
+                if (Pawn.Emotes.EmoteInteractTrigger != _trigger)
+                    Pawn.Emotes.EmoteInteractTrigger = _trigger;
 
                 if (_trigger.doLerpTarget)
                 {
