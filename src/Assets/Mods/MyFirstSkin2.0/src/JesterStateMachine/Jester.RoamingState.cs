@@ -1,10 +1,8 @@
 using System;
-using ZALVIFEN.PerlinNoise;
 using UnityEngine;
 using BAP.HFSM;
 using FMODUnity;
 using Mirror;
-using ZALVIFEN.Waypoint;
 
 namespace ZALVIFEN.Npc.Jester
 {

@@ -8,7 +8,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using Utilities;
-using ZALVIFEN.FMODHelper;
 
 namespace ZALVIFEN
 {
@@ -258,7 +257,7 @@ namespace ZALVIFEN
         bool IsValidIngredient(NetworkIdentity entity)
         {
             // You cant add objects with items inside of it
-            if (entity.TryGetComponent(out NetworkPuppetProp prop) && prop.CurrentState.state != ZALVIFEN.PuppetProp.StateType.Free)
+            if (entity.TryGetComponent(out NetworkPuppetProp prop) && prop.CurrentState.state != PropState.Idle)
                 return false;
 
             return true;

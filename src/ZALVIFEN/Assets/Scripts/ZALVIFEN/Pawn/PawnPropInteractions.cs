@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using Mirror;
 using Utilities;
-using Utilities.Tools;
 using RootMotion.Dynamics;
 using FMODUnity;
 
