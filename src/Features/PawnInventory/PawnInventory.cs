@@ -16,6 +16,12 @@ namespace ZALVIFEN
         [SyncVar(hook = nameof(OnCurrentMainHandSlotChanged))]
         public int CurrentMainHandSlot;
 
+        public int NetworkCurrentMainHandSlot
+        {
+            get => CurrentMainHandSlot;
+            set => CurrentMainHandSlot = value;
+        }
+
         public SyncList<InventoryItem> Items => inventoryItems;
 
         private bool _suppressPersist;
