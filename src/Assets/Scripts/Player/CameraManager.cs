@@ -175,7 +175,7 @@ namespace ZALVIFEN
 
         public void ForceLookAtTarget(Transform target)
         {
-            if (target == null)
+            if (target == null || (MainCamera == null && cinemachineCam == null))
                 return;
 
             Vector3 from = MainCamera != null ? MainCamera.transform.position : cinemachineCam.State.RawPosition;

@@ -46,8 +46,11 @@ namespace ZALVIFEN
             Unsubscribe();
         }
 
-        private void LateUpdate()
+        // Called by whatever this provider drives, at the start of its update.
+        public override void UpdateInput()
         {
+            base.UpdateInput();
+
             if (_subscribedManager != InputManager.Instance)
             {
                 Unsubscribe();
