@@ -1768,7 +1768,7 @@ namespace ZALVIFEN
 
 				// Construct the chat message
 				poohead = $"<color=#{col}>{poohead}</color>";
-				string globalChatMessage = $"<color=#{whiteCol}>{global::Utilities.Utility.TryFormat(playerJoinFormat, poohead)}</color>";
+				string globalChatMessage = $"<color=#{whiteCol}>{(global::Utilities.Utility.TryFormat(playerJoinFormat, poohead))}</color>";
 
 				UIManager.Instance.uiChat.UpdateChat(UIChat.ChatType.System, "System", globalChatMessage, col);
 			}
@@ -1817,7 +1817,7 @@ namespace ZALVIFEN
 
 				// Construct the chat message
 				pooheadName = $"<color=#{col}>{pooheadName}</color>";
-				string globalChatMessage = $"<color=#{whiteCol}>{global::Utilities.Utility.TryFormat(playerLeftFormat, pooheadName)}</color>";
+				string globalChatMessage = $"<color=#{whiteCol}>{(global::Utilities.Utility.TryFormat(playerLeftFormat, pooheadName))}</color>";
 
 				UIManager.Instance.uiChat.UpdateChat(UIChat.ChatType.System, "System", globalChatMessage, col);
 			}

@@ -51,7 +51,7 @@ namespace Utilities
             DMListExtensions.Shuffle(list, new System.Random(seed));
         }
 
-        public static int GetRandomIndex<T>(IList<T> list, Func<T, float> weightSelector)
+        public static int GetRandomIndex<T>(this IList<T> list, Func<T, float> weightSelector)
         {
             if (list == null || list.Count == 0)
             {
@@ -137,7 +137,7 @@ namespace Utilities
             return (to - from).normalized;
         }
 
-        public static bool MaskContainsLayer(LayerMask mask, int layer)
+        public static bool MaskContainsLayer(this LayerMask mask, int layer)
         {
             return (mask.value & (1 << layer)) != 0;
         }
@@ -161,6 +161,41 @@ namespace Utilities
             }
 
             return bounds;
+        }
+
+        // World bounds of the colliders under root, and of its renderers unless told not to.
+        public static Bounds GetWorldBounds(this Transform root, bool includeRenderers = true)
+        {
+            bool hasBounds = false;
+            Bounds bounds = new Bounds(root.position, Vector3.zero);
+
+            foreach (Collider collider in root.GetComponentsInChildren<Collider>())
+            {
+                Encapsulate(ref bounds, ref hasBounds, collider.bounds);
+            }
+
+            if (includeRenderers)
+            {
+                foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>())
+                {
+                    Encapsulate(ref bounds, ref hasBounds, renderer.bounds);
+                }
+            }
+
+            return bounds;
+        }
+
+        private static void Encapsulate(ref Bounds bounds, ref bool hasBounds, Bounds other)
+        {
+            if (hasBounds)
+            {
+                bounds.Encapsulate(other);
+            }
+            else
+            {
+                bounds = other;
+                hasBounds = true;
+            }
         }
 
         public static Bounds GetCombinedColliderBoundsTransform(Transform space)
