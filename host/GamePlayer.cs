@@ -153,11 +153,24 @@ namespace Host
             Application.quitting -= OnQuitting;
         }
 
+        // Whether an active, interactable button of that name is there to click.
+        public bool CanClick(string name)
+        {
+            Selectable button = FindButton(name);
+            return button != null && button.IsInteractable();
+        }
+
+        private static Selectable FindButton(string name)
+        {
+            // A button made from a prefab answers to the prefab's name too (without "(Clone)").
+            return Clickables().FirstOrDefault(s => s.gameObject.name == name)
+                ?? Clickables().FirstOrDefault(s => string.Equals(s.gameObject.name, name, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(s.gameObject.name, name + "(Clone)", StringComparison.OrdinalIgnoreCase));
+        }
+
         private void Click(string name)
         {
-            GameObject target = Clickables().FirstOrDefault(s => s.gameObject.name == name)?.gameObject
-                ?? Clickables().FirstOrDefault(s => string.Equals(s.gameObject.name, name, StringComparison.OrdinalIgnoreCase))?.gameObject
-                ?? GameObject.Find(name);
+            GameObject target = FindButton(name)?.gameObject ?? GameObject.Find(name);
             if (target == null)
             {
                 Report($"no active button '{name}' (type 'buttons' for the list)");

@@ -14,6 +14,7 @@ namespace Host
     {
         private static readonly Assembly _game = Assembly.Load("Assembly-CSharp");
         private static readonly Dictionary<string, Type> _scripts = new Dictionary<string, Type>();
+        private static readonly HashSet<string> _reportedMissing = new HashSet<string>();
 
         public static GameObject Object(string name, GameObject parent = null)
         {
@@ -51,7 +52,10 @@ namespace Host
             Type type = ScriptType(typeName);
             if (type == null)
             {
-                Debug.LogWarning($"The referenced script ({typeName}) on this Behaviour (Game Object '{go.name}') is missing!");
+                if (_reportedMissing.Add(typeName))
+                {
+                    Debug.LogWarning($"The referenced script ({typeName}) on this Behaviour (Game Object '{go.name}') is missing!");
+                }
                 return null;
             }
             Component existing = go.GetComponent(type);
@@ -62,6 +66,22 @@ namespace Host
             Component script = go.AddComponent(type);
             FillSerialized(script, 0);
             return script;
+        }
+
+        public static bool IsScript(Component component)
+        {
+            return component != null && component.GetType().Assembly == _game;
+        }
+
+        // The game's concrete scripts that derive from the named class.
+        public static IEnumerable<Type> ScriptSubclasses(string baseName)
+        {
+            Type baseType = ScriptType(baseName);
+            if (baseType == null)
+            {
+                return Enumerable.Empty<Type>();
+            }
+            return _game.GetTypes().Where(t => !t.IsAbstract && !t.IsGenericTypeDefinition && baseType.IsAssignableFrom(t) && typeof(Component).IsAssignableFrom(t)).OrderBy(t => t.FullName);
         }
 
         public static ScriptableObject Asset(string typeName, string name = null)
@@ -146,6 +166,154 @@ namespace Host
             List<object> entries = ((IEnumerable)info.GetValue(target))?.Cast<object>().ToList() ?? new List<object>();
             entries.Add(entry);
             info.SetValue(target, Convert(entries, info.FieldType));
+        }
+
+        // A prefab's own references: each empty reference field of a game script in the tree that names a
+        // component type the tree holds gets the nearest such component (its own object, then below it,
+        // then above it, then anywhere in the tree), as the prefab's author drags them in.
+        public static void Link(GameObject root)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            foreach (Component script in root.GetComponentsInChildren<Component>(true))
+            {
+                if (script == null || script.GetType().Assembly != _game)
+                {
+                    continue;
+                }
+                for (Type t = script.GetType(); t != null && t.Assembly == _game; t = t.BaseType)
+                {
+                    foreach (FieldInfo f in t.GetFields(flags))
+                    {
+                        if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)
+                            || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true))
+                            || !typeof(Component).IsAssignableFrom(f.FieldType)
+                            || (f.GetValue(script) is UnityEngine.Object existing && existing != null))
+                        {
+                            continue;
+                        }
+                        Component found = Nearest(script.gameObject, root, f.FieldType);
+                        if (found != null && found != script)
+                        {
+                            f.SetValue(script, found);
+                        }
+                    }
+                }
+            }
+        }
+
+        private static Component Nearest(GameObject from, GameObject root, Type type)
+        {
+            Component found = from.GetComponent(type) ?? from.GetComponentInChildren(type, true);
+            for (Transform up = from.transform.parent; found == null && up != null; up = up.parent)
+            {
+                found = up.GetComponent(type);
+                if (up == root.transform)
+                {
+                    break;
+                }
+            }
+            return found ?? root.GetComponentInChildren(type, true);
+        }
+
+        // A panel or prefab as its author fills it: for each reference field of the script left empty, a
+        // child object named after the field carrying what the field names (a game script is wired the same
+        // way; a field named as a prefab, or a network identity to spawn, gets a prefab). Values of the
+        // author's design (texts, numbers, data) stay at their defaults.
+        public static void Wire(Component script, int depth = 3)
+        {
+            if (script == null)
+            {
+                return;
+            }
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            for (Type t = script.GetType(); t != null && t.Assembly == _game; t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(flags))
+                {
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)
+                        || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true))
+                        || !typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType)
+                        || (f.GetValue(script) is UnityEngine.Object existing && existing != null))
+                    {
+                        continue;
+                    }
+                    UnityEngine.Object made = MakeFor(f, script.gameObject, depth);
+                    if (made != null)
+                    {
+                        f.SetValue(script, made);
+                    }
+                }
+            }
+        }
+
+        private static UnityEngine.Object MakeFor(FieldInfo field, GameObject owner, int depth)
+        {
+            Type type = field.FieldType;
+            string name = field.Name.TrimStart('_');
+            if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                return type.IsAbstract ? null : Asset(type.Name, name);
+            }
+            bool prefab = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || type == typeof(Mirror.NetworkIdentity);
+            bool ui = owner.transform is RectTransform;
+            GameObject go = ui ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
+            if (prefab)
+            {
+                UnityEngine.Object.MarkAsPrefab(go);
+            }
+            else
+            {
+                go.transform.SetParent(owner.transform, false);
+            }
+            if (type == typeof(GameObject))
+            {
+                return go;
+            }
+            if (type == typeof(Transform) || type == typeof(RectTransform))
+            {
+                return go.transform;
+            }
+            Type concrete = Concrete(type);
+            if (concrete == null)
+            {
+                UnityEngine.Object.DestroyImmediate(go);
+                return null;
+            }
+            Component made = concrete.Assembly == _game ? Script(go, concrete.FullName) : go.AddComponent(concrete);
+            if (made != null && concrete.Assembly == _game && depth > 0)
+            {
+                Wire(made, depth - 1);
+            }
+            return made;
+        }
+
+        private static Type Concrete(Type type)
+        {
+            if (!typeof(Component).IsAssignableFrom(type))
+            {
+                return null;
+            }
+            if (!type.IsAbstract)
+            {
+                return type;
+            }
+            if (type == typeof(TMPro.TMP_Text))
+            {
+                return typeof(TMPro.TextMeshProUGUI);
+            }
+            if (type == typeof(UnityEngine.UI.Graphic) || type == typeof(UnityEngine.UI.MaskableGraphic))
+            {
+                return typeof(UnityEngine.UI.Image);
+            }
+            if (type == typeof(Collider))
+            {
+                return typeof(BoxCollider);
+            }
+            if (type == typeof(Renderer))
+            {
+                return typeof(MeshRenderer);
+            }
+            return null;
         }
 
         // A loaded script never holds null in a serialized string, array, list or [Serializable] class field.

@@ -1,9 +1,76 @@
+using Mirror;
+using Mirror.FizzySteam;
+using UnityEngine;
+using UnityEngine.Rendering;
+
 namespace Host
 {
+    // The game scene: the hub the players start in, the game's UI, the game and network managers and the
+    // GameController that the boot machine drives. The UI comes first so that its managers are awake
+    // before the game manager's Awake reads them.
     public static class GameScene
     {
+        public static readonly Vector3 HubSpawn = new Vector3(0f, 1f, 0f);
+        public static readonly Vector3 HubSize = new Vector3(30f, 10f, 30f);
+
         public static void Create()
         {
+            Component uiManager = GameUi.Create(out GameObject settings);
+
+            GameObject gameObject = Build.Object("GameManager");
+            Build.Add<NetworkIdentity>(gameObject);
+            Component gameManager = Build.Script(gameObject, "GameManager");
+            Build.Set(gameManager, "alertMeterByRoundDurationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Build.Set(gameManager, "hubBounds", HubBounds());
+            Build.Set(gameManager, "ChaosVfxParent", Build.Object("ChaosVfx", gameObject).transform);
+            Build.Set(gameManager, "ghostSequenceAmbientVolume", Build.Add<Volume>(Build.Object("GhostSequenceVolume", gameObject)));
+            Build.Wire(gameManager, 1);
+
+            GameObject grimoire = Build.Object("Grimoire", null, new Vector3(0f, 1f, 5f));
+            Build.Add<NetworkIdentity>(grimoire);
+            Build.Wire(Build.Script(grimoire, "GrimoireController"), 1);
+
+            GameObject network = Build.Object("NetworkManager");
+            Component networkManager = Build.Script(network, "YapNetworkManager");
+            Build.Set(networkManager, "dontDestroyOnLoad", false);
+            Build.Set(networkManager, "autoCreatePlayer", true);
+            Build.Set(networkManager, "playerPrefab", PawnPrefab.Create());
+            Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
+
+            GameObject controllerObject = Build.Object("GameController");
+            Component controller = Build.Script(controllerObject, "GameController");
+            Build.Set(controller, "_telepathyTransportPrefab", TransportPrefab<TelepathyTransport>("TelepathyTransport"));
+            Build.Set(controller, "_steamTransportPrefab", TransportPrefab<FizzySteamworks>("FizzySteamworks"));
+            Build.Set(controller, "_gameManager", gameManager);
+            Build.Set(controller, "_uiSettings", settings);
+
+            Hub();
+
+            Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
+            Build.SetList(installer, "_services", networkManager, uiManager);
+        }
+
+        // The hub: a floor to stand on and the start position the host's player is spawned at.
+        private static void Hub()
+        {
+            GameObject hub = Build.Object("Hub");
+            GameObject floor = Build.Object("Floor", hub, new Vector3(0f, -0.5f, 0f));
+            BoxCollider floorCollider = Build.Add<BoxCollider>(floor);
+            floorCollider.size = new Vector3(HubSize.x, 1f, HubSize.z);
+            Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));
+        }
+
+        private static Component HubBounds()
+        {
+            Component bounds = Build.Script(Build.Object("HubBounds", null, new Vector3(0f, HubSize.y / 2f, 0f)), "SerializedBounds");
+            Build.Set(bounds, "size", HubSize);
+            return bounds;
+        }
+
+        private static T TransportPrefab<T>(string name) where T : Transport
+        {
+            GameObject prefab = Build.Prefab(name);
+            return prefab.AddComponent<T>();
         }
     }
 }
