@@ -149,7 +149,7 @@ namespace ZALVIFEN
                 {
                     // try needing to use the tooltip's default interact event if ours is empty
                     var eventToPlay = interactEvent.IsNull ? uiTooltip.defaultInteractEvent : interactEvent;
-                    audioManager.PlayEvent(eventToPlay, transform.position, followTarget: true);
+                    audioManager.PlayEvent(eventToPlay, transform.position, parent: transform);
                 }
 
                 // If we have not null our GameObject
@@ -297,7 +297,7 @@ namespace ZALVIFEN
             {
                 // try needing to use the tooltip's default hover event if ours is empty
                 var eventToPlay = hoverEvent.IsNull ? uiTooltip.defaultHoverEvent : hoverEvent;
-                audioManager.PlayEvent(eventToPlay, transform.position, followTarget: true);
+                audioManager.PlayEvent(eventToPlay, transform.position, parent: transform);
             }
 
             UIManager.Instance.uiGame.SetInteractCrosshair();

@@ -139,7 +139,7 @@ namespace ZALVIFEN
                 prefab: graffitiPrefab,
                 position: spawnPosition,
                 rotation: orientation,
-                localScale: Vector3.one * graffitiScale,
+                scale: Vector3.one * graffitiScale,
                 disableRigidbody: true
             );
 
@@ -296,7 +296,7 @@ namespace ZALVIFEN
                 prefab: graffitiPrefab,
                 position: spawnPosition,
                 rotation: orientation,
-                localScale: Vector3.one * graffitiScale,
+                scale: Vector3.one * graffitiScale,
                 disableRigidbody: true
             );
 
@@ -345,7 +345,7 @@ namespace ZALVIFEN
                 audioManager.PlayEvent(
                     eventReference: graffitiSfx,
                     position: position,
-                    isOneShot: true
+                    doStart: true
                 );   
             }
         }
@@ -380,7 +380,7 @@ namespace ZALVIFEN
                 audioManager.PlayEvent(
                     eventReference: fizzleSfx,
                     position: fizzlePosition,
-                    isOneShot: true
+                    doStart: true
                 );   
             }
         }

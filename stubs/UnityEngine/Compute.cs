@@ -78,6 +78,10 @@ namespace UnityEngine
 
         public void SetData<T>(List<T> data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct => SetData(data.ToArray(), managedBufferStartIndex, graphicsBufferStartIndex, count);
 
+        public void SetData<T>(NativeArray<T> data) where T : struct => SetData(data.ToArray());
+
+        public void SetData<T>(NativeArray<T> data, int nativeBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct => SetData(data.ToArray(), nativeBufferStartIndex, graphicsBufferStartIndex, count);
+
         public void GetData(Array data)
         {
             if (_data != null && _data.GetType().GetElementType() == data.GetType().GetElementType())

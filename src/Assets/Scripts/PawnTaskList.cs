@@ -397,7 +397,7 @@ namespace ZALVIFEN {
 						_scrollOpenSfx,
 						transform.position,
 						volume: 1f,
-						spatial: true
+						is3D: true
 					);
 				}
 
@@ -415,7 +415,7 @@ namespace ZALVIFEN {
 						_scrollCloseSfx,
 						transform.position,
 						volume: 1f,
-						spatial: true
+						is3D: true
 					);
 				}
 			}
@@ -666,7 +666,7 @@ namespace ZALVIFEN {
 						_newTaskRevealSfx,
 						transform.position,
 						volume: 1f,
-						spatial: true
+						is3D: true
 					);
 				}
 

@@ -159,7 +159,7 @@ namespace ZALVIFEN
 				return;
 			}
 
-			NetworkIdentity hitbox = GameManager.SpawnNetworkPrefab(explosionHitboxPrefab, transform.position, transform.rotation, true);
+			GameObject hitbox = GameManager.SpawnNetworkPrefab(explosionHitboxPrefab, transform.position, transform.rotation, true);
 			hitbox.GetComponent<HitboxBase>().owner = _owner;
 			enabled = false;
 

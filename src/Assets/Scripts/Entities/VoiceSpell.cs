@@ -82,7 +82,6 @@ namespace ZALVIFEN {
         PawnVoice localPawnVoice;
         bool castingDelay = false;
         float castDelayTimer = 0f;
-        int _voiceManagerId = TypeID.GetID<VoiceManager>();
         EventInstance wheelSelectLoopInstance;
 
         #endregion
@@ -395,7 +394,7 @@ namespace ZALVIFEN {
 
             // On client-side (if statement)
             if (this.NetworkcasterIdentity != null && this.NetworkcasterIdentity.isLocalPlayer) {
-                audioManager.PlayEvent(this.wheelOpenEvent, this.transform.position, follow: true);
+                audioManager.PlayEvent(this.wheelOpenEvent, this.transform.position, parent: this.transform);
 
                 if (uiManager.uiGame.uiSpellVoiceWheel.SelectEnabled)
                     inputManager.AddToInputFocusStack(this);
@@ -425,7 +424,7 @@ namespace ZALVIFEN {
                     this.wheelSelectLoopInstance.release();
                 }
 
-                this.wheelSelectLoopInstance = audioManager.PlayLoopingEvent(this.wheelSelectLoopEvent, this.transform.position, follow: true);
+                this.wheelSelectLoopInstance = audioManager.PlayLoopingEvent(this.wheelSelectLoopEvent, this.transform.position, parent: this.transform);
             }
 
             this.UpdateWheelState(uiManager);
@@ -663,7 +662,7 @@ namespace ZALVIFEN {
 
                 // Handle Multiple words for spells (potentially islagnd (their languagaes), anticyclone (two words), broadcast (two words))
                 if (!string.IsNullOrEmpty(spell.VoiceCommandKey)
-                    && Service.Get<VoiceManager>(this._voiceManagerId, out VoiceManager vm)
+                    && Service.Get<VoiceManager>(out VoiceManager vm)
                     && vm.TryGetVoiceCommand(spell.VoiceCommandKey, out string[] words)) {
                     // Follow words in correct sequence to prevent the CINAR, CARIN, RICAN bug
 
@@ -708,7 +707,7 @@ namespace ZALVIFEN {
         }
 
         private bool TryGetVoiceCommand(string key, out string command) {
-            if (Service.Get(this._voiceManagerId, out VoiceManager vm) && vm.TryGetVoiceCommand(key, out var words)) {
+            if (Service.Get(out VoiceManager vm) && vm.TryGetVoiceCommand(key, out var words)) {
                 command = string.Join(" ", words);
                 return true;
             }
@@ -879,7 +878,7 @@ namespace ZALVIFEN {
             string combinedInput = string.Join(" ", this.cachedWords);
 
             if (this.TryGetVoiceSpell(combinedInput, out int index, out bool isCurrentlyCasting)) {
-                if (Service.Get(this._voiceManagerId, out VoiceManager vm) && vm.TryGetVoiceCommand(this.sortedSpells[index].VoiceCommandKey, out string[] words)) {
+                if (Service.Get(out VoiceManager vm) && vm.TryGetVoiceCommand(this.sortedSpells[index].VoiceCommandKey, out string[] words)) {
                     // Remove the matched command's words from the cache (latest occurrence first)
                     foreach (string word in words)
                         for (int i = this.cachedWords.Count - 1; i >= 0; i--)

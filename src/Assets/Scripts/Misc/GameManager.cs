@@ -172,6 +172,12 @@ namespace ZALVIFEN
 		[System.NonSerialized, SyncVar(hook = nameof(OnExtractionTimerSecondsChanged))]
 		public int extractionTimerSeconds;
 
+		public int NetworkextractionTimerSeconds
+		{
+			get => extractionTimerSeconds;
+			set => extractionTimerSeconds = value;
+		}
+
 		public int Gold => gold;
 		[SyncVar(hook = nameof(OnGoldChanged))]
 		private int gold;
@@ -1462,7 +1468,7 @@ namespace ZALVIFEN
 
 				if (!ghostSequenceLoopSfxInstance.isValid() && Service.Get<AudioManager>(out var audioManager))
 				{
-					ghostSequenceLoopSfxInstance = audioManager.PlayLoopingEvent(ghostSequenceLoopSfx, default, jitter: false);
+					ghostSequenceLoopSfxInstance = audioManager.PlayLoopingEvent(ghostSequenceLoopSfx, default);
 				}
 			}
 			else
@@ -2015,7 +2021,7 @@ namespace ZALVIFEN
 
 			if (Service.Get(out AudioManager audioManager))
 			{
-				audioManager.PlayEvent(id, identity.transform.position, volume, attachedTransform: identity.transform);
+				audioManager.PlayEvent(id, identity.transform.position, volume, parent: identity.transform);
 			}
 		}
 		#endregion
@@ -2309,11 +2315,13 @@ namespace ZALVIFEN
 			return SpawnNetworkPrefab(prefab, position, rotation, Vector3.one, trackSpawnedObject);
 		}
 		
-		public static GameObject SpawnNetworkPrefab(NetworkIdentity prefab, Vector3 position, Quaternion rotation, Vector3 scale, bool trackSpawnedObject = true)
+		public static GameObject SpawnNetworkPrefab(NetworkIdentity prefab, Vector3 position, Quaternion rotation, Vector3 scale, bool trackSpawnedObject = true, bool disableRigidbody = false)
 		{
 			if (Service.Get(out YapNetworkManager networkManager))
 			{
 				NetworkIdentity spawnedObject = networkManager.SpawnNetworkPrefab(prefab, position, rotation, scale, trackSpawnedObject);
+				if (spawnedObject && disableRigidbody && spawnedObject.TryGetComponent(out Rigidbody spawnedBody))
+					spawnedBody.isKinematic = true;
 				return spawnedObject ? spawnedObject.gameObject : null;
 			}
 

@@ -669,7 +669,7 @@ public class LockSpell : Spell {
 		
 		if (fizzleVFX != null)
         {
-            VfxManager.Instance.SpawnVfx(fizzleVFX, spawnPosition, Quaternion.identity, destroyTime: 2f);
+            VfxManager.Instance.SpawnVfx(fizzleVFX, spawnPosition, Quaternion.identity, destroyDelay: 2f);
         }
 
         // Play fizzle sound

@@ -46,6 +46,12 @@ namespace ZALVIFEN
         [SyncVar(hook = nameof(OnWasCollectedChanged))]
         public bool wasCollected = false;
 
+        public bool NetworkisActivated
+        {
+            get => isActivated;
+            set => isActivated = value;
+        }
+
 
         GameplayTaskSO _sourceSO;
         System.Delegate _progressHandler;

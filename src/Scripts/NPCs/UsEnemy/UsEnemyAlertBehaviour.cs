@@ -743,13 +743,13 @@ namespace ZALVIFEN.Npc.UsEnemy
                     {
                         pawnHurtbox.OnHit(
                             damage: _settings.killDamage,
-                            knockBackMag: 0f,
-                            knockBackDir: default(Vector3),
-                            source: null,
-                            ignoreIframe: false,
-                            damageIgnoreArmor: true,
-                            ignoreHurt: false,
-                            projectileId: 0
+                            impactForce: 0f,
+                            forceDir: default(Vector3),
+                            status: null,
+                            forceRagdoll: false,
+                            doHitInvulnerabilityTimer: true,
+                            setSkeletonOnKill: false,
+                            ownerNetId: 0
                         );
                     }
                     

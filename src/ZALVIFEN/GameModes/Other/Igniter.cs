@@ -387,7 +387,7 @@ namespace ZALVIFEN
 				}
 				if (Service.Get<AudioManager>(out var audioManager))
 				{
-					loopEventInstance = audioManager.PlayLoopingEvent(ignitedLoopEvent, base.transform.position, 1f, looping: true, base.transform);
+					loopEventInstance = audioManager.PlayLoopingEvent(ignitedLoopEvent, base.transform.position, 1f, is3D: true, base.transform);
 				}
 			}
 			else if (loopEventInstance.isValid())

@@ -343,7 +343,7 @@ namespace ZALVIFEN
          
             if (Service.Get(out AudioManager audioManager))
             {
-                audioManager.PlayEvent(fishifySfx, position, networked: true);
+                audioManager.PlayEvent(fishifySfx, position);
             }
         }
 
@@ -367,7 +367,7 @@ namespace ZALVIFEN
 
             if (Service.Get(out AudioManager audioManager))
             {
-                audioManager.PlayEvent(fizzleSfx, fishifyPosition, networked: true);
+                audioManager.PlayEvent(fizzleSfx, fishifyPosition);
             }
         }
 
@@ -525,7 +525,7 @@ namespace ZALVIFEN
 
                 if (Service.Get(out AudioManager audioManager))
                 {
-                    audioManager.PlayEvent(fishifySfx, fishIdentity.transform.position, networked: true);
+                    audioManager.PlayEvent(fishifySfx, fishIdentity.transform.position);
                 }
             }
 

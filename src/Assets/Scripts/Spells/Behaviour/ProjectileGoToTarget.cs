@@ -113,7 +113,7 @@ namespace ZALVIFEN
             // Play destroy sound on clients
             if (Service.Get(out AudioManager audioManager) && NetworkClient.active && !destroySfxEvent.IsNull)
             {
-                audioManager.PlayEvent(destroySfxEvent, transform.position, clientOnly: true);
+                audioManager.PlayEvent(destroySfxEvent, transform.position);
             }
 
             // Stop and cleanup particle system

@@ -161,7 +161,7 @@ namespace ZALVIFEN
             // Play spell sound on pull
             if (Service.Get(out AudioManager audioManager) && spellData != null)
             {
-                audioManager.PlayEvent(spellData.customEvent, transform.position, clientOnly: true);
+                audioManager.PlayEvent(spellData.customEvent, transform.position);
             }
         }
 

@@ -584,7 +584,7 @@ namespace ZALVIFEN
                         startVfxId,
                         firstPos,
                         Quaternion.identity,
-                        duration: 2f
+                        destroyDelay: 2f
                     );
                     Debug.Log($"Spawned trade start VFX with ID {startVfxId} at {firstPos}");
                 }
@@ -599,7 +599,7 @@ namespace ZALVIFEN
                         endVfxId,
                         secondPos,
                         Quaternion.identity,
-                        duration: 2f
+                        destroyDelay: 2f
                     );
                     Debug.Log($"Spawned trade end VFX with ID {endVfxId} at {secondPos}");
                 }
@@ -636,7 +636,7 @@ namespace ZALVIFEN
                     fizzleVFX,
                     fizzlePosition,
                     Quaternion.identity,
-                    duration: 2f
+                    destroyDelay: 2f
                 );
             }
 

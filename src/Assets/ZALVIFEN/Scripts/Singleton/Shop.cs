@@ -244,7 +244,7 @@ namespace ZALVIFEN
         {
             string formatted = Utility.TryFormat(restockTooltipStr, currentRestockPrice);
             formatted = $"({inputHoldStr}) {formatted}";
-            UIManager.Instance.uiTooltip.ShowTooltip(formatted, canHold: CanRequestRestock(identity, interactable));
+            UIManager.Instance.uiTooltip.ShowTooltip(formatted, isHeld: CanRequestRestock(identity, interactable));
         }
         
         [ClientRpc]
@@ -424,7 +424,7 @@ namespace ZALVIFEN
             string formatted = networkPuppetProp.purchasePrice > 0
                 ? Utility.TryFormat(canPurchase ? purchaseTooltipStr : cantPurchaseTooltipStr, name, networkPuppetProp.purchasePrice)
                 : Utility.TryFormat(purchaseTooltipFreeStr, name);
-            UIManager.Instance.uiTooltip.ShowTooltip(formatted, canHold: canPurchase);
+            UIManager.Instance.uiTooltip.ShowTooltip(formatted, isHeld: canPurchase);
         }
         
         [Server]
@@ -517,7 +517,7 @@ namespace ZALVIFEN
             int price = GetSellPrice(puppetProp);
             string formatted = Utility.TryFormat(sellTooltipStr, objectName, price);
             formatted = $"({inputHoldStr}) {formatted}";
-            UIManager.Instance.uiTooltip.ShowTooltip(formatted, canHold: true);
+            UIManager.Instance.uiTooltip.ShowTooltip(formatted, isHeld: true);
         }
 
         private int GetSellPrice(NetworkPuppetProp prop)

@@ -177,7 +177,7 @@ namespace ZALVIFEN
             if (newValue)
             {
                 if (!_activeLoopInstance.isValid() && Service.Get(out AudioManager audioManager))
-                    _activeLoopInstance = audioManager.PlayLoopingEvent(activeLoopSfx, parent: transform, autoReleaseOnComplete: true);
+                    _activeLoopInstance = audioManager.PlayLoopingEvent(activeLoopSfx, parent: transform);
             }
             else
             {

@@ -79,6 +79,19 @@ namespace ZALVIFEN
 
         [SyncVar(hook = nameof(OnTimerSecondsLeftChanged))]
         private int _timerSecondsLeft;
+
+        private State Network_state
+        {
+            get => _state;
+            set => _state = value;
+        }
+
+        private int Network_timerSecondsLeft
+        {
+            get => _timerSecondsLeft;
+            set => _timerSecondsLeft = value;
+        }
+
         private EventInstance _idleLoopInstance;
         private EventInstance _activatingLoopInstance;
         private EventInstance _readyLoopInstance;
@@ -343,7 +356,7 @@ namespace ZALVIFEN
             if (Service.Get(out AudioManager audMgr))
             {
                 // Play sfx as 3D sound so all players hear the interactable's position
-                audMgr.PlayEvent(activateSfx, transform.position, followTarget: true);
+                audMgr.PlayEvent(activateSfx, transform.position, parent: transform);
             }
         }
 
@@ -398,7 +411,7 @@ namespace ZALVIFEN
             // Play teleport start sfx
             if (Service.Get(out AudioManager audMgr))
             {
-                audMgr.PlayEvent(teleportStartSfx, followTarget: true);
+                audMgr.PlayEvent(teleportStartSfx, parent: transform);
             }
         }
 
@@ -459,7 +472,7 @@ namespace ZALVIFEN
                 Vector3 targetPosition = CalculateCirclePosition(centerPosition, i, playerCount);
 
                 // Teleport using the existing teleport system
-                pawn.SvTeleport(targetPosition, isNewSync: true, forceSnap: true);
+                pawn.SvTeleport(targetPosition, true, true);
             }
 
             Debug.Log($"[GetOffMiniGame] Teleported {playerCount} players to mini-game arena.");

@@ -286,7 +286,7 @@ namespace ZALVIFEN
             if (!lockState.isLockable)
             {
                 UIManager.Instance.uiGame.SetGrabCrosshair();
-                UIManager.Instance.uiTooltip.ShowTooltip(grabDoorStr, InputTarget.Fire, displayKeybind: true);
+                UIManager.Instance.uiTooltip.ShowTooltip(grabDoorStr, InputTarget.Fire, interactEnabled: true);
                 return;
             }
 
@@ -1315,7 +1315,7 @@ namespace ZALVIFEN
             {
                 UIManager.Instance.uiGame.SetNormalCrosshair();
                 string unlockingText = unlockingStr;
-                UIManager.Instance.uiTooltip.ShowTooltip(unlockingText, InputTarget.Interact, displayKeybind: true);
+                UIManager.Instance.uiTooltip.ShowTooltip(unlockingText, InputTarget.Interact, interactEnabled: true);
                 return;
             }
 
@@ -1326,7 +1326,7 @@ namespace ZALVIFEN
                 base.OnHover(identity);
                 
                 // Show basic interaction tooltip
-                UIManager.Instance.uiTooltip.ShowTooltip(GetUnlockInteractionText(), InputTarget.Interact, displayKeybind: true);
+                UIManager.Instance.uiTooltip.ShowTooltip(GetUnlockInteractionText(), InputTarget.Interact, interactEnabled: true);
             }
             else
             {
@@ -1335,7 +1335,7 @@ namespace ZALVIFEN
                 
                 // Show tooltip explaining why it can't be used
                 string tooltipText = GetUnlockTooltipText(identity);
-                UIManager.Instance.uiTooltip.ShowTooltip(tooltipText, InputTarget.Interact, displayKeybind: false);
+                UIManager.Instance.uiTooltip.ShowTooltip(tooltipText, InputTarget.Interact, interactEnabled: false);
             }
         }
 
@@ -1349,7 +1349,7 @@ namespace ZALVIFEN
             {
                 UIManager.Instance.uiGame.SetNormalCrosshair();
                 string lockingText = lockingStr;
-                UIManager.Instance.uiTooltip.ShowTooltip(lockingText, InputTarget.Interact, displayKeybind: true);
+                UIManager.Instance.uiTooltip.ShowTooltip(lockingText, InputTarget.Interact, interactEnabled: true);
                 return;
             }
 
@@ -1357,13 +1357,13 @@ namespace ZALVIFEN
             if (CanLock(identity))
             {
                 UIManager.Instance.uiGame.SetInteractCrosshair();
-                UIManager.Instance.uiTooltip.ShowTooltip(lockStr, InputTarget.Interact, displayKeybind: true);
+                UIManager.Instance.uiTooltip.ShowTooltip(lockStr, InputTarget.Interact, interactEnabled: true);
             }
             else
             {
                 // Can open/grab with fire key - ready for grabbing
                 UIManager.Instance.uiGame.SetGrabCrosshair();
-                UIManager.Instance.uiTooltip.ShowTooltip(grabDoorStr, InputTarget.Fire, displayKeybind: true);
+                UIManager.Instance.uiTooltip.ShowTooltip(grabDoorStr, InputTarget.Fire, interactEnabled: true);
             }
         }
 

@@ -33,11 +33,11 @@ namespace ZALVIFEN.Npc.Ghost
             
             if (Service.Get(out AudioManager audioManager))
             {
-                audioManager.PlayEvent(_ghostSpawnSfx, transform.position, 1f, true, transform, followTransform: true);
+                audioManager.PlayEvent(_ghostSpawnSfx, transform.position, 1f, true, transform);
                 
                 if (!_ghostSfxLoopInstance.isValid())
                 {
-                    _ghostSfxLoopInstance = audioManager.PlayLoopingEvent(_ghostSfxLoop, transform.position, 1f, true, transform, followTransform: true);
+                    _ghostSfxLoopInstance = audioManager.PlayLoopingEvent(_ghostSfxLoop, transform.position, 1f, true, transform);
                 }
             }
         }

@@ -118,7 +118,7 @@ namespace ZALVIFEN.Npc.HealFairy
             UpdateWingVisibility();
             if (!spellData.loopEvent.IsNull && !_fairyLoopInstance.isValid() && Service.Get<AudioManager>(out var audioManager))
             {
-                _fairyLoopInstance = audioManager.PlayLoopingEvent(spellData.loopEvent, transform.position, 1f, isActive: true, transform);
+                _fairyLoopInstance = audioManager.PlayLoopingEvent(spellData.loopEvent, transform.position, 1f, is3D: true, transform);
             }
         }
 
@@ -309,7 +309,7 @@ namespace ZALVIFEN.Npc.HealFairy
         {
             if (!spellData.customEvent.IsNull && Service.Get<AudioManager>(out var audioManager))
             {
-                audioManager.PlayEvent(spellData.customEvent, transform.position, 1f, isActive: true, null);
+                audioManager.PlayEvent(spellData.customEvent, transform.position, 1f, is3D: true, null);
             }
         }
 

@@ -275,12 +275,9 @@ public class PawnPropInteractions : NetworkBehaviour
             if (Service.Get(out AudioManager audioManager))
             {
                 audioManager.PlayEvent(
-                    eventPath: sfxEventThrowRelease,
+                    eventReference: sfxEventThrowRelease,
                     position: transform.position,
-                    pitch: 1f,
-                    followOwner: true,
-                    parent: null,
-                    playOverVca: true);
+                    parent: transform);
             }
         }
     }

@@ -368,15 +368,15 @@ namespace ZALVIFEN
                 interactStrBuilder,
                 InputTarget.Interact,
                 CanInteract(identity),
-                holdToActivate:false,
-                grabStr: IsGrabable ? uiTooltip.DefaultGrabStr : string.Empty,
-                itemUseInput: InputTarget.Fire,
-                showGrab: IsGrabable,
-                itemThrow: false,
-                itemStr: null,
-                useInput: InputTarget.Use, 
-                showItemUse: true,
-                showItemThrow: false
+                isHeld:false,
+                str2: IsGrabable ? uiTooltip.DefaultGrabStr : string.Empty,
+                inputTarget2: InputTarget.Fire,
+                interactEnabled2: IsGrabable,
+                isHeld2: false,
+                str3: null,
+                inputTarget3: InputTarget.Use, 
+                interactEnabled3: true,
+                isHeld3: false
                 );
         }
 

@@ -160,7 +160,7 @@ namespace ZALVIFEN
             ServerHandleDestroy();
             NetworkServer.Destroy( this.gameObject );
 
-            GameObject spawnedBottle = GameManager.SpawnNetworkPrefab( emptyBottleProp.GetComponent<NetworkIdentity>(), this.transform.position, this.transform.rotation, sendSpawnedEvent: true );
+            GameObject spawnedBottle = GameManager.SpawnNetworkPrefab( emptyBottleProp.GetComponent<NetworkIdentity>(), this.transform.position, this.transform.rotation, trackSpawnedObject: true );
             if( pawn != null )
             {
                 NetworkPuppetProp spawnedBottleProp = spawnedBottle.GetComponent<NetworkPuppetProp>();

@@ -262,7 +262,7 @@ namespace ZALVIFEN.Npc.Eye
                         newValue.transform.rotation, newValue.transform, vfxDuration);
                 _targetedPawnLaserVfx =
                     VfxManager.Instance.SpawnVfx(_attackSettings.chargingAttackLaserVfx, _eyeFiringPoint.position,
-                        _eyeFiringPoint.rotation, duration: vfxDuration);
+                        _eyeFiringPoint.rotation, destroyDelay: vfxDuration);
                 _targetedPawnLaserVfx.GetComponent<VFXTether>().Initialize(_eyeFiringPoint, newValue.transform,
                     _eyeFiringPoint.position, newValue.transform.position);
 
