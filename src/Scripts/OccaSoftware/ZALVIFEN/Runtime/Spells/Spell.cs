@@ -589,7 +589,7 @@ namespace ZALVIFEN
 
             // Play spell VFX
             if (vfxPrefab != null)
-                VfxManager.Instance.SpawnVfx(vfxPrefab, position, rotation).transform.localScale *= vfxScaleMultiplier;
+                VfxManager.Instance.SpawnVfx(vfxPrefab, position, rotation).transform.localScale = vfxPrefab.transform.localScale * vfxScaleMultiplier;
 
             // Handle castVFX ParticleSystem
             if (effectType == SpellEffectType.Cast && castVFX != null)
