@@ -33,6 +33,7 @@ namespace Host
         {
             PlayerLoop.Reset();
             Application.SetDataFolder(dataFolder);
+            InstallStreamingAssets();
             Application.logMessageReceived += OnLog;
             Application.quitting += OnQuitting;
             if (!string.IsNullOrEmpty(steamUser))
@@ -52,6 +53,22 @@ namespace Host
             {
                 PlayerLoop.Step();
                 ReleaseHeld();
+            }
+        }
+
+        // The build's StreamingAssets (the game's data files, copied beside the host) where the game reads them.
+        private static void InstallStreamingAssets()
+        {
+            string shipped = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+            if (!Directory.Exists(shipped))
+            {
+                return;
+            }
+            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(Application.streamingAssetsPath, Path.GetRelativePath(shipped, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
             }
         }
 

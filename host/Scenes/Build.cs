@@ -252,7 +252,7 @@ namespace Host
             string name = field.Name.TrimStart('_');
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
-                return type.IsAbstract ? null : Asset(type.Name, name);
+                return type.IsAbstract ? null : Asset(type.FullName, name);
             }
             bool prefab = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || type == typeof(Mirror.NetworkIdentity);
             bool ui = owner.transform is RectTransform;

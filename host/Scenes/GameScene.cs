@@ -6,8 +6,8 @@ using UnityEngine.Rendering;
 namespace Host
 {
     // The game scene: the hub the players start in, the game's UI, the game and network managers and the
-    // GameController that the boot machine drives. The UI comes first so that its managers are awake
-    // before the game manager's Awake reads them.
+    // GameController that the boot machine drives. ScenePreAwake comes first: it sets up the scene's
+    // singleton managers before the other scripts wake.
     public static class GameScene
     {
         public static readonly Vector3 HubSpawn = new Vector3(0f, 1f, 0f);
@@ -15,6 +15,8 @@ namespace Host
 
         public static void Create()
         {
+            Component preAwake = Build.Script(Build.Object("ScenePreAwake"), "ScenePreAwake");
+            Component tagLayers = Build.Script(Build.Object("TagLayerManager"), "TagLayerManager");
             Component uiManager = GameUi.Create(out GameObject settings);
 
             GameObject gameObject = Build.Object("GameManager");
@@ -25,6 +27,7 @@ namespace Host
             Build.Set(gameManager, "ChaosVfxParent", Build.Object("ChaosVfx", gameObject).transform);
             Build.Set(gameManager, "ghostSequenceAmbientVolume", Build.Add<Volume>(Build.Object("GhostSequenceVolume", gameObject)));
             Build.Wire(gameManager, 1);
+            Build.SetList(preAwake, "_managers", tagLayers, uiManager, gameManager);
 
             GameObject grimoire = Build.Object("Grimoire", null, new Vector3(0f, 1f, 5f));
             Build.Add<NetworkIdentity>(grimoire);

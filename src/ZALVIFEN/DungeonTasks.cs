@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace ZALVIFEN
 {
-    public class DungeonTasks : NetworkBehaviour
+    public class DungeonTasks : NetworkBehaviour, IPreAwake
     {
         public static DungeonTasks Instance { get; private set; }
 

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace ZALVIFEN
 {
 
-    public class TagLayerManager : MonoBehaviour
+    public class TagLayerManager : MonoBehaviour, IPreAwake
     {
         public const string IgnoreCollisionTag = "IgnoreCollision";
         public const string EntityBlockerTag = "EntityBlocker";

@@ -9,7 +9,7 @@ using ZALVIFEN.Debugging;
 namespace ZALVIFEN
 {
     [DefaultExecutionOrder(-500)]
-    public class UIManager : MonoBehaviour
+    public class UIManager : MonoBehaviour, IPreAwake
     {
         [Header("Components")]
         [SerializeField] public Canvas mainCanvas;

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace ZALVIFEN
 {
-	public class GameManager : NetworkBehaviour, ILocalised
+	public class GameManager : NetworkBehaviour, ILocalised, IPreAwake
 	{
 		[SyncVar(hook = nameof(OnGameStateChanged))]
 		private GameState currentGameState;

@@ -5,7 +5,7 @@ using Mirror;
 using UnityEngine;
 using ZALVIFEN;
 
-public class AstralPlaneManager : NetworkBehaviour
+public class AstralPlaneManager : NetworkBehaviour, IPreAwake
 {
     [SerializeField] private Transform masterLookTarget;
     [SerializeField] private DisplayOrb scoreDisplayOrb;

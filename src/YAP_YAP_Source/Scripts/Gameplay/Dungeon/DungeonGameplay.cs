@@ -9,7 +9,7 @@ using DungeonGeneration;
 
 namespace ZALVIFEN
 {
-	public class DungeonGameplay : NetworkBehaviour, INetworkObjectSpawner
+	public class DungeonGameplay : NetworkBehaviour, INetworkObjectSpawner, IPreAwake
 	{
 		public static DungeonGameplay Instance { get; private set; }
 

@@ -10,7 +10,7 @@ using Random = UnityEngine.Random;
 
 namespace ZALVIFEN
 {
-    public class DungeonManager : NetworkBehaviour
+    public class DungeonManager : NetworkBehaviour, IPreAwake
     {
         /// <summary>
         /// Static singleton instance.
