@@ -158,11 +158,16 @@ namespace Host
                 }
             }
 
-            foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            // The newest first: what the game spawned goes before the scenes' managers it reports to.
+            Transform[] roots = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .Where(t => t.parent == null)
+                .OrderByDescending(t => t.gameObject.GetInstanceID())
+                .ToArray();
+            foreach (Transform root in roots)
             {
-                if (t != null && t.parent == null)
+                if (root != null)
                 {
-                    UnityEngine.Object.DestroyImmediate(t.gameObject);
+                    UnityEngine.Object.DestroyImmediate(root.gameObject);
                 }
             }
 

@@ -1,3 +1,4 @@
+using FMODUnity;
 using Photon.Voice.Unity;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -24,6 +25,12 @@ namespace Host
 
             GameObject services = Build.Object("Services");
             Component audio = Build.Script(services, "AudioManager");
+            Build.Set(audio, "menuAmbienceEvent", EventReference.Find("event:/Ambience/Menu"));
+            Build.Set(audio, "lobbyAmbienceEvent", EventReference.Find("event:/Ambience/Lobby"));
+            Build.Set(audio, "castleAmbienceEvent", EventReference.Find("event:/Ambience/Castle"));
+            Build.Set(audio, "menuMusicEvent", EventReference.Find("event:/Music/Menu"));
+            Build.Set(audio, "lobbyMusicEvent", EventReference.Find("event:/Music/Lobby"));
+            Build.Set(audio, "astralPlaneMusicEvent", EventReference.Find("event:/Music/AstralPlane"));
             Component save = Build.Script(services, "SaveManager");
             Component localisation = Build.Script(services, "LocalisationManager");
             Component voice = Voice(services);
@@ -40,16 +47,28 @@ namespace Host
             Build.Set(fsmBootstrap, "_fsm", fsm);
         }
 
-        // The voice chat connection with its microphone recorder and the speech recogniser it feeds.
+        // A remote player's voice: the speaker the voice connection makes for each voice it receives.
+        private static GameObject SpeakerPrefab()
+        {
+            GameObject prefab = Build.Prefab("Speaker");
+            Build.Script(prefab, "SpeakerCustom");
+            return prefab;
+        }
+
+        // The voice chat connection with its microphone recorder and the speech recogniser it feeds, and the
+        // analysis of the microphone's voice that the pawn reads.
         private static Component Voice(GameObject services)
         {
             GameObject go = Build.Object("Voice", services);
             Recorder recorder = Build.Add<Recorder>(go);
             VoskSpeechToText vosk = Build.Add<VoskSpeechToText>(go);
+            Component processor = Build.Script(go, "BaseVoiceProcessor");
+            Build.Set(Build.Script(go, "VoiceDSP"), "_processor", processor);
 
             ScriptableObject english = Build.Asset("VoskLocalisation", "English");
             Component voice = Build.Script(go, "VoiceManager");
             Build.Set(voice, "primaryRecorder", recorder);
+            Build.Set(voice, "speakerPrefab", SpeakerPrefab());
             Build.Set(voice, "_voskSpeechToText", vosk);
             Build.Set(voice, "_defaultVoskLocalisation", english);
             Build.SetList(voice, "_voskLocalisations", english);

@@ -92,6 +92,11 @@ namespace Host
                 Debug.LogWarning($"The referenced script ({typeName}) on this asset is missing!");
                 return null;
             }
+            return Asset(type, name);
+        }
+
+        public static ScriptableObject Asset(Type type, string name = null)
+        {
             ScriptableObject asset = ScriptableObject.CreateInstance(type);
             asset.name = name ?? type.Name;
             FillSerialized(asset, 0);
@@ -169,7 +174,7 @@ namespace Host
         }
 
         // A prefab's own references: each empty reference field of a game script in the tree that names a
-        // component type the tree holds gets the nearest such component (its own object, then below it,
+        // component type the tree holds (other than a Transform) gets the nearest such component (its own object, then below it,
         // then above it, then anywhere in the tree), as the prefab's author drags them in.
         public static void Link(GameObject root)
         {
@@ -186,7 +191,7 @@ namespace Host
                     {
                         if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)
                             || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true))
-                            || !typeof(Component).IsAssignableFrom(f.FieldType)
+                            || !typeof(Component).IsAssignableFrom(f.FieldType) || typeof(Transform).IsAssignableFrom(f.FieldType)
                             || (f.GetValue(script) is UnityEngine.Object existing && existing != null))
                         {
                             continue;
@@ -217,9 +222,11 @@ namespace Host
 
         // A panel or prefab as its author fills it: for each reference field of the script left empty, a
         // child object named after the field carrying what the field names (a game script is wired the same
-        // way; a field named as a prefab, or a network identity to spawn, gets a prefab). Values of the
-        // author's design (texts, numbers, data) stay at their defaults.
-        public static void Wire(Component script, int depth = 3)
+        // way; a field named as a prefab, or a network identity to spawn, gets a prefab). Within a prefab
+        // (root), a component the prefab already holds is used instead. Fields of the running state
+        // ("current...") stay empty, and values of the author's design (texts, numbers, data) at their
+        // defaults.
+        public static void Wire(Component script, int depth = 3, GameObject root = null)
         {
             if (script == null)
             {
@@ -237,7 +244,13 @@ namespace Host
                     {
                         continue;
                     }
-                    UnityEngine.Object made = MakeFor(f, script.gameObject, depth);
+                    if (f.Name.TrimStart('_').StartsWith("current", StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+                    Component inTree = root != null && typeof(Component).IsAssignableFrom(f.FieldType) && !typeof(Transform).IsAssignableFrom(f.FieldType)
+                        ? Nearest(script.gameObject, root, f.FieldType) : null;
+                    UnityEngine.Object made = inTree != null && inTree != script ? inTree : MakeFor(f, script.gameObject, depth, root);
                     if (made != null)
                     {
                         f.SetValue(script, made);
@@ -246,13 +259,13 @@ namespace Host
             }
         }
 
-        private static UnityEngine.Object MakeFor(FieldInfo field, GameObject owner, int depth)
+        private static UnityEngine.Object MakeFor(FieldInfo field, GameObject owner, int depth, GameObject root)
         {
             Type type = field.FieldType;
             string name = field.Name.TrimStart('_');
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
-                return type.IsAbstract ? null : Asset(type.FullName, name);
+                return type.IsAbstract ? null : Asset(type, name);
             }
             bool prefab = field.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || type == typeof(Mirror.NetworkIdentity);
             bool ui = owner.transform is RectTransform;
@@ -282,7 +295,7 @@ namespace Host
             Component made = concrete.Assembly == _game ? Script(go, concrete.FullName) : go.AddComponent(concrete);
             if (made != null && concrete.Assembly == _game && depth > 0)
             {
-                Wire(made, depth - 1);
+                Wire(made, depth - 1, root);
             }
             return made;
         }

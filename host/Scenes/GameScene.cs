@@ -19,6 +19,9 @@ namespace Host
             Component tagLayers = Build.Script(Build.Object("TagLayerManager"), "TagLayerManager");
             Component uiManager = GameUi.Create(out GameObject settings);
 
+            Cameras();
+            Build.Script(Build.Object("VfxManager"), "VfxManager");
+
             GameObject gameObject = Build.Object("GameManager");
             Build.Add<NetworkIdentity>(gameObject);
             Component gameManager = Build.Script(gameObject, "GameManager");
@@ -26,6 +29,7 @@ namespace Host
             Build.Set(gameManager, "hubBounds", HubBounds());
             Build.Set(gameManager, "ChaosVfxParent", Build.Object("ChaosVfx", gameObject).transform);
             Build.Set(gameManager, "ghostSequenceAmbientVolume", Build.Add<Volume>(Build.Object("GhostSequenceVolume", gameObject)));
+            Build.Set(gameManager, "eventPrefab", InterestEventPrefab());
             Build.Wire(gameManager, 1);
             Build.SetList(preAwake, "_managers", tagLayers, uiManager, gameManager);
 
@@ -53,6 +57,18 @@ namespace Host
             Build.SetList(installer, "_services", networkManager, uiManager);
         }
 
+        // The scene's camera rig: the main camera that the local pawn's view drives, and its virtual camera.
+        private static void Cameras()
+        {
+            GameObject rig = Build.Object("CameraManager");
+            Component cameras = Build.Script(rig, "CameraManager");
+            GameObject main = Build.Object("Main Camera", rig, HubSpawn + new Vector3(0f, PawnPrefab.EyeHeight, 0f));
+            main.tag = "MainCamera";
+            Build.Set(cameras, "_mainCamera", Build.Add<Camera>(main));
+            Build.Set(cameras, "_postProcessVolume", Build.Add<Volume>(Build.Object("PostProcess", rig)));
+            Build.Wire(cameras, 1);
+        }
+
         // The hub: a floor to stand on and the start position the host's player is spawned at.
         private static void Hub()
         {
@@ -68,6 +84,14 @@ namespace Host
             Component bounds = Build.Script(Build.Object("HubBounds", null, new Vector3(0f, HubSize.y / 2f, 0f)), "SerializedBounds");
             Build.Set(bounds, "size", HubSize);
             return bounds;
+        }
+
+        // The noise and interest events the game spawns where something happens, for the NPCs to hear.
+        private static GameObject InterestEventPrefab()
+        {
+            GameObject prefab = Build.Prefab("InterestEvent");
+            Build.Script(prefab, "InterestEventCaster");
+            return prefab;
         }
 
         private static T TransportPrefab<T>(string name) where T : Transport

@@ -1,25 +1,37 @@
+using System;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 namespace Host
 {
-    // The game scene's UI: UIManager with its canvas, the in-game panels (UIGame and what it shows, the
-    // chat, the tooltip), the settings and the costume library the player list colours come from.
+    // The UI of a scene: UIManager with its canvas, the settings and the costume library the player
+    // colours come from; in the game scene also the in-game panels (UIGame and what it shows, the chat,
+    // the tooltip).
     public static class GameUi
     {
-        public static Component Create(out GameObject settings)
+        private static ScriptableObject _costumes;
+
+        public static Component Manager(out GameObject canvas, out GameObject settings)
         {
             GameObject root = Build.Object("UIManager");
             Component uiManager = Build.Script(root, "UIManager");
-            GameObject canvas = Ui.Canvas("MainCanvas", root);
+            canvas = Ui.Canvas("MainCanvas", root);
             Build.Set(uiManager, "mainCanvas", canvas);
-
-            Build.Set(uiManager, "uiGame", Panel("UIGame", canvas));
-            Build.Set(uiManager, "uiChat", Panel("UIChat", canvas));
-            Build.Set(uiManager, "uiTooltip", Panel("UITooltip", canvas));
             settings = SettingsPanel.Create(canvas, InputActions.Asset);
             Build.Set(uiManager, "uiSettings", settings);
-            Build.Set(uiManager, "costumeLibrary", Costumes());
+            Build.Set(uiManager, "costumeLibrary", Costumes);
             Build.SetList(uiManager, "randomNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
+            return uiManager;
+        }
+
+        public static Component Create(out GameObject settings)
+        {
+            Component uiManager = Manager(out GameObject canvas, out settings);
+            Component uiGame = Panel("UIGame", canvas);
+            Build.Set(uiManager, "uiGame", uiGame);
+            OverlayEffects(uiGame);
+            Build.Set(uiManager, "uiChat", Panel("UIChat", canvas));
+            Build.Set(uiManager, "uiTooltip", Panel("UITooltip", canvas));
             return uiManager;
         }
 
@@ -30,7 +42,21 @@ namespace Host
             return panel;
         }
 
-        private static ScriptableObject Costumes()
+        // The full-screen overlay the drunk status blends in, with its material.
+        private static void OverlayEffects(Component uiGame)
+        {
+            Type type = Build.ScriptType("UIOverlayEffects");
+            Component overlays = uiGame != null && type != null ? uiGame.GetComponentInChildren(type, true) : null;
+            FullScreenPassRendererFeature drunk = ScriptableObject.CreateInstance<FullScreenPassRendererFeature>();
+            drunk.name = "DrunkOverlay";
+            drunk.passMaterial = new Material(Shader.Find("Hidden/DrunkOverlay"));
+            Build.Set(overlays, "drunkOverlayFeature", drunk);
+        }
+
+        // The project's costume library asset, shared by the scenes and the pawn.
+        public static ScriptableObject Costumes => _costumes != null ? _costumes : (_costumes = CreateCostumes());
+
+        private static ScriptableObject CreateCostumes()
         {
             ScriptableObject library = Build.Asset("CostumeLibrarySO", "Costumes");
             Build.Append(library, "costumes", ("costumeUIColor", new Color(0.8f, 0.3f, 0.3f)), ("localisationKey", "COSTUME_RED"));

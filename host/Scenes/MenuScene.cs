@@ -9,15 +9,19 @@ using UnityEngine.UI;
 
 namespace Host
 {
-    // The main menu, loaded beside the bootstrap scene: its camera and post-processing, the setup screens
-    // (brightness, language), the microphone check of the title, the 3D menu buttons, the saved games
-    // window with its slot prefab, and the settings.
+    // The main menu, loaded beside the bootstrap scene: its UIManager and settings, its camera and
+    // post-processing, the setup screens (brightness, language), the microphone check of the title, the
+    // 3D menu buttons and the saved games window with its slot prefab.
     public static class MenuScene
     {
         public static readonly string[] LobbyTypeKeys = { "MENU_LOBBY_PRIVATE", "MENU_LOBBY_FRIENDS", "MENU_LOBBY_PUBLIC" };
 
         public static void Create()
         {
+            Component preAwake = Build.Script(Build.Object("ScenePreAwake"), "ScenePreAwake");
+            Component uiManager = GameUi.Manager(out GameObject canvas, out GameObject settings);
+            Build.SetList(preAwake, "_managers", uiManager);
+
             GameObject camera = Build.Object("Main Camera", null, new Vector3(0f, 1.5f, -6f));
             camera.tag = "MainCamera";
             Camera cam = Build.Add<Camera>(camera);
@@ -45,15 +49,11 @@ namespace Host
             Build.Set(menu, "_startGameAudioClip", EventReference.Find("event:/UI/StartGame"));
             Build.Set(menu, "_openSaveWindowAudioClip", EventReference.Find("event:/UI/OpenSaveWindow"));
 
-            GameObject canvas = Ui.Canvas("MenuCanvas");
             Setup(menu, canvas);
             Title(menu, canvas);
             MainMenu(menu, root);
             SaveWindow(menu, canvas);
-            VersionMismatch(menu, canvas);
             Build.Set(menu, "_modal", Modal(canvas));
-
-            GameObject settings = SettingsPanel.Create(canvas, InputActions.Asset);
             Build.Set(menu, "_uiSettings", settings);
             Build.Set(menu, "_uiSettingsCloseButton", Ui.Button("CloseSettings", settings));
         }
@@ -174,15 +174,6 @@ namespace Host
             Build.Set(button, "inputIcon", Ui.InputIcon("Icon", visual));
             Build.Set(button, "visual", visual);
             return button;
-        }
-
-        private static void VersionMismatch(Component menu, GameObject canvas)
-        {
-            GameObject window = Ui.Node("VersionMismatch", canvas);
-            Build.Set(menu, "_versionMismatchWindow", window);
-            Build.Set(menu, "_versionMismatchTitle", Ui.Text("Title", window));
-            Build.Set(menu, "_versionMismatchText", Ui.Text("Text", window));
-            Build.Set(menu, "_versionMismatchOkButton", Ui.Button("VersionMismatchOk", window));
         }
 
         public static Component Modal(GameObject canvas)
