@@ -5,7 +5,6 @@ using System.Linq;
 using FMODUnity;
 using Mirror;
 using Serialization;
-using SimpleDebugMenu.Effects;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
