@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace AmbientLightVolumes
+{
+    public class AmbientLightVolume : MonoBehaviour { public enum VolumeShape { Box, SignedDistanceField } }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace AmbientLightVolumes
+{
+    public struct AmbientVolumeData { }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace ZALVIFEN
+{
+    [System.Serializable] public class InfoStatus { }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace ZALVIFEN
+{
+    public class ChaosVFX : MonoBehaviour { [System.Serializable] public class Configuration { } public class Pool { } }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace ZALVIFEN
+{
+    public class UICredits : MonoBehaviour { }
+}

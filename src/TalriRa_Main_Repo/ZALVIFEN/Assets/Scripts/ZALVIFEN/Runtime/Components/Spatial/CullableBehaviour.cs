@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace ZALVIFEN.Utilities
+{
+    public abstract class CullableBehaviour : MonoBehaviour, ICullable { }
+}
