@@ -2,5 +2,9 @@ using UnityEngine;
 
 namespace ZALVIFEN
 {
-    public class DontCull : MonoBehaviour { }
+    // Marks an object the culling manager must never cull.
+    [DisallowMultipleComponent]
+    public class DontCull : MonoBehaviour
+    {
+    }
 }

@@ -1,3 +1,8 @@
-using UnityEngine;
-
-public enum ReferenceWidthMode { _480p, _960p, _1920p, Native }
+// The pixel-art resolution the pixel-perfect scaler renders at (the name gives the reference width; Native uses the screen).
+public enum ReferenceWidthMode
+{
+    _480p,
+    _960p,
+    _1920p,
+    Native
+}

@@ -1,6 +1,13 @@
+using System;
 using UnityEngine;
 
 namespace ZALVIFEN
 {
-    [System.Serializable] public class InfoStatus { }
+    // A colour shown for values below a threshold (e.g. the round timer turning red when little time is left).
+    [Serializable]
+    public class InfoStatus
+    {
+        public float threshold;
+        public Color color = Color.white;
+    }
 }

@@ -1,6 +1,11 @@
-using UnityEngine;
-
 namespace ZALVIFEN
 {
-    public enum ReflectionsQuality { Low }
+    // Quality of the reflection probes, chosen in the graphics settings.
+    public enum ReflectionsQuality
+    {
+        Off,
+        Low,
+        Medium,
+        High
+    }
 }

@@ -1,7 +1,6 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.Scripting;
 using UnityEngine.UI;
 
 namespace ZALVIFEN

@@ -2,5 +2,103 @@ using UnityEngine;
 
 namespace ZALVIFEN
 {
-    public class RenderCanvasToTexture : MonoBehaviour { }
+    // Renders a world-space canvas through its own camera into a texture shown on a mesh (book pages, the task scroll):
+    // once on request, or every update while continuous rendering is on.
+    public class RenderCanvasToTexture : MonoBehaviour
+    {
+        private static readonly int MainTexId = Shader.PropertyToID("_BaseMap");
+
+        [Header("References")]
+        [SerializeField] private Camera renderCamera;
+        [SerializeField] private Renderer targetRenderer;
+
+        [Header("Texture")]
+        [SerializeField] private int width = 512;
+        [SerializeField] private int height = 512;
+
+        private RenderTexture _texture;
+        private MaterialPropertyBlock _propertyBlock;
+
+        public RenderTexture ResultingTexture => EnsureTexture();
+        public bool IsRenderingContinuously { get; private set; }
+        public int RenderCount { get; private set; }
+        public int LastRenderFrame { get; private set; } = -1;
+
+        private void Awake()
+        {
+            if (renderCamera != null)
+            {
+                renderCamera.enabled = false;
+            }
+        }
+
+        public void RenderToRenderTexture()
+        {
+            RenderTexture texture = EnsureTexture();
+            if (renderCamera != null)
+            {
+                renderCamera.targetTexture = texture;
+            }
+
+            RenderCount++;
+            LastRenderFrame = Time.frameCount;
+            ApplyToRenderer(texture);
+        }
+
+        public void BeginContinuousRender()
+        {
+            IsRenderingContinuously = true;
+            RenderToRenderTexture();
+        }
+
+        public void UpdateContinuousRender()
+        {
+            if (IsRenderingContinuously && LastRenderFrame != Time.frameCount)
+            {
+                RenderToRenderTexture();
+            }
+        }
+
+        public void EndContinuousRender()
+        {
+            IsRenderingContinuously = false;
+        }
+
+        private RenderTexture EnsureTexture()
+        {
+            if (_texture == null)
+            {
+                _texture = new RenderTexture(Mathf.Max(1, width), Mathf.Max(1, height), 16);
+                _texture.name = name + "_CanvasTexture";
+            }
+            return _texture;
+        }
+
+        private void ApplyToRenderer(RenderTexture texture)
+        {
+            if (targetRenderer == null)
+            {
+                return;
+            }
+
+            _propertyBlock ??= new MaterialPropertyBlock();
+            targetRenderer.GetPropertyBlock(_propertyBlock);
+            _propertyBlock.SetTexture(MainTexId, texture);
+            targetRenderer.SetPropertyBlock(_propertyBlock);
+        }
+
+        private void OnDestroy()
+        {
+            if (renderCamera != null && renderCamera.targetTexture == _texture)
+            {
+                renderCamera.targetTexture = null;
+            }
+
+            if (_texture != null)
+            {
+                Destroy(_texture);
+                _texture = null;
+            }
+        }
+    }
 }

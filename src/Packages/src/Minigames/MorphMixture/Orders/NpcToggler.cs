@@ -3,6 +3,7 @@ using Mirror;
 using UnityEngine;
 using UnityEngine.AI;
 using Utilities;
+using ZALVIFEN.Utilities;
 
 namespace ZALVIFEN
 {

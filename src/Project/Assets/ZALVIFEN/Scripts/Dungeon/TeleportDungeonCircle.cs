@@ -143,7 +143,7 @@ namespace ZALVIFEN
                 return false;
             }
 
-            if (GameManager.Instance.CurrentGameState != GameManager.GameState.Menu &&
+            if (GameManager.Instance.CurrentGameState != GameManager.GameState.Lobby &&
                 GameManager.Instance.CurrentGameState != GameManager.GameState.Dungeon)
             {
                 return false;
