@@ -31,13 +31,11 @@ namespace ZALVIFEN
         private Vector4[] _animWeights = new Vector4[0];
         private MaterialPropertyBlock[] _batchBlocks = new MaterialPropertyBlock[0];
 
-        public int VisibleCount { get; private set; }
-        public int BatchCount { get; private set; }
+        private int _visibleCount;
 
         public void Render(EntityData[] entities, int count, Camera camera)
         {
-            VisibleCount = 0;
-            BatchCount = 0;
+            _visibleCount = 0;
             if (entities == null || mesh == null || material == null)
             {
                 return;
@@ -57,18 +55,18 @@ namespace ZALVIFEN
                     continue;
                 }
 
-                int v = VisibleCount++;
+                int v = _visibleCount++;
                 _matrices[v] = Matrix4x4.TRS(entity.Position, entity.Rotation, entity.Scale);
                 _animTimes[v] = entity.AnimTime;
                 _animIndices[v] = entity.AnimIndex;
                 _animWeights[v] = entity.AnimWeight;
             }
 
-            BatchCount = (VisibleCount + BatchSize - 1) / BatchSize;
-            for (int b = 0; b < BatchCount; b++)
+            int batchCount = (_visibleCount + BatchSize - 1) / BatchSize;
+            for (int b = 0; b < batchCount; b++)
             {
                 int start = b * BatchSize;
-                int length = Mathf.Min(BatchSize, VisibleCount - start);
+                int length = Mathf.Min(BatchSize, _visibleCount - start);
                 MaterialPropertyBlock block = _batchBlocks[b] ??= new MaterialPropertyBlock();
                 block.SetVectorArray(AnimTimeId, Slice(_animTimes, start, length));
                 block.SetVectorArray(AnimIndexId, Slice(_animIndices, start, length));

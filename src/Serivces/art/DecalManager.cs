@@ -23,8 +23,6 @@ namespace ZALVIFEN
         private readonly List<ActiveDecal> _active = new List<ActiveDecal>();
         private readonly Dictionary<GameObject, Queue<GameObject>> _inactiveByPrefab = new Dictionary<GameObject, Queue<GameObject>>();
 
-        public int ActiveDecalCount => _active.Count;
-
         private void Awake()
         {
             if (Instance != null && Instance != this)

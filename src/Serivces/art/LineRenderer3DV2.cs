@@ -23,8 +23,6 @@ namespace ZALVIFEN
         private readonly List<Vector2> _uvs = new List<Vector2>();
         private readonly List<int> _triangles = new List<int>();
 
-        public int PositionCount => _positionCount;
-
         private void Awake()
         {
             if (meshRenderer == null)

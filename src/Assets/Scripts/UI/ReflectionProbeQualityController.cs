@@ -8,8 +8,6 @@ namespace ZALVIFEN
         [Tooltip("Probe object per quality, in the order of ReflectionsQuality (Off first, usually left empty).")]
         [SerializeField] private GameObject[] probesByQuality = new GameObject[0];
 
-        public ReflectionsQuality Quality { get; private set; } = ReflectionsQuality.High;
-
         private void Start()
         {
             if (UIManager.Instance != null && UIManager.Instance.uiSettings != null)
@@ -20,7 +18,6 @@ namespace ZALVIFEN
 
         public void SetQuality(ReflectionsQuality quality)
         {
-            Quality = quality;
             for (int i = 0; i < probesByQuality.Length; i++)
             {
                 if (probesByQuality[i] != null)

@@ -108,7 +108,7 @@ namespace ZALVIFEN
             }
         }
 
-        public void Open()
+        private void Open()
         {
             IsFocused = true;
             if (inputField != null)
@@ -125,7 +125,7 @@ namespace ZALVIFEN
             InputManager.Instance?.AddToInputFocusStack(this);
         }
 
-        public void Close()
+        private void Close()
         {
             IsFocused = false;
             if (inputFader != null)
@@ -137,7 +137,7 @@ namespace ZALVIFEN
         }
 
         // Sends a typed message to every player; with voice events on, it is also heard as the local player's words.
-        public void Send(string message)
+        private void Send(string message)
         {
             if (string.IsNullOrWhiteSpace(message))
             {

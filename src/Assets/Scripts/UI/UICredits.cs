@@ -24,7 +24,7 @@ namespace ZALVIFEN
             }
         }
 
-        public void Open()
+        private void Open()
         {
             IsOpen = true;
             if (fader != null)

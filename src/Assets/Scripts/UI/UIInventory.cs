@@ -38,8 +38,6 @@ namespace ZALVIFEN
         private bool _autoHide;
         private float _hideTimer;
 
-        public IReadOnlyDictionary<EffectType, float> ActiveEffects => _activeEffects;
-
         public void OnStartPawnAuthorityChanged(Pawn pawn)
         {
             Unbind();

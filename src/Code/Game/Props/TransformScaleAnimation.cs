@@ -14,8 +14,6 @@ namespace ZALVIFEN
         private Vector3 _restScale;
         private float _time = -1f;
 
-        public bool IsPlaying => _time >= 0f;
-
         private void Awake()
         {
             if (target == null)

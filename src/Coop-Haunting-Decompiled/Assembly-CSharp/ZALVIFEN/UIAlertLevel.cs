@@ -21,14 +21,8 @@ namespace ZALVIFEN
         [Tooltip("One entry per alert level, from Normal up.")]
         [SerializeField] private LevelDisplay[] levels = new LevelDisplay[0];
 
-        public GameManager.AlertLevel CurrentLevel { get; private set; }
-        public float CurrentMeter { get; private set; }
-
         public void OnAlertLevelChanged(float alertMeter, GameManager.AlertLevel alertLevel)
         {
-            CurrentMeter = alertMeter;
-            CurrentLevel = alertLevel;
-
             int levelCount = Enum.GetValues(typeof(GameManager.AlertLevel)).Length;
             if (meterFill != null)
             {

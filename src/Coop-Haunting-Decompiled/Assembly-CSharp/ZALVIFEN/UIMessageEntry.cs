@@ -73,7 +73,7 @@ namespace ZALVIFEN
             }
         }
 
-        public void Hide()
+        private void Hide()
         {
             IsShown = false;
             Identifier = -1;

@@ -36,7 +36,7 @@ namespace ZALVIFEN
             Press();
         }
 
-        public void Press()
+        private void Press()
         {
             if (!IsActive() || !IsInteractable())
             {

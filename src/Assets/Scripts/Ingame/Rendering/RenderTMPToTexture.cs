@@ -1,4 +1,3 @@
-using TMPro;
 using UnityEngine;
 
 namespace ZALVIFEN
@@ -9,16 +8,12 @@ namespace ZALVIFEN
         private static readonly int TextTexId = Shader.PropertyToID("_TextTexture");
 
         [SerializeField] private Camera renderCamera;
-        [SerializeField] private TMP_Text sourceText;
         [SerializeField] private int width = 512;
         [SerializeField] private int height = 512;
 
         private RenderTexture _texture;
         private Renderer _targetRenderer;
         private MaterialPropertyBlock _propertyBlock;
-
-        public RenderTexture Texture => _texture;
-        public string RenderedText { get; private set; }
 
         private void Awake()
         {
@@ -47,7 +42,6 @@ namespace ZALVIFEN
                 renderCamera.targetTexture = _texture;
             }
 
-            RenderedText = sourceText != null ? sourceText.text : string.Empty;
             ApplyToRenderer();
         }
 

@@ -17,8 +17,6 @@ namespace ZALVIFEN
 
         public float Duration => duration;
 
-        public int CurrentValue { get; private set; }
-
         public void SetText(int value)
         {
             StopAnim();
@@ -55,7 +53,6 @@ namespace ZALVIFEN
 
         private void ShowValue(int value)
         {
-            CurrentValue = value;
             if (text == null)
             {
                 return;

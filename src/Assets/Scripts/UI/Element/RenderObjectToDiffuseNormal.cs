@@ -15,11 +15,6 @@ namespace ZALVIFEN
         private UberLitUIGraphic _graphic;
         private RenderTexture _diffuse;
         private RenderTexture _normal;
-        private Renderer[] _targetRenderers = new Renderer[0];
-
-        public GameObject Target { get; private set; }
-        public RenderTexture DiffuseTexture => _diffuse;
-        public RenderTexture NormalTexture => _normal;
 
         private void Awake()
         {
@@ -33,9 +28,6 @@ namespace ZALVIFEN
         // Points the render at a new object (null stops rendering).
         public void RefreshTarget(GameObject targetRoot)
         {
-            Target = targetRoot;
-            _targetRenderers = targetRoot != null ? targetRoot.GetComponentsInChildren<Renderer>(true) : new Renderer[0];
-
             if (targetRoot == null)
             {
                 return;
@@ -60,8 +52,6 @@ namespace ZALVIFEN
                 _graphic.material.SetTexture(NormalTexId, _normal);
             }
         }
-
-        public int TargetRendererCount => _targetRenderers.Length;
 
         private void OnDestroy()
         {

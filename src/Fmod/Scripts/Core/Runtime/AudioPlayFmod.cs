@@ -14,8 +14,6 @@ namespace ZALVIFEN
 
         private EventInstance _instance;
 
-        public bool IsPlaying => _instance.isValid();
-
         private void Start()
         {
             if (playOnStart)

@@ -16,8 +16,6 @@ namespace ZALVIFEN
         private float _volume;
         private float _targetVolume;
 
-        public float Volume => _volume;
-
         public void Fade(bool fadeIn)
         {
             if (fadeIn)

@@ -27,8 +27,6 @@ namespace ZALVIFEN
         private readonly HashSet<Renderer> _renderers = new HashSet<Renderer>();
         private RenderObjectsPass _pass;
 
-        public int RendererCount => _renderers.Count;
-
         public void AddRenderer(Renderer renderer)
         {
             if (renderer != null)

@@ -9,7 +9,7 @@ namespace ZALVIFEN
         [SerializeField] private UIFader uiFader;
         [SerializeField] private Button closeButton;
 
-        public bool IsOpen { get; private set; }
+        private bool _isOpen;
 
         private void Awake()
         {
@@ -21,7 +21,7 @@ namespace ZALVIFEN
 
         public void Open()
         {
-            IsOpen = true;
+            _isOpen = true;
             uiFader.FadeIn();
             InputManager.Instance?.AddToInputFocusStack(this);
 
@@ -31,14 +31,14 @@ namespace ZALVIFEN
             }
         }
 
-        public void Close()
+        private void Close()
         {
-            if (!IsOpen)
+            if (!_isOpen)
             {
                 return;
             }
 
-            IsOpen = false;
+            _isOpen = false;
             uiFader.FadeOut();
             InputManager.Instance?.RemoveFromInputFocusStack(this);
         }

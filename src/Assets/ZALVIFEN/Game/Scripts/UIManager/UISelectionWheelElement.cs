@@ -5,6 +5,7 @@ using UnityEngine.UI;
 namespace ZALVIFEN
 {
     // One option of a selection wheel: its label, icon and colour, highlighted while hovered.
+    // The data argument is what the option stands for (e.g. a spell); the element only shows it.
     public class UISelectionWheelElement : MonoBehaviour
     {
         [Header("References")]
@@ -20,14 +21,10 @@ namespace ZALVIFEN
         private Color _highlightColor = Color.white;
         private float _selectAnimTimeLeft;
 
-        public object Data { get; private set; }
-        public string OptionName { get; private set; }
-        public bool IsHighlighted { get; private set; }
+        private bool _isHighlighted;
 
         public void Initialize(object data, string optionName, Sprite optionIcon, Color color, Color highlightColor, Material optionMaterial)
         {
-            Data = data;
-            OptionName = optionName;
             _color = color;
             _highlightColor = highlightColor;
 
@@ -52,7 +49,7 @@ namespace ZALVIFEN
 
         public void SetHighlighted(bool isHighlighted)
         {
-            IsHighlighted = isHighlighted;
+            _isHighlighted = isHighlighted;
             RefreshColor();
         }
 
@@ -78,7 +75,7 @@ namespace ZALVIFEN
         {
             if (fill != null)
             {
-                fill.color = IsHighlighted ? _highlightColor : _color;
+                fill.color = _isHighlighted ? _highlightColor : _color;
             }
         }
     }

@@ -11,8 +11,6 @@ namespace ZALVIFEN
 
         private IWritableProp _writable;
 
-        public bool IsOpen => _writable != null;
-
         private void Awake()
         {
             if (closeButton != null)

@@ -18,11 +18,10 @@ namespace ZALVIFEN
 
         private RenderTexture _texture;
         private MaterialPropertyBlock _propertyBlock;
+        private bool _isRenderingContinuously;
+        private int _lastRenderFrame = -1;
 
         public RenderTexture ResultingTexture => EnsureTexture();
-        public bool IsRenderingContinuously { get; private set; }
-        public int RenderCount { get; private set; }
-        public int LastRenderFrame { get; private set; } = -1;
 
         private void Awake()
         {
@@ -40,20 +39,19 @@ namespace ZALVIFEN
                 renderCamera.targetTexture = texture;
             }
 
-            RenderCount++;
-            LastRenderFrame = Time.frameCount;
+            _lastRenderFrame = Time.frameCount;
             ApplyToRenderer(texture);
         }
 
         public void BeginContinuousRender()
         {
-            IsRenderingContinuously = true;
+            _isRenderingContinuously = true;
             RenderToRenderTexture();
         }
 
         public void UpdateContinuousRender()
         {
-            if (IsRenderingContinuously && LastRenderFrame != Time.frameCount)
+            if (_isRenderingContinuously && _lastRenderFrame != Time.frameCount)
             {
                 RenderToRenderTexture();
             }
@@ -61,7 +59,7 @@ namespace ZALVIFEN
 
         public void EndContinuousRender()
         {
-            IsRenderingContinuously = false;
+            _isRenderingContinuously = false;
         }
 
         private RenderTexture EnsureTexture()

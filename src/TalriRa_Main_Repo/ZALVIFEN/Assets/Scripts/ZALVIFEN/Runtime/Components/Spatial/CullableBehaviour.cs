@@ -13,10 +13,6 @@ namespace ZALVIFEN.Utilities
 
         public abstract Transform Transform { get; }
 
-        public int CurrentBand => _currentBand;
-
-        public bool IsCulled => _currentBand >= _totalBands;
-
         public abstract float GetRadius();
 
         // band: nearest distance band over all cameras; culledBandIndex (or more) means no camera sees it.

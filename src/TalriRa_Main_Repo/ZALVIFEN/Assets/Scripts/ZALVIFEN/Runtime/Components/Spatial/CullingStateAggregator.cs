@@ -8,8 +8,6 @@ namespace ZALVIFEN.Utilities
     {
         private Dictionary<Camera, int> _bandsByCamera;
 
-        public int CameraCount => _bandsByCamera?.Count ?? 0;
-
         public void Set(Camera camera, bool isVisible, int bandIndex, int totalBands)
         {
             if (camera == null)
