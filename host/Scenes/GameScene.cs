@@ -10,8 +10,11 @@ namespace Host
     // singleton managers before the other scripts wake.
     public static class GameScene
     {
-        public static readonly Vector3 HubSpawn = new Vector3(0f, 1f, 0f);
+        public static readonly Vector3 HubSpawn = Vector3.zero;
         public static readonly Vector3 HubSize = new Vector3(30f, 10f, 30f);
+
+        // The layer the pawn's grounding looks for (its controller's default grounding layer).
+        public const int GroundLayer = 7;
 
         public static void Create()
         {
@@ -74,6 +77,7 @@ namespace Host
         {
             GameObject hub = Build.Object("Hub");
             GameObject floor = Build.Object("Floor", hub, new Vector3(0f, -0.5f, 0f));
+            floor.layer = GroundLayer;
             BoxCollider floorCollider = Build.Add<BoxCollider>(floor);
             floorCollider.size = new Vector3(HubSize.x, 1f, HubSize.z);
             Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));

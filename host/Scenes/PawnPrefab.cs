@@ -17,6 +17,10 @@ namespace Host
         public const float Radius = 0.35f;
         public const float EyeHeight = 1.6f;
 
+        // The capsule floats on its controller's ride-height spring: its centre rides this high above the
+        // ground, the pawn's origin (its feet) on the ground.
+        public const float RideHeight = 1f;
+
         private static readonly string[] _rootScripts =
         {
             "Pawn", "PawnCamera", "PlayerInputProvider", "PawnBlackboard", "PawnPropInteractions",
@@ -30,12 +34,12 @@ namespace Host
             Build.Add<NetworkIdentity>(pawn);
             Build.Add<NetworkTransformReliable>(pawn);
             Rigidbody body = Build.Add<Rigidbody>(pawn);
-            body.mass = 20f;
+            body.mass = 1f;
             body.constraints = RigidbodyConstraints.FreezeRotation;
             CapsuleCollider capsule = Build.Add<CapsuleCollider>(pawn);
             capsule.height = Height;
             capsule.radius = Radius;
-            capsule.center = new Vector3(0f, Height / 2f, 0f);
+            capsule.center = new Vector3(0f, RideHeight, 0f);
 
             foreach (string script in _rootScripts)
             {
