@@ -1,3 +1,4 @@
+using System;
 using Mirror;
 using Mirror.FizzySteam;
 using UnityEngine;
@@ -24,6 +25,7 @@ namespace Host
 
             Cameras();
             Build.Script(Build.Object("VfxManager"), "VfxManager");
+            Surfaces();
 
             GameObject gameObject = Build.Object("GameManager");
             Build.Add<NetworkIdentity>(gameObject);
@@ -72,12 +74,26 @@ namespace Host
             Build.Wire(cameras, 1);
         }
 
+        // The ground's surface kinds (one entry each, found by the ground's tag) that footsteps sound on.
+        private static void Surfaces()
+        {
+            Component surfaces = Build.Script(Build.Object("SurfaceManager"), "SurfaceManager");
+            Type kinds = Build.ScriptType("SurfaceManager")?.GetNestedType("SurfaceType");
+            foreach (string kind in kinds != null ? Enum.GetNames(kinds) : new string[0])
+            {
+                Build.Append(surfaces, "surfaceConfig", ("surfaceTag", kind));
+            }
+            Build.Set(surfaces, "defaultSurfaceType", "Stone");
+            Build.Set(surfaces, "surfaceLayer", (LayerMask)(1 << GroundLayer));
+        }
+
         // The hub: a floor to stand on and the start position the host's player is spawned at.
         private static void Hub()
         {
             GameObject hub = Build.Object("Hub");
             GameObject floor = Build.Object("Floor", hub, new Vector3(0f, -0.5f, 0f));
             floor.layer = GroundLayer;
+            floor.tag = "Stone";
             BoxCollider floorCollider = Build.Add<BoxCollider>(floor);
             floorCollider.size = new Vector3(HubSize.x, 1f, HubSize.z);
             Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));
