@@ -54,6 +54,7 @@ namespace Host
             MainMenu(menu, root);
             SaveWindow(menu, canvas);
             Build.Set(menu, "_modal", Modal(canvas));
+            VersionMismatchWindow(menu, canvas, root);
             Build.Set(menu, "_uiSettings", settings);
             Build.Set(menu, "_uiSettingsCloseButton", Ui.Button("CloseSettings", settings));
         }
@@ -174,6 +175,19 @@ namespace Host
             Build.Set(button, "inputIcon", Ui.InputIcon("Icon", visual));
             Build.Set(button, "visual", visual);
             return button;
+        }
+
+        // Told when the host runs another version: its message and OK; the 3D buttons stop taking the pointer meanwhile.
+        private static void VersionMismatchWindow(Component menu, GameObject canvas, GameObject root)
+        {
+            GameObject window = Ui.Node("VersionMismatch", canvas);
+            Build.Set(menu, "_versionMismatchWindow", window);
+            Build.Set(menu, "_versionMismatchTitle", Ui.Text("Title", window));
+            Build.Set(menu, "_versionMismatchText", Ui.Text("Message", window));
+            GameObject ok = Ui.Node("VersionMismatchOk", window);
+            Build.Add<TextMeshProUGUI>(ok);
+            Build.Set(menu, "_versionMismatchOkButton", Build.Add<Button>(ok));
+            Build.SetList(menu, "_collidersToDisable", root.GetComponentsInChildren<BoxCollider>(true));
         }
 
         public static Component Modal(GameObject canvas)

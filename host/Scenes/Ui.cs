@@ -108,7 +108,9 @@ namespace Host
             GameObject go = Node(name, parent);
             Button bind = Button("Bind", go);
             Component setting = Setting(go, "UISettingRebind", "", bind);
-            Build.Set(setting, "m_Action", UnityEngine.InputSystem.InputActionReference.Create(actions.FindAction(action)));
+            UnityEngine.InputSystem.InputAction bound = actions.FindAction(action);
+            Build.Set(setting, "m_Action", UnityEngine.InputSystem.InputActionReference.Create(bound));
+            Build.Set(setting, "m_BindingId", bound.bindings[0].id.ToString());
             Build.Set(setting, "m_DefaultInputActions", actions);
             Build.Set(setting, "bindButton", bind);
             Build.Set(setting, "resetButton", Button("Reset", go));

@@ -122,6 +122,14 @@ namespace Mirror
             connections[conn.connectionId] = conn;
         }
 
+        // A client on another machine connects: with no authenticator it is authenticated at once, as in Mirror.
+        internal static void AddRemoteConnection(NetworkConnectionToClient conn)
+        {
+            connections[conn.connectionId] = conn;
+            conn.isAuthenticated = true;
+            NetworkManager.singleton?.OnServerConnect(conn);
+        }
+
         internal static void Disconnected(NetworkConnectionToClient conn)
         {
             if (!connections.TryGetValue(conn.connectionId, out NetworkConnectionToClient known) || !ReferenceEquals(known, conn))

@@ -12,6 +12,11 @@ namespace Steamworks
         private static string _personaName;
         private static CSteamID _steamId;
 
+        static SteamAPI()
+        {
+            UnityEngine.PlayerLoop.Resetting += Reset;
+        }
+
         internal static bool IsInitialised { get; private set; }
         internal static CSteamID LocalUser => _steamId;
         internal static string LocalPersonaName => _personaName;
@@ -51,6 +56,15 @@ namespace Steamworks
             SteamUser.CancelAllTickets();
             SteamDispatcher.Clear();
             IsInitialised = false;
+        }
+
+        // A new run of the player finds Steam as a new process does: nobody signed in, no lobbies, no callbacks.
+        private static void Reset()
+        {
+            Shutdown();
+            SteamMatchmaking.Clear();
+            _personaName = null;
+            _steamId = CSteamID.Nil;
         }
 
         public static void RunCallbacks()

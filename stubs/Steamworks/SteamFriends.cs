@@ -1,5 +1,5 @@
 // Stand-in for Steamworks.NET's friends interface (SteamFriends): the signed-in user's name and rich presence.
-// The local user has no friends in this process, and the overlay draws nothing.
+// The local user's friends are the users SteamRemoteUsers signs in as friends; the overlay draws nothing.
 using System.Collections.Generic;
 
 namespace Steamworks
@@ -34,7 +34,7 @@ namespace Steamworks
 
         public static bool HasFriend(CSteamID steamIDFriend, EFriendFlags iFriendFlags)
         {
-            return false;
+            return SteamRemoteUsers.IsFriend(steamIDFriend);
         }
 
         public static void ActivateGameOverlay(string pchDialog)

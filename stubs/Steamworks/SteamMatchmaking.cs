@@ -193,6 +193,41 @@ namespace Steamworks
             return length;
         }
 
+        internal static ulong AddLobby(CSteamID owner, ELobbyType type, int maxMembers, string[] data)
+        {
+            ulong id = LobbyIdBase + _nextLobby++;
+            Lobby lobby = new Lobby { Type = type, MaxMembers = maxMembers, Owner = owner };
+            lobby.Members.Add(owner);
+            for (int i = 0; i + 1 < data.Length; i += 2)
+            {
+                lobby.Data[data[i]] = data[i + 1];
+            }
+            _lobbies[id] = lobby;
+            return id;
+        }
+
+        internal static bool AddMember(ulong lobbyId, CSteamID user)
+        {
+            if (!_lobbies.TryGetValue(lobbyId, out Lobby lobby) || lobby.Members.Contains(user) || lobby.Members.Count >= lobby.MaxMembers)
+            {
+                return false;
+            }
+
+            lobby.Members.Add(user);
+            PostMemberChange(lobbyId, user, EChatMemberStateChange.k_EChatMemberStateChangeEntered);
+            return true;
+        }
+
+        internal static void Clear()
+        {
+            _lobbies.Clear();
+        }
+
+        internal static ulong LobbyOf(CSteamID member)
+        {
+            return _lobbies.FirstOrDefault(kv => kv.Value.Members.Contains(member)).Key;
+        }
+
         internal static void LeaveAllLobbies()
         {
             foreach (ulong id in _lobbies.Keys.ToList())

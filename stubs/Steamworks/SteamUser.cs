@@ -28,12 +28,7 @@ namespace Steamworks
                 return HAuthTicket.Invalid;
             }
 
-            byte[] ticket = new byte[TicketLength];
-            RandomNumberGenerator.Fill(ticket.AsSpan(8));
-            BitConverter.GetBytes(SteamAPI.LocalUser.m_SteamID).CopyTo(ticket, 0);
-
-            HAuthTicket handle = new HAuthTicket(_nextTicket++);
-            _issued[handle.m_HAuthTicket] = ticket;
+            HAuthTicket handle = new HAuthTicket(Issue(SteamAPI.LocalUser, out byte[] ticket));
             Array.Copy(ticket, pTicket, TicketLength);
             pcbTicket = TicketLength;
 
@@ -78,6 +73,21 @@ namespace Steamworks
         public static void EndAuthSession(CSteamID steamID)
         {
             _sessions.Remove(steamID.m_SteamID);
+        }
+
+        internal static byte[] IssueTicket(CSteamID user)
+        {
+            Issue(user, out byte[] ticket);
+            return (byte[])ticket.Clone();
+        }
+
+        private static uint Issue(CSteamID user, out byte[] ticket)
+        {
+            ticket = new byte[TicketLength];
+            RandomNumberGenerator.Fill(ticket.AsSpan(8));
+            BitConverter.GetBytes(user.m_SteamID).CopyTo(ticket, 0);
+            _issued[_nextTicket] = ticket;
+            return _nextTicket++;
         }
 
         internal static void CancelAllTickets()

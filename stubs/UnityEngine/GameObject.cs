@@ -292,9 +292,10 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
+        // The object itself is searched even when inactive; its children only when active, unless includeInactive.
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            foreach (T t in EnumerateInChildren<T>(this, includeInactive))
+            foreach (T t in includeInactive || IsActiveChain ? EnumerateInChildren<T>(this, includeInactive) : GetComponents<T>())
             {
                 return t;
             }
@@ -305,7 +306,7 @@ namespace UnityEngine
 
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            foreach (Component c in EnumerateInChildren<Component>(this, includeInactive))
+            foreach (Component c in includeInactive || IsActiveChain ? EnumerateInChildren<Component>(this, includeInactive) : GetComponents<Component>())
             {
                 if (type.IsInstanceOfType(c))
                 {

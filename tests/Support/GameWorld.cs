@@ -12,7 +12,7 @@ public sealed class GameWorld : IDisposable
 {
     private readonly string _data = Path.Combine(Path.GetTempPath(), "zalvifen-test-" + Guid.NewGuid().ToString("N"));
 
-    public GamePlayer Player { get; } = new GamePlayer();
+    public GamePlayer Player { get; private set; } = new GamePlayer();
     public Pawn Pawn => Pawn.LocalInstance;
 
     public static GameWorld Boot()
@@ -32,6 +32,15 @@ public sealed class GameWorld : IDisposable
         }
         world.RunUntil(() => world.Player.Log.Contains(">STATE_GAME_ACTIVE") && world.Pawn != null, 1000);
         return world;
+    }
+
+    // Closes the game as the player quits it and starts it again on the same saves and settings, to the menu.
+    public void Restart()
+    {
+        Player.Shutdown();
+        Player = new GamePlayer();
+        Player.Boot(_data, "Tester");
+        RunUntil(() => Player.Log.Contains(">STATE_MENU"), 500);
     }
 
     public void Click(string button)

@@ -5,8 +5,8 @@ using UnityEngine.SceneManagement;
 
 namespace ZALVIFEN.Prototype
 {
-    // Loads a content scene next to the bootstrap scene while the state runs. The state's enter waits
-    // until the scene has loaded (or unloaded).
+    // Loads a content scene next to the bootstrap scene while the state runs, as the active scene. The
+    // state's enter waits until the scene has loaded (or unloaded).
     //   Additive: load on enter, unload on exit.
     //   Single:   unload the other content scenes loaded this way, load this one, keep it on exit.
     //   Unload:   unload the scene on enter.
@@ -86,6 +86,7 @@ namespace ZALVIFEN.Prototype
                 return;
             }
 
+            operation.completed += _ => SceneManager.SetActiveScene(SceneManager.GetSceneByName(_sceneName));
             Trigger.AddEnterInterceptor(() => operation.isDone);
         }
 
