@@ -13,6 +13,8 @@ namespace Mirror
 
         private uint _assetId;
         private bool _ownedNotified;
+        private bool _keptServer;
+        private bool _keptClient;
         private NetworkBehaviour[] _behaviours = Array.Empty<NetworkBehaviour>();
         internal bool sceneObject;
 
@@ -32,11 +34,11 @@ namespace Mirror
 
         public NetworkConnectionToClient connectionToClient { get; internal set; }
 
-        public bool isServer => netId != 0 && NetworkServer.active
-            && NetworkServer.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this);
+        public bool isServer => _keptServer || (netId != 0 && NetworkServer.active
+            && NetworkServer.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this));
 
-        public bool isClient => netId != 0 && NetworkClient.active
-            && NetworkClient.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this);
+        public bool isClient => _keptClient || (netId != 0 && NetworkClient.active
+            && NetworkClient.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this));
 
         public bool isLocalPlayer => netId != 0 && ReferenceEquals(NetworkClient.localPlayer, this);
 
@@ -116,6 +118,8 @@ namespace Mirror
         {
             netId = newNetId;
             connectionToClient = owner;
+            _keptServer = false;
+            _keptClient = false;
             _ownedNotified = false;
             _behaviours = CollectBehaviours();
             if (_assetId == 0)
@@ -128,8 +132,17 @@ namespace Mirror
             }
         }
 
+        // Unspawned to be destroyed: as in Mirror, the net id and the server and client flags stay until it is gone.
+        internal void KeepUntilDestroyed(bool wasClient)
+        {
+            _keptServer = true;
+            _keptClient = wasClient;
+        }
+
         internal void ClearAfterUnspawn()
         {
+            _keptServer = false;
+            _keptClient = false;
             netId = 0;
             connectionToClient = null;
             _ownedNotified = false;

@@ -47,7 +47,7 @@ namespace Mirror
                     continue;
                 }
                 bool alive = identity != null;
-                Unspawn(identity);
+                Unspawn(identity, !alive || identity.sceneObject);
                 if (!alive)
                 {
                     continue;
@@ -204,7 +204,7 @@ namespace Mirror
             }
             if (IsSpawned(identity))
             {
-                Unspawn(identity);
+                Unspawn(identity, false);
             }
             UnityEngine.Object.Destroy(obj);
         }
@@ -308,12 +308,13 @@ namespace Mirror
             }
         }
 
-        internal static void Unspawn(NetworkIdentity identity)
+        internal static void Unspawn(NetworkIdentity identity, bool resetState = true)
         {
             if (identity != null)
             {
                 SyncVarTracker.Check(identity);
             }
+            bool wasClient = NetworkClient.IsSpawned(identity);
             NetworkClient.UnspawnHostObject(identity);
             if (IsSpawned(identity))
             {
@@ -329,7 +330,14 @@ namespace Mirror
                     owner.identity = null;
                 }
             }
-            identity.ClearAfterUnspawn();
+            if (resetState)
+            {
+                identity.ClearAfterUnspawn();
+            }
+            else
+            {
+                identity.KeepUntilDestroyed(wasClient);
+            }
         }
 
         internal static void DestroyPlayerForConnection(NetworkConnectionToClient conn)
