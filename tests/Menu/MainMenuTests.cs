@@ -1,4 +1,5 @@
 using System.Linq;
+using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
@@ -38,6 +39,40 @@ public class MainMenuTests
         Assert.Equal(80, UIManager.Instance.uiSettings.BrightnessSetting.GetValue());
         Assert.True(GameObject.Find("PostProcess").GetComponent<Volume>().profile.TryGet(out colour));
         Assert.Equal(1f, colour.postExposure.value, 3);
+    }
+
+    [Fact]
+    public void The_title_lists_the_microphones_warns_when_there_is_none_and_records_from_the_chosen_one()
+    {
+        using GameWorld world = GameWorld.Boot();
+        world.Click("Continue");
+        world.Click("Continue");
+        world.RunUntil(() => world.Player.CanClick("Skip"), 200);
+        Transform title = Object.FindObjectsByType<UIFader>(FindObjectsSortMode.None).First(f => f.name == "Voice").transform;
+        TMP_Dropdown microphones = title.GetComponentInChildren<TMP_Dropdown>();
+        GameObject warning = title.Find("NoMicrophone").gameObject;
+        Assert.Equal(new[] { "Stand-in Microphone" }, microphones.options.Select(o => o.text));
+        Assert.False(warning.activeSelf);
+        try
+        {
+            Microphone.SetDevices();
+            world.Frames(100);
+            Assert.True(warning.activeSelf);
+            Assert.False(microphones.transform.parent.gameObject.activeSelf);
+
+            Microphone.SetDevices("Headset", "Webcam");
+            world.Frames(100);
+            Assert.True(microphones.transform.parent.gameObject.activeSelf);
+            Assert.Equal(new[] { "Headset", "Webcam" }, microphones.options.Select(o => o.text));
+            microphones.value = 1;
+            Assert.True(Service.Get(out VoiceManager voice));
+            Assert.Equal("Webcam", voice.Device);
+            Assert.Equal("Webcam", PlayerPrefs.GetString("Settings_Microphone"));
+        }
+        finally
+        {
+            Microphone.SetDevices("Stand-in Microphone");
+        }
     }
 
     [Fact]
