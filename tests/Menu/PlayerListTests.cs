@@ -44,6 +44,28 @@ public class PlayerListTests
     }
 
     [Fact]
+    public void Spectating_players_are_listed_by_name_until_they_stop_or_leave()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        RemotePlayer friend = RemotePlayer.Join(world, "Friend");
+        UISpectate spectate = UIManager.Instance.uiGame.uiSpectate;
+
+        friend.Pawn.Spectate.SpectatorEnabled = true;
+        world.Frames(2);
+        Assert.Equal("Friend", MenuSteps.Text(spectate.GetComponentInChildren<UIPlayerSpectatorEntry>(true), "playerNameText"));
+
+        friend.Pawn.Spectate.DisableSpectator();
+        world.Frames(2);
+        Assert.Null(spectate.GetComponentInChildren<UIPlayerSpectatorEntry>(true));
+
+        friend.Pawn.Spectate.SpectatorEnabled = true;
+        world.Frames(2);
+        friend.Client.Disconnect();
+        world.Frames(2);
+        Assert.Null(spectate.GetComponentInChildren<UIPlayerSpectatorEntry>(true));
+    }
+
+    [Fact]
     public void The_hud_follows_the_local_players_health_which_no_hit_lowers_in_the_hub()
     {
         using GameWorld world = GameWorld.StartInHub();
