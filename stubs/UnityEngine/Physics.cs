@@ -1,5 +1,5 @@
 // Stand-in for Unity's Physics (UnityEngine): queries over the scene's colliders, rigidbody integration,
-// trigger/collision messages from shape overlaps; no contact solver.
+// trigger/collision messages from shape overlaps; a touching body is pushed out and stopped (no friction, no bounce).
 using System;
 using System.Collections.Generic;
 
@@ -464,6 +464,10 @@ namespace UnityEngine
                     if (Geometry.Overlap(shapes[a], shapes[b]))
                     {
                         current[key] = new Pair { A = a, B = b, Trigger = trigger };
+                        if (!trigger)
+                        {
+                            Separate(ra, rbB ?? b.attachedRigidbody, shapes[a], shapes[b]);
+                        }
                     }
                 }
             }
@@ -482,6 +486,20 @@ namespace UnityEngine
                     Raise(p, "Exit", null);
                 }
             }
+        }
+
+        // Pushes the moving bodies of a touching pair apart (by inverse mass) and takes away their approach speed.
+        private static void Separate(Rigidbody ra, Rigidbody rb, Shape sa, Shape sb)
+        {
+            float wa = ra.isKinematic ? 0f : 1f / ra.mass;
+            float wb = rb == null || rb.isKinematic ? 0f : 1f / rb.mass;
+            if (wa + wb <= 0f || (rb != null && !rb.detectCollisions) || !Geometry.Penetration(sa, sb, out Vector3 normal, out float depth, out _))
+            {
+                return;
+            }
+            float approach = Math.Max(0f, Vector3.Dot((wb > 0f ? rb.linearVelocity : Vector3.zero) - ra.linearVelocity, normal));
+            ra.Separate(normal * (depth * wa / (wa + wb)), normal * (approach * wa / (wa + wb)));
+            rb?.Separate(normal * (-depth * wb / (wa + wb)), normal * (-approach * wb / (wa + wb)));
         }
 
         private static void Raise(Pair p, string phase, Dictionary<Collider, Shape> shapes)

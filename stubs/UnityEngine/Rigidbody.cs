@@ -1,4 +1,4 @@
-// Stand-in for Unity's Rigidbody (UnityEngine): integrates velocity, forces, gravity and damping each fixed step; no contact solver.
+// Stand-in for Unity's Rigidbody (UnityEngine): integrates velocity, forces, gravity and damping each fixed step; Physics pushes it out of what it touches.
 using System;
 
 namespace UnityEngine
@@ -336,6 +336,16 @@ namespace UnityEngine
             {
                 t.rotation = Quaternion.AngleAxis(angle * dt * Mathf.Rad2Deg, _angularVelocity / angle) * t.rotation;
             }
+        }
+
+        internal void Separate(Vector3 offset, Vector3 velocityChange)
+        {
+            if (m_IsKinematic || offset.sqrMagnitude + velocityChange.sqrMagnitude <= 0f)
+            {
+                return;
+            }
+            RawGameObject.RawTransform.position += offset;
+            _velocity += velocityChange;
         }
 
         private void ApplyConstraints()
