@@ -97,6 +97,8 @@ namespace Host
             BoxCollider floorCollider = Build.Add<BoxCollider>(floor);
             floorCollider.size = new Vector3(HubSize.x, 1f, HubSize.z);
             Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));
+            PawnCourse.Hub(hub);
+            Props.Hub(hub);
         }
 
         private static Component HubBounds()

@@ -68,6 +68,7 @@ namespace Host
             Build.Set(pawnScript, "_physicsPropInteractable", bodyInteractable);
             Build.Set(pawnScript, "_puppetPropInteractable", puppetInteractable);
 
+            PawnCourse.Configure(pawn);
             Build.Link(pawn);
             foreach (Component script in pawn.GetComponentsInChildren<Component>(true))
             {

@@ -1,5 +1,6 @@
 // Stand-in for PuppetMaster's prop (PuppetMasterProp, RootMotion.Dynamics): a prop that a PropMuscle can hold;
 // keeps its mesh root, its physics switch and the hand it was last set up for, and follows its holder when told to.
+// While held, its body is carried by the hand: kinematic and out of collisions.
 using UnityEngine;
 
 namespace RootMotion.Dynamics
@@ -40,6 +41,7 @@ namespace RootMotion.Dynamics
         internal void PickUp(PropMuscle holder)
         {
             _holder = holder;
+            Carry(true);
         }
 
         internal void Release(PropMuscle holder)
@@ -47,6 +49,17 @@ namespace RootMotion.Dynamics
             if (_holder == holder)
             {
                 _holder = null;
+                Carry(false);
+            }
+        }
+
+        private void Carry(bool carried)
+        {
+            Rigidbody body = GetComponent<Rigidbody>();
+            if (body != null)
+            {
+                body.isKinematic = carried;
+                body.detectCollisions = !carried;
             }
         }
     }

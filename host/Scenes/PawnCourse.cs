@@ -1,0 +1,101 @@
+using System.Reflection;
+using FMODUnity;
+using Mirror;
+using UnityEngine;
+
+namespace Host
+{
+    // What the pawn's moves meet in the hub: a block to mantle onto, a ladder up its side and a bench to sit on
+    // (an emote trigger); and what the pawn prefab's states are set up with for them: the layers they look for,
+    // the emotes of the wheel, the kick's hitbox and the step sounds.
+    public static class PawnCourse
+    {
+        public static readonly Vector3 BlockCenter = new Vector3(-6f, 0.75f, 6f);
+        public static readonly Vector3 BlockSize = new Vector3(3f, 1.5f, 3f);
+        public static readonly Vector3 BenchPosition = new Vector3(6f, 0.25f, 6f);
+
+        public static readonly string[] Emotes = { "Emote_Wave", "Emote_Clap", "Emote_Dance", "Emote_Point" };
+
+        // Level geometry the states look for: the default layer and the ground.
+        private static int SolidLayers => 1 << 0 | 1 << GameScene.GroundLayer;
+
+        public static void Configure(GameObject pawn)
+        {
+            object moveJump = Settings(pawn, "ControllerStateMoveJump", "_rideHeightSettings");
+            Build.Set(moveJump, "uncrouchCheckLayers", (LayerMask)SolidLayers);
+            Build.Set(State(pawn, "ControllerStateLedgeMantle"), "_ledgeDetectionMask", (LayerMask)SolidLayers);
+            Build.Set(Build.Script(pawn, "PawnPropInteractions"), "collisionLayerMask", (LayerMask)SolidLayers);
+            Build.SetList(Build.Script(pawn, "PawnEmotes"), "availableEmotes", Emotes);
+            Build.Set(Settings(pawn, "ControllerStateKick", "_settings"), "kickHitboxPrefab", KickHitbox());
+            object steps = Settings(pawn, "ViewStateMoveJump", "_footstepSettings");
+            Build.Set(steps, "footstepEvent", EventReference.Find("event:/Player/Footstep"));
+            Build.Set(steps, "footstepEventRun", EventReference.Find("event:/Player/FootstepRun"));
+        }
+
+        public static void Hub(GameObject hub)
+        {
+            GameObject block = Build.Object("Block", hub, BlockCenter);
+            block.layer = GameScene.GroundLayer;
+            Build.Add<BoxCollider>(block).size = BlockSize;
+
+            Vector3 foot = BlockCenter + new Vector3(0f, -BlockSize.y / 2f, -BlockSize.z / 2f - 0.1f);
+            GameObject ladder = Interactable("Ladder", hub, foot, new Vector3(0.6f, BlockSize.y + 0.5f, 0.1f), new Vector3(0f, 1f, 0f));
+            Component script = Build.Script(ladder, "Ladder");
+            Build.Set(script, "bottomReference", Build.Object("BottomReference", ladder).transform);
+            Build.Set(script, "topReference", Build.Object("TopReference", ladder, new Vector3(0f, BlockSize.y + 0.5f, 0f)).transform);
+            Build.Wire(script, 1, ladder);
+
+            GameObject bench = Interactable("Bench", hub, BenchPosition, new Vector3(1.5f, 0.5f, 0.5f), Vector3.zero);
+            Component interactable = Build.Script(bench, "Interactable");
+            Build.Set(interactable, "interactStr", "Sit");
+            Build.Wire(interactable, 1, bench);
+            Component trigger = Build.Script(bench, "PawnEmoteInteractTrigger");
+            Build.Set(trigger, "emoteAnimState", "Sit");
+            Build.Set(trigger, "doLerpTarget", true);
+            Build.Set(trigger, "lerpInDuration", 0.3f);
+            Build.Set(trigger, "lerpInTarget", Build.Object("Seat", bench, new Vector3(0f, 0.25f, 0f)).transform);
+            Build.Set(trigger, "doLerpOutTarget", true);
+            Build.Set(trigger, "lerpOutTarget", Build.Object("Stand", bench, new Vector3(0f, -0.25f, -1f)).transform);
+            Build.Wire(trigger, 1, bench);
+        }
+
+        // A networked object on the prop layer that the pawn's vision finds.
+        private static GameObject Interactable(string name, GameObject parent, Vector3 position, Vector3 size, Vector3 center)
+        {
+            GameObject go = Build.Object(name, parent, position);
+            go.layer = LayerMask.NameToLayer(Props.PropLayerName);
+            Build.Add<NetworkIdentity>(go);
+            BoxCollider collider = Build.Add<BoxCollider>(go);
+            collider.size = size;
+            collider.center = center;
+            return go;
+        }
+
+        // The kick's blow: a trigger in front of and above the kicker that hits once and goes.
+        private static NetworkIdentity KickHitbox()
+        {
+            GameObject prefab = Build.Prefab("KickHitbox");
+            NetworkIdentity identity = Build.Add<NetworkIdentity>(prefab);
+            SphereCollider blow = Build.Add<SphereCollider>(prefab);
+            blow.isTrigger = true;
+            blow.radius = 0.6f;
+            blow.center = new Vector3(0f, 0f, 0.8f);
+            Component hitbox = Build.Script(prefab, "HitboxBase");
+            Build.Set(hitbox, "doTtl", true);
+            Build.Set(hitbox, "ttl", 0.2f);
+            return identity;
+        }
+
+        private static Component State(GameObject pawn, string state)
+        {
+            System.Type type = Build.ScriptType(state);
+            return type != null ? pawn.GetComponentInChildren(type, true) : null;
+        }
+
+        private static object Settings(GameObject pawn, string state, string field)
+        {
+            Component script = State(pawn, state);
+            return script?.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(script);
+        }
+    }
+}
