@@ -26,6 +26,7 @@ namespace Host
             ("Player", "Use", InputActionType.Button, "<Mouse>/rightButton"),
             ("Player", "View", InputActionType.Button, "<Keyboard>/v"),
             ("Player", "Emote", InputActionType.Button, "<Keyboard>/b"),
+            ("Player", "Kick", InputActionType.Button, "<Keyboard>/f"),
             ("Player", "TaskList", InputActionType.Button, "<Keyboard>/tab"),
             ("Player", "SwitchHands", InputActionType.Button, "<Keyboard>/x"),
             ("Player", "Slot1", InputActionType.Button, "<Keyboard>/1"),

@@ -1,6 +1,7 @@
 using System.Reflection;
 using FMODUnity;
 using Mirror;
+using RootMotion.FinalIK;
 using UnityEngine;
 
 namespace Host
@@ -16,8 +17,8 @@ namespace Host
 
         public static readonly string[] Emotes = { "Emote_Wave", "Emote_Clap", "Emote_Dance", "Emote_Point" };
 
-        // Level geometry the states look for: the default layer and the ground.
-        private static int SolidLayers => 1 << 0 | 1 << GameScene.GroundLayer;
+        // Level geometry the states look for: the ground (the pawn's own body is on the default layer).
+        private static int SolidLayers => 1 << GameScene.GroundLayer;
 
         public static void Configure(GameObject pawn)
         {
@@ -27,6 +28,10 @@ namespace Host
             Build.Set(Build.Script(pawn, "PawnPropInteractions"), "collisionLayerMask", (LayerMask)SolidLayers);
             Build.SetList(Build.Script(pawn, "PawnEmotes"), "availableEmotes", Emotes);
             Build.Set(Settings(pawn, "ControllerStateKick", "_settings"), "kickHitboxPrefab", KickHitbox());
+            Build.Script(pawn, "FaceAnimator");
+            FullBodyBipedIK body = pawn.GetComponentInChildren<FullBodyBipedIK>(true);
+            Arm(body.solver.leftArmChain, body.solver.leftHandEffector.bone, -1f);
+            Arm(body.solver.rightArmChain, body.solver.rightHandEffector.bone, 1f);
             object steps = Settings(pawn, "ViewStateMoveJump", "_footstepSettings");
             Build.Set(steps, "footstepEvent", EventReference.Find("event:/Player/Footstep"));
             Build.Set(steps, "footstepEventRun", EventReference.Find("event:/Player/FootstepRun"));
@@ -42,7 +47,7 @@ namespace Host
             GameObject ladder = Interactable("Ladder", hub, foot, new Vector3(0.6f, BlockSize.y + 0.5f, 0.1f), new Vector3(0f, 1f, 0f));
             Component script = Build.Script(ladder, "Ladder");
             Build.Set(script, "bottomReference", Build.Object("BottomReference", ladder).transform);
-            Build.Set(script, "topReference", Build.Object("TopReference", ladder, new Vector3(0f, BlockSize.y + 0.5f, 0f)).transform);
+            Build.Set(script, "topReference", Build.Object("TopReference", ladder, new Vector3(0f, BlockSize.y + 0.5f, 0.9f)).transform);
             Build.Wire(script, 1, ladder);
 
             GameObject bench = Interactable("Bench", hub, BenchPosition, new Vector3(1.5f, 0.5f, 0.5f), Vector3.zero);
@@ -84,6 +89,15 @@ namespace Host
             Build.Set(hitbox, "doTtl", true);
             Build.Set(hitbox, "ttl", 0.2f);
             return identity;
+        }
+
+        // An arm of the body's IK, from the shoulder to the hand (side -1 left, 1 right).
+        private static void Arm(FBIKChain chain, Transform hand, float side)
+        {
+            string name = side < 0f ? "Left" : "Right";
+            Transform upper = Build.Object(name + "UpperArm", hand.parent.gameObject, new Vector3(0.2f * side, 0.15f, 0f)).transform;
+            Transform fore = Build.Object(name + "Forearm", hand.parent.gameObject, new Vector3(0.33f * side, 0.12f, 0.1f)).transform;
+            chain.nodes = new[] { new IKSolver.Node { transform = upper }, new IKSolver.Node { transform = fore }, new IKSolver.Node { transform = hand } };
         }
 
         private static Component State(GameObject pawn, string state)

@@ -1,6 +1,6 @@
 // Stand-in for PuppetMaster's prop (PuppetMasterProp, RootMotion.Dynamics): a prop that a PropMuscle can hold;
 // keeps its mesh root, its physics switch and the hand it was last set up for, and follows its holder when told to.
-// While held, its body is carried by the hand: kinematic and out of collisions.
+// While held, its body is carried by the hand: out of collisions and gravity.
 using UnityEngine;
 
 namespace RootMotion.Dynamics
@@ -9,6 +9,7 @@ namespace RootMotion.Dynamics
     {
         private PropMuscle _holder;
         private bool _rightHandOffsets;
+        private bool _usedGravity;
 
         public Transform meshRoot;
         public bool followOwner;
@@ -56,11 +57,17 @@ namespace RootMotion.Dynamics
         private void Carry(bool carried)
         {
             Rigidbody body = GetComponent<Rigidbody>();
-            if (body != null)
+            if (body == null)
             {
-                body.isKinematic = carried;
-                body.detectCollisions = !carried;
+                return;
             }
+            if (carried)
+            {
+                _usedGravity = body.useGravity;
+                body.linearVelocity = Vector3.zero;
+            }
+            body.useGravity = carried ? false : _usedGravity;
+            body.detectCollisions = !carried;
         }
     }
 }

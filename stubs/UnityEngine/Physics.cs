@@ -1,5 +1,5 @@
 // Stand-in for Unity's Physics (UnityEngine): queries over the scene's colliders, rigidbody integration,
-// trigger/collision messages from shape overlaps; a touching body is pushed out and stopped (no friction, no bounce).
+// trigger/collision messages from shape overlaps; a touching body is pushed out and stopped, with friction (no bounce).
 using System;
 using System.Collections.Generic;
 
@@ -488,7 +488,11 @@ namespace UnityEngine
             }
         }
 
-        // Pushes the moving bodies of a touching pair apart (by inverse mass) and takes away their approach speed.
+        // Unity's default material: the share of the pushing speed that a touch takes off sliding.
+        private const float Friction = 0.6f;
+
+        // Pushes the moving bodies of a touching pair apart (by inverse mass), takes away their approach speed
+        // and, by friction, some of their sliding.
         private static void Separate(Rigidbody ra, Rigidbody rb, Shape sa, Shape sb)
         {
             float wa = ra.isKinematic ? 0f : 1f / ra.mass;
@@ -497,9 +501,13 @@ namespace UnityEngine
             {
                 return;
             }
-            float approach = Math.Max(0f, Vector3.Dot((wb > 0f ? rb.linearVelocity : Vector3.zero) - ra.linearVelocity, normal));
-            ra.Separate(normal * (depth * wa / (wa + wb)), normal * (approach * wa / (wa + wb)));
-            rb?.Separate(normal * (-depth * wb / (wa + wb)), normal * (-approach * wb / (wa + wb)));
+            Vector3 relative = (wb > 0f ? rb.linearVelocity : Vector3.zero) - ra.linearVelocity;
+            float approach = Math.Max(0f, Vector3.Dot(relative, normal));
+            Vector3 slide = relative - normal * Vector3.Dot(relative, normal);
+            float slideSpeed = slide.magnitude;
+            Vector3 change = normal * approach + (slideSpeed > 0f ? slide * Math.Min(1f, Friction * approach / slideSpeed) : Vector3.zero);
+            ra.Separate(normal * (depth * wa / (wa + wb)), change * (wa / (wa + wb)));
+            rb?.Separate(normal * (-depth * wb / (wa + wb)), change * (-wb / (wa + wb)));
         }
 
         private static void Raise(Pair p, string phase, Dictionary<Collider, Shape> shapes)

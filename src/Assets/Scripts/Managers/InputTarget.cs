@@ -27,6 +27,7 @@ namespace ZALVIFEN
         Next,
         Submit,
         Cancel,
-        UIClear
+        UIClear,
+        Kick
     }
 }

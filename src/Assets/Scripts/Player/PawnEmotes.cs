@@ -172,7 +172,7 @@ namespace ZALVIFEN
                 return false;
 
             ControllerState state = pawn.ControllerStateMachine.CurrentState;
-            if (state is ControllerStateMoveJump || state is ControllerStateFlying)
+            if (state is not (ControllerStateMoveJump or ControllerStateEmote))
                 return false;
 
             return true;

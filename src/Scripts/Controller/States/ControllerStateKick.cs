@@ -33,6 +33,25 @@ namespace ZALVIFEN
         private ControllerPlatformRideComponent _platformComponent;
         private ControllerMovementComponent _movementComponent;
 
+        public override bool Initialize<T>(T stateMachine)
+        {
+            if (!base.Initialize(stateMachine))
+                return false;
+
+            if (InputProvider != null)
+                InputProvider.OnKickE += HandleInputKick;
+
+            return true;
+        }
+
+        protected override void OnDestroy()
+        {
+            if (InputProvider != null)
+                InputProvider.OnKickE -= HandleInputKick;
+
+            base.OnDestroy();
+        }
+
         /// <summary>
         /// Initializes shared components and kick state.
         /// Locks movement input and starts the kick cycle.

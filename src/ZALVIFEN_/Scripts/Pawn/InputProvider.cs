@@ -70,6 +70,7 @@ namespace ZALVIFEN
 
         public event Action<bool, bool, InputProvider> OnViewE;       // isPressed（今フレームで押されたか）, isHolding（押し続けフラグ）
         public event Action<bool, InputProvider> OnEmoteE;
+        public event Action<bool, InputProvider> OnKickE;
         public event Action<bool, InputProvider> OnTaskListE;
 
         public event Action<bool, InputProvider> OnSwitchHandsE;
@@ -226,6 +227,7 @@ namespace ZALVIFEN
         }
         protected void RaiseOnJump(bool isJumping) => LogAndInvoke("OnJump", isJumping, OnJumpE);
         protected void RaiseOnEmote(bool isEmoting) => LogAndInvoke("OnEmote", isEmoting, OnEmoteE);
+        protected void RaiseOnKick(bool isKicking) => LogAndInvoke("OnKick", isKicking, OnKickE);
         protected void RaiseOnTaskList(bool isTaskList) => LogAndInvoke("OnTaskList", isTaskList, OnTaskListE);
         protected void RaiseOnSwitchHands(bool isSwitchHands) => LogAndInvoke("OnSwitchHands", isSwitchHands, OnSwitchHandsE);
         protected void RaiseOnSlot(int slotIndex) => LogAndInvoke("OnSlot", slotIndex, OnSlotE);

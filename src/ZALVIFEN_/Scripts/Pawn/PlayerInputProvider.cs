@@ -82,6 +82,7 @@ namespace ZALVIFEN
             Bind(InputTarget.Interact, _ => PressIfFocused(StartInteractHold), _ => { if (_interactKeyDown) EndInteractHold(); });
             Bind(InputTarget.Drop, _ => PressIfFocused(StartDropHold), _ => { if (_dropKeyDown) EndDropHold(); });
             Bind(InputTarget.View, _ => PressIfFocused(StartViewHold), _ => { if (_viewKeyDown) EndViewHold(); });
+            Bind(InputTarget.Kick, _ => PressIfFocused(() => RaiseOnKick(true)), _ => RaiseOnKick(false));
             Bind(InputTarget.Emote, _ => Press(ref _emoteInput, ref _hasNewEmoteInput, RaiseOnEmote), _ => RaiseOnEmote(false));
             Bind(InputTarget.TaskList, _ => Press(ref _taskListInput, ref _hasNewTaskListInput, RaiseOnTaskList), _ => RaiseOnTaskList(false));
             Bind(InputTarget.SwitchHands, _ => Press(ref _switchHandsInput, ref _hasNewSwitchHandsInput, RaiseOnSwitchHands), _ => RaiseOnSwitchHands(false));
