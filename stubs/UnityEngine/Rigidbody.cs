@@ -258,15 +258,30 @@ namespace UnityEngine
             return c != null ? c.ClosestPointOnBounds(position) : transform.position;
         }
 
+        // A kinematic body is moved there in the next physics step; a moving body is put there at once.
         public void MovePosition(Vector3 position)
         {
-            _movePosition = position;
+            if (m_IsKinematic)
+            {
+                _movePosition = position;
+            }
+            else
+            {
+                this.position = position;
+            }
             _sleeping = false;
         }
 
         public void MoveRotation(Quaternion rot)
         {
-            _moveRotation = rot;
+            if (m_IsKinematic)
+            {
+                _moveRotation = rot;
+            }
+            else
+            {
+                rotation = rot;
+            }
             _sleeping = false;
         }
 

@@ -166,7 +166,7 @@ namespace ZALVIFEN
 
 			CapsuleCollider.height = newHeight;
 
-			Vector3 offset = _originalCapsuleCenter + new Vector3(0, (height * 0.5f), 0);
+			Vector3 offset = _originalCapsuleCenter - new Vector3(0, (height * 0.5f), 0);
 			CapsuleCollider.center = offset;
 		}
 
