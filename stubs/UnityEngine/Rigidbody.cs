@@ -1,4 +1,4 @@
-// Stand-in for Unity's Rigidbody (UnityEngine): integrates velocity, forces, gravity and damping each fixed step; no contact solver.
+// Stand-in for Unity's Rigidbody (UnityEngine): integrates velocity, forces, gravity and damping each fixed step; Physics pushes it out of what it touches.
 using System;
 
 namespace UnityEngine
@@ -258,15 +258,30 @@ namespace UnityEngine
             return c != null ? c.ClosestPointOnBounds(position) : transform.position;
         }
 
+        // A kinematic body is moved there in the next physics step; a moving body is put there at once.
         public void MovePosition(Vector3 position)
         {
-            _movePosition = position;
+            if (m_IsKinematic)
+            {
+                _movePosition = position;
+            }
+            else
+            {
+                this.position = position;
+            }
             _sleeping = false;
         }
 
         public void MoveRotation(Quaternion rot)
         {
-            _moveRotation = rot;
+            if (m_IsKinematic)
+            {
+                _moveRotation = rot;
+            }
+            else
+            {
+                rotation = rot;
+            }
             _sleeping = false;
         }
 
@@ -336,6 +351,16 @@ namespace UnityEngine
             {
                 t.rotation = Quaternion.AngleAxis(angle * dt * Mathf.Rad2Deg, _angularVelocity / angle) * t.rotation;
             }
+        }
+
+        internal void Separate(Vector3 offset, Vector3 velocityChange)
+        {
+            if (m_IsKinematic || offset.sqrMagnitude + velocityChange.sqrMagnitude <= 0f)
+            {
+                return;
+            }
+            RawGameObject.RawTransform.position += offset;
+            _velocity += velocityChange;
         }
 
         private void ApplyConstraints()
