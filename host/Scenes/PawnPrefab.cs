@@ -47,6 +47,7 @@ namespace Host
             }
             Component bodyInteractable = Build.Script(pawn, "PhysicsPropInteractable");
             Build.Set(Build.Script(pawn, "PawnMaterial"), "costumeLibrary", GameUi.Costumes);
+            Build.Set(Build.Script(pawn, "PawnStatus"), "_statusLibrary", Statuses.Library);
             LookRig(pawn);
 
             GameObject controller = Build.Object("Controller", pawn);

@@ -15,6 +15,8 @@ namespace Mirror
         private bool _ownedNotified;
         private NetworkBehaviour[] _behaviours = Array.Empty<NetworkBehaviour>();
         internal bool sceneObject;
+        private bool _destroyedOnServer;
+        private bool _destroyedOnClient;
 
         public uint netId { get; internal set; }
 
@@ -32,11 +34,11 @@ namespace Mirror
 
         public NetworkConnectionToClient connectionToClient { get; internal set; }
 
-        public bool isServer => netId != 0 && NetworkServer.active
-            && NetworkServer.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this);
+        public bool isServer => _destroyedOnServer || (netId != 0 && NetworkServer.active
+            && NetworkServer.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this));
 
-        public bool isClient => netId != 0 && NetworkClient.active
-            && NetworkClient.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this);
+        public bool isClient => _destroyedOnClient || (netId != 0 && NetworkClient.active
+            && NetworkClient.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this));
 
         public bool isLocalPlayer => netId != 0 && ReferenceEquals(NetworkClient.localPlayer, this);
 
@@ -126,6 +128,13 @@ namespace Mirror
             {
                 SyncVarTracker.Snapshot(behaviour);
             }
+        }
+
+        // Destroyed by the server: as in Mirror, it keeps its roles until the object is gone (its OnDestroy).
+        internal void MarkDestroyed()
+        {
+            _destroyedOnServer = isServer;
+            _destroyedOnClient = isClient;
         }
 
         internal void ClearAfterUnspawn()

@@ -196,6 +196,7 @@ namespace Mirror
             }
             if (IsSpawned(identity))
             {
+                identity.MarkDestroyed();
                 Unspawn(identity);
             }
             UnityEngine.Object.Destroy(obj);

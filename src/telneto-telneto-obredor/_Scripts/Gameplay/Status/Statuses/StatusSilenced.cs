@@ -52,7 +52,7 @@ namespace ZALVIFEN
                     movementComponent.AdditiveWalkSpeed -= _statusSO.slowAmount;
                 }
 
-                UIManager.Instance.uiGame.uiOverlayEffects.OnInvisibilityChanged(true);
+                UIManager.Instance.uiGame.uiOverlayEffects.OnSilencedChanged(true);
 
                 if (!_loopInstance.isValid())
                 {
@@ -83,7 +83,7 @@ namespace ZALVIFEN
                     movementComponent.AdditiveWalkSpeed += _statusSO.slowAmount;
                 }
 
-                UIManager.Instance.uiGame.uiOverlayEffects.OnInvisibilityChanged(false);
+                UIManager.Instance.uiGame.uiOverlayEffects.OnSilencedChanged(false);
 
                 if (_loopInstance.isValid())
                 {

@@ -1,0 +1,187 @@
+using System;
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// Each status effect given to the local pawn in the hub as spells, potions and hitboxes give it (PawnStatus
+// with the status's settings asset from the pawn's library): its effect on the pawn, then its end when its
+// time runs out.
+[Collection("UnityPlayerLoop")]
+public class StatusEffectTests : IDisposable
+{
+    private readonly GameWorld _world = GameWorld.StartInHub();
+
+    private ZALVIFEN.Pawn Pawn => _world.Pawn;
+
+    public void Dispose() => _world.Dispose();
+
+    private StatusSO Give(string settings, float duration = 1f)
+    {
+        var status = (StatusSO)Statuses.Get(settings);
+        Pawn.PawnStatus.AddStatus(status, duration);
+        _world.Frames(2);
+        Assert.True(Pawn.PawnStatus.HasStatus(status));
+        return status;
+    }
+
+    private void RunOut(StatusSO status) => _world.RunUntil(() => !Pawn.PawnStatus.HasStatus(status), 250);
+
+    // The speed the pawn walks forward at, once up to speed; then it stops.
+    private float Walk()
+    {
+        _world.Do("set Move 0 1");
+        _world.Frames(40);
+        float speed = Pawn.Rigidbody.linearVelocity.z;
+        _world.Do("set Move 0 0");
+        _world.Frames(40);
+        return speed;
+    }
+
+    [Fact]
+    public void Double_jump_gives_an_extra_air_jump()
+    {
+        ControllerJumpComponent jump = Pawn.ControllerStateMachine.MoveJumpState.JumpComponent;
+        StatusSO status = Give("StatusDoubleJumpSO");
+        Assert.Equal(1, jump.AdditiveMaxInAirJumpCount);
+
+        RunOut(status);
+        Assert.Equal(0, jump.AdditiveMaxInAirJumpCount);
+    }
+
+    [Fact]
+    public void Drunk_turns_walking_around()
+    {
+        StatusSO status = Give("StatusDrunkSO", 2f);
+        Assert.True(Walk() < -0.5f);
+
+        RunOut(status);
+        Assert.True(Walk() > 0.5f);
+    }
+
+    [Fact]
+    public void Explode_blasts_the_pawn_when_it_runs_out()
+    {
+        StatusSO status = Give("StatusExplodeSO");
+        Assert.Empty(UnityEngine.Object.FindObjectsByType<HitboxHit>(FindObjectsSortMode.None));
+
+        RunOut(status);
+        _world.Frames(2);
+        HitboxHit blast = Assert.Single(UnityEngine.Object.FindObjectsByType<HitboxHit>(FindObjectsSortMode.None));
+        Assert.Equal(Pawn.netIdentity, blast.owner);
+        Assert.True(Pawn.Blackboard.IsRagdollMode);
+    }
+
+    [Fact]
+    public void Fishify_shows_in_the_status_bar()
+    {
+        StatusSO status = Give("FishifySO");
+        Func<int> shown = () => UnityEngine.Object.FindObjectsByType<UIStatusElement>(FindObjectsSortMode.None).Count(e => e.StatusInstance?.statusSO == status);
+        Assert.Equal(1, shown());
+
+        RunOut(status);
+        _world.Frames(1);
+        Assert.Equal(0, shown());
+    }
+
+    [Fact]
+    public void Fiery_speed_makes_the_pawn_walk_faster()
+    {
+        StatusSO status = Give("StatusFierySpeedSO", 1.5f);
+        float fast = Walk();
+
+        RunOut(status);
+        Assert.True(fast > Walk() + 0.5f);
+    }
+
+    [Fact]
+    public void Flying_puts_the_controller_in_flight()
+    {
+        StatusSO status = Give("StatusFlyingSO");
+        Assert.IsType<ControllerStateFlying>(Pawn.ControllerStateMachine.CurrentState);
+
+        RunOut(status);
+        _world.Frames(2);
+        Assert.IsType<ControllerStateMoveJump>(Pawn.ControllerStateMachine.CurrentState);
+    }
+
+    [Fact]
+    public void Invisibility_hides_the_pawn_from_npcs()
+    {
+        StatusSO status = Give("StatusInvisibiliySO");
+        Assert.True(Pawn.Blackboard.IsHiding);
+
+        RunOut(status);
+        Assert.False(Pawn.Blackboard.IsHiding);
+    }
+
+    [Fact]
+    public void Levitate_lifts_the_pawn_until_it_runs_out()
+    {
+        StatusSO status = Give("StatusLevitateSO", 1.5f);
+        _world.Frames(50);
+        Assert.True(Pawn.transform.position.y > 0.5f);
+
+        RunOut(status);
+        _world.RunUntil(() => Pawn.transform.position.y < 0.1f, 150);
+    }
+
+    [Fact]
+    public void Locked_holds_the_pawn_in_place()
+    {
+        StatusSO status = Give("StatusLockedSO", 2f);
+        Assert.InRange(Walk(), -0.01f, 0.01f);
+
+        RunOut(status);
+        Assert.True(Walk() > 0.5f);
+    }
+
+    [Fact]
+    public void Polymorph_turns_the_pawn_into_a_creature()
+    {
+        StatusSO status = Give("StatusPolymorphSO");
+        Assert.True(Pawn.IsPolymorphed);
+        Assert.NotNull(UnityEngine.Object.FindFirstObjectByType<PolymorphFollower>());
+        Assert.IsType<ControllerStatePolymorphed>(Pawn.ControllerStateMachine.CurrentState);
+
+        RunOut(status);
+        _world.Frames(2);
+        Assert.False(Pawn.IsPolymorphed);
+        Assert.Null(UnityEngine.Object.FindFirstObjectByType<PolymorphFollower>());
+        Assert.IsNotType<ControllerStatePolymorphed>(Pawn.ControllerStateMachine.CurrentState);
+    }
+
+    [Fact]
+    public void Protection_guards_the_pawn()
+    {
+        StatusSO status = Give("StatusProtectionSO");
+        Assert.True(Pawn.Hurtbox.IsProtected);
+
+        RunOut(status);
+        Assert.False(Pawn.Hurtbox.IsProtected);
+    }
+
+    [Fact]
+    public void Shrunk_halves_the_pawn()
+    {
+        StatusSO status = Give("StatusShrunkSO");
+        Assert.Equal(0.5f, Pawn.transform.localScale.y, 3);
+
+        RunOut(status);
+        _world.Frames(1);
+        Assert.Equal(1f, Pawn.transform.localScale.y, 3);
+    }
+
+    [Fact]
+    public void Silenced_stops_voice_spells_and_slows_the_pawn()
+    {
+        float normal = Walk();
+        StatusSO status = Give("StatusSilencedSO", 2f);
+        Assert.Equal(1, Pawn.SilencedLocks);
+        Assert.True(Walk() < normal - 0.25f);
+
+        RunOut(status);
+        Assert.Equal(0, Pawn.SilencedLocks);
+    }
+}
