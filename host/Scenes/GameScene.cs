@@ -47,6 +47,7 @@ namespace Host
             Build.Set(networkManager, "dontDestroyOnLoad", false);
             Build.Set(networkManager, "autoCreatePlayer", true);
             Build.Set(networkManager, "playerPrefab", PawnPrefab.Create());
+            Items.Register((NetworkManager)networkManager);
             Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
 
             GameObject controllerObject = Build.Object("GameController");
@@ -97,6 +98,7 @@ namespace Host
             BoxCollider floorCollider = Build.Add<BoxCollider>(floor);
             floorCollider.size = new Vector3(HubSize.x, 1f, HubSize.z);
             Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));
+            Items.Hub(hub);
         }
 
         private static Component HubBounds()

@@ -47,7 +47,8 @@ namespace Host
             }
             Component bodyInteractable = Build.Script(pawn, "PhysicsPropInteractable");
             Build.Set(Build.Script(pawn, "PawnMaterial"), "costumeLibrary", GameUi.Costumes);
-            Build.Set(Build.Script(pawn, "PawnStatus"), "_statusLibrary", Statuses.Library);
+            Build.Set(Build.Script(pawn, "PawnStatus"), "_statusLibrary", Statuses.Create());
+            Build.Script(pawn, "PawnLight");
             LookRig(pawn);
 
             GameObject controller = Build.Object("Controller", pawn);

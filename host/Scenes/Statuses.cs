@@ -11,9 +11,8 @@ namespace Host
     {
         public const float DefaultDuration = 5f;
 
-        private static ScriptableObject _library;
-
-        public static ScriptableObject Library => _library != null ? _library : (_library = CreateLibrary());
+        // The library of the game scene last built (its prefabs go with the scene).
+        public static ScriptableObject Library { get; private set; }
 
         // The library's asset of that status class (for example "StatusDrunkSO").
         public static ScriptableObject Get(string typeName)
@@ -28,9 +27,9 @@ namespace Host
             return null;
         }
 
-        private static ScriptableObject CreateLibrary()
+        public static ScriptableObject Create()
         {
-            ScriptableObject library = Build.Asset("StatusLibrarySO", "StatusLibrary");
+            ScriptableObject library = Library = Build.Asset("StatusLibrarySO", "StatusLibrary");
             Build.SetList(library, "statusSoById",
                 Status("StatusDoubleJumpSO", "DoubleJump", ("vfxPrefab", Vfx("DoubleJump"))),
                 Status("StatusDrunkSO", "Drunk"),

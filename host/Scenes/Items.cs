@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using Mirror;
+using RootMotion.Dynamics;
+using UnityEngine;
+
+namespace Host
+{
+    // The items a pawn carries: prop prefabs (a networked body the hands and the inventory take), the potions
+    // with their effects, a consumable, and the hub's item stands that hand them out (InteractableGetItem)
+    // and a pedestal that puts one out (InteractableSpawnItem).
+    public static class Items
+    {
+        // The layer the pawn's vision finds interactables on.
+        public const int InteractableLayer = 8;
+
+        // The hub's stands: one a prefab, in a row ahead of the spawn point.
+        public static readonly Vector3 FirstStand = new Vector3(-6f, 0f, 4f);
+        public const float StandSpacing = 1.5f;
+
+        // The item prefabs of the game scene last built, in the order of the hub's stands.
+        public static List<GameObject> Prefabs { get; private set; }
+
+        public static GameObject Get(string name) => Prefabs.Find(p => p.name == name);
+
+        private static List<GameObject> CreatePrefabs()
+        {
+            return new List<GameObject>
+            {
+                Potion("Cooldown", "PotionEffectCDR", ("additiveCdrMultiplier", 0.2f)),
+                Potion("DoubleJump", "PotionEffectDoubleJump", ("additiveExtraAirJumps", 1)),
+                Potion("Hp", "PotionEffectHp", ("healAmount", 30)),
+                Potion("Light", "PotionEffectLight", ("lightIntensity", 1.5f), ("lightRange", 6f)),
+                Potion("MaxHp", "PotionEffectMaxHp", ("maxHpAmount", 25)),
+                RandomStatusPotion(),
+                Potion("Stamina", "PotionEffectStamina", ("maxStaminaAmount", 25f), ("additiveRegenAmount", 5f)),
+                Potion("Invisibility", "PotionEffectStatus", ("status", Statuses.Get("StatusInvisibiliySO")), ("customDuration", 10f)),
+                Consumable("Bread", "PotionEffectHp", ("healAmount", 10)),
+            };
+        }
+
+        // A prop any hand or inventory slot takes: networked body and collider on the interactable layer, the
+        // puppet prop the hand muscle holds, and its name in the item data.
+        public static GameObject Prop(string name, string script, string itemKey)
+        {
+            GameObject prefab = Build.Prefab(name);
+            prefab.layer = InteractableLayer;
+            Build.Add<NetworkIdentity>(prefab);
+            Build.Add<Rigidbody>(prefab).mass = 0.5f;
+            Build.Add<BoxCollider>(prefab).size = new Vector3(0.2f, 0.3f, 0.2f);
+            Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
+            Component prop = Build.Script(prefab, script);
+            Build.Set(prop, "itemData", ItemData(itemKey));
+            Build.Set(prop, "interactStr", itemKey);
+            return prefab;
+        }
+
+        private static object ItemData(string key)
+        {
+            object data = Activator.CreateInstance(Build.ScriptType("ItemData"));
+            Build.Set(data, "localisationKey", key);
+            return data;
+        }
+
+        // A potion: drunk with Use while held, its effect (on its own child object) comes after the casting time
+        // and leaves the bottle empty.
+        private static GameObject Potion(string name, string effectScript, params (string field, object value)[] settings)
+        {
+            GameObject prefab = Prop("Potion" + name, "NetworkPuppetPropPotion", "ITEM_POTION_" + name.ToUpperInvariant());
+            Component potion = Build.Script(prefab, "NetworkPuppetPropPotion");
+            Component effect = Build.Script(Build.Object("Effect", prefab), effectScript);
+            foreach ((string field, object value) in settings)
+            {
+                Build.Set(effect, field, value);
+            }
+            Build.Set(potion, "potionEffect", effect);
+            Build.Set(potion, "emptyPotionData", ItemData("ITEM_POTION_EMPTY"));
+            Build.Set(potion, "liquidRenderer", Build.Add<MeshRenderer>(Build.Object("Liquid", prefab)));
+            Build.Set(potion, "emptyDropsVfx", Build.Add<ParticleSystem>(Build.Object("EmptyDrops", prefab)));
+            Build.Set(potion, "emptyBottlePurchasePrice", 5);
+            Build.Set(potion, "purchasePrice", 40);
+            Build.Wire(potion, 1, prefab);
+            return prefab;
+        }
+
+        // A potion of chance: one of several statuses, by weight.
+        private static GameObject RandomStatusPotion()
+        {
+            GameObject prefab = Potion("RandomStatus", "PotionEffectRandomStatus");
+            Component effect = Build.Script(prefab.transform.Find("Effect").gameObject, "PotionEffectRandomStatus");
+            foreach (string status in new[] { "StatusDrunkSO", "StatusShrunkSO", "StatusLevitateSO", "StatusStrengthSO", "StatusFierySpeedSO" })
+            {
+                Build.Append(effect, "statusEntries", ("status", Statuses.Get(status)), ("weight", 0.2f));
+            }
+            return prefab;
+        }
+
+        // Food: eaten with Use while held, gone once its effect applies.
+        private static GameObject Consumable(string name, string effectScript, params (string field, object value)[] settings)
+        {
+            GameObject prefab = Prop(name, "NetworkPuppetProp", "ITEM_" + name.ToUpperInvariant());
+            Component consumable = Build.Script(prefab, "PropConsumable");
+            Component effect = Build.Script(Build.Object("Effect", prefab), effectScript);
+            foreach ((string field, object value) in settings)
+            {
+                Build.Set(effect, field, value);
+            }
+            Build.Set(consumable, "applyEffect", effect);
+            return prefab;
+        }
+
+        // The network manager spawns and restores the items by their asset id.
+        public static void Register(NetworkManager networkManager)
+        {
+            Prefabs = CreatePrefabs();
+            networkManager.spawnPrefabs.AddRange(Prefabs);
+        }
+
+        // The hub's row of item stands, each handing out its item to whoever interacts with it.
+        public static void Hub(GameObject hub)
+        {
+            for (int i = 0; i < Prefabs.Count; i++)
+            {
+                GameObject stand = Stand(Prefabs[i].name + "Stand", hub, FirstStand + new Vector3(i * StandSpacing, 0f, 0f));
+                Build.Set(Build.Script(stand, "InteractableGetItem"), "networkPuppetProp", Prefabs[i]);
+            }
+        }
+
+        private static GameObject Stand(string name, GameObject parent, Vector3 position)
+        {
+            GameObject stand = Build.Object(name, parent, position);
+            stand.layer = InteractableLayer;
+            Build.Add<NetworkIdentity>(stand);
+            BoxCollider box = Build.Add<BoxCollider>(stand);
+            box.size = new Vector3(0.5f, 1.5f, 0.5f);
+            box.center = new Vector3(0f, 0.75f, 0f);
+            return stand;
+        }
+    }
+}
