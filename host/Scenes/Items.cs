@@ -116,14 +116,32 @@ namespace Host
             networkManager.spawnPrefabs.AddRange(Prefabs);
         }
 
-        // The hub's row of item stands, each handing out its item to whoever interacts with it.
+        // The hub's row of item stands, each handing out its item to whoever interacts with it (the food
+        // stand has a stock, refilled each round, shown by its loaves), and at the row's end a pedestal that
+        // puts out a potion once a round.
         public static void Hub(GameObject hub)
         {
             for (int i = 0; i < Prefabs.Count; i++)
             {
                 GameObject stand = Stand(Prefabs[i].name + "Stand", hub, FirstStand + new Vector3(i * StandSpacing, 0f, 0f));
-                Build.Set(Build.Script(stand, "InteractableGetItem"), "networkPuppetProp", Prefabs[i]);
+                Component getItem = Build.Script(stand, "InteractableGetItem");
+                Build.Set(getItem, "networkPuppetProp", Prefabs[i]);
+                if (Prefabs[i].name == "Bread")
+                {
+                    Build.Set(getItem, "hasStock", true);
+                    Build.Set(getItem, "maxStock", 3);
+                    Build.Set(getItem, "restockOnRoundEnd", true);
+                    Build.SetList(getItem, "stockProgressObjects", Build.Object("Loaf1", stand), Build.Object("Loaf2", stand), Build.Object("Loaf3", stand));
+                }
             }
+
+            GameObject pedestal = Stand("Pedestal", hub, FirstStand + new Vector3(Prefabs.Count * StandSpacing, 0f, 0f));
+            Component spawnItem = Build.Script(pedestal, "InteractableSpawnItem");
+            Build.Set(spawnItem, "networkPrefab", Get("PotionHp"));
+            Build.Set(spawnItem, "spawnTransform", Build.Object("SpawnPoint", pedestal, new Vector3(0f, 1.7f, 0f)).transform);
+            Build.Set(spawnItem, "activeHolderObj", Build.Object("Lit", pedestal));
+            Build.Set(spawnItem, "deactiveHolderObj", Build.Object("Unlit", pedestal));
+            Build.Set(spawnItem, "tryActivateOnRoundFinish", true);
         }
 
         private static GameObject Stand(string name, GameObject parent, Vector3 position)
