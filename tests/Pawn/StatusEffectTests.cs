@@ -184,4 +184,18 @@ public class StatusEffectTests : IDisposable
         RunOut(status);
         Assert.Equal(0, Pawn.SilencedLocks);
     }
+
+    [Fact]
+    public void A_status_given_again_runs_anew_and_does_not_stack()
+    {
+        StatusSO status = Give("StatusShrunkSO");
+        _world.Frames(40);
+        Pawn.PawnStatus.AddStatus(status, 1f);
+        _world.Frames(30);
+
+        Assert.True(Pawn.PawnStatus.HasStatus(status));
+        Assert.Single(UnityEngine.Object.FindObjectsByType<UIStatusElement>(FindObjectsSortMode.None));
+        RunOut(status);
+        Assert.Equal(1f, Pawn.transform.localScale.y, 3);
+    }
 }
