@@ -86,12 +86,12 @@ public class PotionTests : IDisposable
     }
 
     [Fact]
-    public void Light_potion_lights_the_pawn_for_everyone()
+    public void Light_potion_brightens_the_pawns_light()
     {
+        Light light = Pawn.GetComponent<PawnLight>().GetComponentInChildren<Light>(true);
+        Assert.NotEqual(6f, light.range);
         Drink("PotionLight");
 
-        Light light = Pawn.GetComponent<PawnLight>().GetComponentInChildren<Light>(true);
-        Assert.True(light.enabled);
         Assert.Equal(1.5f, light.intensity);
         Assert.Equal(6f, light.range);
     }
