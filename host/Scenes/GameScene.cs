@@ -47,6 +47,7 @@ namespace Host
             Build.Set(networkManager, "dontDestroyOnLoad", false);
             Build.Set(networkManager, "autoCreatePlayer", true);
             Build.Set(networkManager, "playerPrefab", PawnPrefab.Create());
+            Items.Register((NetworkManager)networkManager);
             Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
 
             GameObject controllerObject = Build.Object("GameController");
@@ -99,6 +100,7 @@ namespace Host
             Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));
             PawnCourse.Hub(hub);
             Props.Hub(hub);
+            Items.Hub(hub);
         }
 
         private static Component HubBounds()
