@@ -48,6 +48,7 @@ namespace Host
             Build.Set(networkManager, "autoCreatePlayer", true);
             Build.Set(networkManager, "playerPrefab", PawnPrefab.Create());
             Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
+            Spells.Create(networkManager);
 
             GameObject controllerObject = Build.Object("GameController");
             Component controller = Build.Script(controllerObject, "GameController");

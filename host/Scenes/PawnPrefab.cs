@@ -48,6 +48,7 @@ namespace Host
             Component bodyInteractable = Build.Script(pawn, "PhysicsPropInteractable");
             Build.Set(Build.Script(pawn, "PawnMaterial"), "costumeLibrary", GameUi.Costumes);
             LookRig(pawn);
+            Spells.Pawn(pawn);
 
             GameObject controller = Build.Object("Controller", pawn);
             Build.Script(controller, "PawnControllerStateMachine");

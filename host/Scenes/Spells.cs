@@ -1,0 +1,133 @@
+using System;
+using Mirror;
+using RootMotion.Dynamics;
+using UnityEngine;
+
+namespace Host
+{
+    // The spells as the pawn holds them. A wand is a prop (NetworkPuppetWandProp) whose spell is a VoiceSpell; the
+    // VoiceSpell holds the wand's spells, each a Spell component on the wand itself with its SpellData asset, whose
+    // voiceCommandKey names the spoken words in StreamingAssets/Vosk/Localisation/english.txt. Picked up, the wand
+    // listens to its holder's voice: saying a spell's words casts it. The hub's wand rack, before the spawn
+    // point, hands one out.
+    //
+    // To add a spell: put its key and words in english.txt (upper case, no word inside another spell's word), and
+    // one line in Wand(): Add(wand, spells, "<Spell script>", "<KEY>", <object it spawns or null>, SpellData
+    // fields...). What it spawns is a prefab made by a builder of its own, passed through Network() so the network
+    // manager knows it.
+    public static class Spells
+    {
+        public const string WandName = "Wand";
+        public static readonly Vector3 WandRack = new Vector3(0f, 1.2f, 1.2f);
+
+        private static Component _networkManager;
+
+        public static void Create(Component networkManager)
+        {
+            _networkManager = networkManager;
+            GameObject wand = Network(Wand());
+
+            // The wand rack in the hub: interacting with it puts a new wand in the pawn's hand.
+            GameObject rack = Build.Object("WandRack", null, WandRack);
+            rack.layer = LayerMask.NameToLayer("Prop");
+            Build.Add<NetworkIdentity>(rack);
+            Build.Add<BoxCollider>(rack).size = new Vector3(0.6f, 0.6f, 0.2f);
+            Component getItem = Build.Script(rack, "InteractableGetItem");
+            Build.Set(getItem, "networkPuppetProp", wand);
+            Build.Set(getItem, "interactStr", "INTERACTABLE_WAND_RACK");
+        }
+
+        // The pawn's own voice commands (the good-boy emote).
+        public static void Pawn(GameObject pawn)
+        {
+            Build.Set(Build.Script(pawn, "PawnVoiceCommands"), "voiceCommandKeyGoodBoy", "VOICE_GOOD_BOY");
+        }
+
+        private static GameObject Wand()
+        {
+            GameObject wand = Prop(WandName, 0.3f, new Vector3(0.05f, 0.05f, 0.4f));
+            var spells = new System.Collections.Generic.List<Component>();
+
+            Add(wand, spells, "PushSpell", "SPELL_BAS_PUSH", Projectile("PushProjectile", "ProjectilePush", 0.5f));
+
+            Component voice = Build.Script(wand, "VoiceSpell");
+            Build.Set(voice, "spellData", Data("Voice", string.Empty, null));
+            Build.Set(voice, "spells", spells);
+            Component prop = Build.Script(wand, "NetworkPuppetWandProp");
+            Build.Set(prop, "spell", voice);
+            Build.Set(prop, "wandTip", Build.Object("WandTip", wand, new Vector3(0f, 0f, 0.25f)).transform);
+            Build.Set(prop, "vfxTip", Build.Object("VfxTip", wand, new Vector3(0f, 0f, 0.3f)).transform);
+            Build.Set(Build.ScriptType("NetworkPuppetProp")?.GetField("itemData", Flags)?.GetValue(prop), "localisationKey", "ITEM_WAND");
+            return wand;
+        }
+
+        // A spell on the wand with its data: the key of its words, what it spawns, and other SpellData fields.
+        private static Component Add(GameObject wand, System.Collections.Generic.List<Component> spells, string script, string key, GameObject spawns, params (string field, object value)[] data)
+        {
+            Component spell = Build.Script(wand, script);
+            Build.Set(spell, "spellData", Data(script.Replace("Spell", string.Empty), key, spawns, data));
+            spells.Add(spell);
+            return spell;
+        }
+
+        private static ScriptableObject Data(string name, string key, GameObject spawns, params (string field, object value)[] fields)
+        {
+            ScriptableObject data = Build.Asset("SpellData", name);
+            Build.Set(data, "spellName", name);
+            Build.Set(data, "voiceCommandKey", key);
+            Build.Set(data, "objectToSpawnPrefab", spawns);
+            foreach ((string field, object value) in fields)
+            {
+                Build.Set(data, field, value);
+            }
+            return data;
+        }
+
+        // A projectile the spell fires: a small trigger sphere moved by its script, hitting props and entities and
+        // stopped by the level.
+        private static GameObject Projectile(string name, string script, float radius, params (string field, object value)[] fields)
+        {
+            GameObject prefab = Build.Prefab(name);
+            Build.Add<NetworkIdentity>(prefab);
+            Rigidbody body = Build.Add<Rigidbody>(prefab);
+            body.isKinematic = true;
+            body.useGravity = false;
+            SphereCollider collider = Build.Add<SphereCollider>(prefab);
+            collider.isTrigger = true;
+            collider.radius = radius;
+            Component projectile = Build.Script(prefab, script);
+            ScriptableObject data = Build.Asset("ProjectileData", name);
+            Build.Set(data, "chanceForMultiShot", 0f);
+            Build.Set(data, "targetLayer", (LayerMask)LayerMask.GetMask("Default", "Prop", "Entity", "Ragdoll"));
+            Build.Set(data, "wallLayer", (LayerMask)(LayerMask.GetMask("Obstacles") | 1 << GameScene.GroundLayer));
+            Build.Set(projectile, "projectileData", data);
+            foreach ((string field, object value) in fields)
+            {
+                Build.Set(projectile, field, value);
+            }
+            return Network(prefab);
+        }
+
+        // A prop the pawn can pick up and hold: a networked physics body with the puppet prop that the hand's
+        // muscle carries.
+        private static GameObject Prop(string name, float mass, Vector3 size)
+        {
+            GameObject prefab = Build.Prefab(name);
+            prefab.layer = LayerMask.NameToLayer("Prop");
+            Build.Add<NetworkIdentity>(prefab);
+            Build.Add<Rigidbody>(prefab).mass = mass;
+            Build.Add<BoxCollider>(prefab).size = size;
+            Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
+            return prefab;
+        }
+
+        // A prefab the server spawns: the network manager's spawnable prefabs list it.
+        private static GameObject Network(GameObject prefab)
+        {
+            ((NetworkManager)_networkManager)?.spawnPrefabs.Add(prefab);
+            return prefab;
+        }
+
+        private const System.Reflection.BindingFlags Flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+    }
+}
