@@ -47,11 +47,13 @@ namespace Host
             Build.Set(fsmBootstrap, "_fsm", fsm);
         }
 
-        // A remote player's voice: the speaker the voice connection makes for each voice it receives.
+        // A remote player's voice: the speaker the voice connection makes for each voice it receives, heard in 3D
+        // from where it is (proximity chat).
         private static GameObject SpeakerPrefab()
         {
             GameObject prefab = Build.Prefab("Speaker");
             Build.Script(prefab, "SpeakerCustom");
+            Build.Add<AudioSource>(prefab).spatialBlend = 1f;
             return prefab;
         }
 

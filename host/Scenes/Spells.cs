@@ -48,7 +48,16 @@ namespace Host
             GameObject wand = Prop(WandName, 0.3f, new Vector3(0.05f, 0.05f, 0.4f));
             var spells = new System.Collections.Generic.List<Component>();
 
-            Add(wand, spells, "PushSpell", "SPELL_BAS_PUSH", Projectile("PushProjectile", "ProjectilePush", 0.5f));
+            Add(wand, spells, "PushSpell", "SPELL_BAS_PUSH", Projectile("PushProjectile", "ProjectilePush", 0.5f),
+                ("charges", 3), ("chargeRegenInterval", 3f), ("chargesRegenPerInterval", 1), ("cooldown", 0.5f));
+            Add(wand, spells, "GrabSpell", "SPELL_BAS_GRAB", GrabHand());
+            Add(wand, spells, "FreezeSpell", "SPELL_BAS_FREEZE", Projectile("FreezeProjectile", "ProjectileFreeze", 0.3f), ("cooldown", 2f));
+            Add(wand, spells, "TaggerSpell", "SPELL_BAS_TAG", Projectile("TagProjectile", "ProjectileTag", 0.3f, 20f,
+                ("tagsToApply", new[] { ZALVIFEN.TagRegistry.GetOrCreate("Marked") })));
+            Add(wand, spells, "TornadoSpell", "SPELL_ARC_TORNADO", Projectile("TornadoProjectile", "ProjectileTornado", 1.5f, 3f, ("ttl", 8f)), ("cooldown", 5f));
+            Add(wand, spells, "TeleportSpell", "SPELL_ARC_TELEPORT", Teleporter(), ("cooldown", 3f));
+            Add(wand, spells, "AchooSpell", "SPELL_BAS_ACHOO", Projectile("Sneeze", "ProjectileSpawnFollower", 0.2f, 15f,
+                ("followerPrefab", Snot()), ("minMaxSize", new Utilities.RangeFloat(0.5f, 1f))), ("spawnOffset", new Vector3(0f, 0f, 0.6f)));
 
             Component voice = Build.Script(wand, "VoiceSpell");
             Build.Set(voice, "spellData", Data("Voice", string.Empty, null));
@@ -65,8 +74,22 @@ namespace Host
         private static Component Add(GameObject wand, System.Collections.Generic.List<Component> spells, string script, string key, GameObject spawns, params (string field, object value)[] data)
         {
             Component spell = Build.Script(wand, script);
-            Build.Set(spell, "spellData", Data(script.Replace("Spell", string.Empty), key, spawns, data));
+            ScriptableObject spellData = Data(script.Replace("Spell", string.Empty), key, spawns, data);
+            Build.Set(spell, "spellData", spellData);
             spells.Add(spell);
+
+            // What the spell spawns knows its spell's data too (its sounds and effects).
+            foreach (Component part in spawns != null ? spawns.GetComponents<Component>() : new Component[0])
+            {
+                for (Type t = part.GetType(); Build.IsScript(part) && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    System.Reflection.FieldInfo field = t.GetField("spellData", Flags | System.Reflection.BindingFlags.DeclaredOnly);
+                    if (field != null && field.FieldType == spellData.GetType() && field.GetValue(part) == null)
+                    {
+                        field.SetValue(part, spellData);
+                    }
+                }
+            }
             return spell;
         }
 
@@ -85,7 +108,7 @@ namespace Host
 
         // A projectile the spell fires: a small trigger sphere moved by its script, hitting props and entities and
         // stopped by the level.
-        private static GameObject Projectile(string name, string script, float radius, params (string field, object value)[] fields)
+        private static GameObject Projectile(string name, string script, float radius, float speed = 20f, params (string field, object value)[] fields)
         {
             GameObject prefab = Build.Prefab(name);
             Build.Add<NetworkIdentity>(prefab);
@@ -97,6 +120,7 @@ namespace Host
             collider.radius = radius;
             Component projectile = Build.Script(prefab, script);
             ScriptableObject data = Build.Asset("ProjectileData", name);
+            Build.Set(data, "speed", speed);
             Build.Set(data, "chanceForMultiShot", 0f);
             Build.Set(data, "targetLayer", (LayerMask)LayerMask.GetMask("Default", "Prop", "Entity", "Ragdoll"));
             Build.Set(data, "wallLayer", (LayerMask)(LayerMask.GetMask("Obstacles") | 1 << GameScene.GroundLayer));
@@ -106,6 +130,38 @@ namespace Host
                 Build.Set(projectile, field, value);
             }
             return Network(prefab);
+        }
+
+        // The spectral hand: it flies out, closes its palm on what it meets and pulls it back.
+        private static GameObject GrabHand()
+        {
+            GameObject hand = Projectile("SpectralHand", "ProjectileHand", 0.3f);
+            Build.Set(hand.GetComponent(Build.ScriptType("ProjectileHand")), "palmTransform", Build.Object("Palm", hand).transform);
+            return hand;
+        }
+
+        // The teleport's circle: it stays on the caster while it charges, then lifts the caster and what stands
+        // near.
+        private static GameObject Teleporter()
+        {
+            GameObject teleporter = Projectile("Teleporter", "ProjectileTeleporter", 0.5f, 0f, ("teleportDistance", 3f));
+            Build.Set(Build.Script(teleporter, "FollowTransformAndRotation"), "_followToLastPosition", true);
+            return teleporter;
+        }
+
+        // A sneeze's snot: a sticky zone that travels with its projectile and sticks to what it meets.
+        private static GameObject Snot()
+        {
+            GameObject snot = Build.Prefab("Snot");
+            Build.Add<NetworkIdentity>(snot);
+            Build.Add<SphereCollider>(snot).isTrigger = true;
+            Component follow = Build.Script(snot, "FollowTransformAndRotation");
+            Component zone = Build.Script(snot, "AreaStickyZone");
+            Build.Set(zone, "_followTransform", follow);
+            Build.Set(zone, "parentOnFirstContact", true);
+            Build.Set(zone, "parentableLayerMask", (LayerMask)LayerMask.GetMask("Default", "Prop"));
+            Build.Set(zone, "wallLayer", (LayerMask)(LayerMask.GetMask("Obstacles") | 1 << GameScene.GroundLayer));
+            return Network(snot);
         }
 
         // A prop the pawn can pick up and hold: a networked physics body with the puppet prop that the hand's

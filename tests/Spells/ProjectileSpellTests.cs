@@ -1,0 +1,91 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// Job 20, the spells that fire a projectile from the wand: each is spoken with the wand in hand, at a
+// crate floating in the line of the pawn's aim.
+[Collection("UnityPlayerLoop")]
+public class ProjectileSpellTests
+{
+    private static readonly Vector3 InAim = new Vector3(0.4f, 1.3f, 4f);
+
+    [Fact]
+    public void Push_drives_the_crate_away()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = Wands.Crate(InAim);
+        world.Do("say push");
+        world.RunUntil(() => crate.linearVelocity.z > 0.1f, 50);
+        Assert.True(Wands.HasTag(crate, "Moved"));
+    }
+
+    [Fact]
+    public void Grab_closes_a_spectral_hand_on_the_crate()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = Wands.Crate(InAim);
+        world.Do("say grab");
+        world.RunUntil(() => crate.GetComponent<SpringJoint>() != null, 100);
+        Assert.NotNull(crate.GetComponent<SpringJoint>().connectedBody.GetComponentInParent<ProjectileHand>());
+        Assert.True(Wands.HasTag(crate, "Moved"));
+    }
+
+    [Fact]
+    public void Freeze_holds_the_crate_in_place()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = Wands.Crate(InAim);
+        world.Do("say freeze");
+        world.RunUntil(() => Wands.HasTag(crate, "Frozen"), 50);
+        Assert.NotNull(crate.GetComponent<SpringJoint>());
+    }
+
+    [Fact]
+    public void Tag_marks_the_crate()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = Wands.Crate(InAim);
+        world.Do("say tag");
+        world.RunUntil(() => Wands.HasTag(crate, "Marked"), 50);
+    }
+
+    [Fact]
+    public void Tornado_lifts_the_crate_it_reaches()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = Wands.Crate(new Vector3(0.4f, 0.8f, 3f));
+        world.Do("say tornado");
+        world.RunUntil(() => crate.linearVelocity.y > 0.5f, 200);
+    }
+
+    [Fact]
+    public void Teleport_lifts_the_caster_and_what_stands_near()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = Wands.Crate(new Vector3(1.5f, 1f, 0f));
+        float start = world.Pawn.transform.position.y;
+        world.Do("say teleport");
+        world.RunUntil(() => world.Pawn.transform.position.y > start + 2f, 200);
+        Assert.True(crate.position.y > 3f);
+    }
+
+    [Fact]
+    public void Achoo_sneezes_snot_that_sticks_to_the_crate()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = Wands.Crate(InAim);
+        world.Do("say achoo");
+        world.RunUntil(() => Wands.HasTag(crate, "Defaced"), 100);
+        AreaStickyZone snot = Assert.Single(Wands.All<AreaStickyZone>());
+        world.Frames(20);
+        Assert.True(Vector3.Distance(snot.transform.position, crate.position) < 1f);
+    }
+}
