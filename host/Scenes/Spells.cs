@@ -58,6 +58,8 @@ namespace Host
             Add(wand, spells, "TeleportSpell", "SPELL_ARC_TELEPORT", Teleporter(), ("cooldown", 3f));
             Add(wand, spells, "AchooSpell", "SPELL_BAS_ACHOO", Projectile("Sneeze", "ProjectileSpawnFollower", 0.2f, 15f,
                 ("followerPrefab", Snot()), ("minMaxSize", new Utilities.RangeFloat(0.5f, 1f))), ("spawnOffset", new Vector3(0f, 0f, 0.6f)));
+            Add(wand, spells, "SpawnPropSpell", "SPELL_BAS_SPAWN_PROP", SpawnedProp("SpellCrate", 2f, 0.6f), ("cooldown", 2f));
+            Add(wand, spells, "SpawnPropOnPositionSpell", "SPELL_BAS_SPAWN_PROP_ON_POSITION", SpawnedProp("SpellAnvil", 50f, 0.5f), ("cooldown", 3f));
 
             Component voice = Build.Script(wand, "VoiceSpell");
             Build.Set(voice, "spellData", Data("Voice", string.Empty, null));
@@ -162,6 +164,19 @@ namespace Host
             Build.Set(zone, "parentableLayerMask", (LayerMask)LayerMask.GetMask("Default", "Prop"));
             Build.Set(zone, "wallLayer", (LayerMask)(LayerMask.GetMask("Obstacles") | 1 << GameScene.GroundLayer));
             return Network(snot);
+        }
+
+        // A prop a spell conjures: a networked physics body that spells and streams can tag.
+        private static GameObject SpawnedProp(string name, float mass, float size)
+        {
+            GameObject prefab = Build.Prefab(name);
+            prefab.layer = LayerMask.NameToLayer("Prop");
+            Build.Add<NetworkIdentity>(prefab);
+            Build.Add<Rigidbody>(prefab).mass = mass;
+            Build.Add<BoxCollider>(prefab).size = Vector3.one * size;
+            Build.Script(prefab, "TaggableObject");
+            Build.Script(prefab, "PropSpawnable");
+            return Network(prefab);
         }
 
         // A prop the pawn can pick up and hold: a networked physics body with the puppet prop that the hand's
