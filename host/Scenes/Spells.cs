@@ -58,6 +58,12 @@ namespace Host
             Add(wand, spells, "TeleportSpell", "SPELL_ARC_TELEPORT", Teleporter(), ("cooldown", 3f));
             Add(wand, spells, "AchooSpell", "SPELL_BAS_ACHOO", Projectile("Sneeze", "ProjectileSpawnFollower", 0.2f, 15f,
                 ("followerPrefab", Snot()), ("minMaxSize", new Utilities.RangeFloat(0.5f, 1f))), ("spawnOffset", new Vector3(0f, 0f, 0.6f)));
+            Component stream = Add(wand, spells, "PissSpell", "SPELL_BAS_PISS", Stream("Stream"));
+            GameObject streams = Stream("Streams");
+            Component fountain = Add(wand, spells, "MultiplePissSpell", "SPELL_BAS_MULTIPLE_PISS", streams);
+            Build.Set(fountain, "parentSpell", stream);
+            Build.Set(fountain, "multiplePissSpellObj", streams);
+            Add(wand, spells, "LevitationSpell", "SPELL_ARC_LEVITATION", Levitator());
             Add(wand, spells, "SpawnPropSpell", "SPELL_BAS_SPAWN_PROP", SpawnedProp("SpellCrate", 2f, 0.6f), ("cooldown", 2f));
             Add(wand, spells, "SpawnPropOnPositionSpell", "SPELL_BAS_SPAWN_PROP_ON_POSITION", SpawnedProp("SpellAnvil", 50f, 0.5f), ("cooldown", 3f));
 
@@ -164,6 +170,42 @@ namespace Host
             Build.Set(zone, "parentableLayerMask", (LayerMask)LayerMask.GetMask("Default", "Prop"));
             Build.Set(zone, "wallLayer", (LayerMask)(LayerMask.GetMask("Obstacles") | 1 << GameScene.GroundLayer));
             return Network(snot);
+        }
+
+        // A stream the wand pours while the spell is held: the controller that follows the wand's aim and the
+        // view that traces its arc and reports what it hits.
+        private static GameObject Stream(string name)
+        {
+            GameObject prefab = Build.Prefab(name);
+            Build.Add<NetworkIdentity>(prefab);
+            Component controller = Build.Script(prefab, "ChanneledStream");
+            Component view = Build.Script(prefab, "ChanneledStreamView");
+            Build.Set(controller, "controllerData", Channel(name, 0.5f));
+            Build.Set(controller, "streamVFX", view);
+            Build.Set(view, "controller", controller);
+            Build.Set(view, "streamParticles", Build.Add<ParticleSystem>(Build.Object("StreamParticles", prefab)));
+            Build.Set(view, "splashParticles", Build.Add<ParticleSystem>(Build.Object("SplashParticles", prefab)));
+            return Network(prefab);
+        }
+
+        // The levitation field: what is inside it when it opens floats before the caster.
+        private static GameObject Levitator()
+        {
+            GameObject prefab = Build.Prefab("Levitator");
+            Build.Add<NetworkIdentity>(prefab);
+            Build.Add<SphereCollider>(prefab).isTrigger = true;
+            prefab.GetComponent<SphereCollider>().radius = 1.5f;
+            Component levitator = Build.Script(prefab, "ChanneledLevitator");
+            Build.Set(levitator, "controllerData", Channel("Levitator", 2f));
+            return Network(prefab);
+        }
+
+        private static ScriptableObject Channel(string name, float aimDistance)
+        {
+            ScriptableObject data = Build.Asset("ChanneledData", name);
+            Build.Set(data, "aimDistance", aimDistance);
+            Build.Set(data, "collisionLayers", (LayerMask)LayerMask.GetMask("Default", "Prop", "Entity"));
+            return data;
         }
 
         // A prop a spell conjures: a networked physics body that spells and streams can tag.

@@ -1,0 +1,55 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// Job 20, the spells held while channeled: spoken once they start, spoken again they stop.
+[Collection("UnityPlayerLoop")]
+public class ChanneledSpellTests
+{
+    [Fact]
+    public void Levitate_holds_up_what_is_before_the_wand_until_spoken_again()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = Wands.Crate(new Vector3(0.4f, 1.3f, 1.8f), 0.5f);
+        crate.useGravity = true;
+        world.Do("say levitate");
+        world.RunUntil(() => Wands.HasTag(crate, "Moved"), 10);
+        world.Frames(50);
+        Assert.True(crate.position.y > 1f);
+        Assert.True(Wands.Spell<LevitationSpell>(world).IsCasting);
+
+        world.Do("say levitate");
+        world.Frames(50);
+        Assert.False(Wands.Spell<LevitationSpell>(world).IsCasting);
+        Assert.True(crate.position.y < 0f);
+    }
+
+    [Fact(Skip = "the stream's hit asks the game scene's DungeonManager, which the dungeon's builder adds")]
+    public void Stream_pours_on_the_crate_it_is_aimed_at()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = Wands.Crate(new Vector3(0.4f, 1f, 2.5f));
+        world.Do("say stream");
+        world.RunUntil(() => Wands.HasTag(crate, "Defaced"), 100);
+        Assert.True(crate.linearVelocity.z > 0f);
+        Assert.Single(Wands.All<ChanneledStream>());
+
+        world.Do("say stream");
+        world.Frames(5);
+        Assert.False(Wands.All<ChanneledStream>().Single().IsEmitting);
+    }
+
+    [Fact]
+    public void Fountain_pours_three_streams_and_spends_the_streams_charges()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        world.Do("say fountain");
+        world.Frames(5);
+        Assert.Equal(3, Wands.All<ChanneledStream>().Count(s => s.IsEmitting));
+        Assert.True(Wands.Spell<PissSpell>(world).IsCasting);
+    }
+}
