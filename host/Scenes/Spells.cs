@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Mirror;
 using RootMotion.Dynamics;
 using UnityEngine;
@@ -64,6 +65,10 @@ namespace Host
             Build.Set(fountain, "parentSpell", stream);
             Build.Set(fountain, "multiplePissSpellObj", streams);
             Add(wand, spells, "LevitationSpell", "SPELL_ARC_LEVITATION", Levitator());
+            GameObject aiPawn = AiPawn();
+            var besideCaster = new (string, object)[] { ("spawnLocation", "OnCaster"), ("applyLookTransform", false), ("spawnOffset", new Vector3(0f, 0f, 1.2f)) };
+            Add(wand, spells, "AIDecoySpell", "SPELL_ARC_DECOY", aiPawn, besideCaster.Append(("cooldown", 10f)).ToArray());
+            Add(wand, spells, "AIFollowerSpell", "SPELL_ARC_FOLLOWER", aiPawn, besideCaster);
             Add(wand, spells, "SpawnPropSpell", "SPELL_BAS_SPAWN_PROP", SpawnedProp("SpellCrate", 2f, 0.6f), ("cooldown", 2f));
             Add(wand, spells, "SpawnPropOnPositionSpell", "SPELL_BAS_SPAWN_PROP_ON_POSITION", SpawnedProp("SpellAnvil", 50f, 0.5f), ("cooldown", 3f));
 
@@ -206,6 +211,20 @@ namespace Host
             Build.Set(data, "aimDistance", aimDistance);
             Build.Set(data, "collisionLayers", (LayerMask)LayerMask.GetMask("Default", "Prop", "Entity"));
             return data;
+        }
+
+        // The pawn the AI spells summon: the player's pawn, driven by the AI's input instead of a player's.
+        private static GameObject AiPawn()
+        {
+            GameObject pawn = PawnPrefab.Create();
+            pawn.name = "AIPawn";
+            UnityEngine.Object.DestroyImmediate(pawn.GetComponent(Build.ScriptType("PlayerInputProvider")));
+            Component input = Build.Script(pawn, "AIInputProvider");
+            Build.Set(pawn.GetComponent(Build.ScriptType("Pawn")), "_inputProvider", input);
+            Component follower = Build.Script(pawn, "PawnAIFollower");
+            Build.Set(follower, "_pawn", pawn);
+            Build.Set(follower, "_aiInput", input);
+            return Network(pawn);
         }
 
         // A prop a spell conjures: a networked physics body that spells and streams can tag.

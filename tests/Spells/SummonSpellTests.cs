@@ -1,0 +1,45 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// Job 20, the spells that summon a helper: an AI pawn in the caster's likeness.
+[Collection("UnityPlayerLoop")]
+public class SummonSpellTests
+{
+    private static Pawn Summoned() => Wands.All<PawnAIFollower>().Select(f => f.Pawn).SingleOrDefault();
+
+    [Fact]
+    public void Decoy_walks_off_ahead_and_vanishes()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        world.Do("say decoy");
+        world.RunUntil(() => Summoned() != null, 10);
+        Pawn decoy = Summoned();
+        Assert.True(decoy.IsAI);
+        Vector3 start = decoy.transform.position;
+        world.Frames(200);
+        Assert.True(decoy.transform.position.z - start.z > 1f);
+        world.RunUntil(() => decoy == null, 300);
+    }
+
+    [Fact]
+    public void Companion_follows_the_caster_while_held_and_leaves_when_released()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        world.Do("say companion");
+        world.RunUntil(() => Summoned() != null, 10);
+        Pawn companion = Summoned();
+        world.Do("set Move 0 -1");
+        world.Frames(100);
+        world.Do("set Move 0 0");
+        world.Frames(50);
+        Assert.True(world.Pawn.transform.position.z < -5f);
+        Assert.True(companion.transform.position.z < world.Pawn.transform.position.z + 2f);
+
+        world.Do("say companion");
+        world.RunUntil(() => companion == null, 200);
+    }
+}
