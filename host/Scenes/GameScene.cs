@@ -49,6 +49,7 @@ namespace Host
             Build.Set(networkManager, "playerPrefab", PawnPrefab.Create());
             Items.Register((NetworkManager)networkManager);
             Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
+            Spells.Create(networkManager);
 
             GameObject controllerObject = Build.Object("GameController");
             Component controller = Build.Script(controllerObject, "GameController");

@@ -50,6 +50,7 @@ namespace Host
             Build.Set(Build.Script(pawn, "PawnStatus"), "_statusLibrary", Statuses.Create());
             Build.Script(pawn, "PawnLight");
             LookRig(pawn);
+            Spells.Pawn(pawn);
 
             GameObject controller = Build.Object("Controller", pawn);
             Build.Script(controller, "PawnControllerStateMachine");
