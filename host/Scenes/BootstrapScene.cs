@@ -31,6 +31,7 @@ namespace Host
             Build.Set(audio, "menuMusicEvent", EventReference.Find("event:/Music/Menu"));
             Build.Set(audio, "lobbyMusicEvent", EventReference.Find("event:/Music/Lobby"));
             Build.Set(audio, "astralPlaneMusicEvent", EventReference.Find("event:/Music/AstralPlane"));
+            Build.SetList(audio, "randomGameMusic", EventReference.Find("event:/Music/Dungeon"));
             Component save = Build.Script(services, "SaveManager");
             Component localisation = Build.Script(services, "LocalisationManager");
             Component voice = Voice(services);

@@ -57,6 +57,8 @@ namespace Host
             Build.Set(controller, "_uiSettings", settings);
 
             Hub();
+            Dungeon.Create(preAwake);
+            Rounds.Create(preAwake, gameManager);
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);
