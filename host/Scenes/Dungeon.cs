@@ -47,6 +47,7 @@ namespace Host
             Build.Set(manager, "navMeshSurface", surface);
             ScriptableObject set = DungeonSet();
             Build.SetList(manager, "availableLayouts", ShortCrypt());
+            Build.Set(manager, "selectedLayoutIndex", 0);
             for (int level = 0; level < 3; level++)
             {
                 Build.Append(manager, "levelConfigs", ("dungeonSet", set), ("maxActiveNpcs", 3 + level), ("minPowerLevel", 5 + level * 2), ("maxPowerLevel", 10 + level * 3), ("maxNpcTier", 1 + level));
@@ -112,7 +113,11 @@ namespace Host
         private static void Compass()
         {
             GameObject uiGame = Find("UIGame").gameObject;
-            Build.Wire(Build.Script(Ui.Node("UICompass", uiGame), "UICompass"), 2);
+            Component compass = Build.Script(Ui.Node("UICompass", uiGame), "UICompass");
+            GameObject orb = Build.Prefab("CompassOrb");
+            Build.Wire(Build.Script(orb, "UICompassReferences"), 0);
+            Build.Set(compass, "compassReferencesPrefab", orb);
+            Build.Wire(compass, 1);
         }
 
         // The scene's managers wake in the listed order: the dungeon's after those already listed.

@@ -97,6 +97,7 @@ namespace Host
             GameObject room = Build.Prefab(name);
             Component data = Build.Script(room, "RoomData");
             Build.Set(data, "roomType", type);
+            Build.Set(data, "roomNameLocalisationKey", "ROOM_" + name.ToUpperInvariant());
             foreach (Vector3Int voxel in voxels)
             {
                 Build.Append(data, "localVoxels", ("position", (Vector3)voxel));

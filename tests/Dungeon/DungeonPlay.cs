@@ -66,6 +66,7 @@ internal static class DungeonPlay
         panel.GetComponentsInChildren<TMP_InputField>(true).Single(f => f.name == "seedInputField").text = seed.ToString();
         world.Frames(60);
         world.Click("generateButton");
+        world.RunUntil(() => DungeonManager.Instance.CurrentDungeonState == DungeonManager.DungeonState.Generating, 10);
         world.RunUntil(() => DungeonManager.Instance.CurrentDungeonState == DungeonManager.DungeonState.Ready, 300);
     }
 
