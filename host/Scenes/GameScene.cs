@@ -35,6 +35,7 @@ namespace Host
             Build.Set(gameManager, "ChaosVfxParent", Build.Object("ChaosVfx", gameObject).transform);
             Build.Set(gameManager, "ghostSequenceAmbientVolume", Build.Add<Volume>(Build.Object("GhostSequenceVolume", gameObject)));
             Build.Set(gameManager, "eventPrefab", InterestEventPrefab());
+            Economy.Create(gameManager);
             Build.Wire(gameManager, 1);
             Build.SetList(preAwake, "_managers", tagLayers, uiManager, gameManager);
 
@@ -48,6 +49,7 @@ namespace Host
             Build.Set(networkManager, "autoCreatePlayer", true);
             Build.Set(networkManager, "playerPrefab", PawnPrefab.Create());
             Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
+            Economy.Register(networkManager);
 
             GameObject controllerObject = Build.Object("GameController");
             Component controller = Build.Script(controllerObject, "GameController");

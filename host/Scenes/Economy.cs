@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using Mirror;
+using RootMotion.Dynamics;
+using UnityEngine;
+
+namespace Host
+{
+    // The hub's economy, as the game scene holds it: the valuables' settings, the shop with its listings,
+    // sell and restock counters, the basement the ingredients are stashed in, the tracker of items lost in
+    // the dungeon; and the prefabs they spawn (shop items, gold, valuables, ingredients), registered with
+    // the network manager so the server finds them by asset id.
+    public static class Economy
+    {
+        public static readonly Vector3 ShopOrigin = new Vector3(8f, 0f, 8f);
+        public static readonly Vector3 BasementOrigin = new Vector3(-8f, -4f, 8f);
+        public static readonly Vector3 LostItemsPoint = new Vector3(-4f, 0.5f, -4f);
+
+        // Where a player stands to face a listing (index), the sell counter or the restock counter.
+        public static Vector3 ListingStand(int index) => ShopOrigin + new Vector3(index - 1f, 0f, 0f);
+        public static Vector3 SellStand => ShopOrigin + new Vector3(2.5f, 0f, 0f);
+        public static Vector3 RestockStand => ShopOrigin + new Vector3(-2.5f, 0f, 0f);
+
+        // The free end of the counter, where something can be laid before the player.
+        public static Vector3 CounterEnd => ShopOrigin + new Vector3(3.75f, 1.2f, 1.5f);
+        public static Vector3 CounterEndStand => ShopOrigin + new Vector3(3.75f, 0f, 0f);
+
+        public static int PropLayer => LayerMask.NameToLayer("Prop");
+
+        public static GameObject GoldPrefab { get; private set; }
+        public static GameObject ValuablePrefab { get; private set; }
+        public static GameObject IngredientPrefab { get; private set; }
+        public static GameObject[] ShopItemPrefabs { get; private set; }
+
+        private static readonly List<GameObject> _prefabs = new List<GameObject>();
+
+        // Before the game manager's own references are filled in.
+        public static void Create(Component gameManager)
+        {
+            _prefabs.Clear();
+            GoldPrefab = Gold("Gold", 3);
+            ValuablePrefab = Prop("Vase", 0, 40);
+            IngredientPrefab = Ingredient("Mushroom");
+            ShopItemPrefabs = new[] { Prop("Lantern", 2, 10), Prop("Rope", 3, 10), Prop("Wand", 5, 20) };
+
+            Component valuables = Build.Script(Build.Object("ValuableObjectManager"), "ValuableObjectManager");
+            Build.Set(valuables, "defaultVisualizeVfx", Vfx("ValueSparkle"));
+            Build.Append(valuables, "scoreConfig", ("scoreThreshold", 30), ("color", Color.yellow), ("vfxPrefab", Vfx("HighValueSparkle")));
+            Build.Append(valuables, "scoreConfig", ("scoreThreshold", 0), ("color", Color.white), ("vfxPrefab", Vfx("LowValueSparkle")));
+
+            Shop();
+
+            Component tracker = Build.Script(Build.Object("LostItemsTracker"), "LostItemsTracker");
+            Build.Set(tracker, "droppedItemsSpawnPosition", Build.Object("DroppedItemsSpawn", tracker.gameObject, LostItemsPoint).transform);
+            Build.Set(gameManager, "lostItemsTracker", tracker);
+            Build.Set(gameManager, "hubBasementController", Basement());
+        }
+
+        // The prefabs the server spawns by asset id.
+        public static void Register(Component networkManager)
+        {
+            if (networkManager is NetworkManager manager)
+            {
+                manager.spawnPrefabs.AddRange(_prefabs);
+            }
+        }
+
+        private static void Shop()
+        {
+            GameObject shop = Build.Object("Shop", null, ShopOrigin);
+            Build.Add<NetworkIdentity>(shop);
+            Component script = Build.Script(shop, "Shop");
+            Box(Build.Object("Counter", shop, new Vector3(0f, 0.5f, 1.5f)), new Vector3(8.5f, 1f, 1f));
+
+            var listings = new List<Component>();
+            for (int i = 0; i < 3; i++)
+            {
+                GameObject listing = Build.Object("Listing" + i, shop, new Vector3(i - 1f, 1.05f, 1.5f));
+                Component shopListing = Build.Script(listing, "ShopListing");
+                GameObject soldOut = Build.Object("SoldOut", listing);
+                soldOut.SetActive(false);
+                Build.Set(shopListing, "soldOutObj", soldOut);
+                listings.Add(shopListing);
+            }
+
+            Type sectionType = Build.ScriptType("Shop").GetNestedType("Section");
+            object utilities = Activator.CreateInstance(sectionType);
+            Build.Set(utilities, "listings", listings);
+            foreach (GameObject item in ShopItemPrefabs)
+            {
+                Build.Append(utilities, "propPool", ("prop", item), ("weight", 1f));
+            }
+            Build.Set(script, "utilitiesSection", utilities);
+            foreach (string empty in new[] { "wandSection", "ingredientSection" })
+            {
+                object section = Activator.CreateInstance(sectionType);
+                Build.Set(section, "listings", new object[0]);
+                Build.Set(section, "propPool", new object[0]);
+                Build.Set(script, empty, section);
+            }
+
+            Build.Set(script, "sellItemInteractable", Counter("SellCounter", shop, new Vector3(2.5f, 1.2f, 1.5f)));
+            Build.Set(script, "restockInteractable", Counter("RestockBell", shop, new Vector3(-2.5f, 1.2f, 1.5f)));
+            Build.Set(script, "inputHoldKey", "INPUT_HOLD");
+            Build.Set(script, "purchaseTooltipKey", "SHOP_PURCHASE");
+            Build.Set(script, "purchaseTooltipFreeKey", "SHOP_PURCHASE_FREE");
+            Build.Set(script, "cantPurchaseTooltipKey", "SHOP_CANT_PURCHASE");
+            Build.Set(script, "sellNothingTooltipKey", "SHOP_SELL_NOTHING");
+            Build.Set(script, "sellTooltipKey", "SHOP_SELL");
+            Build.Set(script, "restockTooltipKey", "SHOP_RESTOCK");
+        }
+
+        private static Component Counter(string name, GameObject shop, Vector3 localPosition)
+        {
+            GameObject counter = Build.Object(name, shop, localPosition);
+            counter.layer = PropLayer;
+            Box(counter, new Vector3(0.4f, 0.4f, 0.4f));
+            return Build.Script(counter, "Interactable");
+        }
+
+        // The hub's basement under the hub, shut until the hub key is unlocked, with its stash shelves.
+        private static Component Basement()
+        {
+            GameObject basement = Build.Object("Basement", null, BasementOrigin);
+            Box(Build.Object("Floor", basement, new Vector3(0f, -0.5f, 0f)), new Vector3(10f, 1f, 10f)).gameObject.layer = GameScene.GroundLayer;
+            Component controller = Build.Script(basement, "HubBasementController");
+            GameObject hatch = Build.Object("Hatch", null, BasementOrigin + new Vector3(0f, 4f, 0f));
+            Box(hatch, new Vector3(2f, 0.2f, 2f));
+            Build.SetList(controller, "lockedObjects", hatch);
+            Build.SetList(controller, "unlockedObjects", Build.Object("Stairs", basement, new Vector3(0f, 2f, -4f)));
+            var shelves = new List<Transform>();
+            for (int i = 0; i < 4; i++)
+            {
+                shelves.Add(Build.Object("StashPoint" + i, basement, new Vector3(i * 1.5f - 2.25f, 0.5f, 4f)).transform);
+            }
+            Build.Set(controller, "stashPoints", shelves);
+
+            Component room = Build.Script(basement, "BasementRoom");
+            Build.Append(room, "ingredientStashPoints", ("ingredientIdentity", IngredientPrefab.GetComponent<NetworkIdentity>()), ("transform", Build.Object("MushroomShelf", basement, new Vector3(-3f, 0.5f, 0f)).transform));
+            Build.Set(room, "defaultIngredientStashPoint", shelves[0]);
+            return controller;
+        }
+
+        // A networked physics prop the player can pick up and carry; it has a value and, in the shop, a price.
+        public static GameObject Prop(string name, int price, int value)
+        {
+            GameObject prefab = PhysicsObject(name, new Vector3(0.3f, 0.3f, 0.3f));
+            Build.Add<PuppetMasterProp>(prefab);
+            Component prop = Build.Script(prefab, "NetworkPuppetProp");
+            Build.Set(prop, "purchasePrice", price);
+            object itemData = Activator.CreateInstance(Build.ScriptType("ItemData"));
+            Build.Set(itemData, "localisationKey", "ITEM_" + name.ToUpperInvariant());
+            Build.Set(prop, "itemData", itemData);
+            Build.Set(Build.Script(prefab, "ValuableObject"), "value", value);
+            Build.Script(prefab, "NetworkPhysicsPropDestroy");
+            return prefab;
+        }
+
+        private static GameObject Ingredient(string name)
+        {
+            GameObject prefab = Prop(name, 1, 5);
+            Build.Script(prefab, "PropIngredient");
+            Build.Script(prefab, "TaggableObject");
+            return prefab;
+        }
+
+        // A pile of coins: interacting with it adds its gold.
+        public static GameObject Gold(string name, int amount)
+        {
+            GameObject prefab = PhysicsObject(name, new Vector3(0.25f, 0.1f, 0.25f));
+            Component gold = Build.Script(prefab, "InteractablePropGold");
+            Build.Set(gold, "goldAmount", amount);
+            Build.Set(gold, "goldTooltipStr", "GOLD_TOOLTIP");
+            return prefab;
+        }
+
+        private static GameObject PhysicsObject(string name, Vector3 size)
+        {
+            GameObject prefab = Build.Prefab(name);
+            prefab.layer = PropLayer;
+            Build.Add<NetworkIdentity>(prefab);
+            Build.Add<Rigidbody>(prefab).mass = 1f;
+            Box(prefab, size);
+            _prefabs.Add(prefab);
+            return prefab;
+        }
+
+        private static GameObject Vfx(string name)
+        {
+            GameObject prefab = Build.Prefab(name);
+            Build.Add<ParticleSystem>(prefab);
+            return prefab;
+        }
+
+        private static BoxCollider Box(GameObject go, Vector3 size)
+        {
+            BoxCollider box = Build.Add<BoxCollider>(go);
+            box.size = size;
+            return box;
+        }
+    }
+}

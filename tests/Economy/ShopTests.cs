@@ -1,0 +1,110 @@
+using System.Linq;
+using Host;
+using Mirror;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// The hub's shop: the player pays for a listing by holding Interact on it, sells the held item at the
+// sell counter and pays for a restock at the bell; gold comes from the gold piles they pick up.
+[Collection("UnityPlayerLoop")]
+public class ShopTests
+{
+    [Fact]
+    public void Gold_picked_up_pays_for_a_listing_that_goes_into_the_hand()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Stand(world, Economy.CounterEndStand);
+        GameObject gold = Spawn(Economy.GoldPrefab, Economy.CounterEnd);
+        world.Do("press Interact");
+        world.Frames(5);
+        Assert.Equal(3, GameManager.Instance.Gold);
+        Assert.True(gold == null);
+
+        Shop shop = Object.FindAnyObjectByType<Shop>();
+        NetworkPuppetProp item = Listing(shop, 0);
+        Stand(world, Economy.ListingStand(0));
+        Hold(world, "Interact");
+
+        Assert.Equal(3 - item.purchasePrice, GameManager.Instance.Gold);
+        Assert.Same(item, world.Pawn.PropInteractions.NetworkCurrentRightHandNetworkProp);
+        Assert.False(item.IsShopItem);
+        Assert.Equal(0u, shop.ListingObjectNetIds[0]);
+        Assert.True(shop.transform.Find("Listing0/SoldOut").gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void A_listing_dearer_than_the_gold_stays_on_the_counter()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Shop shop = Object.FindAnyObjectByType<Shop>();
+        NetworkPuppetProp item = Listing(shop, 1);
+        GameManager.Instance.ModifyGold(item.purchasePrice - 1);
+        Stand(world, Economy.ListingStand(1));
+        Hold(world, "Interact");
+
+        Assert.Equal(item.purchasePrice - 1, GameManager.Instance.Gold);
+        Assert.Null(world.Pawn.PropInteractions.NetworkCurrentRightHandNetworkProp);
+        Assert.Equal(item.netId, shop.ListingObjectNetIds[1]);
+    }
+
+    [Fact]
+    public void Selling_the_held_item_pays_back_three_quarters_of_its_price()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Shop shop = Object.FindAnyObjectByType<Shop>();
+        NetworkPuppetProp item = Listing(shop, 2);
+        GameManager.Instance.ModifyGold(item.purchasePrice);
+        Stand(world, Economy.ListingStand(2));
+        Hold(world, "Interact");
+        Assert.Equal(0, GameManager.Instance.Gold);
+
+        Stand(world, Economy.SellStand);
+        Hold(world, "Interact");
+        Assert.Equal(Mathf.Max(1, Mathf.RoundToInt(item.purchasePrice * 0.75f)), GameManager.Instance.Gold);
+        Assert.Null(world.Pawn.PropInteractions.NetworkCurrentRightHandNetworkProp);
+        Assert.True(item == null);
+    }
+
+    [Fact]
+    public void Each_restock_refills_the_listings_and_costs_one_gold_more()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Shop shop = Object.FindAnyObjectByType<Shop>();
+        uint[] before = shop.ListingObjectNetIds.ToArray();
+        GameManager.Instance.ModifyGold(4);
+        Stand(world, Economy.RestockStand);
+        Hold(world, "Interact");
+        Assert.Equal(3, GameManager.Instance.Gold);
+        Assert.All(shop.ListingObjectNetIds, id => Assert.DoesNotContain(id, before));
+        Assert.All(before, id => Assert.False(NetworkServer.spawned.ContainsKey(id)));
+
+        Hold(world, "Interact");
+        Assert.Equal(1, GameManager.Instance.Gold);
+        Hold(world, "Interact");
+        Assert.Equal(1, GameManager.Instance.Gold);
+    }
+
+    private static NetworkPuppetProp Listing(Shop shop, int index)
+    {
+        return NetworkServer.spawned[shop.ListingObjectNetIds[index]].GetComponent<NetworkPuppetProp>();
+    }
+
+    internal static GameObject Spawn(GameObject prefab, Vector3 position)
+    {
+        return GameManager.SpawnNetworkPrefab(prefab.GetComponent<NetworkIdentity>(), position, Quaternion.identity);
+    }
+
+    // The player walks up to the spot, facing the counter.
+    internal static void Stand(GameWorld world, Vector3 at)
+    {
+        world.Pawn.SvTeleport(at, false);
+        world.Frames(10);
+    }
+
+    internal static void Hold(GameWorld world, string action)
+    {
+        world.Do("hold " + action + " 50");
+        world.Frames(55);
+    }
+}
