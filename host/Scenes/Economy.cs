@@ -14,6 +14,7 @@ namespace Host
     {
         public static readonly Vector3 ShopOrigin = new Vector3(8f, 0f, 8f);
         public static readonly Vector3 BasementOrigin = new Vector3(-8f, -4f, 8f);
+        public static Vector3 MushroomShelf => BasementOrigin + new Vector3(-3f, 0.5f, 0f);
         public static readonly Vector3 LostItemsPoint = new Vector3(-4f, 0.5f, -4f);
 
         // Where a player stands to face a listing (index), the sell counter or the restock counter.
@@ -136,8 +137,9 @@ namespace Host
             Build.Set(controller, "stashPoints", shelves);
 
             Component room = Build.Script(basement, "BasementRoom");
-            Build.Append(room, "ingredientStashPoints", ("ingredientIdentity", IngredientPrefab.GetComponent<NetworkIdentity>()), ("transform", Build.Object("MushroomShelf", basement, new Vector3(-3f, 0.5f, 0f)).transform));
+            Build.Append(room, "ingredientStashPoints", ("ingredientIdentity", IngredientPrefab.GetComponent<NetworkIdentity>()), ("transform", Build.Object("MushroomShelf", basement, MushroomShelf - BasementOrigin).transform));
             Build.Set(room, "defaultIngredientStashPoint", shelves[0]);
+            Build.Set(controller, "basementRoom", room);
             return controller;
         }
 

@@ -59,6 +59,7 @@ namespace Host
             Build.Set(controller, "_uiSettings", settings);
 
             Hub();
+            Tasks.Create(preAwake);
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

@@ -30,6 +30,7 @@ namespace Host
             Component uiGame = Panel("UIGame", canvas);
             Build.Set(uiManager, "uiGame", uiGame);
             OverlayEffects(uiGame);
+            Tasks.RoundList(uiGame);
             Build.Set(uiManager, "uiChat", Panel("UIChat", canvas));
             Build.Set(uiManager, "uiTooltip", Panel("UITooltip", canvas));
             return uiManager;

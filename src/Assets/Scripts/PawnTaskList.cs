@@ -610,7 +610,7 @@ namespace ZALVIFEN {
 
 			var currentState = _pawn.ControllerStateMachine.CurrentState;
 
-			bool isInAirState = currentState is ControllerStateMoveJump || currentState is ControllerStateEmote || currentState is ControllerStateFlying;
+			bool isInAirState = (currentState is ControllerStateMoveJump moveJump && !moveJump.GroundingComponent.IsGrounded) || currentState is ControllerStateEmote || currentState is ControllerStateFlying;
 
 			if (isInAirState) {
 				return false;

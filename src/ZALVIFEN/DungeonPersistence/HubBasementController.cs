@@ -20,6 +20,8 @@ namespace ZALVIFEN
         [Tooltip("Area of the basement, local to this transform")]
         [SerializeField] private Bounds basementArea = new Bounds(Vector3.zero, new Vector3(12f, 6f, 12f));
         [SerializeField, Min(1)] private int maxStashedIngredients = 30;
+        [Tooltip("The basement room's own shelf for each kind of ingredient")]
+        [SerializeField] private BasementRoom basementRoom;
 
         private readonly List<GameObject> _stashedIngredients = new List<GameObject>();
         private bool _unlocked;
@@ -83,8 +85,7 @@ namespace ZALVIFEN
                 return;
             }
 
-            Transform point = stashPoints[_nextStashPoint % stashPoints.Length];
-            _nextStashPoint++;
+            Transform point = ShelfFor(assetId);
 
             GameObject stashed = GameManager.SpawnNetworkPrefab(prefab, point.position, point.rotation, false);
             if (stashed == null)
@@ -95,6 +96,22 @@ namespace ZALVIFEN
             GameplayRoom.ProcessOverrideInstanceField(new Dictionary<GameObject, GameObject> { { ingredient.gameObject, stashed } });
             _stashedIngredients.Add(stashed);
             ingredient.ServerHandleDestroy();
+            NetworkServer.Destroy(ingredient.gameObject);
+        }
+
+        private Transform ShelfFor(uint assetId)
+        {
+            if (basementRoom != null)
+            {
+                foreach (BasementRoom.IngredientStashPoint shelf in basementRoom.HubIngredientStashPoints)
+                {
+                    if (shelf.ingredientIdentity != null && shelf.ingredientIdentity.assetId == assetId && shelf.transform != null)
+                    {
+                        return shelf.transform;
+                    }
+                }
+            }
+            return stashPoints[_nextStashPoint++ % stashPoints.Length];
         }
     }
 }
