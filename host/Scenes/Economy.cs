@@ -39,7 +39,7 @@ namespace Host
         public static void Create(Component gameManager)
         {
             _prefabs.Clear();
-            GoldPrefab = Gold("Gold", 3);
+            GoldPrefab = Gold("Gold", 5);
             ValuablePrefab = Prop("Vase", 0, 40);
             IngredientPrefab = Ingredient("Mushroom");
             ShopItemPrefabs = new[] { Prop("Lantern", 2, 10), Prop("Rope", 3, 10), Prop("Wand", 5, 20) };

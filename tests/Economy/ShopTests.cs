@@ -18,7 +18,7 @@ public class ShopTests
         GameObject gold = Spawn(Economy.GoldPrefab, Economy.CounterEnd);
         world.Do("press Interact");
         world.Frames(5);
-        Assert.Equal(3, GameManager.Instance.Gold);
+        Assert.Equal(5, GameManager.Instance.Gold);
         Assert.True(gold == null);
 
         Shop shop = Object.FindAnyObjectByType<Shop>();
@@ -26,7 +26,7 @@ public class ShopTests
         Stand(world, Economy.ListingStand(0));
         Hold(world, "Interact");
 
-        Assert.Equal(3 - item.purchasePrice, GameManager.Instance.Gold);
+        Assert.Equal(5 - item.purchasePrice, GameManager.Instance.Gold);
         Assert.Same(item, world.Pawn.PropInteractions.NetworkCurrentRightHandNetworkProp);
         Assert.False(item.IsShopItem);
         Assert.Equal(0u, shop.ListingObjectNetIds[0]);
