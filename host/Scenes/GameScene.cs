@@ -60,6 +60,7 @@ namespace Host
 
             Hub();
             Tasks.Create(preAwake);
+            AstralPlane.Create(preAwake);
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

@@ -30,8 +30,7 @@ namespace Host
             Build.Add<NetworkIdentity>(go);
             Component tasks = Build.Script(go, "DungeonTasks");
             Configure(tasks);
-            System.Reflection.FieldInfo field = preAwake.GetType().GetField("_managers", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            Build.Set(preAwake, "_managers", ((System.Collections.IEnumerable)field.GetValue(preAwake)).Cast<object>().Append(tasks).ToArray());
+            AstralPlane.AddManager(preAwake, tasks);
         }
 
         // The dungeon's task giver: its task assets and prefabs.

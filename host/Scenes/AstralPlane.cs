@@ -1,0 +1,125 @@
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using Mirror;
+using TMPro;
+using UnityEngine;
+
+namespace Host
+{
+    // The astral plane the players are taken to when a quota ends: its floor and spawn points (shown only while the
+    // game is in the astral plane), the entropy wizard, the score orb and the astral camera. And the hub's "get off"
+    // minigame: its start circle, the arena the players are sent to, the crates that fall on it and the drop under it
+    // that sends a player back.
+    public static class AstralPlane
+    {
+        public static readonly Vector3 Origin = new Vector3(0f, 100f, 200f);
+        public static readonly Vector3 MiniGameCircle = new Vector3(-8f, 0f, -8f);
+        public static readonly Vector3 Arena = new Vector3(60f, 50f, 0f);
+
+        public static void Create(Component preAwake)
+        {
+            GameObject manager = Build.Object("AstralPlaneManager", null, Origin);
+            Build.Add<NetworkIdentity>(manager);
+            Component astral = Build.Script(manager, "AstralPlaneManager");
+
+            GameObject holder = Build.Object("AstralPlane", manager);
+            Floor(holder, new Vector3(20f, 1f, 20f));
+            GameObject spawns = Build.Object("QuotaRoomSpawns", holder);
+            for (int i = 0; i < 4; i++)
+            {
+                Build.Add<NetworkStartPosition>(Build.Object("QuotaSpawn" + i, spawns, new Vector3(i * 2f - 3f, 0f, -4f)));
+            }
+            GameObject wizard = Build.Object("EntropyWizard", holder, new Vector3(0f, 3f, 6f));
+            Build.Add<Animator>(wizard);
+            holder.SetActive(false);
+
+            GameObject camera = Build.Object("AstralCamera", manager, new Vector3(0f, 2f, -8f));
+            Build.Add<Camera>(camera);
+            camera.SetActive(false);
+
+            Build.Set(astral, "astralPlaneHolderObj", holder);
+            Build.Set(astral, "quotaRoomSpawnContainer", spawns.transform);
+            Build.Set(astral, "entropyWizAnim", wizard.GetComponent<Animator>());
+            Build.Set(astral, "masterLookTarget", Build.Object("LookTarget", wizard, new Vector3(0f, 1.5f, 0f)).transform);
+            Build.Set(astral, "astralCameraObj", camera);
+            Build.Set(astral, "scoreDisplayOrb", ScoreOrb(manager));
+            AddManager(preAwake, astral);
+
+            MiniGame();
+        }
+
+        // Shows the total score against the quota when the wizard reveals it.
+        private static Component ScoreOrb(GameObject manager)
+        {
+            GameObject orb = Build.Object("ScoreOrb", manager, new Vector3(0f, 2f, 3f));
+            Component display = Build.Script(orb, "DisplayOrb");
+            Build.Set(display, "displayScore", true);
+            Build.Set(display, "displayDuration", 3f);
+            Build.Set(display, "alphaCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Build.Set(display, "scaleCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            GameObject root = Build.Object("Display", orb);
+            Build.Set(display, "displayRoot", root.transform);
+            Build.Set(display, "displayText", Build.Add<TextMeshPro>(Build.Object("Text", root)));
+            Build.Set(display, "displayLoopVfx", Build.Add<ParticleSystem>(Build.Object("DisplayLoop", root)));
+            Build.Set(display, "orbLoopVfx", Build.Add<ParticleSystem>(Build.Object("OrbLoop", orb)));
+            Build.Set(display, "orbVfxObj", Build.Object("OrbVfx", orb));
+            return display;
+        }
+
+        private static void MiniGame()
+        {
+            GameObject circle = Build.Object("GetOffMiniGame", null, MiniGameCircle);
+            circle.layer = Economy.PropLayer;
+            Build.Add<NetworkIdentity>(circle);
+            Build.Add<BoxCollider>(circle).size = new Vector3(2f, 0.2f, 2f);
+            Component game = Build.Script(circle, "GetOffMiniGame");
+
+            GameObject arena = Build.Object("GetOffArena", null, Arena);
+            Floor(arena, new Vector3(12f, 1f, 12f));
+            Build.Set(game, "teleportTarget", Build.Object("ArenaCenter", arena, Vector3.up).transform);
+            Build.Set(game, "spawnTransform", Build.Object("CrateDrop", arena, new Vector3(0f, 6f, 0f)).transform);
+
+            GameObject drop = Build.Object("Drop", arena, new Vector3(0f, -10f, 0f));
+            Build.Add<NetworkIdentity>(drop);
+            BoxCollider dropZone = Build.Add<BoxCollider>(drop);
+            dropZone.size = new Vector3(60f, 2f, 60f);
+            dropZone.isTrigger = true;
+            Component eliminate = Build.Script(drop, "TeleportOnTrigger");
+            Build.Set(eliminate, "teleportTarget", Build.Object("BackToHub", circle, new Vector3(2f, 0f, 0f)).transform);
+            Build.SetList(game, "eliminationTriggers", eliminate);
+
+            GameObject crate = Economy.Prop("Crate", 0, 0);
+            Build.SetList(game, "initialSpawnObjects", crate);
+            Build.Append(game, "spawnWaves", ("interval", 2f));
+            Build.Append(Wave(game), "spawnOptions", ("objectsToSpawn", new[] { crate, crate }));
+            foreach (string vfx in new[] { "circleActivatingLoopVfx", "finishedVfx", "circleReadyLoopVfx" })
+            {
+                Build.Set(game, vfx, Build.Add<ParticleSystem>(Build.Object(vfx, circle)));
+            }
+            Build.Set(game, "circleActivatingLoopObj", Build.Object("ActivatingLoop", circle));
+            Build.Set(game, "circleReadyLoopObj", Build.Object("ReadyLoop", circle));
+        }
+
+        private static object Wave(Component game)
+        {
+            FieldInfo field = game.GetType().GetField("spawnWaves", BindingFlags.Instance | BindingFlags.NonPublic);
+            return ((IEnumerable)field.GetValue(game)).Cast<object>().Last();
+        }
+
+        private static void Floor(GameObject parent, Vector3 size)
+        {
+            GameObject floor = Build.Object("Floor", parent, new Vector3(0f, -0.5f, 0f));
+            floor.layer = GameScene.GroundLayer;
+            floor.tag = "Stone";
+            Build.Add<BoxCollider>(floor).size = size;
+        }
+
+        // The scene's managers wake in the listed order: this one after those already listed.
+        public static void AddManager(Component preAwake, Component manager)
+        {
+            FieldInfo field = preAwake.GetType().GetField("_managers", BindingFlags.Instance | BindingFlags.NonPublic);
+            Build.Set(preAwake, "_managers", ((IEnumerable)field.GetValue(preAwake)).Cast<object>().Append(manager).ToArray());
+        }
+    }
+}
