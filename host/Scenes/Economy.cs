@@ -32,6 +32,7 @@ namespace Host
         public static GameObject ValuablePrefab { get; private set; }
         public static GameObject IngredientPrefab { get; private set; }
         public static GameObject[] ShopItemPrefabs { get; private set; }
+        public static GameObject BasementHatch { get; private set; }
 
         private static readonly List<GameObject> _prefabs = new List<GameObject>();
 
@@ -125,9 +126,9 @@ namespace Host
             GameObject basement = Build.Object("Basement", null, BasementOrigin);
             Box(Build.Object("Floor", basement, new Vector3(0f, -0.5f, 0f)), new Vector3(10f, 1f, 10f)).gameObject.layer = GameScene.GroundLayer;
             Component controller = Build.Script(basement, "HubBasementController");
-            GameObject hatch = Build.Object("Hatch", null, BasementOrigin + new Vector3(0f, 4f, 0f));
-            Box(hatch, new Vector3(2f, 0.2f, 2f));
-            Build.SetList(controller, "lockedObjects", hatch);
+            BasementHatch = Build.Object("Hatch", null, BasementOrigin + new Vector3(0f, 4f, 0f));
+            Box(BasementHatch, new Vector3(2f, 0.2f, 2f));
+            Build.SetList(controller, "lockedObjects", BasementHatch);
             Build.SetList(controller, "unlockedObjects", Build.Object("Stairs", basement, new Vector3(0f, 2f, -4f)));
             var shelves = new List<Transform>();
             for (int i = 0; i < 4; i++)

@@ -90,9 +90,12 @@ public class ShopTests
         return NetworkServer.spawned[shop.ListingObjectNetIds[index]].GetComponent<NetworkPuppetProp>();
     }
 
-    internal static GameObject Spawn(GameObject prefab, Vector3 position)
+    // A prop laid where a room would hold it; a still one rests there (it sits on its shelf).
+    internal static GameObject Spawn(GameObject prefab, Vector3 position, bool still = false)
     {
-        return GameManager.SpawnNetworkPrefab(prefab.GetComponent<NetworkIdentity>(), position, Quaternion.identity);
+        GameObject spawned = GameManager.SpawnNetworkPrefab(prefab.GetComponent<NetworkIdentity>(), position, Quaternion.identity);
+        spawned.GetComponent<Rigidbody>().isKinematic = still;
+        return spawned;
     }
 
     // The player walks up to the spot, facing the counter.
