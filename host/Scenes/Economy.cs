@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Mirror;
 using RootMotion.Dynamics;
 using UnityEngine;
@@ -30,6 +31,7 @@ namespace Host
 
         public static GameObject GoldPrefab { get; private set; }
         public static GameObject ValuablePrefab { get; private set; }
+        public static GameObject StatuePrefab { get; private set; }
         public static GameObject IngredientPrefab { get; private set; }
         public static GameObject[] ShopItemPrefabs { get; private set; }
         public static GameObject BasementHatch { get; private set; }
@@ -42,6 +44,8 @@ namespace Host
             _prefabs.Clear();
             GoldPrefab = Gold("Gold", 5);
             ValuablePrefab = Prop("Vase", 0, 40);
+            StatuePrefab = PhysicsObject("Statue", new Vector3(0.3f, 0.6f, 0.3f));
+            Build.Set(Build.Script(StatuePrefab, "ValuableObject"), "value", 60);
             IngredientPrefab = Ingredient("Mushroom");
             ShopItemPrefabs = new[] { Prop("Lantern", 2, 10), Prop("Rope", 3, 10), Prop("Wand", 5, 20) };
 
@@ -56,6 +60,15 @@ namespace Host
             Build.Set(tracker, "droppedItemsSpawnPosition", Build.Object("DroppedItemsSpawn", tracker.gameObject, LostItemsPoint).transform);
             Build.Set(gameManager, "lostItemsTracker", tracker);
             Build.Set(gameManager, "hubBasementController", Basement());
+        }
+
+        // The pawn's task scroll; and its sight, which props do not block (valuables are seen through one another).
+        public static void PawnParts(GameObject pawn)
+        {
+            Tasks.Scroll(pawn);
+            Component moveJump = pawn.GetComponentInChildren(Build.ScriptType("ControllerStateMoveJump"), true);
+            object vision = moveJump?.GetType().GetField("_visionSettings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(moveJump);
+            Build.Set(vision, "lineOfSightExcludeMask", (LayerMask)((1 << 9) | (1 << PropLayer)));
         }
 
         // The prefabs the server spawns by asset id.

@@ -67,7 +67,7 @@ namespace Host
             Component pawnScript = Build.Script(pawn, "Pawn");
             Build.Set(pawnScript, "_physicsPropInteractable", bodyInteractable);
             Build.Set(pawnScript, "_puppetPropInteractable", puppetInteractable);
-            Tasks.Scroll(pawn);
+            Economy.PawnParts(pawn);
 
             Build.Link(pawn);
             foreach (Component script in pawn.GetComponentsInChildren<Component>(true))
