@@ -72,7 +72,9 @@ namespace Host
             GameObject circle = Build.Object("GetOffMiniGame", null, MiniGameCircle);
             circle.layer = Economy.PropLayer;
             Build.Add<NetworkIdentity>(circle);
-            Build.Add<BoxCollider>(circle).size = new Vector3(2f, 0.2f, 2f);
+            BoxCollider totem = Build.Add<BoxCollider>(circle);
+            totem.center = new Vector3(0f, 0.8f, 0f);
+            totem.size = new Vector3(0.6f, 1.6f, 0.6f);
             Component game = Build.Script(circle, "GetOffMiniGame");
 
             GameObject arena = Build.Object("GetOffArena", null, Arena);
