@@ -34,7 +34,7 @@ namespace Host
             Build.Set(gameplay, "generator", generator);
             Build.Set(gameplay, "playerSpawner", Build.Script(dungeon, "NetworkSpawner"));
             Build.Set(gameplay, "npcSpawner", npcSpawner);
-            Build.Wire(tasks, 1);
+            Tasks.Configure(tasks);
 
             NavMeshSurface surface = Build.Add<NavMeshSurface>(dungeon);
             surface.navMeshData = new NavMeshData(surface.agentTypeID) { name = "DungeonNavMesh" };

@@ -35,6 +35,7 @@ namespace Host
             Build.Set(gameManager, "ChaosVfxParent", Build.Object("ChaosVfx", gameObject).transform);
             Build.Set(gameManager, "ghostSequenceAmbientVolume", Build.Add<Volume>(Build.Object("GhostSequenceVolume", gameObject)));
             Build.Set(gameManager, "eventPrefab", InterestEventPrefab());
+            Economy.Create(gameManager);
             Build.Wire(gameManager, 1);
             Build.SetList(preAwake, "_managers", tagLayers, uiManager, gameManager);
 
@@ -50,6 +51,7 @@ namespace Host
             Items.Register((NetworkManager)networkManager);
             Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
             Spells.Create(networkManager);
+            Economy.Register(networkManager);
 
             GameObject controllerObject = Build.Object("GameController");
             Component controller = Build.Script(controllerObject, "GameController");
@@ -61,6 +63,7 @@ namespace Host
             Hub();
             Dungeon.Create(preAwake);
             Rounds.Create(preAwake, gameManager);
+            AstralPlane.Create(preAwake);
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

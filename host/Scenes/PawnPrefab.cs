@@ -70,6 +70,7 @@ namespace Host
             Component pawnScript = Build.Script(pawn, "Pawn");
             Build.Set(pawnScript, "_physicsPropInteractable", bodyInteractable);
             Build.Set(pawnScript, "_puppetPropInteractable", puppetInteractable);
+            Economy.PawnParts(pawn);
 
             PawnCourse.Configure(pawn);
             Build.Link(pawn);

@@ -12,7 +12,6 @@ namespace Host
     {
         public const int RoundSeconds = 600;
         public static readonly Vector3 AstralCirclePosition = new Vector3(6f, 0f, -6f);
-        public static readonly Vector3 AstralPlanePosition = new Vector3(0f, 100f, 0f);
 
         public static void Create(Component preAwake, Component gameManager)
         {
@@ -23,7 +22,6 @@ namespace Host
             Build.Add<NetworkIdentity>(spectate);
             Build.Set(Build.Script(spectate, "SpectateManager"), "spectatorSnapshotEvent", EventReference.Find("snapshot:/Spectator"));
 
-            Dungeon.AddManagers(preAwake, AstralPlane());
             Rooms.Circle(Build.Object("AstralCircle", GameObject.Find("Hub"), AstralCirclePosition), "TeleportAstralCircle");
         }
 
@@ -52,40 +50,6 @@ namespace Host
             roundEnd.transform.Find("continueButton").name = "RoundEndContinue";
             Dungeon.Find("UIGameOver").transform.Find("continueButton").name = "GameOverContinue";
             Dungeon.Find("UIGameWin").transform.Find("continueButton").name = "QuotaContinue";
-        }
-
-        // The quota room floating above the hub, shown only while the game is there: a floor, the spots players
-        // are brought to, the master's look target and the orb that shows the score.
-        private static Component AstralPlane()
-        {
-            GameObject root = Build.Object("AstralPlane", null, AstralPlanePosition);
-            Build.Add<NetworkIdentity>(root);
-            GameObject holder = Build.Object("QuotaRoom", root);
-            GameObject floor = Build.Object("Floor", holder, new Vector3(0f, -0.5f, 0f));
-            floor.layer = GameScene.GroundLayer;
-            floor.tag = "Stone";
-            Build.Add<BoxCollider>(floor).size = new Vector3(20f, 1f, 20f);
-            GameObject spawns = Build.Object("QuotaRoomSpawns", holder);
-            for (int i = 0; i < 4; i++)
-            {
-                Build.Add<NetworkStartPosition>(Build.Object("Spawn", spawns, new Vector3(i * 2f - 3f, 0f, -4f)));
-            }
-            GameObject orb = Build.Object("ScoreDisplayOrb", holder, new Vector3(0f, 2f, 4f));
-            Component displayOrb = Build.Script(orb, "DisplayOrb");
-            Build.Set(displayOrb, "displayScore", true);
-            Build.Set(displayOrb, "alphaCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            Build.Set(displayOrb, "scaleCurve", AnimationCurve.Linear(0f, 0.5f, 1f, 1f));
-            Build.Wire(displayOrb, 1, root);
-            holder.SetActive(false);
-
-            Component manager = Build.Script(root, "AstralPlaneManager");
-            Build.Set(manager, "astralPlaneHolderObj", holder);
-            Build.Set(manager, "quotaRoomSpawnContainer", spawns.transform);
-            Build.Set(manager, "masterLookTarget", Build.Object("Master", holder, new Vector3(0f, 3f, 8f)).transform);
-            Build.Set(manager, "scoreDisplayOrb", displayOrb);
-            Build.Set(manager, "entropyWizAnim", Build.Add<Animator>(Build.Object("EntropyWiz", holder, new Vector3(0f, 0f, 8f))));
-            Build.Wire(manager, 1, root);
-            return manager;
         }
     }
 }
