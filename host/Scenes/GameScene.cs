@@ -57,6 +57,7 @@ namespace Host
             Build.Set(controller, "_uiSettings", settings);
 
             Hub();
+            Npcs.Create();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);
@@ -111,6 +112,9 @@ namespace Host
         {
             GameObject prefab = Build.Prefab("InterestEvent");
             Build.Script(prefab, "InterestEventCaster");
+            SphereCollider reach = Build.Add<SphereCollider>(prefab);
+            reach.isTrigger = true;
+            reach.radius = 1f;
             return prefab;
         }
 

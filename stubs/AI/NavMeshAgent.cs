@@ -18,7 +18,6 @@ namespace UnityEngine.AI
         private readonly NavMeshPath _path = new NavMeshPath();
         private Vector3 _destination;
         private Vector3 _velocity;
-        private Vector3 _nextPosition;
         private bool _hasPath;
         private bool _isStopped;
 
@@ -50,8 +49,8 @@ namespace UnityEngine.AI
 
         public Vector3 nextPosition
         {
-            get { return _nextPosition; }
-            set { _nextPosition = value; }
+            get { return transform.position; }
+            set { transform.position = value; }
         }
 
         public float remainingDistance => _hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
@@ -110,7 +109,6 @@ namespace UnityEngine.AI
         {
             ResetPath();
             transform.position = newPosition;
-            _nextPosition = newPosition;
             return true;
         }
 
@@ -122,7 +120,6 @@ namespace UnityEngine.AI
             }
 
             transform.position = transform.position + offset;
-            _nextPosition = transform.position;
         }
 
         internal override void OnStandInEnable()
@@ -183,7 +180,6 @@ namespace UnityEngine.AI
 
             Vector3 next = Vector3.MoveTowards(position, _destination, travel);
             _velocity = (next - position) / deltaTime;
-            _nextPosition = next;
             transform.position = next;
 
             Vector3 flat = new Vector3(toTarget.x, 0f, toTarget.z);

@@ -63,6 +63,11 @@ namespace ZALVIFEN
 
                     _transitionAction?.Invoke();
                 }
+                else if (_requiredType == _npcBehaviour.LatestInterestEvent.EventType)
+                {
+                    _npcBehaviour.CurrentTargetPosition = _npcBehaviour.LatestInterestEvent.transform.position;
+                    _transitionAction?.Invoke();
+                }
                 // else: ignore, continue waiting for the right event type
             }
             else
