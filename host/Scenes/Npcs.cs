@@ -26,6 +26,7 @@ namespace Host
         private static readonly Dictionary<string, Func<GameObject>> _kinds = new Dictionary<string, Func<GameObject>>
         {
             { "Guard", Guard },
+            { "Goblin", Goblin },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
@@ -230,6 +231,40 @@ namespace Host
             Build.Set(machine, "helmetRemoveUnstickTrigger", Build.Script(helmet, "UnstickTrigger"));
             Build.Set(machine, "helmetSpawnTransform", helmet.transform);
             return Finish(prefab);
+        }
+
+        // The goblin: roams, stalks a pawn it sees from a distance and flees when it comes close or looks at
+        // it; with two more goblins near it surrounds the pawn, then rushes in with a knife to rob it.
+        private static GameObject Goblin()
+        {
+            Component machine = Npc("Goblin", "GoblinStateMachine", out GameObject prefab, targeting: "GoblinTargeting");
+            Set(machine, "_goblinSettings.targetDistSettings.targetDistanceRange", new RangeFloat(0f, 12f));
+            Set(machine, "_goblinSettings.stalkingDuration", new RangeFloat(15f, 25f));
+            Set(machine, "_goblinSettings.attackSettings.hitbox", Hitbox("GoblinStab", 1f));
+            Set(machine, "_goblinSettings.attackSettings.attackAnimName", "Stab");
+            Set(machine, "_goblinSettings.attackSettings.hitboxCastTime", 0.3f);
+            Set(machine, "_goblinSettings.attackSettings.damage", 10);
+            Set(machine, "_goblinSettings.attackSettings.pushForce", 10f);
+            Set(machine, "_playerControlledSettings.attackSettings.hitbox", Hitbox("GoblinStab", 1f));
+            Build.Set(machine, "handReference", Build.Object("Hand", prefab, new Vector3(0.3f, 0.9f, 0.3f)).transform);
+            return Finish(prefab);
+        }
+
+        // A goblin spawner as the ritual scroll holds one: a networked object that spawns its goblins when the
+        // server starts it.
+        public static Component GoblinSpawner(Vector3 position, int min, int max)
+        {
+            GameObject go = Build.Object("GoblinSpawner", null, position);
+            go.SetActive(false);
+            Build.Add<NetworkIdentity>(go);
+            Component spawner = Build.Script(go, "GoblinSpawner");
+            Build.Set(spawner, "goblinPrefab", Prefab("Goblin"));
+            Build.Set(spawner, "minGoblinCount", min);
+            Build.Set(spawner, "maxGoblinCount", max);
+            Build.Set(spawner, "randomPositionRange", new Vector3(2f, 0f, 2f));
+            go.SetActive(true);
+            NetworkServer.Spawn(go);
+            return spawner;
         }
 
         // A strike's hitbox: a networked trigger sphere in front of the firing point.

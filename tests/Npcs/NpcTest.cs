@@ -23,7 +23,7 @@ public static class NpcTest
     }
 
     // A loose prop (a crate) that the pawn last touched, flying at the given velocity.
-    public static Rigidbody ThrownProp(GameWorld world, Vector3 position, Vector3 velocity)
+    public static Rigidbody ThrownProp(GameWorld world, Vector3 position, Vector3 velocity, float mass = 1f)
     {
         var prop = new GameObject("Crate");
         prop.layer = LayerMask.NameToLayer("Prop");
@@ -31,6 +31,7 @@ public static class NpcTest
         prop.AddComponent<SphereCollider>().radius = 0.25f;
         Rigidbody body = prop.AddComponent<Rigidbody>();
         body.useGravity = false;
+        body.mass = mass;
         body.linearVelocity = velocity;
         prop.AddComponent<ValuableObject>().SetRecentInteractor(world.Pawn.netId);
         return body;
