@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using Host;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+using ZALVIFEN.Npc.Guard;
+using static NpcTest;
+
+// The rules every NPC rests on (NpcBehaviour, NpcTargeting, the shared state components), seen through
+// the guard: attack cooldown, losing a hidden target, the alert meter and alert-level speeds, spawners.
+[Collection("UnityPlayerLoop")]
+public class NpcRulesTests
+{
+    [Fact]
+    public void An_attack_waits_out_its_cooldown_before_the_next_strike()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        GameObject guard = SpawnFacingPawn(world, "Guard", 3f);
+        var attackStarts = new List<float>();
+        Machine(guard).OnStateChange += (from, to) =>
+        {
+            if (to is Alert.AttackState)
+            {
+                attackStarts.Add(Time.time);
+            }
+        };
+
+        world.RunUntil(() => attackStarts.Count >= 2, 800);
+        // 2 s cooldown from the end of the first attack (1 s long).
+        Assert.True(attackStarts[1] - attackStarts[0] >= 3f - 0.05f);
+    }
+
+    [Fact]
+    public void A_pawn_that_hides_is_lost_and_searched_for()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        GameObject guard = SpawnFacingPawn(world, "Guard", 5f);
+        RunUntilIn<Alert.ChaseState>(world, guard, 100);
+
+        world.Pawn.Blackboard.IsHidingLocks++;
+        RunUntilIn<Alert.SearchState>(world, guard, 10);
+        Assert.Null(guard.GetComponent<NpcBehaviour>().CurrentTarget);
+        world.RunUntil(() => In<Caution.RetreatState>(guard) || In<Idle.IdleState>(guard), 1000);
+    }
+
+    [Fact]
+    public void Only_a_stronger_alert_raises_the_alert_meter_again()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var npc = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f).GetComponent<NpcBehaviour>();
+        world.Frames(1);
+
+        npc.OnActivityAlerted(0.2f);
+        npc.OnActivityAlerted(0.1f);
+        Assert.Equal(0.2f, GameManager.Instance.ChaosAlertMeter, 3);
+        npc.OnActivityAlerted(0.3f);
+        Assert.Equal(0.5f, GameManager.Instance.ChaosAlertMeter, 3);
+    }
+
+    [Fact]
+    public void A_higher_alert_level_makes_npcs_walk_faster()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var npc = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f).GetComponent<NpcBehaviour>();
+        world.Frames(2);
+        float walk = npc.Speed;
+
+        GameManager.Instance.ModifyChaosAlertMeter(1.2f);
+        Assert.Equal(GameManager.AlertLevel.Suspicious, GameManager.Instance.CurrentAlertLevel);
+        Assert.True(npc.Speed > walk);
+    }
+
+    [Fact]
+    public void A_placed_spawner_brings_its_npc_once()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var spawner = (RandomEntitySpawner)Npcs.Place("Guard", new Vector3(5f, 0f, 10f));
+        world.Frames(1);
+        GameObject guard = spawner.Spawned;
+        Assert.NotNull(guard);
+        Assert.Equal(new Vector3(5f, 0f, 10f), guard.transform.position);
+        Assert.True(guard.GetComponent<Mirror.NetworkIdentity>().netId != 0);
+
+        spawner.Start();
+        Assert.Same(guard, spawner.Spawned);
+    }
+}
