@@ -27,6 +27,7 @@ namespace Host
         {
             { "Guard", Guard },
             { "Goblin", Goblin },
+            { "Gargoyle", Gargoyle },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
@@ -247,6 +248,25 @@ namespace Host
             Set(machine, "_goblinSettings.attackSettings.pushForce", 10f);
             Set(machine, "_playerControlledSettings.attackSettings.hitbox", Hitbox("GoblinStab", 1f));
             Build.Set(machine, "handReference", Build.Object("Hand", prefab, new Vector3(0.3f, 0.9f, 0.3f)).transform);
+            return Finish(prefab);
+        }
+
+        // The gargoyle: a stone statue on its perch that wakes when a pawn comes near, takes off, chases it
+        // through the air, swoops and carries it off, drops it somewhere else and flies home.
+        private static GameObject Gargoyle()
+        {
+            Component machine = Npc("Gargoyle", "GargoyleStateMachine", out GameObject prefab);
+            LayerMask walls = LayerMask.GetMask("Default", "Obstacles");
+            Set(machine, "_idleSettings.targetDistanceToSpot.targetDistanceRange", new RangeFloat(0f, 8f));
+            Set(machine, "_idleSettings.targetDistanceToSpot.minAngleToTargetTrigger", 0f);
+            Set(machine, "_chaseSettings.lineOfSightObstacleLayer", walls);
+            Set(machine, "_chaseSettings.chaseDurationRange", new RangeFloat(10f, 15f));
+            Set(machine, "_chaseSettings.targetGrabTriggerSettings.targetDistanceRange", new RangeFloat(0f, 4f));
+            Set(machine, "_chaseSettings.targetGrabTriggerSettings.minAngleToTargetTrigger", 0f);
+            Set(machine, "_grabSettings.collisionLayer", walls);
+            Set(machine, "_dropSettings.wallLayer", walls);
+            Build.Set(machine, "_wallAvoidanceLayer", walls);
+            Build.Set(machine, "grabPoint", Build.Object("GrabPoint", prefab, new Vector3(0f, 0.5f, 0.6f)).transform);
             return Finish(prefab);
         }
 

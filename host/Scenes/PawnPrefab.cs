@@ -31,6 +31,7 @@ namespace Host
         public static GameObject Create()
         {
             GameObject pawn = Build.Prefab("Pawn");
+            pawn.layer = LayerMask.NameToLayer("Entity");
             Build.Add<NetworkIdentity>(pawn);
             Build.Add<NetworkTransformReliable>(pawn);
             Rigidbody body = Build.Add<Rigidbody>(pawn);
