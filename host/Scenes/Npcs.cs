@@ -28,6 +28,7 @@ namespace Host
             { "Guard", Guard },
             { "Goblin", Goblin },
             { "Gargoyle", Gargoyle },
+            { "Slime", Slime },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
@@ -270,6 +271,39 @@ namespace Host
             return Finish(prefab);
         }
 
+        // The slime: idles and wanders, creeps onto a pawn it sees; its goo slows whatever it holds. A water
+        // stream makes it swell until it bursts; a lava stream makes it burn and split.
+        private static GameObject Slime()
+        {
+            Component machine = Npc("Slime", "SlimeStateMachine", out GameObject prefab, targeting: "NpcTargetingSlime");
+            Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(2f, 4f));
+            Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_alertSettings._spottedSettings.animationSettings.animState", "Spotted");
+            Set(machine, "_alertSettings.chaseDistToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 0.6f));
+            Set(machine, "_alertSettings.chaseDistToTargetTransitionSettings.minAngleToTargetTrigger", 0f);
+            Set(machine, "_alertSettings.chaseTargetFollowSettings.minDistance", 0.5f);
+            Set(machine, "_alertSettings.chaseTargetFollowSettings.minAngleFromTarget", 0f);
+            Set(machine, "_alertSettings.stopChaseDurationRange", new RangeFloat(2f, 3f));
+            Set(machine, "_maxTimeRetreatDurationRange", new RangeFloat(20f, 30f));
+            Set(machine, "_playerControlledSettings.attackSettings.hitbox", Hitbox("SlimeSlam", 1f));
+
+            GameObject goo = Build.Object("Goo", prefab, new Vector3(0f, 0.5f, 0f));
+            SphereCollider gooReach = Build.Add<SphereCollider>(goo);
+            gooReach.isTrigger = true;
+            gooReach.radius = 1.2f;
+            Component slow = Build.Script(goo, "AreaSlowZone");
+            Build.Set(slow, "areaCollider", gooReach);
+            Build.Set(slow, "pullCenterForce", 0f);
+            Component lava = Build.Script(prefab, "SlimeLavaSpawner");
+            Build.Set(lava, "_areaSlowZone", slow);
+            Component grower = Build.Script(prefab, "SlimeGrower");
+            Build.Set(grower, "targetScaler", prefab.transform);
+            Build.Set(grower, "explosionPrefab", Build.Add<NetworkIdentity>(Hitbox("SlimeBurst", 4f)));
+            Finish(prefab);
+            Build.Set(lava, "slimePrefab", prefab.GetComponent<NetworkIdentity>());
+            return prefab;
+        }
+
         // A goblin spawner as the ritual scroll holds one: a networked object that spawns its goblins when the
         // server starts it.
         public static Component GoblinSpawner(Vector3 position, int min, int max)
@@ -296,7 +330,9 @@ namespace Host
             sphere.isTrigger = true;
             sphere.radius = radius;
             sphere.center = new Vector3(0f, 1f, 0.8f);
-            Build.Script(hitbox, "HitboxHit");
+            Component hit = Build.Script(hitbox, "HitboxHit");
+            Build.Set(hit, "doTtl", true);
+            Build.Set(hit, "ttl", 0.2f);
             return hitbox;
         }
 
