@@ -64,6 +64,7 @@ namespace Host
             Dungeon.Create(preAwake);
             Rounds.Create(preAwake, gameManager);
             AstralPlane.Create(preAwake);
+            Npcs.Create();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);
@@ -121,6 +122,9 @@ namespace Host
         {
             GameObject prefab = Build.Prefab("InterestEvent");
             Build.Script(prefab, "InterestEventCaster");
+            SphereCollider reach = Build.Add<SphereCollider>(prefab);
+            reach.isTrigger = true;
+            reach.radius = 1f;
             return prefab;
         }
 
