@@ -1,0 +1,384 @@
+using Mirror;
+using UnityEngine;
+
+namespace Host
+{
+    // The world's interactive pieces (doors, ladders, traps, triggers, zones), as a level's prefabs hold
+    // them: blank boxes and triggers with their scripts. Each builder returns the object placed at the
+    // given position; a networked one is spawned with the scene, or by the caller once the server runs.
+    public static class World
+    {
+        // Interactables are found on the prop layer (the pawn's vision looks there).
+        public static int PropLayer => LayerMask.NameToLayer("Prop");
+
+        // A door that swings on its body, with a lock beside it on the front (-z) side.
+        public static Component LockableDoor(Vector3 position, bool startLocked)
+        {
+            GameObject door = Begin("LockableDoor", position);
+            door.layer = PropLayer;
+            Box(door, new Vector3(1f, 2f, 0.1f), false);
+            Rigidbody body = Build.Add<Rigidbody>(door);
+            body.mass = 20f;
+            body.useGravity = false;
+            Component script = Build.Script(door, "LockableDoor");
+            Build.Set(script, "doorRigidbody", body);
+            Build.Set(script, "startLocked", startLocked);
+            Build.Set(script, "lockTransform", Build.Object("Lock", door, new Vector3(0.35f, -0.5f, -0.3f)).transform);
+            foreach (string sequence in new[] { "lockAndKeySequenceFront", "lockAndKeySequenceBack", "sliderTypeSequenceFront", "sliderTypeSequenceBack" })
+            {
+                Build.Add<Animator>(Build.Object(sequence, door));
+                Build.Set(script, sequence, Build.Script(door.transform.Find(sequence).gameObject, "LockSequenceAnimator"));
+            }
+            return Done(script);
+        }
+
+        // A ladder standing on the floor, climbed from its front (-z) side.
+        public static Component Ladder(Vector3 position, float height = 3f)
+        {
+            GameObject ladder = Begin("Ladder", position);
+            ladder.layer = PropLayer;
+            Box(ladder, new Vector3(0.6f, height, 0.1f), false).center = new Vector3(0f, height / 2f, 0f);
+            Component script = Build.Script(ladder, "Ladder");
+            Build.Set(script, "bottomReference", Build.Object("BottomReference", ladder).transform);
+            Build.Set(script, "topReference", Build.Object("TopReference", ladder, new Vector3(0f, height, 0f)).transform);
+            return Done(script);
+        }
+
+        // A floor plate that sets off its triggerables when something of its layers steps on it.
+        public static Component PressurePlate(Vector3 position, params Component[] triggerables)
+        {
+            GameObject plate = Begin("PressurePlate", position);
+            BoxCollider trigger = Box(plate, new Vector3(1f, 0.4f, 1f), true);
+            trigger.center = new Vector3(0f, 0.2f, 0f);
+            Component script = Build.Script(plate, "PressurePlate");
+            Build.Set(script, "plateTransform", Build.Object("Plate", plate).transform);
+            Build.Set(script, "triggerCollider", trigger);
+            Build.Set(script, "triggerLayer", (LayerMask)~0);
+            Build.Set(script, "triggerableComponents", triggerables);
+            return Done(script);
+        }
+
+        // A wall dart shooter: fires its darts (hitboxes) along its forward when triggered.
+        public static Component DartTrap(Vector3 position, Quaternion rotation)
+        {
+            GameObject trap = Begin("DartTrap", position);
+            trap.transform.rotation = rotation;
+            Component script = Build.Script(trap, "DartTrap");
+            GameObject dart = Build.Prefab("Dart");
+            Build.Add<NetworkIdentity>(dart);
+            Build.Add<Rigidbody>(dart).useGravity = false;
+            Build.Add<SphereCollider>(dart).isTrigger = true;
+            Build.Script(dart, "HitboxBase");
+            Build.Set(script, "hitboxPrefab", dart);
+            return Done(script);
+        }
+
+        // Floor spikes that rise on their own every few seconds; the spikes' hitbox hurts while raised.
+        public static Component SpikeTrap(Vector3 position)
+        {
+            GameObject trap = Begin("SpikeTrap", position);
+            Component script = Build.Script(trap, "SpikeTrap");
+            GameObject spikes = Build.Object("Spikes", trap);
+            BoxCollider collider = Box(spikes, new Vector3(1f, 0.6f, 1f), true);
+            collider.center = new Vector3(0f, 0.3f, 0f);
+            collider.enabled = false;
+            Component hitbox = Build.Script(spikes, "HitboxBase");
+            Build.Set(hitbox, "damage", 20);
+            Build.Set(script, "spikeCollider", collider);
+            Build.Set(script, "spikeAnimator", Build.Add<Animator>(spikes));
+            Build.Set(script, "idleStateName", "Idle");
+            Build.Set(script, "raisingStateName", "Raising");
+            Build.Set(script, "raisedStateName", "Raised");
+            Build.Set(script, "resetStateName", "Reset");
+            return Done(script);
+        }
+
+        // A lit bomb that explodes (an explosion hitbox) when its fuse runs out.
+        public static Component TimedBomb(Vector3 position, bool autoStart, float duration = 3f)
+        {
+            GameObject bomb = Begin("TimedBomb", position);
+            Build.Add<SphereCollider>(bomb).radius = 0.3f;
+            Component script = Build.Script(bomb, "TimedBomb");
+            GameObject root = Build.Object("Root", bomb);
+            Build.Set(script, "rootTransform", root.transform);
+            Build.Set(script, "bombRenderer", Build.Add<MeshRenderer>(root));
+            Build.Set(script, "fuseTransform", Build.Object("Fuse", root).transform);
+            Build.Set(script, "autoStart", autoStart);
+            Build.Set(script, "defaultDuration", duration);
+            Build.Set(script, "explosionHitboxPrefab", Explosion(3f, 40));
+            return Done(script);
+        }
+
+        // An explosion: a short-lived hitbox sphere that hurts and pushes what it catches.
+        public static NetworkIdentity Explosion(float radius, int damage)
+        {
+            GameObject explosion = Build.Prefab("Explosion");
+            NetworkIdentity identity = Build.Add<NetworkIdentity>(explosion);
+            SphereCollider sphere = Build.Add<SphereCollider>(explosion);
+            sphere.radius = radius;
+            sphere.isTrigger = true;
+            Component hitbox = Build.Script(explosion, "HitboxBase");
+            Build.Set(hitbox, "damage", damage);
+            Build.Set(hitbox, "doTtl", true);
+            Build.Set(hitbox, "ttl", 0.2f);
+            return identity;
+        }
+
+        // A push (PushZone), or a push that also hurts (PushZoneHitbox): a short-lived sphere that throws what is in it away from its centre.
+        public static Component PushZone(Vector3 position, string kind = "PushZone", float radius = 2f)
+        {
+            GameObject zone = Begin(kind, position);
+            SphereCollider sphere = Build.Add<SphereCollider>(zone);
+            sphere.radius = radius;
+            sphere.isTrigger = true;
+            Component script = Build.Script(zone, kind);
+            Build.Set(script, "ttl", 0.2f);
+            return Done(script);
+        }
+
+        // A trigger volume that sends a pawn walking into it to its target.
+        public static Component TeleportOnTrigger(Vector3 position, Vector3 target)
+        {
+            GameObject teleport = Begin("TeleportOnTrigger", position);
+            Box(teleport, new Vector3(1f, 2f, 1f), true).center = new Vector3(0f, 1f, 0f);
+            Component script = Build.Script(teleport, "TeleportOnTrigger");
+            Build.Set(script, "teleportTarget", Build.Object("TeleportTarget", null, target).transform);
+            return Done(script);
+        }
+
+        // A kill volume below the level: what falls in is sent back (pawns) or removed.
+        public static Component FallZone(Vector3 position, Vector3 size)
+        {
+            GameObject zone = Build.Object("FallZone", null, position);
+            zone.SetActive(false);
+            Box(zone, size, true);
+            Component script = Build.Script(zone, "FallZone");
+            zone.SetActive(true);
+            return script;
+        }
+
+        // A floor platform that carries what stands on it along its waypoints (offsets from where it starts).
+        public static Component MovingPlatform(Vector3 position, float cycleDuration, params Vector3[] waypoints)
+        {
+            GameObject platform = Begin("MovingPlatform", position);
+            platform.layer = GameScene.GroundLayer;
+            Box(platform, new Vector3(3f, 0.5f, 3f), false).center = new Vector3(0f, -0.25f, 0f);
+            Build.Add<Rigidbody>(platform).isKinematic = true;
+            Component script = Build.Script(platform, "MovingPlatform");
+            Build.Set(script, "waypoints", waypoints);
+            Build.Set(script, "cycleDuration", cycleDuration);
+            return Done(script);
+        }
+
+        // A wall that looks solid and dissolves when a pawn walks into it.
+        public static Component FakeWall(Vector3 position)
+        {
+            GameObject wall = Begin("FakeWall", position);
+            Box(wall, new Vector3(3f, 3f, 0.5f), true).center = new Vector3(0f, 1.5f, 0f);
+            Component script = Build.Script(wall, "FakeWall");
+            Build.SetList(script, "fadeRenderers", Build.Add<MeshRenderer>(Build.Object("Mesh", wall)));
+            GameObject vfx = Build.Object("RevealVfx", wall);
+            vfx.SetActive(false);
+            Build.Set(script, "revealVfxInstance", vfx);
+            return Done(script);
+        }
+
+        // A portcullis: its blocker stands while closed, its gate slides into the floor when it opens.
+        public static Component ClosingGate(Vector3 position, bool closed)
+        {
+            GameObject gate = Begin("ClosingGate", position);
+            Component script = Build.Script(gate, "ClosingGate");
+            GameObject blocker = Build.Object("Blocker", gate);
+            Box(blocker, new Vector3(3f, 3f, 0.3f), false).center = new Vector3(0f, 1.5f, 0f);
+            Build.Set(script, "blockerObject", blocker);
+            Build.Set(script, "gateAnimTransform", Build.Object("Gate", gate).transform);
+            Build.Set(script, "isClosed", closed);
+            Build.Set(script, "gateHeight", 3f);
+            return Done(script);
+        }
+
+        // A lever (or button): interacting with it sets off its triggerables.
+        public static Component Lever(Vector3 position, params Component[] triggerables)
+        {
+            GameObject lever = Begin("Lever", position);
+            lever.layer = PropLayer;
+            Box(lever, new Vector3(0.3f, 0.6f, 0.3f), false);
+            Component script = Build.Script(lever, "Interactable");
+            Build.Set(script, "triggerableComponents", triggerables);
+            return Done(script);
+        }
+
+        // A triggerable part that switches on and off, moving its target between its off and on poses.
+        public static Component Toggle(Vector3 position, Vector3 onPosition, bool autoReset)
+        {
+            GameObject toggle = Begin("TriggerActionableToggle", position);
+            Component script = Build.Script(toggle, "TriggerActionableToggle");
+            GameObject target = Build.Object("Target", toggle);
+            Build.Set(script, "_target", target.transform);
+            Build.Set(script, "_setActiveObj", Build.Object("OnObject", toggle));
+            Build.Set(script, "_lerpPosition", true);
+            Build.Set(script, "_onPosition", onPosition);
+            Build.Set(script, "_lerpDuration", 0.5f);
+            Build.Set(script, "_autoReset", autoReset);
+            Build.Set(script, "_autoResetDelay", 2f);
+            return Done(script);
+        }
+
+        // A triggerable part that turns its body to the next of its rotation steps.
+        public static Component Rotator(Vector3 position, params Vector3[] steps)
+        {
+            GameObject rotator = Begin("TriggerRotator", position);
+            Component script = Build.Script(rotator, "TriggerRotator");
+            GameObject target = Build.Object("Target", rotator);
+            Rigidbody body = Build.Add<Rigidbody>(target);
+            body.isKinematic = true;
+            Build.Set(script, "_target", body);
+            Build.Set(script, "_rotationSteps", steps);
+            Build.Set(script, "_rotationDuration", 0.5f);
+            return Done(script);
+        }
+
+        // A tap: triggered, its knob turns and its stream of water runs (or stops).
+        public static Component WaterStream(Vector3 position)
+        {
+            GameObject tap = Begin("TriggerWaterStream", position);
+            Component script = Build.Script(tap, "TriggerWaterStream");
+            Build.Set(script, "_knobTarget", Build.Object("Knob", tap).transform);
+            Build.Set(script, "_waterStreamPs", Build.Add<ParticleSystem>(Build.Object("Stream", tap)));
+            Build.Set(script, "_lerpRotation", true);
+            Build.Set(script, "_onRotation", new Vector3(0f, 0f, 90f));
+            Build.Set(script, "_lerpDuration", 0.5f);
+            return Done(script);
+        }
+
+        // A triggerable part with an open and a close animation (a trapdoor, a shutter).
+        public static Component AnimatedTransform(Vector3 position, bool closed)
+        {
+            GameObject part = Begin("TriggerAnimatedTransform", position);
+            Component script = Build.Script(part, "TriggerAnimatedTransform");
+            Build.Set(script, "transformAnimator", Build.Add<Animator>(Build.Object("Model", part)));
+            Build.Set(script, "isClosed", closed);
+            return Done(script);
+        }
+
+        // A puddle a stream leaves: bodies in it get its drag and pawns cannot steer in the air.
+        public static Component StickyZone(Vector3 position, float radius = 1.5f)
+        {
+            GameObject zone = Begin("AreaStickyZone", position);
+            SphereCollider sphere = Build.Add<SphereCollider>(zone);
+            sphere.radius = radius;
+            sphere.isTrigger = true;
+            Component script = Build.Script(zone, "AreaStickyZone");
+            Build.Set(script, "_followTransform", Build.Script(zone, "FollowTransformAndRotation"));
+            return Done(script);
+        }
+
+        // A slowing area (sludge, lava): bodies in it get its drag and are pulled towards its middle.
+        public static Component SlowZone(Vector3 position, Vector3 size)
+        {
+            GameObject zone = Begin("AreaSlowZone", position);
+            BoxCollider box = Box(zone, size, true);
+            Component script = Build.Script(zone, "AreaSlowZone");
+            Build.Set(script, "areaCollider", box);
+            return Done(script);
+        }
+
+        // A toilet: what is dropped into its bowl spins down the drain, clogging it; its handle flushes.
+        public static Component Toilet(Vector3 position)
+        {
+            GameObject toilet = Begin("Toilet", position);
+            Box(toilet, new Vector3(0.8f, 0.6f, 0.8f), true).center = new Vector3(0f, 0.5f, 0f);
+            Component script = Build.Script(toilet, "FlushCloggedComponent");
+            GameObject handle = Build.Object("Handle", toilet, new Vector3(0f, 1f, -0.5f));
+            handle.layer = PropLayer;
+            Box(handle, new Vector3(0.3f, 0.3f, 0.3f), false);
+            Component interactable = Build.Script(handle, "Interactable");
+            Build.SetList(interactable, "triggerableComponents", script);
+            Build.Set(script, "interactable", interactable);
+            Build.Set(script, "toiletFlushPoint", Build.Object("FlushPoint", toilet, new Vector3(0f, 0.2f, 0f)).transform);
+            Build.Set(script, "cloggedObj", Build.Object("Clogged", toilet));
+            Build.Set(script, "flushSpinDuration", 1f);
+            return Done(script);
+        }
+
+        // A flame (torch, brazier): while lit it sets alight what is in its trigger.
+        public static Component Igniter(Vector3 position, bool lit)
+        {
+            GameObject flame = Begin("Igniter", position);
+            SphereCollider sphere = Build.Add<SphereCollider>(flame);
+            sphere.radius = 0.75f;
+            sphere.isTrigger = true;
+            Component script = Build.Script(flame, "Igniter");
+            Build.Set(script, "startIgnited", lit);
+            Build.SetList(script, "litObjects", Build.Object("Flame", flame));
+            return Done(script);
+        }
+
+        // Water (a basin, a fountain): puts out what enters it.
+        public static Component Extinguisher(Vector3 position, Vector3 size)
+        {
+            GameObject water = Build.Object("Extinguisher", null, position);
+            water.SetActive(false);
+            Box(water, size, true);
+            Component script = Build.Script(water, "Extinguisher");
+            water.SetActive(true);
+            return script;
+        }
+
+        // A loose networked box (a crate, a barrel) that tags, flames, zones and pushes act on; stuck in
+        // place (kinematic, until someone frees it) when stuck.
+        public static Rigidbody Crate(Vector3 position, bool stuck = false)
+        {
+            GameObject crate = Begin("Crate", position);
+            crate.layer = PropLayer;
+            Box(crate, new Vector3(0.5f, 0.5f, 0.5f), false);
+            Rigidbody body = Build.Add<Rigidbody>(crate);
+            body.mass = 5f;
+            body.isKinematic = stuck;
+            Component interactable = Build.Script(crate, "PhysicsPropInteractable");
+            Build.Script(crate, "TaggableObject");
+            if (stuck)
+            {
+                Component unstick = Build.Script(crate, "UnstickTrigger");
+                Build.Set(unstick, "rb", body);
+                Build.Set(unstick, "interactable", interactable);
+            }
+            Spawned(Done(interactable));
+            return body;
+        }
+
+        // A networked object filled in before it wakes (as a loaded prefab is), then woken by Done.
+        public static GameObject Begin(string name, Vector3 position, GameObject parent = null)
+        {
+            GameObject go = Build.Object(name, parent, position);
+            go.SetActive(false);
+            Build.Add<NetworkIdentity>(go);
+            return go;
+        }
+
+        public static Component Done(Component script)
+        {
+            Build.Wire(script, 1, script.gameObject);
+            script.gameObject.SetActive(true);
+            return script;
+        }
+
+        public static BoxCollider Box(GameObject go, Vector3 size, bool trigger)
+        {
+            BoxCollider box = Build.Add<BoxCollider>(go);
+            box.size = size;
+            box.isTrigger = trigger;
+            return box;
+        }
+
+        // Spawns what a caller built after the server started (a scene's objects spawn with the scene).
+        public static T Spawned<T>(T script) where T : Component
+        {
+            if (NetworkServer.active)
+            {
+                NetworkServer.Spawn(script.GetComponentInParent<NetworkIdentity>().gameObject);
+            }
+            return script;
+        }
+    }
+}
