@@ -1,0 +1,161 @@
+using Host;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// Doors, ladders, gates and the parts levers and plates work: the pawn faces them and presses Interact.
+[Collection("UnityPlayerLoop")]
+public class DoorTests
+{
+    [Fact]
+    public void A_locked_door_unlocks_after_its_unlock_time_and_locks_again()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var door = (LockableDoor)World.Spawned(World.LockableDoor(new Vector3(0f, 1f, 0.8f), true));
+        world.Frames(2);
+        Assert.True(door.IsLocked && door.DoorRigidbody.isKinematic);
+
+        world.Do("press Interact");
+        world.Frames(50);
+        Assert.True(door.IsLocked);
+        world.RunUntil(() => !door.IsLocked, 60);
+        Assert.False(door.DoorRigidbody.isKinematic);
+
+        world.Do("press Interact");
+        world.RunUntil(() => door.IsLocked, 150);
+        Assert.True(door.DoorRigidbody.isKinematic);
+    }
+
+    [Fact]
+    public void A_door_that_needs_a_key_refuses_to_unlock_and_an_open_door_is_only_locked_from_beside_its_lock()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var locked = (LockableDoor)World.Spawned(World.LockableDoor(new Vector3(0f, 1f, 0.8f), true));
+        var open = (LockableDoor)World.Spawned(World.LockableDoor(new Vector3(5f, 1f, 0.8f), false));
+        locked.AbleToUnlock = false;
+        world.Frames(2);
+
+        Assert.False(locked.CanUnlock(world.Pawn.netIdentity));
+        world.Do("press Interact");
+        world.Frames(150);
+        Assert.True(locked.IsLocked);
+
+        Assert.False(open.CanLock(world.Pawn.netIdentity));
+        Assert.False(open.TryLock(world.Pawn.netIdentity));
+    }
+
+    [Fact]
+    public void Interacting_with_a_ladder_starts_the_pawn_climbing_it()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var ladder = (Ladder)World.Spawned(World.Ladder(new Vector3(0f, 0f, 0.8f)));
+        world.Frames(2);
+
+        world.Do("press Interact");
+        var climbing = world.Pawn.ControllerStateMachine.GetState<ControllerStateLadderClimbing>();
+        world.RunUntil(() => world.Pawn.ControllerStateMachine.CurrentState == climbing, 10);
+        Assert.Same(ladder, climbing.CurrentLadder);
+    }
+
+    [Fact]
+    public void A_closing_gate_raises_its_blocker_and_sinks_it_again_when_opened()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var gate = (ClosingGate)World.Spawned(World.ClosingGate(new Vector3(0f, 0f, 3f), false));
+        GameObject blocker = gate.transform.Find("Blocker").gameObject;
+        Transform bars = gate.transform.Find("Gate");
+        world.Frames(2);
+        Assert.False(blocker.activeSelf);
+        Assert.Equal(-3f, bars.localPosition.y, 2);
+
+        gate.Close();
+        Assert.True(blocker.activeSelf);
+        world.Frames(60);
+        Assert.Equal(0f, bars.localPosition.y, 2);
+
+        gate.Open();
+        world.Frames(60);
+        Assert.False(blocker.activeSelf);
+        Assert.Equal(-3f, bars.localPosition.y, 2);
+    }
+
+    [Fact]
+    public void A_lever_switches_its_toggle_on_and_the_toggle_resets_itself()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Component toggle = World.Spawned(World.Toggle(new Vector3(3f, 0f, 3f), new Vector3(0f, 2f, 0f), true));
+        World.Spawned(World.Lever(new Vector3(0f, 1.2f, 0.8f), toggle));
+        GameObject onObject = toggle.transform.Find("OnObject").gameObject;
+        Transform target = toggle.transform.Find("Target");
+        world.Frames(2);
+        Assert.False(onObject.activeSelf);
+
+        world.Do("press Interact");
+        world.Frames(30);
+        Assert.True(onObject.activeSelf);
+        Assert.Equal(2f, target.localPosition.y, 2);
+
+        world.Frames(100);
+        Assert.False(onObject.activeSelf);
+        Assert.Equal(0f, target.localPosition.y, 2);
+    }
+
+    [Fact]
+    public void A_rotator_turns_to_its_next_step_each_time_and_ignores_triggers_while_turning()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var rotator = (TriggerRotator)World.Spawned(World.Rotator(new Vector3(3f, 0f, 3f), Vector3.zero, new Vector3(0f, 90f, 0f), new Vector3(0f, 180f, 0f)));
+        Transform target = rotator.transform.Find("Target");
+        world.Frames(2);
+
+        rotator.Trigger();
+        world.Frames(5);
+        rotator.Trigger();
+        world.Frames(40);
+        Assert.Equal(90f, target.eulerAngles.y, 1);
+
+        rotator.Trigger();
+        world.Frames(40);
+        Assert.Equal(180f, target.eulerAngles.y, 1);
+        rotator.Trigger();
+        world.Frames(40);
+        Assert.Equal(0f, target.eulerAngles.y % 360f, 1);
+    }
+
+    [Fact]
+    public void A_lever_turns_a_tap_and_its_water_runs_until_turned_off()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Component tap = World.Spawned(World.WaterStream(new Vector3(3f, 1f, 3f)));
+        World.Spawned(World.Lever(new Vector3(0f, 1.2f, 0.8f), tap));
+        ParticleSystem stream = tap.GetComponentInChildren<ParticleSystem>();
+        Transform knob = tap.transform.Find("Knob");
+        world.Frames(2);
+
+        world.Do("press Interact");
+        world.Frames(40);
+        Assert.True(stream.isEmitting);
+        Assert.Equal(90f, knob.localEulerAngles.z, 1);
+
+        world.Do("press Interact");
+        world.Frames(40);
+        Assert.False(stream.isEmitting);
+        Assert.Equal(0f, knob.localEulerAngles.z, 1);
+    }
+
+    [Fact]
+    public void A_trapdoor_opens_and_closes_when_triggered_but_not_again_within_its_duration()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var trapdoor = (TriggerAnimatedTransform)World.Spawned(World.AnimatedTransform(new Vector3(3f, 0f, 3f), true));
+        world.Frames(2);
+
+        trapdoor.Trigger();
+        Assert.False(trapdoor.NetworkisClosed);
+        trapdoor.Trigger();
+        Assert.False(trapdoor.NetworkisClosed);
+        world.Frames(60);
+        trapdoor.Trigger();
+        Assert.True(trapdoor.NetworkisClosed);
+    }
+}
