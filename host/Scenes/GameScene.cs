@@ -38,10 +38,6 @@ namespace Host
             Build.Wire(gameManager, 1);
             Build.SetList(preAwake, "_managers", tagLayers, uiManager, gameManager);
 
-            GameObject grimoire = Build.Object("Grimoire", null, new Vector3(0f, 1f, 5f));
-            Build.Add<NetworkIdentity>(grimoire);
-            Build.Wire(Build.Script(grimoire, "GrimoireController"), 1);
-
             GameObject network = Build.Object("NetworkManager");
             Component networkManager = Build.Script(network, "YapNetworkManager");
             Build.Set(networkManager, "dontDestroyOnLoad", false);
@@ -97,6 +93,7 @@ namespace Host
             BoxCollider floorCollider = Build.Add<BoxCollider>(floor);
             floorCollider.size = new Vector3(HubSize.x, 1f, HubSize.z);
             Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));
+            World.Hub(hub);
         }
 
         private static Component HubBounds()

@@ -1,4 +1,6 @@
+using FMODUnity;
 using Mirror;
+using TMPro;
 using UnityEngine;
 
 namespace Host
@@ -98,10 +100,11 @@ namespace Host
         {
             GameObject bomb = Begin("TimedBomb", position);
             Build.Add<SphereCollider>(bomb).radius = 0.3f;
+            Build.Add<Rigidbody>(bomb).isKinematic = true;
             Component script = Build.Script(bomb, "TimedBomb");
             GameObject root = Build.Object("Root", bomb);
             Build.Set(script, "rootTransform", root.transform);
-            Build.Set(script, "bombRenderer", Build.Add<MeshRenderer>(root));
+            Build.Set(script, "bombRenderer", Renderer(root));
             Build.Set(script, "fuseTransform", Build.Object("Fuse", root).transform);
             Build.Set(script, "autoStart", autoStart);
             Build.Set(script, "defaultDuration", duration);
@@ -176,7 +179,7 @@ namespace Host
             GameObject wall = Begin("FakeWall", position);
             Box(wall, new Vector3(3f, 3f, 0.5f), true).center = new Vector3(0f, 1.5f, 0f);
             Component script = Build.Script(wall, "FakeWall");
-            Build.SetList(script, "fadeRenderers", Build.Add<MeshRenderer>(Build.Object("Mesh", wall)));
+            Build.SetList(script, "fadeRenderers", Renderer(Build.Object("Mesh", wall)));
             GameObject vfx = Build.Object("RevealVfx", wall);
             vfx.SetActive(false);
             Build.Set(script, "revealVfxInstance", vfx);
@@ -268,8 +271,11 @@ namespace Host
             SphereCollider sphere = Build.Add<SphereCollider>(zone);
             sphere.radius = radius;
             sphere.isTrigger = true;
+            Build.Add<Rigidbody>(zone).isKinematic = true;
             Component script = Build.Script(zone, "AreaStickyZone");
             Build.Set(script, "_followTransform", Build.Script(zone, "FollowTransformAndRotation"));
+            Build.Set(script, "wallLayer", (LayerMask)(1 << GameScene.GroundLayer));
+            Build.Set(script, "snapshotEvent", EventReference.Find("snapshot:/InSticky"));
             return Done(script);
         }
 
@@ -280,14 +286,16 @@ namespace Host
             BoxCollider box = Box(zone, size, true);
             Component script = Build.Script(zone, "AreaSlowZone");
             Build.Set(script, "areaCollider", box);
+            Build.Set(script, "snapshotEvent", EventReference.Find("snapshot:/InSlowZone"));
             return Done(script);
         }
 
-        // A toilet: what is dropped into its bowl spins down the drain, clogging it; its handle flushes.
+        // A toilet: what is dropped into its bowl spins down the drain, clogging it; its handle flushes. The
+        // bowl reaches below the floor, as nothing holds a body up here while it spins.
         public static Component Toilet(Vector3 position)
         {
             GameObject toilet = Begin("Toilet", position);
-            Box(toilet, new Vector3(0.8f, 0.6f, 0.8f), true).center = new Vector3(0f, 0.5f, 0f);
+            Box(toilet, new Vector3(0.8f, 3f, 0.8f), true).center = new Vector3(0f, -0.5f, 0f);
             Component script = Build.Script(toilet, "FlushCloggedComponent");
             GameObject handle = Build.Object("Handle", toilet, new Vector3(0f, 1f, -0.5f));
             handle.layer = PropLayer;
@@ -297,7 +305,8 @@ namespace Host
             Build.Set(script, "interactable", interactable);
             Build.Set(script, "toiletFlushPoint", Build.Object("FlushPoint", toilet, new Vector3(0f, 0.2f, 0f)).transform);
             Build.Set(script, "cloggedObj", Build.Object("Clogged", toilet));
-            Build.Set(script, "flushSpinDuration", 1f);
+            Build.Set(script, "flushSpinDuration", 0.5f);
+            Build.Set(script, "spinRadius", 0.2f);
             return Done(script);
         }
 
@@ -327,9 +336,10 @@ namespace Host
 
         // A loose networked box (a crate, a barrel) that tags, flames, zones and pushes act on; stuck in
         // place (kinematic, until someone frees it) when stuck.
-        public static Rigidbody Crate(Vector3 position, bool stuck = false)
+        public static GameObject CratePrefab(bool stuck = false)
         {
-            GameObject crate = Begin("Crate", position);
+            GameObject crate = Build.Prefab(stuck ? "StuckCrate" : "Crate");
+            Build.Add<NetworkIdentity>(crate);
             crate.layer = PropLayer;
             Box(crate, new Vector3(0.5f, 0.5f, 0.5f), false);
             Rigidbody body = Build.Add<Rigidbody>(crate);
@@ -343,8 +353,135 @@ namespace Host
                 Build.Set(unstick, "rb", body);
                 Build.Set(unstick, "interactable", interactable);
             }
-            Spawned(Done(interactable));
-            return body;
+            Build.Wire(interactable, 1, crate);
+            return crate;
+        }
+
+        public static Rigidbody Crate(Vector3 position, bool stuck = false)
+        {
+            GameObject crate = Object.Instantiate(CratePrefab(stuck), position, Quaternion.identity);
+            return Spawned(crate.GetComponent<Rigidbody>());
+        }
+
+        // Spawns its prefab (a crate) once every flame it watches is lit.
+        public static Component IgniteSpawner(Vector3 position, params Component[] igniters)
+        {
+            GameObject spawner = Begin("EntityIgniteTriggerSpawner", position);
+            Component script = Build.Script(spawner, "EntityIgniteTriggerSpawner");
+            Build.Set(script, "igniters", igniters);
+            Build.Set(script, "prefabSpawnPoint", spawner.transform);
+            Build.Set(script, "networkIdentityPrefab", CratePrefab());
+            return Done(script);
+        }
+
+        // Adds its tags to an object when something (a plate, a lever) triggers it.
+        public static Component AddTags(Component taggable, params Object[] tags)
+        {
+            GameObject trigger = Begin("AddTagTrigger", taggable.transform.position);
+            Component script = Build.Script(trigger, "AddTagTrigger");
+            Build.Set(script, "taggableObject", taggable);
+            Build.Set(script, "tagsToAdd", tags);
+            return Done(script);
+        }
+
+        // The hub's pieces, on its east side (the spawn point looks north, +z): the grimoire and the bestiary on
+        // their lecterns.
+        public static readonly Vector3 GrimoirePosition = new Vector3(5f, 1.2f, 6f);
+        public static readonly Vector3 BestiaryPosition = new Vector3(7f, 1.2f, 6f);
+        public static readonly Vector3 DisplayOrbPosition = new Vector3(9f, 1.5f, 6f);
+        public static readonly Vector3 ViewerOrbPosition = new Vector3(11f, 1.5f, 6f);
+        public static readonly Vector3 FloatingOrbPosition = new Vector3(5f, 1.5f, 10f);
+
+        public static void Hub(GameObject hub)
+        {
+            Book("GrimoireController", GrimoirePosition, hub, Page("Welcome", false), Page("Spells", false), Page("Fireball", true), Page("Push", false));
+            Book("BestiaryController", BestiaryPosition, hub, Page("Goblin", false), Page("Slime", false));
+            DisplayOrb(DisplayOrbPosition, hub, "DISPLAY_ORB_WELCOME", "DISPLAY_ORB_QUOTA", "DISPLAY_ORB_GOOD_LUCK");
+            ViewerOrb(ViewerOrbPosition, hub);
+            FloatingOrb(FloatingOrbPosition, hub);
+        }
+
+        // A book on a lectern, read by interacting with it: it opens to its first page, Fire and Use turn its
+        // unlocked pages, walking away closes it.
+        public static Component Book(string kind, Vector3 position, GameObject parent, params ScriptableObject[] pages)
+        {
+            GameObject book = Begin(kind.Replace("Controller", string.Empty), position, parent);
+            book.layer = PropLayer;
+            Box(book, new Vector3(0.6f, 0.4f, 0.4f), false);
+            Component script = Build.Script(book, kind);
+            Component interactable = Build.Script(book, "Interactable");
+            Component emote = Build.Script(book, "PawnEmoteInteractTrigger");
+            Build.Set(emote, "interactable", interactable);
+            Build.Set(emote, "emoteAnimState", "ReadBook");
+            Build.Set(script, "_interactable", interactable);
+            Build.Set(script, "_pawnEmoteInteractTrigger", emote);
+            Build.Set(script, "_anim", Build.Add<Animator>(Build.Object("Model", book)));
+            Build.Set(script, "_pageData", pages);
+            Build.Wire(emote, 1, book);
+            return Done(script);
+        }
+
+        // A book page: its two sides are blank page prefabs.
+        public static ScriptableObject Page(string title, bool startLocked)
+        {
+            ScriptableObject page = Build.Asset("BookPageData", title);
+            Build.Set(page, "Title", title);
+            Build.Set(page, "StartLocked", startLocked);
+            Build.Set(page, "LeftPagePrefab", Build.Prefab(title + "Left"));
+            Build.Set(page, "RightPagePrefab", Build.Prefab(title + "Right"));
+            return page;
+        }
+
+        // An orb that, touched, shows one of its messages (or the score) above it for a while.
+        public static Component DisplayOrb(Vector3 position, GameObject parent, params string[] messages)
+        {
+            GameObject orb = Begin("DisplayOrb", position, parent);
+            orb.layer = PropLayer;
+            Build.Add<SphereCollider>(orb).radius = 0.3f;
+            Component script = Build.Script(orb, "DisplayOrb");
+            GameObject display = Build.Object("Display", orb, new Vector3(0f, 1f, 0f));
+            Build.Set(script, "displayRoot", display.transform);
+            Build.Set(script, "displayText", Build.Add<TextMeshPro>(Build.Object("Text", display)));
+            Build.Set(script, "displayLoopVfx", Build.Add<ParticleSystem>(Build.Object("DisplayLoop", display)));
+            Build.Set(script, "orbLoopVfx", Build.Add<ParticleSystem>(Build.Object("OrbLoop", orb)));
+            Build.Set(script, "orbVfxObj", Build.Object("OrbVfx", orb));
+            Build.Set(script, "alphaCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Build.Set(script, "scaleCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Build.Set(script, "displayMessages", messages);
+            return Done(script);
+        }
+
+        // An orb that, touched, shows through its own camera another living player far from it, in turn.
+        public static Component ViewerOrb(Vector3 position, GameObject parent)
+        {
+            GameObject orb = Begin("PlayerViewerOrb", position, parent);
+            orb.layer = PropLayer;
+            Build.Add<SphereCollider>(orb).radius = 0.3f;
+            Component script = Build.Script(orb, "PlayerViewerOrb");
+            GameObject holder = Build.Object("CameraHolder", orb);
+            Build.Set(script, "cameraHolder", holder);
+            Build.Set(script, "viewerCamera", Build.Add<Camera>(holder));
+            GameObject display = Build.Object("Display", orb, new Vector3(0f, 1f, 0f));
+            Build.Set(script, "displayRoot", display.transform);
+            Build.Set(script, "displayRenderer", Renderer(display));
+            Build.Set(script, "orbLoopVfx", Build.Add<ParticleSystem>(Build.Object("OrbLoop", orb)));
+            Build.Set(script, "orbVfxObj", Build.Object("OrbVfx", orb));
+            Build.Set(script, "noPlayersToWatchKey", "VIEWER_ORB_NO_PLAYERS");
+            return Done(script);
+        }
+
+        // A glass orb that hovers on its own and can be grabbed; a hard knock puts it out, a harder one breaks it.
+        public static Component FloatingOrb(Vector3 position, GameObject parent)
+        {
+            GameObject orb = Begin("FloatingOrb", position, parent);
+            orb.layer = PropLayer;
+            Build.Add<SphereCollider>(orb).radius = 0.25f;
+            Build.Add<Rigidbody>(orb).mass = 1f;
+            Build.Script(orb, "HeightMaintainer");
+            Component script = Build.Script(orb, "FloatingOrb");
+            Build.Set(script, "orbRenderer", Renderer(orb));
+            Build.Set(script, "disabledMaterial", new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "OrbDisabled" });
+            return Done(script);
         }
 
         // A networked object filled in before it wakes (as a loaded prefab is), then woken by Done.
@@ -361,6 +498,14 @@ namespace Host
             Build.Wire(script, 1, script.gameObject);
             script.gameObject.SetActive(true);
             return script;
+        }
+
+        // A blank mesh renderer with its own material.
+        public static MeshRenderer Renderer(GameObject go)
+        {
+            MeshRenderer renderer = Build.Add<MeshRenderer>(go);
+            renderer.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+            return renderer;
         }
 
         public static BoxCollider Box(GameObject go, Vector3 size, bool trigger)

@@ -1,0 +1,102 @@
+using Host;
+using Mirror;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// The hub's books and orbs, met as the player finds them: walk up, look at them, press Interact.
+[Collection("UnityPlayerLoop")]
+public class HubTests
+{
+    private static void StandBefore(GameWorld world, Vector3 target)
+    {
+        world.Pawn.SvTeleport(new Vector3(target.x, 0f, target.z - 0.9f), false);
+        world.Frames(5);
+    }
+
+    [Fact]
+    public void The_grimoire_opens_on_its_first_page_turns_only_to_unlocked_pages_and_closes_when_the_pawn_walks_off()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        UIBook ui = UIManager.Instance.uiGame.uiBook;
+        StandBefore(world, World.GrimoirePosition);
+
+        world.Do("press Interact");
+        world.Frames(5);
+        Assert.True(ui.IsOpen);
+        Assert.NotNull(GameObject.Find("WelcomeRight(Clone)"));
+        Assert.False(GrimoireController.Instance.CanTurnPagePrev);
+
+        world.Do("press Use");
+        world.Frames(50);
+        world.Do("press Use");
+        world.Frames(50);
+        Assert.NotNull(GameObject.Find("PushRight(Clone)"));
+        Assert.Null(GameObject.Find("FireballRight(Clone)"));
+        Assert.False(GrimoireController.Instance.CanTurnPageNext);
+
+        world.Do("press Fire");
+        world.Frames(50);
+        Assert.NotNull(GameObject.Find("SpellsRight(Clone)"));
+
+        world.Do("set Move 0 1");
+        world.Frames(5);
+        Assert.False(ui.IsOpen);
+    }
+
+    [Fact]
+    public void The_display_orb_shows_a_message_for_a_while_and_cannot_be_touched_again_meanwhile()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var orb = Object.FindFirstObjectByType<DisplayOrb>();
+        Transform display = orb.transform.Find("Display");
+        StandBefore(world, World.DisplayOrbPosition);
+        Assert.False(display.gameObject.activeSelf);
+
+        world.Do("press Interact");
+        world.Frames(60);
+        Assert.True(display.gameObject.activeSelf);
+        Assert.StartsWith("DISPLAY_ORB_", display.GetComponentInChildren<TMPro.TMP_Text>().text);
+        Assert.False(orb.CanInteract(world.Pawn.netIdentity));
+
+        world.Frames(300);
+        Assert.False(display.gameObject.activeSelf);
+        Assert.True(orb.CanInteract(world.Pawn.netIdentity));
+    }
+
+    [Fact]
+    public void The_viewer_orb_shows_a_player_far_away_and_has_nobody_to_show_when_all_are_near()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var orb = Object.FindFirstObjectByType<PlayerViewerOrb>();
+        Camera camera = orb.GetComponentInChildren<Camera>(true);
+        StandBefore(world, World.ViewerOrbPosition);
+        Assert.False(orb.CanInteract(world.Pawn.netIdentity));
+
+        GameObject other = Object.Instantiate(NetworkManager.singleton.playerPrefab, new Vector3(-10f, 0f, -10f), Quaternion.identity);
+        NetworkServer.Spawn(other);
+        world.Frames(5);
+        Assert.True(orb.CanInteract(world.Pawn.netIdentity));
+
+        world.Do("press Interact");
+        world.Frames(5);
+        Assert.True(camera.enabled);
+        Assert.True(Vector3.Distance(camera.transform.position, other.transform.position) < 3f);
+    }
+
+    [Fact]
+    public void The_floating_orb_hovers_until_a_hard_knock_puts_it_out()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var orb = Object.FindFirstObjectByType<FloatingOrb>();
+        world.Frames(100);
+        Assert.InRange(orb.transform.position.y, 1.3f, 1.7f);
+
+        Rigidbody crate = World.Crate(orb.transform.position + new Vector3(-1f, 0f, 0f));
+        crate.useGravity = false;
+        crate.linearVelocity = new Vector3(12f, 0f, 0f);
+        world.Frames(100);
+
+        Assert.True(orb.transform.position.y < 1f);
+    }
+}
