@@ -1,5 +1,6 @@
 using FMODUnity;
 using Mirror;
+using RootMotion.Dynamics;
 using TMPro;
 using UnityEngine;
 
@@ -482,6 +483,193 @@ namespace Host
             Build.Set(script, "orbRenderer", Renderer(orb));
             Build.Set(script, "disabledMaterial", new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "OrbDisabled" });
             return Done(script);
+        }
+
+        // A prop the hands and the inventory take: networked body on the prop layer, the puppet prop the hand
+        // holds, the prop script and its item data (as the items' prop prefabs are built).
+        public static GameObject Prop(string name, string script, string itemKey)
+        {
+            GameObject prefab = Build.Prefab(name);
+            prefab.layer = PropLayer;
+            Build.Add<NetworkIdentity>(prefab);
+            Build.Add<Rigidbody>(prefab).mass = 0.5f;
+            Build.Add<BoxCollider>(prefab).size = new Vector3(0.3f, 0.3f, 0.3f);
+            Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
+            Component prop = Build.Script(prefab, script);
+            Build.Set(prop, "itemData", ItemData(itemKey));
+            Build.Set(prop, "interactStr", itemKey);
+            return prefab;
+        }
+
+        public static object ItemData(string key)
+        {
+            object data = System.Activator.CreateInstance(Build.ScriptType("ItemData"));
+            Build.Set(data, "localisationKey", key);
+            Build.Set(data, "icon", Sprite.Create(new Texture2D(8, 8), new Rect(0f, 0f, 8f, 8f), Vector2.zero));
+            return data;
+        }
+
+        public static T Place<T>(GameObject prefab, Vector3 position, GameObject parent = null) where T : Component
+        {
+            GameObject go = Object.Instantiate(prefab, position, Quaternion.identity, parent != null ? parent.transform : null);
+            go.name = prefab.name;
+            return Spawned(go.GetComponent<T>());
+        }
+
+        // A blank book a held pawn opens and writes in: Use starts writing into its pages' fields.
+        public static GameObject WritableBook()
+        {
+            GameObject prefab = Prop("WritableBook", "NetworkPuppetPropBookWritable", "ITEM_WRITABLE_BOOK");
+            Component book = Build.Script(prefab, "NetworkPuppetPropBookWritable");
+            BookPages(prefab, book);
+            GameObject canvas = Ui.Canvas("Canvas", prefab);
+            RectTransform contents = Ui.Node("Contents", canvas).GetComponent<RectTransform>();
+            var fields = new TMP_InputField[2];
+            for (int i = 0; i < fields.Length; i++)
+            {
+                fields[i] = Build.Add<TMP_InputField>(Ui.Node("Page" + i, contents.gameObject));
+            }
+            Build.Set(book, "_canvas", canvas.transform);
+            Build.Set(book, "_contentsRoot", contents);
+            Build.Set(book, "_inputFieldPages", fields);
+            Build.Set(book, "writtenPages", new[] { string.Empty, string.Empty });
+            Build.Wire(book, 1, prefab);
+            return prefab;
+        }
+
+        // A recipe book: its two pages show two of its recipes, their ingredients and their result.
+        public static GameObject RecipeBook(params ScriptableObject[] recipes)
+        {
+            GameObject prefab = Prop("RecipeBook", "NetworkPuppetPropBook", "ITEM_RECIPE_BOOK");
+            Component book = Build.Script(prefab, "NetworkPuppetPropBook");
+            BookPages(prefab, book);
+            Component script = Build.Script(prefab, "PropBookRecipes");
+            Build.Set(script, "recipes", recipes);
+            GameObject canvas = Ui.Canvas("Canvas", prefab);
+            for (int page = 1; page <= 2; page++)
+            {
+                object entry = System.Activator.CreateInstance(Build.ScriptType("PropBookRecipes").GetNestedType("Page"));
+                var images = new UnityEngine.UI.Image[3];
+                for (int i = 0; i < images.Length; i++)
+                {
+                    images[i] = Build.Add<UnityEngine.UI.Image>(Ui.Node($"Page{page}Ingredient{i}", canvas));
+                }
+                Build.Set(entry, "ingredientsImages", images);
+                Build.Set(entry, "potionResultImage", Build.Add<UnityEngine.UI.Image>(Ui.Node($"Page{page}Result", canvas)));
+                Build.Set(script, "recipesPage" + page, entry);
+            }
+            Build.Wire(book, 1, prefab);
+            return prefab;
+        }
+
+        // The two page bodies a held book opens.
+        private static void BookPages(GameObject prefab, Component book)
+        {
+            foreach (string side in new[] { "leftSidePage", "rightSidePage" })
+            {
+                GameObject page = Build.Object(side, prefab);
+                Build.Add<BoxCollider>(page).size = new Vector3(0.2f, 0.01f, 0.3f);
+                Build.Add<Rigidbody>(page).isKinematic = true;
+                Build.Set(book, side, page.GetComponent<Rigidbody>());
+            }
+            Build.Set(book, "_pageLayer", "BookPage");
+            Build.Set(book, "leftSidePageRotation", Quaternion.Euler(0f, 0f, 80f));
+            Build.Set(book, "rightSidePageRotation", Quaternion.Euler(0f, 0f, -80f));
+            Build.Set(book, "leftSideClosedPageRotation", Quaternion.identity);
+            Build.Set(book, "rightSideClosedPageRotation", Quaternion.identity);
+        }
+
+        // A brewing recipe: every required ingredient and one of the any-required ones give its result.
+        public static ScriptableObject Recipe(GameObject result, int count, GameObject[] required, params GameObject[] anyRequired)
+        {
+            ScriptableObject recipe = Build.Asset("RecipeSO", result.name + "Recipe");
+            Build.Set(recipe, "requiredIngredients", System.Array.ConvertAll(required, r => r.GetComponent<NetworkIdentity>()));
+            Build.Set(recipe, "anyRequiredIngredients", System.Array.ConvertAll(anyRequired, r => r.GetComponent<NetworkIdentity>()));
+            Build.Set(recipe, "result", result);
+            Build.Set(recipe, "resultCount", count);
+            return recipe;
+        }
+
+        // A cauldron: ingredients dropped in float in it; interacting brews them into its matching recipe's
+        // result (or garbage), which a pawn holding an empty container scoops out.
+        public static Component Cauldron(Vector3 position, GameObject parent, ScriptableObject[] recipes, GameObject[] garbage, params GameObject[] emptyContainers)
+        {
+            GameObject cauldron = Begin("Cauldron", position, parent);
+            Box(cauldron, new Vector3(1.2f, 1f, 1.2f), true).center = new Vector3(0f, 0.5f, 0f);
+            Build.Add<Rigidbody>(cauldron).isKinematic = true;
+            Component script = Build.Script(cauldron, "Cauldron");
+            GameObject rim = Build.Object("Rim", cauldron, new Vector3(0f, 1.1f, 0f));
+            rim.layer = PropLayer;
+            Box(rim, new Vector3(1.2f, 0.2f, 1.2f), false);
+            Build.Set(script, "interactable", Build.Script(rim, "Interactable"));
+            Build.Set(script, "recipes", recipes);
+            Build.Set(script, "garbageResults", garbage);
+            Build.Set(script, "emptyContainerProps", emptyContainers);
+            Build.Set(script, "brewDuration", 3f);
+            Build.Set(script, "brewingLiquidRenderer", Renderer(Build.Object("Liquid", cauldron)));
+            Build.Set(script, "boilIntensityCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Build.Set(script, "liquidBoilIntensityPropertyName", "_BoilIntensity");
+            return Done(script);
+        }
+
+        // A lute: held, its note keys play notes (or Use opens its note wheel).
+        public static GameObject Instrument()
+        {
+            GameObject prefab = Prop("Lute", "NetworkPuppetPropInstrument", "ITEM_LUTE");
+            Component lute = Build.Script(prefab, "NetworkPuppetPropInstrument");
+            string[] notes = { "C", "D", "E", "F", "G" };
+            for (int i = 0; i < notes.Length; i++)
+            {
+                Build.Append(lute, "noteEvents", ("eventReference", EventReference.Find("event:/Instruments/Lute/" + notes[i])),
+                    ("keyCode", KeyCode.Alpha1 + i), ("name", notes[i]), ("pitch", 1f));
+            }
+            Build.Wire(lute, 1, prefab);
+            return prefab;
+        }
+
+        // A candle holder: lit, it burns down while held until it goes out.
+        public static GameObject CandleHolder(float litDuration)
+        {
+            GameObject prefab = Prop("CandleHolder", "NetworkPuppetCandleHolder", "ITEM_CANDLE_HOLDER_LIT");
+            Component candle = Build.Script(prefab, "NetworkPuppetCandleHolder");
+            Build.Set(candle, "isLit", true);
+            Build.Set(candle, "litDuration", litDuration);
+            Build.Set(candle, "litData", ItemData("ITEM_CANDLE_HOLDER_LIT"));
+            Build.Set(candle, "unlitData", ItemData("ITEM_CANDLE_HOLDER"));
+            Build.Set(candle, "lightTip", Build.Object("LightTip", prefab, new Vector3(0f, 0.3f, 0f)).transform);
+            Build.Set(candle, "steeringLightPrefab", SpringLight("CandleLight"));
+            GameObject extinguished = Build.Object("ExtinguishVfx", prefab);
+            extinguished.SetActive(false);
+            Build.Set(candle, "extinguishVfx", extinguished);
+            Build.Set(candle, "progressObjs", new[] { Build.Object("Stub", prefab), Build.Object("Half", prefab), Build.Object("Full", prefab) });
+            Build.Wire(candle, 1, prefab);
+            return prefab;
+        }
+
+        // A rubber ducky: held, its holder does not tire; Use squeaks it.
+        public static GameObject Ducky()
+        {
+            GameObject prefab = Prop("Ducky", "NetworkPuppetDuckyProp", "ITEM_DUCKY");
+            Build.Set(prefab.GetComponent(Build.ScriptType("NetworkPuppetDuckyProp")), "useEvent", EventReference.Find("event:/Props/Ducky/Squeak"));
+            return prefab;
+        }
+
+        // An orb on a stand: its glowing orb floats after it on a spring.
+        public static GameObject OrbProp()
+        {
+            GameObject prefab = Prop("OrbProp", "NetworkPuppetOrbProp", "ITEM_ORB");
+            Component orb = Build.Script(prefab, "NetworkPuppetOrbProp");
+            Build.Set(orb, "orbCenter", Build.Object("OrbCenter", prefab, new Vector3(0f, 0.3f, 0f)).transform);
+            Build.Set(orb, "springFollowPrefab", SpringLight("FollowOrb"));
+            return prefab;
+        }
+
+        // A light that follows its target on a spring (a candle's flame, an orb's glow).
+        private static Component SpringLight(string name)
+        {
+            GameObject prefab = Build.Prefab(name);
+            Build.Add<Light>(prefab);
+            return Build.Script(prefab, "SpringFollow");
         }
 
         // A networked object filled in before it wakes (as a loaded prefab is), then woken by Done.

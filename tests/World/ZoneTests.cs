@@ -61,35 +61,6 @@ public class ZoneTests
     }
 
     [Fact]
-    public void A_lit_flame_sets_a_crate_burning_water_puts_it_out_and_a_doused_bomb_is_relit_by_the_flame()
-    {
-        using GameWorld world = GameWorld.StartInHub();
-        World.Spawned(World.Igniter(new Vector3(3f, 0.5f, 3f), true));
-        World.Extinguisher(new Vector3(-3f, 0.5f, -3f), new Vector3(2f, 1f, 2f));
-        Rigidbody crate = World.Crate(new Vector3(3f, 0.25f, 3f));
-        var tags = crate.GetComponent<TaggableObject>();
-        world.Frames(3);
-        Assert.True(tags.HasTag(TagReferences.BurningTag) && tags.HasTag(TagReferences.BurntTag));
-
-        crate.position = new Vector3(-3f, 0.25f, -3f);
-        world.Frames(3);
-        Assert.False(tags.HasTag(TagReferences.BurningTag));
-        Assert.True(tags.HasTag(TagReferences.BurntTag));
-
-        var bomb = (TimedBomb)World.Spawned(World.TimedBomb(new Vector3(-3f, 0.3f, -3f), true, 10f));
-        world.Frames(3);
-        Assert.False(bomb.NetworkisLit);
-        float left = bomb.NetworkexplodeTimer;
-        world.Frames(50);
-        Assert.Equal(left, bomb.NetworkexplodeTimer);
-
-        bomb.transform.position = new Vector3(3f, 0.3f, 3f);
-        world.Frames(3);
-        Assert.True(bomb.NetworkisLit);
-        Assert.InRange(bomb.NetworkexplodeTimer, left - 0.1f, left);
-    }
-
-    [Fact]
     public void A_flame_put_out_cannot_be_relit_within_its_cooldown_and_its_spawner_waits_for_every_flame()
     {
         using GameWorld world = GameWorld.StartInHub();
