@@ -39,10 +39,6 @@ namespace Host
             Build.Wire(gameManager, 1);
             Build.SetList(preAwake, "_managers", tagLayers, uiManager, gameManager);
 
-            GameObject grimoire = Build.Object("Grimoire", null, new Vector3(0f, 1f, 5f));
-            Build.Add<NetworkIdentity>(grimoire);
-            Build.Wire(Build.Script(grimoire, "GrimoireController"), 1);
-
             GameObject network = Build.Object("NetworkManager");
             Component networkManager = Build.Script(network, "YapNetworkManager");
             Build.Set(networkManager, "dontDestroyOnLoad", false);
@@ -108,6 +104,7 @@ namespace Host
             PawnCourse.Hub(hub);
             Props.Hub(hub);
             Items.Hub(hub);
+            World.Hub(hub);
         }
 
         private static Component HubBounds()
