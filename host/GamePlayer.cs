@@ -32,6 +32,7 @@ namespace Host
         public void Boot(string dataFolder, string steamUser = null)
         {
             PlayerLoop.Reset();
+            ClearStaticEvents();
             Application.SetDataFolder(dataFolder);
             InstallStreamingAssets();
             Application.logMessageReceived += OnLog;
@@ -53,6 +54,19 @@ namespace Host
             {
                 PlayerLoop.Step();
                 ReleaseHeld();
+            }
+        }
+
+        // A start is a new process: the game's static events keep no handlers from a run before (a task of an
+        // abandoned round would answer for prefabs that are gone).
+        private static void ClearStaticEvents()
+        {
+            foreach (Type type in typeof(ZALVIFEN.Interactable).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
+            {
+                foreach (EventInfo e in type.GetEvents(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    type.GetField(e.Name, BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, null);
+                }
             }
         }
 

@@ -22,6 +22,10 @@ public class FlyPolymorphRagdollTests
         world.Do("set Move 0 0");
         Assert.True(pawn.transform.position.y > 2f);
         Assert.True(pawn.transform.position.z > 2f);
+        // Back down first: a fall from up there would land hard enough to ragdoll the pawn.
+        world.Do("set Move 0 -1");
+        world.RunUntil(() => pawn.transform.position.y < 0.5f, 150);
+        world.Do("set Move 0 0");
 
         pawn.ControllerStateMachine.TransitionDefaultState();
         world.Frames(60);

@@ -35,6 +35,8 @@ public class PlayerMovementTests
     {
         using GameWorld world = GameWorld.StartInHub();
         Rigidbody body = world.Pawn.Rigidbody;
+        // A double jump lands faster than the hurtbox's impact threshold: the fall would ragdoll the pawn.
+        world.Pawn.Hurtbox.InvulnerableTime = float.MaxValue;
 
         world.Do("press Jump");
         world.RunUntil(() => body.linearVelocity.y < 1f, 50);
@@ -128,7 +130,7 @@ public class PlayerMovementTests
     public void Walking_off_the_hub_puts_the_pawn_back_on_its_last_ground()
     {
         using GameWorld world = GameWorld.StartInHub();
-        world.GoTo(new Vector3(0f, 0f, 13f));
+        world.GoTo(new Vector3(0f, 0f, Host.GameScene.HubSize.z / 2f - 2f));
 
         world.Do("set Move 0 1");
         world.RunUntil(() => world.Pawn.transform.position.y < -1f, 100);
@@ -138,6 +140,6 @@ public class PlayerMovementTests
 
         Vector3 position = world.Pawn.transform.position;
         Assert.InRange(position.y, 0f, 1f);
-        Assert.InRange(position.z, 14f, Host.GameScene.HubSize.z / 2f + 0.5f);
+        Assert.InRange(position.z, Host.GameScene.HubSize.z / 2f - 1f, Host.GameScene.HubSize.z / 2f + 0.5f);
     }
 }

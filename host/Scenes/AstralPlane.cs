@@ -14,7 +14,7 @@ namespace Host
     public static class AstralPlane
     {
         public static readonly Vector3 Origin = new Vector3(0f, 100f, 200f);
-        public static readonly Vector3 MiniGameCircle = new Vector3(-8f, 0f, -8f);
+        public static readonly Vector3 MiniGameCircle = new Vector3(-16f, 0f, -27f);
         public static readonly Vector3 Arena = new Vector3(60f, 50f, 0f);
 
         public static void Create(Component preAwake)

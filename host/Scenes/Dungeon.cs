@@ -14,7 +14,7 @@ namespace Host
     // players come back to.
     public static class Dungeon
     {
-        public static readonly Vector3 CirclePosition = new Vector3(-6f, 0f, 0f);
+        public static readonly Vector3 CirclePosition = new Vector3(18f, 0f, -20f);
 
         public static void Create(Component preAwake)
         {

@@ -13,10 +13,10 @@ namespace Host
     // the network manager so the server finds them by asset id.
     public static class Economy
     {
-        public static readonly Vector3 ShopOrigin = new Vector3(8f, 0f, 8f);
-        public static readonly Vector3 BasementOrigin = new Vector3(-8f, -4f, 8f);
+        public static readonly Vector3 ShopOrigin = new Vector3(-22f, 0f, -20f);
+        public static readonly Vector3 BasementOrigin = new Vector3(-22f, -4f, -27f);
         public static Vector3 MushroomShelf => BasementOrigin + new Vector3(-3f, 0.5f, 0f);
-        public static readonly Vector3 LostItemsPoint = new Vector3(-4f, 0.5f, -4f);
+        public static readonly Vector3 LostItemsPoint = new Vector3(-28f, 0.5f, -15f);
 
         // Where a player stands to face a listing (index), the sell counter or the restock counter.
         public static Vector3 ListingStand(int index) => ShopOrigin + new Vector3(index - 1f, 0f, 0f);

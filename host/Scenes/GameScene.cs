@@ -4,6 +4,18 @@ using Mirror.FizzySteam;
 using UnityEngine;
 using UnityEngine.Rendering;
 
+// The hub's regions (x east, z north; the floor spans HubSize around the origin). Each area puts its hub
+// objects in its own region, by position constants its tests use:
+//   centre      |x| < 12, -12 < z < 16  the spawn (origin, looking north) and the corridor ahead of it (|x| < 2)
+//                                       stay empty; the rest is free ground tests set their own objects on
+//   north       |x| < 12, z > 16        the corridor's far end, kept empty
+//   west        x < -12, -12 < z < 16   pawn body (PawnCourse: block, ladder, bench; Props: crate)
+//   east        x > 12, -12 < z < 16    world interactions (World: books, orbs)
+//   south       |x| < 12, z < -12       pawn systems (Items: stands, x < 4), spells (Spells: wand rack, x > 4)
+//   south-west  x < -12, z < -12        economy (Economy: shop, lost items; basement below; AstralPlane: get-off totem)
+//   south-east  x > 12, z < -12         dungeon and rounds (Dungeon, Rounds: circles)
+//   north-west  x < -12, z > 16         the other NPCs
+//   north-east  x > 12, z > 16          puzzles (x < 22), presentation (x > 22)
 namespace Host
 {
     // The game scene: the hub the players start in, the game's UI, the game and network managers and the
@@ -12,7 +24,7 @@ namespace Host
     public static class GameScene
     {
         public static readonly Vector3 HubSpawn = Vector3.zero;
-        public static readonly Vector3 HubSize = new Vector3(30f, 10f, 30f);
+        public static readonly Vector3 HubSize = new Vector3(64f, 10f, 64f);
 
         // The layer the pawn's grounding looks for (its controller's default grounding layer).
         public const int GroundLayer = 7;

@@ -14,8 +14,8 @@ namespace Host
         // The layer the pawn's vision finds interactables on.
         public const int InteractableLayer = 8;
 
-        // The hub's stands: one a prefab, in a row ahead of the spawn point.
-        public static readonly Vector3 FirstStand = new Vector3(-6f, 0f, 4f);
+        // The hub's stands: one a prefab, in a row (in the pawn systems' region, GameScene.cs).
+        public static readonly Vector3 FirstStand = new Vector3(-11f, 0f, -20f);
         public const float StandSpacing = 1.5f;
 
         // The item prefabs of the game scene last built, in the order of the hub's stands.

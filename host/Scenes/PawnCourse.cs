@@ -11,9 +11,9 @@ namespace Host
     // the emotes of the wheel, the kick's hitbox and the step sounds.
     public static class PawnCourse
     {
-        public static readonly Vector3 BlockCenter = new Vector3(-6f, 0.75f, 6f);
+        public static readonly Vector3 BlockCenter = new Vector3(-22f, 0.75f, 6f);
         public static readonly Vector3 BlockSize = new Vector3(3f, 1.5f, 3f);
-        public static readonly Vector3 BenchPosition = new Vector3(6f, 0.25f, 6f);
+        public static readonly Vector3 BenchPosition = new Vector3(-16f, 0.25f, 6f);
 
         public static readonly string[] Emotes = { "Emote_Wave", "Emote_Clap", "Emote_Dance", "Emote_Point" };
 

@@ -9,6 +9,7 @@ namespace Host
     public static class Props
     {
         public const string PropLayerName = "Prop";
+        public static readonly Vector3 CratePosition = new Vector3(-18f, 0.2f, 0f);
 
         public static GameObject Prefab(string name, Vector3 size, string script = "NetworkPuppetProp")
         {
@@ -32,7 +33,7 @@ namespace Host
 
         public static void Hub(GameObject hub)
         {
-            Object.Instantiate(Prefab("Crate", new Vector3(0.4f, 0.4f, 0.4f)), new Vector3(1.5f, 0.2f, 1.5f), Quaternion.identity, hub.transform).name = "Crate";
+            Object.Instantiate(Prefab("Crate", new Vector3(0.4f, 0.4f, 0.4f)), CratePosition, Quaternion.identity, hub.transform).name = "Crate";
         }
     }
 }

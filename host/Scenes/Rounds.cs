@@ -11,7 +11,7 @@ namespace Host
     public static class Rounds
     {
         public const int RoundSeconds = 600;
-        public static readonly Vector3 AstralCirclePosition = new Vector3(6f, 0f, -6f);
+        public static readonly Vector3 AstralCirclePosition = new Vector3(24f, 0f, -20f);
 
         public static void Create(Component preAwake, Component gameManager)
         {

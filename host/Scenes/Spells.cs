@@ -9,8 +9,8 @@ namespace Host
     // The spells as the pawn holds them. A wand is a prop (NetworkPuppetWandProp) whose spell is a VoiceSpell; the
     // VoiceSpell holds the wand's spells, each a Spell component on the wand itself with its SpellData asset, whose
     // voiceCommandKey names the spoken words in StreamingAssets/Vosk/Localisation/english.txt. Picked up, the wand
-    // listens to its holder's voice: saying a spell's words casts it. The hub's wand rack, before the spawn
-    // point, hands one out.
+    // listens to its holder's voice: saying a spell's words casts it. The hub's wand rack (in the spells'
+    // region, GameScene.cs) hands one out.
     //
     // To add a spell: put its key and words in english.txt (upper case, no word inside another spell's word), and
     // one line in Wand(): Add(wand, spells, "<Spell script>", "<KEY>", <object it spawns or null>, SpellData
@@ -19,7 +19,7 @@ namespace Host
     public static class Spells
     {
         public const string WandName = "Wand";
-        public static readonly Vector3 WandRack = new Vector3(0f, 1.2f, 1.2f);
+        public static readonly Vector3 WandRack = new Vector3(8f, 1.2f, -20f);
 
         private static Component _networkManager;
 

@@ -385,13 +385,12 @@ namespace Host
             return Done(script);
         }
 
-        // The hub's pieces, on its east side (the spawn point looks north, +z): the grimoire and the bestiary on
-        // their lecterns.
-        public static readonly Vector3 GrimoirePosition = new Vector3(5f, 1.2f, 6f);
-        public static readonly Vector3 BestiaryPosition = new Vector3(7f, 1.2f, 6f);
-        public static readonly Vector3 DisplayOrbPosition = new Vector3(9f, 1.5f, 6f);
-        public static readonly Vector3 ViewerOrbPosition = new Vector3(11f, 1.5f, 6f);
-        public static readonly Vector3 FloatingOrbPosition = new Vector3(5f, 1.5f, 10f);
+        // The hub's pieces, in its east region (GameScene.cs): the grimoire and the bestiary on their lecterns.
+        public static readonly Vector3 GrimoirePosition = new Vector3(18f, 1.2f, 6f);
+        public static readonly Vector3 BestiaryPosition = new Vector3(20f, 1.2f, 6f);
+        public static readonly Vector3 DisplayOrbPosition = new Vector3(22f, 1.5f, 6f);
+        public static readonly Vector3 ViewerOrbPosition = new Vector3(24f, 1.5f, 6f);
+        public static readonly Vector3 FloatingOrbPosition = new Vector3(18f, 1.5f, 10f);
 
         public static void Hub(GameObject hub)
         {

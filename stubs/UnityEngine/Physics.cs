@@ -16,6 +16,8 @@ namespace UnityEngine
             public Collider A;
             public Collider B;
             public bool Trigger;
+            public Vector3 VelocityA;
+            public Vector3 VelocityB;
         }
 
         private static readonly List<Collider> _colliders = new List<Collider>();
@@ -463,10 +465,11 @@ namespace UnityEngine
                     }
                     if (Geometry.Overlap(shapes[a], shapes[b]))
                     {
-                        current[key] = new Pair { A = a, B = b, Trigger = trigger };
+                        Rigidbody other = rbB ?? b.attachedRigidbody;
+                        current[key] = new Pair { A = a, B = b, Trigger = trigger, VelocityA = ra.linearVelocity, VelocityB = other != null ? other.linearVelocity : Vector3.zero };
                         if (!trigger)
                         {
-                            Separate(ra, rbB ?? b.attachedRigidbody, shapes[a], shapes[b]);
+                            Separate(ra, other, shapes[a], shapes[b]);
                         }
                     }
                 }
@@ -523,8 +526,9 @@ namespace UnityEngine
             Geometry.Penetration(sa, sb, out Vector3 normal, out float depth, out Vector3 point);
             Rigidbody ra = p.A.attachedRigidbody;
             Rigidbody rb = p.B.attachedRigidbody;
-            Vector3 va = ra != null ? ra.GetPointVelocity(point) : Vector3.zero;
-            Vector3 vb = rb != null ? rb.GetPointVelocity(point) : Vector3.zero;
+            // A touch is reported with the speeds the bodies met at, before the push-out took their approach away.
+            Vector3 va = ra != null ? ra.GetPointVelocity(point) + (shapes != null ? p.VelocityA - ra.linearVelocity : Vector3.zero) : Vector3.zero;
+            Vector3 vb = rb != null ? rb.GetPointVelocity(point) + (shapes != null ? p.VelocityB - rb.linearVelocity : Vector3.zero) : Vector3.zero;
             float ma = ra != null && !ra.isKinematic ? ra.mass : float.PositiveInfinity;
             float mb = rb != null && !rb.isKinematic ? rb.mass : float.PositiveInfinity;
             float effective = float.IsInfinity(ma) ? mb : float.IsInfinity(mb) ? ma : ma * mb / (ma + mb);

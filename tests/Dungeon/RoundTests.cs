@@ -49,11 +49,12 @@ public class RoundTests
     {
         using GameWorld world = DungeonPlay.StartInHub(score: 700);
         DungeonPlay.EnterDungeon(world);
-        GameManager.Instance.ModifyRoundScore(300);
+        // Under the 300 at which a round's score task (if drawn) adds its reward.
+        GameManager.Instance.ModifyRoundScore(200);
 
         world.Pawn.Hurtbox.SvDoKill();
         world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.Lobby, 500);
-        Assert.Equal(900, GameManager.Instance.TotalScore);
+        Assert.Equal(810, GameManager.Instance.TotalScore);
         Assert.False(world.Pawn.IsDead);
         Assert.Equal(world.Pawn.Hurtbox.MaxHealth, world.Pawn.Hurtbox.Health);
     }

@@ -18,7 +18,7 @@ public class GoblinTests
         int hits = 0;
         world.Pawn.Hurtbox.HitEvent += () => hits++;
 
-        Npcs.GoblinSpawner(world.Pawn.transform.position + new Vector3(0f, 0f, -6f), 3, 3);
+        Npcs.GoblinSpawner(world.Pawn.transform.position + new Vector3(0f, 0f, -3f), 3, 3);
         world.Frames(1);
         GameObject[] goblins = Object.FindObjectsByType<GoblinStateMachine>(FindObjectsSortMode.None).Select(g => g.gameObject).ToArray();
         Assert.Equal(3, goblins.Length);

@@ -23,7 +23,7 @@ public class ChanneledSpellTests
         world.Do("say levitate");
         world.Frames(50);
         Assert.False(Wands.Spell<LevitationSpell>(world).IsCasting);
-        Assert.True(crate.position.y < 0f);
+        Assert.True(crate.position.y < 0.5f);
     }
 
     [Fact(Skip = "the stream's hit asks the game scene's DungeonManager, which the dungeon's builder adds")]

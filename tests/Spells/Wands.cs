@@ -3,14 +3,16 @@ using Mirror;
 using UnityEngine;
 using ZALVIFEN;
 
-// The spell tests' part of the world: the wand taken from the hub's rack as the player takes it, and
-// objects set before the pawn to cast at.
+// The spell tests' part of the world: the wand taken from the hub's rack as the player takes it (then back
+// to the spawn point), and objects set before the pawn to cast at.
 internal static class Wands
 {
     public static NetworkPuppetWandProp Take(GameWorld world)
     {
+        world.GoTo(Host.Spells.WandRack + new Vector3(0f, -1.2f, -1.2f));
         world.Do("press Interact");
         world.RunUntil(() => Held(world) != null, 50);
+        world.GoTo(Host.GameScene.HubSpawn);
         return Held(world);
     }
 

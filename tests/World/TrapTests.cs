@@ -148,7 +148,7 @@ public class TrapTests
 
         world.RunUntil(() => world.Pawn.transform.position.y > -1f, 200);
         Assert.True(Vector3.Distance(world.Pawn.transform.position, GameScene.HubSpawn) < 1f);
-        Assert.True(junk == null);
+        world.RunUntil(() => junk == null, 50);
     }
 
     [Fact]
