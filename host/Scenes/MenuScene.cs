@@ -184,9 +184,7 @@ namespace Host
             Build.Set(menu, "_versionMismatchWindow", window);
             Build.Set(menu, "_versionMismatchTitle", Ui.Text("Title", window));
             Build.Set(menu, "_versionMismatchText", Ui.Text("Message", window));
-            GameObject ok = Ui.Node("VersionMismatchOk", window);
-            Build.Add<TextMeshProUGUI>(ok);
-            Build.Set(menu, "_versionMismatchOkButton", Build.Add<Button>(ok));
+            Build.Set(menu, "_versionMismatchOkButton", Ui.TextButton("VersionMismatchOk", window));
             Build.SetList(menu, "_collidersToDisable", root.GetComponentsInChildren<BoxCollider>(true));
         }
 
@@ -198,7 +196,7 @@ namespace Host
             Build.Set(modal, "_titleText", Ui.Text("Title", go));
             Build.Set(modal, "_messageText", Ui.Text("Message", go));
             GameObject buttons = Ui.Node("Buttons", go);
-            Button prototype = Ui.Button("ModalButton", buttons);
+            Button prototype = Ui.TextButton("ModalButton", buttons);
             prototype.gameObject.SetActive(false);
             Build.Set(modal, "_buttonPrototype", prototype.gameObject);
             Build.Set(modal, "_buttonParent", buttons.transform);

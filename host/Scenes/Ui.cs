@@ -46,6 +46,14 @@ namespace Host
             return button;
         }
 
+        // A button that is its own label, so the label is found on it even while it is hidden.
+        public static Button TextButton(string name, GameObject parent)
+        {
+            GameObject go = Node(name, parent);
+            Build.Add<TextMeshProUGUI>(go).text = name;
+            return Build.Add<Button>(go);
+        }
+
         // A panel shown and hidden by a UIFader over its CanvasGroup (a field of either type takes it).
         public static GameObject Fader(string name, GameObject parent)
         {

@@ -121,6 +121,7 @@ public class JoinTests
         MenuSteps.LeaveGame(world);
         world.RunUntil(() => world.Player.CanClick("ModalButton"), 100);
         Assert.Equal("Kicked", MenuSteps.Text(GameObject.Find("Modal").transform, "Title"));
+        Assert.Equal("OK", MenuSteps.Text(GameObject.Find("Modal").transform, "ModalButton(Clone)"));
         world.Click("ModalButton");
         Assert.False(world.Player.CanClick("ModalButton"));
     }
