@@ -35,7 +35,7 @@ namespace Host
             Build.Add<NetworkTransformReliable>(pawn);
             Rigidbody body = Build.Add<Rigidbody>(pawn);
             body.mass = 1f;
-            body.constraints = RigidbodyConstraints.FreezeRotation;
+            body.constraints = RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ;
             CapsuleCollider capsule = Build.Add<CapsuleCollider>(pawn);
             capsule.height = Height;
             capsule.radius = Radius;

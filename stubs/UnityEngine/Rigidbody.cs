@@ -28,6 +28,7 @@ namespace UnityEngine
         private Quaternion? _moveRotation;
         private bool _sleeping;
         private Vector3? _centerOfMass;
+        private Vector3? _inertiaTensor;
 
         public float mass
         {
@@ -122,7 +123,13 @@ namespace UnityEngine
         }
 
         public bool automaticCenterOfMass { get; set; } = true;
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+
+        // Unless set, that of a solid box the size of the body's colliders.
+        public Vector3 inertiaTensor
+        {
+            get => _inertiaTensor ?? AutomaticInertiaTensor();
+            set => _inertiaTensor = value;
+        }
 
         public Vector3 velocity
         {
@@ -225,18 +232,47 @@ namespace UnityEngine
             switch (mode)
             {
                 case ForceMode.Force:
-                    _angularAccelerationAccum += torque / m_Mass;
+                    _angularAccelerationAccum += PerInertia(torque);
                     break;
                 case ForceMode.Acceleration:
                     _angularAccelerationAccum += torque;
                     break;
                 case ForceMode.Impulse:
-                    _angularVelocityChangeAccum += torque / m_Mass;
+                    _angularVelocityChangeAccum += PerInertia(torque);
                     break;
                 case ForceMode.VelocityChange:
                     _angularVelocityChangeAccum += torque;
                     break;
             }
+        }
+
+        private Vector3 PerInertia(Vector3 torque)
+        {
+            Vector3 inertia = inertiaTensor;
+            return new Vector3(torque.x / Math.Max(inertia.x, 1E-06f), torque.y / Math.Max(inertia.y, 1E-06f), torque.z / Math.Max(inertia.z, 1E-06f));
+        }
+
+        private Vector3 AutomaticInertiaTensor()
+        {
+            Bounds? bounds = null;
+            foreach (Collider collider in GetComponentsInChildren<Collider>())
+            {
+                if (collider.attachedRigidbody == this && !collider.isTrigger)
+                {
+                    Bounds b = collider.bounds;
+                    if (bounds.HasValue)
+                    {
+                        b.Encapsulate(bounds.Value);
+                    }
+                    bounds = b;
+                }
+            }
+            if (!bounds.HasValue)
+            {
+                return Vector3.one * m_Mass;
+            }
+            Vector3 s = bounds.Value.size;
+            return m_Mass / 12f * new Vector3(s.y * s.y + s.z * s.z, s.x * s.x + s.z * s.z, s.x * s.x + s.y * s.y);
         }
 
         public void AddTorque(float x, float y, float z) => AddTorque(new Vector3(x, y, z), ForceMode.Force);
