@@ -69,6 +69,8 @@ namespace Host
             var besideCaster = new (string, object)[] { ("spawnLocation", "OnCaster"), ("applyLookTransform", false), ("spawnOffset", new Vector3(0f, 0f, 1.2f)) };
             Add(wand, spells, "AIDecoySpell", "SPELL_ARC_DECOY", aiPawn, besideCaster.Append(("cooldown", 10f)).ToArray());
             Add(wand, spells, "AIFollowerSpell", "SPELL_ARC_FOLLOWER", aiPawn, besideCaster);
+            Add(wand, spells, "MimicPossessionSpell", "SPELL_ARC_MIMIC_POSSESSION", Mimic("PossessionMimic"), ("cooldown", 5f));
+            Add(wand, spells, "ScoutSpell", "SPELL_ARC_SCOUT", Mimic("ScoutMimic", ScoutEye()), ("cooldown", 5f));
             Add(wand, spells, "SpawnPropSpell", "SPELL_BAS_SPAWN_PROP", SpawnedProp("SpellCrate", 2f, 0.6f), ("cooldown", 2f));
             Add(wand, spells, "SpawnPropOnPositionSpell", "SPELL_BAS_SPAWN_PROP_ON_POSITION", SpawnedProp("SpellAnvil", 50f, 0.5f), ("cooldown", 3f));
 
@@ -225,6 +227,31 @@ namespace Host
             Build.Set(follower, "_pawn", pawn);
             Build.Set(follower, "_aiInput", input);
             return Network(pawn);
+        }
+
+        // The mimic a spell drives a prop through: one it takes over (and leaves), or one it conjures from its list
+        // (and takes away again).
+        private static GameObject Mimic(string name, params GameObject[] mimicable)
+        {
+            GameObject prefab = Build.Prefab(name);
+            Build.Add<NetworkIdentity>(prefab);
+            Component mimic = Build.Script(prefab, "MimicProp");
+            Build.Set(mimic, "followTransform", Build.Script(prefab, "FollowTransformSmooth"));
+            Build.Set(mimic, "mimicableProps", mimicable);
+            Build.Set(mimic, "onlyDestroyValuableObject", mimicable.Length == 0);
+            return Network(prefab);
+        }
+
+        // The scout's flying eye that the caster steers.
+        private static GameObject ScoutEye()
+        {
+            GameObject prefab = Build.Prefab("ScoutEye");
+            prefab.layer = LayerMask.NameToLayer("Prop");
+            Build.Add<NetworkIdentity>(prefab);
+            Build.Add<Rigidbody>(prefab).useGravity = false;
+            Build.Add<SphereCollider>(prefab).radius = 0.2f;
+            Build.Script(prefab, "Scout");
+            return Network(prefab);
         }
 
         // A prop a spell conjures: a networked physics body that spells and streams can tag.
