@@ -12,10 +12,11 @@ namespace Host
     // listens to its holder's voice: saying a spell's words casts it. The hub's wand rack, before the spawn
     // point, hands one out.
     //
-    // To add a spell: put its key and words in english.txt (upper case, no word inside another spell's word), and
-    // one line in Wand(): Add(wand, spells, "<Spell script>", "<KEY>", <object it spawns or null>, SpellData
-    // fields...). What it spawns is a prefab made by a builder of its own, passed through Network() so the network
-    // manager knows it.
+    // To add a spell: put its key and words in english.txt (upper case, as PawnVoice hands them on; no word inside
+    // another spell's word), and one line in Wand(): Add(wand, spells, "<Spell script>", "<KEY>", <object it spawns
+    // or null>, SpellData fields as ("field", value)...). What it spawns is a prefab made by a builder of its own
+    // below, passed through Network() so the network manager can spawn it; fields of the spell itself are set on
+    // the component Add returns. Tests take the wand with Wands.Take(world) (tests/Spells) and say the words.
     public static class Spells
     {
         public const string WandName = "Wand";
@@ -67,9 +68,12 @@ namespace Host
             Add(wand, spells, "LevitationSpell", "SPELL_ARC_LEVITATION", Levitator());
             GameObject aiPawn = AiPawn();
             var besideCaster = new (string, object)[] { ("spawnLocation", "OnCaster"), ("applyLookTransform", false), ("spawnOffset", new Vector3(0f, 0f, 1.2f)) };
-            Add(wand, spells, "AIDecoySpell", "SPELL_ARC_DECOY", aiPawn, besideCaster.Append(("cooldown", 10f)).ToArray());
+            Build.Set(Add(wand, spells, "AIDecoySpell", "SPELL_ARC_DECOY", aiPawn, besideCaster.Append(("cooldown", 10f)).ToArray()), "explosionVfxPrefab", Vfx("DecoyExplosionVfx"));
             Add(wand, spells, "AIFollowerSpell", "SPELL_ARC_FOLLOWER", aiPawn, besideCaster);
-            Add(wand, spells, "MimicPossessionSpell", "SPELL_ARC_MIMIC_POSSESSION", Mimic("PossessionMimic"), ("cooldown", 5f));
+            Component possession = Add(wand, spells, "MimicPossessionSpell", "SPELL_ARC_MIMIC_POSSESSION", Mimic("PossessionMimic"), ("cooldown", 5f));
+            Build.Set(possession, "startVfx", Vfx("PossessStartVfx"));
+            Build.Set(possession, "posessVfx", Vfx("PossessVfx"));
+            Build.Set(possession, "fizzleVFX", Vfx("FizzleVfx"));
             Add(wand, spells, "ScoutSpell", "SPELL_ARC_SCOUT", Mimic("ScoutMimic", ScoutEye()), ("cooldown", 5f));
             Add(wand, spells, "SpawnPropSpell", "SPELL_BAS_SPAWN_PROP", SpawnedProp("SpellCrate", 2f, 0.6f), ("cooldown", 2f));
             Add(wand, spells, "SpawnPropOnPositionSpell", "SPELL_BAS_SPAWN_PROP_ON_POSITION", SpawnedProp("SpellAnvil", 50f, 0.5f), ("cooldown", 3f));
@@ -161,6 +165,10 @@ namespace Host
         {
             GameObject teleporter = Projectile("Teleporter", "ProjectileTeleporter", 0.5f, 0f, ("teleportDistance", 3f));
             Build.Set(Build.Script(teleporter, "FollowTransformAndRotation"), "_followToLastPosition", true);
+            Component projectile = teleporter.GetComponent(Build.ScriptType("ProjectileTeleporter"));
+            Build.Set(projectile, "teleportVFX", Vfx("TeleportVfx"));
+            Build.Set(projectile, "teleportDestinationVFX", Vfx("TeleportDestinationVfx", "VFXWaitForSimPosition"));
+            Build.Set(projectile, "obstacleDestroyVfx", Vfx("ObstacleDestroyVfx"));
             return teleporter;
         }
 
@@ -277,6 +285,18 @@ namespace Host
             Build.Add<Rigidbody>(prefab).mass = mass;
             Build.Add<BoxCollider>(prefab).size = size;
             Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
+            return prefab;
+        }
+
+        // A visual effect (no art here): a particle system that plays once.
+        private static GameObject Vfx(string name, params string[] scripts)
+        {
+            GameObject prefab = Build.Prefab(name);
+            Build.Add<ParticleSystem>(prefab);
+            foreach (string script in scripts)
+            {
+                Build.Script(prefab, script);
+            }
             return prefab;
         }
 
