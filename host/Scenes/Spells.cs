@@ -24,10 +24,13 @@ namespace Host
 
         private static Component _networkManager;
 
+        // The wand prefab of the last game scene built (the grimoire's pages name it).
+        public static GameObject WandPrefab { get; private set; }
+
         public static void Create(Component networkManager)
         {
             _networkManager = networkManager;
-            GameObject wand = Network(Wand());
+            GameObject wand = WandPrefab = Network(Wand());
 
             // The wand rack in the hub: interacting with it puts a new wand in the pawn's hand.
             GameObject rack = Build.Object("WandRack", null, WandRack);
