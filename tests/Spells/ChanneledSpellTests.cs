@@ -43,7 +43,7 @@ public class ChanneledSpellTests
     }
 
     [Fact]
-    public void Fountain_pours_three_streams_and_spends_the_streams_charges()
+    public void Fountain_pours_three_streams_as_the_stream_spell()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
