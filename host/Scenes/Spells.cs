@@ -78,6 +78,12 @@ namespace Host
             Build.Set(possession, "posessVfx", Vfx("PossessVfx"));
             Build.Set(possession, "fizzleVFX", Vfx("FizzleVfx"));
             Add(wand, spells, "ScoutSpell", "SPELL_ARC_SCOUT", Mimic("ScoutMimic", ScoutEye()), ("cooldown", 5f));
+            Add(wand, spells, "FairySummonSpell", "SPELL_ARC_FAIRY", Fairy("Fairy", "FairyStateMachine"), ("cooldown", 2f));
+            GameObject healFairy = Fairy("HealFairy", "HealFairyStateMachine");
+            GameObject heal = Vfx("HealVfx", "ProjectileGoToTarget");
+            Build.Set(heal.GetComponent(Build.ScriptType("ProjectileGoToTarget")), "particleSystemComponent", heal.GetComponent<ParticleSystem>());
+            Build.Set(healFairy.GetComponent(Build.ScriptType("HealFairyStateMachine")), "healVfxPrefab", heal);
+            Add(wand, spells, "HealFairySummonSpell", "SPELL_ARC_HEAL_FAIRY", healFairy, ("cooldown", 10f));
             Add(wand, spells, "SpawnPropSpell", "SPELL_BAS_SPAWN_PROP", SpawnedProp("SpellCrate", 2f, 0.6f), ("cooldown", 2f));
             Add(wand, spells, "SpawnPropOnPositionSpell", "SPELL_BAS_SPAWN_PROP_ON_POSITION", SpawnedProp("SpellAnvil", 50f, 0.5f), ("cooldown", 3f));
 
@@ -262,6 +268,29 @@ namespace Host
             Build.Add<Rigidbody>(prefab).useGravity = false;
             Build.Add<SphereCollider>(prefab).radius = 0.2f;
             Build.Script(prefab, "Scout");
+            return Network(prefab);
+        }
+
+        // A summoned fairy: a small flying body with the NPC parts its state machine drives (the lit fairy's lights).
+        private static GameObject Fairy(string name, string machine)
+        {
+            GameObject prefab = Build.Prefab(name);
+            prefab.layer = LayerMask.NameToLayer("Entity");
+            Build.Add<NetworkIdentity>(prefab);
+            Rigidbody body = Build.Add<Rigidbody>(prefab);
+            SphereCollider collider = Build.Add<SphereCollider>(prefab);
+            collider.radius = 0.15f;
+            Component npc = Build.Script(prefab, "NpcBehaviour");
+            Component fairy = Build.Script(prefab, machine);
+            Build.Set(npc, "stateMachine", fairy);
+            Build.Set(npc, "rb", body);
+            Build.Set(fairy, "_npcBehaviour", npc);
+            if (machine == "FairyStateMachine")
+            {
+                Build.Set(fairy, "fairyCollider", collider);
+                Build.Set(fairy, "fairyLight", Build.Add<Light>(Build.Object("Light", prefab)));
+                Build.Set(fairy, "fairyPointLight", Build.Add<Light>(Build.Object("PointLight", prefab)));
+            }
             return Network(prefab);
         }
 

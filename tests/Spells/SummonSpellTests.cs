@@ -2,8 +2,10 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 using ZALVIFEN;
+using ZALVIFEN.Npc.Fairy;
+using ZALVIFEN.Npc.HealFairy;
 
-// Job 20, the spells that summon a helper: an AI pawn in the caster's likeness.
+// Job 20, the spells that summon a helper: an AI pawn in the caster's likeness, or a fairy.
 [Collection("UnityPlayerLoop")]
 public class SummonSpellTests
 {
@@ -41,5 +43,34 @@ public class SummonSpellTests
 
         world.Do("say companion");
         world.RunUntil(() => companion == null, 200);
+    }
+
+    [Fact]
+    public void Fairy_follows_the_caster_and_stays_put_as_a_light_when_spoken_again()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        world.Do("say fairy");
+        world.RunUntil(() => Wands.All<FairyStateMachine>().Length == 1, 10);
+        FairyStateMachine fairy = Wands.All<FairyStateMachine>()[0];
+        world.RunUntil(() => fairy.CurrentState is FairyFollow.FollowState, 100);
+        world.Frames(100);
+        Assert.True(Vector3.Distance(fairy.transform.position, world.Pawn.transform.position) < 3f);
+
+        world.Do("say fairy");
+        world.Frames(2);
+        Assert.IsType<FairyFollow.StationaryLightState>(fairy.CurrentState);
+        Assert.Single(Wands.All<FairyStateMachine>());
+    }
+
+    [Fact]
+    public void Pixie_heals_the_hurt_caster()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        world.Pawn.Hurtbox.SvSetHealth(40);
+        world.Do("say pixie");
+        world.RunUntil(() => Wands.All<HealFairyStateMachine>().Length == 1, 10);
+        world.RunUntil(() => world.Pawn.Hurtbox.Health == 50, 300);
     }
 }
