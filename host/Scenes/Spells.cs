@@ -94,7 +94,7 @@ namespace Host
             Build.Set(prop, "spell", voice);
             Build.Set(prop, "wandTip", Build.Object("WandTip", wand, new Vector3(0f, 0f, 0.25f)).transform);
             Build.Set(prop, "vfxTip", Build.Object("VfxTip", wand, new Vector3(0f, 0f, 0.3f)).transform);
-            Build.Set(Build.ScriptType("NetworkPuppetProp")?.GetField("itemData", Flags)?.GetValue(prop), "localisationKey", "ITEM_WAND");
+            SetInner(prop, "ITEM_WAND", "itemData", "localisationKey");
             return wand;
         }
 
@@ -285,13 +285,43 @@ namespace Host
             Build.Set(npc, "stateMachine", fairy);
             Build.Set(npc, "rb", body);
             Build.Set(fairy, "_npcBehaviour", npc);
+            // It keeps its height over the ground it sees below: the level's floor too.
+            LayerMask terrain = LayerMask.GetMask("Default") | 1 << GameScene.GroundLayer;
             if (machine == "FairyStateMachine")
             {
+                SetInner(fairy, terrain, "_fairyFollowSettings", "followSettings", "terrainLayer");
                 Build.Set(fairy, "fairyCollider", collider);
                 Build.Set(fairy, "fairyLight", Build.Add<Light>(Build.Object("Light", prefab)));
                 Build.Set(fairy, "fairyPointLight", Build.Add<Light>(Build.Object("PointLight", prefab)));
             }
+            else
+            {
+                SetInner(fairy, terrain, "_healFairyFollowSettings", "followHealSettings", "terrainLayer");
+            }
             return Network(prefab);
+        }
+
+        // A field inside the [Serializable] settings a script holds.
+        private static void SetInner(object target, object value, params string[] path)
+        {
+            for (int i = 0; i < path.Length - 1 && target != null; i++)
+            {
+                target = FindField(target.GetType(), path[i])?.GetValue(target);
+            }
+            Build.Set(target, path[path.Length - 1], value);
+        }
+
+        private static System.Reflection.FieldInfo FindField(Type type, string name)
+        {
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                System.Reflection.FieldInfo field = t.GetField(name, Flags | System.Reflection.BindingFlags.DeclaredOnly);
+                if (field != null)
+                {
+                    return field;
+                }
+            }
+            return null;
         }
 
         // A prop a spell conjures: a networked physics body that spells and streams can tag.

@@ -55,7 +55,7 @@ public class SummonSpellTests
         FairyStateMachine fairy = Wands.All<FairyStateMachine>()[0];
         world.RunUntil(() => fairy.CurrentState is FairyFollow.FollowState, 100);
         world.Frames(100);
-        Assert.True(Vector3.Distance(fairy.transform.position, world.Pawn.transform.position) < 4f);
+        Assert.True(Vector3.Distance(fairy.transform.position, world.Pawn.transform.position) < 3f);
 
         world.Do("say fairy");
         world.Frames(2);
