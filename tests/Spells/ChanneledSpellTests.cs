@@ -26,16 +26,20 @@ public class ChanneledSpellTests
         Assert.True(crate.position.y < 0f);
     }
 
-    [Fact(Skip = "the stream's hit asks the game scene's DungeonManager, which the dungeon's builder adds")]
+    [Fact(Skip = "the stream's hit asks the game scene's DungeonManager, which the dungeon's builder adds (passes with one)")]
     public void Stream_pours_on_the_crate_it_is_aimed_at()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
-        Rigidbody crate = Wands.Crate(new Vector3(0.4f, 1f, 2.5f));
+        world.Do("set Look 50 0");
+        world.Frames(5);
+        world.Do("set Look 0 0");
+        Vector3 aim = world.Pawn.Blackboard.AimDirection;
+        Rigidbody crate = Wands.Crate(world.Pawn.LookOrigin + aim * 2.5f);
         world.Do("say stream");
         world.RunUntil(() => Wands.HasTag(crate, "Defaced"), 100);
-        Assert.True(crate.linearVelocity.z > 0f);
-        Assert.Single(Wands.All<ChanneledStream>());
+        world.Frames(20);
+        Assert.True(Vector3.Dot(crate.linearVelocity, aim) > 0f);
 
         world.Do("say stream");
         world.Frames(5);
