@@ -27,6 +27,7 @@ namespace Host
         public static GameObject ExtractionCircle { get; private set; }
         public static GameObject DeadEndCircle { get; private set; }
         public static GameObject RandomPart { get; private set; }
+        public static GameObject ReturnPad { get; private set; }
 
         public static void Create()
         {
@@ -38,11 +39,16 @@ namespace Host
             Build.Set(extraction, "alphaCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
             Build.Set(extraction, "scaleCurve", AnimationCurve.Linear(0f, 0.5f, 1f, 1f));
             DeadEndCircle = Circle(Build.Prefab("DeadEndCircle"), "TeleportDeadEndCircle");
+            ReturnPad = Circle(Build.Prefab("ReturnPad"), "TeleportInteract");
+            Build.Set(ReturnPad.GetComponent(Build.ScriptType("TeleportInteract")), "useTransform", false);
+            Build.Set(ReturnPad.GetComponent(Build.ScriptType("TeleportInteract")), "teleportPosition", GameScene.HubSpawn);
             RandomPart = RandomParts(("Pillar", new Vector3(1f, VoxelSize, 1f)), ("Rubble", new Vector3(2f, 0.5f, 2f)));
 
             int y = EntranceDepth;
             Entrance = Room("Entrance", "Entrance", Box(2, 2, y), (new Vector3Int(0, y, 1), Vector3Int.forward), (new Vector3Int(1, y, 0), Vector3Int.right), (new Vector3Int(0, y, 0), Vector3Int.left));
             Points(Entrance, Box(2, 2, y));
+            // The pad in the entrance's middle takes a player back up to the hub; the hub's circle brings them down.
+            Spawnable(Entrance, ReturnPad, new Vector3(0.5f, y, 0.5f));
 
             Halls = new[]
             {

@@ -45,6 +45,25 @@ public class RoundTests
     }
 
     [Fact]
+    public void The_entrance_pad_takes_a_player_up_to_the_hub_and_the_circle_back_down()
+    {
+        using GameWorld world = DungeonPlay.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        TeleportInteract pad = Object.FindObjectsByType<TeleportInteract>(FindObjectsSortMode.None).Single();
+        DungeonPlay.Face(world, pad.transform.position);
+        world.Do("press Interact");
+        world.Frames(5);
+        Assert.True(GameManager.Instance.IsPositionInHub(world.Pawn.transform.position));
+        Assert.False(pad.CanInteract(world.Pawn.netIdentity));
+        Assert.True(GameManager.Instance.RoundActive);
+
+        DungeonPlay.Face(world, Dungeon.CirclePosition);
+        world.Do("press Interact");
+        world.RunUntil(() => world.Pawn.CurrentRoom != null, 100);
+        Assert.Equal("Entrance", world.Pawn.CurrentRoom.roomType);
+    }
+
+    [Fact]
     public void A_player_who_dies_in_the_dungeon_costs_the_death_penalty()
     {
         using GameWorld world = DungeonPlay.StartInHub(score: 700);
