@@ -34,7 +34,6 @@ namespace Host
             Build.Set(gameplay, "generator", generator);
             Build.Set(gameplay, "playerSpawner", Build.Script(dungeon, "NetworkSpawner"));
             Build.Set(gameplay, "npcSpawner", npcSpawner);
-            Build.Wire(tasks, 1);
 
             NavMeshSurface surface = Build.Add<NavMeshSurface>(dungeon);
             surface.navMeshData = new NavMeshData(surface.agentTypeID) { name = "DungeonNavMesh" };

@@ -16,6 +16,10 @@ namespace Host
         public const int EntranceDepth = -5;
         public const string ExtractionRoomType = "ExtractionRoom";
 
+        // The floor's top stands a little above the bottom of its voxels, so what stands on it lies in the voxel.
+        public const float FloorHeight = 0.5f;
+
+        // The layer the pawn's vision finds interactables on (its default interactable mask).
         private const int InteractableLayer = 8;
 
         public static GameObject Entrance { get; private set; }
@@ -72,15 +76,12 @@ namespace Host
 
             // The largest room a cap fits, so open doors end in dead ends that teleport elsewhere.
             DeadEndRoom = Room("DeadEnd", "DeadEnd", Box(2, 3, 0), (Vector3Int.zero, Vector3Int.back));
-            Spawnable(DeadEndRoom, DeadEndCircle, new Vector3(0.5f, 0f, 1.5f));
+            Spawnable(DeadEndRoom, DeadEndCircle, new Vector3(0.5f, 0f, 1f));
 
             Door = DoorPrefab();
             DeadEndDoor = Build.Prefab("DeadEndDoor");
             Wall(DeadEndDoor, new Vector3(0f, VoxelSize / 2f, 0f), new Vector3(VoxelSize, VoxelSize, 0.5f));
         }
-
-        // The floor's top stands a little above the bottom of its voxels, so what stands on it lies in the voxel.
-        public const float FloorHeight = 0.5f;
 
         // Where a point of a room stands: on the floor of a local voxel position (fractions between voxels).
         public static Vector3 Floor(Vector3 voxel) => voxel * VoxelSize - new Vector3(0f, VoxelSize / 2f - FloorHeight, 0f);
@@ -182,7 +183,7 @@ namespace Host
             return container;
         }
 
-        // A teleport circle on the floor that players interact with: a trigger they look at and its outline.
+        // A teleport circle (or pad) on the floor that players interact with: a trigger they look at, its outline.
         public static GameObject Circle(GameObject circle, string script)
         {
             Build.Add<NetworkIdentity>(circle);

@@ -33,6 +33,13 @@ public class RoundTests
         Assert.True(GameManager.Instance.AlertLevelMeter > alert);
         Assert.Equal(GameManager.AlertLevel.Normal, GameManager.Instance.CurrentAlertLevel);
 
+        // Chaos (an NPC alerted, a wall defaced) raises the alert; a smaller raise soon after is ignored.
+        GameManager.Instance.ModifyChaosAlertMeter(1.2f);
+        Assert.Equal(GameManager.AlertLevel.Suspicious, GameManager.Instance.CurrentAlertLevel);
+        float raised = GameManager.Instance.AlertLevelMeter;
+        GameManager.Instance.ModifyChaosAlertMeter(0.9f);
+        Assert.Equal(raised, GameManager.Instance.AlertLevelMeter);
+
         GameManager.Instance.ModifyRoundScore(200);
         DungeonPlay.Extract(world);
         world.RunUntil(() => GameManager.Instance.IsPositionInHub(world.Pawn.transform.position), 10);
