@@ -70,5 +70,14 @@ internal static class DungeonPlay
         world.RunUntil(() => DungeonManager.Instance.CurrentDungeonState == DungeonManager.DungeonState.Ready, 300);
     }
 
+    // The panel's Play on a dungeon generated from a seed: the same dungeon every time.
+    public static void Play(GameWorld world, int seed)
+    {
+        Generate(world, seed);
+        world.Click("playButton");
+        world.RunUntil(() => GameManager.Instance.RoundActive, 50);
+        world.Frames(110);
+    }
+
     public static RoomData[] Rooms => DungeonManager.Instance.Generator.AllRooms.Select(r => r.GetComponent<RoomData>()).ToArray();
 }

@@ -71,10 +71,7 @@ public class DungeonTests
     public void Starting_the_round_spawns_the_rooms_objects_and_random_parts()
     {
         using GameWorld world = DungeonPlay.StartInHub();
-        DungeonPlay.Generate(world, 5);
-        world.Click("playButton");
-        world.RunUntil(() => GameManager.Instance.RoundActive, 50);
-        world.Frames(5);
+        DungeonPlay.Play(world, 5);
 
         RoomData extractionRoom = DungeonPlay.Rooms.Single(r => r.roomType == Rooms.ExtractionRoomType);
         Assert.Same(extractionRoom, DungeonManager.Instance.Generator.GetRoomAtPosition(DungeonPlay.ExtractionCircle.transform.position + Vector3.up));
@@ -112,10 +109,7 @@ public class DungeonTests
     public void A_dead_end_circle_teleports_to_its_pair()
     {
         using GameWorld world = DungeonPlay.StartInHub();
-        DungeonPlay.Generate(world, 5);
-        world.Click("playButton");
-        world.RunUntil(() => GameManager.Instance.RoundActive, 50);
-        world.Frames(110);
+        DungeonPlay.Play(world, 5);
 
         TeleportDeadEndCircle[] circles = Object.FindObjectsByType<TeleportDeadEndCircle>(FindObjectsSortMode.None);
         Assert.True(circles.Length >= 2);

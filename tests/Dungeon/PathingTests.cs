@@ -16,7 +16,7 @@ public class PathingTests
         using GameWorld world = DungeonPlay.StartInHub();
         var guidance = new[] { new DungeonGameplay.RoomGuidance(Host.Rooms.ExtractionRoomType, room => true) };
         Assert.False(DungeonGameplay.Instance.TryGetGuidancePath(world.Pawn.transform, guidance, out _));
-        DungeonPlay.EnterDungeon(world);
+        DungeonPlay.Play(world, 5);
         DungeonGenerator generator = DungeonManager.Instance.Generator;
         RoomData target = DungeonPlay.Rooms.Single(r => r.roomType == Host.Rooms.ExtractionRoomType);
         Vector3 up = Vector3.up * 1.5f;

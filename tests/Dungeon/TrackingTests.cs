@@ -18,7 +18,7 @@ public class TrackingTests
         UICompass compass = Object.FindFirstObjectByType<UICompass>(FindObjectsInactive.Include);
         GameObject activeFrame = compass.transform.Find("compassActiveFrame").gameObject;
         Assert.False(activeFrame.activeSelf);
-        DungeonPlay.EnterDungeon(world);
+        DungeonPlay.Play(world, 5);
 
         Assert.True(activeFrame.activeSelf);
         RoomData entrance = world.Pawn.CurrentRoom;
