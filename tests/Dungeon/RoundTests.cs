@@ -71,6 +71,22 @@ public class RoundTests
     }
 
     [Fact]
+    public void When_the_round_time_runs_out_the_ghost_sequence_begins()
+    {
+        using GameWorld world = DungeonPlay.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        var ghostVolume = GameManager.Instance.GetComponentInChildren<UnityEngine.Rendering.Volume>(true);
+        Assert.False(ghostVolume.gameObject.activeSelf);
+
+        GameManager.Instance.SetRoundTimeLeft(1f);
+        world.Frames(250);
+        Assert.Equal(0f, GameManager.Instance.RoundTimeLeft);
+        Assert.True(ghostVolume.gameObject.activeSelf);
+        Assert.Equal(1f, ghostVolume.weight);
+        Assert.Equal(GameManager.GameState.Dungeon, GameManager.Instance.CurrentGameState);
+    }
+
+    [Fact]
     public void A_player_who_dies_in_the_dungeon_costs_the_death_penalty()
     {
         using GameWorld world = DungeonPlay.StartInHub(score: 700);
