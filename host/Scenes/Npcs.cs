@@ -29,6 +29,7 @@ namespace Host
             { "Goblin", Goblin },
             { "Gargoyle", Gargoyle },
             { "Slime", Slime },
+            { "BombMan", BombMan },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
@@ -298,10 +299,58 @@ namespace Host
             Build.Set(lava, "_areaSlowZone", slow);
             Component grower = Build.Script(prefab, "SlimeGrower");
             Build.Set(grower, "targetScaler", prefab.transform);
-            Build.Set(grower, "explosionPrefab", Build.Add<NetworkIdentity>(Hitbox("SlimeBurst", 4f)));
+            Build.Set(grower, "explosionPrefab", Build.Add<NetworkIdentity>(Hitbox("SlimeBurst", 4f, 0f)));
             Finish(prefab);
             Build.Set(lava, "slimePrefab", prefab.GetComponent<NetworkIdentity>());
             return prefab;
+        }
+
+        // The bomb man: idles and wanders, follows a pawn it spots at a distance and lobs a lit bomb at it,
+        // then runs off; turns to noises and searches.
+        private static GameObject BombMan()
+        {
+            Component machine = Npc("BombMan", "BombManStateMachine", out GameObject prefab);
+            Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_cautionSettings._noticedSettings.duration", 1f);
+            Set(machine, "_cautionSettings.searchDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_cautionSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_alertSettings._spottedSettings.alertLevelMeterIncrease", 0.1f);
+            Set(machine, "_alertSettings._followSettings.chaseDurationRange", new RangeFloat(10f, 15f));
+            Set(machine, "_alertSettings._followSettings.followTargetSettings.minDistance", 4f);
+            Set(machine, "_alertSettings._followSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 6f));
+            Set(machine, "_alertSettings.stopFollowDurationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings.searchStatedurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_alertSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings._bombThrowSettings.bombPrefab", Bomb());
+            Set(machine, "_alertSettings._bombThrowSettings.throwPoint", Build.Object("ThrowPoint", prefab, new Vector3(0.3f, 1.5f, 0.4f)).transform);
+            Set(machine, "_alertSettings._bombThrowSettings.animationStateName", "Throw");
+            Set(machine, "_alertSettings._runAwaySettings.maxDurationRange", new RangeFloat(2f, 3f));
+            Set(machine, "_alertSettings._runAwaySettings.minWanderRadius", 4f);
+            Set(machine, "_alertSettings._runAwaySettings.wanderRadius", 8f);
+            Set(machine, "_maxTimeRetreatDurationRange", new RangeFloat(20f, 30f));
+            Build.Set(machine, "_roamingEventPlay", Build.Script(prefab, "RandomEventPlaySync"));
+            return Finish(prefab);
+        }
+
+        // The bomb man's lit bomb: a small body that slides to a stop (no ground contact here, so it flies
+        // without gravity) and bursts when its fuse is out.
+        private static GameObject Bomb()
+        {
+            GameObject bomb = Build.Prefab("Bomb");
+            Build.Add<NetworkIdentity>(bomb);
+            Rigidbody body = Build.Add<Rigidbody>(bomb);
+            body.useGravity = false;
+            body.linearDamping = 0.5f;
+            Build.Add<SphereCollider>(bomb).radius = 0.2f;
+            Component timed = Build.Script(bomb, "TimedBomb");
+            Build.Set(timed, "explosionHitboxPrefab", Build.Add<NetworkIdentity>(Hitbox("BombBlast", 3f, 0f)));
+            Build.Set(timed, "rootTransform", bomb.transform);
+            MeshRenderer look = Build.Add<MeshRenderer>(bomb);
+            look.sharedMaterial = new Material(Shader.Find("Standard"));
+            Build.Set(timed, "bombRenderer", look);
+            Build.Wire(timed, 1, bomb);
+            return bomb;
         }
 
         // A goblin spawner as the ritual scroll holds one: a networked object that spawns its goblins when the
@@ -321,15 +370,15 @@ namespace Host
             return spawner;
         }
 
-        // A strike's hitbox: a networked trigger sphere in front of the firing point.
-        public static GameObject Hitbox(string name, float radius)
+        // A strike's hitbox: a networked trigger sphere in front of the firing point (a blast: around it).
+        public static GameObject Hitbox(string name, float radius, float forward = 0.8f)
         {
             GameObject hitbox = Build.Prefab(name);
             Build.Add<NetworkIdentity>(hitbox);
             SphereCollider sphere = Build.Add<SphereCollider>(hitbox);
             sphere.isTrigger = true;
             sphere.radius = radius;
-            sphere.center = new Vector3(0f, 1f, 0.8f);
+            sphere.center = new Vector3(0f, forward > 0f ? 1f : 0f, forward);
             Component hit = Build.Script(hitbox, "HitboxHit");
             Build.Set(hit, "doTtl", true);
             Build.Set(hit, "ttl", 0.2f);
