@@ -30,6 +30,7 @@ namespace Host
             { "Gargoyle", Gargoyle },
             { "Slime", Slime },
             { "BombMan", BombMan },
+            { "KnightBlind", KnightBlind },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
@@ -126,6 +127,11 @@ namespace Host
             Component machine = Build.Script(prefab, machineType);
             Build.Set(npc, "stateMachine", machine);
             return machine;
+        }
+
+        public static Component Targeting(GameObject prefab)
+        {
+            return prefab.GetComponent(Build.ScriptType("NpcTargeting"));
         }
 
         // References inside the prefab linked as its author links them; the rest become empty children. Fields
@@ -351,6 +357,35 @@ namespace Host
             Build.Set(timed, "bombRenderer", look);
             Build.Wire(timed, 1, bomb);
             return bomb;
+        }
+
+        // The blind knight: senses pawns only within reach and hunts by ear: walks to a noise, charges one
+        // close by and strikes where it came from; kept searching long enough, it escalates and charges faster.
+        private static GameObject KnightBlind()
+        {
+            Component machine = Npc("KnightBlind", "KnightBlindStateMachine", out GameObject prefab);
+            Build.Set(Targeting(prefab), "searchRange", 1.5f);
+            Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_cautionSettings._noticedSettings.duration", 1f);
+            Set(machine, "_cautionSettings._noticedSettings.alertLevelIncrease", 0.05f);
+            Set(machine, "_cautionSettings.searchDurationRange", new RangeFloat(4f, 6f));
+            Set(machine, "_cautionSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_cautionSettings.searchDistanceSprint", 6f);
+            Set(machine, "_alertSettings._alertedSettings.alertLevelMeterIncrease", 0.1f);
+            Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_alertSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 1.5f));
+            Set(machine, "_alertSettings.waitEscalatedDurationRange", new RangeFloat(6f, 8f));
+            Set(machine, "_alertSettings._attackSettings.hitbox", Hitbox("KnightSlash", 1.2f));
+            Set(machine, "_alertSettings.searchStateDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_alertSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_escalatedSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_escalatedSettings._spottedSettings.alertLevelMeterIncrease", 0.2f);
+            Set(machine, "_escalatedSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 1.5f));
+            Set(machine, "_escalatedSettings._attackSettings.hitbox", Hitbox("KnightSlash", 1.2f));
+            Set(machine, "_escalatedSettings.searchStateDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_escalatedSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_maxTimeRetreatDurationRange", new RangeFloat(20f, 30f));
+            return Finish(prefab);
         }
 
         // A goblin spawner as the ritual scroll holds one: a networked object that spawns its goblins when the

@@ -6,7 +6,8 @@ using UnityEngine;
 namespace ZALVIFEN
 {
     // The npc's attack: plays the attack animation, casts a networked hitbox after the cast time and
-    // reports the attack as spent when its duration is over. An attack still cooling down is undone.
+    // reports the attack as spent when its duration is over. An attack still cooling down is undone (or,
+    // with no undo, spent at once).
     public class StateNpcAttackComponent : StateComponentBase
     {
         [Serializable]
@@ -65,7 +66,7 @@ namespace ZALVIFEN
 
             if (IsInCooldown)
             {
-                _attackUndone?.Invoke();
+                (_attackUndone ?? _exhaustComplete)?.Invoke();
                 return;
             }
 
