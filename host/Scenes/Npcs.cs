@@ -324,7 +324,7 @@ namespace Host
             Set(machine, "_alertSettings._spottedSettings.alertLevelMeterIncrease", 0.1f);
             Set(machine, "_alertSettings._followSettings.chaseDurationRange", new RangeFloat(10f, 15f));
             Set(machine, "_alertSettings._followSettings.followTargetSettings.minDistance", 4f);
-            Set(machine, "_alertSettings._followSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 6f));
+            Set(machine, "_alertSettings._followSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 9f));
             Set(machine, "_alertSettings.stopFollowDurationRange", new RangeFloat(1f, 2f));
             Set(machine, "_alertSettings.searchStatedurationRange", new RangeFloat(3f, 5f));
             Set(machine, "_alertSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
@@ -332,8 +332,8 @@ namespace Host
             Set(machine, "_alertSettings._bombThrowSettings.throwPoint", Build.Object("ThrowPoint", prefab, new Vector3(0.3f, 1.5f, 0.4f)).transform);
             Set(machine, "_alertSettings._bombThrowSettings.animationStateName", "Throw");
             Set(machine, "_alertSettings._runAwaySettings.maxDurationRange", new RangeFloat(2f, 3f));
-            Set(machine, "_alertSettings._runAwaySettings.minWanderRadius", 4f);
-            Set(machine, "_alertSettings._runAwaySettings.wanderRadius", 8f);
+            Set(machine, "_alertSettings._runAwaySettings.minWanderRadius", 3f);
+            Set(machine, "_alertSettings._runAwaySettings.wanderRadius", 5f);
             Set(machine, "_maxTimeRetreatDurationRange", new RangeFloat(20f, 30f));
             Build.Set(machine, "_roamingEventPlay", Build.Script(prefab, "RandomEventPlaySync"));
             return Finish(prefab);
