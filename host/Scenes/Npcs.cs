@@ -31,6 +31,7 @@ namespace Host
             { "Slime", Slime },
             { "BombMan", BombMan },
             { "KnightBlind", KnightBlind },
+            { "Goatman", Goatman },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
@@ -385,6 +386,23 @@ namespace Host
             Set(machine, "_escalatedSettings.searchStateDurationRange", new RangeFloat(3f, 5f));
             Set(machine, "_escalatedSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
             Set(machine, "_maxTimeRetreatDurationRange", new RangeFloat(20f, 30f));
+            return Finish(prefab);
+        }
+
+        // The goatman: blind, it stands or wanders until it hears something, listens, and charges the next
+        // noise it hears (at once when it is close), rams whatever stands there and takes a while to get up.
+        private static GameObject Goatman()
+        {
+            Component machine = Npc("Goatman", "GoatmanStateMachine", out GameObject prefab);
+            Build.Set(Targeting(prefab), "searchRange", 0.5f);
+            Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(4f, 6f));
+            Set(machine, "_alertSettings._alertedSettings.duration", 5f);
+            Set(machine, "_chargeSettings._attackSettings.hitbox", Hitbox("GoatmanRam", 1.3f));
+            Set(machine, "_chargeSettings._attackSettings.attackAnimName", "Ram");
+            Set(machine, "_chargeSettings._attackSettings.damage", 30);
+            Set(machine, "_chargeSettings._attackSettings.pushForce", 40f);
+            Set(machine, "_chargeSettings._recoverySettings.duration", 2f);
+            Set(machine, "_playerControlledSettings.attackSettings.hitbox", Hitbox("GoatmanRam", 1.3f));
             return Finish(prefab);
         }
 
