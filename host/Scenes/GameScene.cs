@@ -57,7 +57,7 @@ namespace Host
             Build.Set(controller, "_uiSettings", settings);
 
             Hub();
-            Npcs.Create();
+            Npcs.Create(gameManager);
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

@@ -32,6 +32,7 @@ namespace Host
             { "BombMan", BombMan },
             { "KnightBlind", KnightBlind },
             { "Goatman", Goatman },
+            { "Ghost", Ghost },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
@@ -61,10 +62,12 @@ namespace Host
             return prefab;
         }
 
-        // The scene's part: the manager that lets NPCs find each other.
-        public static void Create()
+        // The scene's part: the manager that lets NPCs find each other, and the ghost the game manager sends
+        // when the round's time is up.
+        public static void Create(Component gameManager)
         {
             Build.Script(Build.Object("NpcManager"), "NpcManager");
+            Build.Set(gameManager, "ghostNpc", Prefab("Ghost").GetComponent<NetworkIdentity>());
         }
 
         public static GameObject Spawn(string kind, Vector3 position, float yaw = 0f)
@@ -403,6 +406,19 @@ namespace Host
             Set(machine, "_chargeSettings._attackSettings.pushForce", 40f);
             Set(machine, "_chargeSettings._recoverySettings.duration", 2f);
             Set(machine, "_playerControlledSettings.attackSettings.hitbox", Hitbox("GoatmanRam", 1.3f));
+            return Finish(prefab);
+        }
+
+        // The ghost: rises where the round's time ran out, haunts the lowest living player from in front of
+        // it, then closes in and catches it (a kill).
+        private static GameObject Ghost()
+        {
+            Component machine = Npc("Ghost", "GhostStateMachine", out GameObject prefab);
+            Set(machine, "_chaseSettings._hauntSettings._followSettings.followRange", 4f);
+            Set(machine, "_chaseSettings._hauntSettings._followSettings.moveSpeed", 2f);
+            Set(machine, "_chaseSettings._chaseSettings._followSettings.followRange", 0f);
+            Set(machine, "_chaseSettings._chaseSettings._followSettings.moveSpeed", 2f);
+            Set(machine, "_chaseSettings._caughtSettings.attackAnimName", "Catch");
             return Finish(prefab);
         }
 
