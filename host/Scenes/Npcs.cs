@@ -33,6 +33,7 @@ namespace Host
             { "KnightBlind", KnightBlind },
             { "Goatman", Goatman },
             { "Ghost", Ghost },
+            { "Eye", Eye },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
@@ -419,6 +420,40 @@ namespace Host
             Set(machine, "_chaseSettings._chaseSettings._followSettings.followRange", 0f);
             Set(machine, "_chaseSettings._chaseSettings._followSettings.moveSpeed", 2f);
             Set(machine, "_chaseSettings._caughtSettings.attackAnimName", "Catch");
+            return Finish(prefab);
+        }
+
+        // The eye: hidden, it appears floating near a player, looks around, and when it spots a pawn it marks
+        // it with its laser, charges and strikes it, then fades away to wait; sooner at higher alert levels.
+        private static GameObject Eye()
+        {
+            Component machine = Npc("Eye", "EyeStateMachine", out GameObject prefab);
+            Build.Set(machine, "worldHeight", 1.5f);
+            Build.SetList(machine, "inactiveWaitDurationAlertLevelMult", 1f, 1.5f, 2f, 3f);
+            Set(machine, "_visibilitySettings.waitDurationRange", new RangeFloat(4f, 6f));
+            Set(machine, "_visibilitySettings.appearSettings.preAppearDuration", 1f);
+            Set(machine, "_visibilitySettings.appearSettings.duration", 1f);
+            Set(machine, "_visibilitySettings.appearSettings.playerNearRandomRadius", 5f);
+            Set(machine, "_visibilitySettings.appearSettings.minDistFromPlayer", 3f);
+            Set(machine, "_visibilitySettings.appearSettings.randomLocationRadius", 10f);
+            Set(machine, "_visibilitySettings.disappearSettings.duration", 1f);
+            Set(machine, "_watchingSettings.scanningSettings.duration", new RangeFloat(8f, 10f));
+            Set(machine, "_watchingSettings.alertedSettings.duration", 2f);
+            Set(machine, "_watchingSettings.lostTargetDurationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_attackSettings.spottedSettings.duration", 1f);
+            Set(machine, "_attackSettings.spottedSettings.alertLevelMeterIncrease", 0.1f);
+            Set(machine, "_attackSettings.chargingAttackDuration", 1f);
+            Set(machine, "_attackSettings.chargingAttackVfx", Build.Prefab("EyeMark"));
+            GameObject laser = Build.Prefab("EyeLaser");
+            Build.Wire(Build.Script(laser, "VFXTether"), 1, laser);
+            Set(machine, "_attackSettings.chargingAttackLaserVfx", laser);
+            Set(machine, "_attackSettings.attackSettings.damage", 25);
+            GameObject iris = Build.Object("Iris", prefab, new Vector3(0f, 0f, 0.3f));
+            MeshRenderer irisLook = Build.Add<MeshRenderer>(iris);
+            irisLook.sharedMaterials = new[] { new Material(Shader.Find("Standard")) };
+            Build.Set(machine, "_irisRenderer", irisLook);
+            Build.Set(machine, "_rootRenderer", Build.Object("Body", prefab));
+            Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
             return Finish(prefab);
         }
 
