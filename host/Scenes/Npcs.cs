@@ -34,6 +34,7 @@ namespace Host
             { "Goatman", Goatman },
             { "Ghost", Ghost },
             { "Eye", Eye },
+            { "CursedCouch", CursedCouch },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
@@ -454,6 +455,24 @@ namespace Host
             Build.Set(machine, "_irisRenderer", irisLook);
             Build.Set(machine, "_rootRenderer", Build.Object("Body", prefab));
             Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
+            return Finish(prefab);
+        }
+
+        // The cursed couch: stands still as furniture until a pawn comes into view, then grunts, chases and
+        // rams it; chased long enough it backs off, and when it loses its target it settles by a wall again.
+        private static GameObject CursedCouch()
+        {
+            Component machine = Npc("CursedCouch", "CursedCouchStateMachine", out GameObject prefab);
+            Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_alertSettings.targetFollowSettings.minDistance", 1f);
+            Set(machine, "_alertSettings.targetFollowSettings.minAngleFromTarget", 0f);
+            Set(machine, "_alertSettings.stopChaseDurationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 2f));
+            Set(machine, "_alertSettings._attackSettings.hitbox", Hitbox("CouchRam", 1.2f));
+            Set(machine, "_alertSettings._attackSettings.attackAnimName", "Ram");
+            Set(machine, "_alertSettings.retreatSettings.maxDurationRange", new RangeFloat(3f, 4f));
+            Set(machine, "_alertSettings.maxTimeRetreatDurationRange", new RangeFloat(8f, 10f));
+            Set(machine, "_playerControlledSettings.attackSettings.hitbox", Hitbox("CouchRam", 1.2f));
             return Finish(prefab);
         }
 
