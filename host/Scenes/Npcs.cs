@@ -18,7 +18,8 @@ namespace Host
     // to `_kinds`. Unset values keep the scripts' defaults; references left empty become empty children
     // (Build.Wire). Into the world: `Spawn("Kind", position)` as the game's spawners do
     // (GameManager.SpawnNetworkPrefab), `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a
-    // level holds one, and `Prefabs` are the dungeon's DungeonNpcSpawner list for its rooms.
+    // level holds one, `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle), and `Prefabs` are
+    // the dungeon's DungeonNpcSpawner list for its rooms.
     public static class Npcs
     {
         public const float Height = 1.8f;
@@ -476,21 +477,36 @@ namespace Host
             return Finish(prefab);
         }
 
-        // A goblin spawner as the ritual scroll holds one: a networked object that spawns its goblins when the
-        // server starts it.
-        public static Component GoblinSpawner(Vector3 position, int min, int max)
+        // A spawner a level holds (the ritual scroll's GoblinSpawner, the celestial statue's GargoyleSpawner): a
+        // networked scene object with its settings, spawned when the server starts it.
+        public static Component SceneSpawner(string script, Vector3 position, params (string field, object value)[] settings)
         {
-            GameObject go = Build.Object("GoblinSpawner", null, position);
+            GameObject go = Build.Object(script, null, position);
             go.SetActive(false);
             Build.Add<NetworkIdentity>(go);
-            Component spawner = Build.Script(go, "GoblinSpawner");
-            Build.Set(spawner, "goblinPrefab", Prefab("Goblin"));
-            Build.Set(spawner, "minGoblinCount", min);
-            Build.Set(spawner, "maxGoblinCount", max);
-            Build.Set(spawner, "randomPositionRange", new Vector3(2f, 0f, 2f));
+            Component spawner = Build.Script(go, script);
+            foreach ((string field, object value) in settings)
+            {
+                Build.Set(spawner, field, value);
+            }
             go.SetActive(true);
             NetworkServer.Spawn(go);
             return spawner;
+        }
+
+        public static Component GoblinSpawner(Vector3 position, int min, int max)
+        {
+            return SceneSpawner("GoblinSpawner", position, ("goblinPrefab", Prefab("Goblin")), ("minGoblinCount", min), ("maxGoblinCount", max),
+                ("randomPositionRange", new Vector3(2f, 0f, 2f)));
+        }
+
+        // The gargoyle's stone statue (no NPC), shown by the spawner before the gargoyle may come alive.
+        public static Component GargoyleSpawner(Vector3 position, bool statueMode)
+        {
+            GameObject statue = Build.Prefab("GargoyleStatue");
+            Build.Add<BoxCollider>(statue).size = new Vector3(1f, 2f, 1f);
+            return SceneSpawner("GargoyleSpawner", position, ("gargoylePrefab", Prefab("Gargoyle")), ("staticGargoylePrefab", statue),
+                ("enableStatueMode", statueMode));
         }
 
         // A strike's hitbox: a networked trigger sphere in front of the firing point (a blast: around it).

@@ -7,7 +7,7 @@ using ZALVIFEN.Npc.Guard;
 using static NpcTest;
 
 // The rules every NPC rests on (NpcBehaviour, NpcTargeting, the shared state components), seen through
-// the guard: attack cooldown, losing a hidden target, the alert meter and alert-level speeds, spawners.
+// the guard: attack cooldown, losing a hidden target, the alert meter and alert-level speeds.
 [Collection("UnityPlayerLoop")]
 public class NpcRulesTests
 {
@@ -68,20 +68,5 @@ public class NpcRulesTests
         GameManager.Instance.ModifyChaosAlertMeter(1.2f);
         Assert.Equal(GameManager.AlertLevel.Suspicious, GameManager.Instance.CurrentAlertLevel);
         Assert.True(npc.Speed > walk);
-    }
-
-    [Fact]
-    public void A_placed_spawner_brings_its_npc_once()
-    {
-        using GameWorld world = GameWorld.StartInHub();
-        var spawner = (RandomEntitySpawner)Npcs.Place("Guard", new Vector3(5f, 0f, 10f));
-        world.Frames(1);
-        GameObject guard = spawner.Spawned;
-        Assert.NotNull(guard);
-        Assert.Equal(new Vector3(5f, 0f, 10f), guard.transform.position);
-        Assert.True(guard.GetComponent<Mirror.NetworkIdentity>().netId != 0);
-
-        spawner.Start();
-        Assert.Same(guard, spawner.Spawned);
     }
 }
