@@ -6,7 +6,8 @@ using ZALVIFEN.Npc.Slime;
 using static NpcTest;
 
 // The slime (SlimeStateMachine): creeps onto a pawn it sees and its goo (AreaSlowZone) holds and drags
-// the pawn; a water stream swells it (SlimeGrower) until it bursts.
+// the pawn; a water stream swells it (SlimeGrower) until it bursts; a lava stream (SlimeLavaSpawner) sets
+// it burning and splits it.
 [Collection("UnityPlayerLoop")]
 public class SlimeTests
 {
@@ -47,5 +48,29 @@ public class SlimeTests
         }
         Assert.True(slime == null);
         world.RunUntil(() => hits > 0, 10);
+    }
+
+    [Fact]
+    public void A_lava_stream_makes_the_slime_burn_slow_down_and_split()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        GameObject slime = Npcs.Spawn("Slime", new Vector3(0f, 0f, 14f), 0f);
+        var lava = slime.GetComponent<SlimeLavaSpawner>();
+        var stream = new GameObject("LavaStream");
+        stream.AddComponent<LavaStream>();
+        var view = new GameObject("View").AddComponent<ChanneledStreamView>();
+        view.transform.SetParent(stream.transform);
+        world.Frames(1);
+        float walk = slime.GetComponent<NpcBehaviour>().BaseWalkSpeed;
+
+        Random.InitState(7);
+        for (int i = 0; i < 400 && Object.FindObjectsByType<SlimeStateMachine>(FindObjectsSortMode.None).Length == 1; i++)
+        {
+            lava.OnStreamHit(world.Pawn.netIdentity, default, view);
+            world.Frames(1);
+        }
+        Assert.True(slime.GetComponentInChildren<AreaSlowZone>().ApplyBurnOnContact);
+        Assert.True(slime.GetComponent<NpcBehaviour>().BaseWalkSpeed < walk);
+        Assert.Equal(3, Object.FindObjectsByType<SlimeStateMachine>(FindObjectsSortMode.None).Length);
     }
 }
