@@ -75,9 +75,7 @@ namespace Host
 
         public static GameObject Spawn(string kind, Vector3 position, float yaw = 0f)
         {
-            Type gameManager = Build.ScriptType("GameManager");
-            MethodInfo spawn = gameManager.GetMethod("SpawnNetworkPrefab", new[] { typeof(NetworkIdentity), typeof(Vector3), typeof(Quaternion), typeof(bool) });
-            return (GameObject)spawn.Invoke(null, new object[] { Prefab(kind).GetComponent<NetworkIdentity>(), position, Quaternion.Euler(0f, yaw, 0f), false });
+            return ZALVIFEN.GameManager.SpawnNetworkPrefab(Prefab(kind).GetComponent<NetworkIdentity>(), position, Quaternion.Euler(0f, yaw, 0f), false);
         }
 
         public static Component Place(string kind, Vector3 position, float yaw = 0f)
