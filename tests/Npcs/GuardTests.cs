@@ -6,7 +6,7 @@ using ZALVIFEN.Npc.Guard;
 using static NpcTest;
 
 // The castle guard (GuardStateMachine): idle at its post, alerted by a pawn in sight, chases and strikes;
-// turns to noises; a prop thrown at its helmet knocks it off.
+// turns to noises; a prop thrown at its helmet knocks it off; a patrolling guard walks its waypoints.
 [Collection("UnityPlayerLoop")]
 public class GuardTests
 {
@@ -57,5 +57,21 @@ public class GuardTests
         Assert.True(guard.GetComponent<GuardStateMachine>().isSuspicious);
         RunUntilIn<Caution.SuspiciousState>(world, guard, 200);
         RunUntilIn<Idle.IdleState>(world, guard, 400);
+    }
+
+    [Fact]
+    public void A_patrolling_guard_walks_its_waypoints_from_its_post()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        GameObject guard = Npcs.Spawn("Guard", new Vector3(-8f, 0f, 10f), 0f);
+        var machine = guard.GetComponent<GuardStateMachine>();
+        machine._patrolSettings.isPatrollingNpc = true;
+        machine._patrolSettings.pathSettings.waypoints = new[] { Vector3.zero, new Vector3(0f, 0f, 4f), new Vector3(4f, 0f, 4f) };
+        machine._patrolSettings.pathSettings.pointWaitDurationRange = new Utilities.RangeFloat(0.2f, 0.2f);
+
+        RunUntilIn<Patroling.MovePointState>(world, guard, 20);
+        world.RunUntil(() => Vector3.Distance(guard.transform.position, new Vector3(-8f, 0f, 14f)) < 1f, 300);
+        world.RunUntil(() => Vector3.Distance(guard.transform.position, new Vector3(-4f, 0f, 14f)) < 1f, 300);
+        RunUntilIn<Idle.IdleState>(world, guard, 200);
     }
 }
