@@ -7,7 +7,7 @@ using ZALVIFEN.Npc.Guard;
 using static NpcTest;
 
 // The rules every NPC rests on (NpcBehaviour, NpcTargeting, the shared state components), seen through
-// the guard: attack cooldown, losing a hidden target, the alert meter and alert-level speeds.
+// the guard: attack cooldown, losing a hidden target, the alert meter and alert-level speeds, blows and kills.
 [Collection("UnityPlayerLoop")]
 public class NpcRulesTests
 {
@@ -68,5 +68,45 @@ public class NpcRulesTests
         GameManager.Instance.ModifyChaosAlertMeter(1.2f);
         Assert.Equal(GameManager.AlertLevel.Suspicious, GameManager.Instance.CurrentAlertLevel);
         Assert.True(npc.Speed > walk);
+    }
+
+    [Fact]
+    public void A_blow_pushes_the_npc_away_and_a_knock_down_blow_stuns_it()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        GameObject guard = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f);
+        world.Frames(2);
+        Vector3 start = guard.transform.position;
+
+        GameObject blow = Object.Instantiate(Npcs.Hitbox("Blow", 1f, 0f), start + new Vector3(-1f, 1f, 0f), Quaternion.identity);
+        var hitbox = blow.GetComponent<HitboxHit>();
+        hitbox.pushForce = 50f;
+        hitbox.forceRagdoll = true;
+        hitbox.owner = world.Pawn.netIdentity;
+        Mirror.NetworkServer.Spawn(blow);
+
+        RunUntilIn<NpcStateStunned>(world, guard, 5);
+        world.Frames(10);
+        Assert.True(guard.transform.position.x > start.x + 0.3f);
+        RunUntilIn<Alert.ChaseState>(world, guard, 200);
+    }
+
+    [Fact]
+    public void A_killed_npc_adds_its_score_and_is_removed()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var npc = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f).GetComponent<NpcBehaviour>();
+        world.Frames(1);
+        int score = GameManager.Instance.RoundScore;
+        NpcBehaviour killed = null;
+        System.Action<NpcBehaviour, Mirror.NetworkIdentity> onKilled = (n, source) => killed = n;
+        NpcBehaviour.OnKilled += onKilled;
+
+        npc.SvKill();
+        NpcBehaviour.OnKilled -= onKilled;
+        Assert.Same(npc, killed);
+        Assert.Equal(score + npc.NpcKillScore, GameManager.Instance.RoundScore);
+        world.Frames(1);
+        Assert.True(npc == null);
     }
 }
