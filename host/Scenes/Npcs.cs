@@ -12,14 +12,16 @@ namespace Host
     //
     // Adding an NPC kind: write a builder `static GameObject Kind()` that starts with
     // `Component machine = Npc("Kind", "KindStateMachine", out GameObject prefab)` (a targeting subclass as
-    // `targeting:`, `aiAgent: true` for the NpcAIAgent instead of a NavMeshAgent), writes the machine's
+    // `targeting:`, `aiAgent: true` for the NpcAIAgent instead of a NavMeshAgent) and
+    // `SpawnRules(prefab, power, tier)` (what the dungeon's NPC spawner reads); write the machine's
     // [Serializable] settings with `Set(machine, "_settings.inner.field", value)` (a dotted path; a RangeFloat
-    // as `new RangeFloat(a, b)`), adds the parts its machine names, and returns `Finish(prefab)`; then add it
-    // to `_kinds`. Unset values keep the scripts' defaults; references left empty become empty children
-    // (Build.Wire). Into the world: `Spawn("Kind", position)` as the game's spawners do
-    // (GameManager.SpawnNetworkPrefab), `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a
-    // level holds one, `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle), and `Prefabs` are
-    // the dungeon's DungeonNpcSpawner list for its rooms.
+    // as `new RangeFloat(a, b)`; `Hitbox(...)` for an attack's hitbox), add the parts its machine names, and
+    // return `Finish(prefab)`; then add it to `_kinds`. Unset values keep the scripts' defaults; references
+    // left empty become empty children (Build.Wire).
+    // Into the world: `Spawn("Kind", position)` as the game's spawners do (GameManager.SpawnNetworkPrefab),
+    // `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a level holds one,
+    // `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle), and `Prefabs` are the list for
+    // the dungeon's DungeonNpcSpawner (its `npcPrefabs`).
     public static class Npcs
     {
         public const float Height = 1.8f;
@@ -42,7 +44,8 @@ namespace Host
 
         public static IEnumerable<string> Kinds => _kinds.Keys;
 
-        // The NpcBehaviour of every kind's prefab (built on first use).
+        // The NpcBehaviour of every kind the dungeon places in its rooms (built on first use); the ghost only
+        // comes when a round's time is up.
         public static List<Component> Prefabs
         {
             get
@@ -50,7 +53,10 @@ namespace Host
                 var list = new List<Component>();
                 foreach (string kind in _kinds.Keys)
                 {
-                    list.Add(Prefab(kind).GetComponent(Build.ScriptType("NpcBehaviour")));
+                    if (kind != "Ghost")
+                    {
+                        list.Add(Prefab(kind).GetComponent(Build.ScriptType("NpcBehaviour")));
+                    }
                 }
                 return list;
             }
@@ -134,6 +140,18 @@ namespace Host
             return machine;
         }
 
+        // What the dungeon's NPC spawner reads from the prefab: power points, the first tier it appears at,
+        // and whether it comes in a group.
+        public static void SpawnRules(GameObject prefab, int power, int tier, bool multi = false)
+        {
+            Component npc = prefab.GetComponent(Build.ScriptType("NpcBehaviour"));
+            Build.Set(npc, "powerLevel", power);
+            Build.Set(npc, "tier", tier);
+            Build.Set(npc, "multiSpawn", multi);
+            Build.Set(npc, "multiMinSpawn", 2);
+            Build.Set(npc, "multiMaxSpawn", 4);
+        }
+
         public static Component Targeting(GameObject prefab)
         {
             return prefab.GetComponent(Build.ScriptType("NpcTargeting"));
@@ -215,6 +233,7 @@ namespace Host
         private static GameObject Guard()
         {
             Component machine = Npc("Guard", "GuardStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 2, 1);
             Set(machine, "_idleSettings.targetDistanceToAlert.targetDistanceRange", new RangeFloat(0f, 8f));
             Set(machine, "_cautionSettings._noticedSettings.duration", 1.5f);
             Set(machine, "_cautionSettings._noticedSettings.alertLevelIncrease", 0.05f);
@@ -252,6 +271,7 @@ namespace Host
         private static GameObject Goblin()
         {
             Component machine = Npc("Goblin", "GoblinStateMachine", out GameObject prefab, targeting: "GoblinTargeting");
+            SpawnRules(prefab, 1, 1, multi: true);
             Set(machine, "_goblinSettings.targetDistSettings.targetDistanceRange", new RangeFloat(0f, 12f));
             Set(machine, "_goblinSettings.stalkingDuration", new RangeFloat(15f, 25f));
             Set(machine, "_goblinSettings.attackSettings.hitbox", Hitbox("GoblinStab", 1f));
@@ -269,6 +289,7 @@ namespace Host
         private static GameObject Gargoyle()
         {
             Component machine = Npc("Gargoyle", "GargoyleStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 4, 3);
             LayerMask walls = LayerMask.GetMask("Default", "Obstacles");
             Set(machine, "_idleSettings.targetDistanceToSpot.targetDistanceRange", new RangeFloat(0f, 8f));
             Set(machine, "_idleSettings.targetDistanceToSpot.minAngleToTargetTrigger", 0f);
@@ -288,6 +309,7 @@ namespace Host
         private static GameObject Slime()
         {
             Component machine = Npc("Slime", "SlimeStateMachine", out GameObject prefab, targeting: "NpcTargetingSlime");
+            SpawnRules(prefab, 1, 1);
             Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(2f, 4f));
             Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
             Set(machine, "_alertSettings._spottedSettings.animationSettings.animState", "Spotted");
@@ -321,6 +343,7 @@ namespace Host
         private static GameObject BombMan()
         {
             Component machine = Npc("BombMan", "BombManStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 3, 2);
             Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(3f, 5f));
             Set(machine, "_cautionSettings._noticedSettings.duration", 1f);
             Set(machine, "_cautionSettings.searchDurationRange", new RangeFloat(3f, 5f));
@@ -369,6 +392,7 @@ namespace Host
         private static GameObject KnightBlind()
         {
             Component machine = Npc("KnightBlind", "KnightBlindStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 3, 2);
             Build.Set(Targeting(prefab), "searchRange", 1.5f);
             Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(3f, 5f));
             Set(machine, "_cautionSettings._noticedSettings.duration", 1f);
@@ -398,6 +422,7 @@ namespace Host
         private static GameObject Goatman()
         {
             Component machine = Npc("Goatman", "GoatmanStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 4, 2);
             Build.Set(Targeting(prefab), "searchRange", 0.5f);
             Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(4f, 6f));
             Set(machine, "_alertSettings._alertedSettings.duration", 5f);
@@ -428,6 +453,7 @@ namespace Host
         private static GameObject Eye()
         {
             Component machine = Npc("Eye", "EyeStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 4, 3);
             Build.Set(machine, "worldHeight", 1.5f);
             Build.SetList(machine, "inactiveWaitDurationAlertLevelMult", 1f, 1.5f, 2f, 3f);
             Set(machine, "_visibilitySettings.waitDurationRange", new RangeFloat(4f, 6f));
@@ -462,6 +488,7 @@ namespace Host
         private static GameObject CursedCouch()
         {
             Component machine = Npc("CursedCouch", "CursedCouchStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 2, 1);
             Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
             Set(machine, "_alertSettings.targetFollowSettings.minDistance", 1f);
             Set(machine, "_alertSettings.targetFollowSettings.minAngleFromTarget", 0f);
