@@ -16,7 +16,7 @@ namespace Host
     // one line in Wand(): Add(wand, spells, "<Spell script>", "<KEY>", <object it spawns or null>, SpellData
     // fields...). What it spawns is a prefab made by a builder of its own, passed through Network() so the network
     // manager knows it.
-    public static class Spells
+    public static partial class Spells
     {
         public const string WandName = "Wand";
         public static readonly Vector3 WandRack = new Vector3(0f, 1.2f, 1.2f);
@@ -71,6 +71,7 @@ namespace Host
             Add(wand, spells, "AIFollowerSpell", "SPELL_ARC_FOLLOWER", aiPawn, besideCaster);
             Add(wand, spells, "SpawnPropSpell", "SPELL_BAS_SPAWN_PROP", SpawnedProp("SpellCrate", 2f, 0.6f), ("cooldown", 2f));
             Add(wand, spells, "SpawnPropOnPositionSpell", "SPELL_BAS_SPAWN_PROP_ON_POSITION", SpawnedProp("SpellAnvil", 50f, 0.5f), ("cooldown", 3f));
+            AddSecondHalf(wand, spells);
 
             Component voice = Build.Script(wand, "VoiceSpell");
             Build.Set(voice, "spellData", Data("Voice", string.Empty, null));

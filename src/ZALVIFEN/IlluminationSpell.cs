@@ -93,6 +93,7 @@ namespace ZALVIFEN
 
         public override void StopSpell()
         {
+            base.StopSpell();
         }
     }
 }
