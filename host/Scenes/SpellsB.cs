@@ -51,6 +51,8 @@ namespace Host
             Build.Set(astralEye, "astralEyeRenderFeature", Build.Asset("RenderObjectsToTextureFeature", "AstralEyeFeature"));
             Build.Set(astralEye, "fullScreenMaterial", new Material(Shader.Find("AstralEye")));
             Build.Set(astralEye, "activeVfxPrefab", Effect("AstralEyeVfx"));
+            Build.Set(astralEye, "astralEyeSfx", FMODUnity.EventReference.Find("event:/Spells/AstralEye"));
+            Build.Set(astralEye, "snapshotEvent", FMODUnity.EventReference.Find("snapshot:/AstralEye"));
 
             Build.Set(Add(wand, spells, "DetectionSpell", "SPELL_BAS_DETECTION", null), "indicatorPrefab", Effect("DetectionIndicator"));
             Build.Set(Add(wand, spells, "GuidanceSpell", "SPELL_BAS_GUIDANCE", null), "lineRenderer", Build.Add<LineRenderer>(wand));
@@ -136,7 +138,8 @@ namespace Host
             return Network(prefab);
         }
 
-        // A fish that flops about on its own, or (the player's) that the fishified pawn steers.
+        // A fish that flops about on its own, or (the player's) that the fishified pawn steers; its mesh squashes
+        // as it jumps and lands.
         private static GameObject Fish(string name, bool steered)
         {
             GameObject prefab = Build.Prefab(name);
@@ -144,10 +147,21 @@ namespace Host
             Build.Add<NetworkIdentity>(prefab);
             Build.Add<Rigidbody>(prefab).mass = 1f;
             Build.Add<BoxCollider>(prefab).size = new Vector3(0.2f, 0.2f, 0.5f);
-            Build.Set(Build.Script(prefab, "FishMover"), "groundLayer", (LayerMask)(1 << GameScene.GroundLayer | 1));
+            Transform mesh = Build.Object("Mesh", prefab).transform;
+            var movers = new List<Component> { Build.Script(prefab, "FishMover") };
             if (steered)
             {
-                Build.Set(Build.Script(prefab, "PlayerFishMove"), "groundLayer", (LayerMask)(1 << GameScene.GroundLayer | 1));
+                movers.Add(Build.Script(prefab, "PlayerFishMove"));
+            }
+            foreach (string anim in new[] { "jumpAnim", "landAnim" })
+            {
+                Component squash = Build.Script(Build.Object(anim, prefab), "TransformScaleAnimation");
+                Build.Set(squash, "target", mesh);
+                foreach (Component mover in movers)
+                {
+                    Build.Set(mover, anim, squash);
+                    Build.Set(mover, "groundLayer", (LayerMask)(1 << GameScene.GroundLayer | 1));
+                }
             }
             return Network(prefab);
         }

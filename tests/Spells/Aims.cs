@@ -44,6 +44,19 @@ internal static class Aims
         return body;
     }
 
+    // A valuable of that worth standing on the floor, with a renderer the astral eye can show.
+    public static MeshRenderer Valuable(Vector3 position, int value)
+    {
+        var valuable = new GameObject("Valuable");
+        valuable.layer = LayerMask.NameToLayer("Prop");
+        valuable.transform.position = position + Vector3.up * 0.3f;
+        valuable.AddComponent<NetworkIdentity>();
+        valuable.AddComponent<BoxCollider>().size = Vector3.one * 0.6f;
+        valuable.AddComponent<ValuableObject>().SetValue(value);
+        NetworkServer.Spawn(valuable);
+        return valuable.AddComponent<MeshRenderer>();
+    }
+
     public static Pawn Ally(Vector3 position)
     {
         GameObject prefab = NetworkManager.singleton.spawnPrefabs.First(p => p.name == "AIPawn");

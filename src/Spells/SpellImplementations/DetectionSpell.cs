@@ -17,6 +17,8 @@ namespace ZALVIFEN
         private List<GameObject> spawnedIndicators = new List<GameObject>();
         private Coroutine despawnCoroutine;
 
+        public override bool IsInstantCast => false;
+
         public override void OnSpellActivate()
         {
             base.OnSpellActivate();

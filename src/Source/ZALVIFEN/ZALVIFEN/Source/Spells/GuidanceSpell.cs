@@ -14,6 +14,8 @@ namespace ZALVIFEN
 
         private Coroutine clearLineCoroutine;
 
+        public override bool IsInstantCast => false;
+
 
         public override void OnSpellActivate()
         {
