@@ -17,7 +17,7 @@ namespace Host
     // or null>, SpellData fields as ("field", value)...). What it spawns is a prefab made by a builder of its own
     // below, passed through Network() so the network manager can spawn it; fields of the spell itself are set on
     // the component Add returns. Tests take the wand with Wands.Take(world) (tests/Spells) and say the words.
-    public static class Spells
+    public static partial class Spells
     {
         public const string WandName = "Wand";
         public static readonly Vector3 WandRack = new Vector3(8f, 1.2f, -20f);
@@ -86,6 +86,7 @@ namespace Host
             Add(wand, spells, "HealFairySummonSpell", "SPELL_ARC_HEAL_FAIRY", healFairy, ("cooldown", 10f));
             Add(wand, spells, "SpawnPropSpell", "SPELL_BAS_SPAWN_PROP", SpawnedProp("SpellCrate", 2f, 0.6f), ("cooldown", 2f));
             Add(wand, spells, "SpawnPropOnPositionSpell", "SPELL_BAS_SPAWN_PROP_ON_POSITION", SpawnedProp("SpellAnvil", 50f, 0.5f), ("cooldown", 3f));
+            AddSecondHalf(wand, spells);
 
             Component voice = Build.Script(wand, "VoiceSpell");
             Build.Set(voice, "spellData", Data("Voice", string.Empty, null));
