@@ -69,6 +69,7 @@ public class CameraViewTests
     {
         using GameWorld world = GameWorld.StartInHub();
         ViewHandIKComponent hands = world.Pawn.ViewStateMachine.HandIKComponent;
+        world.GoBefore(GameObject.Find("Crate").transform.position);
         world.LookAt(GameObject.Find("Crate").transform.position);
 
         world.Do("hold Fire 30");

@@ -9,6 +9,7 @@ public class PropInteractionTests
     private static NetworkPuppetProp LookAtCrate(GameWorld world)
     {
         NetworkPuppetProp crate = GameObject.Find("Crate").GetComponent<NetworkPuppetProp>();
+        world.GoBefore(crate.transform.position);
         world.LookAt(crate.transform.position);
         Assert.Equal(crate, world.Pawn.PropInteractions.CurrentInteractable);
         return crate;

@@ -440,6 +440,7 @@ namespace Host
         private static GameObject Ghost()
         {
             Component machine = Npc("Ghost", "GhostStateMachine", out GameObject prefab);
+            prefab.GetComponent<Rigidbody>().isKinematic = true; // it rises through floors and passes through walls
             Set(machine, "_chaseSettings._hauntSettings._followSettings.followRange", 4f);
             Set(machine, "_chaseSettings._hauntSettings._followSettings.moveSpeed", 2f);
             Set(machine, "_chaseSettings._chaseSettings._followSettings.followRange", 0f);

@@ -26,7 +26,7 @@ public class ChanneledSpellTests
         Assert.True(crate.position.y < 0.5f);
     }
 
-    [Fact(Skip = "the stream's hit asks the game scene's DungeonManager, which the dungeon's builder adds (passes with one)")]
+    [Fact]
     public void Stream_pours_on_the_crate_it_is_aimed_at()
     {
         using GameWorld world = GameWorld.StartInHub();

@@ -12,6 +12,9 @@ public sealed class GameWorld : IDisposable
 {
     private readonly string _data = Path.Combine(Path.GetTempPath(), "zalvifen-test-" + Guid.NewGuid().ToString("N"));
 
+    // Unity seeds its random numbers anew each run; the tests take one seed so that each run is the same.
+    private const int Seed = 20261210;
+
     public GamePlayer Player { get; private set; } = new GamePlayer();
     public Pawn Pawn => Pawn.LocalInstance;
 
@@ -19,6 +22,7 @@ public sealed class GameWorld : IDisposable
     {
         var world = new GameWorld();
         world.Player.Boot(world._data, "Tester");
+        UnityEngine.Random.InitState(Seed);
         world.RunUntil(() => world.Player.CanClick("Continue"), 500);
         return world;
     }

@@ -11,6 +11,12 @@ public static class PawnSteps
         world.Frames(5);
     }
 
+    // Stands on the floor a little south of a point, as the player walks up to what is there.
+    public static void GoBefore(this GameWorld world, Vector3 point, float distance = 1.5f)
+    {
+        world.GoTo(new Vector3(point.x, 0f, point.z - distance));
+    }
+
     public static void LookAt(this GameWorld world, Vector3 point)
     {
         CameraManager.Instance.ForceLookAtDirection(point - world.Pawn.PawnCamera.camTransform.position);
