@@ -59,8 +59,9 @@ namespace Host
             Build.Set(controller, "_uiSettings", settings);
 
             Hub();
-            Tasks.Create(preAwake);
-            AstralPlane.Create(preAwake);
+            Dungeon.Create(preAwake);
+            Rounds.Create(preAwake, gameManager);
+            MiniGame.Create();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

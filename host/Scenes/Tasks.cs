@@ -24,15 +24,6 @@ namespace Host
 
         public static GameObject CollectablePrefab { get; private set; }
 
-        public static void Create(Component preAwake)
-        {
-            GameObject go = Build.Object("DungeonTasks");
-            Build.Add<NetworkIdentity>(go);
-            Component tasks = Build.Script(go, "DungeonTasks");
-            Configure(tasks);
-            AstralPlane.AddManager(preAwake, tasks);
-        }
-
         // The dungeon's task giver: its task assets and prefabs.
         public static void Configure(Component dungeonTasks)
         {
@@ -131,9 +122,6 @@ namespace Host
                 case "TagObjectsTaskSO":
                     yield return Pair("tagToTrack", ZALVIFEN.TagReferences.MovedTag);
                     yield return Pair("scorePerTag", 10);
-                    break;
-                case "GainScoreWithoutBreakingPropsTaskSO":
-                    yield return Pair("targetScore", 300);
                     break;
             }
         }

@@ -37,7 +37,12 @@ namespace ZALVIFEN
             }
         }
 
-        private void OnDestroy() => Instance = null;
+        private void OnDestroy()
+        {
+            Instance = null;
+            foreach (var pair in _runtimeTasks)
+                pair.Value.UnsubscribeFromProgressEvents(pair.Key);
+        }
 
         // Server event registration -------------------------------------------
         public override void OnStartServer()
