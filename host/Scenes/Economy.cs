@@ -15,6 +15,7 @@ namespace Host
     {
         public static readonly Vector3 ShopOrigin = new Vector3(8f, 0f, 8f);
         public static readonly Vector3 BasementOrigin = new Vector3(-8f, -4f, 8f);
+        public static readonly Vector3 DisplayShelfOrigin = new Vector3(1f, 0f, 13f);
         public static Vector3 MushroomShelf => BasementOrigin + new Vector3(-3f, 0.5f, 0f);
         public static readonly Vector3 LostItemsPoint = new Vector3(-4f, 0.5f, -4f);
 
@@ -55,6 +56,7 @@ namespace Host
             Build.Append(valuables, "scoreConfig", ("scoreThreshold", 0), ("color", Color.white), ("vfxPrefab", Vfx("LowValueSparkle")));
 
             Shop();
+            DisplayShelf();
 
             Component tracker = Build.Script(Build.Object("LostItemsTracker"), "LostItemsTracker");
             Build.Set(tracker, "droppedItemsSpawnPosition", Build.Object("DroppedItemsSpawn", tracker.gameObject, LostItemsPoint).transform);
@@ -125,6 +127,18 @@ namespace Host
             Build.Set(script, "restockTooltipKey", "SHOP_RESTOCK");
         }
 
+        // The hub's display shelf of vases, resting where they stand.
+        private static void DisplayShelf()
+        {
+            GameObject shelf = Build.Object("DisplayShelf", null, DisplayShelfOrigin);
+            Box(Build.Object("Shelf", shelf, new Vector3(0f, 0.5f, 0f)), new Vector3(3f, 1f, 0.5f));
+            for (int i = 0; i < 3; i++)
+            {
+                GameObject vase = UnityEngine.Object.Instantiate(ValuablePrefab, DisplayShelfOrigin + new Vector3(i - 1f, 1.15f, 0f), Quaternion.identity);
+                vase.GetComponent<Rigidbody>().isKinematic = true;
+            }
+        }
+
         private static Component Counter(string name, GameObject shop, Vector3 localPosition)
         {
             GameObject counter = Build.Object(name, shop, localPosition);
@@ -169,6 +183,7 @@ namespace Host
             Build.Set(prop, "itemData", itemData);
             Build.Set(Build.Script(prefab, "ValuableObject"), "value", value);
             Build.Script(prefab, "NetworkPhysicsPropDestroy");
+            Build.Script(prefab, "TaggableObject");
             return prefab;
         }
 
@@ -176,7 +191,6 @@ namespace Host
         {
             GameObject prefab = Prop(name, 1, 5);
             Build.Script(prefab, "PropIngredient");
-            Build.Script(prefab, "TaggableObject");
             return prefab;
         }
 

@@ -48,6 +48,28 @@ namespace Host
             Build.Set(dungeonTasks, "collectableTaskPrefab", CollectablePrefab);
         }
 
+        // A sword stuck in the ground, freed by interacting with it.
+        public static GameObject StuckSword()
+        {
+            GameObject sword = Economy.Prop("Sword", 0, 20);
+            Component unstick = Build.Script(sword, "UnstickTrigger");
+            Build.Set(unstick, "rb", sword.GetComponent<Rigidbody>());
+            Build.Set(unstick, "interactable", sword.GetComponent(Build.ScriptType("NetworkPuppetProp")));
+            sword.GetComponent<Rigidbody>().isKinematic = true;
+            return sword;
+        }
+
+        // A stone basin that counts how long a stream is kept on it.
+        public static GameObject StreamBasin()
+        {
+            GameObject basin = Build.Prefab("StreamBasin");
+            Build.Add<NetworkIdentity>(basin);
+            Build.Add<BoxCollider>(basin).size = new Vector3(1f, 0.6f, 1f);
+            Build.Script(basin, "StreamInteractable");
+            Build.Script(basin, "MaintainStreamComponent");
+            return basin;
+        }
+
         // The pawn's task scroll, opened with the task list input: its rows and the canvas they are drawn on.
         public static void Scroll(GameObject pawn)
         {
@@ -118,6 +140,9 @@ namespace Host
                     break;
                 case "StashIngredientsTaskSO":
                     yield return Pair("targetCount", 2);
+                    break;
+                case "MaintainStreamTaskSO":
+                    yield return Pair("streamDuration", 5);
                     break;
                 case "TagObjectsTaskSO":
                     yield return Pair("tagToTrack", ZALVIFEN.TagReferences.MovedTag);
