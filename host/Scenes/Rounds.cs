@@ -70,7 +70,7 @@ namespace Host
             {
                 Build.Add<NetworkStartPosition>(Build.Object("Spawn", spawns, new Vector3(i * 2f - 3f, 0f, -4f)));
             }
-            GameObject orb = Build.Object("ScoreDisplayOrb", holder, new Vector3(0f, 2f, 4f));
+            GameObject orb = Build.Object("ScoreDisplayOrb", root, new Vector3(0f, 2f, 4f));
             Component displayOrb = Build.Script(orb, "DisplayOrb");
             Build.Set(displayOrb, "displayScore", true);
             Build.Set(displayOrb, "alphaCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
