@@ -62,6 +62,7 @@ namespace Host
             Dungeon.Create(preAwake);
             Rounds.Create(preAwake, gameManager);
             MiniGame.Create();
+            Npcs.Create();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);
@@ -116,6 +117,9 @@ namespace Host
         {
             GameObject prefab = Build.Prefab("InterestEvent");
             Build.Script(prefab, "InterestEventCaster");
+            SphereCollider reach = Build.Add<SphereCollider>(prefab);
+            reach.isTrigger = true;
+            reach.radius = 1f;
             return prefab;
         }
 
