@@ -50,6 +50,7 @@ namespace Host
             Build.Set(networkManager, "playerPrefab", PawnPrefab.Create());
             Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
             Economy.Register(networkManager);
+            Spells.Create(networkManager);
 
             GameObject controllerObject = Build.Object("GameController");
             Component controller = Build.Script(controllerObject, "GameController");

@@ -18,6 +18,7 @@ public class TaskTests
         Assert.Equal(6, DungeonTasks.Instance.ActiveTasks.Count);
         Assert.Equal(600, DungeonTasks.Instance.CalculateTotalTaskPoints());
 
+        ShopTests.Stand(world, Economy.CounterEndStand);
         GameplayTask collected = Collect<TradeWithCatacombMerchantTaskSO>(world);
         Assert.True(collected.wasCollected);
         Assert.Equal(7, DungeonTasks.Instance.ActiveTasks.Count);
@@ -34,6 +35,7 @@ public class TaskTests
     public void Picking_up_vases_counts_only_while_a_round_is_played_and_scores_each()
     {
         using GameWorld world = GameWorld.StartInHub();
+        ShopTests.Stand(world, Economy.CounterEndStand);
         GameplayTask task = Task<PickupPropScoreTaskSO>(world);
         Assert.Equal(3, task.TargetProgress);
         PickUpVase(world);

@@ -1,0 +1,76 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+using ZALVIFEN.Npc.Fairy;
+using ZALVIFEN.Npc.HealFairy;
+
+// Job 20, the spells that summon a helper: an AI pawn in the caster's likeness, or a fairy.
+[Collection("UnityPlayerLoop")]
+public class SummonSpellTests
+{
+    private static Pawn Summoned() => Wands.All<PawnAIFollower>().Select(f => f.Pawn).SingleOrDefault();
+
+    [Fact]
+    public void Decoy_walks_off_ahead_and_vanishes()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        world.Do("say decoy");
+        world.RunUntil(() => Summoned() != null, 10);
+        Pawn decoy = Summoned();
+        Assert.True(decoy.IsAI);
+        Vector3 start = decoy.transform.position;
+        world.Frames(200);
+        Assert.True(decoy.transform.position.z - start.z > 1f);
+        world.RunUntil(() => decoy == null, 300);
+    }
+
+    [Fact]
+    public void Companion_follows_the_caster_while_held_and_leaves_when_released()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        world.Do("say companion");
+        world.RunUntil(() => Summoned() != null, 10);
+        Pawn companion = Summoned();
+        world.Do("set Move 0 -1");
+        world.Frames(100);
+        world.Do("set Move 0 0");
+        world.Frames(50);
+        Assert.True(world.Pawn.transform.position.z < -5f);
+        Assert.True(companion.transform.position.z < world.Pawn.transform.position.z + 2f);
+
+        world.Do("say companion");
+        world.RunUntil(() => companion == null, 200);
+    }
+
+    [Fact]
+    public void Fairy_follows_the_caster_and_stays_put_as_a_light_when_spoken_again()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        world.Do("say fairy");
+        world.RunUntil(() => Wands.All<FairyStateMachine>().Length == 1, 10);
+        FairyStateMachine fairy = Wands.All<FairyStateMachine>()[0];
+        world.RunUntil(() => fairy.CurrentState is FairyFollow.FollowState, 100);
+        world.Frames(100);
+        Assert.True(Vector3.Distance(fairy.transform.position, world.Pawn.transform.position) < 4f);
+
+        world.Do("say fairy");
+        world.Frames(2);
+        Assert.IsType<FairyFollow.StationaryLightState>(fairy.CurrentState);
+        Assert.Single(Wands.All<FairyStateMachine>());
+    }
+
+    [Fact]
+    public void Pixie_heals_the_hurt_caster()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        world.Pawn.Hurtbox.SvSetHealth(40);
+        world.Do("say pixie");
+        world.RunUntil(() => Wands.All<HealFairyStateMachine>().Length == 1, 10);
+        world.RunUntil(() => world.Pawn.Hurtbox.Health == 50, 300);
+    }
+}
