@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Reflection;
 using Mirror;
 using RootMotion.Dynamics;
+using UnityEngine.Animations.Rigging;
+using Utilities;
 using UnityEngine;
 
 namespace Host
@@ -169,6 +171,34 @@ namespace Host
             Build.Set(room, "defaultIngredientStashPoint", shelves[0]);
             Build.Set(controller, "basementRoom", room);
             return controller;
+        }
+
+        // The catacomb merchant: hidden until a player comes near or a valuable lies before it; it takes the
+        // valuable, weighs it and drops a trade item in return.
+        public static GameObject Merchant()
+        {
+            Component machine = Npcs.Npc("CatacombMerchant", "CatacombMerchantStateMachine", out GameObject prefab);
+            Build.Set(machine, "viewRootObj", Build.Object("View", prefab));
+            Build.Set(machine, "itemSearchOrigin", Build.Object("ItemSearch", prefab, new Vector3(0f, 0.5f, 1.2f)).transform);
+            Build.Set(machine, "itemDropTr", Build.Object("ItemDrop", prefab, new Vector3(0f, 1f, 1f)).transform);
+            GameObject hand = Build.Object("Hand", prefab, new Vector3(0.3f, 1.2f, 0.6f));
+            Build.Set(machine, "pickupAnimatedHandOffset", Build.Object("HandOffset", hand).transform);
+            Build.Set(machine, "pickupHandIKTarget", Build.Object("HandTarget", prefab).transform);
+            Build.Set(machine, "pickupHandIKTargetRig", Build.Add<TwoBoneIKConstraint>(Build.Object("HandRig", prefab)));
+            Build.Set(machine, "hiddenSfxEventPlay", Build.Script(Build.Object("HiddenSfx", prefab), "RandomEventPlaySync"));
+            Build.Set(machine, "itemSearchRadius", 1.5f);
+            Build.Set(machine, "itemSearchLayerMask", (LayerMask)(1 << PropLayer));
+            Build.Append(machine, "tradeItems", ("item", ShopItemPrefabs[0].GetComponent<NetworkIdentity>()), ("chance", 0.5f));
+            Build.Append(machine, "tradeItems", ("item", GoldPrefab.GetComponent<NetworkIdentity>()), ("chance", 0.5f));
+            Npcs.Set(machine, "_idleSettings._appearSettings.durationRange", new RangeFloat(0.5f, 0.5f));
+            Npcs.Set(machine, "_idleSettings._searchSettings.durationRange", new RangeFloat(5f, 5f));
+            Npcs.Set(machine, "_tradeSettings._evaluateTradeSettings.evaluateTradeRange", new RangeFloat(1f, 1.5f));
+            Npcs.Set(machine, "_tradeSettings._tradeAcceptSettings.duration", 1f);
+            Npcs.Set(machine, "_tradeSettings._tradeDropItemSettings.duration", 1f);
+            Npcs.Set(machine, "_tradeSettings._tradeDropItemSettings.tradeItemDropDuration", 0.5f);
+            Npcs.Set(machine, "_tradeSettings._tradeRejectSettings.duration", 1f);
+            Npcs.Set(machine, "_tradeSettings._tradeFailSettings.duration", 1f);
+            return Npcs.Finish(prefab);
         }
 
         // A networked physics prop the player can pick up and carry; it has a value and, in the shop, a price.

@@ -85,6 +85,28 @@ public class ShopTests
         Assert.Equal(1, GameManager.Instance.Gold);
     }
 
+    [Fact]
+    public void The_catacomb_merchant_trades_a_valuable_left_before_it_for_one_of_its_items()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        GameplayTask task = TaskTests.Task<TradeWithCatacombMerchantTaskSO>(world);
+        Vector3 across = new Vector3(1f, 0f, 1f).normalized;
+        GameObject merchant = GameManager.SpawnNetworkPrefab(Economy.Merchant().GetComponent<NetworkIdentity>(), world.Pawn.transform.position + across * 5f, Quaternion.LookRotation(-across));
+        var trader = merchant.GetComponent<ZALVIFEN.Npc.CatacombMerchant.CatacombMerchantStateMachine>();
+        world.Frames(10);
+        Assert.True(trader.IsHidden);
+
+        GameObject vase = Spawn(Economy.ValuablePrefab, merchant.transform.position - across * 1.2f + Vector3.up * 0.3f);
+        vase.GetComponent<Rigidbody>().useGravity = false;
+        world.RunUntil(() => vase == null, 400);
+        NetworkIdentity traded = trader.CurrentItem;
+        Assert.Contains(traded.name, new[] { "Lantern(Clone)", "Gold(Clone)" });
+        world.RunUntil(() => trader.CurrentItem == null, 100);
+        Assert.Equal(1, task.CurrentProgress);
+        Assert.True(Vector3.Distance(traded.transform.position, merchant.transform.position) < 2f);
+    }
+
     private static NetworkPuppetProp Listing(Shop shop, int index)
     {
         return NetworkServer.spawned[shop.ListingObjectNetIds[index]].GetComponent<NetworkPuppetProp>();
