@@ -12,12 +12,12 @@ public class NpcTaskTests
     [Fact]
     public void A_monster_that_falls_into_a_pit_counts_for_the_slayer_and_scores()
     {
-        using GameWorld world = Enter(out GameObject goblin);
+        using GameWorld world = Enter(out GameObject guard);
         GameplayTask task = TaskTests.Task<KillNpcTaskSO>(world);
-        NpcBehaviour npc = goblin.GetComponent<NpcBehaviour>();
+        NpcBehaviour npc = guard.GetComponent<NpcBehaviour>();
         int score = GameManager.Instance.RoundScore;
         var pit = new GameObject("Pit");
-        pit.transform.position = goblin.transform.position;
+        pit.transform.position = guard.transform.position;
         pit.AddComponent<BoxCollider>().size = new Vector3(2f, 4f, 2f);
         pit.AddComponent<FallZone>();
         world.Frames(3);
@@ -31,7 +31,7 @@ public class NpcTaskTests
     public void A_kill_credited_to_a_prop_counts_only_if_a_player_handled_the_prop()
     {
         using GameWorld world = Enter(out GameObject first);
-        GameObject second = Spawn(world, "Goblin");
+        GameObject second = Spawn(world, "Guard");
         GameplayTask task = TaskTests.Task<KillNpcWithPlayerInteractedPropTaskSO>(world);
         GameObject untouched = ShopTests.Spawn(Economy.ValuablePrefab, Ahead(world, 2f), still: true);
         GameObject handled = ShopTests.Spawn(Economy.ValuablePrefab, Ahead(world, 1f), still: true);
@@ -50,7 +50,7 @@ public class NpcTaskTests
         Wands.Take(world);
         DungeonPlay.EnterDungeon(world);
         GameplayTask task = TaskTests.Task<TornadoNpcTaskSO>(world);
-        Spawn(world, "Goblin");
+        Spawn(world, "Guard");
         world.Do("say tornado");
         world.RunUntil(() => task.CurrentProgress == 1, 300);
     }
@@ -58,18 +58,18 @@ public class NpcTaskTests
     [Fact]
     public void Shrinking_a_monster_counts_for_the_shrinker()
     {
-        using GameWorld world = Enter(out GameObject goblin);
+        using GameWorld world = Enter(out GameObject guard);
         GameplayTask task = TaskTests.Task<ShrinkMonsterTaskSO>(world);
-        goblin.GetComponent<NpcBehaviour>().IsShrunk = true;
+        guard.GetComponent<NpcBehaviour>().IsShrunk = true;
         Assert.Equal(1, task.CurrentProgress);
     }
 
     [Fact]
     public void A_monster_turned_into_a_fish_counts_for_the_fishmonger()
     {
-        using GameWorld world = Enter(out GameObject goblin);
+        using GameWorld world = Enter(out GameObject guard);
         GameplayTask task = TaskTests.Task<NpcFishifyTaskSO>(world);
-        NpcBehaviour npc = goblin.GetComponent<NpcBehaviour>();
+        NpcBehaviour npc = guard.GetComponent<NpcBehaviour>();
         npc.OnFishified(npc);
         Assert.Equal(1, task.CurrentProgress);
     }
@@ -118,11 +118,11 @@ public class NpcTaskTests
         Assert.Equal(score + 10 + 100, GameManager.Instance.RoundScore);
     }
 
-    private static GameWorld Enter(out GameObject goblin)
+    private static GameWorld Enter(out GameObject guard)
     {
         GameWorld world = GameWorld.StartInHub();
         DungeonPlay.EnterDungeon(world);
-        goblin = Spawn(world, "Goblin");
+        guard = Spawn(world, "Guard");
         return world;
     }
 

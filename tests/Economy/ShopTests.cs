@@ -86,6 +86,28 @@ public class ShopTests
     }
 
     [Fact]
+    public void A_finished_round_restocks_the_shop_and_resets_the_restock_price()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Shop shop = Object.FindAnyObjectByType<Shop>();
+        GameManager.Instance.ModifyGold(1);
+        Stand(world, Economy.RestockStand);
+        Hold(world, "Interact");
+        uint[] stocked = shop.ListingObjectNetIds.ToArray();
+
+        DungeonPlay.EnterDungeon(world);
+        DungeonPlay.Extract(world);
+        world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.Lobby, 500);
+        Assert.All(shop.ListingObjectNetIds, id => Assert.DoesNotContain(id, stocked));
+        Assert.All(shop.ListingObjectNetIds, id => Assert.True(NetworkServer.spawned.ContainsKey(id)));
+
+        GameManager.Instance.ModifyGold(1);
+        Stand(world, Economy.RestockStand);
+        Hold(world, "Interact");
+        Assert.Equal(0, GameManager.Instance.Gold);
+    }
+
+    [Fact]
     public void The_catacomb_merchant_trades_a_valuable_left_before_it_for_one_of_its_items()
     {
         using GameWorld world = GameWorld.StartInHub();
@@ -120,10 +142,11 @@ public class ShopTests
         return spawned;
     }
 
-    // The player walks up to the spot, facing the counter.
+    // The player walks up to the spot, facing the counter (north).
     internal static void Stand(GameWorld world, Vector3 at)
     {
         world.Pawn.SvTeleport(at, false);
+        CameraManager.Instance.ForceLookAtDirection(Vector3.forward);
         world.Frames(10);
     }
 

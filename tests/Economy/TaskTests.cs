@@ -32,6 +32,40 @@ public class TaskTests
     }
 
     [Fact]
+    public void Saved_tasks_come_back_with_their_progress_when_the_game_is_loaded()
+    {
+        using GameWorld world = GameWorld.Boot();
+        foreach (string button in new[] { "Continue", "Continue", "Skip", "Play" })
+        {
+            world.Click(button);
+        }
+        Service.Get(out SaveManager save);
+        save.LoadSlot(0);
+        save.SetString("DUNGEON.TASKS.ACTIVE", "0:2,15:1");
+        save.WriteCurrent();
+        world.Click("SaveSlot");
+        world.RunUntil(() => world.Pawn != null && DungeonTasks.Instance.ActiveTasks.Count > 0, 1000);
+
+        Assert.Equal(new[] { "KillNpcTaskSO:2 / 3", "TradeWithCatacombMerchantTaskSO:1 / 2" },
+            DungeonTasks.Instance.ActiveTasks.Select(t => t.SourceSO.name + ":" + t.GetProgressString()));
+    }
+
+    [Fact]
+    public void A_collected_task_is_given_up_when_the_round_ends_and_the_others_stay()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        GameplayTask collected = Collect<RevivePawnTaskSO>(world);
+        Assert.Equal(7, DungeonTasks.Instance.ActiveTasks.Count);
+        DungeonPlay.Extract(world);
+        world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.Lobby, 500);
+
+        Assert.True(collected == null);
+        Assert.Equal(6, DungeonTasks.Instance.ActiveTasks.Count);
+        Assert.DoesNotContain(DungeonTasks.Instance.ActiveTasks, t => t.wasCollected);
+    }
+
+    [Fact]
     public void Picking_up_vases_counts_only_while_a_round_is_played_and_scores_each()
     {
         using GameWorld world = GameWorld.StartInHub();
