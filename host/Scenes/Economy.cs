@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Mirror;
 using RootMotion.Dynamics;
@@ -171,6 +173,23 @@ namespace Host
             Build.Set(room, "defaultIngredientStashPoint", shelves[0]);
             Build.Set(controller, "basementRoom", room);
             return controller;
+        }
+
+        // The dungeon's halls: each holds a gold pile and a vase, and a spot where a task scroll may lie with the
+        // room tasks it hands out.
+        public static void Furnish()
+        {
+            foreach (GameObject hall in Rooms.Halls)
+            {
+                Rooms.Spawnable(hall, GoldPrefab, new Vector3(0.25f, 0f, 0.25f));
+                Rooms.Spawnable(hall, ValuablePrefab, new Vector3(-0.25f, 0f, 0.25f));
+                Component room = hall.GetComponent(Build.ScriptType("GameplayRoom"));
+                Component point = Build.Script(Build.Object("TaskPoint", hall, Rooms.Floor(new Vector3(0f, 0f, -0.25f))), "RoomPoint");
+                Build.Set(point, "pointType", "Task");
+                FieldInfo points = room.GetType().GetField("points", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                Build.Set(room, "points", ((IEnumerable)points.GetValue(room)).Cast<object>().Append(point).ToArray());
+                Build.Set(hall.GetComponent(Build.ScriptType("RoomData")), "roomTasks", Tasks.Collectables);
+            }
         }
 
         // The catacomb merchant: hidden until a player comes near or a valuable lies before it; it takes the

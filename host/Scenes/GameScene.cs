@@ -61,6 +61,7 @@ namespace Host
 
             Hub();
             Dungeon.Create(preAwake);
+            Economy.Furnish();
             Rounds.Create(preAwake, gameManager);
             MiniGame.Create();
             Npcs.Create();

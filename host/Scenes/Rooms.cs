@@ -149,7 +149,7 @@ namespace Host
 
         // A networked object the room spawns on the server: the registered prefab, and its inactive stand-in in
         // the room that marks where it goes.
-        private static void Spawnable(GameObject room, GameObject prefab, Vector3 voxel)
+        public static void Spawnable(GameObject room, GameObject prefab, Vector3 voxel)
         {
             GameObject marker = Build.Object(prefab.name, room, Floor(voxel));
             marker.SetActive(false);

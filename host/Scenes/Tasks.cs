@@ -24,12 +24,16 @@ namespace Host
 
         public static GameObject CollectablePrefab { get; private set; }
 
+        // The tasks a room's scroll hands out.
+        public static ScriptableObject[] Collectables { get; private set; }
+
         // The dungeon's task giver: its task assets and prefabs.
         public static void Configure(Component dungeonTasks)
         {
             Build.Set(dungeonTasks, "constantTasks", _constant.Select(Task).ToArray());
             Build.Set(dungeonTasks, "randomTasks", _random.Select(Task).ToArray());
-            Build.Set(dungeonTasks, "collectableTasks", _collectable.Select(Task).ToArray());
+            Collectables = _collectable.Select(Task).ToArray();
+            Build.Set(dungeonTasks, "collectableTasks", Collectables);
             Build.Set(dungeonTasks, "maxTasks", 6);
 
             GameObject task = Build.Prefab("GameplayTask");

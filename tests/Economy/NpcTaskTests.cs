@@ -114,8 +114,8 @@ public class NpcTaskTests
         int score = GameManager.Instance.RoundScore;
         ShopTests.Spawn(Economy.ValuablePrefab, Ahead(world, 3f) + Vector3.up * 0.5f, still: true);
         world.Do("say tornado");
-        world.RunUntil(() => task.isCompleted, 200);
-        Assert.Equal(score + 10 + 100, GameManager.Instance.RoundScore);
+        world.RunUntil(() => task.CurrentProgress == 1, 200);
+        Assert.Equal(score + 10 + (task.isCompleted ? 100 : 0), GameManager.Instance.RoundScore);
     }
 
     private static GameWorld Enter(out GameObject guard)

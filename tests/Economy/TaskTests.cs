@@ -51,12 +51,20 @@ public class TaskTests
     }
 
     [Fact]
-    public void A_collected_task_is_given_up_when_the_round_ends_and_the_others_stay()
+    public void A_room_scroll_collected_is_given_up_when_the_round_ends_and_the_others_stay()
     {
         using GameWorld world = GameWorld.StartInHub();
         DungeonPlay.EnterDungeon(world);
-        GameplayTask collected = Collect<RevivePawnTaskSO>(world);
+        CollectableTaskInteractable scroll = Object.FindObjectsByType<CollectableTaskInteractable>(FindObjectsSortMode.None).First();
+        world.Pawn.SvTeleport(scroll.transform.position + Vector3.right, false, false);
+        world.Frames(5);
+        CameraManager.Instance.ForceLookAtDirection(scroll.transform.position - Camera.main.transform.position);
+        world.Frames(5);
+        world.Do("press Interact");
+        world.Frames(5);
+        GameplayTask collected = DungeonTasks.Instance.ActiveTasks.Single(t => t.wasCollected);
         Assert.Equal(7, DungeonTasks.Instance.ActiveTasks.Count);
+        Assert.False(scroll.enabled);
         DungeonPlay.Extract(world);
         world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.Lobby, 500);
 
