@@ -29,6 +29,7 @@ public class TaskTests
         Assert.Equal(DungeonTasks.Instance.ActiveTasks.Select(t => t.GetTaskName(Translator())), rows.Select(r => r.TitleText));
         Assert.Contains("Bargain Hunter", rows.Select(r => r.TitleText));
         Assert.All(rows, r => Assert.StartsWith("0 / ", r.GetComponentsInChildren<TMPro.TextMeshProUGUI>()[1].text));
+        Assert.Equal(7, UIManager.Instance.uiGame.uiGameRound.uiTaskList.GetComponentsInChildren<UITaskItem>(true).Length);
     }
 
     [Fact]
