@@ -48,6 +48,8 @@ namespace Host
             }
             Component bodyInteractable = Build.Script(pawn, "PhysicsPropInteractable");
             Build.Set(Build.Script(pawn, "PawnMaterial"), "costumeLibrary", GameUi.Costumes);
+            Build.Set(Build.Script(pawn, "PawnStatus"), "_statusLibrary", Statuses.Create());
+            Build.Script(pawn, "PawnLight");
             LookRig(pawn);
             Spells.Pawn(pawn);
 
@@ -71,6 +73,7 @@ namespace Host
             Build.Set(pawnScript, "_puppetPropInteractable", puppetInteractable);
             Economy.PawnParts(pawn);
 
+            PawnCourse.Configure(pawn);
             Build.Link(pawn);
             foreach (Component script in pawn.GetComponentsInChildren<Component>(true))
             {

@@ -37,12 +37,7 @@ namespace ZALVIFEN
             }
         }
 
-        private void OnDestroy()
-        {
-            Instance = null;
-            foreach (var pair in _runtimeTasks)
-                pair.Value.UnsubscribeFromProgressEvents(pair.Key);
-        }
+        private void OnDestroy() => Instance = null;
 
         // Server event registration -------------------------------------------
         public override void OnStartServer()

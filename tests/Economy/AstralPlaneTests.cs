@@ -15,7 +15,7 @@ public class AstralPlaneTests
         using GameWorld world = DungeonPlay.StartInHub(round: 1, score: 1400);
         GameManager.Instance.SvOnEarlyQuotaCheck(1f);
         world.RunUntil(() => world.Pawn.PawnCamera.CurrentViewMode == PawnCamera.ViewMode.ThirdPerson, 200);
-        GameObject quotaRoom = GameObject.Find("QuotaRoom");
+        GameObject quotaRoom = GameObject.Find("AstralPlane");
         Assert.NotNull(quotaRoom);
         Assert.True(Vector3.Distance(world.Pawn.transform.position, quotaRoom.transform.position) < 10f);
         Assert.True(AstralPlaneManager.Instance.AstralPlaneActive);
@@ -40,7 +40,7 @@ public class AstralPlaneTests
         try
         {
             GetOffMiniGame game = Object.FindAnyObjectByType<GetOffMiniGame>();
-            ShopTests.Stand(world, MiniGame.Totem + new Vector3(0f, 0f, -1.2f));
+            ShopTests.Stand(world, AstralPlane.MiniGameCircle + new Vector3(0f, 0f, -1.2f));
             world.Do("press Interact");
             world.Frames(5);
             Assert.True(GameManager.Instance.GameStarting);
