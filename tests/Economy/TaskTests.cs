@@ -57,10 +57,7 @@ public class TaskTests
         using GameWorld world = GameWorld.StartInHub();
         DungeonPlay.EnterDungeon(world);
         CollectableTaskInteractable scroll = Object.FindObjectsByType<CollectableTaskInteractable>(FindObjectsSortMode.None).First();
-        world.Pawn.SvTeleport(scroll.transform.position + Vector3.right, false, false);
-        world.Frames(5);
-        CameraManager.Instance.ForceLookAtDirection(scroll.transform.position - Camera.main.transform.position);
-        world.Frames(5);
+        Approach(world, scroll.transform.position);
         world.Do("press Interact");
         world.Frames(5);
         GameplayTask collected = DungeonTasks.Instance.ActiveTasks.Single(t => t.wasCollected);
@@ -202,6 +199,15 @@ public class TaskTests
         world.Do("press Interact");
         world.Frames(5);
         return tasks.ActiveTasks.Single(t => t.SourceSO is T);
+    }
+
+    // The player steps up beside something lying on the floor and looks down at it.
+    internal static void Approach(GameWorld world, Vector3 target)
+    {
+        world.Pawn.SvTeleport(target + Vector3.right, false, false);
+        world.Frames(5);
+        CameraManager.Instance.ForceLookAtDirection(target - Camera.main.transform.position);
+        world.Frames(5);
     }
 
     // A spot at arm's length where the player looks.

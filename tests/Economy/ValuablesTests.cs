@@ -5,7 +5,8 @@ using Xunit;
 using ZALVIFEN;
 
 // Valuables: looking at one shows its worth (by value tiers, props with the plain sparkle); bumping into
-// one marks the player as its recent interactor, passed on to the valuables touching it, for ten seconds.
+// one marks the player as its recent interactor, passed on to the valuables touching it, for ten seconds;
+// the dungeon's gold piles pay their gold.
 [Collection("UnityPlayerLoop")]
 public class ValuablesTests
 {
@@ -40,6 +41,20 @@ public class ValuablesTests
         Assert.Equal(0u, apart.RecentInteractorNetId);
         world.Frames(500);
         Assert.Equal(0u, bumped.RecentInteractorNetId);
+    }
+
+    [Fact]
+    public void A_gold_pile_found_in_a_dungeon_hall_is_picked_up_for_its_gold()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        InteractablePropGold gold = Object.FindObjectsByType<InteractablePropGold>(FindObjectsSortMode.None).First();
+        TaskTests.Approach(world, gold.transform.position);
+        world.Do("press Interact");
+        world.Frames(5);
+
+        Assert.True(gold == null);
+        Assert.Equal(5, GameManager.Instance.Gold);
     }
 
     private static string[] Sparkles(GameObject valuable)
