@@ -7,8 +7,8 @@ using UnityEngine;
 
 namespace Host
 {
-    // The astral plane the players are taken to when a quota ends: its floor and spawn points (shown only while the
-    // game is in the astral plane), the entropy wizard, the score orb and the astral camera. And the hub's "get off"
+    // The astral plane the players are taken to when a quota ends: its floor, spawn points and the void under it
+    // that brings a fallen player back (shown only while the game is in the astral plane), the entropy wizard, the score orb and the astral camera. And the hub's "get off"
     // minigame: its start circle, the arena the players are sent to, the crates that fall on it and the drop under it
     // that sends a player back.
     public static class AstralPlane
@@ -32,6 +32,9 @@ namespace Host
             }
             GameObject wizard = Build.Object("EntropyWizard", holder, new Vector3(0f, 3f, 6f));
             Build.Add<Animator>(wizard);
+            GameObject drop = Build.Object("Void", holder, new Vector3(0f, -20f, 0f));
+            Build.Add<BoxCollider>(drop).size = new Vector3(200f, 2f, 200f);
+            Build.Script(drop, "FallZone");
             holder.SetActive(false);
 
             GameObject camera = Build.Object("AstralCamera", manager, new Vector3(0f, 2f, -8f));

@@ -5,7 +5,7 @@ using Xunit;
 using ZALVIFEN;
 
 // The astral plane at a quota's end (the players stand in the quota room, watched in third person, while the
-// orb shows their score), the hub's get-off minigame, and the items a player left in the dungeon.
+// orb shows their score; one who falls off is brought back), the hub's get-off minigame, and the items a player left in the dungeon.
 [Collection("UnityPlayerLoop")]
 public class AstralPlaneTests
 {
@@ -19,6 +19,8 @@ public class AstralPlaneTests
         Assert.NotNull(quotaRoom);
         Assert.True(Vector3.Distance(world.Pawn.transform.position, quotaRoom.transform.position) < 10f);
         Assert.True(AstralPlaneManager.Instance.AstralPlaneActive);
+        world.Pawn.SvTeleport(quotaRoom.transform.position + new Vector3(30f, -10f, 0f), false, false);
+        world.RunUntil(() => Vector3.Distance(world.Pawn.transform.position, quotaRoom.transform.position) < 10f, 100);
 
         DisplayOrb orb = AstralPlaneManager.Instance.GetComponentInChildren<DisplayOrb>();
         world.RunUntil(() => orb.GetComponentInChildren<TMPro.TMP_Text>(true).gameObject.activeInHierarchy, 600);
