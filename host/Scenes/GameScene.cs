@@ -70,6 +70,7 @@ namespace Host
 
             Hub();
             Dungeon.Create(preAwake);
+            Economy.Furnish();
             Rounds.Create(preAwake, gameManager);
             AstralPlane.Create(preAwake);
             Npcs.Create(gameManager);
