@@ -22,6 +22,7 @@ namespace Host
             Component preAwake = Build.Script(Build.Object("ScenePreAwake"), "ScenePreAwake");
             Component tagLayers = Build.Script(Build.Object("TagLayerManager"), "TagLayerManager");
             Component uiManager = GameUi.Create(out GameObject settings);
+            Presentation.Create(uiManager);
 
             Cameras();
             Build.Script(Build.Object("VfxManager"), "VfxManager");
@@ -58,6 +59,7 @@ namespace Host
 
             Hub();
             Dungeon.Create(preAwake);
+            Puzzles.Create((NetworkManager)networkManager);
             Rounds.Create(preAwake, gameManager);
             AstralPlane.Create(preAwake);
             Npcs.Create();

@@ -79,7 +79,7 @@ namespace Host
         // Where a point of a room stands: on the floor of a local voxel position (fractions between voxels).
         public static Vector3 Floor(Vector3 voxel) => voxel * VoxelSize - new Vector3(0f, VoxelSize / 2f - FloorHeight, 0f);
 
-        private static Vector3Int[] Box(int width, int depth, int y)
+        public static Vector3Int[] Box(int width, int depth, int y)
         {
             var voxels = new List<Vector3Int>();
             for (int x = 0; x < width; x++)
@@ -92,7 +92,7 @@ namespace Host
             return voxels.ToArray();
         }
 
-        private static GameObject Room(string name, string type, Vector3Int[] voxels, params (Vector3Int at, Vector3Int direction)[] doors)
+        public static GameObject Room(string name, string type, Vector3Int[] voxels, params (Vector3Int at, Vector3Int direction)[] doors)
         {
             GameObject room = Build.Prefab(name);
             Component data = Build.Script(room, "RoomData");
@@ -136,7 +136,7 @@ namespace Host
         }
 
         // The room's entity points: where players start (in the entrance) and NPCs spawn.
-        private static void Points(GameObject room, Vector3Int[] voxels)
+        public static void Points(GameObject room, Vector3Int[] voxels)
         {
             var points = new List<Component>();
             foreach (Vector3Int voxel in voxels)
@@ -150,7 +150,7 @@ namespace Host
 
         // A networked object the room spawns on the server: the registered prefab, and its inactive stand-in in
         // the room that marks where it goes.
-        private static void Spawnable(GameObject room, GameObject prefab, Vector3 voxel)
+        public static void Spawnable(GameObject room, GameObject prefab, Vector3 voxel)
         {
             GameObject marker = Build.Object(prefab.name, room, Floor(voxel));
             marker.SetActive(false);
