@@ -7,11 +7,11 @@ using Utilities;
 
 namespace Host
 {
-    // The dungeon's puzzle rooms, as their prefabs hold them (blank boxes, texts and triggers), which the host's
-    // dungeon panel offers as debug rooms: the puzzle room with its voice puzzles (the XiLanHua door, the
-    // XiLanHua chest, the sung notes, the spoken paragraph) and the treasure room with the puzzles a pressure
-    // plate starts (the orbs, the balance, the pitch maze). Each room spawns its puzzles as networked objects,
-    // one in each corner voxel; players start in the middle.
+    // The dungeon's puzzle room, as its prefabs hold it (blank boxes, texts and triggers), which the host's dungeon
+    // panel offers as a debug room: its voice puzzles (the XiLanHua door, the XiLanHua chest, the sung notes, the
+    // spoken paragraph) and the treasure puzzles a pressure plate starts (the orbs, the balance, the pitch maze).
+    // The room spawns each puzzle as a networked object in a voxel of its own round the middle one, where
+    // players start.
     public static class Puzzles
     {
         // The symbols of the XiLanHua script, each spoken as its word (Vosk key PUZZLE_XILANHUA_<word>).
@@ -20,42 +20,28 @@ namespace Host
         // What the chest shows for each word it wants spoken.
         public static readonly string[] ChestGlyphs = { "SOL", "LUNA", "ASTRUM", "ARBOR" };
 
-        // The treasure puzzles' notes: the pitch maze turns for notes above or below this one (C4).
+        // The pitch maze turns for notes above or below this one (C4).
         public const int MazeMidMidi = 60;
 
         public static GameObject PuzzleRoom { get; private set; }
-        public static GameObject TreasureRoom { get; private set; }
-
-        // The corner voxels the puzzles stand in, and the middle one players start in.
-        public static readonly Vector3 NearLeft = new Vector3(0f, Rooms.EntranceDepth, 0f);
-        public static readonly Vector3 NearRight = new Vector3(2f, Rooms.EntranceDepth, 0f);
-        public static readonly Vector3 FarLeft = new Vector3(0f, Rooms.EntranceDepth, 2f);
-        public static readonly Vector3 FarRight = new Vector3(2f, Rooms.EntranceDepth, 2f);
 
         private static AnimationCurve Linear => AnimationCurve.Linear(0f, 0f, 1f, 1f);
 
         public static void Create(NetworkManager networkManager)
         {
-            GameObject[] prefabs = { XiLanHua(), Chest(), PitchVoice(), Paragraph(), Orbs(), Balance(), PitchMaze(), Orb(), Weight(), Ball() };
-            networkManager.spawnPrefabs.AddRange(prefabs);
-            PuzzleRoom = Room("PuzzleRoom", prefabs[0], prefabs[1], prefabs[2], prefabs[3]);
-            TreasureRoom = Room("TreasureRoom", prefabs[4], prefabs[5], prefabs[6], null);
-            Build.SetList(Dungeon.Find("DungeonManager"), "availableDebugRooms", PuzzleRoom, TreasureRoom);
-        }
-
-        private static GameObject Room(string name, GameObject nearLeft, GameObject nearRight, GameObject farLeft, GameObject farRight)
-        {
-            Vector3Int[] voxels = Rooms.Box(3, 3, Rooms.EntranceDepth);
-            GameObject room = Rooms.Room(name, "PuzzleRoom", voxels);
-            Rooms.Points(room, new[] { new Vector3Int(1, Rooms.EntranceDepth, 1) });
-            foreach ((GameObject prefab, Vector3 voxel) in new[] { (nearLeft, NearLeft), (nearRight, NearRight), (farLeft, FarLeft), (farRight, FarRight) })
+            GameObject[] puzzles = { XiLanHua(), Chest(), PitchVoice(), Paragraph(), null, Orbs(), Balance(), PitchMaze() };
+            networkManager.spawnPrefabs.AddRange(puzzles.Where(p => p != null).Concat(new[] { Orb(), Weight(), Ball() }));
+            PuzzleRoom = Rooms.Room("PuzzleRoom", "PuzzleRoom", Rooms.Box(3, 3, Rooms.EntranceDepth));
+            Rooms.Points(PuzzleRoom, new[] { new Vector3Int(1, Rooms.EntranceDepth, 1) });
+            Vector3[] border = { new(0, 0, 0), new(1, 0, 0), new(2, 0, 0), new(0, 0, 1), new(1, 0, 1), new(2, 0, 1), new(0, 0, 2), new(1, 0, 2) };
+            for (int i = 0; i < puzzles.Length; i++)
             {
-                if (prefab != null)
+                if (puzzles[i] != null)
                 {
-                    Rooms.Spawnable(room, prefab, voxel);
+                    Rooms.Spawnable(PuzzleRoom, puzzles[i], border[i] + Vector3.up * Rooms.EntranceDepth);
                 }
             }
-            return room;
+            Build.SetList(Dungeon.Find("DungeonManager"), "availableDebugRooms", PuzzleRoom);
         }
 
         // A networked puzzle with the trigger players stand in to take part.
@@ -271,7 +257,7 @@ namespace Host
             GameObject root = Treasure("TreasureRoomPuzzleOrbs", out Component puzzle);
             Build.Set(puzzle, "orbsToSpawn", 3);
             Build.Set(puzzle, "puzzleOrbMaxDuration", 20f);
-            Build.SetList(puzzle, "orbSpawnPoints", new Vector3(-1f, 1.3f, 1f), new Vector3(0f, 1.3f, 1.2f), new Vector3(1f, 1.3f, 1f));
+            Build.SetList(puzzle, "orbSpawnPoints", new Vector3(-1.2f, 0.9f, 1f), new Vector3(0f, 0.9f, 1.5f), new Vector3(1.2f, 0.9f, 1f));
             Build.Set(puzzle, "orbPrefab", Orb());
             Build.Set(puzzle, "uiProgressIcon", Symbol("OrbIcon"));
             Build.Set(puzzle, "playersRoomShape", "Box");
@@ -307,7 +293,7 @@ namespace Host
             GameObject beam = Build.Object("Beam", root, new Vector3(0f, 1.2f, 0.5f));
             World.Renderer(beam);
             Build.Set(puzzle, "balanceRigidbody", Body(beam));
-            foreach ((string side, float z) in new[] { ("Left", -1f), ("Right", 1f) })
+            foreach ((string side, float z) in new[] { ("Left", 1f), ("Right", -1f) })
             {
                 GameObject pan = Build.Object("Pan" + side, beam, new Vector3(0f, -0.4f, z));
                 Build.Set(puzzle, $"balancePan{side}Rigidbody", Body(pan));

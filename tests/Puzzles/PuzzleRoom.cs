@@ -5,7 +5,7 @@ using Host;
 using UnityEngine;
 using ZALVIFEN;
 
-// The puzzle tests' part of the world: a puzzle room set down away from the hub, its puzzles spawned as the
+// The puzzle tests' part of the world: the puzzle room set down away from the hub, its puzzles spawned as the
 // dungeon spawns a room's objects, and the player's voice as a sung tone.
 internal static class PuzzleRoom
 {

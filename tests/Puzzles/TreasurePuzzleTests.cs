@@ -1,0 +1,143 @@
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// Job 31, the treasure room's puzzles, each started by stepping onto its pressure plate: the orbs to break
+// in time, the balance to hold level, and the pitch maze whose wheel the sung pitch turns.
+[Collection("UnityPlayerLoop")]
+public class TreasurePuzzleTests
+{
+    private const float E4 = 4000f / 12f;
+    private const float A3 = 4000f / 18f;
+
+    private static T Enter<T>(GameWorld world) where T : Component
+    {
+        PuzzleRoom.Place(world, Puzzles.PuzzleRoom);
+        var puzzle = PuzzleRoom.Single<T>();
+        world.GoTo(puzzle.transform.position);
+        return puzzle;
+    }
+
+    private static bool RewardAt(Component puzzle) =>
+        Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Any(v => Vector3.Distance(v.transform.position, puzzle.transform.Find("Reward").position) < 0.5f);
+
+    private static GameObject[] Orbs => GameObject.FindObjectsByType<NetworkPhysicsPropDestroy>(FindObjectsSortMode.None).Where(o => o.name.StartsWith("TreasureOrb")).Select(o => o.gameObject).ToArray();
+
+    [Fact]
+    public void Kicking_every_orb_before_the_hourglass_runs_out_completes_the_orbs_and_brings_the_reward()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var puzzle = Enter<TreasureRoomPuzzleOrbs>(world);
+        GameObject hourglass = puzzle.transform.Find("Hourglass").gameObject;
+        Assert.True(hourglass.activeSelf);
+        world.RunUntil(() => Orbs.Length == 3, 100);
+        Assert.Equal("0/3", UIManager.Instance.uiGame.uiGameRound.GetComponentsInChildren<TMPro.TMP_Text>(true).Single(t => t.name == "treasureRoomProgressText").text);
+
+        foreach (GameObject orb in Orbs)
+        {
+            world.GoTo(orb.transform.position + new Vector3(0f, -orb.transform.position.y, -0.7f));
+            world.LookAt(orb.transform.position);
+            world.Do("press Kick");
+            world.RunUntil(() => orb == null, 50);
+            world.RunUntil(() => world.State() is ControllerStateMoveJump, 100);
+        }
+
+        Assert.True(puzzle.IsCompleted);
+        world.RunUntil(() => RewardAt(puzzle), 150);
+        Assert.False(hourglass.activeSelf);
+    }
+
+    [Fact]
+    public void Orbs_left_when_the_hourglass_runs_out_fail_the_puzzle_and_free_the_plate()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var puzzle = Enter<TreasureRoomPuzzleOrbs>(world);
+        world.RunUntil(() => Orbs.Length == 3, 100);
+        world.Frames(1000);
+
+        Assert.Empty(Orbs);
+        Assert.False(puzzle.IsCompleted);
+        Assert.False(puzzle.transform.Find("Hourglass").gameObject.activeSelf);
+        world.Frames(100);
+        Assert.False(RewardAt(puzzle));
+
+        world.GoTo(puzzle.transform.position + Vector3.right * 3f);
+        world.GoTo(puzzle.transform.position);
+        Assert.True(puzzle.transform.Find("Hourglass").gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void The_balance_starts_tipped_towards_its_heavier_pan_and_held_level_long_enough_completes()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var puzzle = Enter<TreasureRoomPuzzleBalance>(world);
+        Transform beam = puzzle.transform.Find("Beam");
+        Rigidbody left = beam.Find("PanLeft").GetComponent<Rigidbody>(), right = beam.Find("PanRight").GetComponent<Rigidbody>();
+        Rigidbody heavier = left.mass > right.mass ? left : right, lighter = heavier == left ? right : left;
+        Assert.True(heavier.position.y < lighter.position.y);
+        Assert.True(heavier.transform.Find("Spawn").childCount > lighter.transform.Find("Spawn").childCount);
+        Renderer levelLight = puzzle.transform.Find("LevelLight").GetComponent<Renderer>();
+
+        world.RunUntil(() => !beam.GetComponent<Rigidbody>().isKinematic, 100);
+        world.Frames(5);
+        Assert.False(levelLight.enabled);
+        // The pans' weights even out and the beam settles level on its hinge (no hinge solver here).
+        beam.localRotation = Quaternion.identity;
+        world.Frames(100);
+        Assert.True(levelLight.enabled);
+        beam.localRotation = Quaternion.Euler(20f, 0f, 0f);
+        world.Frames(5);
+        beam.localRotation = Quaternion.identity;
+        world.Frames(100);
+        Assert.False(puzzle.IsCompleted);
+        world.Frames(60);
+
+        Assert.True(puzzle.IsCompleted);
+        world.RunUntil(() => RewardAt(puzzle), 150);
+    }
+
+    [Fact]
+    public void A_high_note_turns_the_maze_so_the_ball_rolls_into_its_goal()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var puzzle = Enter<TreasureRoomPuzzlePitch>(world);
+        Transform wheel = puzzle.transform.Find("Maze/Wheel");
+        world.RunUntil(() => Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Any(b => b.name.StartsWith("MazeBall")), 100);
+        world.Frames(20);
+        Rigidbody ball = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Single(b => b.name.StartsWith("MazeBall"));
+        Assert.InRange(ball.position.y - wheel.position.y, 0.1f, 0.3f);
+
+        world.Sing(E4, 40);
+        Assert.Equal(world.Pawn.PlayerName, puzzle.transform.Find("LoudestPawn").GetComponent<TMPro.TMP_Text>().text);
+        Assert.StartsWith("MIDI: 64", puzzle.transform.Find("Pitch").GetComponent<TMPro.TMP_Text>().text);
+        Assert.InRange(wheel.localEulerAngles.z, 180f, 359f);
+        for (int i = 0; i < 20 && !puzzle.IsCompleted; i++)
+        {
+            world.Sing(E4, 25);
+        }
+
+        Assert.True(puzzle.IsCompleted);
+        world.Sing(0f, 30);
+        world.RunUntil(() => RewardAt(puzzle), 200);
+        Assert.True(ball == null);
+    }
+
+    [Fact]
+    public void A_low_note_turns_the_maze_the_other_way_and_silence_lets_it_stop()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var puzzle = Enter<TreasureRoomPuzzlePitch>(world);
+        Transform wheel = puzzle.transform.Find("Maze/Wheel");
+        world.Frames(70);
+
+        world.Sing(A3, 60);
+        Assert.InRange(wheel.localEulerAngles.z, 1f, 90f);
+        world.Sing(0f, 200);
+        float stopped = wheel.localEulerAngles.z;
+        world.Frames(20);
+        Assert.Equal(stopped, wheel.localEulerAngles.z, 2);
+        Assert.False(puzzle.IsCompleted);
+    }
+}
