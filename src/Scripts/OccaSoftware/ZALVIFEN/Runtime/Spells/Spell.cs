@@ -744,7 +744,8 @@ namespace ZALVIFEN
 
         public virtual void PopulateChargesUI()
         {
-
+            if (!isSecret)
+                UIManager.Instance?.uiGame.uiPlayer.PopulateChargesUI(this);
         }
 
         public virtual void ClearChargesUI()
