@@ -75,7 +75,7 @@ namespace Host
             Rounds.Create(preAwake, gameManager);
             AstralPlane.Create(preAwake);
             Npcs.Create();
-            Presentation.Sound();
+            Presentation.Scene();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

@@ -116,6 +116,7 @@ namespace Host
                 floor.layer = GameScene.GroundLayer;
                 floor.tag = "Stone";
                 Build.Add<BoxCollider>(floor).size = new Vector3(VoxelSize, FloorHeight, VoxelSize);
+                Presentation.Solid(floor, new Vector3(VoxelSize, FloorHeight, VoxelSize));
                 foreach (Vector3Int side in new[] { Vector3Int.forward, Vector3Int.back, Vector3Int.left, Vector3Int.right })
                 {
                     if (!cells.Contains(voxel + side) && !doors.Contains((voxel, side)))
