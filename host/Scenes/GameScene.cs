@@ -74,7 +74,7 @@ namespace Host
             Puzzles.Create((NetworkManager)networkManager);
             Rounds.Create(preAwake, gameManager);
             AstralPlane.Create(preAwake);
-            Npcs.Create();
+            Npcs.Create(gameManager);
             Presentation.Scene();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
