@@ -49,8 +49,9 @@ public class HudTests
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
         PushSpell push = Wands.Spell<PushSpell>(world);
-        UIChargesElement element = Game.uiPlayer.GetComponentsInChildren<UIChargesElement>(true).Single();
-        Assert.Equal(push.ChargeableName, element.GetComponentInChildren<TMP_Text>().text);
+        UIChargesElement[] elements = Game.uiPlayer.GetComponentsInChildren<UIChargesElement>(true);
+        Assert.Equal(Wands.Held(world).GetComponents<Spell>().Count(s => !s.HasInfiniteCharges), elements.Length);
+        UIChargesElement element = elements.Single(e => e.GetComponentInChildren<TMP_Text>().text == push.ChargeableName);
         Image[] fills() => element.GetComponentsInChildren<Image>(true).Where(i => i.name == "Fill").ToArray();
         Assert.Equal(push.MaxCharges, fills().Length);
         Assert.All(fills(), f => Assert.Equal(1f, f.fillAmount));
