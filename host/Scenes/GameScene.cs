@@ -34,6 +34,7 @@ namespace Host
             Component preAwake = Build.Script(Build.Object("ScenePreAwake"), "ScenePreAwake");
             Component tagLayers = Build.Script(Build.Object("TagLayerManager"), "TagLayerManager");
             Component uiManager = GameUi.Create(out GameObject settings);
+            Presentation.Create(uiManager);
 
             Cameras();
             Build.Script(Build.Object("VfxManager"), "VfxManager");
@@ -71,9 +72,11 @@ namespace Host
             Hub();
             Dungeon.Create(preAwake);
             Economy.Furnish();
+            Puzzles.Create((NetworkManager)networkManager);
             Rounds.Create(preAwake, gameManager);
             AstralPlane.Create(preAwake);
             Npcs.Create(gameManager);
+            Presentation.Scene();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

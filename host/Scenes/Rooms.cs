@@ -86,7 +86,7 @@ namespace Host
         // Where a point of a room stands: on the floor of a local voxel position (fractions between voxels).
         public static Vector3 Floor(Vector3 voxel) => voxel * VoxelSize - new Vector3(0f, VoxelSize / 2f - FloorHeight, 0f);
 
-        private static Vector3Int[] Box(int width, int depth, int y)
+        public static Vector3Int[] Box(int width, int depth, int y)
         {
             var voxels = new List<Vector3Int>();
             for (int x = 0; x < width; x++)
@@ -99,7 +99,7 @@ namespace Host
             return voxels.ToArray();
         }
 
-        private static GameObject Room(string name, string type, Vector3Int[] voxels, params (Vector3Int at, Vector3Int direction)[] doors)
+        public static GameObject Room(string name, string type, Vector3Int[] voxels, params (Vector3Int at, Vector3Int direction)[] doors)
         {
             GameObject room = Build.Prefab(name);
             Component data = Build.Script(room, "RoomData");
@@ -123,6 +123,7 @@ namespace Host
                 floor.layer = GameScene.GroundLayer;
                 floor.tag = "Stone";
                 Build.Add<BoxCollider>(floor).size = new Vector3(VoxelSize, FloorHeight, VoxelSize);
+                Presentation.Solid(floor, new Vector3(VoxelSize, FloorHeight, VoxelSize));
                 foreach (Vector3Int side in new[] { Vector3Int.forward, Vector3Int.back, Vector3Int.left, Vector3Int.right })
                 {
                     if (!cells.Contains(voxel + side) && !doors.Contains((voxel, side)))
@@ -143,7 +144,7 @@ namespace Host
         }
 
         // The room's entity points: where players start (in the entrance) and NPCs spawn.
-        private static void Points(GameObject room, Vector3Int[] voxels)
+        public static void Points(GameObject room, Vector3Int[] voxels)
         {
             var points = new List<Component>();
             foreach (Vector3Int voxel in voxels)
