@@ -15,9 +15,9 @@ namespace Host
         public static int PropLayer => LayerMask.NameToLayer("Prop");
 
         // A door that swings on its body, with a lock beside it on the front (-z) side.
-        public static Component LockableDoor(Vector3 position, bool startLocked)
+        public static Component LockableDoor(Vector3 position, bool startLocked, GameObject parent = null)
         {
-            GameObject door = Begin("LockableDoor", position);
+            GameObject door = Begin("LockableDoor", position, parent);
             door.layer = PropLayer;
             Box(door, new Vector3(1f, 2f, 0.1f), false);
             Rigidbody body = Build.Add<Rigidbody>(door);
@@ -36,9 +36,9 @@ namespace Host
         }
 
         // A ladder standing on the floor, climbed from its front (-z) side.
-        public static Component Ladder(Vector3 position, float height = 3f)
+        public static Component Ladder(Vector3 position, float height = 3f, GameObject parent = null)
         {
-            GameObject ladder = Begin("Ladder", position);
+            GameObject ladder = Begin("Ladder", position, parent);
             ladder.layer = PropLayer;
             Box(ladder, new Vector3(0.6f, height, 0.1f), false).center = new Vector3(0f, height / 2f, 0f);
             Component script = Build.Script(ladder, "Ladder");
@@ -293,9 +293,9 @@ namespace Host
 
         // A toilet: what is dropped into its bowl spins down the drain, clogging it; its handle flushes. The
         // bowl reaches below the floor, as nothing holds a body up here while it spins.
-        public static Component Toilet(Vector3 position)
+        public static Component Toilet(Vector3 position, GameObject parent = null)
         {
-            GameObject toilet = Begin("Toilet", position);
+            GameObject toilet = Begin("Toilet", position, parent);
             Box(toilet, new Vector3(0.8f, 3f, 0.8f), true).center = new Vector3(0f, -0.5f, 0f);
             Component script = Build.Script(toilet, "FlushCloggedComponent");
             GameObject handle = Build.Object("Handle", toilet, new Vector3(0f, 1f, -0.5f));
@@ -385,13 +385,15 @@ namespace Host
             return Done(script);
         }
 
-        // The hub's pieces, on its east side (the spawn point looks north, +z): the grimoire and the bestiary on
-        // their lecterns.
+        // The hub's pieces, on its east side (the spawn point looks north, +z): the books on their lecterns,
+        // the orbs, the brewing corner (cauldron, recipe book, ingredients, bottles), the held props on the
+        // floor, the toilet, a ladder and a lockable door.
         public static readonly Vector3 GrimoirePosition = new Vector3(5f, 1.2f, 6f);
         public static readonly Vector3 BestiaryPosition = new Vector3(7f, 1.2f, 6f);
         public static readonly Vector3 DisplayOrbPosition = new Vector3(9f, 1.5f, 6f);
         public static readonly Vector3 ViewerOrbPosition = new Vector3(11f, 1.5f, 6f);
         public static readonly Vector3 FloatingOrbPosition = new Vector3(5f, 1.5f, 10f);
+        public static readonly Vector3 CauldronPosition = new Vector3(9f, 0f, 10f);
 
         public static void Hub(GameObject hub)
         {
@@ -400,6 +402,31 @@ namespace Host
             DisplayOrb(DisplayOrbPosition, hub, "DISPLAY_ORB_WELCOME", "DISPLAY_ORB_QUOTA", "DISPLAY_ORB_GOOD_LUCK");
             ViewerOrb(ViewerOrbPosition, hub);
             FloatingOrb(FloatingOrbPosition, hub);
+
+            GameObject herb = Prop("Herb", "NetworkPuppetProp", "ITEM_HERB");
+            GameObject mushroom = Prop("Mushroom", "NetworkPuppetProp", "ITEM_MUSHROOM");
+            GameObject brew = Prop("HealingBrew", "NetworkPuppetProp", "ITEM_HEALING_BREW");
+            GameObject glow = Prop("GlowBrew", "NetworkPuppetProp", "ITEM_GLOW_BREW");
+            GameObject sludge = Prop("Sludge", "NetworkPuppetProp", "ITEM_SLUDGE");
+            GameObject bottle = Prop("EmptyBottle", "NetworkPuppetProp", "ITEM_EMPTY_BOTTLE");
+            ScriptableObject[] recipes = { Recipe(brew, 2, new[] { herb, mushroom }), Recipe(glow, 1, new GameObject[0], mushroom) };
+            Cauldron(CauldronPosition, hub, recipes, new[] { sludge }, bottle);
+            GameObject[] props = { RecipeBook(recipes), herb, mushroom, bottle, bottle, WritableBook(), Instrument(), CandleHolder(60f), Ducky(), OrbProp() };
+            for (int i = 0; i < props.Length; i++)
+            {
+                Place<Rigidbody>(props[i], new Vector3(5f + i, 0.15f, 12f), hub);
+            }
+            Register(herb, mushroom, brew, glow, sludge, bottle, props[0], props[5], props[6], props[7], props[8], props[9]);
+
+            Toilet(new Vector3(13f, 0f, 10f), hub);
+            Ladder(new Vector3(13f, 0f, 2f), parent: hub);
+            LockableDoor(new Vector3(13f, 1f, -3f), true, hub);
+        }
+
+        // The network manager spawns (and restores saved) props by their prefab's asset id.
+        private static void Register(params GameObject[] prefabs)
+        {
+            Object.FindFirstObjectByType<NetworkManager>()?.spawnPrefabs.AddRange(prefabs);
         }
 
         // A book on a lectern, read by interacting with it: it opens to its first page, Fire and Use turn its
@@ -509,11 +536,12 @@ namespace Host
             return data;
         }
 
+        // A prefab's copy placed in the world: in a scene (under its parent) it spawns with the scene, else now.
         public static T Place<T>(GameObject prefab, Vector3 position, GameObject parent = null) where T : Component
         {
             GameObject go = Object.Instantiate(prefab, position, Quaternion.identity, parent != null ? parent.transform : null);
             go.name = prefab.name;
-            return Spawned(go.GetComponent<T>());
+            return parent != null ? go.GetComponent<T>() : Spawned(go.GetComponent<T>());
         }
 
         // A blank book a held pawn opens and writes in: Use starts writing into its pages' fields.
