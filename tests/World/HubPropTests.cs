@@ -46,11 +46,14 @@ public class HubPropTests
         lying.Rigidbody.useGravity = false;
         var candle = PickUp<NetworkPuppetCandleHolder>(world, World.CandleHolder(2f));
         Assert.Equal("ITEM_CANDLE_HOLDER_LIT", candle.ItemData.localisationKey);
-        Assert.NotNull(GameObject.Find("CandleLight(Clone)"));
+        SpringFollow Light() => Object.FindObjectsByType<SpringFollow>(FindObjectsSortMode.None)
+            .FirstOrDefault(f => f.name == "CandleLight(Clone)" && Vector3.Distance(f.transform.position, candle.transform.position) < 1f);
+        Assert.NotNull(Light());
 
         world.Frames(110);
         Assert.Equal("ITEM_CANDLE_HOLDER", candle.ItemData.localisationKey);
         Assert.True(candle.transform.Find("ExtinguishVfx").gameObject.activeSelf);
+        Assert.Null(Light());
         Assert.Equal("ITEM_CANDLE_HOLDER_LIT", lying.ItemData.localisationKey);
     }
 
@@ -113,7 +116,8 @@ public class HubPropTests
     {
         using GameWorld world = GameWorld.StartInHub();
         var orb = PickUp<NetworkPuppetOrbProp>(world, World.OrbProp());
-        GameObject glow = GameObject.Find("FollowOrb(Clone)");
+        GameObject glow = Object.FindObjectsByType<SpringFollow>(FindObjectsSortMode.None)
+            .OrderBy(f => Vector3.Distance(f.transform.position, orb.transform.position)).First().gameObject;
         Assert.True(glow.activeSelf);
 
         world.Pawn.Inventory.CmdSelectSlotWithMainHand(1);
