@@ -105,6 +105,12 @@ public class TrapTests
         world.Frames(20);
         Assert.True(zone == null);
         Assert.True(world.Pawn.transform.position.y > pawnStart.y + 0.1f || world.Pawn.transform.position.z < pawnStart.z - 0.1f);
+
+        int hits = 0;
+        world.Pawn.Hurtbox.HitEvent += () => hits++;
+        World.Spawned(World.PushZone(world.Pawn.transform.position, "PushZoneHitbox"));
+        world.Frames(20);
+        Assert.Equal(1, hits);
     }
 
     [Fact]
