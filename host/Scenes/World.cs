@@ -61,6 +61,29 @@ namespace Host
             return Done(script);
         }
 
+        // A physical floor button: a weight pushing its button body down into its press trigger sets off its
+        // triggerables (its joint holds the button up; the button does not fall on its own).
+        public static Component PhysicsButton(Vector3 position, params Component[] triggerables)
+        {
+            GameObject plate = Begin("PressurePlatePhysics", position);
+            Component script = Build.Script(plate, "PressurePlatePhysics");
+            GameObject button = Build.Object("Button", plate, new Vector3(0f, 0.1f, 0f));
+            Box(button, new Vector3(0.8f, 0.1f, 0.8f), false);
+            Rigidbody body = Build.Add<Rigidbody>(button);
+            body.useGravity = false;
+            body.mass = 0.5f;
+            body.constraints = RigidbodyConstraints.FreezeRotation | RigidbodyConstraints.FreezePositionX | RigidbodyConstraints.FreezePositionZ;
+            ConfigurableJoint joint = Build.Add<ConfigurableJoint>(button);
+            joint.linearLimit = new SoftJointLimit { limit = 0.08f };
+            GameObject press = Build.Object("PressTrigger", plate, new Vector3(0f, -0.05f, 0f));
+            Collider trigger = Box(press, new Vector3(0.8f, 0.05f, 0.8f), true);
+            Build.Set(script, "buttonRigidbody", body);
+            Build.Set(script, "buttonJoint", joint);
+            Build.Set(script, "pressTriggerCollider", trigger);
+            Build.Set(script, "triggerableComponents", triggerables);
+            return Done(script);
+        }
+
         // A wall dart shooter: fires its darts (hitboxes) along its forward when triggered.
         public static Component DartTrap(Vector3 position, Quaternion rotation)
         {

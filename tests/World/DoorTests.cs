@@ -158,4 +158,26 @@ public class DoorTests
         trapdoor.Trigger();
         Assert.True(trapdoor.NetworkisClosed);
     }
+
+    [Fact]
+    public void A_physical_button_pressed_from_afar_sinks_sets_off_its_toggle_and_rises_again()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Component toggle = World.Spawned(World.Toggle(new Vector3(3f, 0f, 3f), new Vector3(0f, 2f, 0f), false));
+        var button = (PressurePlatePhysics)World.Spawned(World.PhysicsButton(new Vector3(3f, 0f, 5f), toggle));
+        World.Spawned(World.Lever(new Vector3(0f, 1.2f, 0.8f), button));
+        Transform body = button.transform.Find("Button");
+        int pressed = 0;
+        button.OnTriggered += () => pressed++;
+        world.Frames(20);
+
+        world.Do("press Interact");
+        world.Frames(30);
+        Assert.Equal(1, pressed);
+        Assert.True(toggle.transform.Find("OnObject").gameObject.activeSelf);
+        Assert.Equal(-0.08f, body.localPosition.y, 3);
+
+        world.Frames(150);
+        Assert.Equal(0.1f, body.localPosition.y, 3);
+    }
 }
