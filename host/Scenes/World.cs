@@ -75,8 +75,8 @@ namespace Host
             body.constraints = RigidbodyConstraints.FreezeRotation | RigidbodyConstraints.FreezePositionX | RigidbodyConstraints.FreezePositionZ;
             ConfigurableJoint joint = Build.Add<ConfigurableJoint>(button);
             joint.linearLimit = new SoftJointLimit { limit = 0.08f };
-            GameObject press = Build.Object("PressTrigger", plate, new Vector3(0f, -0.05f, 0f));
-            Collider trigger = Box(press, new Vector3(0.8f, 0.05f, 0.8f), true);
+            BoxCollider trigger = Box(plate, new Vector3(0.8f, 0.05f, 0.8f), true);
+            trigger.center = new Vector3(0f, -0.05f, 0f);
             Build.Set(script, "buttonRigidbody", body);
             Build.Set(script, "buttonJoint", joint);
             Build.Set(script, "pressTriggerCollider", trigger);
