@@ -408,15 +408,16 @@ namespace Host
             return Done(script);
         }
 
-        // The hub's pieces, on its east side (the spawn point looks north, +z): the books on their lecterns,
-        // the orbs, the brewing corner (cauldron, recipe book, ingredients, bottles), the held props on the
-        // floor, the toilet, a ladder and a lockable door.
-        public static readonly Vector3 GrimoirePosition = new Vector3(5f, 1.2f, 6f);
-        public static readonly Vector3 BestiaryPosition = new Vector3(7f, 1.2f, 6f);
-        public static readonly Vector3 DisplayOrbPosition = new Vector3(9f, 1.5f, 6f);
-        public static readonly Vector3 ViewerOrbPosition = new Vector3(11f, 1.5f, 6f);
-        public static readonly Vector3 FloatingOrbPosition = new Vector3(5f, 1.5f, 10f);
-        public static readonly Vector3 CauldronPosition = new Vector3(9f, 0f, 10f);
+        // The hub's pieces, in its south-east corner (the spawn point looks north, +z): the books on their
+        // lecterns and the orbs in a row, the brewing corner (cauldron, recipe book, ingredients, bottles), the
+        // held props on the floor, the toilet and a lockable door.
+        public static readonly Vector3 GrimoirePosition = new Vector3(5f, 1.2f, -9f);
+        public static readonly Vector3 BestiaryPosition = new Vector3(7f, 1.2f, -9f);
+        public static readonly Vector3 DisplayOrbPosition = new Vector3(9f, 1.5f, -9f);
+        public static readonly Vector3 ViewerOrbPosition = new Vector3(11f, 1.5f, -9f);
+        public static readonly Vector3 FloatingOrbPosition = new Vector3(13f, 1.5f, -9f);
+        public static readonly Vector3 CauldronPosition = new Vector3(5f, 0f, -12f);
+        public static readonly Vector3 FirstHubProp = new Vector3(5f, 0.15f, -14f);
 
         public static void Hub(GameObject hub)
         {
@@ -437,12 +438,11 @@ namespace Host
             GameObject[] props = { RecipeBook(recipes), herb, mushroom, bottle, bottle, WritableBook(), Instrument(), CandleHolder(60f), Ducky(), OrbProp() };
             for (int i = 0; i < props.Length; i++)
             {
-                Place<Rigidbody>(props[i], new Vector3(5f + i, 0.15f, 12f), hub);
+                Place<Rigidbody>(props[i], FirstHubProp + new Vector3(i, 0f, 0f), hub);
             }
             Register(herb, mushroom, brew, glow, sludge, bottle, props[0], props[5], props[6], props[7], props[8], props[9]);
 
-            Toilet(new Vector3(13f, 0f, 10f), hub);
-            Ladder(new Vector3(13f, 0f, 2f), parent: hub);
+            Toilet(new Vector3(13f, 0f, -12f), hub);
             LockableDoor(new Vector3(13f, 1f, -3f), true, hub);
         }
 
@@ -492,7 +492,9 @@ namespace Host
             Component script = Build.Script(orb, "DisplayOrb");
             GameObject display = Build.Object("Display", orb, new Vector3(0f, 1f, 0f));
             Build.Set(script, "displayRoot", display.transform);
-            Build.Set(script, "displayText", Build.Add<TextMeshPro>(Build.Object("Text", display)));
+            TextMeshPro text = Build.Add<TextMeshPro>(Build.Object("Text", display));
+            text.text = messages.Length > 0 ? messages[0] : string.Empty;
+            Build.Set(script, "displayText", text);
             Build.Set(script, "displayLoopVfx", Build.Add<ParticleSystem>(Build.Object("DisplayLoop", display)));
             Build.Set(script, "orbLoopVfx", Build.Add<ParticleSystem>(Build.Object("OrbLoop", orb)));
             Build.Set(script, "orbVfxObj", Build.Object("OrbVfx", orb));

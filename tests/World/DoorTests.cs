@@ -2,6 +2,7 @@ using Host;
 using UnityEngine;
 using Xunit;
 using ZALVIFEN;
+using static WorldPlay;
 
 // Doors, ladders, gates and the parts levers and plates work: the pawn faces them and presses Interact.
 [Collection("UnityPlayerLoop")]
@@ -10,8 +11,8 @@ public class DoorTests
     [Fact]
     public void A_locked_door_unlocks_after_its_unlock_time_and_locks_again()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var door = (LockableDoor)World.Spawned(World.LockableDoor(new Vector3(0f, 1f, 0.8f), true));
+        using GameWorld world = WorldPlay.Start();
+        var door = (LockableDoor)World.Spawned(World.LockableDoor(At(0f, 1f, 0.8f), true));
         world.Frames(2);
         Assert.True(door.IsLocked && door.DoorRigidbody.isKinematic);
 
@@ -29,9 +30,9 @@ public class DoorTests
     [Fact]
     public void A_door_that_needs_a_key_refuses_to_unlock_and_an_open_door_is_only_locked_from_beside_its_lock()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var locked = (LockableDoor)World.Spawned(World.LockableDoor(new Vector3(0f, 1f, 0.8f), true));
-        var open = (LockableDoor)World.Spawned(World.LockableDoor(new Vector3(5f, 1f, 0.8f), false));
+        using GameWorld world = WorldPlay.Start();
+        var locked = (LockableDoor)World.Spawned(World.LockableDoor(At(0f, 1f, 0.8f), true));
+        var open = (LockableDoor)World.Spawned(World.LockableDoor(At(3f, 1f, 0.8f), false));
         locked.AbleToUnlock = false;
         world.Frames(2);
 
@@ -47,8 +48,8 @@ public class DoorTests
     [Fact]
     public void Interacting_with_a_ladder_starts_the_pawn_climbing_it()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var ladder = (Ladder)World.Spawned(World.Ladder(new Vector3(0f, 0f, 0.8f)));
+        using GameWorld world = WorldPlay.Start();
+        var ladder = (Ladder)World.Spawned(World.Ladder(At(0f, 0f, 0.8f)));
         world.Frames(2);
 
         world.Do("press Interact");
@@ -60,8 +61,8 @@ public class DoorTests
     [Fact]
     public void A_closing_gate_raises_its_blocker_and_sinks_it_again_when_opened()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var gate = (ClosingGate)World.Spawned(World.ClosingGate(new Vector3(0f, 0f, 3f), false));
+        using GameWorld world = WorldPlay.Start();
+        var gate = (ClosingGate)World.Spawned(World.ClosingGate(At(0f, 0f, 3f), false));
         GameObject blocker = gate.transform.Find("Blocker").gameObject;
         Transform bars = gate.transform.Find("Gate");
         world.Frames(2);
@@ -82,9 +83,9 @@ public class DoorTests
     [Fact]
     public void A_lever_switches_its_toggle_on_and_the_toggle_resets_itself()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        Component toggle = World.Spawned(World.Toggle(new Vector3(3f, 0f, 3f), new Vector3(0f, 2f, 0f), true));
-        World.Spawned(World.Lever(new Vector3(0f, 1.2f, 0.8f), toggle));
+        using GameWorld world = WorldPlay.Start();
+        Component toggle = World.Spawned(World.Toggle(At(3f, 0f, 3f), new Vector3(0f, 2f, 0f), true));
+        World.Spawned(World.Lever(At(0f, 1.2f, 0.8f), toggle));
         GameObject onObject = toggle.transform.Find("OnObject").gameObject;
         Transform target = toggle.transform.Find("Target");
         world.Frames(2);
@@ -103,8 +104,8 @@ public class DoorTests
     [Fact]
     public void A_rotator_turns_to_its_next_step_each_time_and_ignores_triggers_while_turning()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var rotator = (TriggerRotator)World.Spawned(World.Rotator(new Vector3(3f, 0f, 3f), Vector3.zero, new Vector3(0f, 90f, 0f), new Vector3(0f, 180f, 0f)));
+        using GameWorld world = WorldPlay.Start();
+        var rotator = (TriggerRotator)World.Spawned(World.Rotator(At(3f, 0f, 3f), Vector3.zero, new Vector3(0f, 90f, 0f), new Vector3(0f, 180f, 0f)));
         Transform target = rotator.transform.Find("Target");
         world.Frames(2);
 
@@ -125,9 +126,9 @@ public class DoorTests
     [Fact]
     public void A_lever_turns_a_tap_and_its_water_runs_until_turned_off()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        Component tap = World.Spawned(World.WaterStream(new Vector3(3f, 1f, 3f)));
-        World.Spawned(World.Lever(new Vector3(0f, 1.2f, 0.8f), tap));
+        using GameWorld world = WorldPlay.Start();
+        Component tap = World.Spawned(World.WaterStream(At(3f, 1f, 3f)));
+        World.Spawned(World.Lever(At(0f, 1.2f, 0.8f), tap));
         ParticleSystem stream = tap.GetComponentInChildren<ParticleSystem>();
         Transform knob = tap.transform.Find("Knob");
         world.Frames(2);
@@ -146,8 +147,8 @@ public class DoorTests
     [Fact]
     public void A_trapdoor_opens_and_closes_when_triggered_but_not_again_within_its_duration()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var trapdoor = (TriggerAnimatedTransform)World.Spawned(World.AnimatedTransform(new Vector3(3f, 0f, 3f), true));
+        using GameWorld world = WorldPlay.Start();
+        var trapdoor = (TriggerAnimatedTransform)World.Spawned(World.AnimatedTransform(At(3f, 0f, 3f), true));
         world.Frames(2);
 
         trapdoor.Trigger();
@@ -162,10 +163,10 @@ public class DoorTests
     [Fact]
     public void A_physical_button_pressed_from_afar_sinks_sets_off_its_toggle_and_rises_again()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        Component toggle = World.Spawned(World.Toggle(new Vector3(3f, 0f, 3f), new Vector3(0f, 2f, 0f), false));
-        var button = (PressurePlatePhysics)World.Spawned(World.PhysicsButton(new Vector3(3f, 0f, 5f), toggle));
-        World.Spawned(World.Lever(new Vector3(0f, 1.2f, 0.8f), button));
+        using GameWorld world = WorldPlay.Start();
+        Component toggle = World.Spawned(World.Toggle(At(3f, 0f, 3f), new Vector3(0f, 2f, 0f), false));
+        var button = (PressurePlatePhysics)World.Spawned(World.PhysicsButton(At(3f, 0f, 5f), toggle));
+        World.Spawned(World.Lever(At(0f, 1.2f, 0.8f), button));
         Transform body = button.transform.Find("Button");
         int pressed = 0;
         button.OnTriggered += () => pressed++;

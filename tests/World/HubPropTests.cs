@@ -4,26 +4,17 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
 using ZALVIFEN;
+using static WorldPlay;
 
 // The hub's props that do something while held: books, the cauldron's brews, the lute, the candle holder,
 // the ducky and the orb on its stand. The pawn picks them up with Interact as the player does.
 [Collection("UnityPlayerLoop")]
 public class HubPropTests
 {
-    private static T PickUp<T>(GameWorld world, GameObject prefab) where T : NetworkPuppetProp
-    {
-        var prop = World.Place<T>(prefab, world.Pawn.transform.position + new Vector3(0f, 1.3f, 0.9f));
-        prop.Rigidbody.useGravity = false;
-        world.Frames(3);
-        world.Do("press Interact");
-        world.RunUntil(() => prop.CurrentState.state == PropState.BeingHeld, 20);
-        return prop;
-    }
-
     [Fact]
     public void Holding_the_ducky_keeps_the_pawn_from_tiring_while_sprinting()
     {
-        using GameWorld world = GameWorld.StartInHub();
+        using GameWorld world = WorldPlay.Start();
         PawnBlackboard blackboard = world.Pawn.Blackboard;
         PickUp<NetworkPuppetDuckyProp>(world, World.Ducky());
 
@@ -41,8 +32,8 @@ public class HubPropTests
     [Fact]
     public void A_lit_candle_holder_burns_down_only_while_held_and_goes_out()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var lying = World.Place<NetworkPuppetCandleHolder>(World.CandleHolder(2f), new Vector3(8f, 1f, 8f));
+        using GameWorld world = WorldPlay.Start();
+        var lying = World.Place<NetworkPuppetCandleHolder>(World.CandleHolder(2f), At(4f, 1f, 4f));
         lying.Rigidbody.useGravity = false;
         var candle = PickUp<NetworkPuppetCandleHolder>(world, World.CandleHolder(2f));
         Assert.Equal("ITEM_CANDLE_HOLDER_LIT", candle.ItemData.localisationKey);
@@ -60,7 +51,7 @@ public class HubPropTests
     [Fact]
     public void A_held_lute_plays_the_note_of_each_key_pressed()
     {
-        using GameWorld world = GameWorld.StartInHub();
+        using GameWorld world = WorldPlay.Start();
         PickUp<NetworkPuppetPropInstrument>(world, World.Instrument());
         var hands = world.Pawn.View.StateMachine.HandIKComponent;
 
@@ -74,7 +65,7 @@ public class HubPropTests
     [Fact]
     public void A_held_writable_book_opens_and_what_is_typed_on_its_page_is_written_in_it()
     {
-        using GameWorld world = GameWorld.StartInHub();
+        using GameWorld world = WorldPlay.Start();
         var book = PickUp<NetworkPuppetPropBookWritable>(world, World.WritableBook());
 
         world.Do("press Use");
@@ -89,7 +80,7 @@ public class HubPropTests
     [Fact]
     public void A_recipe_book_shows_two_different_recipes_with_their_ingredients_and_results()
     {
-        using GameWorld world = GameWorld.StartInHub();
+        using GameWorld world = WorldPlay.Start();
         GameObject herb = World.Prop("Herb", "NetworkPuppetProp", "ITEM_HERB");
         GameObject root = World.Prop("Root", "NetworkPuppetProp", "ITEM_ROOT");
         GameObject healing = World.Prop("HealingBrew", "NetworkPuppetProp", "ITEM_HEALING_BREW");
@@ -114,7 +105,7 @@ public class HubPropTests
     [Fact]
     public void The_orb_on_its_stand_has_its_glow_follow_it_and_hides_it_in_the_inventory()
     {
-        using GameWorld world = GameWorld.StartInHub();
+        using GameWorld world = WorldPlay.Start();
         var orb = PickUp<NetworkPuppetOrbProp>(world, World.OrbProp());
         GameObject glow = Object.FindObjectsByType<SpringFollow>(FindObjectsSortMode.None)
             .OrderBy(f => Vector3.Distance(f.transform.position, orb.transform.position)).First().gameObject;

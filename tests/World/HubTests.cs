@@ -3,21 +3,16 @@ using Mirror;
 using UnityEngine;
 using Xunit;
 using ZALVIFEN;
+using static WorldPlay;
 
 // The hub's books and orbs, met as the player finds them: walk up, look at them, press Interact.
 [Collection("UnityPlayerLoop")]
 public class HubTests
 {
-    private static void StandBefore(GameWorld world, Vector3 target)
-    {
-        world.Pawn.SvTeleport(new Vector3(target.x, 0f, target.z - 0.9f), false);
-        world.Frames(5);
-    }
-
     [Fact]
     public void The_grimoire_opens_on_its_first_page_turns_only_to_unlocked_pages_and_closes_when_the_pawn_walks_off()
     {
-        using GameWorld world = GameWorld.StartInHub();
+        using GameWorld world = WorldPlay.Start();
         UIBook ui = UIManager.Instance.uiGame.uiBook;
         StandBefore(world, World.GrimoirePosition);
 
@@ -47,8 +42,8 @@ public class HubTests
     [Fact]
     public void The_display_orb_shows_a_message_for_a_while_and_cannot_be_touched_again_meanwhile()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var orb = Object.FindFirstObjectByType<DisplayOrb>();
+        using GameWorld world = WorldPlay.Start();
+        var orb = HubPiece<DisplayOrb>(World.DisplayOrbPosition);
         Transform display = orb.transform.Find("Display");
         StandBefore(world, World.DisplayOrbPosition);
         Assert.False(display.gameObject.activeSelf);
@@ -67,8 +62,8 @@ public class HubTests
     [Fact]
     public void The_viewer_orb_shows_a_player_far_away_and_has_nobody_to_show_when_all_are_near()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var orb = Object.FindFirstObjectByType<PlayerViewerOrb>();
+        using GameWorld world = WorldPlay.Start();
+        var orb = HubPiece<PlayerViewerOrb>(World.ViewerOrbPosition);
         Camera camera = orb.GetComponentInChildren<Camera>(true);
         StandBefore(world, World.ViewerOrbPosition);
         Assert.False(orb.CanInteract(world.Pawn.netIdentity));
@@ -87,8 +82,8 @@ public class HubTests
     [Fact]
     public void The_floating_orb_hovers_until_a_hard_knock_puts_it_out()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var orb = Object.FindFirstObjectByType<FloatingOrb>();
+        using GameWorld world = WorldPlay.Start();
+        var orb = HubPiece<FloatingOrb>(World.FloatingOrbPosition);
         world.Frames(100);
         Assert.InRange(orb.transform.position.y, 1.3f, 1.7f);
 

@@ -2,6 +2,7 @@ using Host;
 using UnityEngine;
 using Xunit;
 using ZALVIFEN;
+using static WorldPlay;
 
 // Zones and elements that act on what enters them: sticky and slowing areas, the toilet, flames and
 // water, stuck props and the tags objects carry.
@@ -11,10 +12,10 @@ public class ZoneTests
     [Fact]
     public void A_sticky_puddle_drags_bodies_in_it_and_locks_the_pawns_air_movement()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        Rigidbody crate = World.Crate(new Vector3(3f, 0.25f, 3f));
-        World.Spawned(World.StickyZone(new Vector3(3f, 0f, 3f)));
-        var zone = (AreaStickyZone)World.Spawned(World.StickyZone(new Vector3(0f, 0.5f, 3f)));
+        using GameWorld world = WorldPlay.Start();
+        Rigidbody crate = World.Crate(At(3f, 0.25f, 3f));
+        World.Spawned(World.StickyZone(At(3f, 0f, 3f)));
+        var zone = (AreaStickyZone)World.Spawned(World.StickyZone(At(0f, 0.5f, 3f)));
         float drag = crate.linearDamping;
         world.Frames(3);
         Assert.Equal(drag + zone.DragModifier, crate.linearDamping, 3);
@@ -29,16 +30,16 @@ public class ZoneTests
     [Fact]
     public void A_slowing_area_drags_and_pulls_a_crate_towards_its_middle_and_lets_it_go_when_it_leaves()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var zone = (AreaSlowZone)World.Spawned(World.SlowZone(new Vector3(4f, 0.5f, 4f), new Vector3(4f, 1f, 4f)));
-        Rigidbody crate = World.Crate(new Vector3(5f, 0.25f, 4f));
+        using GameWorld world = WorldPlay.Start();
+        var zone = (AreaSlowZone)World.Spawned(World.SlowZone(At(4f, 0.5f, 4f), new Vector3(4f, 1f, 4f)));
+        Rigidbody crate = World.Crate(At(5f, 0.25f, 4f));
         float drag = crate.linearDamping;
         world.Frames(10);
 
         Assert.Equal(drag + zone.DragModifier, crate.linearDamping, 3);
-        Assert.True(crate.position.x < 5f);
+        Assert.True(crate.position.x < Ground.x + 5f);
 
-        crate.position = new Vector3(-5f, 0.25f, -5f);
+        crate.position = At(0f, 0.25f, 8f);
         world.Frames(5);
         Assert.Equal(drag, crate.linearDamping, 3);
     }
@@ -46,13 +47,13 @@ public class ZoneTests
     [Fact]
     public void A_crate_dropped_into_the_toilet_is_flushed_for_score_and_clogs_it()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var toilet = (FlushCloggedComponent)World.Spawned(World.Toilet(new Vector3(0f, 0f, 1.2f)));
+        using GameWorld world = WorldPlay.Start();
+        var toilet = (FlushCloggedComponent)World.Spawned(World.Toilet(At(0f, 0f, 1.2f)));
         world.Frames(2);
         Assert.True(toilet.GetComponentInChildren<Interactable>().CanInteract(world.Pawn.netIdentity));
         int score = GameManager.Instance.RoundScore;
 
-        Rigidbody crate = World.Crate(new Vector3(0f, 0.6f, 1.2f));
+        Rigidbody crate = World.Crate(At(0f, 0.6f, 1.2f));
         world.RunUntil(() => crate == null, 150);
 
         Assert.True(toilet.NetworkisClogged);
@@ -63,10 +64,10 @@ public class ZoneTests
     [Fact]
     public void A_flame_put_out_cannot_be_relit_within_its_cooldown_and_its_spawner_waits_for_every_flame()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var first = (Igniter)World.Spawned(World.Igniter(new Vector3(3f, 1f, 3f), false));
-        var second = (Igniter)World.Spawned(World.Igniter(new Vector3(5f, 1f, 3f), false));
-        Component spawner = World.Spawned(World.IgniteSpawner(new Vector3(4f, 0.5f, 5f), first, second));
+        using GameWorld world = WorldPlay.Start();
+        var first = (Igniter)World.Spawned(World.Igniter(At(3f, 1f, 3f), false));
+        var second = (Igniter)World.Spawned(World.Igniter(At(5f, 1f, 3f), false));
+        Component spawner = World.Spawned(World.IgniteSpawner(At(4f, 0.5f, 5f), first, second));
         world.Frames(2);
 
         Assert.True(first.SetIgnited(true));
@@ -84,8 +85,8 @@ public class ZoneTests
     [Fact]
     public void Interacting_with_a_stuck_crate_frees_it_to_fall_and_it_can_no_longer_be_interacted_with()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        Rigidbody crate = World.Crate(new Vector3(0f, 1.5f, 1f), stuck: true);
+        using GameWorld world = WorldPlay.Start();
+        Rigidbody crate = World.Crate(At(0f, 1.5f, 1f), stuck: true);
         var unstick = crate.GetComponent<UnstickTrigger>();
         world.Frames(2);
         Assert.True(unstick.IsSticked);
@@ -102,11 +103,11 @@ public class ZoneTests
     [Fact]
     public void A_plate_adds_its_tags_to_an_object_and_a_tag_conflicting_with_one_replaces_it()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        Rigidbody crate = World.Crate(new Vector3(3f, 0.25f, 3f));
+        using GameWorld world = WorldPlay.Start();
+        Rigidbody crate = World.Crate(At(3f, 0.25f, 3f));
         var tags = crate.GetComponent<TaggableObject>();
         Component addTag = World.Spawned(World.AddTags(tags, TagReferences.BurningTag));
-        World.Spawned(World.PressurePlate(new Vector3(0f, 0f, 1.5f), addTag));
+        World.Spawned(World.PressurePlate(At(0f, 0f, 1.5f), addTag));
 
         world.Do("set Move 0 1");
         world.RunUntil(() => tags.HasTag(TagReferences.BurningTag), 100);

@@ -1,0 +1,43 @@
+using Host;
+using UnityEngine;
+using ZALVIFEN;
+
+// The world's pieces met as the player meets them: the pawn walks to a clear patch of the hub (looking north,
+// +z) where a test puts its traps and props, or up to a hub piece, and picks props up with Interact.
+internal static class WorldPlay
+{
+    public static readonly Vector3 Ground = new Vector3(-12f, 0f, -13f);
+
+    public static Vector3 At(float x, float y, float z) => Ground + new Vector3(x, y, z);
+
+    public static GameWorld Start()
+    {
+        GameWorld world = GameWorld.StartInHub();
+        world.Pawn.SvTeleport(Ground, false);
+        world.Frames(5);
+        return world;
+    }
+
+    public static void StandBefore(GameWorld world, Vector3 target)
+    {
+        world.Pawn.SvTeleport(new Vector3(target.x, 0f, target.z - 0.9f), false);
+        world.Frames(5);
+    }
+
+    // The hub's piece of that kind that stands there.
+    public static T HubPiece<T>(Vector3 position) where T : Component
+    {
+        return System.Array.Find(Object.FindObjectsByType<T>(FindObjectsSortMode.None), p => Vector3.Distance(p.transform.position, position) < 0.5f);
+    }
+
+    // A prop held out before the pawn's eyes (as it would lie on a shelf), picked up with Interact.
+    public static T PickUp<T>(GameWorld world, GameObject prefab) where T : NetworkPuppetProp
+    {
+        var prop = World.Place<T>(prefab, world.Pawn.transform.position + new Vector3(0f, 1.3f, 0.9f));
+        prop.Rigidbody.useGravity = false;
+        world.Frames(3);
+        world.Do("press Interact");
+        world.RunUntil(() => prop.CurrentState.state == PropState.BeingHeld, 20);
+        return prop;
+    }
+}
