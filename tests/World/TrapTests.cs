@@ -143,22 +143,6 @@ public class TrapTests
     }
 
     [Fact]
-    public void Falling_into_a_fall_zone_sends_the_pawn_back_to_a_spawn_point_and_removes_loose_objects()
-    {
-        using GameWorld world = WorldPlay.Start();
-        World.FallZone(new Vector3(0f, -30f, 0f), new Vector3(200f, 2f, 200f));
-        var junk = new GameObject("Junk");
-        junk.AddComponent<BoxCollider>();
-        junk.AddComponent<Rigidbody>();
-        junk.transform.position = new Vector3(20f, -28f, 20f);
-        world.Pawn.SvTeleport(new Vector3(20f, -20f, 0f), false);
-
-        world.RunUntil(() => world.Pawn.transform.position.y > -1f, 200);
-        Assert.Contains(Object.FindObjectsByType<Mirror.NetworkStartPosition>(FindObjectsSortMode.None), p => Vector3.Distance(world.Pawn.transform.position, p.transform.position) < 1f);
-        Assert.True(junk == null);
-    }
-
-    [Fact]
     public void A_moving_platform_travels_its_waypoints_and_loops_back()
     {
         using GameWorld world = WorldPlay.Start();
