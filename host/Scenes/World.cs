@@ -662,6 +662,12 @@ namespace Host
             Build.Set(script, "brewingLiquidRenderer", Renderer(Build.Object("Liquid", cauldron)));
             Build.Set(script, "boilIntensityCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
             Build.Set(script, "liquidBoilIntensityPropertyName", "_BoilIntensity");
+            Build.Set(script, "beginBrewingTooltipKey", "CAULDRON_BEGIN_BREWING");
+            Build.Set(script, "needIngredientsTooltipKey", "CAULDRON_NEED_INGREDIENTS");
+            Build.Set(script, "needEmptyContainerTooltipKey", "CAULDRON_NEED_EMPTY_CONTAINER");
+            Build.Set(script, "fillWithTooltipKey", "CAULDRON_FILL_WITH");
+            Build.Set(script, "emptyCauldronTooltipKey", "CAULDRON_EMPTY");
+            Build.Set(script, "holdTooltipKey", "CAULDRON_HOLD");
             return Done(script);
         }
 
