@@ -197,8 +197,9 @@ namespace Host
             return Done(script);
         }
 
-        // A wall that looks solid and dissolves when a pawn walks into it.
-        public static Component FakeWall(Vector3 position)
+        // A wall that looks solid and dissolves when a pawn walks into it; one that may stay solid is solid
+        // when its chance says so.
+        public static Component FakeWall(Vector3 position, float staySolidChance = -1f)
         {
             GameObject wall = Begin("FakeWall", position);
             Box(wall, new Vector3(3f, 3f, 0.5f), true).center = new Vector3(0f, 1.5f, 0f);
@@ -207,6 +208,8 @@ namespace Host
             GameObject vfx = Build.Object("RevealVfx", wall);
             vfx.SetActive(false);
             Build.Set(script, "revealVfxInstance", vfx);
+            Build.Set(script, "nonReveableChance", staySolidChance >= 0f);
+            Build.Set(script, "nonRevealableChance", 1f - staySolidChance);
             return Done(script);
         }
 
