@@ -2,17 +2,20 @@ using Host;
 using UnityEngine;
 using ZALVIFEN;
 
-// The world's pieces met as the player meets them: the pawn walks to a clear patch of the hub (looking north,
-// +z) where a test puts its traps and props, or up to a hub piece, and picks props up with Interact.
+// The world's pieces met as the player meets them: the pawn goes to a yard of its own north of the hub (looking
+// north, +z) where a test puts its traps and props, or up to a hub piece, and picks props up with Interact.
 internal static class WorldPlay
 {
-    public static readonly Vector3 Ground = new Vector3(-12f, 0f, -13f);
+    public static readonly Vector3 Ground = new Vector3(0f, 0f, 40f);
 
     public static Vector3 At(float x, float y, float z) => Ground + new Vector3(x, y, z);
 
     public static GameWorld Start()
     {
         GameWorld world = GameWorld.StartInHub();
+        var yard = new GameObject("Yard") { layer = GameScene.GroundLayer, tag = "Stone" };
+        yard.transform.position = Ground + new Vector3(0f, -0.5f, 4f);
+        yard.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
         world.Pawn.SvTeleport(Ground, false);
         world.Frames(5);
         return world;
