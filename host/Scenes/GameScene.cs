@@ -4,6 +4,18 @@ using Mirror.FizzySteam;
 using UnityEngine;
 using UnityEngine.Rendering;
 
+// The hub's regions (x east, z north; the floor spans HubSize around the origin). Each area puts its hub
+// objects in its own region, by position constants its tests use:
+//   centre      |x| < 12, -12 < z < 16  the spawn (origin, looking north) and the corridor ahead of it (|x| < 2)
+//                                       stay empty; the rest is free ground tests set their own objects on
+//   north       |x| < 12, z > 16        the corridor's far end, kept empty
+//   west        x < -12, -12 < z < 16   pawn body (PawnCourse: block, ladder, bench; Props: crate)
+//   east        x > 12, -12 < z < 16    world interactions (World: books, orbs)
+//   south       |x| < 12, z < -12       pawn systems (Items: stands, x < 4), spells (Spells: wand rack, x > 4)
+//   south-west  x < -12, z < -12        economy (Economy: shop, lost items; basement below; AstralPlane: get-off totem)
+//   south-east  x > 12, z < -12         dungeon and rounds (Dungeon, Rounds: circles)
+//   north-west  x < -12, z > 16         the other NPCs
+//   north-east  x > 12, z > 16          puzzles (x < 22), presentation (x > 22)
 namespace Host
 {
     // The game scene: the hub the players start in, the game's UI, the game and network managers and the
@@ -12,7 +24,7 @@ namespace Host
     public static class GameScene
     {
         public static readonly Vector3 HubSpawn = Vector3.zero;
-        public static readonly Vector3 HubSize = new Vector3(30f, 10f, 30f);
+        public static readonly Vector3 HubSize = new Vector3(64f, 10f, 64f);
 
         // The layer the pawn's grounding looks for (its controller's default grounding layer).
         public const int GroundLayer = 7;
@@ -35,6 +47,7 @@ namespace Host
             Build.Set(gameManager, "ChaosVfxParent", Build.Object("ChaosVfx", gameObject).transform);
             Build.Set(gameManager, "ghostSequenceAmbientVolume", Build.Add<Volume>(Build.Object("GhostSequenceVolume", gameObject)));
             Build.Set(gameManager, "eventPrefab", InterestEventPrefab());
+            Economy.Create(gameManager);
             Build.Wire(gameManager, 1);
             Build.SetList(preAwake, "_managers", tagLayers, uiManager, gameManager);
 
@@ -43,7 +56,10 @@ namespace Host
             Build.Set(networkManager, "dontDestroyOnLoad", false);
             Build.Set(networkManager, "autoCreatePlayer", true);
             Build.Set(networkManager, "playerPrefab", PawnPrefab.Create());
+            Items.Register((NetworkManager)networkManager);
             Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
+            Spells.Create(networkManager);
+            Economy.Register(networkManager);
 
             GameObject controllerObject = Build.Object("GameController");
             Component controller = Build.Script(controllerObject, "GameController");
@@ -53,6 +69,10 @@ namespace Host
             Build.Set(controller, "_uiSettings", settings);
 
             Hub();
+            Dungeon.Create(preAwake);
+            Rounds.Create(preAwake, gameManager);
+            AstralPlane.Create(preAwake);
+            Npcs.Create();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);
@@ -93,6 +113,9 @@ namespace Host
             BoxCollider floorCollider = Build.Add<BoxCollider>(floor);
             floorCollider.size = new Vector3(HubSize.x, 1f, HubSize.z);
             Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));
+            PawnCourse.Hub(hub);
+            Props.Hub(hub);
+            Items.Hub(hub);
             World.Hub(hub);
         }
 
@@ -108,6 +131,9 @@ namespace Host
         {
             GameObject prefab = Build.Prefab("InterestEvent");
             Build.Script(prefab, "InterestEventCaster");
+            SphereCollider reach = Build.Add<SphereCollider>(prefab);
+            reach.isTrigger = true;
+            reach.radius = 1f;
             return prefab;
         }
 

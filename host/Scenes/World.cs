@@ -411,16 +411,16 @@ namespace Host
             return Done(script);
         }
 
-        // The hub's pieces, in its south-east corner (the spawn point looks north, +z): the books on their
-        // lecterns and the orbs in a row, the brewing corner (cauldron, recipe book, ingredients, bottles), the
-        // held props on the floor, the toilet and a lockable door.
-        public static readonly Vector3 GrimoirePosition = new Vector3(5f, 1.2f, -9f);
-        public static readonly Vector3 BestiaryPosition = new Vector3(7f, 1.2f, -9f);
-        public static readonly Vector3 DisplayOrbPosition = new Vector3(9f, 1.5f, -9f);
-        public static readonly Vector3 ViewerOrbPosition = new Vector3(11f, 1.5f, -9f);
-        public static readonly Vector3 FloatingOrbPosition = new Vector3(13f, 1.5f, -9f);
-        public static readonly Vector3 CauldronPosition = new Vector3(5f, 0f, -12f);
-        public static readonly Vector3 FirstHubProp = new Vector3(5f, 0.15f, -14f);
+        // The hub's pieces, in its east region (GameScene.cs): the books on their lecterns and the orbs, the
+        // brewing corner (cauldron, recipe book, ingredients, bottles), the held props on the floor, the toilet
+        // and a lockable door.
+        public static readonly Vector3 GrimoirePosition = new Vector3(18f, 1.2f, 6f);
+        public static readonly Vector3 BestiaryPosition = new Vector3(20f, 1.2f, 6f);
+        public static readonly Vector3 DisplayOrbPosition = new Vector3(22f, 1.5f, 6f);
+        public static readonly Vector3 ViewerOrbPosition = new Vector3(24f, 1.5f, 6f);
+        public static readonly Vector3 FloatingOrbPosition = new Vector3(18f, 1.5f, 10f);
+        public static readonly Vector3 CauldronPosition = new Vector3(20f, 0f, 0f);
+        public static readonly Vector3 FirstHubProp = new Vector3(16f, 0.15f, -4f);
 
         public static void Hub(GameObject hub)
         {
@@ -445,8 +445,8 @@ namespace Host
             }
             Register(herb, mushroom, brew, glow, sludge, bottle, props[0], props[5], props[6], props[7], props[8], props[9]);
 
-            Toilet(new Vector3(13f, 0f, -12f), hub);
-            LockableDoor(new Vector3(13f, 1f, -3f), true, hub);
+            Toilet(new Vector3(26f, 0f, 0f), hub);
+            LockableDoor(new Vector3(28f, 1f, 10f), true, hub);
         }
 
         // The network manager spawns (and restores saved) props by their prefab's asset id.

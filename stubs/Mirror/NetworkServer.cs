@@ -47,7 +47,7 @@ namespace Mirror
                     continue;
                 }
                 bool alive = identity != null;
-                Unspawn(identity);
+                Unspawn(identity, !alive || identity.sceneObject);
                 if (!alive)
                 {
                     continue;
@@ -120,6 +120,14 @@ namespace Mirror
         {
             localConnection = conn;
             connections[conn.connectionId] = conn;
+        }
+
+        // A client on another machine connects: with no authenticator it is authenticated at once, as in Mirror.
+        internal static void AddRemoteConnection(NetworkConnectionToClient conn)
+        {
+            connections[conn.connectionId] = conn;
+            conn.isAuthenticated = true;
+            NetworkManager.singleton?.OnServerConnect(conn);
         }
 
         internal static void Disconnected(NetworkConnectionToClient conn)
@@ -196,7 +204,7 @@ namespace Mirror
             }
             if (IsSpawned(identity))
             {
-                Unspawn(identity);
+                Unspawn(identity, false);
             }
             UnityEngine.Object.Destroy(obj);
         }
@@ -300,12 +308,13 @@ namespace Mirror
             }
         }
 
-        internal static void Unspawn(NetworkIdentity identity)
+        internal static void Unspawn(NetworkIdentity identity, bool resetState = true)
         {
             if (identity != null)
             {
                 SyncVarTracker.Check(identity);
             }
+            bool wasClient = NetworkClient.IsSpawned(identity);
             NetworkClient.UnspawnHostObject(identity);
             if (IsSpawned(identity))
             {
@@ -321,7 +330,14 @@ namespace Mirror
                     owner.identity = null;
                 }
             }
-            identity.ClearAfterUnspawn();
+            if (resetState)
+            {
+                identity.ClearAfterUnspawn();
+            }
+            else
+            {
+                identity.KeepUntilDestroyed(wasClient);
+            }
         }
 
         internal static void DestroyPlayerForConnection(NetworkConnectionToClient conn)
