@@ -1,6 +1,5 @@
 using FMODUnity;
 using Mirror;
-using RootMotion.Dynamics;
 using TMPro;
 using UnityEngine;
 
@@ -361,43 +360,40 @@ namespace Host
             return script;
         }
 
-        // A loose networked box (a crate, a barrel) that tags, flames, zones and pushes act on; stuck in
+        // A loose networked barrel that tags, flames, zones and pushes act on; stuck in
         // place (kinematic, until someone frees it) when stuck.
-        public static GameObject CratePrefab(bool stuck = false)
+        public static GameObject BarrelPrefab(bool stuck = false)
         {
-            GameObject crate = Build.Prefab(stuck ? "StuckCrate" : "Crate");
-            Build.Add<NetworkIdentity>(crate);
-            crate.layer = PropLayer;
-            Box(crate, new Vector3(0.5f, 0.5f, 0.5f), false);
-            Rigidbody body = Build.Add<Rigidbody>(crate);
-            body.mass = 5f;
+            GameObject barrel = Build.Prefab(stuck ? "StuckBarrel" : "Barrel");
+            Props.Body(barrel, new Vector3(0.5f, 0.5f, 0.5f), 5f);
+            Rigidbody body = barrel.GetComponent<Rigidbody>();
             body.isKinematic = stuck;
-            Component interactable = Build.Script(crate, "PhysicsPropInteractable");
-            Build.Script(crate, "TaggableObject");
+            Component interactable = Build.Script(barrel, "PhysicsPropInteractable");
+            Build.Script(barrel, "TaggableObject");
             if (stuck)
             {
-                Component unstick = Build.Script(crate, "UnstickTrigger");
+                Component unstick = Build.Script(barrel, "UnstickTrigger");
                 Build.Set(unstick, "rb", body);
                 Build.Set(unstick, "interactable", interactable);
             }
-            Build.Wire(interactable, 1, crate);
-            return crate;
+            Build.Wire(interactable, 1, barrel);
+            return barrel;
         }
 
-        public static Rigidbody Crate(Vector3 position, bool stuck = false)
+        public static Rigidbody Barrel(Vector3 position, bool stuck = false)
         {
-            GameObject crate = Object.Instantiate(CratePrefab(stuck), position, Quaternion.identity);
-            return Spawned(crate.GetComponent<Rigidbody>());
+            GameObject barrel = Object.Instantiate(BarrelPrefab(stuck), position, Quaternion.identity);
+            return Spawned(barrel.GetComponent<Rigidbody>());
         }
 
-        // Spawns its prefab (a crate) once every flame it watches is lit.
+        // Spawns its prefab (a barrel) once every flame it watches is lit.
         public static Component IgniteSpawner(Vector3 position, params Component[] igniters)
         {
             GameObject spawner = Begin("EntityIgniteTriggerSpawner", position);
             Component script = Build.Script(spawner, "EntityIgniteTriggerSpawner");
             Build.Set(script, "igniters", igniters);
             Build.Set(script, "prefabSpawnPoint", spawner.transform);
-            Build.Set(script, "networkIdentityPrefab", CratePrefab());
+            Build.Set(script, "networkIdentityPrefab", BarrelPrefab());
             return Done(script);
         }
 
@@ -412,8 +408,8 @@ namespace Host
         }
 
         // The hub's pieces, in its east region (GameScene.cs): the books on their lecterns and the orbs, the
-        // brewing corner (cauldron, recipe book, ingredients, bottles), the held props on the floor, the toilet
-        // and a lockable door.
+        // brewing corner (cauldron, recipe book, herbs, bottles; mushrooms come from the basement), the held
+        // props on the floor, the toilet and a lockable door.
         public static readonly Vector3 GrimoirePosition = new Vector3(18f, 1.2f, 6f);
         public static readonly Vector3 BestiaryPosition = new Vector3(20f, 1.2f, 6f);
         public static readonly Vector3 DisplayOrbPosition = new Vector3(22f, 1.5f, 6f);
@@ -431,19 +427,19 @@ namespace Host
             FloatingOrb(FloatingOrbPosition, hub);
 
             GameObject herb = Prop("Herb", "NetworkPuppetProp", "ITEM_HERB");
-            GameObject mushroom = Prop("Mushroom", "NetworkPuppetProp", "ITEM_MUSHROOM");
+            GameObject mushroom = Economy.IngredientPrefab;
             GameObject brew = Prop("HealingBrew", "NetworkPuppetProp", "ITEM_HEALING_BREW");
             GameObject glow = Prop("GlowBrew", "NetworkPuppetProp", "ITEM_GLOW_BREW");
             GameObject sludge = Prop("Sludge", "NetworkPuppetProp", "ITEM_SLUDGE");
             GameObject bottle = Prop("EmptyBottle", "NetworkPuppetProp", "ITEM_EMPTY_BOTTLE");
             ScriptableObject[] recipes = { Recipe(brew, 2, new[] { herb, mushroom }), Recipe(glow, 1, new GameObject[0], mushroom) };
             Cauldron(CauldronPosition, hub, recipes, new[] { sludge }, bottle);
-            GameObject[] props = { RecipeBook(recipes), herb, mushroom, bottle, bottle, WritableBook(), Instrument(), CandleHolder(60f), Ducky(), OrbProp() };
+            GameObject[] props = { RecipeBook(recipes), herb, herb, bottle, bottle, WritableBook(), Instrument(), CandleHolder(60f), Ducky(), OrbProp() };
             for (int i = 0; i < props.Length; i++)
             {
                 Place<Rigidbody>(props[i], FirstHubProp + new Vector3(i, 0f, 0f), hub);
             }
-            Register(herb, mushroom, brew, glow, sludge, bottle, props[0], props[5], props[6], props[7], props[8], props[9]);
+            Register(herb, brew, glow, sludge, bottle, props[0], props[5], props[6], props[7], props[8], props[9]);
 
             Toilet(new Vector3(26f, 0f, 0f), hub);
             LockableDoor(new Vector3(28f, 1f, 10f), true, hub);
@@ -540,19 +536,11 @@ namespace Host
             return Done(script);
         }
 
-        // A prop the hands and the inventory take: networked body on the prop layer, the puppet prop the hand
-        // holds, the prop script and its item data (as the items' prop prefabs are built).
+        // A prop the hands and the inventory take (the items' prop), with an icon its item data shows (recipes).
         public static GameObject Prop(string name, string script, string itemKey)
         {
-            GameObject prefab = Build.Prefab(name);
-            prefab.layer = PropLayer;
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = 0.5f;
-            Build.Add<BoxCollider>(prefab).size = new Vector3(0.3f, 0.3f, 0.3f);
-            Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
-            Component prop = Build.Script(prefab, script);
-            Build.Set(prop, "itemData", ItemData(itemKey));
-            Build.Set(prop, "interactStr", itemKey);
+            GameObject prefab = Items.Prop(name, script, itemKey);
+            Build.Set(prefab.GetComponent(Build.ScriptType(script)), "itemData", ItemData(itemKey));
             return prefab;
         }
 

@@ -181,4 +181,31 @@ public class DoorTests
         world.Frames(150);
         Assert.Equal(0.1f, body.localPosition.y, 3);
     }
+
+    [Fact]
+    public void A_barrel_dropped_on_a_physical_button_pushes_it_down_and_sets_off_its_toggle()
+    {
+        using GameWorld world = WorldPlay.Start();
+        Component toggle = World.Spawned(World.Toggle(At(3f, 0f, 3f), new Vector3(0f, 2f, 0f), false));
+        var button = (PressurePlatePhysics)World.Spawned(World.PhysicsButton(At(3f, 0f, 5f), toggle));
+        world.Frames(20);
+
+        World.Barrel(At(3f, 1f, 5f));
+        world.RunUntil(() => toggle.transform.Find("OnObject").gameObject.activeSelf, 100);
+    }
+
+    [Fact]
+    public void A_fake_wall_dissolves_when_the_pawn_walks_into_it_unless_it_stays_solid()
+    {
+        using GameWorld world = WorldPlay.Start();
+        var wall = (FakeWall)World.Spawned(World.FakeWall(At(0f, 0f, 2f)));
+        var solid = (FakeWall)World.Spawned(World.FakeWall(At(0f, 0f, 5f), staySolidChance: 1f));
+        Renderer renderer = wall.GetComponentInChildren<Renderer>();
+
+        world.Do("set Move 0 1");
+        world.RunUntil(() => renderer.materials[0].color.a < 1f, 80);
+        world.RunUntil(() => wall == null, 60);
+        world.RunUntil(() => world.Pawn.transform.position.z > Ground.z + 6f, 60);
+        Assert.True(solid != null && !solid.enabled);
+    }
 }

@@ -116,4 +116,67 @@ public class HubPropTests
         Assert.Equal(PropState.InInventory, orb.CurrentState.state);
         Assert.False(glow.activeSelf);
     }
+
+    private static NetworkPuppetProp Drop(GameObject prefab, Vector3 at)
+    {
+        return World.Place<NetworkPuppetProp>(prefab, at);
+    }
+
+    [Fact]
+    public void The_cauldron_brews_its_ingredients_into_the_recipe_and_fills_an_empty_bottle_with_it()
+    {
+        using GameWorld world = WorldPlay.Start();
+        GameObject herb = World.Prop("Herb", "NetworkPuppetProp", "ITEM_HERB");
+        GameObject root = World.Prop("Root", "NetworkPuppetProp", "ITEM_ROOT");
+        GameObject brew = World.Prop("HealingBrew", "NetworkPuppetProp", "ITEM_HEALING_BREW");
+        GameObject bottle = World.Prop("EmptyBottle", "NetworkPuppetProp", "ITEM_EMPTY_BOTTLE");
+        GameObject sludge = World.Prop("Sludge", "NetworkPuppetProp", "ITEM_SLUDGE");
+        PickUp<NetworkPuppetProp>(world, bottle);
+        var cauldron = (Cauldron)World.Spawned(World.Cauldron(At(0f, 0f, 1.2f), null,
+            new[] { World.Recipe(brew, 1, new[] { herb, root }) }, new[] { sludge }, bottle));
+        NetworkPuppetProp[] ingredients = { Drop(herb, At(0.2f, 0.5f, 1.2f)), Drop(root, At(-0.2f, 0.5f, 1.2f)) };
+        world.Frames(3);
+
+        world.Do("press Interact");
+        world.Frames(100);
+        Assert.All(ingredients, i => Assert.True(i != null));
+        world.RunUntil(() => ingredients.All(i => i == null), 60);
+
+        world.Do("press Interact");
+        world.Frames(5);
+        NetworkPuppetProp held = world.Pawn.PropInteractions.NetworkCurrentRightHandNetworkProp;
+        Assert.Equal("HealingBrew", held.name.Replace("(Clone)", string.Empty));
+        Assert.False(cauldron.transform.Find("Rim").GetComponent<Interactable>().CanHoldInteract(world.Pawn.netIdentity));
+    }
+
+    [Fact]
+    public void Ingredients_that_match_no_recipe_brew_garbage_and_taking_one_out_stops_the_brew()
+    {
+        using GameWorld world = WorldPlay.Start();
+        GameObject herb = World.Prop("Herb", "NetworkPuppetProp", "ITEM_HERB");
+        GameObject root = World.Prop("Root", "NetworkPuppetProp", "ITEM_ROOT");
+        GameObject brew = World.Prop("HealingBrew", "NetworkPuppetProp", "ITEM_HEALING_BREW");
+        GameObject sludge = World.Prop("Sludge", "NetworkPuppetProp", "ITEM_SLUDGE");
+        var cauldron = (Cauldron)World.Spawned(World.Cauldron(At(0f, 0f, 1.2f), null,
+            new[] { World.Recipe(brew, 1, new[] { herb, root }) }, new[] { sludge }));
+        Interactable rim = cauldron.transform.Find("Rim").GetComponent<Interactable>();
+        NetworkPuppetProp lonelyHerb = Drop(herb, At(0.2f, 0.5f, 1.2f));
+        world.Frames(3);
+
+        world.Do("press Interact");
+        world.Frames(10);
+        Assert.False(rim.gameObject.activeSelf);
+        lonelyHerb.transform.position = At(5f, 0.5f, 5f);
+        world.Frames(5);
+        Assert.True(rim.gameObject.activeSelf);
+
+        lonelyHerb.transform.position = At(0.2f, 0.5f, 1.2f);
+        world.Frames(5);
+        world.Do("press Interact");
+        world.RunUntil(() => lonelyHerb == null, 200);
+        Assert.True(rim.CanHoldInteract(world.Pawn.netIdentity));
+        world.Do("hold Interact 40");
+        world.Frames(40);
+        Assert.False(rim.CanHoldInteract(world.Pawn.netIdentity));
+    }
 }

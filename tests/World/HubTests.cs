@@ -87,9 +87,9 @@ public class HubTests
         world.Frames(100);
         Assert.InRange(orb.transform.position.y, 1.3f, 1.7f);
 
-        Rigidbody crate = World.Crate(orb.transform.position + new Vector3(-1f, 0f, 0f));
-        crate.useGravity = false;
-        crate.linearVelocity = new Vector3(12f, 0f, 0f);
+        Rigidbody barrel = World.Barrel(orb.transform.position + new Vector3(-1f, 0f, 0f));
+        barrel.useGravity = false;
+        barrel.linearVelocity = new Vector3(12f, 0f, 0f);
         world.Frames(100);
 
         Assert.True(orb.transform.position.y < 1f);

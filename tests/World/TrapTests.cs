@@ -39,12 +39,12 @@ public class TrapTests
         world.Do("set Move 0 1");
         world.RunUntil(() => pressed == 1, 100);
         world.Do("set Move 0 0");
-        World.Crate(At(0.3f, 0.5f, 1.5f));
+        World.Barrel(At(0.3f, 0.5f, 1.5f));
         world.Frames(50);
         Assert.Equal(1, pressed);
 
         world.Frames(120);
-        World.Crate(At(-0.3f, 0.5f, 1.5f));
+        World.Barrel(At(-0.3f, 0.5f, 1.5f));
         world.RunUntil(() => pressed == 2, 50);
     }
 
@@ -95,14 +95,14 @@ public class TrapTests
     public void A_push_zone_throws_the_pawn_and_loose_props_away_from_its_centre()
     {
         using GameWorld world = WorldPlay.Start();
-        Rigidbody crate = World.Crate(At(1f, 0.25f, 1f));
+        Rigidbody barrel = World.Barrel(At(1f, 0.25f, 1f));
         world.Frames(5);
         Vector3 pawnStart = world.Pawn.transform.position;
 
         var zone = World.Spawned(World.PushZone(At(0.5f, 0.5f, 0.5f)));
         world.Frames(2);
 
-        Assert.True(crate.linearVelocity.x > 0f && crate.linearVelocity.z > 0f);
+        Assert.True(barrel.linearVelocity.x > 0f && barrel.linearVelocity.z > 0f);
         world.Frames(20);
         Assert.True(zone == null);
         Assert.True(world.Pawn.transform.position.y > pawnStart.y + 0.1f || world.Pawn.transform.position.z < pawnStart.z - 0.1f);
@@ -174,5 +174,26 @@ public class TrapTests
         Assert.InRange(farthest, 5.9f, 6f);
         world.Frames(200);
         Assert.True(platform.transform.position.z - start.z < 0.1f);
+    }
+
+    [Fact]
+    public void In_the_dungeon_a_dart_and_a_bomb_take_the_pawns_health()
+    {
+        using GameWorld world = DungeonPlay.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        PawnHurtbox hurtbox = world.Pawn.Hurtbox;
+        Vector3 at = world.Pawn.transform.position;
+        var darts = (DartTrap)World.Spawned(World.DartTrap(at + new Vector3(0f, 1f, 3f), Quaternion.LookRotation(Vector3.back)));
+        world.Frames(2);
+
+        darts.Trigger();
+        world.RunUntil(() => hurtbox.Health < hurtbox.MaxHealth, 30);
+        Assert.Equal(hurtbox.MaxHealth - 25, hurtbox.Health);
+
+        world.Frames(100);
+        int health = hurtbox.Health;
+        World.Spawned(World.TimedBomb(world.Pawn.transform.position + new Vector3(1f, 0.3f, 0f), true, 1f));
+        world.RunUntil(() => hurtbox.Health < health, 80);
+        Assert.Equal(health - 40, hurtbox.Health);
     }
 }

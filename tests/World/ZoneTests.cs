@@ -13,12 +13,12 @@ public class ZoneTests
     public void A_sticky_puddle_drags_bodies_in_it_and_locks_the_pawns_air_movement()
     {
         using GameWorld world = WorldPlay.Start();
-        Rigidbody crate = World.Crate(At(3f, 0.25f, 3f));
+        Rigidbody barrel = World.Barrel(At(3f, 0.25f, 3f));
         World.Spawned(World.StickyZone(At(3f, 0f, 3f)));
         var zone = (AreaStickyZone)World.Spawned(World.StickyZone(At(0f, 0.5f, 3f)));
-        float drag = crate.linearDamping;
+        float drag = barrel.linearDamping;
         world.Frames(3);
-        Assert.Equal(drag + zone.DragModifier, crate.linearDamping, 3);
+        Assert.Equal(drag + zone.DragModifier, barrel.linearDamping, 3);
 
         world.Do("set Move 0 1");
         world.RunUntil(() => world.Pawn.ControllerStateMachine.JumpComponent.airMovementLocks == 1, 100);
@@ -28,24 +28,24 @@ public class ZoneTests
     }
 
     [Fact]
-    public void A_slowing_area_drags_and_pulls_a_crate_towards_its_middle_and_lets_it_go_when_it_leaves()
+    public void A_slowing_area_drags_and_pulls_a_barrel_towards_its_middle_and_lets_it_go_when_it_leaves()
     {
         using GameWorld world = WorldPlay.Start();
         var zone = (AreaSlowZone)World.Spawned(World.SlowZone(At(4f, 0.5f, 4f), new Vector3(4f, 1f, 4f)));
-        Rigidbody crate = World.Crate(At(5f, 0.25f, 4f));
-        float drag = crate.linearDamping;
+        Rigidbody barrel = World.Barrel(At(5f, 0.25f, 4f));
+        float drag = barrel.linearDamping;
         world.Frames(10);
 
-        Assert.Equal(drag + zone.DragModifier, crate.linearDamping, 3);
-        Assert.True(crate.position.x < Ground.x + 5f);
+        Assert.Equal(drag + zone.DragModifier, barrel.linearDamping, 3);
+        Assert.True(barrel.position.x < Ground.x + 5f);
 
-        crate.position = At(0f, 0.25f, 8f);
+        barrel.position = At(0f, 0.25f, 8f);
         world.Frames(5);
-        Assert.Equal(drag, crate.linearDamping, 3);
+        Assert.Equal(drag, barrel.linearDamping, 3);
     }
 
     [Fact]
-    public void A_crate_dropped_into_the_toilet_is_flushed_for_score_and_clogs_it()
+    public void A_barrel_dropped_into_the_toilet_is_flushed_for_score_and_clogs_it()
     {
         using GameWorld world = WorldPlay.Start();
         var toilet = (FlushCloggedComponent)World.Spawned(World.Toilet(At(0f, 0f, 1.2f)));
@@ -53,8 +53,8 @@ public class ZoneTests
         Assert.True(toilet.GetComponentInChildren<Interactable>().CanInteract(world.Pawn.netIdentity));
         int score = GameManager.Instance.RoundScore;
 
-        Rigidbody crate = World.Crate(At(0f, 0.6f, 1.2f));
-        world.RunUntil(() => crate == null, 150);
+        Rigidbody barrel = World.Barrel(At(0f, 0.6f, 1.2f));
+        world.RunUntil(() => barrel == null, 150);
 
         Assert.True(toilet.NetworkisClogged);
         Assert.Equal(score + 10, GameManager.Instance.RoundScore);
@@ -76,18 +76,18 @@ public class ZoneTests
         world.Frames(60);
         Assert.True(first.SetIgnited(true));
         world.Frames(120);
-        Assert.Null(GameObject.Find("Crate(Clone)"));
+        Assert.Null(GameObject.Find("Barrel(Clone)"));
 
         Assert.True(second.SetIgnited(true));
-        world.RunUntil(() => GameObject.Find("Crate(Clone)") != null, 120);
+        world.RunUntil(() => GameObject.Find("Barrel(Clone)") != null, 120);
     }
 
     [Fact]
-    public void Interacting_with_a_stuck_crate_frees_it_to_fall_and_it_can_no_longer_be_interacted_with()
+    public void Interacting_with_a_stuck_barrel_frees_it_to_fall_and_it_can_no_longer_be_interacted_with()
     {
         using GameWorld world = WorldPlay.Start();
-        Rigidbody crate = World.Crate(At(0f, 1.5f, 1f), stuck: true);
-        var unstick = crate.GetComponent<UnstickTrigger>();
+        Rigidbody barrel = World.Barrel(At(0f, 1.5f, 1f), stuck: true);
+        var unstick = barrel.GetComponent<UnstickTrigger>();
         world.Frames(2);
         Assert.True(unstick.IsSticked);
 
@@ -95,17 +95,17 @@ public class ZoneTests
         world.Frames(30);
 
         Assert.False(unstick.IsSticked);
-        Assert.False(crate.isKinematic);
-        Assert.True(crate.position.y < 1.2f);
-        Assert.False(crate.GetComponent<Interactable>().enabled);
+        Assert.False(barrel.isKinematic);
+        Assert.True(barrel.position.y < 1.2f);
+        Assert.False(barrel.GetComponent<Interactable>().enabled);
     }
 
     [Fact]
     public void A_plate_adds_its_tags_to_an_object_and_a_tag_conflicting_with_one_replaces_it()
     {
         using GameWorld world = WorldPlay.Start();
-        Rigidbody crate = World.Crate(At(3f, 0.25f, 3f));
-        var tags = crate.GetComponent<TaggableObject>();
+        Rigidbody barrel = World.Barrel(At(3f, 0.25f, 3f));
+        var tags = barrel.GetComponent<TaggableObject>();
         Component addTag = World.Spawned(World.AddTags(tags, TagReferences.BurningTag));
         World.Spawned(World.PressurePlate(At(0f, 0f, 1.5f), addTag));
 
@@ -115,5 +115,34 @@ public class ZoneTests
         tags.AddTag(TagReferences.FrozenTag);
         Assert.True(tags.HasTag(TagReferences.FrozenTag));
         Assert.False(tags.HasTag(TagReferences.BurningTag));
+    }
+
+    [Fact]
+    public void A_lit_flame_sets_a_barrel_burning_water_puts_it_out_and_a_doused_bomb_is_relit_by_the_flame()
+    {
+        using GameWorld world = WorldPlay.Start();
+        World.Spawned(World.Igniter(At(3f, 0.5f, 3f), true));
+        World.Extinguisher(At(3f, 0.5f, 7f), new Vector3(2f, 1f, 2f));
+        Rigidbody barrel = World.Barrel(At(3f, 0.25f, 3f));
+        var tags = barrel.GetComponent<TaggableObject>();
+        world.Frames(3);
+        Assert.True(tags.HasTag(TagReferences.BurningTag) && tags.HasTag(TagReferences.BurntTag));
+
+        barrel.position = At(3f, 0.25f, 7f);
+        world.Frames(3);
+        Assert.False(tags.HasTag(TagReferences.BurningTag));
+        Assert.True(tags.HasTag(TagReferences.BurntTag));
+
+        var bomb = (TimedBomb)World.Spawned(World.TimedBomb(At(3f, 0.3f, 7f), true, 10f));
+        world.Frames(3);
+        Assert.False(bomb.NetworkisLit);
+        float left = bomb.NetworkexplodeTimer;
+        world.Frames(50);
+        Assert.Equal(left, bomb.NetworkexplodeTimer);
+
+        bomb.transform.position = At(3f, 0.3f, 3f);
+        world.Frames(3);
+        Assert.True(bomb.NetworkisLit);
+        Assert.InRange(bomb.NetworkexplodeTimer, left - 0.1f, left);
     }
 }
