@@ -420,7 +420,9 @@ namespace Host
 
         public static void Hub(GameObject hub)
         {
-            Book("GrimoireController", GrimoirePosition, hub, Page("Welcome", false), Page("Spells", false), Page("Fireball", true), Page("Push", false));
+            GameObject wand = Object.FindFirstObjectByType<NetworkManager>()?.spawnPrefabs.Find(p => p.name == Spells.WandName);
+            Book("GrimoireController", GrimoirePosition, hub, Page("Welcome", false), Page("Basics", false), Page("Wand", true, wand),
+                Page("Fireball", true), Page("Push", false));
             Book("BestiaryController", BestiaryPosition, hub, Page("Goblin", false), Page("Slime", false));
             DisplayOrb(DisplayOrbPosition, hub, "DISPLAY_ORB_WELCOME", "DISPLAY_ORB_QUOTA", "DISPLAY_ORB_GOOD_LUCK");
             ViewerOrb(ViewerOrbPosition, hub);
@@ -471,14 +473,16 @@ namespace Host
             return Done(script);
         }
 
-        // A book page: its two sides are blank page prefabs.
-        public static ScriptableObject Page(string title, bool startLocked)
+        // A book page: its two sides are blank page prefabs; a grimoire's page of a wand opens (and unlocks)
+        // when its reader holds that wand.
+        public static ScriptableObject Page(string title, bool startLocked, GameObject wand = null)
         {
             ScriptableObject page = Build.Asset("BookPageData", title);
             Build.Set(page, "Title", title);
             Build.Set(page, "StartLocked", startLocked);
             Build.Set(page, "LeftPagePrefab", Build.Prefab(title + "Left"));
             Build.Set(page, "RightPagePrefab", Build.Prefab(title + "Right"));
+            Build.Set(page, "AssociatedWand", wand);
             return page;
         }
 

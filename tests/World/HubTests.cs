@@ -1,3 +1,4 @@
+using System.Linq;
 using Host;
 using Mirror;
 using UnityEngine;
@@ -27,16 +28,33 @@ public class HubTests
         world.Do("press Use");
         world.Frames(50);
         Assert.NotNull(GameObject.Find("PushRight(Clone)"));
-        Assert.Null(GameObject.Find("FireballRight(Clone)"));
+        Assert.Null(GameObject.Find("WandRight(Clone)"));
         Assert.False(GrimoireController.Instance.CanTurnPageNext);
 
         world.Do("press Fire");
         world.Frames(50);
-        Assert.NotNull(GameObject.Find("SpellsRight(Clone)"));
+        Assert.NotNull(GameObject.Find("BasicsRight(Clone)"));
 
         world.Do("set Move 0 1");
         world.Frames(5);
         Assert.False(ui.IsOpen);
+    }
+
+    [Fact]
+    public void Opening_the_grimoire_with_a_wand_in_hand_unlocks_the_wands_page_and_keeps_it_in_the_save()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        StandBefore(world, World.GrimoirePosition);
+
+        world.Do("press Interact");
+        world.Frames(5);
+
+        Assert.NotNull(GameObject.Find("WandRight(Clone)"));
+        Service.Get(out SaveManager save);
+        string key = "GAME.GRIMOIRE." + PropPersistence.AssetIdToString(GrimoireController.Instance.netIdentity.assetId);
+        Assert.True(save.TryGetString(key, out string pages));
+        Assert.Equal(new[] { "0", "1", "2", "4" }, pages.Split(',').OrderBy(p => p));
     }
 
     [Fact]

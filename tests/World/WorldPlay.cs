@@ -16,15 +16,13 @@ internal static class WorldPlay
         var yard = new GameObject("Yard") { layer = GameScene.GroundLayer, tag = "Stone" };
         yard.transform.position = Ground + new Vector3(0f, -0.5f, 4f);
         yard.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
-        world.Pawn.SvTeleport(Ground, false);
-        world.Frames(5);
+        world.GoTo(Ground);
         return world;
     }
 
     public static void StandBefore(GameWorld world, Vector3 target)
     {
-        world.Pawn.SvTeleport(new Vector3(target.x, 0f, target.z - 0.9f), false);
-        world.Frames(5);
+        world.GoTo(new Vector3(target.x, 0f, target.z - 0.9f));
     }
 
     // The hub's piece of that kind that stands there.
