@@ -72,7 +72,7 @@ namespace Host
             Dungeon.Create(preAwake);
             Rounds.Create(preAwake, gameManager);
             AstralPlane.Create(preAwake);
-            Npcs.Create();
+            Npcs.Create(gameManager);
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

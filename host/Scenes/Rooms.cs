@@ -16,6 +16,10 @@ namespace Host
         public const int EntranceDepth = -5;
         public const string ExtractionRoomType = "ExtractionRoom";
 
+        // The floor's top stands a little above the bottom of its voxels, so what stands on it lies in the voxel.
+        public const float FloorHeight = 0.5f;
+
+        // The layer the pawn's vision finds interactables on (its default interactable mask).
         private const int InteractableLayer = 8;
 
         public static GameObject Entrance { get; private set; }
@@ -27,6 +31,7 @@ namespace Host
         public static GameObject ExtractionCircle { get; private set; }
         public static GameObject DeadEndCircle { get; private set; }
         public static GameObject RandomPart { get; private set; }
+        public static GameObject ReturnPad { get; private set; }
 
         public static void Create()
         {
@@ -38,11 +43,16 @@ namespace Host
             Build.Set(extraction, "alphaCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
             Build.Set(extraction, "scaleCurve", AnimationCurve.Linear(0f, 0.5f, 1f, 1f));
             DeadEndCircle = Circle(Build.Prefab("DeadEndCircle"), "TeleportDeadEndCircle");
+            ReturnPad = Circle(Build.Prefab("ReturnPad"), "TeleportInteract");
+            Build.Set(ReturnPad.GetComponent(Build.ScriptType("TeleportInteract")), "useTransform", false);
+            Build.Set(ReturnPad.GetComponent(Build.ScriptType("TeleportInteract")), "teleportPosition", GameScene.HubSpawn);
             RandomPart = RandomParts(("Pillar", new Vector3(1f, VoxelSize, 1f)), ("Rubble", new Vector3(2f, 0.5f, 2f)));
 
             int y = EntranceDepth;
             Entrance = Room("Entrance", "Entrance", Box(2, 2, y), (new Vector3Int(0, y, 1), Vector3Int.forward), (new Vector3Int(1, y, 0), Vector3Int.right), (new Vector3Int(0, y, 0), Vector3Int.left));
             Points(Entrance, Box(2, 2, y));
+            // The pad in the entrance's middle takes a player back up to the hub; the hub's circle brings them down.
+            Spawnable(Entrance, ReturnPad, new Vector3(0.5f, y, 0.5f));
 
             Halls = new[]
             {
@@ -66,15 +76,12 @@ namespace Host
 
             // The largest room a cap fits, so open doors end in dead ends that teleport elsewhere.
             DeadEndRoom = Room("DeadEnd", "DeadEnd", Box(2, 3, 0), (Vector3Int.zero, Vector3Int.back));
-            Spawnable(DeadEndRoom, DeadEndCircle, new Vector3(0.5f, 0f, 1.5f));
+            Spawnable(DeadEndRoom, DeadEndCircle, new Vector3(0.5f, 0f, 1f));
 
             Door = DoorPrefab();
             DeadEndDoor = Build.Prefab("DeadEndDoor");
             Wall(DeadEndDoor, new Vector3(0f, VoxelSize / 2f, 0f), new Vector3(VoxelSize, VoxelSize, 0.5f));
         }
-
-        // The floor's top stands a little above the bottom of its voxels, so what stands on it lies in the voxel.
-        public const float FloorHeight = 0.5f;
 
         // Where a point of a room stands: on the floor of a local voxel position (fractions between voxels).
         public static Vector3 Floor(Vector3 voxel) => voxel * VoxelSize - new Vector3(0f, VoxelSize / 2f - FloorHeight, 0f);
@@ -176,7 +183,7 @@ namespace Host
             return container;
         }
 
-        // A teleport circle on the floor that players interact with: a trigger they look at and its outline.
+        // A teleport circle (or pad) on the floor that players interact with: a trigger they look at, its outline.
         public static GameObject Circle(GameObject circle, string script)
         {
             Build.Add<NetworkIdentity>(circle);

@@ -12,21 +12,25 @@ namespace Host
     // listens to its holder's voice: saying a spell's words casts it. The hub's wand rack (in the spells'
     // region, GameScene.cs) hands one out.
     //
-    // To add a spell: put its key and words in english.txt (upper case, no word inside another spell's word), and
-    // one line in Wand(): Add(wand, spells, "<Spell script>", "<KEY>", <object it spawns or null>, SpellData
-    // fields...). What it spawns is a prefab made by a builder of its own, passed through Network() so the network
-    // manager knows it.
-    public static class Spells
+    // To add a spell: put its key and words in english.txt (upper case, as PawnVoice hands them on; no word inside
+    // another spell's word), and one line in Wand(): Add(wand, spells, "<Spell script>", "<KEY>", <object it spawns
+    // or null>, SpellData fields as ("field", value)...). What it spawns is a prefab made by a builder of its own
+    // below, passed through Network() so the network manager can spawn it; fields of the spell itself are set on
+    // the component Add returns. Tests take the wand with Wands.Take(world) (tests/Spells) and say the words.
+    public static partial class Spells
     {
         public const string WandName = "Wand";
         public static readonly Vector3 WandRack = new Vector3(8f, 1.2f, -20f);
 
         private static Component _networkManager;
 
+        // The wand prefab of the last game scene built (the grimoire's pages name it).
+        public static GameObject WandPrefab { get; private set; }
+
         public static void Create(Component networkManager)
         {
             _networkManager = networkManager;
-            GameObject wand = Network(Wand());
+            GameObject wand = WandPrefab = Network(Wand());
 
             // The wand rack in the hub: interacting with it puts a new wand in the pawn's hand.
             GameObject rack = Build.Object("WandRack", null, WandRack);
@@ -67,10 +71,22 @@ namespace Host
             Add(wand, spells, "LevitationSpell", "SPELL_ARC_LEVITATION", Levitator());
             GameObject aiPawn = AiPawn();
             var besideCaster = new (string, object)[] { ("spawnLocation", "OnCaster"), ("applyLookTransform", false), ("spawnOffset", new Vector3(0f, 0f, 1.2f)) };
-            Add(wand, spells, "AIDecoySpell", "SPELL_ARC_DECOY", aiPawn, besideCaster.Append(("cooldown", 10f)).ToArray());
+            Build.Set(Add(wand, spells, "AIDecoySpell", "SPELL_ARC_DECOY", aiPawn, besideCaster.Append(("cooldown", 10f)).ToArray()), "explosionVfxPrefab", Vfx("DecoyExplosionVfx"));
             Add(wand, spells, "AIFollowerSpell", "SPELL_ARC_FOLLOWER", aiPawn, besideCaster);
+            Component possession = Add(wand, spells, "MimicPossessionSpell", "SPELL_ARC_MIMIC_POSSESSION", Mimic("PossessionMimic"), ("cooldown", 5f));
+            Build.Set(possession, "startVfx", Vfx("PossessStartVfx"));
+            Build.Set(possession, "posessVfx", Vfx("PossessVfx"));
+            Build.Set(possession, "fizzleVFX", Vfx("FizzleVfx"));
+            Add(wand, spells, "ScoutSpell", "SPELL_ARC_SCOUT", Mimic("ScoutMimic", ScoutEye()), ("cooldown", 5f));
+            Add(wand, spells, "FairySummonSpell", "SPELL_ARC_FAIRY", Fairy("Fairy", "FairyStateMachine"), ("cooldown", 2f));
+            GameObject healFairy = Fairy("HealFairy", "HealFairyStateMachine");
+            GameObject heal = Vfx("HealVfx", "ProjectileGoToTarget");
+            Build.Set(heal.GetComponent(Build.ScriptType("ProjectileGoToTarget")), "particleSystemComponent", heal.GetComponent<ParticleSystem>());
+            Build.Set(healFairy.GetComponent(Build.ScriptType("HealFairyStateMachine")), "healVfxPrefab", heal);
+            Add(wand, spells, "HealFairySummonSpell", "SPELL_ARC_HEAL_FAIRY", healFairy, ("cooldown", 10f));
             Add(wand, spells, "SpawnPropSpell", "SPELL_BAS_SPAWN_PROP", SpawnedProp("SpellCrate", 2f, 0.6f), ("cooldown", 2f));
             Add(wand, spells, "SpawnPropOnPositionSpell", "SPELL_BAS_SPAWN_PROP_ON_POSITION", SpawnedProp("SpellAnvil", 50f, 0.5f), ("cooldown", 3f));
+            AddSecondHalf(wand, spells);
 
             Component voice = Build.Script(wand, "VoiceSpell");
             Build.Set(voice, "spellData", Data("Voice", string.Empty, null));
@@ -79,7 +95,7 @@ namespace Host
             Build.Set(prop, "spell", voice);
             Build.Set(prop, "wandTip", Build.Object("WandTip", wand, new Vector3(0f, 0f, 0.25f)).transform);
             Build.Set(prop, "vfxTip", Build.Object("VfxTip", wand, new Vector3(0f, 0f, 0.3f)).transform);
-            Build.Set(Build.ScriptType("NetworkPuppetProp")?.GetField("itemData", Flags)?.GetValue(prop), "localisationKey", "ITEM_WAND");
+            SetInner(prop, "ITEM_WAND", "itemData", "localisationKey");
             return wand;
         }
 
@@ -159,6 +175,10 @@ namespace Host
         {
             GameObject teleporter = Projectile("Teleporter", "ProjectileTeleporter", 0.5f, 0f, ("teleportDistance", 3f));
             Build.Set(Build.Script(teleporter, "FollowTransformAndRotation"), "_followToLastPosition", true);
+            Component projectile = teleporter.GetComponent(Build.ScriptType("ProjectileTeleporter"));
+            Build.Set(projectile, "teleportVFX", Vfx("TeleportVfx"));
+            Build.Set(projectile, "teleportDestinationVFX", Vfx("TeleportDestinationVfx", "VFXWaitForSimPosition"));
+            Build.Set(projectile, "obstacleDestroyVfx", Vfx("ObstacleDestroyVfx"));
             return teleporter;
         }
 
@@ -227,6 +247,84 @@ namespace Host
             return Network(pawn);
         }
 
+        // The mimic a spell drives a prop through: one it takes over (and leaves), or one it conjures from its list
+        // (and takes away again).
+        private static GameObject Mimic(string name, params GameObject[] mimicable)
+        {
+            GameObject prefab = Build.Prefab(name);
+            Build.Add<NetworkIdentity>(prefab);
+            Component mimic = Build.Script(prefab, "MimicProp");
+            Build.Set(mimic, "followTransform", Build.Script(prefab, "FollowTransformSmooth"));
+            Build.Set(mimic, "mimicableProps", mimicable);
+            Build.Set(mimic, "onlyDestroyValuableObject", mimicable.Length == 0);
+            return Network(prefab);
+        }
+
+        // The scout's flying eye that the caster steers.
+        private static GameObject ScoutEye()
+        {
+            GameObject prefab = Build.Prefab("ScoutEye");
+            prefab.layer = LayerMask.NameToLayer("Prop");
+            Build.Add<NetworkIdentity>(prefab);
+            Build.Add<Rigidbody>(prefab).useGravity = false;
+            Build.Add<SphereCollider>(prefab).radius = 0.2f;
+            Build.Script(prefab, "Scout");
+            return Network(prefab);
+        }
+
+        // A summoned fairy: a small flying body with the NPC parts its state machine drives (the lit fairy's lights).
+        private static GameObject Fairy(string name, string machine)
+        {
+            GameObject prefab = Build.Prefab(name);
+            prefab.layer = LayerMask.NameToLayer("Entity");
+            Build.Add<NetworkIdentity>(prefab);
+            Rigidbody body = Build.Add<Rigidbody>(prefab);
+            SphereCollider collider = Build.Add<SphereCollider>(prefab);
+            collider.radius = 0.15f;
+            Component npc = Build.Script(prefab, "NpcBehaviour");
+            Component fairy = Build.Script(prefab, machine);
+            Build.Set(npc, "stateMachine", fairy);
+            Build.Set(npc, "rb", body);
+            Build.Set(fairy, "_npcBehaviour", npc);
+            // It keeps its height over the ground it sees below: the level's floor too.
+            LayerMask terrain = LayerMask.GetMask("Default") | 1 << GameScene.GroundLayer;
+            if (machine == "FairyStateMachine")
+            {
+                SetInner(fairy, terrain, "_fairyFollowSettings", "followSettings", "terrainLayer");
+                Build.Set(fairy, "fairyCollider", collider);
+                Build.Set(fairy, "fairyLight", Build.Add<Light>(Build.Object("Light", prefab)));
+                Build.Set(fairy, "fairyPointLight", Build.Add<Light>(Build.Object("PointLight", prefab)));
+            }
+            else
+            {
+                SetInner(fairy, terrain, "_healFairyFollowSettings", "followHealSettings", "terrainLayer");
+            }
+            return Network(prefab);
+        }
+
+        // A field inside the [Serializable] settings a script holds.
+        private static void SetInner(object target, object value, params string[] path)
+        {
+            for (int i = 0; i < path.Length - 1 && target != null; i++)
+            {
+                target = FindField(target.GetType(), path[i])?.GetValue(target);
+            }
+            Build.Set(target, path[path.Length - 1], value);
+        }
+
+        private static System.Reflection.FieldInfo FindField(Type type, string name)
+        {
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                System.Reflection.FieldInfo field = t.GetField(name, Flags | System.Reflection.BindingFlags.DeclaredOnly);
+                if (field != null)
+                {
+                    return field;
+                }
+            }
+            return null;
+        }
+
         // A prop a spell conjures: a networked physics body that spells and streams can tag.
         private static GameObject SpawnedProp(string name, float mass, float size)
         {
@@ -250,6 +348,18 @@ namespace Host
             Build.Add<Rigidbody>(prefab).mass = mass;
             Build.Add<BoxCollider>(prefab).size = size;
             Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
+            return prefab;
+        }
+
+        // A visual effect (no art here): a particle system that plays once.
+        private static GameObject Vfx(string name, params string[] scripts)
+        {
+            GameObject prefab = Build.Prefab(name);
+            Build.Add<ParticleSystem>(prefab);
+            foreach (string script in scripts)
+            {
+                Build.Script(prefab, script);
+            }
             return prefab;
         }
 
