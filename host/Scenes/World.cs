@@ -13,25 +13,36 @@ namespace Host
         // Interactables are found on the prop layer (the pawn's vision looks there).
         public static int PropLayer => LayerMask.NameToLayer("Prop");
 
-        // A door that swings on its body, with a lock beside it on the front (-z) side.
-        public static Component LockableDoor(Vector3 position, bool startLocked, GameObject parent = null)
+        // A door that swings on its body (origin on the floor), with a lock beside it on the front (-z) side:
+        // the prefab a dungeon's doorway spawns (GameplayDoor's door), unlocked unless placed locked.
+        public static GameObject LockableDoorPrefab(float width = 1f)
         {
-            GameObject door = Begin("LockableDoor", position, parent);
+            GameObject door = Build.Prefab("LockableDoor");
+            Build.Add<NetworkIdentity>(door);
             door.layer = PropLayer;
-            Box(door, new Vector3(1f, 2f, 0.1f), false);
+            Box(door, new Vector3(width, 2f, 0.1f), false).center = new Vector3(0f, 1f, 0f);
             Rigidbody body = Build.Add<Rigidbody>(door);
             body.mass = 20f;
             body.useGravity = false;
             Component script = Build.Script(door, "LockableDoor");
             Build.Set(script, "doorRigidbody", body);
-            Build.Set(script, "startLocked", startLocked);
-            Build.Set(script, "lockTransform", Build.Object("Lock", door, new Vector3(0.35f, -0.5f, -0.3f)).transform);
+            Build.Set(script, "lockTransform", Build.Object("Lock", door, new Vector3(width * 0.35f, 0.5f, -0.3f)).transform);
             foreach (string sequence in new[] { "lockAndKeySequenceFront", "lockAndKeySequenceBack", "sliderTypeSequenceFront", "sliderTypeSequenceBack" })
             {
-                Build.Add<Animator>(Build.Object(sequence, door));
-                Build.Set(script, sequence, Build.Script(door.transform.Find(sequence).gameObject, "LockSequenceAnimator"));
+                GameObject animator = Build.Object(sequence, door);
+                Build.Add<Animator>(animator);
+                Build.Set(script, sequence, Build.Script(animator, "LockSequenceAnimator"));
             }
-            return Done(script);
+            Build.Wire(script, 1, door);
+            return door;
+        }
+
+        public static Component LockableDoor(Vector3 position, bool startLocked, GameObject parent = null)
+        {
+            Rigidbody door = Place<Rigidbody>(LockableDoorPrefab(), position, parent);
+            Component script = door.GetComponent(Build.ScriptType("LockableDoor"));
+            Build.Set(script, "startLocked", startLocked);
+            return script;
         }
 
         // A ladder standing on the floor, climbed from its front (-z) side.
@@ -444,7 +455,7 @@ namespace Host
             Register(herb, brew, glow, sludge, bottle, props[0], props[5], props[6], props[7], props[8], props[9]);
 
             Toilet(new Vector3(26f, 0f, 0f), hub);
-            LockableDoor(new Vector3(28f, 1f, 10f), true, hub);
+            LockableDoor(new Vector3(28f, 0f, 10f), true, hub);
         }
 
         // The network manager spawns (and restores saved) props by their prefab's asset id.

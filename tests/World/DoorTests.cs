@@ -12,7 +12,7 @@ public class DoorTests
     public void A_locked_door_unlocks_after_its_unlock_time_and_locks_again()
     {
         using GameWorld world = WorldPlay.Start();
-        var door = (LockableDoor)World.Spawned(World.LockableDoor(At(0f, 1f, 0.8f), true));
+        var door = (LockableDoor)World.LockableDoor(At(0f, 0f, 0.8f), true);
         world.Frames(2);
         Assert.True(door.IsLocked && door.DoorRigidbody.isKinematic);
 
@@ -31,8 +31,8 @@ public class DoorTests
     public void A_door_that_needs_a_key_refuses_to_unlock_and_an_open_door_is_only_locked_from_beside_its_lock()
     {
         using GameWorld world = WorldPlay.Start();
-        var locked = (LockableDoor)World.Spawned(World.LockableDoor(At(0f, 1f, 0.8f), true));
-        var open = (LockableDoor)World.Spawned(World.LockableDoor(At(3f, 1f, 0.8f), false));
+        var locked = (LockableDoor)World.LockableDoor(At(0f, 0f, 0.8f), true);
+        var open = (LockableDoor)World.LockableDoor(At(3f, 0f, 0.8f), false);
         locked.AbleToUnlock = false;
         world.Frames(2);
 
