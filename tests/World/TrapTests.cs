@@ -159,19 +159,21 @@ public class TrapTests
     }
 
     [Fact]
-    public void A_moving_platform_travels_its_waypoints_and_loops_back()
+    public void A_moving_platform_carries_the_pawn_along_its_waypoints_and_loops_back()
     {
         using GameWorld world = WorldPlay.Start();
-        Vector3 start = At(3f, 0f, 0f);
+        Vector3 start = At(3f, 1f, 0f);
         var platform = World.Spawned(World.MovingPlatform(start, 4f, Vector3.zero, new Vector3(0f, 0f, 6f)));
+        world.GoTo(start);
 
         float farthest = 0f;
-        for (int frame = 0; frame < 200; frame++)
+        for (int frame = 0; frame < 195; frame++)
         {
             world.Frames(1);
             farthest = Mathf.Max(farthest, platform.transform.position.z - start.z);
         }
         Assert.InRange(farthest, 5.9f, 6f);
+        Assert.InRange(world.Pawn.transform.position.z - start.z, 5.5f, 6.5f);
         world.Frames(200);
         Assert.True(platform.transform.position.z - start.z < 0.1f);
     }
