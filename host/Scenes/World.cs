@@ -1,6 +1,5 @@
 using FMODUnity;
 using Mirror;
-using RootMotion.Dynamics;
 using TMPro;
 using UnityEngine;
 
@@ -14,31 +13,42 @@ namespace Host
         // Interactables are found on the prop layer (the pawn's vision looks there).
         public static int PropLayer => LayerMask.NameToLayer("Prop");
 
-        // A door that swings on its body, with a lock beside it on the front (-z) side.
-        public static Component LockableDoor(Vector3 position, bool startLocked)
+        // A door that swings on its body (origin on the floor), with a lock beside it on the front (-z) side:
+        // the prefab a dungeon's doorway spawns (GameplayDoor's door), unlocked unless placed locked.
+        public static GameObject LockableDoorPrefab(float width = 1f)
         {
-            GameObject door = Begin("LockableDoor", position);
+            GameObject door = Build.Prefab("LockableDoor");
+            Build.Add<NetworkIdentity>(door);
             door.layer = PropLayer;
-            Box(door, new Vector3(1f, 2f, 0.1f), false);
+            Box(door, new Vector3(width, 2f, 0.1f), false).center = new Vector3(0f, 1f, 0f);
             Rigidbody body = Build.Add<Rigidbody>(door);
             body.mass = 20f;
             body.useGravity = false;
             Component script = Build.Script(door, "LockableDoor");
             Build.Set(script, "doorRigidbody", body);
-            Build.Set(script, "startLocked", startLocked);
-            Build.Set(script, "lockTransform", Build.Object("Lock", door, new Vector3(0.35f, -0.5f, -0.3f)).transform);
+            Build.Set(script, "lockTransform", Build.Object("Lock", door, new Vector3(width * 0.35f, 0.5f, -0.3f)).transform);
             foreach (string sequence in new[] { "lockAndKeySequenceFront", "lockAndKeySequenceBack", "sliderTypeSequenceFront", "sliderTypeSequenceBack" })
             {
-                Build.Add<Animator>(Build.Object(sequence, door));
-                Build.Set(script, sequence, Build.Script(door.transform.Find(sequence).gameObject, "LockSequenceAnimator"));
+                GameObject animator = Build.Object(sequence, door);
+                Build.Add<Animator>(animator);
+                Build.Set(script, sequence, Build.Script(animator, "LockSequenceAnimator"));
             }
-            return Done(script);
+            Build.Wire(script, 1, door);
+            return door;
+        }
+
+        public static Component LockableDoor(Vector3 position, bool startLocked, GameObject parent = null)
+        {
+            Rigidbody door = Place<Rigidbody>(LockableDoorPrefab(), position, parent);
+            Component script = door.GetComponent(Build.ScriptType("LockableDoor"));
+            Build.Set(script, "startLocked", startLocked);
+            return script;
         }
 
         // A ladder standing on the floor, climbed from its front (-z) side.
-        public static Component Ladder(Vector3 position, float height = 3f)
+        public static Component Ladder(Vector3 position, float height = 3f, GameObject parent = null)
         {
-            GameObject ladder = Begin("Ladder", position);
+            GameObject ladder = Begin("Ladder", position, parent);
             ladder.layer = PropLayer;
             Box(ladder, new Vector3(0.6f, height, 0.1f), false).center = new Vector3(0f, height / 2f, 0f);
             Component script = Build.Script(ladder, "Ladder");
@@ -57,6 +67,29 @@ namespace Host
             Build.Set(script, "plateTransform", Build.Object("Plate", plate).transform);
             Build.Set(script, "triggerCollider", trigger);
             Build.Set(script, "triggerLayer", (LayerMask)~0);
+            Build.Set(script, "triggerableComponents", triggerables);
+            return Done(script);
+        }
+
+        // A physical floor button: a weight pushing its button body down into its press trigger sets off its
+        // triggerables (its joint holds the button up; the button does not fall on its own).
+        public static Component PhysicsButton(Vector3 position, params Component[] triggerables)
+        {
+            GameObject plate = Begin("PressurePlatePhysics", position);
+            Component script = Build.Script(plate, "PressurePlatePhysics");
+            GameObject button = Build.Object("Button", plate, new Vector3(0f, 0.1f, 0f));
+            Box(button, new Vector3(0.8f, 0.1f, 0.8f), false);
+            Rigidbody body = Build.Add<Rigidbody>(button);
+            body.useGravity = false;
+            body.mass = 0.5f;
+            body.constraints = RigidbodyConstraints.FreezeRotation | RigidbodyConstraints.FreezePositionX | RigidbodyConstraints.FreezePositionZ;
+            ConfigurableJoint joint = Build.Add<ConfigurableJoint>(button);
+            joint.linearLimit = new SoftJointLimit { limit = 0.08f };
+            BoxCollider trigger = Box(plate, new Vector3(0.8f, 0.05f, 0.8f), true);
+            trigger.center = new Vector3(0f, -0.05f, 0f);
+            Build.Set(script, "buttonRigidbody", body);
+            Build.Set(script, "buttonJoint", joint);
+            Build.Set(script, "pressTriggerCollider", trigger);
             Build.Set(script, "triggerableComponents", triggerables);
             return Done(script);
         }
@@ -174,8 +207,9 @@ namespace Host
             return Done(script);
         }
 
-        // A wall that looks solid and dissolves when a pawn walks into it.
-        public static Component FakeWall(Vector3 position)
+        // A wall that looks solid and dissolves when a pawn walks into it; one that may stay solid is solid
+        // when its chance says so.
+        public static Component FakeWall(Vector3 position, float staySolidChance = -1f)
         {
             GameObject wall = Begin("FakeWall", position);
             Box(wall, new Vector3(3f, 3f, 0.5f), true).center = new Vector3(0f, 1.5f, 0f);
@@ -184,6 +218,8 @@ namespace Host
             GameObject vfx = Build.Object("RevealVfx", wall);
             vfx.SetActive(false);
             Build.Set(script, "revealVfxInstance", vfx);
+            Build.Set(script, "nonReveableChance", staySolidChance >= 0f);
+            Build.Set(script, "nonRevealableChance", 1f - staySolidChance);
             return Done(script);
         }
 
@@ -293,9 +329,9 @@ namespace Host
 
         // A toilet: what is dropped into its bowl spins down the drain, clogging it; its handle flushes. The
         // bowl reaches below the floor, as nothing holds a body up here while it spins.
-        public static Component Toilet(Vector3 position)
+        public static Component Toilet(Vector3 position, GameObject parent = null)
         {
-            GameObject toilet = Begin("Toilet", position);
+            GameObject toilet = Begin("Toilet", position, parent);
             Box(toilet, new Vector3(0.8f, 3f, 0.8f), true).center = new Vector3(0f, -0.5f, 0f);
             Component script = Build.Script(toilet, "FlushCloggedComponent");
             GameObject handle = Build.Object("Handle", toilet, new Vector3(0f, 1f, -0.5f));
@@ -335,43 +371,40 @@ namespace Host
             return script;
         }
 
-        // A loose networked box (a crate, a barrel) that tags, flames, zones and pushes act on; stuck in
+        // A loose networked barrel that tags, flames, zones and pushes act on; stuck in
         // place (kinematic, until someone frees it) when stuck.
-        public static GameObject CratePrefab(bool stuck = false)
+        public static GameObject BarrelPrefab(bool stuck = false)
         {
-            GameObject crate = Build.Prefab(stuck ? "StuckCrate" : "Crate");
-            Build.Add<NetworkIdentity>(crate);
-            crate.layer = PropLayer;
-            Box(crate, new Vector3(0.5f, 0.5f, 0.5f), false);
-            Rigidbody body = Build.Add<Rigidbody>(crate);
-            body.mass = 5f;
+            GameObject barrel = Build.Prefab(stuck ? "StuckBarrel" : "Barrel");
+            Props.Body(barrel, new Vector3(0.5f, 0.5f, 0.5f), 5f);
+            Rigidbody body = barrel.GetComponent<Rigidbody>();
             body.isKinematic = stuck;
-            Component interactable = Build.Script(crate, "PhysicsPropInteractable");
-            Build.Script(crate, "TaggableObject");
+            Component interactable = Build.Script(barrel, "PhysicsPropInteractable");
+            Build.Script(barrel, "TaggableObject");
             if (stuck)
             {
-                Component unstick = Build.Script(crate, "UnstickTrigger");
+                Component unstick = Build.Script(barrel, "UnstickTrigger");
                 Build.Set(unstick, "rb", body);
                 Build.Set(unstick, "interactable", interactable);
             }
-            Build.Wire(interactable, 1, crate);
-            return crate;
+            Build.Wire(interactable, 1, barrel);
+            return barrel;
         }
 
-        public static Rigidbody Crate(Vector3 position, bool stuck = false)
+        public static Rigidbody Barrel(Vector3 position, bool stuck = false)
         {
-            GameObject crate = Object.Instantiate(CratePrefab(stuck), position, Quaternion.identity);
-            return Spawned(crate.GetComponent<Rigidbody>());
+            GameObject barrel = Object.Instantiate(BarrelPrefab(stuck), position, Quaternion.identity);
+            return Spawned(barrel.GetComponent<Rigidbody>());
         }
 
-        // Spawns its prefab (a crate) once every flame it watches is lit.
+        // Spawns its prefab (a barrel) once every flame it watches is lit.
         public static Component IgniteSpawner(Vector3 position, params Component[] igniters)
         {
             GameObject spawner = Begin("EntityIgniteTriggerSpawner", position);
             Component script = Build.Script(spawner, "EntityIgniteTriggerSpawner");
             Build.Set(script, "igniters", igniters);
             Build.Set(script, "prefabSpawnPoint", spawner.transform);
-            Build.Set(script, "networkIdentityPrefab", CratePrefab());
+            Build.Set(script, "networkIdentityPrefab", BarrelPrefab());
             return Done(script);
         }
 
@@ -385,20 +418,50 @@ namespace Host
             return Done(script);
         }
 
-        // The hub's pieces, in its east region (GameScene.cs): the grimoire and the bestiary on their lecterns.
+        // The hub's pieces, in its east region (GameScene.cs): the books on their lecterns and the orbs, the
+        // brewing corner (cauldron, recipe book, herbs, bottles; mushrooms come from the basement), the held
+        // props on the floor, the toilet and a lockable door.
         public static readonly Vector3 GrimoirePosition = new Vector3(18f, 1.2f, 6f);
         public static readonly Vector3 BestiaryPosition = new Vector3(20f, 1.2f, 6f);
         public static readonly Vector3 DisplayOrbPosition = new Vector3(22f, 1.5f, 6f);
         public static readonly Vector3 ViewerOrbPosition = new Vector3(24f, 1.5f, 6f);
         public static readonly Vector3 FloatingOrbPosition = new Vector3(18f, 1.5f, 10f);
+        public static readonly Vector3 CauldronPosition = new Vector3(20f, 0f, 0f);
+        public static readonly Vector3 FirstHubProp = new Vector3(16f, 0.15f, -4f);
 
         public static void Hub(GameObject hub)
         {
-            Book("GrimoireController", GrimoirePosition, hub, Page("Welcome", false), Page("Spells", false), Page("Fireball", true), Page("Push", false));
+            GameObject wand = Object.FindFirstObjectByType<NetworkManager>()?.spawnPrefabs.Find(p => p.name == Spells.WandName);
+            Book("GrimoireController", GrimoirePosition, hub, Page("Welcome", false), Page("Basics", false), Page("Wand", true, wand),
+                Page("Fireball", true), Page("Push", false));
             Book("BestiaryController", BestiaryPosition, hub, Page("Goblin", false), Page("Slime", false));
             DisplayOrb(DisplayOrbPosition, hub, "DISPLAY_ORB_WELCOME", "DISPLAY_ORB_QUOTA", "DISPLAY_ORB_GOOD_LUCK");
             ViewerOrb(ViewerOrbPosition, hub);
             FloatingOrb(FloatingOrbPosition, hub);
+
+            GameObject herb = Prop("Herb", "NetworkPuppetProp", "ITEM_HERB");
+            GameObject mushroom = Economy.IngredientPrefab;
+            GameObject brew = Prop("HealingBrew", "NetworkPuppetProp", "ITEM_HEALING_BREW");
+            GameObject glow = Prop("GlowBrew", "NetworkPuppetProp", "ITEM_GLOW_BREW");
+            GameObject sludge = Prop("Sludge", "NetworkPuppetProp", "ITEM_SLUDGE");
+            GameObject bottle = Prop("EmptyBottle", "NetworkPuppetProp", "ITEM_EMPTY_BOTTLE");
+            ScriptableObject[] recipes = { Recipe(brew, 2, new[] { herb, mushroom }), Recipe(glow, 1, new GameObject[0], mushroom) };
+            Cauldron(CauldronPosition, hub, recipes, new[] { sludge }, bottle);
+            GameObject[] props = { RecipeBook(recipes), herb, herb, bottle, bottle, WritableBook(), Instrument(), CandleHolder(60f), Ducky(), OrbProp() };
+            for (int i = 0; i < props.Length; i++)
+            {
+                Place<Rigidbody>(props[i], FirstHubProp + new Vector3(i, 0f, 0f), hub);
+            }
+            Register(herb, brew, glow, sludge, bottle, props[0], props[5], props[6], props[7], props[8], props[9]);
+
+            Toilet(new Vector3(26f, 0f, 0f), hub);
+            LockableDoor(new Vector3(28f, 0f, 10f), true, hub);
+        }
+
+        // The network manager spawns (and restores saved) props by their prefab's asset id.
+        private static void Register(params GameObject[] prefabs)
+        {
+            Object.FindFirstObjectByType<NetworkManager>()?.spawnPrefabs.AddRange(prefabs);
         }
 
         // A book on a lectern, read by interacting with it: it opens to its first page, Fire and Use turn its
@@ -421,14 +484,16 @@ namespace Host
             return Done(script);
         }
 
-        // A book page: its two sides are blank page prefabs.
-        public static ScriptableObject Page(string title, bool startLocked)
+        // A book page: its two sides are blank page prefabs; a grimoire's page of a wand opens (and unlocks)
+        // when its reader holds that wand.
+        public static ScriptableObject Page(string title, bool startLocked, GameObject wand = null)
         {
             ScriptableObject page = Build.Asset("BookPageData", title);
             Build.Set(page, "Title", title);
             Build.Set(page, "StartLocked", startLocked);
             Build.Set(page, "LeftPagePrefab", Build.Prefab(title + "Left"));
             Build.Set(page, "RightPagePrefab", Build.Prefab(title + "Right"));
+            Build.Set(page, "AssociatedWand", wand);
             return page;
         }
 
@@ -441,7 +506,9 @@ namespace Host
             Component script = Build.Script(orb, "DisplayOrb");
             GameObject display = Build.Object("Display", orb, new Vector3(0f, 1f, 0f));
             Build.Set(script, "displayRoot", display.transform);
-            Build.Set(script, "displayText", Build.Add<TextMeshPro>(Build.Object("Text", display)));
+            TextMeshPro text = Build.Add<TextMeshPro>(Build.Object("Text", display));
+            text.text = messages.Length > 0 ? messages[0] : string.Empty;
+            Build.Set(script, "displayText", text);
             Build.Set(script, "displayLoopVfx", Build.Add<ParticleSystem>(Build.Object("DisplayLoop", display)));
             Build.Set(script, "orbLoopVfx", Build.Add<ParticleSystem>(Build.Object("OrbLoop", orb)));
             Build.Set(script, "orbVfxObj", Build.Object("OrbVfx", orb));
@@ -484,19 +551,11 @@ namespace Host
             return Done(script);
         }
 
-        // A prop the hands and the inventory take: networked body on the prop layer, the puppet prop the hand
-        // holds, the prop script and its item data (as the items' prop prefabs are built).
+        // A prop the hands and the inventory take (the items' prop), with an icon its item data shows (recipes).
         public static GameObject Prop(string name, string script, string itemKey)
         {
-            GameObject prefab = Build.Prefab(name);
-            prefab.layer = PropLayer;
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = 0.5f;
-            Build.Add<BoxCollider>(prefab).size = new Vector3(0.3f, 0.3f, 0.3f);
-            Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
-            Component prop = Build.Script(prefab, script);
-            Build.Set(prop, "itemData", ItemData(itemKey));
-            Build.Set(prop, "interactStr", itemKey);
+            GameObject prefab = Items.Prop(name, script, itemKey);
+            Build.Set(prefab.GetComponent(Build.ScriptType(script)), "itemData", ItemData(itemKey));
             return prefab;
         }
 
@@ -508,11 +567,12 @@ namespace Host
             return data;
         }
 
+        // A prefab's copy placed in the world: in a scene (under its parent) it spawns with the scene, else now.
         public static T Place<T>(GameObject prefab, Vector3 position, GameObject parent = null) where T : Component
         {
             GameObject go = Object.Instantiate(prefab, position, Quaternion.identity, parent != null ? parent.transform : null);
             go.name = prefab.name;
-            return Spawned(go.GetComponent<T>());
+            return parent != null ? go.GetComponent<T>() : Spawned(go.GetComponent<T>());
         }
 
         // A blank book a held pawn opens and writes in: Use starts writing into its pages' fields.
@@ -608,6 +668,12 @@ namespace Host
             Build.Set(script, "brewingLiquidRenderer", Renderer(Build.Object("Liquid", cauldron)));
             Build.Set(script, "boilIntensityCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
             Build.Set(script, "liquidBoilIntensityPropertyName", "_BoilIntensity");
+            Build.Set(script, "beginBrewingTooltipKey", "CAULDRON_BEGIN_BREWING");
+            Build.Set(script, "needIngredientsTooltipKey", "CAULDRON_NEED_INGREDIENTS");
+            Build.Set(script, "needEmptyContainerTooltipKey", "CAULDRON_NEED_EMPTY_CONTAINER");
+            Build.Set(script, "fillWithTooltipKey", "CAULDRON_FILL_WITH");
+            Build.Set(script, "emptyCauldronTooltipKey", "CAULDRON_EMPTY");
+            Build.Set(script, "holdTooltipKey", "CAULDRON_HOLD");
             return Done(script);
         }
 

@@ -1,23 +1,19 @@
+using System.Linq;
 using Host;
 using Mirror;
 using UnityEngine;
 using Xunit;
 using ZALVIFEN;
+using static WorldPlay;
 
 // The hub's books and orbs, met as the player finds them: walk up, look at them, press Interact.
 [Collection("UnityPlayerLoop")]
 public class HubTests
 {
-    private static void StandBefore(GameWorld world, Vector3 target)
-    {
-        world.Pawn.SvTeleport(new Vector3(target.x, 0f, target.z - 0.9f), false);
-        world.Frames(5);
-    }
-
     [Fact]
     public void The_grimoire_opens_on_its_first_page_turns_only_to_unlocked_pages_and_closes_when_the_pawn_walks_off()
     {
-        using GameWorld world = GameWorld.StartInHub();
+        using GameWorld world = WorldPlay.Start();
         UIBook ui = UIManager.Instance.uiGame.uiBook;
         StandBefore(world, World.GrimoirePosition);
 
@@ -32,12 +28,12 @@ public class HubTests
         world.Do("press Use");
         world.Frames(50);
         Assert.NotNull(GameObject.Find("PushRight(Clone)"));
-        Assert.Null(GameObject.Find("FireballRight(Clone)"));
+        Assert.Null(GameObject.Find("WandRight(Clone)"));
         Assert.False(GrimoireController.Instance.CanTurnPageNext);
 
         world.Do("press Fire");
         world.Frames(50);
-        Assert.NotNull(GameObject.Find("SpellsRight(Clone)"));
+        Assert.NotNull(GameObject.Find("BasicsRight(Clone)"));
 
         world.Do("set Move 0 1");
         world.Frames(5);
@@ -45,10 +41,27 @@ public class HubTests
     }
 
     [Fact]
-    public void The_display_orb_shows_a_message_for_a_while_and_cannot_be_touched_again_meanwhile()
+    public void Opening_the_grimoire_with_a_wand_in_hand_unlocks_the_wands_page_and_keeps_it_in_the_save()
     {
         using GameWorld world = GameWorld.StartInHub();
-        var orb = Object.FindFirstObjectByType<DisplayOrb>();
+        Wands.Take(world);
+        StandBefore(world, World.GrimoirePosition);
+
+        world.Do("press Interact");
+        world.Frames(5);
+
+        Assert.NotNull(GameObject.Find("WandRight(Clone)"));
+        Service.Get(out SaveManager save);
+        string key = "GAME.GRIMOIRE." + PropPersistence.AssetIdToString(GrimoireController.Instance.netIdentity.assetId);
+        Assert.True(save.TryGetString(key, out string pages));
+        Assert.Equal(new[] { "0", "1", "2", "4" }, pages.Split(',').OrderBy(p => p));
+    }
+
+    [Fact]
+    public void The_display_orb_shows_a_message_for_a_while_and_cannot_be_touched_again_meanwhile()
+    {
+        using GameWorld world = WorldPlay.Start();
+        var orb = HubPiece<DisplayOrb>(World.DisplayOrbPosition);
         Transform display = orb.transform.Find("Display");
         StandBefore(world, World.DisplayOrbPosition);
         Assert.False(display.gameObject.activeSelf);
@@ -67,8 +80,8 @@ public class HubTests
     [Fact]
     public void The_viewer_orb_shows_a_player_far_away_and_has_nobody_to_show_when_all_are_near()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var orb = Object.FindFirstObjectByType<PlayerViewerOrb>();
+        using GameWorld world = WorldPlay.Start();
+        var orb = HubPiece<PlayerViewerOrb>(World.ViewerOrbPosition);
         Camera camera = orb.GetComponentInChildren<Camera>(true);
         StandBefore(world, World.ViewerOrbPosition);
         Assert.False(orb.CanInteract(world.Pawn.netIdentity));
@@ -87,14 +100,14 @@ public class HubTests
     [Fact]
     public void The_floating_orb_hovers_until_a_hard_knock_puts_it_out()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var orb = Object.FindFirstObjectByType<FloatingOrb>();
+        using GameWorld world = WorldPlay.Start();
+        var orb = HubPiece<FloatingOrb>(World.FloatingOrbPosition);
         world.Frames(100);
         Assert.InRange(orb.transform.position.y, 1.3f, 1.7f);
 
-        Rigidbody crate = World.Crate(orb.transform.position + new Vector3(-1f, 0f, 0f));
-        crate.useGravity = false;
-        crate.linearVelocity = new Vector3(12f, 0f, 0f);
+        Rigidbody barrel = World.Barrel(orb.transform.position + new Vector3(-1f, 0f, 0f));
+        barrel.useGravity = false;
+        barrel.linearVelocity = new Vector3(12f, 0f, 0f);
         world.Frames(100);
 
         Assert.True(orb.transform.position.y < 1f);
