@@ -35,6 +35,7 @@ namespace Host
                 RandomStatusPotion(),
                 Potion("Stamina", "PotionEffectStamina", ("maxStaminaAmount", 25f), ("additiveRegenAmount", 5f)),
                 Potion("Invisibility", "PotionEffectStatus", ("status", Statuses.Get("StatusInvisibiliySO")), ("customDuration", 10f)),
+                RevivePotion(),
                 Consumable("Bread", "PotionEffectHp", ("healAmount", 10)),
             };
         }
@@ -63,7 +64,7 @@ namespace Host
         }
 
         // A potion: drunk with Use while held, its effect (on its own child object) comes after the casting time
-        // and leaves the bottle empty.
+        // and leaves the bottle empty. The glass breaks on a hard knock.
         private static GameObject Potion(string name, string effectScript, params (string field, object value)[] settings)
         {
             GameObject prefab = Prop("Potion" + name, "NetworkPuppetPropPotion", "ITEM_POTION_" + name.ToUpperInvariant());
@@ -79,7 +80,25 @@ namespace Host
             Build.Set(potion, "emptyDropsVfx", Build.Add<ParticleSystem>(Build.Object("EmptyDrops", prefab)));
             Build.Set(potion, "emptyBottlePurchasePrice", 5);
             Build.Set(potion, "purchasePrice", 40);
-            Build.Wire(potion, 1, prefab);
+            Build.Script(prefab, "NetworkPhysicsPropDestroy");
+            return prefab;
+        }
+
+        // A potion of life: it heals who drinks it, and smashed while full it leaves a splash that revives the
+        // dead it touches.
+        private static GameObject RevivePotion()
+        {
+            GameObject splash = Build.Prefab("ReviveSplash");
+            Build.Add<NetworkIdentity>(splash);
+            SphereCollider area = Build.Add<SphereCollider>(splash);
+            area.isTrigger = true;
+            area.radius = 1.5f;
+            Component revive = Build.Script(splash, "HitboxRevive");
+            Build.Set(revive, "doTtl", true);
+            Build.Set(revive, "ttl", 0.5f);
+
+            GameObject prefab = Potion("Revive", "PotionEffectHp", ("healAmount", 50));
+            Build.Set(Build.Script(prefab, "NetworkPuppetPropPotion"), "destroyExtinguisherPrefab", splash);
             return prefab;
         }
 
