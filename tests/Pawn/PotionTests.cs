@@ -27,6 +27,12 @@ public class PotionTests : IDisposable
         return held;
     }
 
+    private void Press(string action)
+    {
+        _world.Do("press " + action);
+        _world.Frames(2);
+    }
+
     private NetworkPuppetProp Drink(string item)
     {
         NetworkPuppetProp held = Take(item);
@@ -36,19 +42,28 @@ public class PotionTests : IDisposable
     }
 
     [Fact]
-    public void Cooldown_potion_shortens_spell_cooldowns_for_good()
+    public void Cooldown_potions_shorten_spell_cooldowns_down_to_the_cap()
     {
         Drink("PotionCooldown");
-
         Assert.Equal(0.8f, Pawn.EffectiveCDRMultiplier, 3);
+
+        for (int i = 0; i < 3; i++)
+        {
+            Press("Drop");
+            Drink("PotionCooldown");
+        }
+        Assert.Equal(0.3f, Pawn.EffectiveCDRMultiplier, 3);
     }
 
     [Fact]
-    public void Double_jump_potion_adds_an_air_jump()
+    public void Double_jump_potion_adds_one_air_jump_at_most()
     {
         Drink("PotionDoubleJump");
-
         Assert.Equal(1, Pawn.EffectiveAdditiveExtraAirJumps);
+        Assert.Equal(1, Pawn.ControllerStateMachine.MoveJumpState.JumpComponent.AdditiveMaxInAirJumpCount);
+
+        Press("Drop");
+        Drink("PotionDoubleJump");
         Assert.Equal(1, Pawn.ControllerStateMachine.MoveJumpState.JumpComponent.AdditiveMaxInAirJumpCount);
     }
 
