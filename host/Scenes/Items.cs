@@ -14,9 +14,9 @@ namespace Host
         // The layer the pawn's vision finds interactables on.
         public const int InteractableLayer = 8;
 
-        // The hub's stands: one a prefab, in a row ahead of the spawn point.
-        public static readonly Vector3 FirstStand = new Vector3(-6f, 0f, 4f);
-        public const float StandSpacing = 1.5f;
+        // The hub's stands: one a prefab, in a row along the hub's far south-west side, facing north.
+        public static readonly Vector3 FirstStand = new Vector3(-13f, 0f, -12f);
+        public const float StandSpacing = 1.25f;
 
         // The item prefabs of the game scene last built, in the order of the hub's stands.
         public static List<GameObject> Prefabs { get; private set; }
