@@ -48,7 +48,7 @@ public class InventoryTests : IDisposable
         Assert.Equal(PropState.InInventory, Slot(1).CurrentState.state);
         Assert.Equal(PropState.InInventory, Slot(2).CurrentState.state);
         Assert.True(Pawn.Inventory.IsFull());
-        NetworkPuppetProp left = UnityEngine.Object.FindObjectsByType<NetworkPuppetProp>(FindObjectsSortMode.None).Single(p => p.CurrentState.state == PropState.Idle);
+        NetworkPuppetProp left = UnityEngine.Object.FindObjectsByType<NetworkPuppetProp>(FindObjectsSortMode.None).Single(p => p.name == "PotionHp(Clone)" && p.CurrentState.state == PropState.Idle);
         Assert.False(left.CanInteract(Pawn.netIdentity));
     }
 
