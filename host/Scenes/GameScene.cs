@@ -99,6 +99,7 @@ namespace Host
             floorCollider.size = new Vector3(HubSize.x, 1f, HubSize.z);
             Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));
             Items.Hub(hub);
+            Death.Hub(hub);
         }
 
         private static Component HubBounds()

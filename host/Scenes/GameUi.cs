@@ -31,6 +31,7 @@ namespace Host
             Build.Set(uiManager, "uiGame", uiGame);
             OverlayEffects(uiGame);
             Statuses.Bar(uiGame);
+            Death.Ui(uiGame);
             Build.Set(uiManager, "uiChat", Panel("UIChat", canvas));
             Build.Set(uiManager, "uiTooltip", Panel("UITooltip", canvas));
             return uiManager;
