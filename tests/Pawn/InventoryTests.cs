@@ -18,12 +18,6 @@ public class InventoryTests : IDisposable
 
     public void Dispose() => _world.Dispose();
 
-    private void GoTo(int stand)
-    {
-        Pawn.SvTeleport(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, -1f), false, false);
-        _world.Frames(5);
-    }
-
     private void Press(string action)
     {
         _world.Do("press " + action);
@@ -37,7 +31,7 @@ public class InventoryTests : IDisposable
     [Fact]
     public void Items_fill_the_main_hand_the_other_hand_then_the_slots()
     {
-        GoTo(Items.Prefabs.IndexOf(Items.Get("PotionHp")));
+        _world.GoToStand(Items.Prefabs.IndexOf(Items.Get("PotionHp")));
         for (int i = 0; i < 5; i++)
         {
             Press("Interact");
@@ -55,9 +49,9 @@ public class InventoryTests : IDisposable
     [Fact]
     public void Slot_keys_and_the_wheel_bring_a_stored_item_to_the_main_hand()
     {
-        GoTo(0);
+        _world.GoToStand(0);
         Press("Interact");
-        GoTo(1);
+        _world.GoToStand(1);
         Press("Interact");
         Press("Interact");
         NetworkPuppetProp stored = Slot(1);
@@ -77,7 +71,7 @@ public class InventoryTests : IDisposable
     [Fact]
     public void Dropping_frees_the_main_slot_and_switching_hands_fills_it()
     {
-        GoTo(0);
+        _world.GoToStand(0);
         Press("Interact");
         Press("Interact");
         NetworkPuppetProp main = Hands.NetworkCurrentRightHandNetworkProp;
@@ -99,7 +93,7 @@ public class InventoryTests : IDisposable
     {
         int food = Items.Prefabs.IndexOf(Items.Get("Bread"));
         Transform stand = GameObject.Find("BreadStand").transform;
-        GoTo(food);
+        _world.GoToStand(food);
         for (int i = 0; i < 4; i++)
         {
             Press("Interact");
@@ -114,7 +108,7 @@ public class InventoryTests : IDisposable
     [Fact]
     public void The_pedestal_puts_out_one_potion_to_pick_up()
     {
-        GoTo(Items.Prefabs.Count);
+        _world.GoToStand(Items.Prefabs.Count);
         Press("Interact");
         Assert.Equal(1, Count("PotionHp"));
         Assert.Null(Hands.NetworkCurrentRightHandNetworkProp);

@@ -15,18 +15,6 @@ public class PotionTests : IDisposable
 
     public void Dispose() => _world.Dispose();
 
-    private NetworkPuppetProp Take(string item)
-    {
-        int stand = Items.Prefabs.IndexOf(Items.Get(item));
-        Pawn.SvTeleport(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, -1f), false, false);
-        _world.Frames(5);
-        _world.Do("press Interact");
-        _world.Frames(2);
-        NetworkPuppetProp held = Pawn.PropInteractions.NetworkCurrentRightHandNetworkProp;
-        Assert.Equal(item + "(Clone)", held?.name);
-        return held;
-    }
-
     private void Press(string action)
     {
         _world.Do("press " + action);
@@ -35,7 +23,7 @@ public class PotionTests : IDisposable
 
     private NetworkPuppetProp Drink(string item)
     {
-        NetworkPuppetProp held = Take(item);
+        NetworkPuppetProp held = _world.Take(item);
         _world.Do("press Use");
         _world.Frames(55);
         return held;
@@ -71,7 +59,7 @@ public class PotionTests : IDisposable
     public void Hp_potion_heals_once_and_leaves_an_empty_bottle()
     {
         Pawn.Hurtbox.SvSetHealth(40);
-        var potion = (NetworkPuppetPropPotion)Take("PotionHp");
+        var potion = (NetworkPuppetPropPotion)_world.Take("PotionHp");
         _world.Do("press Use");
         _world.Frames(20);
         Assert.Equal(40, Pawn.Hurtbox.Health);
@@ -89,7 +77,7 @@ public class PotionTests : IDisposable
     public void Dropping_a_potion_while_drinking_spills_nothing()
     {
         Pawn.Hurtbox.SvSetHealth(40);
-        var potion = (NetworkPuppetPropPotion)Take("PotionHp");
+        var potion = (NetworkPuppetPropPotion)_world.Take("PotionHp");
         _world.Do("press Use");
         _world.Frames(10);
         _world.Do("press Drop");

@@ -1,0 +1,24 @@
+using Host;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// Taking an item as the player does: standing before its stand in the hub, looking at it, Interact.
+public static class ItemSteps
+{
+    public static void GoToStand(this GameWorld world, int stand)
+    {
+        world.Pawn.SvTeleport(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, -1f), false, false);
+        world.Frames(5);
+    }
+
+    public static NetworkPuppetProp Take(this GameWorld world, string item)
+    {
+        world.GoToStand(Items.Prefabs.IndexOf(Items.Get(item)));
+        world.Do("press Interact");
+        world.Frames(2);
+        NetworkPuppetProp held = world.Pawn.PropInteractions.NetworkCurrentRightHandNetworkProp;
+        Assert.Equal(item + "(Clone)", held?.name);
+        return held;
+    }
+}
