@@ -31,6 +31,7 @@ namespace Host
             Build.Set(audio, "menuMusicEvent", EventReference.Find("event:/Music/Menu"));
             Build.Set(audio, "lobbyMusicEvent", EventReference.Find("event:/Music/Lobby"));
             Build.Set(audio, "astralPlaneMusicEvent", EventReference.Find("event:/Music/AstralPlane"));
+            Build.SetList(audio, "randomGameMusic", EventReference.Find("event:/Music/Dungeon"));
             Component save = Build.Script(services, "SaveManager");
             Component localisation = Build.Script(services, "LocalisationManager");
             Component voice = Voice(services);
@@ -47,11 +48,13 @@ namespace Host
             Build.Set(fsmBootstrap, "_fsm", fsm);
         }
 
-        // A remote player's voice: the speaker the voice connection makes for each voice it receives.
+        // A remote player's voice: the speaker the voice connection makes for each voice it receives, heard in 3D
+        // from where it is (proximity chat).
         private static GameObject SpeakerPrefab()
         {
             GameObject prefab = Build.Prefab("Speaker");
             Build.Script(prefab, "SpeakerCustom");
+            Build.Add<AudioSource>(prefab).spatialBlend = 1f;
             return prefab;
         }
 

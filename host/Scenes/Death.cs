@@ -12,7 +12,7 @@ namespace Host
     // chant its words over the dead to raise them.
     public static class Death
     {
-        public static readonly Vector3 ChantPosition = new Vector3(-11f, 0f, 11f);
+        public static readonly Vector3 ChantPosition = new Vector3(-5f, 0f, -28f);
 
         // The voice commands of the chant's words, in order (their words are in the voice language tables).
         public static readonly string[] ChantWords = { "REVIVE_CHANT_RISE", "REVIVE_CHANT_RETURN", "REVIVE_CHANT_LIVE" };

@@ -32,6 +32,7 @@ namespace Host
             OverlayEffects(uiGame);
             Statuses.Bar(uiGame);
             Death.Ui(uiGame);
+            Tasks.RoundList(uiGame);
             Build.Set(uiManager, "uiChat", Panel("UIChat", canvas));
             Build.Set(uiManager, "uiTooltip", Panel("UITooltip", canvas));
             return uiManager;

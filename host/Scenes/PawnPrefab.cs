@@ -31,6 +31,7 @@ namespace Host
         public static GameObject Create()
         {
             GameObject pawn = Build.Prefab("Pawn");
+            pawn.layer = LayerMask.NameToLayer("Entity");
             Build.Add<NetworkIdentity>(pawn);
             Build.Add<NetworkTransformReliable>(pawn);
             Rigidbody body = Build.Add<Rigidbody>(pawn);
@@ -50,6 +51,7 @@ namespace Host
             Build.Set(Build.Script(pawn, "PawnStatus"), "_statusLibrary", Statuses.Create());
             Build.Script(pawn, "PawnLight");
             LookRig(pawn);
+            Spells.Pawn(pawn);
 
             GameObject controller = Build.Object("Controller", pawn);
             Build.Script(controller, "PawnControllerStateMachine");
@@ -69,7 +71,9 @@ namespace Host
             Component pawnScript = Build.Script(pawn, "Pawn");
             Build.Set(pawnScript, "_physicsPropInteractable", bodyInteractable);
             Build.Set(pawnScript, "_puppetPropInteractable", puppetInteractable);
+            Economy.PawnParts(pawn);
 
+            PawnCourse.Configure(pawn);
             Build.Link(pawn);
             foreach (Component script in pawn.GetComponentsInChildren<Component>(true))
             {

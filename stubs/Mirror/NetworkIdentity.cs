@@ -13,10 +13,10 @@ namespace Mirror
 
         private uint _assetId;
         private bool _ownedNotified;
+        private bool _keptServer;
+        private bool _keptClient;
         private NetworkBehaviour[] _behaviours = Array.Empty<NetworkBehaviour>();
         internal bool sceneObject;
-        private bool _destroyedOnServer;
-        private bool _destroyedOnClient;
 
         public uint netId { get; internal set; }
 
@@ -34,10 +34,10 @@ namespace Mirror
 
         public NetworkConnectionToClient connectionToClient { get; internal set; }
 
-        public bool isServer => _destroyedOnServer || (netId != 0 && NetworkServer.active
+        public bool isServer => _keptServer || (netId != 0 && NetworkServer.active
             && NetworkServer.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this));
 
-        public bool isClient => _destroyedOnClient || (netId != 0 && NetworkClient.active
+        public bool isClient => _keptClient || (netId != 0 && NetworkClient.active
             && NetworkClient.spawned.TryGetValue(netId, out NetworkIdentity spawned) && ReferenceEquals(spawned, this));
 
         public bool isLocalPlayer => netId != 0 && ReferenceEquals(NetworkClient.localPlayer, this);
@@ -118,6 +118,8 @@ namespace Mirror
         {
             netId = newNetId;
             connectionToClient = owner;
+            _keptServer = false;
+            _keptClient = false;
             _ownedNotified = false;
             _behaviours = CollectBehaviours();
             if (_assetId == 0)
@@ -130,15 +132,17 @@ namespace Mirror
             }
         }
 
-        // Destroyed by the server: as in Mirror, it keeps its roles until the object is gone (its OnDestroy).
-        internal void MarkDestroyed()
+        // Unspawned to be destroyed: as in Mirror, the net id and the server and client flags stay until it is gone.
+        internal void KeepUntilDestroyed(bool wasClient)
         {
-            _destroyedOnServer = isServer;
-            _destroyedOnClient = isClient;
+            _keptServer = true;
+            _keptClient = wasClient;
         }
 
         internal void ClearAfterUnspawn()
         {
+            _keptServer = false;
+            _keptClient = false;
             netId = 0;
             connectionToClient = null;
             _ownedNotified = false;

@@ -1,5 +1,5 @@
 // Stand-in for Unity's Physics (UnityEngine): queries over the scene's colliders, rigidbody integration,
-// trigger/collision messages from shape overlaps; no contact solver.
+// trigger/collision messages from shape overlaps; a touching body is pushed out and stopped, with friction (no bounce).
 using System;
 using System.Collections.Generic;
 
@@ -16,6 +16,8 @@ namespace UnityEngine
             public Collider A;
             public Collider B;
             public bool Trigger;
+            public Vector3 VelocityA;
+            public Vector3 VelocityB;
         }
 
         private static readonly List<Collider> _colliders = new List<Collider>();
@@ -463,7 +465,12 @@ namespace UnityEngine
                     }
                     if (Geometry.Overlap(shapes[a], shapes[b]))
                     {
-                        current[key] = new Pair { A = a, B = b, Trigger = trigger };
+                        Rigidbody other = rbB ?? b.attachedRigidbody;
+                        current[key] = new Pair { A = a, B = b, Trigger = trigger, VelocityA = ra.linearVelocity, VelocityB = other != null ? other.linearVelocity : Vector3.zero };
+                        if (!trigger)
+                        {
+                            Separate(ra, other, shapes[a], shapes[b]);
+                        }
                     }
                 }
             }
@@ -484,6 +491,28 @@ namespace UnityEngine
             }
         }
 
+        // Unity's default material: the share of the pushing speed that a touch takes off sliding.
+        private const float Friction = 0.6f;
+
+        // Pushes the moving bodies of a touching pair apart (by inverse mass), takes away their approach speed
+        // and, by friction, some of their sliding.
+        private static void Separate(Rigidbody ra, Rigidbody rb, Shape sa, Shape sb)
+        {
+            float wa = ra.isKinematic ? 0f : 1f / ra.mass;
+            float wb = rb == null || rb.isKinematic ? 0f : 1f / rb.mass;
+            if (wa + wb <= 0f || (rb != null && !rb.detectCollisions) || !Geometry.Penetration(sa, sb, out Vector3 normal, out float depth, out _))
+            {
+                return;
+            }
+            Vector3 relative = (wb > 0f ? rb.linearVelocity : Vector3.zero) - ra.linearVelocity;
+            float approach = Math.Max(0f, Vector3.Dot(relative, normal));
+            Vector3 slide = relative - normal * Vector3.Dot(relative, normal);
+            float slideSpeed = slide.magnitude;
+            Vector3 change = normal * approach + (slideSpeed > 0f ? slide * Math.Min(1f, Friction * approach / slideSpeed) : Vector3.zero);
+            ra.Separate(normal * (depth * wa / (wa + wb)), change * (wa / (wa + wb)));
+            rb?.Separate(normal * (-depth * wb / (wa + wb)), change * (-wb / (wa + wb)));
+        }
+
         private static void Raise(Pair p, string phase, Dictionary<Collider, Shape> shapes)
         {
             if (p.Trigger)
@@ -497,8 +526,9 @@ namespace UnityEngine
             Geometry.Penetration(sa, sb, out Vector3 normal, out float depth, out Vector3 point);
             Rigidbody ra = p.A.attachedRigidbody;
             Rigidbody rb = p.B.attachedRigidbody;
-            Vector3 va = ra != null ? ra.GetPointVelocity(point) : Vector3.zero;
-            Vector3 vb = rb != null ? rb.GetPointVelocity(point) : Vector3.zero;
+            // A touch is reported with the speeds the bodies met at, before the push-out took their approach away.
+            Vector3 va = ra != null ? ra.GetPointVelocity(point) + (shapes != null ? p.VelocityA - ra.linearVelocity : Vector3.zero) : Vector3.zero;
+            Vector3 vb = rb != null ? rb.GetPointVelocity(point) + (shapes != null ? p.VelocityB - rb.linearVelocity : Vector3.zero) : Vector3.zero;
             float ma = ra != null && !ra.isKinematic ? ra.mass : float.PositiveInfinity;
             float mb = rb != null && !rb.isKinematic ? rb.mass : float.PositiveInfinity;
             float effective = float.IsInfinity(ma) ? mb : float.IsInfinity(mb) ? ma : ma * mb / (ma + mb);

@@ -1,0 +1,55 @@
+using FMODUnity;
+using Mirror;
+using UnityEngine;
+
+namespace Host
+{
+    // A round and a quota, as the game scene holds them: the round's length on the game manager, its timer
+    // and alert meter colours and the round-end summary's animations; the spectate manager that extracted and
+    // dead players watch through; the astral plane the last round of a quota (or the hub's astral circle, once
+    // the quota is met) takes everyone to, for the reward or the game over.
+    public static class Rounds
+    {
+        public const int RoundSeconds = 600;
+        public static readonly Vector3 AstralCirclePosition = new Vector3(24f, 0f, -20f);
+
+        public static void Create(Component preAwake, Component gameManager)
+        {
+            Build.Set(gameManager, "baseRoundDuration", RoundSeconds);
+            RoundUi();
+
+            GameObject spectate = Build.Object("SpectateManager");
+            Build.Add<NetworkIdentity>(spectate);
+            Build.Set(Build.Script(spectate, "SpectateManager"), "spectatorSnapshotEvent", EventReference.Find("snapshot:/Spectator"));
+
+            Rooms.Circle(Build.Object("AstralCircle", GameObject.Find("Hub"), AstralCirclePosition), "TeleportAstralCircle");
+        }
+
+        // The round's timer turns yellow then red as time runs out; the alert meter takes a colour per level; the
+        // summary at the round's end plays its three animations and spells the nights left.
+        private static void RoundUi()
+        {
+            Component timer = Dungeon.Find("UIGameTimer");
+            Build.Append(timer, "timerStatus", ("threshold", 60f), ("color", Color.red));
+            Build.Append(timer, "timerStatus", ("threshold", 180f), ("color", Color.yellow));
+            Build.Append(timer, "timerStatus", ("threshold", RoundSeconds + 1f), ("color", Color.white));
+            Component alert = Dungeon.Find("UIAlertLevel");
+            foreach (Color color in new[] { Color.white, Color.yellow, new Color(1f, 0.5f, 0f), Color.red })
+            {
+                Build.Append(alert, "levels", ("color", color));
+            }
+
+            Component roundEnd = Dungeon.Find("UIGameRoundEnd");
+            foreach (string clip in new[] { "summaryStartClip", "summaryEndClip", "nightReminderClip" })
+            {
+                Build.Set(roundEnd, clip, new AnimationClip { name = clip, length = 1.5f });
+            }
+            Build.SetList(roundEnd, "numericWordsLocalisationKeys", "NUMBER_0", "NUMBER_1", "NUMBER_2", "NUMBER_3", "NUMBER_4", "NUMBER_5");
+
+            // Each panel's continue button has its own name.
+            roundEnd.transform.Find("continueButton").name = "RoundEndContinue";
+            Dungeon.Find("UIGameOver").transform.Find("continueButton").name = "GameOverContinue";
+            Dungeon.Find("UIGameWin").transform.Find("continueButton").name = "QuotaContinue";
+        }
+    }
+}
