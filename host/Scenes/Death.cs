@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using FMODUnity;
 using MagicaCloth2;
@@ -14,8 +15,9 @@ namespace Host
     {
         public static readonly Vector3 ChantPosition = new Vector3(-5f, 0f, -28f);
 
-        // The voice commands of the chant's words, in order (their words are in the voice language tables).
-        public static readonly string[] ChantWords = { "REVIVE_CHANT_RISE", "REVIVE_CHANT_RETURN", "REVIVE_CHANT_LIVE" };
+        // The voice commands of the chant's words, in order: the revive chant's (their words are in the voice
+        // language tables).
+        public static readonly string[] ChantWords = { "SPELL_ARC_REVIVE_CHANT_1", "SPELL_ARC_REVIVE_CHANT_2", "SPELL_ARC_REVIVE_CHANT_3" };
 
         public static void Ui(Component uiGame)
         {
@@ -51,6 +53,7 @@ namespace Host
             Build.Set(Effect(chant, "_windZoneEffect"), "WindZone", Build.Add<MagicaWindZone>(Build.Object("Wind", circle)));
             Build.Set(Effect(chant, "_musicEffect"), "Event", EventReference.Find("event:/Music/ReviveChant"));
             Build.Set(Effect(chant, "_musicEffect"), "ParameterName", "Progress");
+            Build.Set(Effect(chant, "_wordAudioEffect"), "WordEvents", ChantWords.Select(w => EventReference.Find("event:/Voice/ReviveChant/" + w)).ToArray());
         }
 
         // One of the chant's effect settings (a serialized class the loader has filled).

@@ -93,4 +93,31 @@ public class DeathTests
         Assert.Equal(friend.Pawn.Hurtbox.MaxHealth, friend.Pawn.Hurtbox.Health);
         Assert.False(friend.Pawn.Spectate.SpectatorEnabled);
     }
+
+    [Fact]
+    public void The_hub_chant_raises_a_friend_who_dies_while_someone_stands_in_it()
+    {
+        using GameWorld world = DungeonPlay.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        RemotePlayer friend = RemotePlayer.Join(world, "Friend");
+        world.Frames(2);
+        friend.Pawn.Hurtbox.SvDoRevive();
+        world.Pawn.SvTeleport(Host.Death.ChantPosition + new Vector3(0f, 0f, 4f), false, false);
+        world.Frames(30);
+
+        friend.Pawn.Hurtbox.OnHit(200);
+        world.Frames(10);
+        Assert.True(friend.Pawn.IsDead);
+        Assert.InRange(Vector3.Distance(friend.Pawn.transform.position, Host.Death.ChantPosition), 0f, 3f);
+
+        // The chant shows its words one by one above the circle; the living say each as it comes up.
+        Transform chant = GameObject.Find("ReviveChant").transform;
+        foreach (string word in new[] { "RISE", "AGAIN", "FRIEND" })
+        {
+            world.RunUntil(() => chant.GetComponentsInChildren<TMPro.TMP_Text>(false).Any(t => t.text == word), 250);
+            world.Do("say " + word.ToLowerInvariant());
+        }
+        world.RunUntil(() => !friend.Pawn.IsDead, 200);
+        Assert.Equal(friend.Pawn.Hurtbox.MaxHealth, friend.Pawn.Hurtbox.Health);
+    }
 }
