@@ -89,20 +89,27 @@ public class InventoryTests : IDisposable
     }
 
     [Fact]
-    public void A_stocked_stand_runs_out()
+    public void A_stocked_stand_and_the_pedestal_run_out_until_the_round_is_over()
     {
-        int food = Items.Prefabs.IndexOf(Items.Get("Bread"));
         Transform stand = GameObject.Find("BreadStand").transform;
-        _world.GoToStand(food);
+        _world.GoToStand(Items.Prefabs.IndexOf(Items.Get("Bread")));
         for (int i = 0; i < 4; i++)
         {
             Press("Interact");
         }
-
         Assert.Equal(3, Count("Bread"));
-        Assert.NotNull(Slot(1));
         Assert.Null(Slot(2));
         Assert.All(new[] { "Loaf1", "Loaf2", "Loaf3" }, loaf => Assert.False(stand.Find(loaf).gameObject.activeSelf));
+        var pedestal = GameObject.Find("Pedestal").GetComponent<InteractableSpawnItem>();
+        _world.GoToStand(Items.Prefabs.Count);
+        Press("Interact");
+        Assert.False(pedestal.enabled);
+
+        DungeonPlay.EnterDungeon(_world);
+        DungeonPlay.Extract(_world);
+        _world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.Lobby, 300);
+        Assert.All(new[] { "Loaf1", "Loaf2", "Loaf3" }, loaf => Assert.True(stand.Find(loaf).gameObject.activeSelf));
+        Assert.True(pedestal.enabled);
     }
 
     [Fact]
