@@ -11,9 +11,6 @@ namespace Host
     // and a pedestal that puts one out (InteractableSpawnItem).
     public static class Items
     {
-        // The layer the pawn's vision finds interactables on.
-        public const int InteractableLayer = 8;
-
         // The hub's stands: one a prefab, in a row (in the pawn systems' region, GameScene.cs).
         public static readonly Vector3 FirstStand = new Vector3(-11f, 0f, -20f);
         public const float StandSpacing = 1.4f;
@@ -40,15 +37,12 @@ namespace Host
             };
         }
 
-        // A prop any hand or inventory slot takes: networked body and collider on the interactable layer, the
-        // puppet prop the hand muscle holds, and its name in the item data.
+        // A prop any hand or inventory slot takes: a small prop body, the puppet prop the hand muscle holds, and
+        // its name in the item data.
         public static GameObject Prop(string name, string script, string itemKey)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = InteractableLayer;
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = 0.5f;
-            Build.Add<BoxCollider>(prefab).size = new Vector3(0.2f, 0.3f, 0.2f);
+            Props.Body(prefab, new Vector3(0.2f, 0.3f, 0.2f), 0.5f);
             Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
             Component prop = Build.Script(prefab, script);
             Build.Set(prop, "itemData", ItemData(itemKey));
@@ -166,7 +160,7 @@ namespace Host
         private static GameObject Stand(string name, GameObject parent, Vector3 position)
         {
             GameObject stand = Build.Object(name, parent, position);
-            stand.layer = InteractableLayer;
+            stand.layer = LayerMask.NameToLayer(Props.PropLayerName);
             Build.Add<NetworkIdentity>(stand);
             BoxCollider box = Build.Add<BoxCollider>(stand);
             box.size = new Vector3(0.5f, 1.5f, 0.5f);
