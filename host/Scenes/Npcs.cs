@@ -12,13 +12,16 @@ namespace Host
     //
     // Adding an NPC kind: write a builder `static GameObject Kind()` that starts with
     // `Component machine = Npc("Kind", "KindStateMachine", out GameObject prefab)` (a targeting subclass as
-    // `targeting:`, `aiAgent: true` for the NpcAIAgent instead of a NavMeshAgent), writes the machine's
+    // `targeting:`, `aiAgent: true` for the NpcAIAgent instead of a NavMeshAgent) and
+    // `SpawnRules(prefab, power, tier)` (what the dungeon's NPC spawner reads); write the machine's
     // [Serializable] settings with `Set(machine, "_settings.inner.field", value)` (a dotted path; a RangeFloat
-    // as `new RangeFloat(a, b)`), adds the parts its machine names, and returns `Finish(prefab)`; then add it
-    // to `_kinds`. Unset values keep the scripts' defaults; references left empty become empty children
-    // (Build.Wire). Into the world: `Spawn("Kind", position)` as the game's spawners do
-    // (GameManager.SpawnNetworkPrefab), `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a
-    // level holds one, and `Prefabs` are the dungeon's DungeonNpcSpawner list for its rooms.
+    // as `new RangeFloat(a, b)`; `Hitbox(...)` for an attack's hitbox), add the parts its machine names, and
+    // return `Finish(prefab)`; then add it to `_kinds`. Unset values keep the scripts' defaults; references
+    // left empty become empty children (Build.Wire).
+    // Into the world: `Spawn("Kind", position)` as the game's spawners do (GameManager.SpawnNetworkPrefab),
+    // `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a level holds one,
+    // `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle), and `Prefabs` are the list for
+    // the dungeon's DungeonNpcSpawner (its `npcPrefabs`).
     public static class Npcs
     {
         public const float Height = 1.8f;
@@ -29,13 +32,20 @@ namespace Host
             { "Goblin", Goblin },
             { "Gargoyle", Gargoyle },
             { "Slime", Slime },
+            { "BombMan", BombMan },
+            { "KnightBlind", KnightBlind },
+            { "Goatman", Goatman },
+            { "Ghost", Ghost },
+            { "Eye", Eye },
+            { "CursedCouch", CursedCouch },
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
 
         public static IEnumerable<string> Kinds => _kinds.Keys;
 
-        // The NpcBehaviour of every kind's prefab (built on first use).
+        // The NpcBehaviour of every kind the dungeon places in its rooms (built on first use); the ghost only
+        // comes when a round's time is up.
         public static List<Component> Prefabs
         {
             get
@@ -43,7 +53,10 @@ namespace Host
                 var list = new List<Component>();
                 foreach (string kind in _kinds.Keys)
                 {
-                    list.Add(Prefab(kind).GetComponent(Build.ScriptType("NpcBehaviour")));
+                    if (kind != "Ghost")
+                    {
+                        list.Add(Prefab(kind).GetComponent(Build.ScriptType("NpcBehaviour")));
+                    }
                 }
                 return list;
             }
@@ -58,17 +71,17 @@ namespace Host
             return prefab;
         }
 
-        // The scene's part: the manager that lets NPCs find each other.
-        public static void Create()
+        // The scene's part: the manager that lets NPCs find each other, and the ghost the game manager sends
+        // when the round's time is up.
+        public static void Create(Component gameManager)
         {
             Build.Script(Build.Object("NpcManager"), "NpcManager");
+            Build.Set(gameManager, "ghostNpc", Prefab("Ghost").GetComponent<NetworkIdentity>());
         }
 
         public static GameObject Spawn(string kind, Vector3 position, float yaw = 0f)
         {
-            Type gameManager = Build.ScriptType("GameManager");
-            MethodInfo spawn = gameManager.GetMethod("SpawnNetworkPrefab", new[] { typeof(NetworkIdentity), typeof(Vector3), typeof(Quaternion), typeof(bool) });
-            return (GameObject)spawn.Invoke(null, new object[] { Prefab(kind).GetComponent<NetworkIdentity>(), position, Quaternion.Euler(0f, yaw, 0f), false });
+            return ZALVIFEN.GameManager.SpawnNetworkPrefab(Prefab(kind).GetComponent<NetworkIdentity>(), position, Quaternion.Euler(0f, yaw, 0f), false);
         }
 
         public static Component Place(string kind, Vector3 position, float yaw = 0f)
@@ -125,6 +138,23 @@ namespace Host
             Component machine = Build.Script(prefab, machineType);
             Build.Set(npc, "stateMachine", machine);
             return machine;
+        }
+
+        // What the dungeon's NPC spawner reads from the prefab: power points, the first tier it appears at,
+        // and whether it comes in a group.
+        public static void SpawnRules(GameObject prefab, int power, int tier, bool multi = false)
+        {
+            Component npc = prefab.GetComponent(Build.ScriptType("NpcBehaviour"));
+            Build.Set(npc, "powerLevel", power);
+            Build.Set(npc, "tier", tier);
+            Build.Set(npc, "multiSpawn", multi);
+            Build.Set(npc, "multiMinSpawn", 2);
+            Build.Set(npc, "multiMaxSpawn", 4);
+        }
+
+        public static Component Targeting(GameObject prefab)
+        {
+            return prefab.GetComponent(Build.ScriptType("NpcTargeting"));
         }
 
         // References inside the prefab linked as its author links them; the rest become empty children. Fields
@@ -203,6 +233,7 @@ namespace Host
         private static GameObject Guard()
         {
             Component machine = Npc("Guard", "GuardStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 2, 1);
             Set(machine, "_idleSettings.targetDistanceToAlert.targetDistanceRange", new RangeFloat(0f, 8f));
             Set(machine, "_cautionSettings._noticedSettings.duration", 1.5f);
             Set(machine, "_cautionSettings._noticedSettings.alertLevelIncrease", 0.05f);
@@ -240,6 +271,7 @@ namespace Host
         private static GameObject Goblin()
         {
             Component machine = Npc("Goblin", "GoblinStateMachine", out GameObject prefab, targeting: "GoblinTargeting");
+            SpawnRules(prefab, 1, 1, multi: true);
             Set(machine, "_goblinSettings.targetDistSettings.targetDistanceRange", new RangeFloat(0f, 12f));
             Set(machine, "_goblinSettings.stalkingDuration", new RangeFloat(15f, 25f));
             Set(machine, "_goblinSettings.attackSettings.hitbox", Hitbox("GoblinStab", 1f));
@@ -257,6 +289,7 @@ namespace Host
         private static GameObject Gargoyle()
         {
             Component machine = Npc("Gargoyle", "GargoyleStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 4, 3);
             LayerMask walls = LayerMask.GetMask("Default", "Obstacles");
             Set(machine, "_idleSettings.targetDistanceToSpot.targetDistanceRange", new RangeFloat(0f, 8f));
             Set(machine, "_idleSettings.targetDistanceToSpot.minAngleToTargetTrigger", 0f);
@@ -276,6 +309,7 @@ namespace Host
         private static GameObject Slime()
         {
             Component machine = Npc("Slime", "SlimeStateMachine", out GameObject prefab, targeting: "NpcTargetingSlime");
+            SpawnRules(prefab, 1, 1);
             Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(2f, 4f));
             Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
             Set(machine, "_alertSettings._spottedSettings.animationSettings.animState", "Spotted");
@@ -298,38 +332,218 @@ namespace Host
             Build.Set(lava, "_areaSlowZone", slow);
             Component grower = Build.Script(prefab, "SlimeGrower");
             Build.Set(grower, "targetScaler", prefab.transform);
-            Build.Set(grower, "explosionPrefab", Build.Add<NetworkIdentity>(Hitbox("SlimeBurst", 4f)));
+            Build.Set(grower, "explosionPrefab", Build.Add<NetworkIdentity>(Hitbox("SlimeBurst", 4f, 0f)));
             Finish(prefab);
             Build.Set(lava, "slimePrefab", prefab.GetComponent<NetworkIdentity>());
             return prefab;
         }
 
-        // A goblin spawner as the ritual scroll holds one: a networked object that spawns its goblins when the
-        // server starts it.
-        public static Component GoblinSpawner(Vector3 position, int min, int max)
+        // The bomb man: idles and wanders, follows a pawn it spots at a distance and lobs a lit bomb at it,
+        // then runs off; turns to noises and searches.
+        private static GameObject BombMan()
         {
-            GameObject go = Build.Object("GoblinSpawner", null, position);
+            Component machine = Npc("BombMan", "BombManStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 3, 2);
+            Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_cautionSettings._noticedSettings.duration", 1f);
+            Set(machine, "_cautionSettings.searchDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_cautionSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_alertSettings._spottedSettings.alertLevelMeterIncrease", 0.1f);
+            Set(machine, "_alertSettings._followSettings.chaseDurationRange", new RangeFloat(10f, 15f));
+            Set(machine, "_alertSettings._followSettings.followTargetSettings.minDistance", 4f);
+            Set(machine, "_alertSettings._followSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 9f));
+            Set(machine, "_alertSettings.stopFollowDurationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings.searchStatedurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_alertSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings._bombThrowSettings.bombPrefab", Bomb());
+            Set(machine, "_alertSettings._bombThrowSettings.throwPoint", Build.Object("ThrowPoint", prefab, new Vector3(0.3f, 1.5f, 0.4f)).transform);
+            Set(machine, "_alertSettings._bombThrowSettings.animationStateName", "Throw");
+            Set(machine, "_alertSettings._runAwaySettings.maxDurationRange", new RangeFloat(2f, 3f));
+            Set(machine, "_alertSettings._runAwaySettings.minWanderRadius", 3f);
+            Set(machine, "_alertSettings._runAwaySettings.wanderRadius", 5f);
+            Set(machine, "_maxTimeRetreatDurationRange", new RangeFloat(20f, 30f));
+            Build.Set(machine, "_roamingEventPlay", Build.Script(prefab, "RandomEventPlaySync"));
+            return Finish(prefab);
+        }
+
+        // The bomb man's lit bomb: a small body that slides to a stop (no ground contact here, so it flies
+        // without gravity) and bursts when its fuse is out.
+        private static GameObject Bomb()
+        {
+            GameObject bomb = Build.Prefab("Bomb");
+            Build.Add<NetworkIdentity>(bomb);
+            Rigidbody body = Build.Add<Rigidbody>(bomb);
+            body.useGravity = false;
+            body.linearDamping = 0.5f;
+            Build.Add<SphereCollider>(bomb).radius = 0.2f;
+            Component timed = Build.Script(bomb, "TimedBomb");
+            Build.Set(timed, "explosionHitboxPrefab", Build.Add<NetworkIdentity>(Hitbox("BombBlast", 3f, 0f)));
+            Build.Set(timed, "rootTransform", bomb.transform);
+            MeshRenderer look = Build.Add<MeshRenderer>(bomb);
+            look.sharedMaterial = new Material(Shader.Find("Standard"));
+            Build.Set(timed, "bombRenderer", look);
+            Build.Wire(timed, 1, bomb);
+            return bomb;
+        }
+
+        // The blind knight: senses pawns only within reach and hunts by ear: walks to a noise, charges one
+        // close by and strikes where it came from; kept searching long enough, it escalates and charges faster.
+        private static GameObject KnightBlind()
+        {
+            Component machine = Npc("KnightBlind", "KnightBlindStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 3, 2);
+            Build.Set(Targeting(prefab), "searchRange", 1.5f);
+            Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_cautionSettings._noticedSettings.duration", 1f);
+            Set(machine, "_cautionSettings._noticedSettings.alertLevelIncrease", 0.05f);
+            Set(machine, "_cautionSettings.searchDurationRange", new RangeFloat(4f, 6f));
+            Set(machine, "_cautionSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_cautionSettings.searchDistanceSprint", 6f);
+            Set(machine, "_alertSettings._alertedSettings.alertLevelMeterIncrease", 0.1f);
+            Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_alertSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 1.5f));
+            Set(machine, "_alertSettings.waitEscalatedDurationRange", new RangeFloat(6f, 8f));
+            Set(machine, "_alertSettings._attackSettings.hitbox", Hitbox("KnightSlash", 1.2f));
+            Set(machine, "_alertSettings.searchStateDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_alertSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_escalatedSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_escalatedSettings._spottedSettings.alertLevelMeterIncrease", 0.2f);
+            Set(machine, "_escalatedSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 1.5f));
+            Set(machine, "_escalatedSettings._attackSettings.hitbox", Hitbox("KnightSlash", 1.2f));
+            Set(machine, "_escalatedSettings.searchStateDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_escalatedSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_maxTimeRetreatDurationRange", new RangeFloat(20f, 30f));
+            return Finish(prefab);
+        }
+
+        // The goatman: blind, it stands or wanders until it hears something, listens, and charges the next
+        // noise it hears (at once when it is close), rams whatever stands there and takes a while to get up.
+        private static GameObject Goatman()
+        {
+            Component machine = Npc("Goatman", "GoatmanStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 4, 2);
+            Build.Set(Targeting(prefab), "searchRange", 0.5f);
+            Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(4f, 6f));
+            Set(machine, "_alertSettings._alertedSettings.duration", 5f);
+            Set(machine, "_chargeSettings._attackSettings.hitbox", Hitbox("GoatmanRam", 1.3f));
+            Set(machine, "_chargeSettings._attackSettings.attackAnimName", "Ram");
+            Set(machine, "_chargeSettings._attackSettings.damage", 30);
+            Set(machine, "_chargeSettings._attackSettings.pushForce", 40f);
+            Set(machine, "_chargeSettings._recoverySettings.duration", 2f);
+            Set(machine, "_playerControlledSettings.attackSettings.hitbox", Hitbox("GoatmanRam", 1.3f));
+            return Finish(prefab);
+        }
+
+        // The ghost: rises where the round's time ran out, haunts the lowest living player from in front of
+        // it, then closes in and catches it (a kill).
+        private static GameObject Ghost()
+        {
+            Component machine = Npc("Ghost", "GhostStateMachine", out GameObject prefab);
+            prefab.GetComponent<Rigidbody>().isKinematic = true; // it rises through floors and passes through walls
+            Set(machine, "_chaseSettings._hauntSettings._followSettings.followRange", 4f);
+            Set(machine, "_chaseSettings._hauntSettings._followSettings.moveSpeed", 2f);
+            Set(machine, "_chaseSettings._chaseSettings._followSettings.followRange", 0f);
+            Set(machine, "_chaseSettings._chaseSettings._followSettings.moveSpeed", 2f);
+            Set(machine, "_chaseSettings._caughtSettings.attackAnimName", "Catch");
+            return Finish(prefab);
+        }
+
+        // The eye: hidden, it appears floating near a player, looks around, and when it spots a pawn it marks
+        // it with its laser, charges and strikes it, then fades away to wait; sooner at higher alert levels.
+        private static GameObject Eye()
+        {
+            Component machine = Npc("Eye", "EyeStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 4, 3);
+            Build.Set(machine, "worldHeight", 1.5f);
+            Build.SetList(machine, "inactiveWaitDurationAlertLevelMult", 1f, 1.5f, 2f, 3f);
+            Set(machine, "_visibilitySettings.waitDurationRange", new RangeFloat(4f, 6f));
+            Set(machine, "_visibilitySettings.appearSettings.preAppearDuration", 1f);
+            Set(machine, "_visibilitySettings.appearSettings.duration", 1f);
+            Set(machine, "_visibilitySettings.appearSettings.playerNearRandomRadius", 5f);
+            Set(machine, "_visibilitySettings.appearSettings.minDistFromPlayer", 3f);
+            Set(machine, "_visibilitySettings.appearSettings.randomLocationRadius", 10f);
+            Set(machine, "_visibilitySettings.disappearSettings.duration", 1f);
+            Set(machine, "_watchingSettings.scanningSettings.duration", new RangeFloat(8f, 10f));
+            Set(machine, "_watchingSettings.alertedSettings.duration", 2f);
+            Set(machine, "_watchingSettings.lostTargetDurationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_attackSettings.spottedSettings.duration", 1f);
+            Set(machine, "_attackSettings.spottedSettings.alertLevelMeterIncrease", 0.1f);
+            Set(machine, "_attackSettings.chargingAttackDuration", 1f);
+            Set(machine, "_attackSettings.chargingAttackVfx", Build.Prefab("EyeMark"));
+            GameObject laser = Build.Prefab("EyeLaser");
+            Build.Wire(Build.Script(laser, "VFXTether"), 1, laser);
+            Set(machine, "_attackSettings.chargingAttackLaserVfx", laser);
+            Set(machine, "_attackSettings.attackSettings.damage", 25);
+            GameObject iris = Build.Object("Iris", prefab, new Vector3(0f, 0f, 0.3f));
+            MeshRenderer irisLook = Build.Add<MeshRenderer>(iris);
+            irisLook.sharedMaterials = new[] { new Material(Shader.Find("Standard")) };
+            Build.Set(machine, "_irisRenderer", irisLook);
+            Build.Set(machine, "_rootRenderer", Build.Object("Body", prefab));
+            Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
+            return Finish(prefab);
+        }
+
+        // The cursed couch: stands still as furniture until a pawn comes into view, then grunts, chases and
+        // rams it; chased long enough it backs off, and when it loses its target it settles by a wall again.
+        private static GameObject CursedCouch()
+        {
+            Component machine = Npc("CursedCouch", "CursedCouchStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 2, 1);
+            Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_alertSettings.targetFollowSettings.minDistance", 1f);
+            Set(machine, "_alertSettings.targetFollowSettings.minAngleFromTarget", 0f);
+            Set(machine, "_alertSettings.stopChaseDurationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 2f));
+            Set(machine, "_alertSettings._attackSettings.hitbox", Hitbox("CouchRam", 1.2f));
+            Set(machine, "_alertSettings._attackSettings.attackAnimName", "Ram");
+            Set(machine, "_alertSettings.retreatSettings.maxDurationRange", new RangeFloat(3f, 4f));
+            Set(machine, "_alertSettings.maxTimeRetreatDurationRange", new RangeFloat(8f, 10f));
+            Set(machine, "_playerControlledSettings.attackSettings.hitbox", Hitbox("CouchRam", 1.2f));
+            return Finish(prefab);
+        }
+
+        // A spawner a level holds (the ritual scroll's GoblinSpawner, the celestial statue's GargoyleSpawner): a
+        // networked scene object with its settings, spawned when the server starts it.
+        public static Component SceneSpawner(string script, Vector3 position, params (string field, object value)[] settings)
+        {
+            GameObject go = Build.Object(script, null, position);
             go.SetActive(false);
             Build.Add<NetworkIdentity>(go);
-            Component spawner = Build.Script(go, "GoblinSpawner");
-            Build.Set(spawner, "goblinPrefab", Prefab("Goblin"));
-            Build.Set(spawner, "minGoblinCount", min);
-            Build.Set(spawner, "maxGoblinCount", max);
-            Build.Set(spawner, "randomPositionRange", new Vector3(2f, 0f, 2f));
+            Component spawner = Build.Script(go, script);
+            foreach ((string field, object value) in settings)
+            {
+                Build.Set(spawner, field, value);
+            }
             go.SetActive(true);
             NetworkServer.Spawn(go);
             return spawner;
         }
 
-        // A strike's hitbox: a networked trigger sphere in front of the firing point.
-        public static GameObject Hitbox(string name, float radius)
+        public static Component GoblinSpawner(Vector3 position, int min, int max)
+        {
+            return SceneSpawner("GoblinSpawner", position, ("goblinPrefab", Prefab("Goblin")), ("minGoblinCount", min), ("maxGoblinCount", max),
+                ("randomPositionRange", new Vector3(2f, 0f, 2f)));
+        }
+
+        // The gargoyle's stone statue (no NPC), shown by the spawner before the gargoyle may come alive.
+        public static Component GargoyleSpawner(Vector3 position, bool statueMode)
+        {
+            GameObject statue = Build.Prefab("GargoyleStatue");
+            Build.Add<BoxCollider>(statue).size = new Vector3(1f, 2f, 1f);
+            return SceneSpawner("GargoyleSpawner", position, ("gargoylePrefab", Prefab("Gargoyle")), ("staticGargoylePrefab", statue),
+                ("enableStatueMode", statueMode));
+        }
+
+        // A strike's hitbox: a networked trigger sphere in front of the firing point (a blast: around it).
+        public static GameObject Hitbox(string name, float radius, float forward = 0.8f)
         {
             GameObject hitbox = Build.Prefab(name);
             Build.Add<NetworkIdentity>(hitbox);
             SphereCollider sphere = Build.Add<SphereCollider>(hitbox);
             sphere.isTrigger = true;
             sphere.radius = radius;
-            sphere.center = new Vector3(0f, 1f, 0.8f);
+            sphere.center = new Vector3(0f, forward > 0f ? 1f : 0f, forward);
             Component hit = Build.Script(hitbox, "HitboxHit");
             Build.Set(hit, "doTtl", true);
             Build.Set(hit, "ttl", 0.2f);
