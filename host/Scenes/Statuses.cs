@@ -45,7 +45,7 @@ namespace Host
                 Status("StatusProtectionSO", "Protection", ("protectionVFX", Vfx("Protection")), ("protectionSfx", Sfx("Protection/Start"))),
                 Status("StatusShrunkSO", "Shrunk"),
                 Status("StatusSilencedSO", "Silenced", ("loopSfxEvent", Sfx("Silenced/Loop")), ("snapshotEvent", Sfx("Silenced/Snapshot"))),
-                Status("StatusStrengthSO", "Strength", ("vfxPrefab", Vfx("Strength"))));
+                Status("StatusStrengthSO", "Strength", ("additiveStrength", 500f), ("vfxPrefab", Vfx("Strength"))));
             return library;
         }
 

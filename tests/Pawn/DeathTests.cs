@@ -84,9 +84,8 @@ public class DeathTests
         Vector3 body = friend.Pawn.transform.position;
         Vector3 middle = world.Pawn.CurrentRoom.bounds.center;
         middle.y = body.y;
-        world.Pawn.SvTeleport(body + (middle - body).normalized * 2.5f, false, false);
-        world.Frames(5);
-        CameraManager.Instance.ForceLookAtDirection(body + Vector3.up - world.Pawn.PawnCamera.camTransform.position);
+        world.GoTo(body + (middle - body).normalized * 2.5f);
+        world.LookAt(body + Vector3.up);
         world.Do("hold Drop 110");
         world.RunUntil(() => !friend.Pawn.IsDead, 140);
 
@@ -102,8 +101,8 @@ public class DeathTests
         RemotePlayer friend = RemotePlayer.Join(world, "Friend");
         world.Frames(2);
         friend.Pawn.Hurtbox.SvDoRevive();
-        world.Pawn.SvTeleport(Host.Death.ChantPosition + new Vector3(0f, 0f, 4f), false, false);
-        world.Frames(30);
+        world.GoTo(Host.Death.ChantPosition + new Vector3(0f, 0f, 4f));
+        world.Frames(25);
 
         friend.Pawn.Hurtbox.OnHit(200);
         world.Frames(10);

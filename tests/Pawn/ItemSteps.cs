@@ -8,8 +8,7 @@ public static class ItemSteps
 {
     public static void GoToStand(this GameWorld world, int stand)
     {
-        world.Pawn.SvTeleport(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, -1f), false, false);
-        world.Frames(5);
+        world.GoBefore(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, 0f), 1f);
     }
 
     public static NetworkPuppetProp Take(this GameWorld world, string item)

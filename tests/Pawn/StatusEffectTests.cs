@@ -186,6 +186,27 @@ public class StatusEffectTests : IDisposable
     }
 
     [Fact]
+    public void Strength_lets_the_pawn_lift_a_heavy_crate_with_its_grab()
+    {
+        GameObject prefab = Props.Prefab("HeavyCrate", new Vector3(0.5f, 0.5f, 0.5f));
+        GameObject crate = GameManager.SpawnNetworkPrefab(prefab.GetComponent<Mirror.NetworkIdentity>(), new Vector3(6f, 0.25f, 4f), Quaternion.identity);
+        crate.GetComponent<Rigidbody>().mass = 60f;
+        StatusSO status = Give("StatusStrengthSO", 2f);
+        _world.GoBefore(crate.transform.position);
+        _world.LookAt(crate.transform.position);
+        _world.Do("hold Fire 250");
+        _world.Frames(2);
+        _world.LookAt(Pawn.PawnCamera.camTransform.position + Vector3.forward);
+        _world.Frames(50);
+        Assert.True(crate.transform.position.y > 1.2f);
+
+        RunOut(status);
+        _world.Frames(80);
+        Assert.True(Pawn.GrabInteractions.IsGrabbing);
+        Assert.True(crate.transform.position.y < 0.6f, crate.transform.position + "");
+    }
+
+    [Fact]
     public void A_status_given_again_runs_anew_and_does_not_stack()
     {
         StatusSO status = Give("StatusShrunkSO");
