@@ -125,4 +125,27 @@ public class InventoryTests : IDisposable
         Assert.Equal(1, Count("PotionHp"));
         Assert.Equal("PotionHp(Clone)", Hands.NetworkCurrentRightHandNetworkProp?.name);
     }
+
+    [Fact]
+    public void What_the_pawn_carries_is_saved_with_the_game_and_given_back_when_it_is_played_again()
+    {
+        foreach (string item in new[] { "PotionHp", "Bread", "PotionStamina" })
+        {
+            _world.GoToStand(Items.Prefabs.IndexOf(Items.Get(item)));
+            Press("Interact");
+        }
+        MenuSteps.LeaveGame(_world);
+
+        _world.Click("Play");
+        _world.RunUntil(() => _world.Player.CanClick("SaveSlot"), 500);
+        int from = _world.Player.Log.Count;
+        UIManager.Submit(MenuSteps.Slots()[0].Selectable);
+        _world.RunUntil(() => _world.Player.Log.Skip(from).Contains(">STATE_GAME_ACTIVE") && Pawn != null, 1000);
+        _world.Frames(10);
+
+        Assert.Equal("PotionHp(Clone)", Hands.NetworkCurrentRightHandNetworkProp?.name);
+        Assert.Equal("Bread(Clone)", Hands.NetworkCurrentLeftHandNetworkProp?.name);
+        Assert.Equal("PotionStamina(Clone)", Slot(1)?.name);
+        Assert.Equal(PropState.InInventory, Slot(1).CurrentState.state);
+    }
 }
