@@ -174,15 +174,19 @@ public class StatusEffectTests : IDisposable
     }
 
     [Fact]
-    public void Silenced_stops_voice_spells_and_slows_the_pawn()
+    public void Silenced_stops_voice_spells_slows_the_pawn_and_shows_its_overlay()
     {
         float normal = Walk();
+        CanvasGroup overlay = UIManager.Instance.uiGame.uiOverlayEffects.transform.Find("silencedOverlayFader").GetComponent<CanvasGroup>();
         StatusSO status = Give("StatusSilencedSO", 2f);
         Assert.Equal(1, Pawn.SilencedLocks);
         Assert.True(Walk() < normal - 0.25f);
+        Assert.Equal(1f, overlay.alpha);
 
         RunOut(status);
+        _world.Frames(2);
         Assert.Equal(0, Pawn.SilencedLocks);
+        Assert.Equal(0f, overlay.alpha);
     }
 
     [Fact]
