@@ -120,6 +120,7 @@ namespace Host
             PawnCourse.Hub(hub);
             Props.Hub(hub);
             Items.Hub(hub);
+            Death.Hub(hub);
             World.Hub(hub);
         }
 

@@ -11,12 +11,9 @@ namespace Host
     // and a pedestal that puts one out (InteractableSpawnItem).
     public static class Items
     {
-        // The layer the pawn's vision finds interactables on.
-        public const int InteractableLayer = 8;
-
         // The hub's stands: one a prefab, in a row (in the pawn systems' region, GameScene.cs).
         public static readonly Vector3 FirstStand = new Vector3(-11f, 0f, -20f);
-        public const float StandSpacing = 1.5f;
+        public const float StandSpacing = 1.4f;
 
         // The item prefabs of the game scene last built, in the order of the hub's stands.
         public static List<GameObject> Prefabs { get; private set; }
@@ -35,19 +32,17 @@ namespace Host
                 RandomStatusPotion(),
                 Potion("Stamina", "PotionEffectStamina", ("maxStaminaAmount", 25f), ("additiveRegenAmount", 5f)),
                 Potion("Invisibility", "PotionEffectStatus", ("status", Statuses.Get("StatusInvisibiliySO")), ("customDuration", 10f)),
+                RevivePotion(),
                 Consumable("Bread", "PotionEffectHp", ("healAmount", 10)),
             };
         }
 
-        // A prop any hand or inventory slot takes: networked body and collider on the interactable layer, the
-        // puppet prop the hand muscle holds, and its name in the item data.
+        // A prop any hand or inventory slot takes: a small prop body, the puppet prop the hand muscle holds, and
+        // its name in the item data.
         public static GameObject Prop(string name, string script, string itemKey)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = InteractableLayer;
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = 0.5f;
-            Build.Add<BoxCollider>(prefab).size = new Vector3(0.2f, 0.3f, 0.2f);
+            Props.Body(prefab, new Vector3(0.2f, 0.3f, 0.2f), 0.5f);
             Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
             Component prop = Build.Script(prefab, script);
             Build.Set(prop, "itemData", ItemData(itemKey));
@@ -63,7 +58,7 @@ namespace Host
         }
 
         // A potion: drunk with Use while held, its effect (on its own child object) comes after the casting time
-        // and leaves the bottle empty.
+        // and leaves the bottle empty. The glass breaks on a hard knock.
         private static GameObject Potion(string name, string effectScript, params (string field, object value)[] settings)
         {
             GameObject prefab = Prop("Potion" + name, "NetworkPuppetPropPotion", "ITEM_POTION_" + name.ToUpperInvariant());
@@ -79,7 +74,25 @@ namespace Host
             Build.Set(potion, "emptyDropsVfx", Build.Add<ParticleSystem>(Build.Object("EmptyDrops", prefab)));
             Build.Set(potion, "emptyBottlePurchasePrice", 5);
             Build.Set(potion, "purchasePrice", 40);
-            Build.Wire(potion, 1, prefab);
+            Build.Script(prefab, "NetworkPhysicsPropDestroy");
+            return prefab;
+        }
+
+        // A potion of life: it heals who drinks it, and smashed while full it leaves a splash that revives the
+        // dead it touches.
+        private static GameObject RevivePotion()
+        {
+            GameObject splash = Build.Prefab("ReviveSplash");
+            Build.Add<NetworkIdentity>(splash);
+            SphereCollider area = Build.Add<SphereCollider>(splash);
+            area.isTrigger = true;
+            area.radius = 1.5f;
+            Component revive = Build.Script(splash, "HitboxRevive");
+            Build.Set(revive, "doTtl", true);
+            Build.Set(revive, "ttl", 0.5f);
+
+            GameObject prefab = Potion("Revive", "PotionEffectHp", ("healAmount", 50));
+            Build.Set(Build.Script(prefab, "NetworkPuppetPropPotion"), "destroyExtinguisherPrefab", splash);
             return prefab;
         }
 
@@ -147,7 +160,7 @@ namespace Host
         private static GameObject Stand(string name, GameObject parent, Vector3 position)
         {
             GameObject stand = Build.Object(name, parent, position);
-            stand.layer = InteractableLayer;
+            stand.layer = LayerMask.NameToLayer(Props.PropLayerName);
             Build.Add<NetworkIdentity>(stand);
             BoxCollider box = Build.Add<BoxCollider>(stand);
             box.size = new Vector3(0.5f, 1.5f, 0.5f);

@@ -18,12 +18,6 @@ public class InventoryTests : IDisposable
 
     public void Dispose() => _world.Dispose();
 
-    private void GoTo(int stand)
-    {
-        Pawn.SvTeleport(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, -1f), false, false);
-        _world.Frames(5);
-    }
-
     private void Press(string action)
     {
         _world.Do("press " + action);
@@ -37,7 +31,7 @@ public class InventoryTests : IDisposable
     [Fact]
     public void Items_fill_the_main_hand_the_other_hand_then_the_slots()
     {
-        GoTo(Items.Prefabs.IndexOf(Items.Get("PotionHp")));
+        _world.GoToStand(Items.Prefabs.IndexOf(Items.Get("PotionHp")));
         for (int i = 0; i < 5; i++)
         {
             Press("Interact");
@@ -55,9 +49,9 @@ public class InventoryTests : IDisposable
     [Fact]
     public void Slot_keys_and_the_wheel_bring_a_stored_item_to_the_main_hand()
     {
-        GoTo(0);
+        _world.GoToStand(0);
         Press("Interact");
-        GoTo(1);
+        _world.GoToStand(1);
         Press("Interact");
         Press("Interact");
         NetworkPuppetProp stored = Slot(1);
@@ -77,7 +71,7 @@ public class InventoryTests : IDisposable
     [Fact]
     public void Dropping_frees_the_main_slot_and_switching_hands_fills_it()
     {
-        GoTo(0);
+        _world.GoToStand(0);
         Press("Interact");
         Press("Interact");
         NetworkPuppetProp main = Hands.NetworkCurrentRightHandNetworkProp;
@@ -95,26 +89,33 @@ public class InventoryTests : IDisposable
     }
 
     [Fact]
-    public void A_stocked_stand_runs_out()
+    public void A_stocked_stand_and_the_pedestal_run_out_until_the_round_is_over()
     {
-        int food = Items.Prefabs.IndexOf(Items.Get("Bread"));
         Transform stand = GameObject.Find("BreadStand").transform;
-        GoTo(food);
+        _world.GoToStand(Items.Prefabs.IndexOf(Items.Get("Bread")));
         for (int i = 0; i < 4; i++)
         {
             Press("Interact");
         }
-
         Assert.Equal(3, Count("Bread"));
-        Assert.NotNull(Slot(1));
         Assert.Null(Slot(2));
         Assert.All(new[] { "Loaf1", "Loaf2", "Loaf3" }, loaf => Assert.False(stand.Find(loaf).gameObject.activeSelf));
+        var pedestal = GameObject.Find("Pedestal").GetComponent<InteractableSpawnItem>();
+        _world.GoToStand(Items.Prefabs.Count);
+        Press("Interact");
+        Assert.False(pedestal.enabled);
+
+        DungeonPlay.EnterDungeon(_world);
+        DungeonPlay.Extract(_world);
+        _world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.Lobby, 300);
+        Assert.All(new[] { "Loaf1", "Loaf2", "Loaf3" }, loaf => Assert.True(stand.Find(loaf).gameObject.activeSelf));
+        Assert.True(pedestal.enabled);
     }
 
     [Fact]
     public void The_pedestal_puts_out_one_potion_to_pick_up()
     {
-        GoTo(Items.Prefabs.Count);
+        _world.GoToStand(Items.Prefabs.Count);
         Press("Interact");
         Assert.Equal(1, Count("PotionHp"));
         Assert.Null(Hands.NetworkCurrentRightHandNetworkProp);
@@ -123,5 +124,28 @@ public class InventoryTests : IDisposable
         Press("Interact");
         Assert.Equal(1, Count("PotionHp"));
         Assert.Equal("PotionHp(Clone)", Hands.NetworkCurrentRightHandNetworkProp?.name);
+    }
+
+    [Fact]
+    public void What_the_pawn_carries_is_saved_with_the_game_and_given_back_when_it_is_played_again()
+    {
+        foreach (string item in new[] { "PotionHp", "Bread", "PotionStamina" })
+        {
+            _world.GoToStand(Items.Prefabs.IndexOf(Items.Get(item)));
+            Press("Interact");
+        }
+        MenuSteps.LeaveGame(_world);
+
+        _world.Click("Play");
+        _world.RunUntil(() => _world.Player.CanClick("SaveSlot"), 500);
+        int from = _world.Player.Log.Count;
+        UIManager.Submit(MenuSteps.Slots()[0].Selectable);
+        _world.RunUntil(() => _world.Player.Log.Skip(from).Contains(">STATE_GAME_ACTIVE") && Pawn != null, 1000);
+        _world.Frames(10);
+
+        Assert.Equal("PotionHp(Clone)", Hands.NetworkCurrentRightHandNetworkProp?.name);
+        Assert.Equal("Bread(Clone)", Hands.NetworkCurrentLeftHandNetworkProp?.name);
+        Assert.Equal("PotionStamina(Clone)", Slot(1)?.name);
+        Assert.Equal(PropState.InInventory, Slot(1).CurrentState.state);
     }
 }

@@ -15,40 +15,43 @@ public class PotionTests : IDisposable
 
     public void Dispose() => _world.Dispose();
 
-    private NetworkPuppetProp Take(string item)
+    private void Press(string action)
     {
-        int stand = Items.Prefabs.IndexOf(Items.Get(item));
-        Pawn.SvTeleport(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, -1f), false, false);
-        _world.Frames(5);
-        _world.Do("press Interact");
+        _world.Do("press " + action);
         _world.Frames(2);
-        NetworkPuppetProp held = Pawn.PropInteractions.NetworkCurrentRightHandNetworkProp;
-        Assert.Equal(item + "(Clone)", held?.name);
-        return held;
     }
 
     private NetworkPuppetProp Drink(string item)
     {
-        NetworkPuppetProp held = Take(item);
+        NetworkPuppetProp held = _world.Take(item);
         _world.Do("press Use");
         _world.Frames(55);
         return held;
     }
 
     [Fact]
-    public void Cooldown_potion_shortens_spell_cooldowns_for_good()
+    public void Cooldown_potions_shorten_spell_cooldowns_down_to_the_cap()
     {
         Drink("PotionCooldown");
-
         Assert.Equal(0.8f, Pawn.EffectiveCDRMultiplier, 3);
+
+        for (int i = 0; i < 3; i++)
+        {
+            Press("Drop");
+            Drink("PotionCooldown");
+        }
+        Assert.Equal(0.3f, Pawn.EffectiveCDRMultiplier, 3);
     }
 
     [Fact]
-    public void Double_jump_potion_adds_an_air_jump()
+    public void Double_jump_potion_adds_one_air_jump_at_most()
     {
         Drink("PotionDoubleJump");
-
         Assert.Equal(1, Pawn.EffectiveAdditiveExtraAirJumps);
+        Assert.Equal(1, Pawn.ControllerStateMachine.MoveJumpState.JumpComponent.AdditiveMaxInAirJumpCount);
+
+        Press("Drop");
+        Drink("PotionDoubleJump");
         Assert.Equal(1, Pawn.ControllerStateMachine.MoveJumpState.JumpComponent.AdditiveMaxInAirJumpCount);
     }
 
@@ -56,7 +59,7 @@ public class PotionTests : IDisposable
     public void Hp_potion_heals_once_and_leaves_an_empty_bottle()
     {
         Pawn.Hurtbox.SvSetHealth(40);
-        var potion = (NetworkPuppetPropPotion)Take("PotionHp");
+        var potion = (NetworkPuppetPropPotion)_world.Take("PotionHp");
         _world.Do("press Use");
         _world.Frames(20);
         Assert.Equal(40, Pawn.Hurtbox.Health);
@@ -74,7 +77,7 @@ public class PotionTests : IDisposable
     public void Dropping_a_potion_while_drinking_spills_nothing()
     {
         Pawn.Hurtbox.SvSetHealth(40);
-        var potion = (NetworkPuppetPropPotion)Take("PotionHp");
+        var potion = (NetworkPuppetPropPotion)_world.Take("PotionHp");
         _world.Do("press Use");
         _world.Frames(10);
         _world.Do("press Drop");

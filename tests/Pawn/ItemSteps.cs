@@ -1,0 +1,23 @@
+using Host;
+using UnityEngine;
+using Xunit;
+using ZALVIFEN;
+
+// Taking an item as the player does: standing before its stand in the hub, looking at it, Interact.
+public static class ItemSteps
+{
+    public static void GoToStand(this GameWorld world, int stand)
+    {
+        world.GoBefore(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, 0f), 1f);
+    }
+
+    public static NetworkPuppetProp Take(this GameWorld world, string item)
+    {
+        world.GoToStand(Items.Prefabs.IndexOf(Items.Get(item)));
+        world.Do("press Interact");
+        world.Frames(2);
+        NetworkPuppetProp held = world.Pawn.PropInteractions.NetworkCurrentRightHandNetworkProp;
+        Assert.Equal(item + "(Clone)", held?.name);
+        return held;
+    }
+}
