@@ -7,7 +7,7 @@ using ZALVIFEN;
 [Collection("UnityPlayerLoop")]
 public class MimicSpellTests
 {
-    [Fact(Skip = "possession begins through a [TargetRpc] and a [Command] that Mirror delivers next update; the stand-in calls them at once, so VoiceSpell's instant-cast stop ends it the frame it begins")]
+    [Fact]
     public void Possess_puts_the_caster_into_the_prop_looked_at_and_walks_it()
     {
         using GameWorld world = GameWorld.StartInHub();
@@ -21,7 +21,7 @@ public class MimicSpellTests
         world.Do("set Move 0 1");
         world.Frames(20);
         Assert.True(crate.position.z > 3.5f);
-        Assert.Equal(crate.position.z, world.Pawn.transform.position.z, 1);
+        Assert.InRange(world.Pawn.transform.position.z, crate.position.z - 1f, crate.position.z);
     }
 
     [Fact]

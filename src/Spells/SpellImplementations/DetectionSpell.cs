@@ -17,8 +17,6 @@ namespace ZALVIFEN
         private List<GameObject> spawnedIndicators = new List<GameObject>();
         private Coroutine despawnCoroutine;
 
-        public override bool IsInstantCast => false;
-
         public override void OnSpellActivate()
         {
             base.OnSpellActivate();
@@ -39,8 +37,15 @@ namespace ZALVIFEN
 
             if (positions.Count > 0)
             {
-                RpcSpawnIndicators(positions.ToArray());
+                StartCoroutine(RpcAfterUpdate(positions.ToArray()));
             }
+        }
+
+        // Mirror hands a host's own client its ClientRpc after the server's update, not within the cast
+        private IEnumerator RpcAfterUpdate(Vector3[] positions)
+        {
+            yield return new WaitForEndOfFrame();
+            RpcSpawnIndicators(positions);
         }
 
         [ClientRpc]

@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 using FMODUnity;
 using Mirror;
@@ -129,8 +130,15 @@ namespace ZALVIFEN
             // on the server ask the caster's client to find the prop to possess
             if (isServer && casterIdentity != null)
             {
-                TargetRpcSpellActivate(casterIdentity.connectionToClient);
+                StartCoroutine(TargetRpcAfterUpdate(casterIdentity.connectionToClient));
             }
+        }
+
+        // Mirror hands a host's own client its TargetRpc after the server's update, not within the cast
+        private IEnumerator TargetRpcAfterUpdate(NetworkConnection target)
+        {
+            yield return new WaitForEndOfFrame();
+            TargetRpcSpellActivate(target);
         }
 
         [TargetRpc]
