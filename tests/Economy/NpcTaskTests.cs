@@ -104,16 +104,21 @@ public class NpcTaskTests
         Assert.Equal(1, task.CurrentProgress);
     }
 
-    [Fact]
-    public void A_valuable_caught_by_a_tornado_counts_for_the_mover_and_scores()
+    [Theory]
+    [InlineData("tornado")]
+    [InlineData("push")]
+    [InlineData("grab")]
+    public void A_valuable_moved_by_a_spell_counts_for_the_mover_and_scores(string spell)
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
         DungeonPlay.EnterDungeon(world);
         GameplayTask task = TaskTests.Task<TagObjectsTaskSO>(world);
         int score = GameManager.Instance.RoundScore;
-        ShopTests.Spawn(Economy.ValuablePrefab, Ahead(world, 3f) + Vector3.up * 0.5f, still: true);
-        world.Do("say tornado");
+        GameObject valuable = ShopTests.Spawn(Economy.ValuablePrefab, Ahead(world, 3f) + Vector3.up * 0.5f);
+        world.Frames(20);
+        Aims.LookAt(world, valuable.transform.position);
+        world.Do("say " + spell);
         world.RunUntil(() => task.CurrentProgress == 1, 200);
         Assert.Equal(score + 10 + (task.isCompleted ? 100 : 0), GameManager.Instance.RoundScore);
     }

@@ -336,6 +336,11 @@ namespace ZALVIFEN
             // Add tag to target
             if (targetIdentity != null)
             {
+                if (Caster != null && targetIdentity.TryGetComponent(out ValuableObject valuableObject))
+                {
+                    valuableObject.SetAndPropagateRecentInteractor(Caster.netId);
+                }
+
                 if (targetIdentity.TryGetComponent(out TaggableObject taggable))
                 {
                     taggable.AddTag(TagReferences.MovedTag);
@@ -345,11 +350,6 @@ namespace ZALVIFEN
                     {
                         taggable.AddTag(spellTag);
                     }
-                }
-
-                if (Caster != null && targetIdentity.TryGetComponent(out ValuableObject valuableObject))
-                {
-                    valuableObject.SetAndPropagateRecentInteractor(Caster.netId);
                 }
             }
 

@@ -123,6 +123,9 @@ namespace ZALVIFEN
 
                 HandleNpcAwareness(targetIdentity);
 
+                if (Caster != null && targetIdentity.TryGetComponent<ValuableObject>(out var valuableObject))
+                    valuableObject.SetRecentInteractor(Caster.netId);
+
                 if (targetIdentity.TryGetComponent<TaggableObject>(out var taggableObject))
                 {
                     if (taggableObject.HasTag(TagReferences.ImmovableTag)) return;
@@ -131,9 +134,6 @@ namespace ZALVIFEN
                     if (spellTag != null)
                         taggableObject.AddTag(spellTag);
                 }
-
-                if (Caster != null && targetIdentity.TryGetComponent<ValuableObject>(out var valuableObject))
-                    valuableObject.SetRecentInteractor(Caster.netId);
             }
 
             if (targetRigidbody.GetComponentInParent<IGrabable<NetworkIdentity>>() != null)
