@@ -33,6 +33,7 @@ namespace Host
         {
             PlayerLoop.Reset();
             ClearStaticEvents();
+            NameLayers();
             Application.SetDataFolder(dataFolder);
             InstallStreamingAssets();
             Application.logMessageReceived += OnLog;
@@ -54,6 +55,17 @@ namespace Host
             {
                 PlayerLoop.Step();
                 ReleaseHeld();
+            }
+        }
+
+        // The project's layers, as its settings name them: the numbers the game's own masks hold (entities 64,
+        // ground 1 << 7, props and interactables 256, ragdolls left out of sight lines 512, obstacles 1024).
+        private static void NameLayers()
+        {
+            string[] names = { "Entity", "Ground", "Prop", "Ragdoll", "Obstacles" };
+            for (int i = 0; i < names.Length; i++)
+            {
+                LayerMask.SetLayerName(6 + i, names[i]);
             }
         }
 

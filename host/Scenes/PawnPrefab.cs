@@ -28,7 +28,8 @@ namespace Host
             "PawnSpectate", "PawnMaterial", "PawnStatus", "DungeonRoomTracker", "PawnTaskList",
         };
 
-        public static GameObject Create()
+        // A pawn built from this one (the AI pawn) shares the player's status library, as one asset.
+        public static GameObject Create(ScriptableObject statusLibrary = null)
         {
             GameObject pawn = Build.Prefab("Pawn");
             pawn.layer = LayerMask.NameToLayer("Entity");
@@ -48,7 +49,7 @@ namespace Host
             }
             Component bodyInteractable = Build.Script(pawn, "PhysicsPropInteractable");
             Build.Set(Build.Script(pawn, "PawnMaterial"), "costumeLibrary", GameUi.Costumes);
-            Build.Set(Build.Script(pawn, "PawnStatus"), "_statusLibrary", Statuses.Create());
+            Build.Set(Build.Script(pawn, "PawnStatus"), "_statusLibrary", statusLibrary ?? Statuses.Create());
             Build.Script(pawn, "PawnLight");
             LookRig(pawn);
             Spells.Pawn(pawn);

@@ -236,7 +236,7 @@ namespace Host
         // The pawn the AI spells summon: the player's pawn, driven by the AI's input instead of a player's.
         private static GameObject AiPawn()
         {
-            GameObject pawn = PawnPrefab.Create();
+            GameObject pawn = PawnPrefab.Create(Statuses.Library);
             pawn.name = "AIPawn";
             UnityEngine.Object.DestroyImmediate(pawn.GetComponent(Build.ScriptType("PlayerInputProvider")));
             Component input = Build.Script(pawn, "AIInputProvider");
