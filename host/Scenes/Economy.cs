@@ -163,6 +163,7 @@ namespace Host
             GameObject prefab = PhysicsObject(name, new Vector3(0.3f, 0.3f, 0.3f));
             Build.Add<PuppetMasterProp>(prefab);
             Component prop = Build.Script(prefab, "NetworkPuppetProp");
+            Build.Set(prop, "networkIdentity", prefab.GetComponent<NetworkIdentity>());
             Build.Set(prop, "purchasePrice", price);
             object itemData = Activator.CreateInstance(Build.ScriptType("ItemData"));
             Build.Set(itemData, "localisationKey", "ITEM_" + name.ToUpperInvariant());

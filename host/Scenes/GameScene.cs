@@ -61,6 +61,7 @@ namespace Host
             Rounds.Create(preAwake, gameManager);
             AstralPlane.Create(preAwake);
             Npcs.Create();
+            Npcs.Keepers();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

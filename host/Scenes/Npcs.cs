@@ -19,7 +19,7 @@ namespace Host
     // (Build.Wire). Into the world: `Spawn("Kind", position)` as the game's spawners do
     // (GameManager.SpawnNetworkPrefab), `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a
     // level holds one, and `Prefabs` are the dungeon's DungeonNpcSpawner list for its rooms.
-    public static class Npcs
+    public static partial class Npcs
     {
         public const float Height = 1.8f;
 

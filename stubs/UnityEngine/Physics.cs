@@ -16,6 +16,7 @@ namespace UnityEngine
             public Collider A;
             public Collider B;
             public bool Trigger;
+            public Vector3? Impulse;
         }
 
         private static readonly List<Collider> _colliders = new List<Collider>();
@@ -466,7 +467,7 @@ namespace UnityEngine
                         current[key] = new Pair { A = a, B = b, Trigger = trigger };
                         if (!trigger)
                         {
-                            Separate(ra, rbB ?? b.attachedRigidbody, shapes[a], shapes[b]);
+                            current[key].Impulse = Separate(ra, rbB ?? b.attachedRigidbody, shapes[a], shapes[b]);
                         }
                     }
                 }
@@ -492,14 +493,14 @@ namespace UnityEngine
         private const float Friction = 0.6f;
 
         // Pushes the moving bodies of a touching pair apart (by inverse mass), takes away their approach speed
-        // and, by friction, some of their sliding.
-        private static void Separate(Rigidbody ra, Rigidbody rb, Shape sa, Shape sb)
+        // and, by friction, some of their sliding. Returns the impulse that took on the first body (the contact's impulse).
+        private static Vector3? Separate(Rigidbody ra, Rigidbody rb, Shape sa, Shape sb)
         {
             float wa = ra.isKinematic ? 0f : 1f / ra.mass;
             float wb = rb == null || rb.isKinematic ? 0f : 1f / rb.mass;
             if (wa + wb <= 0f || (rb != null && !rb.detectCollisions) || !Geometry.Penetration(sa, sb, out Vector3 normal, out float depth, out _))
             {
-                return;
+                return null;
             }
             Vector3 relative = (wb > 0f ? rb.linearVelocity : Vector3.zero) - ra.linearVelocity;
             float approach = Math.Max(0f, Vector3.Dot(relative, normal));
@@ -508,6 +509,7 @@ namespace UnityEngine
             Vector3 change = normal * approach + (slideSpeed > 0f ? slide * Math.Min(1f, Friction * approach / slideSpeed) : Vector3.zero);
             ra.Separate(normal * (depth * wa / (wa + wb)), change * (wa / (wa + wb)));
             rb?.Separate(normal * (-depth * wb / (wa + wb)), change * (-wb / (wa + wb)));
+            return change / (wa + wb);
         }
 
         private static void Raise(Pair p, string phase, Dictionary<Collider, Shape> shapes)
@@ -533,7 +535,7 @@ namespace UnityEngine
                 effective = 0f;
             }
             float approach = Math.Max(0f, Vector3.Dot(vb - va, normal));
-            Vector3 impulse = normal * approach * effective;
+            Vector3 impulse = p.Impulse ?? normal * approach * effective;
             var contactA = new ContactPoint { m_Point = point, m_Normal = normal, m_Separation = -depth, m_ThisCollider = p.A, m_OtherCollider = p.B, m_Impulse = impulse };
             var contactB = new ContactPoint { m_Point = point, m_Normal = -normal, m_Separation = -depth, m_ThisCollider = p.B, m_OtherCollider = p.A, m_Impulse = -impulse };
             SendTo(p.A, "OnCollision" + phase, new Collision(p.A, p.B, vb - va, impulse, new[] { contactA }));

@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using Mirror;
+using UnityEngine;
+using Utilities;
+
+namespace Host
+{
+    // The second half of the NPC kinds (see Npcs.cs for how a kind is built), and the ones that stand in a scene:
+    // the shopkeeper behind the hub's shop counter.
+    public static partial class Npcs
+    {
+        private static readonly Dictionary<string, Func<GameObject>> _kindsB = new Dictionary<string, Func<GameObject>>
+        {
+        };
+
+        static Npcs()
+        {
+            foreach (KeyValuePair<string, Func<GameObject>> kind in _kindsB)
+            {
+                _kinds.Add(kind.Key, kind.Value);
+            }
+        }
+
+        // Where the shopkeeper stands: behind the middle of the shop's counter, facing the customers.
+        public static Vector3 ShopkeeperSpot => Economy.ShopOrigin + new Vector3(0f, 0f, 2.5f);
+
+        // The hub's NPCs that belong to its scene.
+        public static void Keepers()
+        {
+            GameObject shop = GameObject.Find("Shop");
+            GameObject prefab = Shopkeeper(shop != null ? shop.GetComponent(Build.ScriptType("Shop")) : null);
+            UnityEngine.Object.Instantiate(prefab, ShopkeeperSpot, Quaternion.Euler(0f, 180f, 0f)).name = "Shopkeeper";
+        }
+
+        // The shopkeeper: idles behind the counter and turns to sell to a pawn that comes up to it; a purchase, a
+        // sale or an empty stock gets its word and gesture; a blow, a thrown prop or a stream makes it duck.
+        private static GameObject Shopkeeper(Component shop)
+        {
+            Component machine = Npc("Shopkeeper", "ShopkeeperStateMachine", out GameObject prefab);
+            // It sees over its own counter: only walls hide a customer.
+            Build.Set(prefab.GetComponent(Build.ScriptType("NpcTargeting")), "obstacleLayer", (LayerMask)LayerMask.GetMask("Obstacles"));
+            Set(machine, "_idleSettings._idleSettings.sellingDistanceSettings.targetDistanceRange", new RangeFloat(0f, 4f));
+            Set(machine, "_idleSettings._idleSettings.sellingDistanceSettings.minAngleToTargetTrigger", 0f);
+            Set(machine, "_idleSettings._reactSettings.animationSettings.animState", "Crouch");
+            Set(machine, "_idleSettings._reactSettings.exitAnimationTrigger", "Uncrouch");
+            Build.Set(machine, "colliderCrouchHeight", 1f);
+            Build.Set(machine, "colliderCrouchCenter", new Vector3(0f, 0.5f, 0f));
+            Build.Set(machine, "_shop", shop);
+            return Finish(prefab);
+        }
+    }
+}
