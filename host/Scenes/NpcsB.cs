@@ -13,6 +13,7 @@ namespace Host
         private static readonly Dictionary<string, Func<GameObject>> _kindsB = new Dictionary<string, Func<GameObject>>
         {
             { "CatacombMerchant", CatacombMerchant },
+            { "Angel", Angel },
         };
 
         static Npcs()
@@ -83,6 +84,32 @@ namespace Host
             {
                 Build.Append(machine, "tradeItems", ("item", ware.GetComponent<NetworkIdentity>()), ("chance", 1f));
             }
+            return Finish(prefab);
+        }
+    
+        // The angel: out of the world until its wait is over (sooner at a higher alert level), then it appears beside
+        // a pawn it can see, watches it a moment with its charge glowing and smites all around it, and fades away.
+        private static GameObject Angel()
+        {
+            Component machine = Npc("Angel", "AngelStateMachine", out GameObject prefab);
+            Build.Set(machine, "obstacleLayer", (LayerMask)LayerMask.GetMask("Default", "Obstacles"));
+            Build.Set(machine, "inactiveWaitDurationAlertLevelMult", new[] { 1f, 1.5f, 2f, 3f });
+            Set(machine, "_hiddenSettings.waitDurationRange", new RangeFloat(8f, 8f));
+            Set(machine, "_hiddenSettings.appearStartSettings.duration", 0.5f);
+            Set(machine, "_hiddenSettings.appearStartSettings.playerNearRandomRadius", 3f);
+            Set(machine, "_hiddenSettings.appearStartSettings.minDistFromPlayer", 2f);
+            Set(machine, "_hiddenSettings.appearStartSettings.playerTriggerOverlayRadius", 10f);
+            Set(machine, "_hiddenSettings.appearSettings.duration", 1f);
+            Set(machine, "_hiddenSettings.appearSettings.animationSettings.animState", "Appear");
+            Set(machine, "_hiddenSettings.disappearSettings.duration", 1f);
+            Set(machine, "_hiddenSettings.disappearSettings.animationSettings.animState", "Disappear");
+            Set(machine, "_appearSettings.watchSettings.duration", 2f);
+            Set(machine, "_appearSettings.attackSettings.attackAnimName", "Smite");
+            Set(machine, "_appearSettings.attackSettings.hitbox", Hitbox("AngelSmite", 4f));
+            Build.Set(machine, "_rootRenderer", prefab.transform.Find("Model").gameObject);
+            GameObject glow = Build.Object("AlertHitbox", prefab);
+            glow.SetActive(false);
+            Build.Set(machine, "alertHitbox", glow);
             return Finish(prefab);
         }
     }
