@@ -14,6 +14,7 @@ namespace Host
         {
             { "CatacombMerchant", CatacombMerchant },
             { "Angel", Angel },
+            { "Mimic", Mimic },
         };
 
         static Npcs()
@@ -110,6 +111,39 @@ namespace Host
             GameObject glow = Build.Object("AlertHitbox", prefab);
             glow.SetActive(false);
             Build.Set(machine, "alertHitbox", glow);
+            return Finish(prefab);
+        }
+    
+        // The mimic: sits as a prop (a chest a pawn can grab) until a pawn comes close, grabs or hits it; then it
+        // reveals itself, chases, grabs the pawn, chews on it, spits it out and crawls off to wait somewhere else.
+        private static GameObject Mimic()
+        {
+            Component machine = Npc("Mimic", "MimicStateMachine", out GameObject prefab);
+            Set(machine, "_waitingSettings._waitingSettings.revealDistanceSettings.targetDistanceRange", new RangeFloat(0f, 2.5f));
+            Set(machine, "_waitingSettings._waitingSettings.revealDistanceSettings.minAngleToTargetTrigger", 0f);
+            Set(machine, "_alertSettings._spottedSettings.duration", 1f);
+            Set(machine, "_alertSettings._spottedSettings.animationSettings.animState", "Reveal");
+            Set(machine, "_alertSettings.targetFollowSettings.minDistance", 0.8f);
+            Set(machine, "_alertSettings.targetFollowSettings.minAngleFromTarget", 0f);
+            Set(machine, "_alertSettings.stopChaseDurationRange", new RangeFloat(2f, 3f));
+            Set(machine, "_alertSettings.distanceToTargetTransitionSettings.targetDistanceRange", new RangeFloat(0f, 1.5f));
+            Set(machine, "_alertSettings.distanceToTargetTransitionSettings.minAngleToTargetTrigger", 0f);
+            Set(machine, "_alertSettings._eatingSettings.duration", 3f);
+            Set(machine, "_alertSettings._eatingSettings.damage", 10);
+            Set(machine, "_alertSettings._retreatSettings.wanderingSettings.maxDurationRange", new RangeFloat(3f, 4f));
+            Set(machine, "_alertSettings._retreatSettings.wanderingSettings.wanderRadius", 6f);
+            Set(machine, "_waitingSettings.findPropSpotSettings.maxRange", 6f);
+            Build.Set(machine, "_grabCastPoint", Build.Object("GrabCastPoint", prefab, new Vector3(0f, 0.8f, 0.8f)).transform);
+            Build.Set(machine, "_grabFollowTransform", Build.Object("GrabFollow", prefab, new Vector3(0f, 0.5f, 0.6f)).transform);
+            Build.Set(machine, "_tentacleLocalPosition", new Vector3(0f, 0.5f, 0f));
+
+            // The chest it passes for: a box a pawn can take hold of.
+            GameObject chest = Build.Object("PropHolder", prefab, new Vector3(0f, 0.4f, 0f));
+            chest.layer = LayerMask.NameToLayer("Prop");
+            Build.Add<BoxCollider>(chest).size = new Vector3(0.8f, 0.8f, 0.6f);
+            Build.Set(machine, "_propHolderTransform", chest.transform);
+            Build.Set(machine, "_propInteractable", Build.Script(chest, "PhysicsPropInteractable"));
+            Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
             return Finish(prefab);
         }
     }
