@@ -15,6 +15,7 @@ namespace Host
             { "CatacombMerchant", CatacombMerchant },
             { "Angel", Angel },
             { "Mimic", Mimic },
+            { "Jester", Jester },
         };
 
         static Npcs()
@@ -145,6 +146,75 @@ namespace Host
             Build.Set(machine, "_propInteractable", Build.Script(chest, "PhysicsPropInteractable"));
             Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
             return Finish(prefab);
+        }
+    
+        // The jester: springs in and sprints about on patrol, then roams; it grows suspicious of noises and searches,
+        // throws open every hiding spot it comes near (turning out whoever hides there), and chases and slashes a pawn
+        // it spots.
+        private static GameObject Jester()
+        {
+            Component machine = Npc("Jester", "JesterStateMachine", out GameObject prefab);
+            Set(machine, "_patrolSettings.spawnInSettings.spawnInDuration", 1f);
+            Set(machine, "_patrolSettings.spawnInSettings.animationSettings.animState", "SpawnIn");
+            Set(machine, "_patrolSettings.patrolDurationRange", new RangeFloat(3f, 4f));
+            Set(machine, "_patrolSettings.wanderSettings.maxDurationRange", new RangeFloat(2f, 3f));
+            Set(machine, "_patrolSettings.wanderSettings.minWanderRadius", 2f);
+            Set(machine, "_patrolSettings.wanderSettings.wanderRadius", 5f);
+            Set(machine, "_patrolSettings.wanderSettings.minAngleFromTarget", 0f);
+            Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(2f, 3f));
+            Set(machine, "_cautionSettings._noticedSettings.duration", 1f);
+            Set(machine, "_cautionSettings.searchDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_cautionSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_openHideableSettings.findHideableSpotSettings.hideableSpotLayer", (LayerMask)LayerMask.GetMask("Prop"));
+            Set(machine, "_openHideableSettings.findHideableSpotSettings.detectionRate", 1f);
+            Set(machine, "_openHideableSettings._noticedSettings.duration", 0.5f);
+            Set(machine, "_openHideableSettings.moveToHideableMaxDurationRange", new RangeFloat(5f, 8f));
+            Set(machine, "_openHideableSettings._openHideableSettings.duration", 2f);
+            Set(machine, "_openHideableSettings._openHideableSettings.openDuration", 1f);
+            Set(machine, "_openHideableSettings._openHideableSettings.openAnimState", "Open");
+            Set(machine, "_alertSettings._spottedSettings.duration", 0.5f);
+            Set(machine, "_alertSettings._spottedSettings.alertLevelIncrease", 0.1f);
+            Set(machine, "_alertSettings._chaseSettings.chaseDurationRange", new RangeFloat(10f, 15f));
+            Set(machine, "_alertSettings._chaseSettings.followTargetSettings.minDistance", 1f);
+            Set(machine, "_alertSettings._chaseSettings.followTargetSettings.minAngleFromTarget", 0f);
+            Set(machine, "_alertSettings._chaseSettings.targetAttackTriggerSettings.targetDistanceRange", new RangeFloat(0f, 1.8f));
+            Set(machine, "_alertSettings._chaseSettings.targetAttackTriggerSettings.minAngleToTargetTrigger", 0f);
+            Set(machine, "_alertSettings.stopChaseDurationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings._attackSettings.hitbox", Hitbox("JesterSlash", 1f));
+            Set(machine, "_maxTimeRetreatDurationRange", new RangeFloat(20f, 30f));
+            Build.Set(machine, "_roamingEventPlay", Build.Script(prefab, "RandomEventPlaySync"));
+            return Finish(prefab);
+        }
+
+        // A closet a pawn can hide in (a hiding emote): it steps inside and, let out, stands in front of its door.
+        public static GameObject HidingCloset(Vector3 position, float yaw)
+        {
+            GameObject closet = Build.Object("Closet", null, position);
+            closet.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            closet.layer = LayerMask.NameToLayer("Prop");
+            closet.SetActive(false);
+            Build.Add<NetworkIdentity>(closet);
+            BoxCollider box = Build.Add<BoxCollider>(closet);
+            box.size = new Vector3(1.1f, 2f, 1.1f);
+            box.center = new Vector3(0f, 1f, 0f);
+            // Its walls hide whoever is inside from sight.
+            GameObject walls = Build.Object("Walls", closet);
+            BoxCollider wallBox = Build.Add<BoxCollider>(walls);
+            wallBox.size = new Vector3(1f, 2f, 1f);
+            wallBox.center = box.center;
+            Component interactable = Build.Script(closet, "Interactable");
+            Build.Set(interactable, "interactStr", "Hide");
+            Component trigger = Build.Script(closet, "PawnEmoteInteractTrigger");
+            Build.Set(trigger, "emoteAnimState", "Hide");
+            Build.Set(trigger, "isHidingEmote", true);
+            Build.Set(trigger, "doLerpTarget", true);
+            Build.Set(trigger, "lerpInTarget", Build.Object("Inside", closet).transform);
+            Build.Set(trigger, "doLerpOutTarget", true);
+            Build.Set(trigger, "lerpOutTarget", Build.Object("Front", closet, new Vector3(0f, 0f, 1.2f)).transform);
+            Build.Wire(trigger, 1, closet);
+            closet.SetActive(true);
+            NetworkServer.Spawn(closet);
+            return closet;
         }
     }
 }

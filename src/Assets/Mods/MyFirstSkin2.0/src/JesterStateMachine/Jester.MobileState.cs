@@ -115,7 +115,7 @@ namespace ZALVIFEN.Npc.Jester
 
             sm.RegisterState(new MoveToHideableState()
                 .AddComponent(new StateNpcFollowPositionComponent(sm._npcBehaviour, sm.EnqueueTransition<OpenHideableState>))
-                .AddComponent(new StateWaitRangeComponent(settings.moveToHideableMaxDurationRange, sm.EnqueueTransition<ZALVIFEN.Npc.Guard.Idle.IdleState>))
+                .AddComponent(new StateWaitRangeComponent(settings.moveToHideableMaxDurationRange, sm.EnqueueTransition<Roaming.IdleState>))
                 .AddComponent(new StateNpcOnTargetFoundComponent(sm._npcBehaviour.targeting, sm.EnqueueTransition<Alert.SpottedState>))
                 .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour, sm.EnqueueTransition<Caution.NoticedState>))
             );
