@@ -16,6 +16,7 @@ namespace Host
             { "Angel", Angel },
             { "Mimic", Mimic },
             { "Jester", Jester },
+            { "UsEnemy", UsEnemy },
         };
 
         static Npcs()
@@ -215,6 +216,49 @@ namespace Host
             closet.SetActive(true);
             NetworkServer.Spawn(closet);
             return closet;
+        }
+    
+        // The "us" enemy: a squad of player lookalikes that roams together; spotting a pawn, they all stop, call out a
+        // phrase over and over and follow it; the pawn that says the phrase back sends the squad off (away for good
+        // when enough players have), one that does not is cursed by their joint cast.
+        private static GameObject UsEnemy()
+        {
+            Component machine = Npc("UsEnemy", "UsEnemyStateMachine", out GameObject prefab);
+            Set(machine, "_alertSettings._spottedSettings.duration", 1f);
+            Set(machine, "_alertSettings.targetVoiceFollowSettings.minDistance", 2f);
+            Set(machine, "_alertSettings.targetVoiceFollowSettings.minAngleFromTarget", 0f);
+            Set(machine, "_alertSettings.voiceRepeatTime", 6f);
+            Set(machine, "_alertSettings._castKillSettings.castDuration", 2f);
+            Build.Append(FieldValue(machine, "_alertSettings"), "puzzleVoiceData", ("commandKey", "NPC_US_ENEMY_PUZZLE"));
+            Set(machine, "_squadSettings.roamSettings.maxDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_squadSettings.roamSettings.wanderRadius", 4f);
+            Set(machine, "_squadSettings.roamSettings.minAngleFromTarget", 0f);
+
+            // The phrase they call, shown over their heads.
+            GameObject call = Ui.Fader(Ui.Canvas("VoiceCall", prefab));
+            call.transform.localPosition = new Vector3(0f, Height + 0.4f, 0f);
+            Set(machine, "_alertSettings._castKillSettings.voiceCallText", Ui.Text("Text", call));
+            Set(machine, "_alertSettings._castKillSettings.voiceCallTextFader", call.GetComponent(Build.ScriptType("UIFader")));
+            return Finish(prefab);
+        }
+
+        private static object FieldValue(object target, string name) => Field(target.GetType(), name).GetValue(target);
+
+        // A squad's spawner as a level holds one: a networked object that sends its squad out when it starts.
+        public static Component UsEnemySpawner(Vector3 position, int min, int max, float yaw = 0f)
+        {
+            GameObject go = Build.Object("UsEnemySpawner", null, position);
+            go.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            go.SetActive(false);
+            Build.Add<NetworkIdentity>(go);
+            Component spawner = Build.Script(go, "UsEnemySpawner");
+            Build.Set(spawner, "usEnemyPrefab", Prefab("UsEnemy"));
+            Build.Set(spawner, "minUsEnemyCount", min);
+            Build.Set(spawner, "maxUsEnemyCount", max);
+            Build.Set(spawner, "randomPositionRange", new Vector3(1.5f, 0f, 1.5f));
+            go.SetActive(true);
+            NetworkServer.Spawn(go);
+            return spawner;
         }
     }
 }

@@ -668,7 +668,7 @@ namespace ZALVIFEN.Npc.UsEnemy
             bool partialMatch = matchedIndices.Count > 0 && !fullMatch;
             int[] matchedWordIndices = matchedIndices.ToArray();
 
-            CmdProcessVoiceCommand(fullMatch, partialMatch, matchedWordIndices);
+            CmdProcessVoiceCommand(fullMatch, partialMatch, matchedWordIndices, Pawn.LocalInstance.connectionToClient);
         }
 
         #endregion
