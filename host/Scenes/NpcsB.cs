@@ -17,6 +17,7 @@ namespace Host
             { "Mimic", Mimic },
             { "Jester", Jester },
             { "UsEnemy", UsEnemy },
+            { "Fetch", Fetch },
         };
 
         static Npcs()
@@ -259,6 +260,80 @@ namespace Host
             go.SetActive(true);
             NetworkServer.Spawn(go);
             return spawner;
+        }
+    
+        // The fetch: a player's pawn worn by an NPC (a player's look and name, a prop in hand), driven by the AI's
+        // input as its NPC parts steer. It wanders; a pawn it spots it follows, now and then turning to show what it
+        // is, then screams at it (a blast that hurts around it) and flees, as it does when hit three times; out of
+        // sight it is gone.
+        private static GameObject Fetch()
+        {
+            GameObject prefab = PawnPrefab.Create();
+            prefab.name = "NpcFetch";
+            UnityEngine.Object.DestroyImmediate(prefab.GetComponent(Build.ScriptType("PlayerInputProvider")));
+            Component input = Build.Script(prefab, "AIInputProvider");
+            Build.Set(input, "_updateMovement", false);
+            Component pawn = prefab.GetComponent(Build.ScriptType("Pawn"));
+            Build.Set(pawn, "_inputProvider", input);
+
+            Component agent = Build.Script(prefab, "NpcAIAgent");
+            Build.Set(agent, "_autoUpdatePosition", false);
+            Build.Set(agent, "_autoUpdateRotation", false);
+            Component npc = Build.Script(prefab, "NpcBehaviour");
+            Component targeting = Build.Script(prefab, "NpcTargeting");
+            Build.Set(targeting, "playerLayer", (LayerMask)LayerMask.GetMask("Default", "Entity"));
+            Build.Set(targeting, "obstacleLayer", (LayerMask)LayerMask.GetMask("Default", "Obstacles"));
+            Component toggler = Build.Script(prefab, "NpcToggler");
+            Component machine = Build.Script(prefab, "FetchStateMachine");
+            Build.Set(npc, "stateMachine", machine);
+            Build.Set(npc, "targeting", targeting);
+            Build.Set(npc, "npcToggler", toggler);
+            Build.Set(npc, "animator", prefab.GetComponentInChildren<Animator>(true));
+            Build.Set(npc, "deathDuration", 0f);
+
+            Build.Set(machine, "_npcBehaviour", npc);
+            Build.Set(machine, "_pawnInputProvider", input);
+            Build.Set(machine, "_pawn", pawn);
+            Build.Set(machine, "_followEventPlay", Build.Script(prefab, "RandomEventPlaySync"));
+            Build.Set(machine, "_randomHeldProps", new[] { Economy.ShopItemPrefabs[0].GetComponent(Build.ScriptType("NetworkPuppetProp")) });
+            MeshRenderer eye = Build.Add<MeshRenderer>(Build.Object("Eye", prefab, new Vector3(0f, PawnPrefab.EyeHeight, 0.1f)));
+            eye.sharedMaterial = new Material(Shader.Find("Standard"));
+            Build.Set(machine, "_eyeRenderer", eye);
+            Build.Set(machine, "_eyeScreamMaterial", new Material(Shader.Find("Standard")));
+            Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(2f, 4f));
+            Set(machine, "_cautionSettings._retreatSettings.wanderingSettings.maxDurationRange", new RangeFloat(3f, 4f));
+            Set(machine, "_cautionSettings._retreatSettings.wanderingSettings.minWanderRadius", 6f);
+            Set(machine, "_cautionSettings._retreatSettings.wanderingSettings.wanderRadius", 10f);
+            Set(machine, "_cautionSettings._retreatSettings.wanderingSettings.minAngleFromTarget", 0f);
+            Set(machine, "_alertSettings._spottedSettings.duration", 1f);
+            Set(machine, "_alertSettings._followSettings.followTargetSettings.minDistance", 1.5f);
+            Set(machine, "_alertSettings._followSettings.followTargetSettings.minAngleFromTarget", 0f);
+            Set(machine, "_alertSettings._followSettings.durationRangeUntilAttack", new RangeFloat(4f, 5f));
+            Set(machine, "_alertSettings._followSettings.revealDurationRange", new RangeFloat(1.5f, 2f));
+            Set(machine, "_alertSettings.searchStateDurationRange", new RangeFloat(3f, 5f));
+            Set(machine, "_alertSettings._searchEndSettings.durationRange", new RangeFloat(1f, 2f));
+            Set(machine, "_alertSettings._attackSettings._screamSettings.hitboxPrefab", Scream());
+            Set(machine, "_alertSettings._attackSettings._screamSettings.animationStateName", "Scream");
+            Set(machine, "_alertSettings._attackSettings._screamSettings.attackDuration", 2f);
+            Set(machine, "_maxTimeRetreatDurationRange", new RangeFloat(20f, 30f));
+            foreach (Component part in new[] { agent, npc, targeting, toggler, machine })
+            {
+                Build.Wire(part, 1, prefab);
+            }
+            return prefab;
+        }
+
+        // The fetch's scream: a blast around it that hurts, tick by tick, whatever stays in it, and follows it.
+        private static GameObject Scream()
+        {
+            GameObject scream = Build.Prefab("FetchScream");
+            Build.Add<NetworkIdentity>(scream);
+            SphereCollider sphere = Build.Add<SphereCollider>(scream);
+            sphere.isTrigger = true;
+            sphere.radius = 3f;
+            Build.Script(scream, "HitboxDps");
+            Build.Script(scream, "FollowTransform");
+            return scream;
         }
     }
 }

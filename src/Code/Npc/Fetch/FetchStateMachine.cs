@@ -76,12 +76,12 @@ namespace ZALVIFEN.Npc.Fetch
             base.Awake();
 
             _upperOverrideLayerIndex = _npcBehaviour.Animator.GetLayerIndex("UpperOverride");
-            viewMoveJumpState = _pawn.ViewStateMachine.MoveJumpState;
-            controllerMoveJumpState = _pawn.ControllerStateMachine.MoveJumpState;
         }
 
         private void Start()
         {
+            viewMoveJumpState = _pawn.ViewStateMachine.MoveJumpState;
+            controllerMoveJumpState = _pawn.ControllerStateMachine.MoveJumpState;
             _eyeOriginalMaterialInst = _eyeRenderer.sharedMaterials[_eyeMaterialIndex];
             _eyeScreamMaterialInst = new Material(_eyeScreamMaterial);
         }
