@@ -55,7 +55,7 @@ namespace Host
             Build.Set(machine, "_shop", shop);
             return Finish(prefab);
         }
-    
+
         // The catacomb merchant: hidden until a pawn comes near or a valuable is laid before it; then it looks over
         // what lies in front of it, picks up a valuable, weighs it and gives one of its wares for it (never the same
         // thing back), or hands it back; then it sinks away for a while. Its wares are the shop's goods.
@@ -90,7 +90,7 @@ namespace Host
             }
             return Finish(prefab);
         }
-    
+
         // The angel: out of the world until its wait is over (sooner at a higher alert level), then it appears beside
         // a pawn it can see, watches it a moment with its charge glowing and smites all around it, and fades away.
         private static GameObject Angel()
@@ -116,7 +116,7 @@ namespace Host
             Build.Set(machine, "alertHitbox", glow);
             return Finish(prefab);
         }
-    
+
         // The mimic: sits as a prop (a chest a pawn can grab) until a pawn comes close, grabs or hits it; then it
         // reveals itself, chases, grabs the pawn, chews on it, spits it out and crawls off to wait somewhere else.
         private static GameObject Mimic()
@@ -149,7 +149,7 @@ namespace Host
             Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
             return Finish(prefab);
         }
-    
+
         // The jester: springs in and sprints about on patrol, then roams; it grows suspicious of noises and searches,
         // throws open every hiding spot it comes near (turning out whoever hides there), and chases and slashes a pawn
         // it spots.
@@ -218,7 +218,7 @@ namespace Host
             NetworkServer.Spawn(closet);
             return closet;
         }
-    
+
         // The "us" enemy: a squad of player lookalikes that roams together; spotting a pawn, they all stop, call out a
         // phrase over and over and follow it; the pawn that says the phrase back sends the squad off (away for good
         // when enough players have), one that does not is cursed by their joint cast.
@@ -261,7 +261,7 @@ namespace Host
             NetworkServer.Spawn(go);
             return spawner;
         }
-    
+
         // The fetch: a player's pawn worn by an NPC (a player's look and name, a prop in hand), driven by the AI's
         // input as its NPC parts steer. It wanders; a pawn it spots it follows, now and then turning to show what it
         // is, then screams at it (a blast that hurts around it) and flees, as it does when hit three times; out of
