@@ -282,7 +282,6 @@ namespace Host
             collider.radius = 0.15f;
             Component npc = Build.Script(prefab, "NpcBehaviour");
             Component fairy = Build.Script(prefab, machine);
-            Build.Set(npc, "stateMachine", fairy);
             Build.Set(npc, "rb", body);
             Build.Set(fairy, "_npcBehaviour", npc);
             // It keeps its height over the ground it sees below: the level's floor too.
