@@ -62,6 +62,7 @@ namespace Host
         private static GameObject CatacombMerchant()
         {
             Component machine = Npc("CatacombMerchant", "CatacombMerchantStateMachine", out GameObject prefab);
+            NotInRooms(prefab);
             Set(machine, "_idleSettings._hiddenSettings.appearDistanceSettings.targetDistanceRange", new RangeFloat(0f, 4f));
             Set(machine, "_idleSettings._hiddenSettings.appearDistanceSettings.minAngleToTargetTrigger", 0f);
             Set(machine, "_idleSettings._appearSettings.durationRange", new RangeFloat(1f, 1.5f));
@@ -96,6 +97,7 @@ namespace Host
         private static GameObject Angel()
         {
             Component machine = Npc("Angel", "AngelStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 3, 2);
             Build.Set(machine, "obstacleLayer", (LayerMask)LayerMask.GetMask("Default", "Obstacles"));
             Build.Set(machine, "inactiveWaitDurationAlertLevelMult", new[] { 1f, 1.5f, 2f, 3f });
             Set(machine, "_hiddenSettings.waitDurationRange", new RangeFloat(8f, 8f));
@@ -122,6 +124,7 @@ namespace Host
         private static GameObject Mimic()
         {
             Component machine = Npc("Mimic", "MimicStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 2, 1);
             Set(machine, "_waitingSettings._waitingSettings.revealDistanceSettings.targetDistanceRange", new RangeFloat(0f, 2.5f));
             Set(machine, "_waitingSettings._waitingSettings.revealDistanceSettings.minAngleToTargetTrigger", 0f);
             Set(machine, "_alertSettings._spottedSettings.duration", 1f);
@@ -156,6 +159,7 @@ namespace Host
         private static GameObject Jester()
         {
             Component machine = Npc("Jester", "JesterStateMachine", out GameObject prefab);
+            SpawnRules(prefab, 3, 2);
             Set(machine, "_patrolSettings.spawnInSettings.spawnInDuration", 1f);
             Set(machine, "_patrolSettings.spawnInSettings.animationSettings.animState", "SpawnIn");
             Set(machine, "_patrolSettings.patrolDurationRange", new RangeFloat(3f, 4f));
@@ -225,6 +229,7 @@ namespace Host
         private static GameObject UsEnemy()
         {
             Component machine = Npc("UsEnemy", "UsEnemyStateMachine", out GameObject prefab);
+            NotInRooms(prefab);
             Set(machine, "_alertSettings._spottedSettings.duration", 1f);
             Set(machine, "_alertSettings.targetVoiceFollowSettings.minDistance", 2f);
             Set(machine, "_alertSettings.targetVoiceFollowSettings.minAngleFromTarget", 0f);
@@ -241,6 +246,12 @@ namespace Host
             Set(machine, "_alertSettings._castKillSettings.voiceCallText", Ui.Text("Text", call));
             Set(machine, "_alertSettings._castKillSettings.voiceCallTextFader", call.GetComponent(Build.ScriptType("UIFader")));
             return Finish(prefab);
+        }
+
+        // A kind the dungeon's NPC spawner does not place in its rooms (a level or its own spawner does).
+        private static void NotInRooms(GameObject prefab)
+        {
+            Build.Set(prefab.GetComponent(Build.ScriptType("NpcBehaviour")), "maxSpawnedAmount", 0);
         }
 
         private static object FieldValue(object target, string name) => Field(target.GetType(), name).GetValue(target);
@@ -290,6 +301,7 @@ namespace Host
             Build.Set(npc, "npcToggler", toggler);
             Build.Set(npc, "animator", prefab.GetComponentInChildren<Animator>(true));
             Build.Set(npc, "deathDuration", 0f);
+            SpawnRules(prefab, 3, 2);
 
             Build.Set(machine, "_npcBehaviour", npc);
             Build.Set(machine, "_pawnInputProvider", input);

@@ -33,6 +33,13 @@ public class RoundTests
         Assert.True(GameManager.Instance.AlertLevelMeter > alert);
         Assert.Equal(GameManager.AlertLevel.Normal, GameManager.Instance.CurrentAlertLevel);
 
+        // Chaos (an NPC alerted, a wall defaced) raises the alert; a smaller raise soon after is ignored.
+        GameManager.Instance.ModifyChaosAlertMeter(1.2f);
+        Assert.Equal(GameManager.AlertLevel.Suspicious, GameManager.Instance.CurrentAlertLevel);
+        float raised = GameManager.Instance.AlertLevelMeter;
+        GameManager.Instance.ModifyChaosAlertMeter(0.9f);
+        Assert.Equal(raised, GameManager.Instance.AlertLevelMeter);
+
         GameManager.Instance.ModifyRoundScore(200);
         DungeonPlay.Extract(world);
         world.RunUntil(() => GameManager.Instance.IsPositionInHub(world.Pawn.transform.position), 10);
@@ -42,6 +49,41 @@ public class RoundTests
         Assert.Empty(DungeonManager.Instance.Generator.AllRooms);
         Assert.True(GameManager.Instance.IsPositionInHub(world.Pawn.transform.position));
         Assert.False(world.Pawn.IsExtracted);
+    }
+
+    [Fact]
+    public void The_entrance_pad_takes_a_player_up_to_the_hub_and_the_circle_back_down()
+    {
+        using GameWorld world = DungeonPlay.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        TeleportInteract pad = Object.FindObjectsByType<TeleportInteract>(FindObjectsSortMode.None).Single();
+        DungeonPlay.Face(world, pad.transform.position);
+        world.Do("press Interact");
+        world.Frames(5);
+        Assert.True(GameManager.Instance.IsPositionInHub(world.Pawn.transform.position));
+        Assert.False(pad.CanInteract(world.Pawn.netIdentity));
+        Assert.True(GameManager.Instance.RoundActive);
+
+        DungeonPlay.Face(world, Dungeon.CirclePosition);
+        world.Do("press Interact");
+        world.RunUntil(() => world.Pawn.CurrentRoom != null, 100);
+        Assert.Equal("Entrance", world.Pawn.CurrentRoom.roomType);
+    }
+
+    [Fact]
+    public void When_the_round_time_runs_out_the_ghost_sequence_begins()
+    {
+        using GameWorld world = DungeonPlay.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        var ghostVolume = GameManager.Instance.GetComponentInChildren<UnityEngine.Rendering.Volume>(true);
+        Assert.False(ghostVolume.gameObject.activeSelf);
+
+        GameManager.Instance.SetRoundTimeLeft(1f);
+        world.Frames(250);
+        Assert.Equal(0f, GameManager.Instance.RoundTimeLeft);
+        Assert.True(ghostVolume.gameObject.activeSelf);
+        Assert.Equal(1f, ghostVolume.weight);
+        Assert.Equal(GameManager.GameState.Dungeon, GameManager.Instance.CurrentGameState);
     }
 
     [Fact]

@@ -7,7 +7,7 @@ using ZALVIFEN.Npc.Guard;
 using static NpcTest;
 
 // The rules every NPC rests on (NpcBehaviour, NpcTargeting, the shared state components), seen through
-// the guard: attack cooldown, losing a hidden target, the alert meter and alert-level speeds, spawners.
+// the guard: attack cooldown, losing a hidden target, the alert meter and alert-level speeds, blows and kills.
 [Collection("UnityPlayerLoop")]
 public class NpcRulesTests
 {
@@ -71,17 +71,42 @@ public class NpcRulesTests
     }
 
     [Fact]
-    public void A_placed_spawner_brings_its_npc_once()
+    public void A_blow_pushes_the_npc_away_and_a_knock_down_blow_stuns_it()
     {
         using GameWorld world = GameWorld.StartInHub();
-        var spawner = (RandomEntitySpawner)Npcs.Place("Guard", new Vector3(5f, 0f, 10f));
-        world.Frames(1);
-        GameObject guard = spawner.Spawned;
-        Assert.NotNull(guard);
-        Assert.Equal(new Vector3(5f, 0f, 10f), guard.transform.position);
-        Assert.True(guard.GetComponent<Mirror.NetworkIdentity>().netId != 0);
+        GameObject guard = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f);
+        world.Frames(2);
+        Vector3 start = guard.transform.position;
 
-        spawner.Start();
-        Assert.Same(guard, spawner.Spawned);
+        GameObject blow = Object.Instantiate(Npcs.Hitbox("Blow", 1f, 0f), start + new Vector3(-1f, 1f, 0f), Quaternion.identity);
+        var hitbox = blow.GetComponent<HitboxHit>();
+        hitbox.pushForce = 50f;
+        hitbox.forceRagdoll = true;
+        hitbox.owner = world.Pawn.netIdentity;
+        Mirror.NetworkServer.Spawn(blow);
+
+        RunUntilIn<NpcStateStunned>(world, guard, 5);
+        world.Frames(10);
+        Assert.True(guard.transform.position.x > start.x + 0.3f);
+        RunUntilIn<Alert.ChaseState>(world, guard, 200);
+    }
+
+    [Fact]
+    public void A_killed_npc_adds_its_score_and_is_removed()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var npc = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f).GetComponent<NpcBehaviour>();
+        world.Frames(1);
+        int score = GameManager.Instance.RoundScore;
+        NpcBehaviour killed = null;
+        System.Action<NpcBehaviour, Mirror.NetworkIdentity> onKilled = (n, source) => killed = n;
+        NpcBehaviour.OnKilled += onKilled;
+
+        npc.SvKill();
+        NpcBehaviour.OnKilled -= onKilled;
+        Assert.Same(npc, killed);
+        Assert.Equal(score + npc.NpcKillScore, GameManager.Instance.RoundScore);
+        world.Frames(1);
+        Assert.True(npc == null);
     }
 }
