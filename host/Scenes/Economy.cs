@@ -1,8 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Mirror;
 using RootMotion.Dynamics;
+using UnityEngine.Animations.Rigging;
+using Utilities;
 using UnityEngine;
 
 namespace Host
@@ -15,6 +19,7 @@ namespace Host
     {
         public static readonly Vector3 ShopOrigin = new Vector3(-22f, 0f, -20f);
         public static readonly Vector3 BasementOrigin = new Vector3(-22f, -4f, -27f);
+        public static readonly Vector3 DisplayShelfOrigin = new Vector3(-28f, 0f, -26f);
         public static Vector3 MushroomShelf => BasementOrigin + new Vector3(-3f, 0.5f, 0f);
         public static readonly Vector3 LostItemsPoint = new Vector3(-28f, 0.5f, -15f);
 
@@ -55,6 +60,7 @@ namespace Host
             Build.Append(valuables, "scoreConfig", ("scoreThreshold", 0), ("color", Color.white), ("vfxPrefab", Vfx("LowValueSparkle")));
 
             Shop();
+            DisplayShelf();
 
             Component tracker = Build.Script(Build.Object("LostItemsTracker"), "LostItemsTracker");
             Build.Set(tracker, "droppedItemsSpawnPosition", Build.Object("DroppedItemsSpawn", tracker.gameObject, LostItemsPoint).transform);
@@ -125,6 +131,18 @@ namespace Host
             Build.Set(script, "restockTooltipKey", "SHOP_RESTOCK");
         }
 
+        // The hub's display shelf of vases, resting where they stand.
+        private static void DisplayShelf()
+        {
+            GameObject shelf = Build.Object("DisplayShelf", null, DisplayShelfOrigin);
+            Box(Build.Object("Shelf", shelf, new Vector3(0f, 0.5f, 0f)), new Vector3(3f, 1f, 0.5f));
+            for (int i = 0; i < 3; i++)
+            {
+                GameObject vase = UnityEngine.Object.Instantiate(ValuablePrefab, DisplayShelfOrigin + new Vector3(i - 1f, 1.15f, 0f), Quaternion.identity);
+                vase.GetComponent<Rigidbody>().isKinematic = true;
+            }
+        }
+
         private static Component Counter(string name, GameObject shop, Vector3 localPosition)
         {
             GameObject counter = Build.Object(name, shop, localPosition);
@@ -157,6 +175,51 @@ namespace Host
             return controller;
         }
 
+        // The dungeon's halls: each holds a gold pile and a vase, and a spot where a task scroll may lie with the
+        // room tasks it hands out.
+        public static void Furnish()
+        {
+            foreach (GameObject hall in Rooms.Halls)
+            {
+                Rooms.Spawnable(hall, GoldPrefab, new Vector3(0.25f, 0f, 0.25f));
+                Rooms.Spawnable(hall, ValuablePrefab, new Vector3(-0.25f, 0f, 0.25f));
+                Component room = hall.GetComponent(Build.ScriptType("GameplayRoom"));
+                Component point = Build.Script(Build.Object("TaskPoint", hall, Rooms.Floor(new Vector3(0f, 0f, -0.25f))), "RoomPoint");
+                Build.Set(point, "pointType", "Task");
+                FieldInfo points = room.GetType().GetField("points", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                Build.Set(room, "points", ((IEnumerable)points.GetValue(room)).Cast<object>().Append(point).ToArray());
+                Build.Set(hall.GetComponent(Build.ScriptType("RoomData")), "roomTasks", Tasks.Collectables);
+            }
+        }
+
+        // The catacomb merchant: hidden until a player comes near or a valuable lies before it; it takes the
+        // valuable, weighs it and drops a trade item in return.
+        public static GameObject Merchant()
+        {
+            Component machine = Npcs.Npc("CatacombMerchant", "CatacombMerchantStateMachine", out GameObject prefab);
+            Build.Set(machine, "viewRootObj", Build.Object("View", prefab));
+            Build.Set(machine, "itemSearchOrigin", Build.Object("ItemSearch", prefab, new Vector3(0f, 0.5f, 1.2f)).transform);
+            Build.Set(machine, "itemDropTr", Build.Object("ItemDrop", prefab, new Vector3(0f, 1f, 1f)).transform);
+            GameObject hand = Build.Object("Hand", prefab, new Vector3(0.3f, 1.2f, 0.6f));
+            Build.Set(machine, "pickupAnimatedHandOffset", Build.Object("HandOffset", hand).transform);
+            Build.Set(machine, "pickupHandIKTarget", Build.Object("HandTarget", prefab).transform);
+            Build.Set(machine, "pickupHandIKTargetRig", Build.Add<TwoBoneIKConstraint>(Build.Object("HandRig", prefab)));
+            Build.Set(machine, "hiddenSfxEventPlay", Build.Script(Build.Object("HiddenSfx", prefab), "RandomEventPlaySync"));
+            Build.Set(machine, "itemSearchRadius", 1.5f);
+            Build.Set(machine, "itemSearchLayerMask", (LayerMask)(1 << PropLayer));
+            Build.Append(machine, "tradeItems", ("item", ShopItemPrefabs[0].GetComponent<NetworkIdentity>()), ("chance", 0.5f));
+            Build.Append(machine, "tradeItems", ("item", GoldPrefab.GetComponent<NetworkIdentity>()), ("chance", 0.5f));
+            Npcs.Set(machine, "_idleSettings._appearSettings.durationRange", new RangeFloat(0.5f, 0.5f));
+            Npcs.Set(machine, "_idleSettings._searchSettings.durationRange", new RangeFloat(5f, 5f));
+            Npcs.Set(machine, "_tradeSettings._evaluateTradeSettings.evaluateTradeRange", new RangeFloat(1f, 1.5f));
+            Npcs.Set(machine, "_tradeSettings._tradeAcceptSettings.duration", 1f);
+            Npcs.Set(machine, "_tradeSettings._tradeDropItemSettings.duration", 1f);
+            Npcs.Set(machine, "_tradeSettings._tradeDropItemSettings.tradeItemDropDuration", 0.5f);
+            Npcs.Set(machine, "_tradeSettings._tradeRejectSettings.duration", 1f);
+            Npcs.Set(machine, "_tradeSettings._tradeFailSettings.duration", 1f);
+            return Npcs.Finish(prefab);
+        }
+
         // A networked physics prop the player can pick up and carry; it has a value and, in the shop, a price.
         public static GameObject Prop(string name, int price, int value)
         {
@@ -170,6 +233,7 @@ namespace Host
             Build.Set(prop, "itemData", itemData);
             Build.Set(Build.Script(prefab, "ValuableObject"), "value", value);
             Build.Script(prefab, "NetworkPhysicsPropDestroy");
+            Build.Script(prefab, "TaggableObject");
             return prefab;
         }
 
@@ -177,7 +241,6 @@ namespace Host
         {
             GameObject prefab = Prop(name, 1, 5);
             Build.Script(prefab, "PropIngredient");
-            Build.Script(prefab, "TaggableObject");
             return prefab;
         }
 

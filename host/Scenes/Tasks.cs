@@ -24,12 +24,16 @@ namespace Host
 
         public static GameObject CollectablePrefab { get; private set; }
 
+        // The tasks a room's scroll hands out.
+        public static ScriptableObject[] Collectables { get; private set; }
+
         // The dungeon's task giver: its task assets and prefabs.
         public static void Configure(Component dungeonTasks)
         {
             Build.Set(dungeonTasks, "constantTasks", _constant.Select(Task).ToArray());
             Build.Set(dungeonTasks, "randomTasks", _random.Select(Task).ToArray());
-            Build.Set(dungeonTasks, "collectableTasks", _collectable.Select(Task).ToArray());
+            Collectables = _collectable.Select(Task).ToArray();
+            Build.Set(dungeonTasks, "collectableTasks", Collectables);
             Build.Set(dungeonTasks, "maxTasks", 6);
 
             GameObject task = Build.Prefab("GameplayTask");
@@ -46,6 +50,28 @@ namespace Host
             Build.Set(scroll, "meshRoot", mesh);
             Build.Set(scroll, "meshRenderer", Build.Add<MeshRenderer>(mesh));
             Build.Set(dungeonTasks, "collectableTaskPrefab", CollectablePrefab);
+        }
+
+        // A sword stuck in the ground, freed by interacting with it.
+        public static GameObject StuckSword()
+        {
+            GameObject sword = Economy.Prop("Sword", 0, 20);
+            Component unstick = Build.Script(sword, "UnstickTrigger");
+            Build.Set(unstick, "rb", sword.GetComponent<Rigidbody>());
+            Build.Set(unstick, "interactable", sword.GetComponent(Build.ScriptType("NetworkPuppetProp")));
+            sword.GetComponent<Rigidbody>().isKinematic = true;
+            return sword;
+        }
+
+        // A stone basin that counts how long a stream is kept on it.
+        public static GameObject StreamBasin()
+        {
+            GameObject basin = Build.Prefab("StreamBasin");
+            Build.Add<NetworkIdentity>(basin);
+            Build.Add<BoxCollider>(basin).size = new Vector3(1f, 0.6f, 1f);
+            Build.Script(basin, "StreamInteractable");
+            Build.Script(basin, "MaintainStreamComponent");
+            return basin;
         }
 
         // The pawn's task scroll, opened with the task list input: its rows and the canvas they are drawn on.
@@ -119,12 +145,12 @@ namespace Host
                 case "StashIngredientsTaskSO":
                     yield return Pair("targetCount", 2);
                     break;
+                case "MaintainStreamTaskSO":
+                    yield return Pair("streamDuration", 5);
+                    break;
                 case "TagObjectsTaskSO":
                     yield return Pair("tagToTrack", ZALVIFEN.TagReferences.MovedTag);
                     yield return Pair("scorePerTag", 10);
-                    break;
-                case "GainScoreWithoutBreakingPropsTaskSO":
-                    yield return Pair("targetScore", 300);
                     break;
             }
         }
