@@ -12,7 +12,7 @@ namespace Host
     {
         private static readonly Dictionary<string, Func<GameObject>> _kindsB = new Dictionary<string, Func<GameObject>>
         {
-            { "CatacombMerchant", CatacombMerchant },
+            { "CatacombMerchant", () => NotInRooms(Economy.Merchant()) },
             { "Angel", Angel },
             { "Mimic", Mimic },
             { "Jester", Jester },
@@ -53,42 +53,6 @@ namespace Host
             Build.Set(machine, "colliderCrouchHeight", 1f);
             Build.Set(machine, "colliderCrouchCenter", new Vector3(0f, 0.5f, 0f));
             Build.Set(machine, "_shop", shop);
-            return Finish(prefab);
-        }
-
-        // The catacomb merchant: hidden until a pawn comes near or a valuable is laid before it; then it looks over
-        // what lies in front of it, picks up a valuable, weighs it and gives one of its wares for it (never the same
-        // thing back), or hands it back; then it sinks away for a while. Its wares are the shop's goods.
-        private static GameObject CatacombMerchant()
-        {
-            Component machine = Npc("CatacombMerchant", "CatacombMerchantStateMachine", out GameObject prefab);
-            NotInRooms(prefab);
-            Set(machine, "_idleSettings._hiddenSettings.appearDistanceSettings.targetDistanceRange", new RangeFloat(0f, 4f));
-            Set(machine, "_idleSettings._hiddenSettings.appearDistanceSettings.minAngleToTargetTrigger", 0f);
-            Set(machine, "_idleSettings._appearSettings.durationRange", new RangeFloat(1f, 1.5f));
-            Set(machine, "_idleSettings._appearSettings.animationSettings.animState", "Appear");
-            Set(machine, "_idleSettings._searchSettings.durationRange", new RangeFloat(6f, 8f));
-            Set(machine, "_idleSettings._searchSettings.animationSettings.animState", "Search");
-            Set(machine, "_idleSettings._disappearSettings.animationSettings.animState", "Disappear");
-            Set(machine, "_tradeSettings._pickUpSettings.animationSettings.animState", "PickUp");
-            Set(machine, "_tradeSettings._evaluateTradeSettings.evaluateTradeRange", new RangeFloat(1f, 2f));
-            Set(machine, "_tradeSettings._tradeAcceptSettings.duration", 1f);
-            Set(machine, "_tradeSettings._tradeAcceptSettings.animationSettings.animState", "Accept");
-            Set(machine, "_tradeSettings._tradeDropItemSettings.duration", 1.5f);
-            Set(machine, "_tradeSettings._tradeDropItemSettings.tradeItemDropDuration", 0.5f);
-            Set(machine, "_tradeSettings._tradeRejectSettings.duration", 1f);
-            Set(machine, "_tradeSettings._tradeRejectSettings.animationSettings.animState", "Reject");
-            Set(machine, "_tradeSettings._tradeFailSettings.duration", 1f);
-            Set(machine, "_tradeSettings._tradeFailSettings.animationSettings.animState", "Fail");
-            Build.Set(machine, "itemSearchLayerMask", (LayerMask)LayerMask.GetMask("Prop"));
-            Build.Set(machine, "itemSearchOrigin", Build.Object("ItemSearchOrigin", prefab, new Vector3(0f, 0.5f, 1f)).transform);
-            Build.Set(machine, "itemDropTr", Build.Object("ItemDrop", prefab, new Vector3(0f, 1f, 1.2f)).transform);
-            Build.Set(machine, "viewRootObj", prefab.transform.Find("Model").gameObject);
-            Build.Set(machine, "hiddenSfxEventPlay", Build.Script(Build.Object("HiddenSfx", prefab), "RandomEventPlaySync"));
-            foreach (GameObject ware in Economy.ShopItemPrefabs)
-            {
-                Build.Append(machine, "tradeItems", ("item", ware.GetComponent<NetworkIdentity>()), ("chance", 1f));
-            }
             return Finish(prefab);
         }
 
@@ -248,10 +212,12 @@ namespace Host
             return Finish(prefab);
         }
 
-        // A kind the dungeon's NPC spawner does not place in its rooms (a level or its own spawner does).
-        private static void NotInRooms(GameObject prefab)
+        // A kind the dungeon's NPC spawner does not place in its rooms (a level or its own spawner does): the catacomb
+        // merchant (the economy's, Economy.Merchant) and the us enemies.
+        private static GameObject NotInRooms(GameObject prefab)
         {
             Build.Set(prefab.GetComponent(Build.ScriptType("NpcBehaviour")), "maxSpawnedAmount", 0);
+            return prefab;
         }
 
         private static object FieldValue(object target, string name) => Field(target.GetType(), name).GetValue(target);

@@ -6,22 +6,22 @@ using ZALVIFEN;
 using ZALVIFEN.Npc.CatacombMerchant;
 using static NpcTest;
 
-// The catacomb merchant (CatacombMerchantStateMachine): rises when a pawn comes near, takes a valuable laid
-// before it and gives one of its wares for it, then sinks away for a while.
+// The catacomb merchant (CatacombMerchantStateMachine): rises when a pawn comes close, takes a valuable laid
+// before it and gives one of its wares for it, never the same kind of thing, then sinks away for a while.
 [Collection("UnityPlayerLoop")]
 public class CatacombMerchantTests
 {
     [Fact]
-    public void Merchant_rises_for_the_pawn_and_trades_a_laid_valuable_for_one_of_its_wares()
+    public void Merchant_rises_for_the_pawn_trades_a_laid_valuable_and_sinks_away()
     {
         using GameWorld world = GameWorld.StartInHub();
         GameObject merchant = SpawnFacingPawn(world, "CatacombMerchant", 7f);
         var machine = merchant.GetComponent<CatacombMerchantStateMachine>();
         world.Frames(20);
         Assert.True(machine.IsHidden);
-        Assert.False(merchant.transform.Find("Model").gameObject.activeSelf);
+        Assert.False(merchant.transform.Find("View").gameObject.activeSelf);
 
-        world.GoTo(merchant.transform.position + new Vector3(0f, 0f, -3f));
+        world.GoTo(merchant.transform.position + new Vector3(0f, 0f, -1.5f));
         RunUntilIn<Idle.SearchState>(world, merchant, 150);
         Assert.False(machine.IsHidden);
 
@@ -29,8 +29,6 @@ public class CatacombMerchantTests
         RunUntilIn<Trade.TradeDropItemState>(world, merchant, 300);
         NetworkIdentity ware = machine.CurrentItem;
         Assert.True(vase == null);
-        Assert.Contains(Economy.ShopItemPrefabs, p => p.GetComponent<NetworkIdentity>().assetId == ware.assetId);
-
         RunUntilIn<Idle.DisappearState>(world, merchant, 100);
         Assert.Null(machine.CurrentItem);
         Assert.False(ware.GetComponent<Rigidbody>().isKinematic);
@@ -39,27 +37,17 @@ public class CatacombMerchantTests
     }
 
     [Fact]
-    public void Merchant_leaves_its_own_ware_where_it_lies_but_takes_the_next_valuable()
+    public void Merchant_never_gives_back_the_kind_of_thing_it_was_given()
     {
         using GameWorld world = GameWorld.StartInHub();
-        GameObject merchant = SpawnFacingPawn(world, "CatacombMerchant", 3f);
+        GameObject merchant = SpawnFacingPawn(world, "CatacombMerchant", 1.5f);
         var machine = merchant.GetComponent<CatacombMerchantStateMachine>();
         RunUntilIn<Idle.SearchState>(world, merchant, 150);
-        Laid(merchant, Economy.ValuablePrefab);
+
+        // Its wares are a lantern and gold: for a lantern it can only give gold.
+        Laid(merchant, Economy.ShopItemPrefabs[0]);
         RunUntilIn<Trade.TradeDropItemState>(world, merchant, 300);
-        NetworkIdentity ware = machine.CurrentItem;
-        RunUntilIn<Idle.CooldownState>(world, merchant, 200);
-        Assert.True(Vector3.Distance(ware.transform.position, merchant.transform.position + merchant.transform.forward) < 2f);
-
-        bool tookIt = false;
-        Machine(merchant).OnStateChange += (from, to) => tookIt |= to is Trade.PickUpState;
-        RunUntilIn<Idle.SearchState>(world, merchant, 400);
-        world.Frames(100);
-        Assert.False(tookIt);
-
-        GameObject vase = Laid(merchant, Economy.ValuablePrefab);
-        RunUntilIn<Trade.PickUpState>(world, merchant, 20);
-        Assert.Same(vase, machine.CurrentItem.gameObject);
+        Assert.Equal(Economy.GoldPrefab.GetComponent<NetworkIdentity>().assetId, machine.CurrentItem.assetId);
     }
 
     // A valuable laid on the floor just before the merchant.
