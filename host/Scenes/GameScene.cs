@@ -77,6 +77,7 @@ namespace Host
             AstralPlane.Create(preAwake);
             Npcs.Create(gameManager);
             Presentation.Scene();
+            Npcs.Keepers();
 
             Component installer = Build.Script(Build.Object("SceneServices"), "SceneServiceInstaller");
             Build.SetList(installer, "_services", networkManager, uiManager);

@@ -22,7 +22,7 @@ namespace Host
     // `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a level holds one,
     // `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle), and `Prefabs` are the list for
     // the dungeon's DungeonNpcSpawner (its `npcPrefabs`).
-    public static class Npcs
+    public static partial class Npcs
     {
         public const float Height = 1.8f;
 
