@@ -52,14 +52,12 @@ namespace Host
             StatuePrefab = PhysicsObject("Statue", new Vector3(0.3f, 0.6f, 0.3f));
             Build.Set(Build.Script(StatuePrefab, "ValuableObject"), "value", 60);
             IngredientPrefab = Ingredient("Mushroom");
-            ShopItemPrefabs = new[] { Prop("Lantern", 2, 10), Prop("Rope", 3, 10), Prop("Wand", 5, 20) };
 
             Component valuables = Build.Script(Build.Object("ValuableObjectManager"), "ValuableObjectManager");
             Build.Set(valuables, "defaultVisualizeVfx", Vfx("ValueSparkle"));
             Build.Append(valuables, "scoreConfig", ("scoreThreshold", 30), ("color", Color.yellow), ("vfxPrefab", Vfx("HighValueSparkle")));
             Build.Append(valuables, "scoreConfig", ("scoreThreshold", 0), ("color", Color.white), ("vfxPrefab", Vfx("LowValueSparkle")));
 
-            Shop();
             DisplayShelf();
 
             Component tracker = Build.Script(Build.Object("LostItemsTracker"), "LostItemsTracker");
@@ -86,8 +84,12 @@ namespace Host
             }
         }
 
-        private static void Shop()
+        // After the spells: the shop sells the spells' wand (Spells.WandPrefab), its listings standing their
+        // items on end (a wand upright, in sight over the counter).
+        public static void Shop()
         {
+            ShopItemPrefabs = new[] { Prop("Lantern", 2, 10), Prop("Rope", 3, 10), Spells.WandPrefab };
+            Build.Set(Spells.WandPrefab.GetComponent(Build.ScriptType("NetworkPuppetProp")), "purchasePrice", 5);
             GameObject shop = Build.Object("Shop", null, ShopOrigin);
             Build.Add<NetworkIdentity>(shop);
             Component script = Build.Script(shop, "Shop");
@@ -97,6 +99,7 @@ namespace Host
             for (int i = 0; i < 3; i++)
             {
                 GameObject listing = Build.Object("Listing" + i, shop, new Vector3(i - 1f, 1.05f, 1.5f));
+                listing.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
                 Component shopListing = Build.Script(listing, "ShopListing");
                 GameObject soldOut = Build.Object("SoldOut", listing);
                 soldOut.SetActive(false);

@@ -60,6 +60,7 @@ namespace Host
             Items.Register((NetworkManager)networkManager);
             Build.SetList(networkManager, "defaultPlayerNames", "Apprentice", "Scribe", "Acolyte", "Hermit");
             Spells.Create(networkManager);
+            Economy.Shop();
             Economy.Register(networkManager);
 
             GameObject controllerObject = Build.Object("GameController");
