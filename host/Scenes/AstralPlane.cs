@@ -2,7 +2,6 @@ using System.Collections;
 using System.Linq;
 using System.Reflection;
 using Mirror;
-using TMPro;
 using UnityEngine;
 
 namespace Host
@@ -55,18 +54,9 @@ namespace Host
         // Shows the total score against the quota when the wizard reveals it.
         private static Component ScoreOrb(GameObject manager)
         {
-            GameObject orb = Build.Object("ScoreOrb", manager, new Vector3(0f, 2f, 3f));
-            Component display = Build.Script(orb, "DisplayOrb");
+            Component display = World.OrbDisplay(Build.Object("ScoreOrb", manager, new Vector3(0f, 2f, 3f)), Vector3.zero);
             Build.Set(display, "displayScore", true);
             Build.Set(display, "displayDuration", 3f);
-            Build.Set(display, "alphaCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            Build.Set(display, "scaleCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            GameObject root = Build.Object("Display", orb);
-            Build.Set(display, "displayRoot", root.transform);
-            Build.Set(display, "displayText", Build.Add<TextMeshPro>(Build.Object("Text", root)));
-            Build.Set(display, "displayLoopVfx", Build.Add<ParticleSystem>(Build.Object("DisplayLoop", root)));
-            Build.Set(display, "orbLoopVfx", Build.Add<ParticleSystem>(Build.Object("OrbLoop", orb)));
-            Build.Set(display, "orbVfxObj", Build.Object("OrbVfx", orb));
             return display;
         }
 

@@ -377,13 +377,7 @@ namespace Host
             body.useGravity = false;
             body.linearDamping = 0.5f;
             Build.Add<SphereCollider>(bomb).radius = 0.2f;
-            Component timed = Build.Script(bomb, "TimedBomb");
-            Build.Set(timed, "explosionHitboxPrefab", Build.Add<NetworkIdentity>(Hitbox("BombBlast", 3f, 0f)));
-            Build.Set(timed, "rootTransform", bomb.transform);
-            MeshRenderer look = Build.Add<MeshRenderer>(bomb);
-            look.sharedMaterial = new Material(Shader.Find("Standard"));
-            Build.Set(timed, "bombRenderer", look);
-            Build.Wire(timed, 1, bomb);
+            Build.Wire(World.Bomb(bomb, Build.Add<NetworkIdentity>(Hitbox("BombBlast", 3f, 0f))), 1, bomb);
             return bomb;
         }
 

@@ -46,11 +46,7 @@ namespace Host
             Build.Add<BoxCollider>(block).size = BlockSize;
 
             Vector3 foot = BlockCenter + new Vector3(0f, -BlockSize.y / 2f, -BlockSize.z / 2f - 0.1f);
-            GameObject ladder = Interactable("Ladder", hub, foot, new Vector3(0.6f, BlockSize.y + 0.5f, 0.1f), new Vector3(0f, 1f, 0f));
-            Component script = Build.Script(ladder, "Ladder");
-            Build.Set(script, "bottomReference", Build.Object("BottomReference", ladder).transform);
-            Build.Set(script, "topReference", Build.Object("TopReference", ladder, new Vector3(0f, BlockSize.y + 0.5f, 0.9f)).transform);
-            Build.Wire(script, 1, ladder);
+            World.Ladder(foot, BlockSize.y + 0.5f, hub, 0.9f);
 
             GameObject bench = Interactable("Bench", hub, BenchPosition, new Vector3(1.5f, 0.5f, 0.5f), Vector3.zero);
             Component interactable = Build.Script(bench, "Interactable");

@@ -187,13 +187,9 @@ namespace Host
         {
             GameObject snot = Build.Prefab("Snot");
             Build.Add<NetworkIdentity>(snot);
-            Build.Add<SphereCollider>(snot).isTrigger = true;
-            Component follow = Build.Script(snot, "FollowTransformAndRotation");
-            Component zone = Build.Script(snot, "AreaStickyZone");
-            Build.Set(zone, "_followTransform", follow);
+            Component zone = World.Sticky(snot, 0.5f, LayerMask.GetMask("Obstacles") | 1 << GameScene.GroundLayer);
             Build.Set(zone, "parentOnFirstContact", true);
             Build.Set(zone, "parentableLayerMask", (LayerMask)LayerMask.GetMask("Default", "Prop"));
-            Build.Set(zone, "wallLayer", (LayerMask)(LayerMask.GetMask("Obstacles") | 1 << GameScene.GroundLayer));
             return Network(snot);
         }
 

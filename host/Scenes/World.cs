@@ -45,15 +45,16 @@ namespace Host
             return script;
         }
 
-        // A ladder standing on the floor, climbed from its front (-z) side.
-        public static Component Ladder(Vector3 position, float height = 3f, GameObject parent = null)
+        // A ladder standing on the floor, climbed from its front (-z) side; at the top the climber steps off
+        // stepOff forward of it (onto what it leans on).
+        public static Component Ladder(Vector3 position, float height = 3f, GameObject parent = null, float stepOff = 0f)
         {
             GameObject ladder = Begin("Ladder", position, parent);
             ladder.layer = PropLayer;
             Box(ladder, new Vector3(0.6f, height, 0.1f), false).center = new Vector3(0f, height / 2f, 0f);
             Component script = Build.Script(ladder, "Ladder");
             Build.Set(script, "bottomReference", Build.Object("BottomReference", ladder).transform);
-            Build.Set(script, "topReference", Build.Object("TopReference", ladder, new Vector3(0f, height, 0f)).transform);
+            Build.Set(script, "topReference", Build.Object("TopReference", ladder, new Vector3(0f, height, stepOff)).transform);
             return Done(script);
         }
 
@@ -135,15 +136,23 @@ namespace Host
             GameObject bomb = Begin("TimedBomb", position);
             Build.Add<SphereCollider>(bomb).radius = 0.3f;
             Build.Add<Rigidbody>(bomb).isKinematic = true;
+            Component script = Bomb(bomb, Explosion(3f, 40));
+            Build.Set(script, "autoStart", autoStart);
+            Build.Set(script, "defaultDuration", duration);
+            return Done(script);
+        }
+
+        // A bomb's fuse (TimedBomb) on its body: the root that flickers, its look, the fuse that burns down and
+        // the explosion it spawns.
+        public static Component Bomb(GameObject bomb, NetworkIdentity explosion)
+        {
             Component script = Build.Script(bomb, "TimedBomb");
             GameObject root = Build.Object("Root", bomb);
             Build.Set(script, "rootTransform", root.transform);
             Build.Set(script, "bombRenderer", Renderer(root));
             Build.Set(script, "fuseTransform", Build.Object("Fuse", root).transform);
-            Build.Set(script, "autoStart", autoStart);
-            Build.Set(script, "defaultDuration", duration);
-            Build.Set(script, "explosionHitboxPrefab", Explosion(3f, 40));
-            return Done(script);
+            Build.Set(script, "explosionHitboxPrefab", explosion);
+            return script;
         }
 
         // An explosion: a short-lived hitbox sphere that hurts and pushes what it catches.
@@ -305,15 +314,21 @@ namespace Host
         public static Component StickyZone(Vector3 position, float radius = 1.5f)
         {
             GameObject zone = Begin("AreaStickyZone", position);
+            Build.Add<Rigidbody>(zone).isKinematic = true;
+            return Done(Sticky(zone, radius, 1 << GameScene.GroundLayer));
+        }
+
+        // A sticky zone's sphere and script (AreaStickyZone) on its body, which follows what it sticks to.
+        public static Component Sticky(GameObject zone, float radius, LayerMask walls)
+        {
             SphereCollider sphere = Build.Add<SphereCollider>(zone);
             sphere.radius = radius;
             sphere.isTrigger = true;
-            Build.Add<Rigidbody>(zone).isKinematic = true;
             Component script = Build.Script(zone, "AreaStickyZone");
             Build.Set(script, "_followTransform", Build.Script(zone, "FollowTransformAndRotation"));
-            Build.Set(script, "wallLayer", (LayerMask)(1 << GameScene.GroundLayer));
+            Build.Set(script, "wallLayer", walls);
             Build.Set(script, "snapshotEvent", EventReference.Find("snapshot:/InSticky"));
-            return Done(script);
+            return script;
         }
 
         // A slowing area (sludge, lava): bodies in it get its drag and are pulled towards its middle.
@@ -503,8 +518,14 @@ namespace Host
             GameObject orb = Begin("DisplayOrb", position, parent);
             orb.layer = PropLayer;
             Build.Add<SphereCollider>(orb).radius = 0.3f;
+            return Done(OrbDisplay(orb, new Vector3(0f, 1f, 0f), messages));
+        }
+
+        // An orb's display (DisplayOrb): the text it shows at displayAt, its effects and its messages.
+        public static Component OrbDisplay(GameObject orb, Vector3 displayAt, params string[] messages)
+        {
             Component script = Build.Script(orb, "DisplayOrb");
-            GameObject display = Build.Object("Display", orb, new Vector3(0f, 1f, 0f));
+            GameObject display = Build.Object("Display", orb, displayAt);
             Build.Set(script, "displayRoot", display.transform);
             TextMeshPro text = Build.Add<TextMeshPro>(Build.Object("Text", display));
             text.text = messages.Length > 0 ? messages[0] : string.Empty;
@@ -515,7 +536,7 @@ namespace Host
             Build.Set(script, "alphaCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
             Build.Set(script, "scaleCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
             Build.Set(script, "displayMessages", messages);
-            return Done(script);
+            return script;
         }
 
         // An orb that, touched, shows through its own camera another living player far from it, in turn.
