@@ -204,7 +204,9 @@ public class TaskTests
     // The player steps up beside something lying on the floor and looks down at it.
     internal static void Approach(GameWorld world, Vector3 target)
     {
-        world.Pawn.SvTeleport(target + Vector3.right, false, false);
+        // From a side with no wall (a wall beside the target would push the pawn out of the room).
+        Vector3 side = new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back }.First(d => !Physics.Raycast(target + Vector3.up, d, 1.5f));
+        world.Pawn.SvTeleport(target + side, false, false);
         world.Frames(5);
         CameraManager.Instance.ForceLookAtDirection(target - Camera.main.transform.position);
         world.Frames(5);
