@@ -40,6 +40,11 @@ namespace Host
             Component getItem = Build.Script(rack, "InteractableGetItem");
             Build.Set(getItem, "networkPuppetProp", wand);
             Build.Set(getItem, "interactStr", "INTERACTABLE_WAND_RACK");
+            // Four wands a round, one for each player (the shop buys wands back, so the rack is not endless).
+            Build.Set(getItem, "hasStock", true);
+            Build.Set(getItem, "maxStock", 4);
+            Build.Set(getItem, "restockOnRoundEnd", true);
+            Build.SetList(getItem, "stockProgressObjects", Build.Object("Wand1", rack), Build.Object("Wand2", rack), Build.Object("Wand3", rack), Build.Object("Wand4", rack));
         }
 
         // The pawn's own voice commands (the good-boy emote).
