@@ -50,7 +50,7 @@ namespace Host
 
             GameObject bench = Interactable("Bench", hub, BenchPosition, new Vector3(1.5f, 0.5f, 0.5f), Vector3.zero);
             Component interactable = Build.Script(bench, "Interactable");
-            Build.Set(interactable, "interactStr", "Sit");
+            Build.Set(interactable, "interactStr", "INTERACTABLE_SIT");
             Build.Wire(interactable, 1, bench);
             Component trigger = Build.Script(bench, "PawnEmoteInteractTrigger");
             Build.Set(trigger, "emoteAnimState", "Sit");

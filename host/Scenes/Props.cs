@@ -17,7 +17,7 @@ namespace Host
             Body(prefab, size);
             Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
             Component prop = Build.Script(prefab, script);
-            Build.Set(prop, "interactStr", name);
+            Build.Set(prop, "interactStr", "ITEM_" + name.ToUpperInvariant());
             Build.Wire(prop, 1, prefab);
             return prefab;
         }
