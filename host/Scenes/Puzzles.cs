@@ -152,7 +152,8 @@ namespace Host
             return sign;
         }
 
-        // A chest whose lid springs open once three of its glyphs in a row are read out as their words in time.
+        // A chest whose lid (hinged at its back edge) springs open once three of its glyphs in a row are read out
+        // as their words in time.
         private static GameObject Chest()
         {
             GameObject root = Puzzle("XilanhuaChest", out Component chest);
@@ -167,7 +168,9 @@ namespace Host
             lid.layer = World.PropLayer;
             World.Box(lid, new Vector3(1f, 0.1f, 0.6f), false);
             Build.Set(chest, "targetRigidbody", Build.Add<Rigidbody>(lid));
-            Build.Set(chest, "targetHingeJoint", Build.Add<HingeJoint>(lid));
+            HingeJoint hinge = Build.Add<HingeJoint>(lid);
+            hinge.anchor = new Vector3(0f, 0f, 0.3f);
+            Build.Set(chest, "targetHingeJoint", hinge);
             Component grab = Build.Script(lid, "PhysicsPropInteractable");
             Build.Wire(grab, 1, root);
             Build.Set(chest, "chestInteractable", grab);

@@ -13,8 +13,9 @@ namespace Host
         // Interactables are found on the prop layer (the pawn's vision looks there).
         public static int PropLayer => LayerMask.NameToLayer("Prop");
 
-        // A door that swings on its body (origin on the floor), with a lock beside it on the front (-z) side:
-        // the prefab a dungeon's doorway spawns (GameplayDoor's door), unlocked unless placed locked.
+        // A door that swings on its hinge at its left (-x) edge (origin on the floor), with a lock beside its right
+        // edge on the front (-z) side: the prefab a dungeon's doorway spawns (GameplayDoor's door), unlocked unless
+        // placed locked.
         public static GameObject LockableDoorPrefab(float width = 1f)
         {
             GameObject door = Build.Prefab("LockableDoor");
@@ -24,6 +25,9 @@ namespace Host
             Rigidbody body = Build.Add<Rigidbody>(door);
             body.mass = 20f;
             body.useGravity = false;
+            HingeJoint hinge = Build.Add<HingeJoint>(door);
+            hinge.anchor = new Vector3(-width / 2f, 0f, 0f);
+            hinge.axis = Vector3.up;
             Component script = Build.Script(door, "LockableDoor");
             Build.Set(script, "doorRigidbody", body);
             Build.Set(script, "lockTransform", Build.Object("Lock", door, new Vector3(width * 0.35f, 0.5f, -0.3f)).transform);

@@ -1,4 +1,5 @@
-// Stand-in for Unity's joints (UnityEngine): Joint, SpringJoint (pulls with its spring each fixed step), HingeJoint and ConfigurableJoint (keep their values).
+// Stand-in for Unity's joints (UnityEngine): Joint, SpringJoint (pulls with its spring each fixed step), HingeJoint (after each
+// fixed step puts its body back on the hinge, turning only about its axis), ConfigurableJoint (keeps its values).
 using System;
 
 namespace UnityEngine
@@ -85,6 +86,10 @@ namespace UnityEngine
         internal virtual void ApplyForces(float dt)
         {
         }
+
+        internal virtual void Constrain()
+        {
+        }
     }
 
     public class SpringJoint : Joint
@@ -163,8 +168,62 @@ namespace UnityEngine
         }
     }
 
+    // The hinge is fixed where the body stood when it last was kinematic (or first stepped): the anchor's place,
+    // the axis and the body's rest pose, kept in the connected body's space (or the world's).
     public class HingeJoint : Joint
     {
+        private bool _fixed;
+        private Vector3 _pivot;
+        private Vector3 _hingeAxis;
+        private Quaternion _restRotation;
+        private Vector3 _restArm;
+
+        // Pushes moved the body's centre of mass: it is turned about the hinge to where its centre went, and
+        // keeps of its motion only the turning about the hinge (its angular momentum about the axis).
+        internal override void Constrain()
+        {
+            Rigidbody own = RawGameObject.GetComponent<Rigidbody>();
+            if (own == null)
+            {
+                return;
+            }
+            Transform t = RawGameObject.RawTransform;
+            Quaternion frame = connectedBody != null ? connectedBody.rotation : Quaternion.identity;
+            Vector3 origin = connectedBody != null ? connectedBody.position : Vector3.zero;
+            Quaternion toFrame = Quaternion.Inverse(frame);
+            if (own.isKinematic || !_fixed)
+            {
+                _fixed = !own.isKinematic;
+                _pivot = toFrame * (WorldAnchor - origin);
+                _hingeAxis = toFrame * t.TransformDirection(axis).normalized;
+                _restRotation = toFrame * t.rotation;
+                _restArm = toFrame * (own.worldCenterOfMass - WorldAnchor);
+                return;
+            }
+            Vector3 pivot = origin + frame * _pivot;
+            Vector3 a = frame * _hingeAxis;
+            Vector3 arm = Vector3.ProjectOnPlane(own.worldCenterOfMass - pivot, a);
+            Vector3 restArm = Vector3.ProjectOnPlane(frame * _restArm, a);
+            float angle;
+            if (arm.sqrMagnitude > 1e-8f && restArm.sqrMagnitude > 1e-8f)
+            {
+                angle = Vector3.SignedAngle(restArm, arm, a);
+            }
+            else
+            {
+                Quaternion q = t.rotation * Quaternion.Inverse(frame * _restRotation);
+                angle = 2f * Mathf.Atan2(Vector3.Dot(new Vector3(q.x, q.y, q.z), a), q.w) * Mathf.Rad2Deg;
+            }
+            Vector3 localAxis = Quaternion.Inverse(t.rotation) * a;
+            Vector3 inertia = own.inertiaTensor;
+            float inertiaAbout = Vector3.Dot(inertia, Vector3.Scale(localAxis, localAxis));
+            float momentum = inertiaAbout * Vector3.Dot(own.angularVelocity, a) + own.mass * Vector3.Dot(Vector3.Cross(arm, own.linearVelocity), a);
+            float spin = Mathf.Clamp(momentum / (inertiaAbout + own.mass * arm.sqrMagnitude), -own.maxAngularVelocity, own.maxAngularVelocity);
+            t.rotation = Quaternion.AngleAxis(angle, a) * frame * _restRotation;
+            t.position += pivot - WorldAnchor;
+            own.angularVelocity = a * spin;
+            own.linearVelocity = Vector3.Cross(a * spin, own.worldCenterOfMass - pivot);
+        }
     }
 
     [Serializable]

@@ -387,7 +387,7 @@ namespace UnityEngine
             return First(hits, out hit);
         }
 
-        // One fixed step: joints pull, bodies integrate, then overlaps raise trigger and collision messages.
+        // One fixed step: joints pull, bodies integrate, overlaps raise trigger and collision messages, then hinges hold their bodies.
         internal static void StepSimulation(float dt)
         {
             foreach (Joint j in _joints.ToArray())
@@ -405,6 +405,13 @@ namespace UnityEngine
                 }
             }
             DetectContacts();
+            foreach (Joint j in _joints.ToArray())
+            {
+                if (!j.IsDestroyed && j.RawGameObject.activeInHierarchy)
+                {
+                    j.Constrain();
+                }
+            }
         }
 
         private static void DetectContacts()

@@ -46,6 +46,27 @@ public class DoorTests
     }
 
     [Fact]
+    public void An_unlocked_door_swings_open_on_its_hinge_when_the_pawn_walks_into_it_and_a_locked_one_stays_shut()
+    {
+        using GameWorld world = WorldPlay.Start();
+        var open = (LockableDoor)World.LockableDoor(At(0f, 0f, 1.5f), false);
+        var locked = (LockableDoor)World.LockableDoor(At(0f, 0f, 6f), true);
+        Vector3 hinge = At(-0.5f, 0f, 1.5f);
+        world.Frames(2);
+
+        world.Do("set Move 0 1");
+        world.RunUntil(() => world.Pawn.transform.position.z > At(0f, 0f, 4f).z, 150);
+        Assert.True(Quaternion.Angle(open.InitialRotation, open.transform.rotation) > 45f);
+        Assert.True(Vector3.Angle(Vector3.up, open.transform.up) < 1f);
+        Assert.True(Vector3.Distance(hinge, open.transform.TransformPoint(new Vector3(-0.5f, 0f, 0f))) < 0.01f);
+
+        world.Frames(100);
+        Assert.True(world.Pawn.transform.position.z < At(0f, 0f, 6f).z);
+        Assert.True(Quaternion.Angle(locked.InitialRotation, locked.transform.rotation) < 0.01f);
+        Assert.True(Vector3.Distance(At(0f, 0f, 6f), locked.transform.position) < 0.001f);
+    }
+
+    [Fact]
     public void Interacting_with_a_ladder_starts_the_pawn_climbing_it()
     {
         using GameWorld world = WorldPlay.Start();
