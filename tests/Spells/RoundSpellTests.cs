@@ -19,7 +19,7 @@ public class RoundSpellTests
     }
 
     [Fact]
-    public void Guide_draws_the_way_to_the_extraction_room_until_spoken_again()
+    public void Guide_draws_the_way_to_the_extraction_room_for_a_while()
     {
         using GameWorld world = InDungeonWithWand();
         LineRenderer line = Wands.Held(world).GetComponent<LineRenderer>();
@@ -29,8 +29,9 @@ public class RoundSpellTests
         Vector3 end = line.GetPosition(line.positionCount - 1);
         Assert.True(Vector3.Distance(end, DungeonPlay.ExtractionCircle.transform.position) < 15f);
 
-        world.Do("say guide");
-        world.RunUntil(() => !line.enabled, 10);
+        world.Frames(400);
+        Assert.True(line.enabled);
+        world.RunUntil(() => !line.enabled, 150);
     }
 
     [Fact]
