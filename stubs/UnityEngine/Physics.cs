@@ -18,6 +18,9 @@ namespace UnityEngine
             public bool Trigger;
             public Vector3 VelocityA;
             public Vector3 VelocityB;
+            public Vector3 Normal;
+            public Vector3 Point;
+            public float Depth;
         }
 
         private static readonly List<Collider> _colliders = new List<Collider>();
@@ -405,8 +408,9 @@ namespace UnityEngine
                 }
             }
             DetectContacts();
-            foreach (Joint j in _joints.ToArray())
+            for (int i = 0; i < _joints.Count; i++)
             {
+                Joint j = _joints[i];
                 if (!j.IsDestroyed && j.RawGameObject.activeInHierarchy)
                 {
                     j.Constrain();
@@ -472,12 +476,18 @@ namespace UnityEngine
                     }
                     if (Geometry.Overlap(shapes[a], shapes[b]))
                     {
-                        Rigidbody other = rbB ?? b.attachedRigidbody;
-                        current[key] = new Pair { A = a, B = b, Trigger = trigger, VelocityA = ra.linearVelocity, VelocityB = other != null ? other.linearVelocity : Vector3.zero };
+                        var pair = new Pair { A = a, B = b, Trigger = trigger };
                         if (!trigger)
                         {
-                            Separate(ra, other, shapes[a], shapes[b]);
+                            Rigidbody other = rbB ?? b.attachedRigidbody;
+                            pair.VelocityA = ra.linearVelocity;
+                            pair.VelocityB = other != null ? other.linearVelocity : Vector3.zero;
+                            if (Geometry.Penetration(shapes[a], shapes[b], out pair.Normal, out pair.Depth, out pair.Point))
+                            {
+                                Separate(ra, other, pair.Normal, pair.Depth);
+                            }
                         }
+                        current[key] = pair;
                     }
                 }
             }
@@ -486,14 +496,14 @@ namespace UnityEngine
             foreach (KeyValuePair<(int, int), Pair> kv in current)
             {
                 bool stay = previous.ContainsKey(kv.Key);
-                Raise(kv.Value, stay ? "Stay" : "Enter", shapes);
+                Raise(kv.Value, stay ? "Stay" : "Enter", true);
             }
             foreach (KeyValuePair<(int, int), Pair> kv in previous)
             {
                 Pair p = kv.Value;
                 if (!current.ContainsKey(kv.Key) && p.A.IsLive && p.B.IsLive)
                 {
-                    Raise(p, "Exit", null);
+                    Raise(p, "Exit", false);
                 }
             }
         }
@@ -503,11 +513,11 @@ namespace UnityEngine
 
         // Pushes the moving bodies of a touching pair apart (by inverse mass), takes away their approach speed
         // and, by friction, some of their sliding.
-        private static void Separate(Rigidbody ra, Rigidbody rb, Shape sa, Shape sb)
+        private static void Separate(Rigidbody ra, Rigidbody rb, Vector3 normal, float depth)
         {
             float wa = ra.isKinematic ? 0f : 1f / ra.mass;
             float wb = rb == null || rb.isKinematic ? 0f : 1f / rb.mass;
-            if (wa + wb <= 0f || (rb != null && !rb.detectCollisions) || !Geometry.Penetration(sa, sb, out Vector3 normal, out float depth, out _))
+            if (wa + wb <= 0f || (rb != null && !rb.detectCollisions))
             {
                 return;
             }
@@ -520,7 +530,9 @@ namespace UnityEngine
             rb?.Separate(normal * (-depth * wb / (wa + wb)), change * (-wb / (wa + wb)));
         }
 
-        private static void Raise(Pair p, string phase, Dictionary<Collider, Shape> shapes)
+        // A touch found this step (measured) is reported as it was measured, before the push-out; one that ended
+        // is measured again where the bodies are now.
+        private static void Raise(Pair p, string phase, bool measured)
         {
             if (p.Trigger)
             {
@@ -528,14 +540,18 @@ namespace UnityEngine
                 SendTo(p.B, "OnTrigger" + phase, p.A);
                 return;
             }
-            Shape sa = shapes != null && shapes.TryGetValue(p.A, out Shape x) ? x : p.A.WorldShape();
-            Shape sb = shapes != null && shapes.TryGetValue(p.B, out Shape y) ? y : p.B.WorldShape();
-            Geometry.Penetration(sa, sb, out Vector3 normal, out float depth, out Vector3 point);
+            Vector3 normal = p.Normal;
+            Vector3 point = p.Point;
+            float depth = p.Depth;
+            if (!measured)
+            {
+                Geometry.Penetration(p.A.WorldShape(), p.B.WorldShape(), out normal, out depth, out point);
+            }
             Rigidbody ra = p.A.attachedRigidbody;
             Rigidbody rb = p.B.attachedRigidbody;
             // A touch is reported with the speeds the bodies met at, before the push-out took their approach away.
-            Vector3 va = ra != null ? ra.GetPointVelocity(point) + (shapes != null ? p.VelocityA - ra.linearVelocity : Vector3.zero) : Vector3.zero;
-            Vector3 vb = rb != null ? rb.GetPointVelocity(point) + (shapes != null ? p.VelocityB - rb.linearVelocity : Vector3.zero) : Vector3.zero;
+            Vector3 va = ra != null ? ra.GetPointVelocity(point) + (measured ? p.VelocityA - ra.linearVelocity : Vector3.zero) : Vector3.zero;
+            Vector3 vb = rb != null ? rb.GetPointVelocity(point) + (measured ? p.VelocityB - rb.linearVelocity : Vector3.zero) : Vector3.zero;
             float ma = ra != null && !ra.isKinematic ? ra.mass : float.PositiveInfinity;
             float mb = rb != null && !rb.isKinematic ? rb.mass : float.PositiveInfinity;
             float effective = float.IsInfinity(ma) ? mb : float.IsInfinity(mb) ? ma : ma * mb / (ma + mb);
