@@ -130,9 +130,14 @@ namespace Mirror
             NetworkManager.singleton?.OnServerConnect(conn);
         }
 
+        internal static bool IsConnected(NetworkConnectionToClient conn)
+        {
+            return connections.TryGetValue(conn.connectionId, out NetworkConnectionToClient known) && ReferenceEquals(known, conn);
+        }
+
         internal static void Disconnected(NetworkConnectionToClient conn)
         {
-            if (!connections.TryGetValue(conn.connectionId, out NetworkConnectionToClient known) || !ReferenceEquals(known, conn))
+            if (!IsConnected(conn))
             {
                 return;
             }

@@ -35,8 +35,7 @@ namespace Mirror
 
         public IReadOnlyList<NetworkMessage> received => _connection.Received;
 
-        public bool isConnected => NetworkServer.connections.TryGetValue(_connection.connectionId, out NetworkConnectionToClient known)
-            && ReferenceEquals(known, _connection);
+        public bool isConnected => NetworkServer.IsConnected(_connection);
 
         // The transport reports a connection from address (the Steam transport gives the client's SteamID).
         public static RemoteClient Connect(string address)

@@ -7,7 +7,7 @@ namespace Steamworks
 {
     public static class SteamAPI
     {
-        private const ulong IndividualAccountBase = 76561197960265728UL;
+        internal const ulong IndividualAccountBase = 76561197960265728UL;
 
         private static string _personaName;
         private static CSteamID _steamId;

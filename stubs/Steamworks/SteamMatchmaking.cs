@@ -30,10 +30,7 @@ namespace Steamworks
                 return SteamDispatcher.Call(new LobbyCreated_t { m_eResult = EResult.k_EResultFail });
             }
 
-            ulong id = LobbyIdBase + _nextLobby++;
-            Lobby lobby = new Lobby { Type = eLobbyType, MaxMembers = cMaxMembers, Owner = SteamAPI.LocalUser };
-            lobby.Members.Add(SteamAPI.LocalUser);
-            _lobbies[id] = lobby;
+            ulong id = AddLobby(SteamAPI.LocalUser, eLobbyType, cMaxMembers, Array.Empty<string>());
 
             SteamAPICall_t call = SteamDispatcher.Call(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = id });
             SteamDispatcher.Post(EnterResult(id, EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess));

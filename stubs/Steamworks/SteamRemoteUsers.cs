@@ -8,7 +8,7 @@ namespace Steamworks
 {
     public static class SteamRemoteUsers
     {
-        private const ulong RemoteUserBase = 76561197960265728UL + 0x100000000UL;
+        private const ulong RemoteUserBase = SteamAPI.IndividualAccountBase + 0x100000000UL;
 
         private static readonly HashSet<ulong> _friends = new HashSet<ulong>();
         private static ulong _nextUser = 1;
