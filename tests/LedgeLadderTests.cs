@@ -63,6 +63,7 @@ public class LedgeLadderTests
 
         world.Do("press Interact");
         world.RunUntil(() => world.State() is ControllerStateLadderClimbing, 10);
+        Assert.Same(ladder.GetComponent<Ladder>(), ((ControllerStateLadderClimbing)world.State()).CurrentLadder);
         world.Do("set Move 0 1");
         world.Frames(20);
         Assert.IsType<ViewStateLadderClimbing>(world.Pawn.View.StateMachine.CurrentState);

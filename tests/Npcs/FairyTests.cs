@@ -21,8 +21,12 @@ public class FairyTests
         world.RunUntil(() => Wands.All<FairyStateMachine>().Length == 1, 10);
         FairyStateMachine fairy = Wands.All<FairyStateMachine>()[0];
         world.RunUntil(() => fairy.CurrentState is FairyFollow.FollowState, 100);
+        world.Frames(100);
+        Assert.True(Vector3.Distance(fairy.transform.position, world.Pawn.transform.position) < 3f);
         world.Do("say fairy");
-        world.RunUntil(() => fairy.CurrentState is FairyFollow.StationaryLightState, 5);
+        world.Frames(2);
+        Assert.IsType<FairyFollow.StationaryLightState>(fairy.CurrentState);
+        Assert.Single(Wands.All<FairyStateMachine>());
 
         world.GoTo(new Vector3(-10f, 0f, -12f));
         world.RunUntil(() => fairy.CurrentState is FairyFollow.FollowState, 10);

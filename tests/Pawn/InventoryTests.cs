@@ -18,12 +18,6 @@ public class InventoryTests : IDisposable
 
     public void Dispose() => _world.Dispose();
 
-    private void Press(string action)
-    {
-        _world.Do("press " + action);
-        _world.Frames(2);
-    }
-
     private NetworkPuppetProp Slot(int index) => Pawn.Inventory.Items[index].PropInstance;
 
     private static int Count(string item) => UnityEngine.Object.FindObjectsByType<NetworkPuppetProp>(FindObjectsSortMode.None).Count(p => p.name == item + "(Clone)");
@@ -34,7 +28,7 @@ public class InventoryTests : IDisposable
         _world.GoToStand(Items.Prefabs.IndexOf(Items.Get("PotionHp")));
         for (int i = 0; i < 5; i++)
         {
-            Press("Interact");
+            _world.Press("Interact");
         }
 
         Assert.Same(Slot(0), Hands.NetworkCurrentRightHandNetworkProp);
@@ -50,14 +44,14 @@ public class InventoryTests : IDisposable
     public void Slot_keys_and_the_wheel_bring_a_stored_item_to_the_main_hand()
     {
         _world.GoToStand(0);
-        Press("Interact");
+        _world.Press("Interact");
         _world.GoToStand(1);
-        Press("Interact");
-        Press("Interact");
+        _world.Press("Interact");
+        _world.Press("Interact");
         NetworkPuppetProp stored = Slot(1);
         Assert.Equal(PropState.InInventory, stored.CurrentState.state);
 
-        Press("Slot2");
+        _world.Press("Slot2");
         Assert.Same(stored, Hands.NetworkCurrentRightHandNetworkProp);
         Assert.Equal(PropState.InInventory, Slot(0).CurrentState.state);
 
@@ -72,17 +66,17 @@ public class InventoryTests : IDisposable
     public void Dropping_frees_the_main_slot_and_switching_hands_fills_it()
     {
         _world.GoToStand(0);
-        Press("Interact");
-        Press("Interact");
+        _world.Press("Interact");
+        _world.Press("Interact");
         NetworkPuppetProp main = Hands.NetworkCurrentRightHandNetworkProp;
         NetworkPuppetProp other = Hands.NetworkCurrentLeftHandNetworkProp;
 
-        Press("Drop");
+        _world.Press("Drop");
         Assert.Null(Hands.NetworkCurrentRightHandNetworkProp);
         Assert.True(Pawn.Inventory.Items[0].IsEmpty);
         Assert.Equal(PropState.Idle, main.CurrentState.state);
 
-        Press("SwitchHands");
+        _world.Press("SwitchHands");
         Assert.Same(other, Hands.NetworkCurrentRightHandNetworkProp);
         Assert.Null(Hands.NetworkCurrentLeftHandNetworkProp);
         Assert.Same(other, Slot(0));
@@ -95,14 +89,14 @@ public class InventoryTests : IDisposable
         _world.GoToStand(Items.Prefabs.IndexOf(Items.Get("Bread")));
         for (int i = 0; i < 4; i++)
         {
-            Press("Interact");
+            _world.Press("Interact");
         }
         Assert.Equal(3, Count("Bread"));
         Assert.Null(Slot(2));
         Assert.All(new[] { "Loaf1", "Loaf2", "Loaf3" }, loaf => Assert.False(stand.Find(loaf).gameObject.activeSelf));
         var pedestal = GameObject.Find("Pedestal").GetComponent<InteractableSpawnItem>();
         _world.GoToStand(Items.Prefabs.Count);
-        Press("Interact");
+        _world.Press("Interact");
         Assert.False(pedestal.enabled);
 
         DungeonPlay.EnterDungeon(_world);
@@ -116,12 +110,12 @@ public class InventoryTests : IDisposable
     public void The_pedestal_puts_out_one_potion_to_pick_up()
     {
         _world.GoToStand(Items.Prefabs.Count);
-        Press("Interact");
+        _world.Press("Interact");
         Assert.Equal(1, Count("PotionHp"));
         Assert.Null(Hands.NetworkCurrentRightHandNetworkProp);
         Assert.False(GameObject.Find("Pedestal").GetComponent<InteractableSpawnItem>().enabled);
 
-        Press("Interact");
+        _world.Press("Interact");
         Assert.Equal(1, Count("PotionHp"));
         Assert.Equal("PotionHp(Clone)", Hands.NetworkCurrentRightHandNetworkProp?.name);
     }
@@ -132,7 +126,7 @@ public class InventoryTests : IDisposable
         foreach (string item in new[] { "PotionHp", "Bread", "PotionStamina" })
         {
             _world.GoToStand(Items.Prefabs.IndexOf(Items.Get(item)));
-            Press("Interact");
+            _world.Press("Interact");
         }
         MenuSteps.LeaveGame(_world);
 

@@ -6,6 +6,13 @@ using ZALVIFEN;
 // Taking an item as the player does: standing before its stand in the hub, looking at it, Interact.
 public static class ItemSteps
 {
+    // A key pressed for one frame, and a frame for what it does.
+    public static void Press(this GameWorld world, string action)
+    {
+        world.Do("press " + action);
+        world.Frames(2);
+    }
+
     public static void GoToStand(this GameWorld world, int stand)
     {
         world.GoBefore(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, 0f), 1f);

@@ -15,12 +15,6 @@ public class PotionTests : IDisposable
 
     public void Dispose() => _world.Dispose();
 
-    private void Press(string action)
-    {
-        _world.Do("press " + action);
-        _world.Frames(2);
-    }
-
     private NetworkPuppetProp Drink(string item)
     {
         NetworkPuppetProp held = _world.Take(item);
@@ -37,7 +31,7 @@ public class PotionTests : IDisposable
 
         for (int i = 0; i < 3; i++)
         {
-            Press("Drop");
+            _world.Press("Drop");
             Drink("PotionCooldown");
         }
         Assert.Equal(0.3f, Pawn.EffectiveCDRMultiplier, 3);
@@ -50,7 +44,7 @@ public class PotionTests : IDisposable
         Assert.Equal(1, Pawn.EffectiveAdditiveExtraAirJumps);
         Assert.Equal(1, Pawn.ControllerStateMachine.MoveJumpState.JumpComponent.AdditiveMaxInAirJumpCount);
 
-        Press("Drop");
+        _world.Press("Drop");
         Drink("PotionDoubleJump");
         Assert.Equal(1, Pawn.ControllerStateMachine.MoveJumpState.JumpComponent.AdditiveMaxInAirJumpCount);
     }

@@ -15,12 +15,6 @@ public class CullingTests
 {
     private static readonly Vector3 Spot = new Vector3(26f, 0f, 20f);
 
-    private static void Look(GameWorld world, Vector3 direction)
-    {
-        CameraManager.Instance.ForceLookAtDirection(direction);
-        world.Frames(3);
-    }
-
     [Fact]
     public void A_light_goes_out_when_the_camera_turns_away_or_walks_far_off_and_comes_back_in_view_and_near()
     {
@@ -32,24 +26,24 @@ public class CullingTests
         light.range = 3f;
         light.intensity = 2f;
         torch.AddComponent<RegisterLightForCulling>();
-        Look(world, Vector3.forward);
+        Aims.Look(world, Vector3.forward);
         world.Frames(30);
         Assert.True(light.enabled);
         Assert.Equal(2f, light.intensity);
 
-        Look(world, Vector3.back);
+        Aims.Look(world, Vector3.back);
         world.Frames(15);
         Assert.InRange(light.intensity, 0.1f, 1.9f);
         world.Frames(20);
         Assert.False(light.enabled);
 
-        Look(world, Vector3.forward);
+        Aims.Look(world, Vector3.forward);
         world.Frames(30);
         Assert.True(light.enabled);
         Assert.Equal(2f, light.intensity);
 
         world.GoTo(Spot + new Vector3(0f, 0f, -40f));
-        Look(world, Vector3.forward);
+        Aims.Look(world, Vector3.forward);
         world.Frames(30);
         Assert.False(light.enabled);
     }
@@ -65,14 +59,14 @@ public class CullingTests
         body.transform.SetParent(statue.transform, false);
         Presentation.Solid(body, Vector3.one);
         statue.AddComponent<GenericCullable>();
-        Look(world, Vector3.forward);
+        Aims.Look(world, Vector3.forward);
         world.Frames(5);
         Assert.True(body.GetComponent<MeshRenderer>().enabled);
 
-        Look(world, Vector3.back);
+        Aims.Look(world, Vector3.back);
         world.Frames(5);
         Assert.False(body.GetComponent<MeshRenderer>().enabled);
-        Look(world, Vector3.forward);
+        Aims.Look(world, Vector3.forward);
         world.Frames(5);
         Assert.True(body.GetComponent<MeshRenderer>().enabled);
     }
@@ -85,7 +79,7 @@ public class CullingTests
         MeshRenderer[] floors = DungeonPlay.Rooms.Select(r => r.transform.Find("Geometry/CombinedMesh_Stone").GetComponent<MeshRenderer>()).ToArray();
         Assert.All(DungeonPlay.Rooms, r => Assert.Equal(r.LocalVoxels.Count * 8, r.transform.Find("Geometry/CombinedMesh_Stone").GetComponent<MeshFilter>().sharedMesh.vertexCount));
 
-        Look(world, Vector3.up);
+        Aims.Look(world, Vector3.up);
         world.Frames(5);
         MeshRenderer here = floors.Single(f => f.GetComponentInParent<DungeonGeneration.RoomData>() == world.Pawn.CurrentRoom);
         Assert.Equal(ShadowCastingMode.On, here.shadowCastingMode);
@@ -93,7 +87,7 @@ public class CullingTests
         Assert.NotEmpty(hidden);
 
         MeshRenderer other = hidden.First();
-        Look(world, other.bounds.center - CameraManager.Instance.MainCamera.transform.position);
+        Aims.Look(world, other.bounds.center - CameraManager.Instance.MainCamera.transform.position);
         world.Frames(5);
         Assert.Equal(ShadowCastingMode.On, other.shadowCastingMode);
     }

@@ -16,7 +16,7 @@ public class RenderingTests
 {
     private static readonly Vector3 Spot = new Vector3(28f, 0f, 26f);
 
-    private static T Field<T>(object owner, string name) =>
+    internal static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
     // An object built inactive, its script's fields set as the scene loader sets them, then woken.

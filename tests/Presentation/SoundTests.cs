@@ -16,12 +16,9 @@ public class SoundTests
     // Where the tests stand: the presentation's region of the hub.
     private static readonly Vector3 Spot = new Vector3(26f, 0f, 24f);
 
-    private static T Field<T>(object owner, string name) =>
-        (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-
     private static AudioManager Audio => Object.FindFirstObjectByType<AudioManager>();
 
-    private static string Music => Field<EventReference>(Audio, "_playingMusicEvent").Path;
+    private static string Music => RenderingTests.Field<EventReference>(Audio, "_playingMusicEvent").Path;
 
     private static PLAYBACK_STATE State(EventInstance instance)
     {
@@ -35,7 +32,7 @@ public class SoundTests
         using GameWorld world = GameWorld.StartInHub();
         world.GoTo(Spot);
         Assert.Equal("event:/Music/Lobby", Music);
-        Assert.Equal("event:/Ambience/Lobby", Field<EventReference>(Audio, "_currentAmbienceEvent").Path);
+        Assert.Equal("event:/Ambience/Lobby", RenderingTests.Field<EventReference>(Audio, "_currentAmbienceEvent").Path);
         world.Frames(100);
 
         GameObject guard = NpcTest.SpawnFacingPawn(world, "Guard", 4f);
@@ -44,7 +41,7 @@ public class SoundTests
         NetworkServer.Destroy(guard);
         world.Frames(2);
         Assert.Equal("event:/Music/Lobby", Music);
-        Field<EventInstance>(Audio, "_playingMusicInstance").getTimelinePosition(out int lobby);
+        RenderingTests.Field<EventInstance>(Audio, "_playingMusicInstance").getTimelinePosition(out int lobby);
         Assert.InRange(lobby, 2000, 6000);
     }
 
@@ -79,7 +76,7 @@ public class SoundTests
         water.AddComponent<BoxCollider>().size = new Vector3(3f, 0.02f, 3f);
         world.GoTo(Spot);
         int Splashes() => Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Count(p => p.name == "WaterStepVfx(Clone)");
-        EventInstance Loop() => Field<EventInstance>(world.Pawn.GetComponentInChildren<ViewStateMoveJump>(true).FootstepComponent, "surfaceLoopInstance");
+        EventInstance Loop() => RenderingTests.Field<EventInstance>(world.Pawn.GetComponentInChildren<ViewStateMoveJump>(true).FootstepComponent, "surfaceLoopInstance");
 
         world.Do("set Move 0 1");
         world.RunUntil(() => Splashes() > 0, 150);
@@ -102,11 +99,11 @@ public class SoundTests
 
         world.Do("press Interact");
         world.RunUntil(() => box.CurrentState.state == PropState.BeingHeld, 20);
-        EventInstance hum = Field<EventInstance>(sounds, "_heldLoopInstance");
-        EventInstance close = Field<EventInstance>(sounds, "_heldLoopLocalPlayerInstance");
+        EventInstance hum = RenderingTests.Field<EventInstance>(sounds, "_heldLoopInstance");
+        EventInstance close = RenderingTests.Field<EventInstance>(sounds, "_heldLoopLocalPlayerInstance");
         Assert.Equal(PLAYBACK_STATE.PLAYING, State(hum));
         Assert.Equal(PLAYBACK_STATE.PLAYING, State(close));
-        float firstChime = Field<float>(sounds, "nextHeldRandomEventTime");
+        float firstChime = RenderingTests.Field<float>(sounds, "nextHeldRandomEventTime");
         Assert.InRange(firstChime - Time.time, 4.9f, 10f);
 
         world.Do("press Drop");
@@ -120,13 +117,13 @@ public class SoundTests
     {
         using GameWorld world = DungeonPlay.StartInHub();
         DungeonPlay.EnterDungeon(world);
-        Assert.Equal("event:/Ambience/Castle", Field<EventReference>(Audio, "_currentAmbienceEvent").Path);
+        Assert.Equal("event:/Ambience/Castle", RenderingTests.Field<EventReference>(Audio, "_currentAmbienceEvent").Path);
         Assert.NotEqual("event:/Music/Lobby", Music);
 
         DungeonPlay.Extract(world);
         world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.Lobby, 300);
         world.Frames(2);
-        Assert.Equal("event:/Ambience/Lobby", Field<EventReference>(Audio, "_currentAmbienceEvent").Path);
+        Assert.Equal("event:/Ambience/Lobby", RenderingTests.Field<EventReference>(Audio, "_currentAmbienceEvent").Path);
         Assert.Equal("event:/Music/Lobby", Music);
     }
 }

@@ -36,19 +36,6 @@ public class AimedSpellTests
     }
 
     [Fact]
-    public void Anti_gravity_lets_a_prop_float_for_a_while()
-    {
-        using GameWorld world = GameWorld.StartInHub();
-        Wands.Take(world);
-        Aims.ToArena(world);
-        Rigidbody crate = Aims.Breakable(Aims.AheadOnFloor(world, 3f) + Vector3.up, 2f);
-        crate.useGravity = true;
-        world.Do("say anti gravity");
-        world.RunUntil(() => !crate.useGravity, 10);
-        world.RunUntil(() => crate.useGravity, 600);
-    }
-
-    [Fact]
     public void Trade_then_deal_swaps_two_props()
     {
         using GameWorld world = GameWorld.StartInHub();

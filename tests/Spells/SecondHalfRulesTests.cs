@@ -33,6 +33,7 @@ public class SecondHalfRulesTests
         world.Do("say anti gravity");
         world.RunUntil(() => !crate.useGravity, 10);
         Assert.Equal(1, spell.CurrentCharges);
+        world.RunUntil(() => crate.useGravity, 600);
     }
 
     [Fact]

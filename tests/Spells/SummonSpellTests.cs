@@ -46,24 +46,6 @@ public class SummonSpellTests
     }
 
     [Fact]
-    public void Fairy_follows_the_caster_and_stays_put_as_a_light_when_spoken_again()
-    {
-        using GameWorld world = GameWorld.StartInHub();
-        Wands.Take(world);
-        world.Do("say fairy");
-        world.RunUntil(() => Wands.All<FairyStateMachine>().Length == 1, 10);
-        FairyStateMachine fairy = Wands.All<FairyStateMachine>()[0];
-        world.RunUntil(() => fairy.CurrentState is FairyFollow.FollowState, 100);
-        world.Frames(100);
-        Assert.True(Vector3.Distance(fairy.transform.position, world.Pawn.transform.position) < 3f);
-
-        world.Do("say fairy");
-        world.Frames(2);
-        Assert.IsType<FairyFollow.StationaryLightState>(fairy.CurrentState);
-        Assert.Single(Wands.All<FairyStateMachine>());
-    }
-
-    [Fact]
     public void Pixie_heals_the_hurt_caster()
     {
         using GameWorld world = GameWorld.StartInHub();

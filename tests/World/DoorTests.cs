@@ -4,7 +4,7 @@ using Xunit;
 using ZALVIFEN;
 using static WorldPlay;
 
-// Doors, ladders, gates and the parts levers and plates work: the pawn faces them and presses Interact.
+// Doors, gates and the parts levers and plates work: the pawn faces them and presses Interact.
 [Collection("UnityPlayerLoop")]
 public class DoorTests
 {
@@ -64,19 +64,6 @@ public class DoorTests
         Assert.True(world.Pawn.transform.position.z < At(0f, 0f, 6f).z);
         Assert.True(Quaternion.Angle(locked.InitialRotation, locked.transform.rotation) < 0.01f);
         Assert.True(Vector3.Distance(At(0f, 0f, 6f), locked.transform.position) < 0.001f);
-    }
-
-    [Fact]
-    public void Interacting_with_a_ladder_starts_the_pawn_climbing_it()
-    {
-        using GameWorld world = WorldPlay.Start();
-        var ladder = (Ladder)World.Spawned(World.Ladder(At(0f, 0f, 0.8f)));
-        world.Frames(2);
-
-        world.Do("press Interact");
-        var climbing = world.Pawn.ControllerStateMachine.GetState<ControllerStateLadderClimbing>();
-        world.RunUntil(() => world.Pawn.ControllerStateMachine.CurrentState == climbing, 10);
-        Assert.Same(ladder, climbing.CurrentLadder);
     }
 
     [Fact]

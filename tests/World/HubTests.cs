@@ -15,7 +15,7 @@ public class HubTests
     {
         using GameWorld world = WorldPlay.Start();
         UIBook ui = UIManager.Instance.uiGame.uiBook;
-        StandBefore(world, World.GrimoirePosition);
+        world.GoBefore(World.GrimoirePosition, 0.9f);
 
         world.Do("press Interact");
         world.Frames(5);
@@ -45,7 +45,7 @@ public class HubTests
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
-        StandBefore(world, World.GrimoirePosition);
+        world.GoBefore(World.GrimoirePosition, 0.9f);
 
         world.Do("press Interact");
         world.Frames(5);
@@ -63,7 +63,7 @@ public class HubTests
         using GameWorld world = WorldPlay.Start();
         var orb = HubPiece<DisplayOrb>(World.DisplayOrbPosition);
         Transform display = orb.transform.Find("Display");
-        StandBefore(world, World.DisplayOrbPosition);
+        world.GoBefore(World.DisplayOrbPosition, 0.9f);
         Assert.False(display.gameObject.activeSelf);
 
         world.Do("press Interact");
@@ -83,7 +83,7 @@ public class HubTests
         using GameWorld world = WorldPlay.Start();
         var orb = HubPiece<PlayerViewerOrb>(World.ViewerOrbPosition);
         Camera camera = orb.GetComponentInChildren<Camera>(true);
-        StandBefore(world, World.ViewerOrbPosition);
+        world.GoBefore(World.ViewerOrbPosition, 0.9f);
         Assert.False(orb.CanInteract(world.Pawn.netIdentity));
 
         GameObject other = Object.Instantiate(NetworkManager.singleton.playerPrefab, new Vector3(-10f, 0f, -10f), Quaternion.identity);

@@ -20,11 +20,6 @@ internal static class WorldPlay
         return world;
     }
 
-    public static void StandBefore(GameWorld world, Vector3 target)
-    {
-        world.GoTo(new Vector3(target.x, 0f, target.z - 0.9f));
-    }
-
     // The hub's piece of that kind that stands there.
     public static T HubPiece<T>(Vector3 position) where T : Component
     {
