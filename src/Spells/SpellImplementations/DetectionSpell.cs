@@ -37,15 +37,8 @@ namespace ZALVIFEN
 
             if (positions.Count > 0)
             {
-                StartCoroutine(RpcAfterUpdate(positions.ToArray()));
+                AfterServerUpdate(() => RpcSpawnIndicators(positions.ToArray()));
             }
-        }
-
-        // Mirror hands a host's own client its ClientRpc after the server's update, not within the cast
-        private IEnumerator RpcAfterUpdate(Vector3[] positions)
-        {
-            yield return new WaitForEndOfFrame();
-            RpcSpawnIndicators(positions);
         }
 
         [ClientRpc]

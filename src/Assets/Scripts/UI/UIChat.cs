@@ -41,6 +41,8 @@ namespace ZALVIFEN
 
         private readonly List<ChatMessage> _messages = new List<ChatMessage>();
         private bool _isSubscribed;
+        // When the oldest message still shown fades out of the log (it is rebuilt then, not every frame).
+        private float _nextExpiry = float.MaxValue;
 
         private void OnEnable()
         {
@@ -59,7 +61,10 @@ namespace ZALVIFEN
         private void Update()
         {
             TrySubscribe();
-            RefreshLog();
+            if (Time.unscaledTime >= _nextExpiry)
+            {
+                RefreshLog();
+            }
         }
 
         private void TrySubscribe()
@@ -123,6 +128,7 @@ namespace ZALVIFEN
             }
 
             InputManager.Instance?.AddToInputFocusStack(this);
+            RefreshLog();
         }
 
         private void Close()
@@ -134,6 +140,7 @@ namespace ZALVIFEN
             }
 
             InputManager.Instance?.RemoveFromInputFocusStack(this);
+            RefreshLog();
         }
 
         // Sends a typed message to every player; with voice events on, it is also heard as the local player's words.
@@ -183,12 +190,17 @@ namespace ZALVIFEN
                 return;
             }
 
+            _nextExpiry = float.MaxValue;
             StringBuilder builder = new StringBuilder();
             foreach (ChatMessage chatMessage in _messages)
             {
                 if (!IsFocused && Time.unscaledTime - chatMessage.Time > messageShowDuration)
                 {
                     continue;
+                }
+                if (!IsFocused)
+                {
+                    _nextExpiry = Mathf.Min(_nextExpiry, chatMessage.Time + messageShowDuration);
                 }
 
                 if (builder.Length > 0)

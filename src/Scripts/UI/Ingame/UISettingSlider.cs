@@ -1,6 +1,7 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.Scripting;
 using UnityEngine.UI;
 
 namespace ZALVIFEN

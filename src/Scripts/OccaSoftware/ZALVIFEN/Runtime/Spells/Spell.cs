@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using UnityEngine;
 using Mirror;
 using FMODUnity;
@@ -741,6 +742,18 @@ namespace ZALVIFEN
         #endregion
 
         #region Spell UI
+
+        // Mirror hands a host's own client its RPCs after the server's update, not within the cast
+        protected void AfterServerUpdate(Action send)
+        {
+            StartCoroutine(AfterEndOfFrame(send));
+        }
+
+        private static IEnumerator AfterEndOfFrame(Action send)
+        {
+            yield return new WaitForEndOfFrame();
+            send();
+        }
 
         public virtual void PopulateChargesUI()
         {

@@ -48,19 +48,12 @@ namespace ZALVIFEN
             if (DungeonGameplay.Instance.TryGetGuidancePath(netId.transform, roomGuidances, out Vector3[] path, 1.5f))
             {
                 Debug.Log($"[GuidanceSpell] Found path to extraction room");
-                StartCoroutine(RpcAfterUpdate(path));
+                AfterServerUpdate(() => RpcShowGuidanceLine(path, lineDuration));
                 return;
             }
 
             // No path found at all
             Debug.LogWarning("[GuidanceSpell] Failed to get any guidance path - no puzzles or extraction available");
-        }
-
-        // Mirror hands a host's own client its ClientRpc after the server's update, not within the cast
-        private IEnumerator RpcAfterUpdate(Vector3[] path)
-        {
-            yield return new WaitForEndOfFrame();
-            RpcShowGuidanceLine(path, lineDuration);
         }
 
         [ClientRpc]

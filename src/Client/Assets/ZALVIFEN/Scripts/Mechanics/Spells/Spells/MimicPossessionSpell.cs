@@ -1,4 +1,3 @@
-using System.Collections;
 using UnityEngine;
 using FMODUnity;
 using Mirror;
@@ -130,15 +129,9 @@ namespace ZALVIFEN
             // on the server ask the caster's client to find the prop to possess
             if (isServer && casterIdentity != null)
             {
-                StartCoroutine(TargetRpcAfterUpdate(casterIdentity.connectionToClient));
+                NetworkConnection target = casterIdentity.connectionToClient;
+                AfterServerUpdate(() => TargetRpcSpellActivate(target));
             }
-        }
-
-        // Mirror hands a host's own client its TargetRpc after the server's update, not within the cast
-        private IEnumerator TargetRpcAfterUpdate(NetworkConnection target)
-        {
-            yield return new WaitForEndOfFrame();
-            TargetRpcSpellActivate(target);
         }
 
         [TargetRpc]
