@@ -45,7 +45,7 @@ namespace Host
         {
             Component machine = Npc("Shopkeeper", "ShopkeeperStateMachine", out GameObject prefab);
             // It sees over its own counter: only walls hide a customer.
-            Build.Set(prefab.GetComponent(Build.ScriptType("NpcTargeting")), "obstacleLayer", (LayerMask)LayerMask.GetMask("Obstacles"));
+            Build.Set(Targeting(prefab), "obstacleLayer", (LayerMask)LayerMask.GetMask("Obstacles"));
             Set(machine, "_idleSettings._idleSettings.sellingDistanceSettings.targetDistanceRange", new RangeFloat(0f, 4f));
             Set(machine, "_idleSettings._idleSettings.sellingDistanceSettings.minAngleToTargetTrigger", 0f);
             Set(machine, "_idleSettings._reactSettings.animationSettings.animState", "Crouch");
@@ -245,13 +245,9 @@ namespace Host
         // sight it is gone.
         private static GameObject Fetch()
         {
-            GameObject prefab = PawnPrefab.Create();
-            prefab.name = "NpcFetch";
-            UnityEngine.Object.DestroyImmediate(prefab.GetComponent(Build.ScriptType("PlayerInputProvider")));
-            Component input = Build.Script(prefab, "AIInputProvider");
+            GameObject prefab = PawnPrefab.AiDriven("NpcFetch", out Component input);
             Build.Set(input, "_updateMovement", false);
             Component pawn = prefab.GetComponent(Build.ScriptType("Pawn"));
-            Build.Set(pawn, "_inputProvider", input);
 
             Component agent = Build.Script(prefab, "NpcAIAgent");
             Build.Set(agent, "_autoUpdatePosition", false);

@@ -86,6 +86,18 @@ namespace Host
             return pawn;
         }
 
+        // A pawn driven by the AI's input instead of a player's (the AI spells' pawn, the fetch), on the
+        // player's status library.
+        public static GameObject AiDriven(string name, out Component input)
+        {
+            GameObject pawn = Create(Statuses.Library);
+            pawn.name = name;
+            Object.DestroyImmediate(pawn.GetComponent(Build.ScriptType("PlayerInputProvider")));
+            input = Build.Script(pawn, "AIInputProvider");
+            Build.Set(pawn.GetComponent(Build.ScriptType("Pawn")), "_inputProvider", input);
+            return pawn;
+        }
+
         // Where the pawn looks from: yaw root at eye height, the look origin and the camera's follow target.
         private static void LookRig(GameObject pawn)
         {

@@ -237,11 +237,7 @@ namespace Host
         // The pawn the AI spells summon: the player's pawn, driven by the AI's input instead of a player's.
         private static GameObject AiPawn()
         {
-            GameObject pawn = PawnPrefab.Create(Statuses.Library);
-            pawn.name = "AIPawn";
-            UnityEngine.Object.DestroyImmediate(pawn.GetComponent(Build.ScriptType("PlayerInputProvider")));
-            Component input = Build.Script(pawn, "AIInputProvider");
-            Build.Set(pawn.GetComponent(Build.ScriptType("Pawn")), "_inputProvider", input);
+            GameObject pawn = PawnPrefab.AiDriven("AIPawn", out Component input);
             Component follower = Build.Script(pawn, "PawnAIFollower");
             Build.Set(follower, "_pawn", pawn);
             Build.Set(follower, "_aiInput", input);
