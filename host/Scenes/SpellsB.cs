@@ -81,19 +81,7 @@ namespace Host
         }
 
         // The status asset of that class in the player pawn's library (statuses are sent by their index there).
-        private static ScriptableObject Status(string typeName)
-        {
-            Component status = ((NetworkManager)_networkManager)?.playerPrefab.GetComponent(Build.ScriptType("PawnStatus"));
-            object library = status?.GetType().GetField("_statusLibrary", Flags).GetValue(status);
-            foreach (ScriptableObject asset in library != null ? (ScriptableObject[])library.GetType().GetField("statusSoById").GetValue(library) : new ScriptableObject[0])
-            {
-                if (asset.GetType().Name == typeName)
-                {
-                    return asset;
-                }
-            }
-            return Statuses.Get(typeName);
-        }
+        private static ScriptableObject Status(string typeName) => Statuses.Get(typeName);
 
         // A blank effect; one sent to the clients by its id is listed by the scene's VfxManager.
         private static GameObject Effect(string name, bool byId = false)
