@@ -228,8 +228,8 @@ namespace Host
             throw new ArgumentException($"{type.Name} has no field '{name}'");
         }
 
-        // The castle guard: stands at its post, turns to noises, alerts when a pawn comes near, chases and
-        // strikes with a hitbox, searches and goes back to its post. A thrown prop knocks its helmet off.
+        // The castle guard: stands at its post, turns to noises, alerts when a pawn comes near, chases (to its chase
+        // music) and strikes with a hitbox, searches and goes back to its post. A thrown prop knocks its helmet off.
         private static GameObject Guard()
         {
             Component machine = Npc("Guard", "GuardStateMachine", out GameObject prefab);
@@ -263,6 +263,7 @@ namespace Host
             Build.Set(machine, "helmetCollisionEvent", helmetHit);
             Build.Set(machine, "helmetRemoveUnstickTrigger", Build.Script(helmet, "UnstickTrigger"));
             Build.Set(machine, "helmetSpawnTransform", helmet.transform);
+            Build.Set(machine, "_chasingMusicEvent", FMODUnity.EventReference.Find("event:/Music/Chase"));
             return Finish(prefab);
         }
 
