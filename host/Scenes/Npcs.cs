@@ -20,8 +20,7 @@ namespace Host
     // left empty become empty children (Build.Wire).
     // Into the world: `Spawn("Kind", position)` as the game's spawners do (GameManager.SpawnNetworkPrefab),
     // `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a level holds one,
-    // `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle), and `Prefabs` are the list for
-    // the dungeon's DungeonNpcSpawner (its `npcPrefabs`).
+    // and `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle).
     public static partial class Npcs
     {
         public const float Height = 1.8f;
@@ -41,26 +40,6 @@ namespace Host
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
-
-        public static IEnumerable<string> Kinds => _kinds.Keys;
-
-        // The NpcBehaviour of every kind the dungeon places in its rooms (built on first use); the ghost only
-        // comes when a round's time is up.
-        public static List<Component> Prefabs
-        {
-            get
-            {
-                var list = new List<Component>();
-                foreach (string kind in _kinds.Keys)
-                {
-                    if (kind != "Ghost")
-                    {
-                        list.Add(Prefab(kind).GetComponent(Build.ScriptType("NpcBehaviour")));
-                    }
-                }
-                return list;
-            }
-        }
 
         public static GameObject Prefab(string kind)
         {
