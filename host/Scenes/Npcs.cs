@@ -454,7 +454,6 @@ namespace Host
             irisLook.sharedMaterials = new[] { new Material(Shader.Find("Standard")) };
             Build.Set(machine, "_irisRenderer", irisLook);
             Build.Set(machine, "_rootRenderer", Build.Object("Body", prefab));
-            Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
             return Finish(prefab);
         }
 

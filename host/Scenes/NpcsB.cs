@@ -113,7 +113,6 @@ namespace Host
             Build.Add<BoxCollider>(chest).size = new Vector3(0.8f, 0.8f, 0.6f);
             Build.Set(machine, "_propHolderTransform", chest.transform);
             Build.Set(machine, "_propInteractable", Build.Script(chest, "PhysicsPropInteractable"));
-            Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
             return Finish(prefab);
         }
 
