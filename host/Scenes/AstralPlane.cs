@@ -63,7 +63,7 @@ namespace Host
         private static void MiniGame()
         {
             GameObject circle = Build.Object("GetOffMiniGame", null, MiniGameCircle);
-            circle.layer = Economy.PropLayer;
+            circle.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(circle);
             BoxCollider totem = Build.Add<BoxCollider>(circle);
             totem.center = new Vector3(0f, 0.8f, 0f);

@@ -32,8 +32,6 @@ namespace Host
         public static Vector3 CounterEnd => ShopOrigin + new Vector3(3.75f, 1.2f, 1.5f);
         public static Vector3 CounterEndStand => ShopOrigin + new Vector3(3.75f, 0f, 0f);
 
-        public static int PropLayer => LayerMask.NameToLayer("Prop");
-
         public static GameObject GoldPrefab { get; private set; }
         public static GameObject ValuablePrefab { get; private set; }
         public static GameObject StatuePrefab { get; private set; }
@@ -72,7 +70,7 @@ namespace Host
             Tasks.Scroll(pawn);
             Component moveJump = pawn.GetComponentInChildren(Build.ScriptType("ControllerStateMoveJump"), true);
             object vision = moveJump?.GetType().GetField("_visionSettings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(moveJump);
-            Build.Set(vision, "lineOfSightExcludeMask", (LayerMask)((1 << 9) | (1 << PropLayer)));
+            Build.Set(vision, "lineOfSightExcludeMask", (LayerMask)((1 << 9) | (1 << World.PropLayer)));
         }
 
         // The prefabs the server spawns by asset id.
@@ -93,7 +91,7 @@ namespace Host
             GameObject shop = Build.Object("Shop", null, ShopOrigin);
             Build.Add<NetworkIdentity>(shop);
             Component script = Build.Script(shop, "Shop");
-            Box(Build.Object("Counter", shop, new Vector3(0f, 0.5f, 1.5f)), new Vector3(8.5f, 1f, 1f));
+            World.Box(Build.Object("Counter", shop, new Vector3(0f, 0.5f, 1.5f)), new Vector3(8.5f, 1f, 1f), false);
 
             var listings = new List<Component>();
             for (int i = 0; i < 3; i++)
@@ -138,7 +136,7 @@ namespace Host
         private static void DisplayShelf()
         {
             GameObject shelf = Build.Object("DisplayShelf", null, DisplayShelfOrigin);
-            Box(Build.Object("Shelf", shelf, new Vector3(0f, 0.5f, 0f)), new Vector3(3f, 1f, 0.5f));
+            World.Box(Build.Object("Shelf", shelf, new Vector3(0f, 0.5f, 0f)), new Vector3(3f, 1f, 0.5f), false);
             for (int i = 0; i < 3; i++)
             {
                 GameObject vase = UnityEngine.Object.Instantiate(ValuablePrefab, DisplayShelfOrigin + new Vector3(i - 1f, 1.15f, 0f), Quaternion.identity);
@@ -149,8 +147,8 @@ namespace Host
         private static Component Counter(string name, GameObject shop, Vector3 localPosition)
         {
             GameObject counter = Build.Object(name, shop, localPosition);
-            counter.layer = PropLayer;
-            Box(counter, new Vector3(0.4f, 0.4f, 0.4f));
+            counter.layer = World.PropLayer;
+            World.Box(counter, new Vector3(0.4f, 0.4f, 0.4f), false);
             return Build.Script(counter, "Interactable");
         }
 
@@ -158,10 +156,10 @@ namespace Host
         private static Component Basement()
         {
             GameObject basement = Build.Object("Basement", null, BasementOrigin);
-            Box(Build.Object("Floor", basement, new Vector3(0f, -0.5f, 0f)), new Vector3(10f, 1f, 10f)).gameObject.layer = GameScene.GroundLayer;
+            World.Box(Build.Object("Floor", basement, new Vector3(0f, -0.5f, 0f)), new Vector3(10f, 1f, 10f), false).gameObject.layer = GameScene.GroundLayer;
             Component controller = Build.Script(basement, "HubBasementController");
             BasementHatch = Build.Object("Hatch", null, BasementOrigin + new Vector3(0f, 4f, 0f));
-            Box(BasementHatch, new Vector3(2f, 0.2f, 2f));
+            World.Box(BasementHatch, new Vector3(2f, 0.2f, 2f), false);
             Build.SetList(controller, "lockedObjects", BasementHatch);
             Build.SetList(controller, "unlockedObjects", Build.Object("Stairs", basement, new Vector3(0f, 2f, -4f)));
             var shelves = new List<Transform>();
@@ -209,7 +207,7 @@ namespace Host
             Build.Set(machine, "pickupHandIKTargetRig", Build.Add<TwoBoneIKConstraint>(Build.Object("HandRig", prefab)));
             Build.Set(machine, "hiddenSfxEventPlay", Build.Script(Build.Object("HiddenSfx", prefab), "RandomEventPlaySync"));
             Build.Set(machine, "itemSearchRadius", 1.5f);
-            Build.Set(machine, "itemSearchLayerMask", (LayerMask)(1 << PropLayer));
+            Build.Set(machine, "itemSearchLayerMask", (LayerMask)(1 << World.PropLayer));
             Build.Append(machine, "tradeItems", ("item", ShopItemPrefabs[0].GetComponent<NetworkIdentity>()), ("chance", 0.5f));
             Build.Append(machine, "tradeItems", ("item", GoldPrefab.GetComponent<NetworkIdentity>()), ("chance", 0.5f));
             Npcs.Set(machine, "_idleSettings._appearSettings.durationRange", new RangeFloat(0.5f, 0.5f));
@@ -260,10 +258,10 @@ namespace Host
         private static GameObject PhysicsObject(string name, Vector3 size)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = PropLayer;
+            prefab.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(prefab);
             Build.Add<Rigidbody>(prefab).mass = 1f;
-            Box(prefab, size);
+            World.Box(prefab, size, false);
             _prefabs.Add(prefab);
             return prefab;
         }
@@ -275,11 +273,5 @@ namespace Host
             return prefab;
         }
 
-        private static BoxCollider Box(GameObject go, Vector3 size)
-        {
-            BoxCollider box = Build.Add<BoxCollider>(go);
-            box.size = size;
-            return box;
-        }
     }
 }

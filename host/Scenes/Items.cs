@@ -160,7 +160,7 @@ namespace Host
         private static GameObject Stand(string name, GameObject parent, Vector3 position)
         {
             GameObject stand = Build.Object(name, parent, position);
-            stand.layer = LayerMask.NameToLayer(Props.PropLayerName);
+            stand.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(stand);
             BoxCollider box = Build.Add<BoxCollider>(stand);
             box.size = new Vector3(0.5f, 1.5f, 0.5f);

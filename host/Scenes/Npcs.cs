@@ -527,7 +527,7 @@ namespace Host
         public static GameObject Prop(string name)
         {
             GameObject prop = Build.Prefab(name);
-            prop.layer = LayerMask.NameToLayer("Prop");
+            prop.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(prop);
             Build.Add<Rigidbody>(prop);
             Build.Add<SphereCollider>(prop).radius = 0.25f;

@@ -109,7 +109,7 @@ namespace Host
 
             // The chest it passes for: a box a pawn can take hold of.
             GameObject chest = Build.Object("PropHolder", prefab, new Vector3(0f, 0.4f, 0f));
-            chest.layer = LayerMask.NameToLayer("Prop");
+            chest.layer = World.PropLayer;
             Build.Add<BoxCollider>(chest).size = new Vector3(0.8f, 0.8f, 0.6f);
             Build.Set(machine, "_propHolderTransform", chest.transform);
             Build.Set(machine, "_propInteractable", Build.Script(chest, "PhysicsPropInteractable"));
@@ -160,7 +160,7 @@ namespace Host
         {
             GameObject closet = Build.Object("Closet", null, position);
             closet.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
-            closet.layer = LayerMask.NameToLayer("Prop");
+            closet.layer = World.PropLayer;
             closet.SetActive(false);
             Build.Add<NetworkIdentity>(closet);
             BoxCollider box = Build.Add<BoxCollider>(closet);

@@ -66,7 +66,7 @@ namespace Host
         private static GameObject Interactable(string name, GameObject parent, Vector3 position, Vector3 size, Vector3 center)
         {
             GameObject go = Build.Object(name, parent, position);
-            go.layer = LayerMask.NameToLayer(Props.PropLayerName);
+            go.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(go);
             BoxCollider collider = Build.Add<BoxCollider>(go);
             collider.size = size;

@@ -8,7 +8,6 @@ namespace Host
     // puppet's prop part and a prop script (NetworkPuppetProp unless named), and the one the hub holds.
     public static class Props
     {
-        public const string PropLayerName = "Prop";
         public static readonly Vector3 CratePosition = new Vector3(-18f, 0.2f, 0f);
 
         public static GameObject Prefab(string name, Vector3 size, string script = "NetworkPuppetProp")
@@ -25,7 +24,7 @@ namespace Host
         // A loose physics body: network identity, rigidbody and a box collider on the prop layer.
         public static void Body(GameObject go, Vector3 size, float mass = 1f)
         {
-            go.layer = LayerMask.NameToLayer(PropLayerName);
+            go.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(go);
             Build.Add<Rigidbody>(go).mass = mass;
             Build.Add<BoxCollider>(go).size = size;

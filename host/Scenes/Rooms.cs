@@ -19,9 +19,6 @@ namespace Host
         // The floor's top stands a little above the bottom of its voxels, so what stands on it lies in the voxel.
         public const float FloorHeight = 0.5f;
 
-        // The layer the pawn's vision finds interactables on (its default interactable mask).
-        private const int InteractableLayer = 8;
-
         public static GameObject Entrance { get; private set; }
         public static GameObject ExtractionRoom { get; private set; }
         public static GameObject DeadEndRoom { get; private set; }
@@ -188,7 +185,7 @@ namespace Host
         public static GameObject Circle(GameObject circle, string script)
         {
             Build.Add<NetworkIdentity>(circle);
-            circle.layer = InteractableLayer;
+            circle.layer = World.PropLayer;
             BoxCollider area = Build.Add<BoxCollider>(circle);
             area.isTrigger = true;
             area.center = new Vector3(0f, 1f, 0f);

@@ -34,7 +34,7 @@ namespace Host
 
             // The wand rack in the hub: interacting with it puts a new wand in the pawn's hand.
             GameObject rack = Build.Object("WandRack", null, WandRack);
-            rack.layer = LayerMask.NameToLayer("Prop");
+            rack.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(rack);
             Build.Add<BoxCollider>(rack).size = new Vector3(0.6f, 0.6f, 0.2f);
             Component getItem = Build.Script(rack, "InteractableGetItem");
@@ -261,7 +261,7 @@ namespace Host
         private static GameObject ScoutEye()
         {
             GameObject prefab = Build.Prefab("ScoutEye");
-            prefab.layer = LayerMask.NameToLayer("Prop");
+            prefab.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(prefab);
             Build.Add<Rigidbody>(prefab).useGravity = false;
             Build.Add<SphereCollider>(prefab).radius = 0.2f;
@@ -325,7 +325,7 @@ namespace Host
         private static GameObject SpawnedProp(string name, float mass, float size)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = LayerMask.NameToLayer("Prop");
+            prefab.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(prefab);
             Build.Add<Rigidbody>(prefab).mass = mass;
             Build.Add<BoxCollider>(prefab).size = Vector3.one * size;
@@ -339,7 +339,7 @@ namespace Host
         private static GameObject Prop(string name, float mass, Vector3 size)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = LayerMask.NameToLayer("Prop");
+            prefab.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(prefab);
             Build.Add<Rigidbody>(prefab).mass = mass;
             Build.Add<BoxCollider>(prefab).size = size;

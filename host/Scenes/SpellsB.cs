@@ -131,7 +131,7 @@ namespace Host
         private static GameObject Fish(string name, bool steered)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = LayerMask.NameToLayer("Prop");
+            prefab.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(prefab);
             Build.Add<Rigidbody>(prefab).mass = 1f;
             Build.Add<BoxCollider>(prefab).size = new Vector3(0.2f, 0.2f, 0.5f);
@@ -158,7 +158,7 @@ namespace Host
         private static GameObject AllyMimic()
         {
             GameObject barrel = Build.Prefab("MimicBarrel");
-            barrel.layer = LayerMask.NameToLayer("Prop");
+            barrel.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(barrel);
             Build.Add<Rigidbody>(barrel).mass = 5f;
             Build.Add<BoxCollider>(barrel).size = new Vector3(0.6f, 0.9f, 0.6f);

@@ -42,7 +42,7 @@ namespace Host
             Build.Set(dungeonTasks, "gameplayTaskPrefab", task);
 
             CollectablePrefab = Build.Prefab("TaskScroll");
-            CollectablePrefab.layer = Economy.PropLayer;
+            CollectablePrefab.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(CollectablePrefab);
             Build.Add<BoxCollider>(CollectablePrefab).size = new Vector3(0.4f, 0.1f, 0.3f);
             Component scroll = Build.Script(CollectablePrefab, "CollectableTaskInteractable");
