@@ -23,7 +23,7 @@ namespace Host
             Component astral = Build.Script(manager, "AstralPlaneManager");
 
             GameObject holder = Build.Object("AstralPlane", manager);
-            Floor(holder, new Vector3(20f, 1f, 20f));
+            GameScene.Floor(holder, new Vector3(20f, 1f, 20f));
             GameObject spawns = Build.Object("QuotaRoomSpawns", holder);
             for (int i = 0; i < 4; i++)
             {
@@ -71,7 +71,7 @@ namespace Host
             Component game = Build.Script(circle, "GetOffMiniGame");
 
             GameObject arena = Build.Object("GetOffArena", null, Arena);
-            Floor(arena, new Vector3(12f, 1f, 12f));
+            GameScene.Floor(arena, new Vector3(12f, 1f, 12f));
             Build.Set(game, "teleportTarget", Build.Object("ArenaCenter", arena, Vector3.up).transform);
             Build.Set(game, "spawnTransform", Build.Object("CrateDrop", arena, new Vector3(0f, 6f, 0f)).transform);
 
@@ -100,14 +100,6 @@ namespace Host
         {
             FieldInfo field = game.GetType().GetField("spawnWaves", BindingFlags.Instance | BindingFlags.NonPublic);
             return ((IEnumerable)field.GetValue(game)).Cast<object>().Last();
-        }
-
-        private static void Floor(GameObject parent, Vector3 size)
-        {
-            GameObject floor = Build.Object("Floor", parent, new Vector3(0f, -0.5f, 0f));
-            floor.layer = GameScene.GroundLayer;
-            floor.tag = "Stone";
-            Build.Add<BoxCollider>(floor).size = size;
         }
     }
 }

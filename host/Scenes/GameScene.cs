@@ -109,15 +109,20 @@ namespace Host
             Build.Set(surfaces, "surfaceLayer", (LayerMask)(1 << GroundLayer));
         }
 
+        // A level's stone floor on the ground layer, its top at the parent's origin.
+        public static void Floor(GameObject parent, Vector3 size)
+        {
+            GameObject floor = Build.Object("Floor", parent, new Vector3(0f, -0.5f, 0f));
+            floor.layer = GroundLayer;
+            floor.tag = "Stone";
+            Build.Add<BoxCollider>(floor).size = size;
+        }
+
         // The hub: a floor to stand on and the start position the host's player is spawned at.
         private static void Hub()
         {
             GameObject hub = Build.Object("Hub");
-            GameObject floor = Build.Object("Floor", hub, new Vector3(0f, -0.5f, 0f));
-            floor.layer = GroundLayer;
-            floor.tag = "Stone";
-            BoxCollider floorCollider = Build.Add<BoxCollider>(floor);
-            floorCollider.size = new Vector3(HubSize.x, 1f, HubSize.z);
+            Floor(hub, new Vector3(HubSize.x, 1f, HubSize.z));
             Build.Add<NetworkStartPosition>(Build.Object("SpawnPoint", hub, HubSpawn));
             PawnCourse.Hub(hub);
             Props.Hub(hub);
