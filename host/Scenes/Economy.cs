@@ -258,10 +258,7 @@ namespace Host
         private static GameObject PhysicsObject(string name, Vector3 size)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = World.PropLayer;
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = 1f;
-            World.Box(prefab, size, false);
+            Props.Body(prefab, size);
             _prefabs.Add(prefab);
             return prefab;
         }

@@ -325,10 +325,7 @@ namespace Host
         private static GameObject SpawnedProp(string name, float mass, float size)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = World.PropLayer;
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = mass;
-            Build.Add<BoxCollider>(prefab).size = Vector3.one * size;
+            Props.Body(prefab, Vector3.one * size, mass);
             Build.Script(prefab, "TaggableObject");
             Build.Script(prefab, "PropSpawnable");
             return Network(prefab);
@@ -339,10 +336,7 @@ namespace Host
         private static GameObject Prop(string name, float mass, Vector3 size)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = World.PropLayer;
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = mass;
-            Build.Add<BoxCollider>(prefab).size = size;
+            Props.Body(prefab, size, mass);
             Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
             return prefab;
         }

@@ -131,10 +131,7 @@ namespace Host
         private static GameObject Fish(string name, bool steered)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = World.PropLayer;
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = 1f;
-            Build.Add<BoxCollider>(prefab).size = new Vector3(0.2f, 0.2f, 0.5f);
+            Props.Body(prefab, new Vector3(0.2f, 0.2f, 0.5f));
             Transform mesh = Build.Object("Mesh", prefab).transform;
             var movers = new List<Component> { Build.Script(prefab, "FishMover") };
             if (steered)
@@ -158,10 +155,7 @@ namespace Host
         private static GameObject AllyMimic()
         {
             GameObject barrel = Build.Prefab("MimicBarrel");
-            barrel.layer = World.PropLayer;
-            Build.Add<NetworkIdentity>(barrel);
-            Build.Add<Rigidbody>(barrel).mass = 5f;
-            Build.Add<BoxCollider>(barrel).size = new Vector3(0.6f, 0.9f, 0.6f);
+            Props.Body(barrel, new Vector3(0.6f, 0.9f, 0.6f), 5f);
             Build.Script(barrel, "TaggableObject");
             GameObject prefab = Build.Prefab("AllyMimic");
             Build.Add<NetworkIdentity>(prefab);
