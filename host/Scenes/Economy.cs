@@ -52,9 +52,9 @@ namespace Host
             IngredientPrefab = Ingredient("Mushroom");
 
             Component valuables = Build.Script(Build.Object("ValuableObjectManager"), "ValuableObjectManager");
-            Build.Set(valuables, "defaultVisualizeVfx", Vfx("ValueSparkle"));
-            Build.Append(valuables, "scoreConfig", ("scoreThreshold", 30), ("color", Color.yellow), ("vfxPrefab", Vfx("HighValueSparkle")));
-            Build.Append(valuables, "scoreConfig", ("scoreThreshold", 0), ("color", Color.white), ("vfxPrefab", Vfx("LowValueSparkle")));
+            Build.Set(valuables, "defaultVisualizeVfx", Spells.Vfx("ValueSparkle"));
+            Build.Append(valuables, "scoreConfig", ("scoreThreshold", 30), ("color", Color.yellow), ("vfxPrefab", Spells.Vfx("HighValueSparkle")));
+            Build.Append(valuables, "scoreConfig", ("scoreThreshold", 0), ("color", Color.white), ("vfxPrefab", Spells.Vfx("LowValueSparkle")));
 
             DisplayShelf();
 
@@ -262,13 +262,5 @@ namespace Host
             _prefabs.Add(prefab);
             return prefab;
         }
-
-        private static GameObject Vfx(string name)
-        {
-            GameObject prefab = Build.Prefab(name);
-            Build.Add<ParticleSystem>(prefab);
-            return prefab;
-        }
-
     }
 }

@@ -247,9 +247,7 @@ namespace Host
                 Rigidbody hourglassBody = Build.Add<Rigidbody>(hourglass);
                 hourglassBody.isKinematic = true;
                 Build.Set(puzzle, "hourglassRigidbody", hourglassBody);
-                GameObject poof = Build.Prefab("MagicPoofVfx");
-                Build.Add<ParticleSystem>(poof);
-                Build.Set(puzzle, "magicPoofVfx", poof);
+                Build.Set(puzzle, "magicPoofVfx", Spells.Vfx("MagicPoofVfx"));
             }
             return root;
         }

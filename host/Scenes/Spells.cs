@@ -341,8 +341,8 @@ namespace Host
             return prefab;
         }
 
-        // A visual effect (no art here): a particle system that plays once.
-        private static GameObject Vfx(string name, params string[] scripts)
+        // A visual effect (no art here): a particle system that plays once, with the scripts named.
+        public static GameObject Vfx(string name, params string[] scripts)
         {
             GameObject prefab = Build.Prefab(name);
             Build.Add<ParticleSystem>(prefab);

@@ -86,8 +86,7 @@ namespace Host
         // A blank effect; one sent to the clients by its id is listed by the scene's VfxManager.
         private static GameObject Effect(string name, bool byId = false)
         {
-            GameObject prefab = Build.Prefab(name);
-            Build.Add<ParticleSystem>(prefab);
+            GameObject prefab = Vfx(name);
             Component manager = byId ? (Component)Object.FindFirstObjectByType(Build.ScriptType("VfxManager")) : null;
             System.Reflection.FieldInfo list = manager?.GetType().GetField("vfxById");
             if (list != null)

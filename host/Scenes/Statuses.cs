@@ -61,12 +61,7 @@ namespace Host
             return status;
         }
 
-        private static GameObject Vfx(string name)
-        {
-            GameObject prefab = Build.Prefab(name + "Vfx");
-            Build.Add<ParticleSystem>(prefab);
-            return prefab;
-        }
+        private static GameObject Vfx(string name) => Spells.Vfx(name + "Vfx");
 
         private static EventReference Sfx(string path) => EventReference.Find("event:/Status/" + path);
 
