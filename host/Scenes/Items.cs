@@ -82,14 +82,7 @@ namespace Host
         // dead it touches.
         private static GameObject RevivePotion()
         {
-            GameObject splash = Build.Prefab("ReviveSplash");
-            Build.Add<NetworkIdentity>(splash);
-            SphereCollider area = Build.Add<SphereCollider>(splash);
-            area.isTrigger = true;
-            area.radius = 1.5f;
-            Component revive = Build.Script(splash, "HitboxRevive");
-            Build.Set(revive, "doTtl", true);
-            Build.Set(revive, "ttl", 0.5f);
+            GameObject splash = World.SphereTrigger("ReviveSplash", 1.5f, "HitboxRevive", out _, 0.5f);
 
             GameObject prefab = Potion("Revive", "PotionEffectHp", ("healAmount", 50));
             Build.Set(Build.Script(prefab, "NetworkPuppetPropPotion"), "destroyExtinguisherPrefab", splash);

@@ -511,16 +511,7 @@ namespace Host
         // A strike's hitbox: a networked trigger sphere in front of the firing point (a blast: around it).
         public static GameObject Hitbox(string name, float radius, float forward = 0.8f)
         {
-            GameObject hitbox = Build.Prefab(name);
-            Build.Add<NetworkIdentity>(hitbox);
-            SphereCollider sphere = Build.Add<SphereCollider>(hitbox);
-            sphere.isTrigger = true;
-            sphere.radius = radius;
-            sphere.center = new Vector3(0f, forward > 0f ? 1f : 0f, forward);
-            Component hit = Build.Script(hitbox, "HitboxHit");
-            Build.Set(hit, "doTtl", true);
-            Build.Set(hit, "ttl", 0.2f);
-            return hitbox;
+            return World.SphereTrigger(name, radius, "HitboxHit", out _, 0.2f, new Vector3(0f, forward > 0f ? 1f : 0f, forward));
         }
 
         // A networked physics prop the NPC drops or throws.

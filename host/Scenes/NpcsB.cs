@@ -299,12 +299,7 @@ namespace Host
         // The fetch's scream: a blast around it that hurts, tick by tick, whatever stays in it, and follows it.
         private static GameObject Scream()
         {
-            GameObject scream = Build.Prefab("FetchScream");
-            Build.Add<NetworkIdentity>(scream);
-            SphereCollider sphere = Build.Add<SphereCollider>(scream);
-            sphere.isTrigger = true;
-            sphere.radius = 3f;
-            Build.Script(scream, "HitboxDps");
+            GameObject scream = World.SphereTrigger("FetchScream", 3f, "HitboxDps", out _);
             Build.Script(scream, "FollowTransform");
             return scream;
         }

@@ -77,16 +77,7 @@ namespace Host
         // The kick's blow: a trigger in front of and above the kicker that hits once and goes.
         private static NetworkIdentity KickHitbox()
         {
-            GameObject prefab = Build.Prefab("KickHitbox");
-            NetworkIdentity identity = Build.Add<NetworkIdentity>(prefab);
-            SphereCollider blow = Build.Add<SphereCollider>(prefab);
-            blow.isTrigger = true;
-            blow.radius = 0.6f;
-            blow.center = new Vector3(0f, 0f, 0.8f);
-            Component hitbox = Build.Script(prefab, "HitboxBase");
-            Build.Set(hitbox, "doTtl", true);
-            Build.Set(hitbox, "ttl", 0.2f);
-            return identity;
+            return World.SphereTrigger("KickHitbox", 0.6f, "HitboxBase", out _, 0.2f, new Vector3(0f, 0f, 0.8f)).GetComponent<NetworkIdentity>();
         }
 
         // An arm of the body's IK, from the shoulder to the hand (side -1 left, 1 right).

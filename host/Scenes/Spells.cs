@@ -217,11 +217,7 @@ namespace Host
         // The levitation field: what is inside it when it opens floats before the caster.
         private static GameObject Levitator()
         {
-            GameObject prefab = Build.Prefab("Levitator");
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<SphereCollider>(prefab).isTrigger = true;
-            prefab.GetComponent<SphereCollider>().radius = 1.5f;
-            Component levitator = Build.Script(prefab, "ChanneledLevitator");
+            GameObject prefab = World.SphereTrigger("Levitator", 1.5f, "ChanneledLevitator", out Component levitator);
             Build.Set(levitator, "controllerData", Channel("Levitator", 2f));
             return Network(prefab);
         }

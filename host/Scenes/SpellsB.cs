@@ -100,29 +100,16 @@ namespace Host
         // A short-lived sphere that hurts and pushes what it meets.
         private static GameObject Hitbox(string name, float radius, int damage = 15, float push = 5f)
         {
-            GameObject prefab = Build.Prefab(name);
-            Build.Add<NetworkIdentity>(prefab);
-            SphereCollider sphere = Build.Add<SphereCollider>(prefab);
-            sphere.isTrigger = true;
-            sphere.radius = radius;
-            Component hitbox = Build.Script(prefab, "HitboxHit");
+            GameObject prefab = World.SphereTrigger(name, radius, "HitboxHit", out Component hitbox, 0.2f);
             Build.Set(hitbox, "damage", damage);
             Build.Set(hitbox, "pushForce", push);
-            Build.Set(hitbox, "doTtl", true);
-            Build.Set(hitbox, "ttl", 0.2f);
             return Network(prefab);
         }
 
         // A mine: a trigger that arms after a moment and blows up what walks into it.
         private static GameObject Mine()
         {
-            GameObject prefab = Build.Prefab("Mine");
-            Build.Add<NetworkIdentity>(prefab);
-            SphereCollider trigger = Build.Add<SphereCollider>(prefab);
-            trigger.isTrigger = true;
-            trigger.radius = 0.4f;
-            Build.Script(prefab, "MineTrigger");
-            return Network(prefab);
+            return Network(World.SphereTrigger("Mine", 0.4f, "MineTrigger", out _));
         }
 
         // A fish that flops about on its own, or (the player's) that the fishified pawn steers; its mesh squashes

@@ -69,15 +69,8 @@ namespace Host
         // owner too.
         private static GameObject ExplosionPrefab()
         {
-            GameObject prefab = Build.Prefab("StatusExplosion");
-            Build.Add<NetworkIdentity>(prefab);
-            SphereCollider blast = Build.Add<SphereCollider>(prefab);
-            blast.isTrigger = true;
-            blast.radius = 2.5f;
-            Component hitbox = Build.Script(prefab, "HitboxHit");
+            GameObject prefab = World.SphereTrigger("StatusExplosion", 2.5f, "HitboxHit", out Component hitbox, 0.2f);
             Build.Set(hitbox, "pushForce", 60f);
-            Build.Set(hitbox, "doTtl", true);
-            Build.Set(hitbox, "ttl", 0.2f);
             return prefab;
         }
 

@@ -159,19 +159,31 @@ namespace Host
             return script;
         }
 
+        // A networked trigger sphere prefab with its script (a hitbox, a splash, a mine); a ttl above zero makes
+        // it short-lived.
+        public static GameObject SphereTrigger(string name, float radius, string script, out Component hit, float ttl = 0f, Vector3 center = default)
+        {
+            GameObject prefab = Build.Prefab(name);
+            Build.Add<NetworkIdentity>(prefab);
+            SphereCollider sphere = Build.Add<SphereCollider>(prefab);
+            sphere.isTrigger = true;
+            sphere.radius = radius;
+            sphere.center = center;
+            hit = Build.Script(prefab, script);
+            if (ttl > 0f)
+            {
+                Build.Set(hit, "doTtl", true);
+                Build.Set(hit, "ttl", ttl);
+            }
+            return prefab;
+        }
+
         // An explosion: a short-lived hitbox sphere that hurts and pushes what it catches.
         public static NetworkIdentity Explosion(float radius, int damage)
         {
-            GameObject explosion = Build.Prefab("Explosion");
-            NetworkIdentity identity = Build.Add<NetworkIdentity>(explosion);
-            SphereCollider sphere = Build.Add<SphereCollider>(explosion);
-            sphere.radius = radius;
-            sphere.isTrigger = true;
-            Component hitbox = Build.Script(explosion, "HitboxBase");
+            GameObject explosion = SphereTrigger("Explosion", radius, "HitboxBase", out Component hitbox, 0.2f);
             Build.Set(hitbox, "damage", damage);
-            Build.Set(hitbox, "doTtl", true);
-            Build.Set(hitbox, "ttl", 0.2f);
-            return identity;
+            return explosion.GetComponent<NetworkIdentity>();
         }
 
         // A push (PushZone), or a push that also hurts (PushZoneHitbox): a short-lived sphere that throws what is in it away from its centre.
