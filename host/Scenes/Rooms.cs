@@ -185,6 +185,7 @@ namespace Host
         public static GameObject Circle(GameObject circle, string script)
         {
             Build.Add<NetworkIdentity>(circle);
+            // The layer the pawn's vision finds interactables on (its default interactable mask).
             circle.layer = World.PropLayer;
             BoxCollider area = Build.Add<BoxCollider>(circle);
             area.isTrigger = true;
