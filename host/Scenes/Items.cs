@@ -82,14 +82,7 @@ namespace Host
         // dead it touches.
         private static GameObject RevivePotion()
         {
-            GameObject splash = Build.Prefab("ReviveSplash");
-            Build.Add<NetworkIdentity>(splash);
-            SphereCollider area = Build.Add<SphereCollider>(splash);
-            area.isTrigger = true;
-            area.radius = 1.5f;
-            Component revive = Build.Script(splash, "HitboxRevive");
-            Build.Set(revive, "doTtl", true);
-            Build.Set(revive, "ttl", 0.5f);
+            GameObject splash = World.SphereTrigger("ReviveSplash", 1.5f, "HitboxRevive", out _, 0.5f);
 
             GameObject prefab = Potion("Revive", "PotionEffectHp", ("healAmount", 50));
             Build.Set(Build.Script(prefab, "NetworkPuppetPropPotion"), "destroyExtinguisherPrefab", splash);
@@ -160,7 +153,7 @@ namespace Host
         private static GameObject Stand(string name, GameObject parent, Vector3 position)
         {
             GameObject stand = Build.Object(name, parent, position);
-            stand.layer = LayerMask.NameToLayer(Props.PropLayerName);
+            stand.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(stand);
             BoxCollider box = Build.Add<BoxCollider>(stand);
             box.size = new Vector3(0.5f, 1.5f, 0.5f);

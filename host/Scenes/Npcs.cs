@@ -20,8 +20,7 @@ namespace Host
     // left empty become empty children (Build.Wire).
     // Into the world: `Spawn("Kind", position)` as the game's spawners do (GameManager.SpawnNetworkPrefab),
     // `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a level holds one,
-    // `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle), and `Prefabs` are the list for
-    // the dungeon's DungeonNpcSpawner (its `npcPrefabs`).
+    // and `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle).
     public static partial class Npcs
     {
         public const float Height = 1.8f;
@@ -41,26 +40,6 @@ namespace Host
         };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
-
-        public static IEnumerable<string> Kinds => _kinds.Keys;
-
-        // The NpcBehaviour of every kind the dungeon places in its rooms (built on first use); the ghost only
-        // comes when a round's time is up.
-        public static List<Component> Prefabs
-        {
-            get
-            {
-                var list = new List<Component>();
-                foreach (string kind in _kinds.Keys)
-                {
-                    if (kind != "Ghost")
-                    {
-                        list.Add(Prefab(kind).GetComponent(Build.ScriptType("NpcBehaviour")));
-                    }
-                }
-                return list;
-            }
-        }
 
         public static GameObject Prefab(string kind)
         {
@@ -228,8 +207,8 @@ namespace Host
             throw new ArgumentException($"{type.Name} has no field '{name}'");
         }
 
-        // The castle guard: stands at its post, turns to noises, alerts when a pawn comes near, chases and
-        // strikes with a hitbox, searches and goes back to its post. A thrown prop knocks its helmet off.
+        // The castle guard: stands at its post, turns to noises, alerts when a pawn comes near, chases (to its chase
+        // music) and strikes with a hitbox, searches and goes back to its post. A thrown prop knocks its helmet off.
         private static GameObject Guard()
         {
             Component machine = Npc("Guard", "GuardStateMachine", out GameObject prefab);
@@ -263,6 +242,7 @@ namespace Host
             Build.Set(machine, "helmetCollisionEvent", helmetHit);
             Build.Set(machine, "helmetRemoveUnstickTrigger", Build.Script(helmet, "UnstickTrigger"));
             Build.Set(machine, "helmetSpawnTransform", helmet.transform);
+            Build.Set(machine, "_chasingMusicEvent", FMODUnity.EventReference.Find("event:/Music/Chase"));
             return Finish(prefab);
         }
 
@@ -474,7 +454,6 @@ namespace Host
             irisLook.sharedMaterials = new[] { new Material(Shader.Find("Standard")) };
             Build.Set(machine, "_irisRenderer", irisLook);
             Build.Set(machine, "_rootRenderer", Build.Object("Body", prefab));
-            Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
             return Finish(prefab);
         }
 
@@ -532,23 +511,14 @@ namespace Host
         // A strike's hitbox: a networked trigger sphere in front of the firing point (a blast: around it).
         public static GameObject Hitbox(string name, float radius, float forward = 0.8f)
         {
-            GameObject hitbox = Build.Prefab(name);
-            Build.Add<NetworkIdentity>(hitbox);
-            SphereCollider sphere = Build.Add<SphereCollider>(hitbox);
-            sphere.isTrigger = true;
-            sphere.radius = radius;
-            sphere.center = new Vector3(0f, forward > 0f ? 1f : 0f, forward);
-            Component hit = Build.Script(hitbox, "HitboxHit");
-            Build.Set(hit, "doTtl", true);
-            Build.Set(hit, "ttl", 0.2f);
-            return hitbox;
+            return World.SphereTrigger(name, radius, "HitboxHit", out _, 0.2f, new Vector3(0f, forward > 0f ? 1f : 0f, forward));
         }
 
         // A networked physics prop the NPC drops or throws.
         public static GameObject Prop(string name)
         {
             GameObject prop = Build.Prefab(name);
-            prop.layer = LayerMask.NameToLayer("Prop");
+            prop.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(prop);
             Build.Add<Rigidbody>(prop);
             Build.Add<SphereCollider>(prop).radius = 0.25f;

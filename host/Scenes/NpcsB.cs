@@ -45,7 +45,7 @@ namespace Host
         {
             Component machine = Npc("Shopkeeper", "ShopkeeperStateMachine", out GameObject prefab);
             // It sees over its own counter: only walls hide a customer.
-            Build.Set(prefab.GetComponent(Build.ScriptType("NpcTargeting")), "obstacleLayer", (LayerMask)LayerMask.GetMask("Obstacles"));
+            Build.Set(Targeting(prefab), "obstacleLayer", (LayerMask)LayerMask.GetMask("Obstacles"));
             Set(machine, "_idleSettings._idleSettings.sellingDistanceSettings.targetDistanceRange", new RangeFloat(0f, 4f));
             Set(machine, "_idleSettings._idleSettings.sellingDistanceSettings.minAngleToTargetTrigger", 0f);
             Set(machine, "_idleSettings._reactSettings.animationSettings.animState", "Crouch");
@@ -109,11 +109,10 @@ namespace Host
 
             // The chest it passes for: a box a pawn can take hold of.
             GameObject chest = Build.Object("PropHolder", prefab, new Vector3(0f, 0.4f, 0f));
-            chest.layer = LayerMask.NameToLayer("Prop");
+            chest.layer = World.PropLayer;
             Build.Add<BoxCollider>(chest).size = new Vector3(0.8f, 0.8f, 0.6f);
             Build.Set(machine, "_propHolderTransform", chest.transform);
             Build.Set(machine, "_propInteractable", Build.Script(chest, "PhysicsPropInteractable"));
-            Build.Set(machine, "_collider", prefab.GetComponent<CapsuleCollider>());
             return Finish(prefab);
         }
 
@@ -161,7 +160,7 @@ namespace Host
         {
             GameObject closet = Build.Object("Closet", null, position);
             closet.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
-            closet.layer = LayerMask.NameToLayer("Prop");
+            closet.layer = World.PropLayer;
             closet.SetActive(false);
             Build.Add<NetworkIdentity>(closet);
             BoxCollider box = Build.Add<BoxCollider>(closet);
@@ -245,13 +244,9 @@ namespace Host
         // sight it is gone.
         private static GameObject Fetch()
         {
-            GameObject prefab = PawnPrefab.Create();
-            prefab.name = "NpcFetch";
-            UnityEngine.Object.DestroyImmediate(prefab.GetComponent(Build.ScriptType("PlayerInputProvider")));
-            Component input = Build.Script(prefab, "AIInputProvider");
+            GameObject prefab = PawnPrefab.AiDriven("NpcFetch", out Component input);
             Build.Set(input, "_updateMovement", false);
             Component pawn = prefab.GetComponent(Build.ScriptType("Pawn"));
-            Build.Set(pawn, "_inputProvider", input);
 
             Component agent = Build.Script(prefab, "NpcAIAgent");
             Build.Set(agent, "_autoUpdatePosition", false);
@@ -304,12 +299,7 @@ namespace Host
         // The fetch's scream: a blast around it that hurts, tick by tick, whatever stays in it, and follows it.
         private static GameObject Scream()
         {
-            GameObject scream = Build.Prefab("FetchScream");
-            Build.Add<NetworkIdentity>(scream);
-            SphereCollider sphere = Build.Add<SphereCollider>(scream);
-            sphere.isTrigger = true;
-            sphere.radius = 3f;
-            Build.Script(scream, "HitboxDps");
+            GameObject scream = World.SphereTrigger("FetchScream", 3f, "HitboxDps", out _);
             Build.Script(scream, "FollowTransform");
             return scream;
         }

@@ -34,7 +34,7 @@ namespace Host
 
             // The wand rack in the hub: interacting with it puts a new wand in the pawn's hand.
             GameObject rack = Build.Object("WandRack", null, WandRack);
-            rack.layer = LayerMask.NameToLayer("Prop");
+            rack.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(rack);
             Build.Add<BoxCollider>(rack).size = new Vector3(0.6f, 0.6f, 0.2f);
             Component getItem = Build.Script(rack, "InteractableGetItem");
@@ -217,11 +217,7 @@ namespace Host
         // The levitation field: what is inside it when it opens floats before the caster.
         private static GameObject Levitator()
         {
-            GameObject prefab = Build.Prefab("Levitator");
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<SphereCollider>(prefab).isTrigger = true;
-            prefab.GetComponent<SphereCollider>().radius = 1.5f;
-            Component levitator = Build.Script(prefab, "ChanneledLevitator");
+            GameObject prefab = World.SphereTrigger("Levitator", 1.5f, "ChanneledLevitator", out Component levitator);
             Build.Set(levitator, "controllerData", Channel("Levitator", 2f));
             return Network(prefab);
         }
@@ -237,11 +233,7 @@ namespace Host
         // The pawn the AI spells summon: the player's pawn, driven by the AI's input instead of a player's.
         private static GameObject AiPawn()
         {
-            GameObject pawn = PawnPrefab.Create(Statuses.Library);
-            pawn.name = "AIPawn";
-            UnityEngine.Object.DestroyImmediate(pawn.GetComponent(Build.ScriptType("PlayerInputProvider")));
-            Component input = Build.Script(pawn, "AIInputProvider");
-            Build.Set(pawn.GetComponent(Build.ScriptType("Pawn")), "_inputProvider", input);
+            GameObject pawn = PawnPrefab.AiDriven("AIPawn", out Component input);
             Component follower = Build.Script(pawn, "PawnAIFollower");
             Build.Set(follower, "_pawn", pawn);
             Build.Set(follower, "_aiInput", input);
@@ -265,7 +257,7 @@ namespace Host
         private static GameObject ScoutEye()
         {
             GameObject prefab = Build.Prefab("ScoutEye");
-            prefab.layer = LayerMask.NameToLayer("Prop");
+            prefab.layer = World.PropLayer;
             Build.Add<NetworkIdentity>(prefab);
             Build.Add<Rigidbody>(prefab).useGravity = false;
             Build.Add<SphereCollider>(prefab).radius = 0.2f;
@@ -329,10 +321,7 @@ namespace Host
         private static GameObject SpawnedProp(string name, float mass, float size)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = LayerMask.NameToLayer("Prop");
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = mass;
-            Build.Add<BoxCollider>(prefab).size = Vector3.one * size;
+            Props.Body(prefab, Vector3.one * size, mass);
             Build.Script(prefab, "TaggableObject");
             Build.Script(prefab, "PropSpawnable");
             return Network(prefab);
@@ -343,16 +332,13 @@ namespace Host
         private static GameObject Prop(string name, float mass, Vector3 size)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = LayerMask.NameToLayer("Prop");
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = mass;
-            Build.Add<BoxCollider>(prefab).size = size;
+            Props.Body(prefab, size, mass);
             Build.Add<PuppetMasterProp>(prefab).meshRoot = Build.Object("Mesh", prefab).transform;
             return prefab;
         }
 
-        // A visual effect (no art here): a particle system that plays once.
-        private static GameObject Vfx(string name, params string[] scripts)
+        // A visual effect (no art here): a particle system that plays once, with the scripts named.
+        public static GameObject Vfx(string name, params string[] scripts)
         {
             GameObject prefab = Build.Prefab(name);
             Build.Add<ParticleSystem>(prefab);

@@ -81,25 +81,12 @@ namespace Host
         }
 
         // The status asset of that class in the player pawn's library (statuses are sent by their index there).
-        private static ScriptableObject Status(string typeName)
-        {
-            Component status = ((NetworkManager)_networkManager)?.playerPrefab.GetComponent(Build.ScriptType("PawnStatus"));
-            object library = status?.GetType().GetField("_statusLibrary", Flags).GetValue(status);
-            foreach (ScriptableObject asset in library != null ? (ScriptableObject[])library.GetType().GetField("statusSoById").GetValue(library) : new ScriptableObject[0])
-            {
-                if (asset.GetType().Name == typeName)
-                {
-                    return asset;
-                }
-            }
-            return Statuses.Get(typeName);
-        }
+        private static ScriptableObject Status(string typeName) => Statuses.Get(typeName);
 
         // A blank effect; one sent to the clients by its id is listed by the scene's VfxManager.
         private static GameObject Effect(string name, bool byId = false)
         {
-            GameObject prefab = Build.Prefab(name);
-            Build.Add<ParticleSystem>(prefab);
+            GameObject prefab = Vfx(name);
             Component manager = byId ? (Component)Object.FindFirstObjectByType(Build.ScriptType("VfxManager")) : null;
             System.Reflection.FieldInfo list = manager?.GetType().GetField("vfxById");
             if (list != null)
@@ -113,29 +100,16 @@ namespace Host
         // A short-lived sphere that hurts and pushes what it meets.
         private static GameObject Hitbox(string name, float radius, int damage = 15, float push = 5f)
         {
-            GameObject prefab = Build.Prefab(name);
-            Build.Add<NetworkIdentity>(prefab);
-            SphereCollider sphere = Build.Add<SphereCollider>(prefab);
-            sphere.isTrigger = true;
-            sphere.radius = radius;
-            Component hitbox = Build.Script(prefab, "HitboxHit");
+            GameObject prefab = World.SphereTrigger(name, radius, "HitboxHit", out Component hitbox, 0.2f);
             Build.Set(hitbox, "damage", damage);
             Build.Set(hitbox, "pushForce", push);
-            Build.Set(hitbox, "doTtl", true);
-            Build.Set(hitbox, "ttl", 0.2f);
             return Network(prefab);
         }
 
         // A mine: a trigger that arms after a moment and blows up what walks into it.
         private static GameObject Mine()
         {
-            GameObject prefab = Build.Prefab("Mine");
-            Build.Add<NetworkIdentity>(prefab);
-            SphereCollider trigger = Build.Add<SphereCollider>(prefab);
-            trigger.isTrigger = true;
-            trigger.radius = 0.4f;
-            Build.Script(prefab, "MineTrigger");
-            return Network(prefab);
+            return Network(World.SphereTrigger("Mine", 0.4f, "MineTrigger", out _));
         }
 
         // A fish that flops about on its own, or (the player's) that the fishified pawn steers; its mesh squashes
@@ -143,10 +117,7 @@ namespace Host
         private static GameObject Fish(string name, bool steered)
         {
             GameObject prefab = Build.Prefab(name);
-            prefab.layer = LayerMask.NameToLayer("Prop");
-            Build.Add<NetworkIdentity>(prefab);
-            Build.Add<Rigidbody>(prefab).mass = 1f;
-            Build.Add<BoxCollider>(prefab).size = new Vector3(0.2f, 0.2f, 0.5f);
+            Props.Body(prefab, new Vector3(0.2f, 0.2f, 0.5f));
             Transform mesh = Build.Object("Mesh", prefab).transform;
             var movers = new List<Component> { Build.Script(prefab, "FishMover") };
             if (steered)
@@ -170,10 +141,7 @@ namespace Host
         private static GameObject AllyMimic()
         {
             GameObject barrel = Build.Prefab("MimicBarrel");
-            barrel.layer = LayerMask.NameToLayer("Prop");
-            Build.Add<NetworkIdentity>(barrel);
-            Build.Add<Rigidbody>(barrel).mass = 5f;
-            Build.Add<BoxCollider>(barrel).size = new Vector3(0.6f, 0.9f, 0.6f);
+            Props.Body(barrel, new Vector3(0.6f, 0.9f, 0.6f), 5f);
             Build.Script(barrel, "TaggableObject");
             GameObject prefab = Build.Prefab("AllyMimic");
             Build.Add<NetworkIdentity>(prefab);

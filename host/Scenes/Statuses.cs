@@ -61,12 +61,7 @@ namespace Host
             return status;
         }
 
-        private static GameObject Vfx(string name)
-        {
-            GameObject prefab = Build.Prefab(name + "Vfx");
-            Build.Add<ParticleSystem>(prefab);
-            return prefab;
-        }
+        private static GameObject Vfx(string name) => Spells.Vfx(name + "Vfx");
 
         private static EventReference Sfx(string path) => EventReference.Find("event:/Status/" + path);
 
@@ -74,15 +69,8 @@ namespace Host
         // owner too.
         private static GameObject ExplosionPrefab()
         {
-            GameObject prefab = Build.Prefab("StatusExplosion");
-            Build.Add<NetworkIdentity>(prefab);
-            SphereCollider blast = Build.Add<SphereCollider>(prefab);
-            blast.isTrigger = true;
-            blast.radius = 2.5f;
-            Component hitbox = Build.Script(prefab, "HitboxHit");
+            GameObject prefab = World.SphereTrigger("StatusExplosion", 2.5f, "HitboxHit", out Component hitbox, 0.2f);
             Build.Set(hitbox, "pushForce", 60f);
-            Build.Set(hitbox, "doTtl", true);
-            Build.Set(hitbox, "ttl", 0.2f);
             return prefab;
         }
 
