@@ -31,6 +31,7 @@ namespace Host
             Component gameplay = Build.Script(dungeon, "DungeonGameplay");
             Component tasks = Build.Script(dungeon, "DungeonTasks");
             Component npcSpawner = Build.Script(dungeon, "DungeonNpcSpawner");
+            Build.SetList(npcSpawner, "npcPrefabs", Npcs.RoomKinds.Select(Npcs.Prefab).ToArray());
             Build.Set(gameplay, "generator", generator);
             Build.Set(gameplay, "playerSpawner", Build.Script(dungeon, "NetworkSpawner"));
             Build.Set(gameplay, "npcSpawner", npcSpawner);
@@ -68,7 +69,7 @@ namespace Host
         {
             ScriptableObject set = Build.Asset("DungeonSet");
             Build.SetList(set, "spawnRooms", Rooms.Entrance);
-            Build.SetList(set, "possibleRooms", Rooms.Halls.Append(Rooms.ExtractionRoom).ToArray());
+            Build.SetList(set, "possibleRooms", Rooms.Halls.Append(Rooms.ExtractionRoom).Concat(Npcs.DungeonRooms()).ToArray());
             Build.SetList(set, "deadendRooms", Rooms.DeadEndRoom);
             Build.SetList(set, "doors", Rooms.Door);
             Build.SetList(set, "deadendDoors", Rooms.DeadEndDoor);

@@ -18,9 +18,9 @@ namespace Host
     // as `new RangeFloat(a, b)`; `Hitbox(...)` for an attack's hitbox), add the parts its machine names, and
     // return `Finish(prefab)`; then add it to `_kinds`. Unset values keep the scripts' defaults; references
     // left empty become empty children (Build.Wire).
-    // Into the world: `Spawn("Kind", position)` as the game's spawners do (GameManager.SpawnNetworkPrefab),
-    // `Place("Kind", position)` puts a RandomEntitySpawner in the scene as a level holds one,
-    // and `SceneSpawner(...)` a level's own spawner script (goblins, gargoyle).
+    // Into the world: `Spawn("Kind", position)` as the game's spawners do (GameManager.SpawnNetworkPrefab), the
+    // dungeon's NPC spawner by `RoomKinds`, and a room's own spawner script by `Spawner(...)` (goblins, gargoyle, us
+    // enemies).
     public static partial class Npcs
     {
         public const float Height = 1.8f;
@@ -38,6 +38,10 @@ namespace Host
             { "Eye", Eye },
             { "CursedCouch", CursedCouch },
         };
+
+        // The kinds the dungeon's NPC spawner places on its rooms' entity points (its npcPrefabs), each by its spawn rules.
+        public static readonly string[] RoomKinds = { "Goblin", "Guard", "Gargoyle", "Slime", "BombMan", "KnightBlind", "Goatman", "Eye",
+            "CursedCouch", "Fetch", "Mimic", "Angel", "Jester" };
 
         private static readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
 
@@ -61,17 +65,6 @@ namespace Host
         public static GameObject Spawn(string kind, Vector3 position, float yaw = 0f)
         {
             return ZALVIFEN.GameManager.SpawnNetworkPrefab(Prefab(kind).GetComponent<NetworkIdentity>(), position, Quaternion.Euler(0f, yaw, 0f), false);
-        }
-
-        public static Component Place(string kind, Vector3 position, float yaw = 0f)
-        {
-            GameObject point = Build.Object(kind + "Spawner", null, position);
-            point.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
-            point.SetActive(false);
-            Component spawner = Build.Script(point, "RandomEntitySpawner");
-            Build.Append(spawner, "entries", ("prefab", Prefab(kind).GetComponent<NetworkIdentity>()), ("weight", 1f));
-            point.SetActive(true);
-            return spawner;
         }
 
         // A networked NPC body on the entity layer: a capsule, a rigidbody without gravity that its agent
@@ -476,36 +469,33 @@ namespace Host
             return Finish(prefab);
         }
 
-        // A spawner a level holds (the ritual scroll's GoblinSpawner, the celestial statue's GargoyleSpawner): a
-        // networked scene object with its settings, spawned when the server starts it.
-        public static Component SceneSpawner(string script, Vector3 position, params (string field, object value)[] settings)
+        // A spawner a room holds (the ritual scroll's GoblinSpawner, the celestial statue's GargoyleSpawner, a squad's
+        // UsEnemySpawner): a networked object with its settings that sends out its NPCs when the server starts it.
+        private static GameObject Spawner(string script, params (string field, object value)[] settings)
         {
-            GameObject go = Build.Object(script, null, position);
-            go.SetActive(false);
-            Build.Add<NetworkIdentity>(go);
-            Component spawner = Build.Script(go, script);
+            GameObject prefab = Build.Prefab(script);
+            Build.Add<NetworkIdentity>(prefab);
+            Component spawner = Build.Script(prefab, script);
             foreach ((string field, object value) in settings)
             {
                 Build.Set(spawner, field, value);
             }
-            go.SetActive(true);
-            NetworkServer.Spawn(go);
-            return spawner;
+            return prefab;
         }
 
-        public static Component GoblinSpawner(Vector3 position, int min, int max)
+        // The ritual scroll's band of goblins.
+        private static GameObject GoblinSpawner()
         {
-            return SceneSpawner("GoblinSpawner", position, ("goblinPrefab", Prefab("Goblin")), ("minGoblinCount", min), ("maxGoblinCount", max),
-                ("randomPositionRange", new Vector3(2f, 0f, 2f)));
+            return Spawner("GoblinSpawner", ("goblinPrefab", Prefab("Goblin")), ("randomPositionRange", new Vector3(2f, 0f, 2f)));
         }
 
-        // The gargoyle's stone statue (no NPC), shown by the spawner before the gargoyle may come alive.
-        public static Component GargoyleSpawner(Vector3 position, bool statueMode)
+        // The celestial statue: its gargoyle's stone statue (no NPC) until enough rounds are played, then now and then
+        // the gargoyle itself.
+        private static GameObject GargoyleSpawner()
         {
             GameObject statue = Build.Prefab("GargoyleStatue");
             Build.Add<BoxCollider>(statue).size = new Vector3(1f, 2f, 1f);
-            return SceneSpawner("GargoyleSpawner", position, ("gargoylePrefab", Prefab("Gargoyle")), ("staticGargoylePrefab", statue),
-                ("enableStatueMode", statueMode));
+            return Spawner("GargoyleSpawner", ("gargoylePrefab", Prefab("Gargoyle")), ("staticGargoylePrefab", statue));
         }
 
         // A strike's hitbox: a networked trigger sphere in front of the firing point (a blast: around it).

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using Mirror;
 using UnityEngine;
 using Utilities;
 
 namespace Host
 {
-    // The second half of the NPC kinds (see Npcs.cs for how a kind is built), and the ones that stand in a scene:
-    // the shopkeeper behind the hub's shop counter.
+    // The second half of the NPC kinds (see Npcs.cs for how a kind is built), the ones that stand in a scene (the
+    // shopkeeper behind the hub's shop counter) and the dungeon's rooms that hold NPCs of their own.
     public static partial class Npcs
     {
         private static readonly Dictionary<string, Func<GameObject>> _kindsB = new Dictionary<string, Func<GameObject>>
@@ -39,6 +38,33 @@ namespace Host
             UnityEngine.Object.Instantiate(prefab, ShopkeeperSpot, Quaternion.Euler(0f, 180f, 0f)).name = "Shopkeeper";
         }
 
+        // The dungeon's rooms with NPCs of their own, special rooms (one at most a dungeon) two rooms or more from the
+        // entrance: the catacomb the merchant waits in, the ritual room with the scroll's goblins and the celestial
+        // statue's gargoyle, and the crypt a squad of "us" enemies roams.
+        public static GameObject[] DungeonRooms()
+        {
+            return new[]
+            {
+                SpecialRoom("Catacomb", (Prefab("CatacombMerchant"), new Vector3(0.5f, 0f, 1.2f), 180f)),
+                SpecialRoom("RitualRoom", (GoblinSpawner(), new Vector3(0.5f, 0f, 0.8f), 180f), (GargoyleSpawner(), new Vector3(1.2f, 0f, 1.2f), 225f)),
+                SpecialRoom("Crypt", (Spawner("UsEnemySpawner", ("usEnemyPrefab", Prefab("UsEnemy")), ("randomPositionRange", new Vector3(1.5f, 0f, 1.5f))),
+                    new Vector3(0.5f, 0f, 1f), 180f)),
+            };
+        }
+
+        private static GameObject SpecialRoom(string name, params (GameObject piece, Vector3 voxel, float yaw)[] pieces)
+        {
+            GameObject room = Rooms.Room(name, name, Rooms.Box(2, 2, 0), (Vector3Int.zero, Vector3Int.back));
+            ScriptableObject rules = Build.Asset("RoomRules", name + "Rules");
+            Build.Set(rules, "minDistanceFromSpawn", 2);
+            Build.Set(room.GetComponent(Build.ScriptType("RoomData")), "roomRules", rules);
+            foreach ((GameObject piece, Vector3 voxel, float yaw) in pieces)
+            {
+                Rooms.Spawnable(room, piece, voxel, yaw);
+            }
+            return room;
+        }
+
         // The shopkeeper: idles behind the counter and turns to sell to a pawn that comes up to it; a purchase, a
         // sale or an empty stock gets its word and gesture; a blow, a thrown prop or a stream makes it duck.
         private static GameObject Shopkeeper(Component shop)
@@ -57,12 +83,14 @@ namespace Host
         }
 
         // The angel: out of the world until its wait is over (sooner at a higher alert level), then it appears beside
-        // a pawn it can see, watches it a moment with its charge glowing and smites all around it, and fades away.
+        // a pawn near its post that it can see from there, watches it a moment with its charge glowing and smites all
+        // around it, and fades away.
         private static GameObject Angel()
         {
             Component machine = Npc("Angel", "AngelStateMachine", out GameObject prefab);
             SpawnRules(prefab, 3, 2);
             Build.Set(machine, "obstacleLayer", (LayerMask)LayerMask.GetMask("Default", "Obstacles"));
+            Build.Set(machine, "boundToStartingPosition", true);
             Build.Set(machine, "inactiveWaitDurationAlertLevelMult", new[] { 1f, 1.5f, 2f, 3f });
             Set(machine, "_hiddenSettings.waitDurationRange", new RangeFloat(8f, 8f));
             Set(machine, "_hiddenSettings.appearStartSettings.duration", 0.5f);
@@ -155,37 +183,6 @@ namespace Host
             return Finish(prefab);
         }
 
-        // A closet a pawn can hide in (a hiding emote): it steps inside and, let out, stands in front of its door.
-        public static GameObject HidingCloset(Vector3 position, float yaw)
-        {
-            GameObject closet = Build.Object("Closet", null, position);
-            closet.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
-            closet.layer = World.PropLayer;
-            closet.SetActive(false);
-            Build.Add<NetworkIdentity>(closet);
-            BoxCollider box = Build.Add<BoxCollider>(closet);
-            box.size = new Vector3(1.1f, 2f, 1.1f);
-            box.center = new Vector3(0f, 1f, 0f);
-            // Its walls hide whoever is inside from sight.
-            GameObject walls = Build.Object("Walls", closet);
-            BoxCollider wallBox = Build.Add<BoxCollider>(walls);
-            wallBox.size = new Vector3(1f, 2f, 1f);
-            wallBox.center = box.center;
-            Component interactable = Build.Script(closet, "Interactable");
-            Build.Set(interactable, "interactStr", "Hide");
-            Component trigger = Build.Script(closet, "PawnEmoteInteractTrigger");
-            Build.Set(trigger, "emoteAnimState", "Hide");
-            Build.Set(trigger, "isHidingEmote", true);
-            Build.Set(trigger, "doLerpTarget", true);
-            Build.Set(trigger, "lerpInTarget", Build.Object("Inside", closet).transform);
-            Build.Set(trigger, "doLerpOutTarget", true);
-            Build.Set(trigger, "lerpOutTarget", Build.Object("Front", closet, new Vector3(0f, 0f, 1.2f)).transform);
-            Build.Wire(trigger, 1, closet);
-            closet.SetActive(true);
-            NetworkServer.Spawn(closet);
-            return closet;
-        }
-
         // The "us" enemy: a squad of player lookalikes that roams together; spotting a pawn, they all stop, call out a
         // phrase over and over and follow it; the pawn that says the phrase back sends the squad off (away for good
         // when enough players have), one that does not is cursed by their joint cast.
@@ -220,23 +217,6 @@ namespace Host
         }
 
         private static object FieldValue(object target, string name) => Field(target.GetType(), name).GetValue(target);
-
-        // A squad's spawner as a level holds one: a networked object that sends its squad out when it starts.
-        public static Component UsEnemySpawner(Vector3 position, int min, int max, float yaw = 0f)
-        {
-            GameObject go = Build.Object("UsEnemySpawner", null, position);
-            go.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
-            go.SetActive(false);
-            Build.Add<NetworkIdentity>(go);
-            Component spawner = Build.Script(go, "UsEnemySpawner");
-            Build.Set(spawner, "usEnemyPrefab", Prefab("UsEnemy"));
-            Build.Set(spawner, "minUsEnemyCount", min);
-            Build.Set(spawner, "maxUsEnemyCount", max);
-            Build.Set(spawner, "randomPositionRange", new Vector3(1.5f, 0f, 1.5f));
-            go.SetActive(true);
-            NetworkServer.Spawn(go);
-            return spawner;
-        }
 
         // The fetch: a player's pawn worn by an NPC (a player's look and name, a prop in hand), driven by the AI's
         // input as its NPC parts steer. It wanders; a pawn it spots it follows, now and then turning to show what it

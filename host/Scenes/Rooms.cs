@@ -155,13 +155,14 @@ namespace Host
 
         // A networked object the room spawns on the server: the registered prefab, and its inactive stand-in in
         // the room that marks where it goes.
-        public static void Spawnable(GameObject room, GameObject prefab, Vector3 voxel)
+        public static void Spawnable(GameObject room, GameObject prefab, Vector3 voxel, float yaw = 0f)
         {
             GameObject marker = Build.Object(prefab.name, room, Floor(voxel));
+            marker.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
             marker.SetActive(false);
             Build.Append(room.GetComponent(Build.ScriptType("GameplayRoom")), "networkSpawnables",
                 ("registeredPrefab", prefab), ("instanceObj", marker), ("localPosition", marker.transform.localPosition),
-                ("localRotation", Quaternion.identity), ("localScale", Vector3.one));
+                ("localRotation", marker.transform.localRotation), ("localScale", Vector3.one));
         }
 
         // A spot of a room that takes one of its parts at random when the round starts (each part equally likely).

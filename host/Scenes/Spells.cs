@@ -82,7 +82,7 @@ namespace Host
             Build.Set(possession, "startVfx", Vfx("PossessStartVfx"));
             Build.Set(possession, "posessVfx", Vfx("PossessVfx"));
             Build.Set(possession, "fizzleVFX", Vfx("FizzleVfx"));
-            Add(wand, spells, "ScoutSpell", "SPELL_ARC_SCOUT", Mimic("ScoutMimic", ScoutEye()), ("cooldown", 5f));
+            Build.Set(Add(wand, spells, "ScoutSpell", "SPELL_ARC_SCOUT", Mimic("ScoutMimic", ScoutEye()), ("cooldown", 5f)), "enableMindControl", true);
             Add(wand, spells, "FairySummonSpell", "SPELL_ARC_FAIRY", Fairy("Fairy", "FairyStateMachine"), ("cooldown", 2f));
             GameObject healFairy = Fairy("HealFairy", "HealFairyStateMachine");
             GameObject heal = Vfx("HealVfx", "ProjectileGoToTarget");
@@ -253,7 +253,7 @@ namespace Host
             return Network(prefab);
         }
 
-        // The scout's flying eye that the caster steers.
+        // The scout's flying eye that the caster steers; flown into an NPC, it hands the NPC to the caster.
         private static GameObject ScoutEye()
         {
             GameObject prefab = Build.Prefab("ScoutEye");
@@ -262,6 +262,7 @@ namespace Host
             Build.Add<Rigidbody>(prefab).useGravity = false;
             Build.Add<SphereCollider>(prefab).radius = 0.2f;
             Build.Script(prefab, "Scout");
+            Build.Script(prefab, "MindControlOnTrigger");
             return Network(prefab);
         }
 

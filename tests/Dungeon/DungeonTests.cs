@@ -109,7 +109,7 @@ public class DungeonTests
     public void A_dead_end_circle_teleports_to_its_pair()
     {
         using GameWorld world = DungeonPlay.StartInHub();
-        DungeonPlay.Play(world, 5);
+        DungeonPlay.Play(world, 2);
 
         TeleportDeadEndCircle[] circles = Object.FindObjectsByType<TeleportDeadEndCircle>(FindObjectsSortMode.None);
         Assert.True(circles.Length >= 2);

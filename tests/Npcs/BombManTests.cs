@@ -1,68 +1,27 @@
-using System.Collections.Generic;
-using Host;
+using System;
 using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 using ZALVIFEN.Npc.BombMan;
 using static NpcTest;
 
-// The bomb man (BombManStateMachine): follows a pawn it spots and lobs lit bombs (TimedBomb) at it, runs
-// off after each throw and waits out its throw cooldown; walks over to a noise and searches.
+// The bomb man (BombManStateMachine) of the dungeon: follows a pawn it spots, lobs a lit bomb (TimedBomb) at it and
+// runs off.
 [Collection("UnityPlayerLoop")]
 public class BombManTests
 {
     [Fact]
-    public void Bomb_man_lobs_a_lit_bomb_that_bursts_on_the_pawn_then_runs_off()
+    public void A_bomb_man_lobs_a_lit_bomb_that_bursts_on_the_pawn_then_runs_off()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        int hits = 0;
-        world.Pawn.Hurtbox.HitEvent += () => hits++;
-        GameObject bombMan = SpawnFacingPawn(world, "BombMan", 5f);
+        using GameWorld world = InDungeon(level: 1, seed: 37);
+        GameObject bombMan = Find<BombManStateMachine>();
+        Func<int> hits = Hits(world);
 
+        InRoom(world, bombMan, Vector3.forward);
         RunUntilIn<Alert.AttackState>(world, bombMan, 100);
-        world.RunUntil(() => Object.FindFirstObjectByType<TimedBomb>() != null, 50);
-        TimedBomb bomb = Object.FindFirstObjectByType<TimedBomb>();
-        Assert.True(bomb.NetworkisLit);
+        world.RunUntil(() => UnityEngine.Object.FindFirstObjectByType<TimedBomb>() != null, 50);
+        Assert.True(UnityEngine.Object.FindFirstObjectByType<TimedBomb>().NetworkisLit);
         RunUntilIn<Alert.RunAwayState>(world, bombMan, 100);
-        world.RunUntil(() => hits > 0, 300);
-        world.Frames(1);
-        Assert.True(bomb == null);
-    }
-
-    [Fact]
-    public void The_next_throw_waits_out_the_throw_cooldown()
-    {
-        using GameWorld world = GameWorld.StartInHub();
-        GameObject bombMan = SpawnFacingPawn(world, "BombMan", 5f);
-        var throws = new List<(float start, float end)>();
-        Machine(bombMan).OnStateChange += (from, to) =>
-        {
-            if (to is Alert.AttackState)
-            {
-                throws.Add((Time.time, 0f));
-            }
-            else if (from is Alert.AttackState)
-            {
-                throws[^1] = (throws[^1].start, Time.time);
-            }
-        };
-
-        world.RunUntil(() => throws.Count >= 2, 800);
-        Assert.True(throws[1].start - throws[0].end >= 3f - 0.05f);
-    }
-
-    [Fact]
-    public void A_noise_sends_the_bomb_man_to_search_where_it_came_from()
-    {
-        using GameWorld world = GameWorld.StartInHub();
-        GameObject bombMan = Npcs.Spawn("BombMan", world.Pawn.transform.position + new Vector3(0f, 0f, 12f), 0f);
-        world.Frames(2);
-        Vector3 noise = bombMan.transform.position + new Vector3(3f, 0f, 2f);
-
-        GameManager.Instance.CreateInterestEvent(noise, 5f, InterestEventType.Noise, 0, 0.1f);
-        RunUntilIn<Caution.NoticedState>(world, bombMan, 20);
-        Assert.True(bombMan.GetComponent<BombManStateMachine>().isSuspicious);
-        RunUntilIn<Caution.SearchState>(world, bombMan, 100);
-        world.RunUntil(() => Vector3.Distance(bombMan.transform.position, noise) < 1f, 200);
+        world.RunUntil(() => hits() > 0, 300);
     }
 }

@@ -6,16 +6,17 @@ using ZALVIFEN;
 using ZALVIFEN.Npc.Guard;
 using static NpcTest;
 
-// The rules every NPC rests on (NpcBehaviour, NpcTargeting, the shared state components), seen through
-// the guard: attack cooldown, losing a hidden target, the alert meter and alert-level speeds, blows and kills.
+// The rules every NPC rests on (NpcBehaviour, NpcTargeting, the shared state components), seen through the
+// dungeon's guard: attack cooldown, losing a hidden target, the alert meter and alert-level speeds, blows and kills.
 [Collection("UnityPlayerLoop")]
 public class NpcRulesTests
 {
     [Fact]
     public void An_attack_waits_out_its_cooldown_before_the_next_strike()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        GameObject guard = SpawnFacingPawn(world, "Guard", 3f);
+        using GameWorld world = InDungeon(level: 0, seed: 2);
+        GameObject guard = Find<GuardStateMachine>();
+        InRoom(world, guard, Vector3.forward, reach: 3f);
         var attackStarts = new List<float>();
         Machine(guard).OnStateChange += (from, to) =>
         {
@@ -33,8 +34,9 @@ public class NpcRulesTests
     [Fact]
     public void A_pawn_that_hides_is_lost_and_searched_for()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        GameObject guard = SpawnFacingPawn(world, "Guard", 5f);
+        using GameWorld world = InDungeon(level: 0, seed: 2);
+        GameObject guard = Find<GuardStateMachine>();
+        InRoom(world, guard, Vector3.forward);
         RunUntilIn<Alert.ChaseState>(world, guard, 100);
 
         world.Pawn.Blackboard.IsHidingLocks++;
@@ -46,8 +48,8 @@ public class NpcRulesTests
     [Fact]
     public void Only_a_stronger_alert_raises_the_alert_meter_again()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var npc = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f).GetComponent<NpcBehaviour>();
+        using GameWorld world = InDungeon(level: 0, seed: 2);
+        var npc = Object.FindFirstObjectByType<GuardStateMachine>().GetComponent<NpcBehaviour>();
         world.Frames(1);
 
         npc.OnActivityAlerted(0.2f);
@@ -60,8 +62,8 @@ public class NpcRulesTests
     [Fact]
     public void A_higher_alert_level_makes_npcs_walk_faster()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var npc = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f).GetComponent<NpcBehaviour>();
+        using GameWorld world = InDungeon(level: 0, seed: 2);
+        var npc = Object.FindFirstObjectByType<GuardStateMachine>().GetComponent<NpcBehaviour>();
         world.Frames(2);
         float walk = npc.Speed;
 
@@ -73,8 +75,8 @@ public class NpcRulesTests
     [Fact]
     public void A_blow_pushes_the_npc_away_and_a_knock_down_blow_stuns_it()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        GameObject guard = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f);
+        using GameWorld world = InDungeon(level: 0, seed: 2);
+        GameObject guard = Find<GuardStateMachine>();
         world.Frames(2);
         Vector3 start = guard.transform.position;
 
@@ -94,8 +96,8 @@ public class NpcRulesTests
     [Fact]
     public void A_killed_npc_adds_its_score_and_is_removed()
     {
-        using GameWorld world = GameWorld.StartInHub();
-        var npc = Npcs.Spawn("Guard", new Vector3(0f, 0f, 12f), 0f).GetComponent<NpcBehaviour>();
+        using GameWorld world = InDungeon(level: 0, seed: 2);
+        var npc = Object.FindFirstObjectByType<GuardStateMachine>().GetComponent<NpcBehaviour>();
         world.Frames(1);
         int score = GameManager.Instance.RoundScore;
         NpcBehaviour killed = null;
