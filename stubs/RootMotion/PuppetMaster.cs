@@ -1,7 +1,8 @@
 // Stand-in for PuppetMaster's ragdoll controller (PuppetMaster, Muscle, RootMotion.Dynamics). There is no joint
-// solver: each frame the muscles read their animated targets; in the physics step each muscle is pulled onto its
-// read target by (1 - mappingWeight); after that the targets are moved onto their muscles by mappingWeight.
-// So at mappingWeight 0 the ragdoll follows the animation, and at 1 the character follows the free ragdoll.
+// solver: each frame the targets are first put back in their default local pose (PuppetMaster's fixTargetTransforms,
+// on by default; no animation poses them here), then the muscles read their targets; in the physics step each muscle
+// is pulled onto its read target by (1 - mappingWeight); after that the targets are moved onto their muscles by
+// mappingWeight. So at mappingWeight 0 the ragdoll follows the animation, and at 1 the character follows the free ragdoll.
 using System;
 using UnityEngine;
 
@@ -39,6 +40,14 @@ namespace RootMotion.Dynamics
             foreach (Muscle muscle in muscles)
             {
                 muscle?.Initiate();
+            }
+        }
+
+        private void Update()
+        {
+            foreach (Muscle muscle in muscles)
+            {
+                muscle?.FixTargetTransforms();
             }
         }
 
