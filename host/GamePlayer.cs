@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using Photon.Voice.Unity;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -115,10 +117,20 @@ namespace Host
                     Click(rest);
                     break;
                 case "say":
+                    MicWrapper.Say(rest);
                     if (VoskSpeechToText.Say(rest) == 0)
                     {
                         Report("nobody is listening to the microphone");
                     }
+                    break;
+                case "sing":
+                    string[] sing = rest.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (sing.Length != 2 || !TryPitch(sing[0], out float hz) || !int.TryParse(sing[1], out int singFrames) || singFrames < 1)
+                    {
+                        Report("usage: sing <note as the puzzles show it (E:4, C#:3) or Hz> <frames>");
+                        return false;
+                    }
+                    MicWrapper.Sing(hz, singFrames * PlayerLoop.FrameDeltaTime);
                     break;
                 case "press":
                     Hold(rest, 1);
@@ -258,6 +270,19 @@ namespace Host
             {
                 Report($"no enabled input action '{parts[0]}'");
             }
+        }
+
+        // A pitch as the pitch puzzles show a note (E:4; the colon may be left out) or a number of Hz.
+        private static bool TryPitch(string text, out float hz)
+        {
+            Match note = Regex.Match(text, "^([A-G]#?):?([0-9])$", RegexOptions.IgnoreCase);
+            int name = note.Success ? Enumerable.Range(0, 12).FirstOrDefault(i => ZALVIFEN.PawnVoiceDSP.GetNoteName(i) == note.Groups[1].Value.ToUpperInvariant(), -1) : -1;
+            if (name >= 0)
+            {
+                hz = ZALVIFEN.PawnVoiceDSP.FrequencyFromNoteAndOctave(name, note.Groups[2].Value[0] - '0');
+                return true;
+            }
+            return float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out hz) && hz > 0f;
         }
 
         private void ReleaseHeld()

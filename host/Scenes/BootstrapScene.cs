@@ -1,5 +1,6 @@
 using FMODUnity;
 using Photon.Voice.Unity;
+using POpusCodec.Enums;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -59,11 +60,12 @@ namespace Host
         }
 
         // The voice chat connection with its microphone recorder and the speech recogniser it feeds, and the
-        // analysis of the microphone's voice that the pawn reads.
+        // analysis of the microphone's voice that the pawn reads (the recorder's frames at the 16 kHz it assumes).
         private static Component Voice(GameObject services)
         {
             GameObject go = Build.Object("Voice", services);
             Recorder recorder = Build.Add<Recorder>(go);
+            Build.Set(recorder, "samplingRate", SamplingRate.Sampling16000);
             VoskSpeechToText vosk = Build.Add<VoskSpeechToText>(go);
             Component processor = Build.Script(go, "BaseVoiceProcessor");
             Build.Set(Build.Script(go, "VoiceDSP"), "_processor", processor);

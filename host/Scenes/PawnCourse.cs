@@ -8,8 +8,8 @@ namespace Host
 {
     // What the pawn's moves meet in the hub: a block to mantle onto, a ladder up its side and a bench to sit on
     // (an emote trigger); and what the pawn prefab is set up with for them: the layers its states look for, the
-    // emotes of the wheel, the kick's hitbox, its face, its arms for hand IK, its camera's lead (as long as the
-    // camera's smoothing lags: a tenth of a second of its velocity) and its step sounds.
+    // emotes of the wheel, the kick's hitbox, its face and speaking icon, its arms for hand IK, its camera's lead
+    // (as long as the camera's smoothing lags: a tenth of a second of its velocity) and its step sounds.
     public static class PawnCourse
     {
         public static readonly Vector3 BlockCenter = new Vector3(-22f, 0.75f, 6f);
@@ -30,6 +30,7 @@ namespace Host
             Build.SetList(Build.Script(pawn, "PawnEmotes"), "availableEmotes", Emotes);
             Build.Set(Settings(pawn, "ControllerStateKick", "_settings"), "kickHitboxPrefab", KickHitbox());
             Build.Script(pawn, "FaceAnimator");
+            Build.Set(Build.Script(pawn, "PawnVoice"), "_enableSpeakerIcon", true);
             Build.Set(Build.Script(pawn, "PawnCamera"), "rigidbodyVelocityOffset", new Vector3(0f, 0f, 0.1f));
             FullBodyBipedIK body = pawn.GetComponentInChildren<FullBodyBipedIK>(true);
             Arm(body.solver.leftArmChain, body.solver.leftHandEffector.bone, -1f);

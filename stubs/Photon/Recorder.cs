@@ -1,5 +1,8 @@
 // Stand-in for Photon Voice's Recorder component (Photon.Voice.Unity): keeps its settings and opens the
-// microphone while its VoiceConnection is in a room; nothing is transmitted.
+// microphone while its VoiceConnection is in a room. Each frame it reads the microphone in 20 ms frames at its
+// sampling rate and, while transmit is on, hands each to the voice processors on its GameObject (FrameCaptured,
+// as the game's BaseVoiceProcessor takes them); nothing is sent.
+using POpusCodec.Enums;
 using Photon.Voice;
 using UnityEngine;
 
@@ -7,13 +10,18 @@ namespace Photon.Voice.Unity
 {
     public class Recorder : MonoBehaviour
     {
-        private const int SamplingRateHz = 48000;
+        private const int FrameMilliseconds = 20;
 
         [SerializeField]
         private bool transmitEnabled;
 
         [SerializeField]
         private DeviceInfo microphoneDevice;
+
+        [SerializeField]
+        private SamplingRate samplingRate = SamplingRate.Sampling24000;
+
+        private float[] _frame;
 
         public bool TransmitEnabled
         {
@@ -47,7 +55,8 @@ namespace Photon.Voice.Unity
                 return;
             }
 
-            inputSource = new MicWrapper(microphoneDevice.IDString, SamplingRateHz);
+            inputSource = new MicWrapper(microphoneDevice.IDString, (int)samplingRate);
+            _frame = new float[(int)samplingRate * FrameMilliseconds / 1000];
             IsRecording = true;
         }
 
@@ -61,6 +70,17 @@ namespace Photon.Voice.Unity
             inputSource?.Dispose();
             inputSource = null;
             IsRecording = false;
+        }
+
+        private void Update()
+        {
+            while (IsRecording && ((IAudioReader<float>)inputSource).Read(_frame))
+            {
+                if (transmitEnabled)
+                {
+                    gameObject.SendMessage("FrameCaptured", _frame, SendMessageOptions.DontRequireReceiver);
+                }
+            }
         }
 
         private void OnDestroy()

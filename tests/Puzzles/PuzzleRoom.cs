@@ -1,12 +1,10 @@
-using System;
 using System.Linq;
-using System.Reflection;
 using Host;
 using UnityEngine;
 using ZALVIFEN;
 
 // The puzzle tests' part of the world: the puzzle room set down away from the hub, its puzzles spawned as the
-// dungeon spawns a room's objects, and the player's voice as a sung tone.
+// dungeon spawns a room's objects.
 internal static class PuzzleRoom
 {
     // Where the room is set down: its floor at height 0, far east of the hub.
@@ -24,27 +22,4 @@ internal static class PuzzleRoom
 
     // The floor point of a room voxel (a corner's puzzle stands there).
     public static Vector3 At(Vector3 voxel) => Spot + Rooms.Floor(voxel);
-
-    private static long _sample;
-
-    // Sings a steady tone (0 Hz: silence) for some frames: each frame the voice chat's processor hands the voice
-    // analysis one frame of microphone audio (20 ms at 16 kHz). The processor that would pass the recorder's
-    // frames on is not among the game's files and the microphone records nothing here, so its hand-over
-    // (FrameCaptured) is raised with the tone.
-    public static void Sing(this GameWorld world, float hz, int frames)
-    {
-        var processor = UnityEngine.Object.FindFirstObjectByType<BaseVoiceProcessor>();
-        MethodInfo raise = typeof(BaseVoiceProcessor).GetMethod("FrameCaptured", BindingFlags.Instance | BindingFlags.NonPublic);
-        for (int f = 0; f < frames; f++)
-        {
-            var frame = new float[320];
-            for (int i = 0; i < frame.Length; i++)
-            {
-                frame[i] = hz > 0f ? 0.5f * (float)Math.Sin(2.0 * Math.PI * hz * (_sample + i) / 16000.0) : 0f;
-            }
-            _sample += frame.Length;
-            raise.Invoke(processor, new object[] { frame });
-            world.Frames(1);
-        }
-    }
 }

@@ -9,9 +9,6 @@ using ZALVIFEN;
 [Collection("UnityPlayerLoop")]
 public class TreasurePuzzleTests
 {
-    private const float E4 = 4000f / 12f;
-    private const float A3 = 4000f / 18f;
-
     private static T Enter<T>(GameWorld world) where T : Component
     {
         PuzzleRoom.Place(world, Puzzles.PuzzleRoom);
@@ -109,17 +106,12 @@ public class TreasurePuzzleTests
         Rigidbody ball = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Single(b => b.name.StartsWith("MazeBall"));
         Assert.InRange(ball.position.y - wheel.position.y, 0.1f, 0.3f);
 
-        world.Sing(E4, 40);
+        world.Do("sing E:4 300");
+        world.Frames(39);
         Assert.Equal(world.Pawn.PlayerName, puzzle.transform.Find("LoudestPawn").GetComponent<TMPro.TMP_Text>().text);
         Assert.StartsWith("MIDI: 64", puzzle.transform.Find("Pitch").GetComponent<TMPro.TMP_Text>().text);
         Assert.InRange(wheel.localEulerAngles.z, 180f, 359f);
-        for (int i = 0; i < 20 && !puzzle.IsCompleted; i++)
-        {
-            world.Sing(E4, 25);
-        }
-
-        Assert.True(puzzle.IsCompleted);
-        world.Sing(0f, 30);
+        world.RunUntil(() => puzzle.IsCompleted, 260);
         world.RunUntil(() => RewardAt(puzzle), 200);
         Assert.True(ball == null);
     }
@@ -132,9 +124,10 @@ public class TreasurePuzzleTests
         Transform wheel = puzzle.transform.Find("Maze/Wheel");
         world.Frames(70);
 
-        world.Sing(A3, 60);
+        world.Do("sing A:3 60");
+        world.Frames(59);
         Assert.InRange(wheel.localEulerAngles.z, 1f, 90f);
-        world.Sing(0f, 200);
+        world.Frames(200);
         float stopped = wheel.localEulerAngles.z;
         world.Frames(20);
         Assert.Equal(stopped, wheel.localEulerAngles.z, 2);

@@ -11,11 +11,6 @@ using ZALVIFEN;
 [Collection("UnityPlayerLoop")]
 public class VoicePuzzleTests
 {
-    // Tones whose period is a whole number of samples after the voice analysis' decimation to 4 kHz: E4 and A3.
-    private const float E4 = 4000f / 12f;
-    private const float A3 = 4000f / 18f;
-    private const float A4 = 4000f / 9f;
-
     private static PitchVoicePuzzle EnterPitch(GameWorld world)
     {
         PuzzleRoom.Place(world, Puzzles.PuzzleRoom);
@@ -26,23 +21,30 @@ public class VoicePuzzleTests
 
     private static string Text(Component puzzle, string name) => puzzle.transform.Find(name).GetComponent<TMP_Text>().text;
 
+    // The note the puzzle shows (E:4 of "E:4:1.00"), sung for some frames.
+    private static void SingShown(GameWorld world, PitchVoicePuzzle puzzle, int frames)
+    {
+        world.Do("sing " + string.Join(":", Text(puzzle, "Target").Split(':').Take(2)) + " " + frames);
+        world.Frames(frames - 1);
+    }
+
     [Fact]
-    public void Singing_each_note_long_enough_completes_the_pitch_puzzle()
+    public void Singing_each_shown_note_long_enough_completes_the_pitch_puzzle()
     {
         using GameWorld world = GameWorld.StartInHub();
         var puzzle = EnterPitch(world);
         Assert.Equal("E:4:1.00", Text(puzzle, "Target"));
 
-        world.Sing(E4, 40);
+        SingShown(world, puzzle, 40);
         Assert.Equal(57 + 7, world.Pawn.VoiceDSP.Midi);
         Assert.StartsWith("E:4:", Text(puzzle, "Note"));
-        world.Sing(E4, 20);
+        SingShown(world, puzzle, 20);
         Assert.Equal("A:3:1.00", Text(puzzle, "Target"));
-        world.Sing(A3, 60);
+        SingShown(world, puzzle, 60);
 
         Assert.True(puzzle.IsCompleted);
         Assert.Equal(Color.white, puzzle.transform.Find("Feedback").GetComponent<Renderer>().material.color);
-        world.Sing(0f, 40);
+        world.Frames(40);
         Assert.False(world.Pawn.VoiceDSP.IsActive);
     }
 
@@ -52,11 +54,13 @@ public class VoicePuzzleTests
         using GameWorld world = GameWorld.StartInHub();
         var puzzle = EnterPitch(world);
 
-        world.Sing(A4, 80);
+        world.Do("sing A:4 80");
+        world.Frames(79);
         Assert.Equal("E:4:1.00", Text(puzzle, "Target"));
-        world.Sing(E4, 35);
-        world.Sing(A4, 5);
-        world.Sing(E4, 35);
+        SingShown(world, puzzle, 35);
+        world.Do("sing A:4 5");
+        world.Frames(4);
+        SingShown(world, puzzle, 35);
         Assert.Equal("E:4:1.00", Text(puzzle, "Target"));
         Assert.False(puzzle.IsCompleted);
     }

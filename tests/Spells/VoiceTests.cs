@@ -4,8 +4,8 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 17: the microphone's words recognised into spell words and voice commands, and the voice chat's
-// speakers placed on the speaking player's pawn.
+// Job 17: the microphone's words recognised into spell words and voice commands, the voice that moves the face
+// (job 12) and shows the speaking icon, and the voice chat's speakers placed on the speaking player's pawn.
 [Collection("UnityPlayerLoop")]
 public class VoiceTests
 {
@@ -44,6 +44,21 @@ public class VoiceTests
         world.Do("say good boy");
         world.Frames(2);
         Assert.IsType<ControllerStateEmote>(world.Pawn.ControllerStateMachine.CurrentState);
+    }
+
+    // The words sound in the microphone for as long as they take to say (here about 40 frames).
+    [Fact]
+    public void While_the_words_sound_the_jaw_opens_and_the_speaking_icon_shows_then_both_fall_back()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Animator face = world.Pawn.GetComponentInChildren<Animator>();
+        GameObject icon = world.Pawn.transform.Find("voiceIndicator").gameObject;
+        Assert.False(icon.activeSelf);
+
+        world.Do("say hello there");
+        world.RunUntil(() => face.GetFloat("Face_JawOpen") > 0.3f, 38);
+        Assert.True(icon.activeSelf);
+        world.RunUntil(() => face.GetFloat("Face_JawOpen") < 0.05f && !icon.activeSelf, 20);
     }
 
     // Photon makes a speaker when a player's voice arrives: it sits on that player's pawn, so the voice is
