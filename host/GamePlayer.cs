@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Steamworks;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -21,7 +22,7 @@ namespace Host
         public const string MenuSceneName = "Menu";
         public const string GameSceneName = "Game";
 
-        private readonly List<(string action, int releaseFrame)> _held = new List<(string, int)>();
+        private readonly List<(Action release, int releaseFrame)> _held = new List<(Action, int)>();
         private readonly List<string> _log = new List<string>();
         private bool _quitRequested;
         private bool _shutDown;
@@ -135,6 +136,12 @@ namespace Host
                 case "set":
                     SetValue(rest);
                     break;
+                case "select":
+                    Point(rest);
+                    break;
+                case "key":
+                    Key(rest);
+                    break;
                 case "wait":
                     if (!int.TryParse(rest, out int frames) || frames < 0)
                     {
@@ -150,7 +157,7 @@ namespace Host
                     Application.Quit();
                     break;
                 default:
-                    Report($"unknown line '{line}' (click, say, press, hold, set, wait, buttons, quit)");
+                    Report($"unknown line '{line}' (click, select, say, press, hold, key, set, wait, buttons, quit)");
                     return false;
             }
 
@@ -204,30 +211,127 @@ namespace Host
         // Whether an active, interactable button of that name is there to click.
         public bool CanClick(string name)
         {
-            Selectable button = FindButton(name);
+            Selectable button = FindButton(name, 1);
             return button != null && button.IsInteractable();
         }
 
-        private static Selectable FindButton(string name)
+        // The n-th (from 1) button of that name that a pointer reaches; a button made from a prefab answers to the
+        // prefab's name too (without "(Clone)").
+        private static Selectable FindButton(string name, int n)
         {
-            // A button made from a prefab answers to the prefab's name too (without "(Clone)").
-            return Clickables().FirstOrDefault(s => s.gameObject.name == name)
-                ?? Clickables().FirstOrDefault(s => string.Equals(s.gameObject.name, name, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(s.gameObject.name, name + "(Clone)", StringComparison.OrdinalIgnoreCase));
+            return Clickables().Where(s => Named(s.gameObject, name)).ElementAtOrDefault(n - 1);
         }
 
-        private void Click(string name)
+        // A button, or else any object a pointer reaches (a setting's row, a panel).
+        private static GameObject Target(string name, int n)
         {
-            GameObject target = FindButton(name)?.gameObject ?? GameObject.Find(name);
+            return FindButton(name, n)?.gameObject ?? UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .Select(t => t.gameObject).Where(go => Named(go, name) && Reachable(go)).ElementAtOrDefault(n - 1);
+        }
+
+        private static bool Named(GameObject go, string name)
+        {
+            return string.Equals(go.name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(go.name, name + "(Clone)", StringComparison.OrdinalIgnoreCase);
+        }
+
+        // As Unity's graphic raycaster: a pointer reaches no object that is hidden or under a canvas group that lets raycasts through.
+        private static bool Reachable(GameObject go)
+        {
+            for (Transform t = go.transform; t != null; t = t.parent)
+            {
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled && !group.blocksRaycasts)
+                {
+                    return false;
+                }
+            }
+            return go.activeInHierarchy;
+        }
+
+        private void Click(string rest)
+        {
+            GameObject target = Point(rest);
+            if (target != null && !ExecuteEvents.Execute(target, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler))
+            {
+                Report($"'{rest}' does not take a click");
+            }
+        }
+
+        // The pointer pressed on "<name> [<n>]", the n-th of that name.
+        private GameObject Point(string rest)
+        {
+            string[] words = rest.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            string name = rest;
+            int n = 1;
+            if (words.Length == 2 && int.TryParse(words[1], out int nth))
+            {
+                name = words[0];
+                n = nth;
+            }
+            GameObject target = Target(name, n);
             if (target == null)
             {
-                Report($"no active button '{name}' (type 'buttons' for the list)");
+                Report($"no active button '{rest}' (type 'buttons' for the list)");
+            }
+            return target != null && Press(target) ? target : null;
+        }
+
+        // As a pointer press: a selectable target is selected (anything else deselected); false if it is not interactable.
+        private static bool Press(GameObject target)
+        {
+            Selectable selectable = target.GetComponent<Selectable>();
+            if (selectable != null && !selectable.IsInteractable())
+            {
+                Report($"'{target.name}' is not interactable");
+                return false;
+            }
+            EventSystem.current.SetSelectedGameObject(selectable != null ? target : null);
+            return true;
+        }
+
+        // A slider moved to a value, a dropdown's option picked by its text or text typed into a field, each found by its
+        // name or the name of the setting that holds it. False if there is no such control.
+        private static bool SetControl(string name, string value)
+        {
+            Selectable control = Target(name, 1)?.GetComponentsInChildren<Selectable>().FirstOrDefault(s => s is Slider || s is TMP_Dropdown || s is TMP_InputField);
+            if (control == null || !Press(control.gameObject))
+            {
+                return control != null;
+            }
+            switch (control)
+            {
+                case Slider slider when float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float number):
+                    slider.value = number;
+                    break;
+                case TMP_Dropdown dropdown when dropdown.options.FindIndex(o => string.Equals(o.text, value, StringComparison.OrdinalIgnoreCase)) is int option && option >= 0:
+                    dropdown.value = option;
+                    break;
+                case TMP_InputField field:
+                    field.text = value;
+                    break;
+                default:
+                    Report($"'{name}' takes no '{value}'");
+                    break;
+            }
+            return true;
+        }
+
+        // A keyboard key by its name in the Input System ("space", "1", "delete"), pressed for frames (one if not given): the
+        // actions bound to it, an interactive rebind waiting for a key and the legacy Input's key all see it.
+        private void Key(string rest)
+        {
+            string[] words = rest.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            int frames = 1;
+            if (words.Length == 0 || words.Length > 2 || (words.Length == 2 && !int.TryParse(words[1], out frames)) || frames < 1)
+            {
+                Report("usage: key <name> [<frames>]");
                 return;
             }
-            if (!ExecuteEvents.Execute(target, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler))
-            {
-                Report($"'{name}' does not take a click");
-            }
+            string path = "<Keyboard>/" + words[0];
+            Enum.TryParse(char.IsDigit(words[0][0]) ? "Alpha" + words[0] : words[0].Replace("Ctrl", "Control"), true, out KeyCode code);
+            InputSystem.SetKey(path, true);
+            Input.SetKey(code, true);
+            _held.Add((() => { InputSystem.SetKey(path, false); Input.SetKey(code, false); }, Time.frameCount + frames));
         }
 
         private void Hold(string action, int frames)
@@ -241,12 +345,16 @@ namespace Host
             {
                 Report($"no enabled input action '{action}'");
             }
-            _held.Add((action, Time.frameCount + frames));
+            _held.Add((() => InputSystem.Release(action), Time.frameCount + frames));
         }
 
         private void SetValue(string rest)
         {
             string[] parts = rest.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length > 1 && SetControl(parts[0], rest.Substring(parts[0].Length).Trim()))
+            {
+                return;
+            }
             float[] numbers = parts.Skip(1).Select(p => float.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : float.NaN).ToArray();
             if (parts.Length < 2 || parts.Length > 3 || numbers.Any(float.IsNaN))
             {
@@ -266,7 +374,7 @@ namespace Host
             {
                 if (Time.frameCount >= _held[i].releaseFrame)
                 {
-                    InputSystem.Release(_held[i].action);
+                    _held[i].release();
                     _held.RemoveAt(i);
                 }
             }
@@ -281,7 +389,7 @@ namespace Host
         private static IEnumerable<Selectable> Clickables()
         {
             return UnityEngine.Object.FindObjectsByType<Selectable>(FindObjectsSortMode.None)
-                .Where(s => s.isActiveAndEnabled && s is ISubmitHandler);
+                .Where(s => s.isActiveAndEnabled && s is ISubmitHandler && Reachable(s.gameObject));
         }
 
         private static MethodInfo FindMethod(Type type, string name)

@@ -10,6 +10,7 @@ namespace Host
     // Starts the game as the Unity player would and reads the player's devices as typed lines:
     //   click <button>, say <words>, press <action>, hold <action> <frames>, set <action> <x> [<y>],
     //   wait <frames>, buttons, quit
+    //   set <control> <value>, select <button> [<n>], key <name> [<frames>]; click also takes [<n>]
     // Frames run on their own while a typed line is awaited; with input from a file or a pipe they run
     // only through the lines (each line one frame, wait N frames) and the end of the input quits.
     //   usage: dotnet run --project host [-- --data <folder>] [--user <steam name>]

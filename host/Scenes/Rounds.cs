@@ -46,10 +46,18 @@ namespace Host
             }
             Build.SetList(roundEnd, "numericWordsLocalisationKeys", "NUMBER_0", "NUMBER_1", "NUMBER_2", "NUMBER_3", "NUMBER_4", "NUMBER_5");
 
-            // Each panel's continue button has its own name.
-            roundEnd.transform.Find("continueButton").name = "RoundEndContinue";
-            Dungeon.Find("UIGameOver").transform.Find("continueButton").name = "GameOverContinue";
-            Dungeon.Find("UIGameWin").transform.Find("continueButton").name = "QuotaContinue";
+            // Each panel starts hidden; its continue button has its own name and sits in the panel's canvas group, inside its
+            // fader: out of sight and of the pointer's reach while the panel is closed.
+            foreach ((string panel, string button) in new[] { ("UIGameRoundEnd", "RoundEndContinue"), ("UIGameOver", "GameOverContinue"), ("UIGameWin", "QuotaContinue") })
+            {
+                Transform root = Dungeon.Find(panel).transform;
+                Transform fader = root.Find("uiFader");
+                fader.gameObject.SetActive(false);
+                Transform group = root.Find("canvasGroup") ?? fader;
+                group.SetParent(fader, false);
+                root.Find("continueButton").name = button;
+                root.Find(button).SetParent(group, false);
+            }
         }
     }
 }

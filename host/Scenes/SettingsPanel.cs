@@ -1,3 +1,4 @@
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -73,7 +74,12 @@ namespace Host
             Build.Set(settings, "invertVerticalMouseSetting", Ui.SettingToggle("InvertVerticalLook", controls, "Settings_InvertVerticalLook", false));
             GameObject rebinds = Ui.Node("Rebinds", controls);
             Build.Set(settings, "controlsRebindsContainer", rebinds);
-            Build.Set(settings, "kbmRebindsContainer", Ui.Node("KeyboardMouse", rebinds));
+            GameObject keyboard = Ui.Node("KeyboardMouse", rebinds);
+            Build.Set(settings, "kbmRebindsContainer", keyboard);
+            foreach (InputAction action in actions.FindActionMap("Player").actions.Where(a => a.type == InputActionType.Button))
+            {
+                Ui.SettingRebind(action.name + "Key", keyboard, actions, action.name);
+            }
             Build.Set(settings, "gamepadRebindsContainer", Ui.Node("Gamepad", rebinds));
             Build.Set(settings, "toggleCrouchSetting", Ui.SettingToggle("ToggleCrouch", controls, "Settings_ToggleCrouch", false));
             Build.Set(settings, "toggleSprintSetting", Ui.SettingToggle("ToggleSprint", controls, "Settings_ToggleSprint", false));

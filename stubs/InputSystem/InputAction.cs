@@ -157,6 +157,19 @@ namespace UnityEngine.InputSystem
             return _map != null && string.Equals(actionPath, _map.name + "/" + m_Name, StringComparison.OrdinalIgnoreCase);
         }
 
+        internal bool BoundTo(string controlPath)
+        {
+            foreach (InputBinding binding in _bindings)
+            {
+                if (string.Equals(binding.effectivePath, controlPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
         internal int AddBindingInternal(InputBinding binding)
         {
             if (binding.id == Guid.Empty)

@@ -112,18 +112,6 @@ namespace UnityEngine.InputSystem
                 return true;
             }
 
-            internal static bool CancelPending()
-            {
-                RebindingOperation operation = s_Pending;
-                if (operation == null)
-                {
-                    return false;
-                }
-
-                operation.Cancel();
-                return true;
-            }
-
             private void Finish()
             {
                 if (s_Pending == this)

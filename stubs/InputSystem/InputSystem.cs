@@ -10,7 +10,7 @@ namespace UnityEngine.InputSystem
         internal const float ButtonPressPoint = 0.5f;
 
         private static readonly List<InputAction> s_EnabledActions = new List<InputAction>();
-        private static readonly List<(string actionName, Action<InputAction> drive)> s_Queued = new List<(string, Action<InputAction>)>();
+        private static readonly List<Action> s_Queued = new List<Action>();
 
         public static event Action<object, InputActionChange> onActionChange;
 
@@ -43,16 +43,17 @@ namespace UnityEngine.InputSystem
             return Queue(actionName, action => action.HostSetValue(value));
         }
 
-        // Stand-in only: finishes the interactive rebind in progress by binding it to controlPath (e.g. "<Keyboard>/f"). Returns false if none is waiting.
-        public static bool CompleteRebind(string controlPath)
+        // Stand-in only: presses (true) or releases (false) the keyboard key of controlPath ("<Keyboard>/space") next frame. An interactive
+        // rebind waiting for a control takes the press and binds it; otherwise every enabled action bound to the key is pressed or released.
+        public static void SetKey(string controlPath, bool pressed)
         {
-            return InputActionRebindingExtensions.RebindingOperation.CompletePending(controlPath);
-        }
-
-        // Stand-in only: cancels the interactive rebind in progress. Returns false if none is waiting.
-        public static bool CancelRebind()
-        {
-            return InputActionRebindingExtensions.RebindingOperation.CancelPending();
+            s_Queued.Add(() =>
+            {
+                if (!pressed || !InputActionRebindingExtensions.RebindingOperation.CompletePending(controlPath))
+                {
+                    Drive(action => action.BoundTo(controlPath), action => { if (pressed) action.HostPress(1f); else action.HostRelease(); });
+                }
+            });
         }
 
         internal static void Register(InputAction action)
@@ -75,7 +76,7 @@ namespace UnityEngine.InputSystem
 
         private static int Queue(string actionName, Action<InputAction> drive)
         {
-            s_Queued.Add((actionName, drive));
+            s_Queued.Add(() => Drive(action => action.Matches(actionName), drive));
             int matching = 0;
             foreach (InputAction action in s_EnabledActions)
             {
@@ -88,24 +89,24 @@ namespace UnityEngine.InputSystem
             return matching;
         }
 
+        private static void Drive(Func<InputAction, bool> which, Action<InputAction> drive)
+        {
+            foreach (InputAction action in s_EnabledActions.ToArray())
+            {
+                if (action.enabled && which(action))
+                {
+                    drive(action);
+                }
+            }
+        }
+
         private static void ProcessQueued()
         {
-            if (s_Queued.Count == 0)
-            {
-                return;
-            }
-
-            var queued = s_Queued.ToArray();
+            Action[] queued = s_Queued.ToArray();
             s_Queued.Clear();
-            foreach ((string actionName, Action<InputAction> drive) in queued)
+            foreach (Action drive in queued)
             {
-                foreach (InputAction action in s_EnabledActions.ToArray())
-                {
-                    if (action.enabled && action.Matches(actionName))
-                    {
-                        drive(action);
-                    }
-                }
+                drive();
             }
         }
     }

@@ -24,8 +24,18 @@ namespace UnityEngine.UI
             set { m_Navigation = value; }
         }
 
+        // As Unity's: not while a canvas group above it (or on it) is not interactable.
         public virtual bool IsInteractable()
         {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled && !group.interactable)
+                {
+                    return false;
+                }
+            }
+
             return m_Interactable;
         }
 

@@ -19,68 +19,51 @@ public class SettingsTests
     }
 
     [Fact]
-    public void Volumes_set_in_the_menu_options_apply_to_their_buses_and_carry_into_the_game()
+    public void Volume_language_and_a_rebound_key_set_in_the_options_apply_at_once_and_are_kept_after_a_restart()
     {
         using GameWorld world = MenuSteps.ToMainMenu();
+        InputAction jump = InputManager.Instance.GetActionByInputTarget(InputTarget.Jump);
         world.Click("Options");
         world.Click("AudioTab");
-        MenuSteps.Setting<Slider>("MasterVolume").value = 30;
-        MenuSteps.Setting<Slider>("MusicVolume").value = 55;
-
+        world.Do("set MasterVolume 30");
         Assert.Equal(0.3f, BusVolume("bus:/"), 3);
-        Assert.Equal(0.55f, BusVolume("bus:/Music"), 3);
-
-        world.Click("CloseSettings");
-        world.Click("Play");
-        world.Click("SaveSlot");
-        world.RunUntil(() => world.Pawn != null, 1000);
-        Assert.Equal(30, MenuSteps.Setting<UICustomSlider>("MasterVolume").GetValue());
-        Assert.Equal(0.3f, BusVolume("bus:/"), 3);
-    }
-
-    [Fact]
-    public void A_language_chosen_in_options_relocalises_the_menus_and_is_kept_for_the_next_start()
-    {
-        using GameWorld world = MenuSteps.ToMainMenu();
-        world.Click("Options");
-        ((TMP_Dropdown)UIManager.Instance.uiSettings.LanguageSetting.PropertySelectable).value = 1;
-
-        Assert.True(Service.Get(out LocalisationManager localisation));
-        Assert.Equal(SystemLanguage.French, localisation.CurrentTranslator.Language);
+        world.Click("GeneralTab");
+        world.Do("set Language Français");
         Assert.Equal("Plein écran", MenuSteps.Setting<TMP_Dropdown>("ScreenMode").options[0].text);
 
+        world.Click("ControlsTab");
+        world.Do("click JumpKey");
+        Assert.True(MenuSteps.Setting<Transform>("JumpKey").Find("PressKey").gameObject.activeSelf);
+        world.Do("key y");
+        Assert.Equal("<Keyboard>/y", jump.bindings[0].effectivePath);
+        Assert.False(MenuSteps.Setting<Transform>("JumpKey").Find("PressKey").gameObject.activeSelf);
+        Assert.True(InputManager.Instance.GetActionByInputTarget(InputTarget.Move).enabled && InputManager.Instance.UIClearAction.enabled);
+        world.Click("CloseSettings");
+
         world.Restart();
-        Assert.True(Service.Get(out localisation));
-        Assert.Equal(SystemLanguage.French, localisation.CurrentTranslator.Language);
         world.Click("Play");
         world.RunUntil(() => world.Player.CanClick("SaveSlot"), 500);
         Assert.Equal("Emplacement 1", MenuSteps.Text(MenuSteps.Slots()[0], "Title"));
-    }
+        world.Click("SaveSlot");
+        world.RunUntil(() => world.Pawn != null, 1000);
+        world.Frames(20);
+        Assert.Equal(0.3f, BusVolume("bus:/"), 3);
+        Vector3 start = world.Pawn.transform.position;
+        world.Do("key space");
+        world.Frames(10);
+        Assert.Equal(start.y, world.Pawn.transform.position.y, 2);
+        world.Do("key y");
+        world.Frames(10);
+        Assert.True(world.Pawn.transform.position.y > start.y + 0.3f);
+        world.Frames(60);
+        world.Do("set Move 0 1");
+        world.Frames(30);
+        Assert.True(world.Pawn.transform.position.z > start.z + 1f);
 
-    [Fact]
-    public void A_rebind_waits_for_the_next_key_is_kept_and_reset_restores_the_default()
-    {
-        using GameWorld world = MenuSteps.ToMainMenu();
-        InputAction pushToTalk = InputManager.Instance.GetActionByInputTarget(InputTarget.PushToTalk);
-        world.Click("Options");
-        world.Click("AudioTab");
-        Assert.False(world.Player.CanClick("Bind"));
-        world.Do("click PushToTalk");
-
-        world.Click("Bind");
-        Assert.True(MenuSteps.Setting<Transform>("PressKey").gameObject.activeSelf);
-        Assert.True(InputSystem.CompleteRebind("<Keyboard>/y"));
-        world.Frames(1);
-        Assert.Equal("<Keyboard>/y", pushToTalk.bindings[0].effectivePath);
-        Assert.False(MenuSteps.Setting<Transform>("PressKey").gameObject.activeSelf);
-
-        world.Click("CloseSettings");
-        Assert.Contains("<Keyboard>/y", PlayerPrefs.GetString("rebinds"));
-
-        world.Click("Options");
-        world.Click("Reset");
-        Assert.Equal("<Keyboard>/t", pushToTalk.bindings[0].effectivePath);
-        Assert.False(world.Player.CanClick("Reset"));
+        world.Do("press Settings");
+        world.Click("ControlsTab");
+        world.Do("click Reset");
+        Assert.Equal("<Keyboard>/space", InputManager.Instance.GetActionByInputTarget(InputTarget.Jump).bindings[0].effectivePath);
     }
 
     [Fact]
