@@ -8,7 +8,7 @@ using Xunit;
 using ZALVIFEN;
 
 // Hosting from the save window: the Steam lobby of the chosen type that friends join by, the host's game, and the
-// settings menu's Main Menu that saves, stops the host, leaves the lobby and unloads the game.
+// settings menu's Main Menu that saves, stops the host, leaves the lobby and unloads the game without a fault.
 [Collection("UnityPlayerLoop")]
 public class HostGameTests
 {
@@ -31,8 +31,10 @@ public class HostGameTests
         Assert.Equal("Tester's Lobby", name);
         Assert.Equal("Game", SceneManager.GetActiveScene().name);
 
+        int from = world.Player.Log.Count;
         MenuSteps.LeaveGame(world);
 
+        Assert.DoesNotContain(world.Player.Log.Skip(from), line => line.Contains("Exception"));
         Assert.False(NetworkServer.active);
         Assert.False(NetworkClient.active);
         Assert.Equal(0, steam.GetLobbyMemberCount());
