@@ -127,7 +127,7 @@ public class PlayerMovementTests
     }
 
     [Fact]
-    public void Walking_off_the_hub_puts_the_pawn_back_on_its_last_ground()
+    public void Walking_off_the_hub_puts_the_pawn_back_on_its_last_ground_to_stay()
     {
         using GameWorld world = GameWorld.StartInHub();
         world.GoTo(new Vector3(0f, 0f, Host.GameScene.HubSize.z / 2f - 2f));
@@ -136,10 +136,10 @@ public class PlayerMovementTests
         world.RunUntil(() => world.Pawn.transform.position.y < -1f, 100);
         world.Do("set Move 0 0");
         world.RunUntil(() => world.Player.Log.Any(line => line.Contains("fell below minimum Y position")), 1000);
-        world.Frames(2);
+        world.Frames(100);
 
         Vector3 position = world.Pawn.transform.position;
-        Assert.InRange(position.y, 0f, 1f);
-        Assert.InRange(position.z, Host.GameScene.HubSize.z / 2f - 1f, Host.GameScene.HubSize.z / 2f + 0.5f);
+        Assert.InRange(position.y, -0.1f, 0.1f);
+        Assert.InRange(position.z, Host.GameScene.HubSize.z / 2f - 1f, Host.GameScene.HubSize.z / 2f - 0.3f);
     }
 }

@@ -307,6 +307,11 @@ namespace ZALVIFEN
             HandleRotation(GetLookDirection());
         }
 
+        public void ClearGoalVelocity()
+        {
+            _goalVel = Vector3.zero;
+        }
+
         public void AddExternalForce(Vector3 force)
         {
             if (IsActive)

@@ -799,6 +799,7 @@ namespace ZALVIFEN
                 _rigidbody.linearVelocity = Vector3.zero;
                 _rigidbody.angularVelocity = Vector3.zero;
             }
+            ControllerStateMachine.MoveJumpState.MovementComponent?.ClearGoalVelocity();
 
             if (isLocalPlayer && Emotes.IsEmoting)
             {
