@@ -89,7 +89,9 @@ namespace UnityEngine
             return hits;
         }
 
-        private static List<RaycastHit> SphereHits(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        // SphereCast passes over what the sphere starts in; SphereCastAll and NonAlloc (startOverlaps) report it
+        // at distance 0, with the normal against the sweep and a zero point.
+        private static List<RaycastHit> SphereHits(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, bool startOverlaps = false)
         {
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude < 1e-12f)
@@ -99,7 +101,11 @@ namespace UnityEngine
             Vector3 dir = direction.normalized;
             foreach (Collider c in Candidates(layerMask, q))
             {
-                if (c.WorldShape().SphereCast(origin, radius, dir, maxDistance, out float d, out Vector3 p, out Vector3 n))
+                if (startOverlaps && c.WorldShape().Distance(origin) <= radius)
+                {
+                    hits.Add(new RaycastHit { m_Collider = c, m_Distance = 0f, m_Normal = -dir, m_Point = Vector3.zero });
+                }
+                else if (c.WorldShape().SphereCast(origin, radius, dir, maxDistance, out float d, out Vector3 p, out Vector3 n))
                 {
                     hits.Add(new RaycastHit { m_Collider = c, m_Distance = d, m_Normal = n, m_Point = p });
                 }
@@ -213,22 +219,22 @@ namespace UnityEngine
 
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return SphereHits(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+            return SphereHits(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
         }
 
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return SphereHits(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+            return SphereHits(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
         }
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return Fill(SphereHits(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
+            return Fill(SphereHits(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
         }
 
         public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return Fill(SphereHits(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction), results);
+            return Fill(SphereHits(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
         }
 
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

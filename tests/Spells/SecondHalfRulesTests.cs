@@ -85,7 +85,7 @@ public class SecondHalfRulesTests
     }
 
     [Fact]
-    public void Fish_cast_at_the_feet_turns_the_caster_into_a_fish_for_a_while()
+    public void Fish_cast_at_the_feet_turns_the_caster_into_a_fish_that_hops_for_a_while()
     {
         using GameWorld world = InArena();
         Aims.LookDown(world);
@@ -93,6 +93,11 @@ public class SecondHalfRulesTests
         world.RunUntil(() => world.Pawn.IsPolymorphed, 10);
         PlayerFishMove fish = world.Pawn.PolymorphFollower.GetComponent<PlayerFishMove>();
         Assert.NotNull(fish);
+        world.Frames(10);
+        float floor = fish.transform.position.y;
+        world.Do("press Jump");
+        world.Frames(10);
+        Assert.True(fish.transform.position.y > floor + 0.5f);
 
         world.RunUntil(() => !world.Pawn.IsPolymorphed, 600);
         world.Frames(2);
