@@ -158,7 +158,7 @@ public class SecondHalfRulesTests
     }
 
     [Fact]
-    public void Lock_cast_at_an_ally_locks_it()
+    public void Lock_cast_at_an_ally_holds_the_ally_and_not_the_caster()
     {
         using GameWorld world = InArena();
         Pawn ally = Aims.Ally(Aims.AheadOnFloor(world, 3f));
@@ -166,5 +166,7 @@ public class SecondHalfRulesTests
         Aims.LookAt(world, ally.transform.position + Vector3.up);
         world.Do("say lock");
         world.RunUntil(() => ally.PawnStatus.HasStatus((StatusSO)Statuses.Get("StatusLockedSO")), 10);
+        Assert.Equal(RigidbodyConstraints.FreezePosition, ally.Rigidbody.constraints & RigidbodyConstraints.FreezePosition);
+        Assert.Equal(RigidbodyConstraints.None, world.Pawn.Rigidbody.constraints & RigidbodyConstraints.FreezePosition);
     }
 }

@@ -27,9 +27,9 @@ namespace ZALVIFEN
             Debug.Log("StatusLocked activated on " + _pawn.name);
             if ((_pawn.isClient && _pawn.isOwned) || (_pawn.isServer && _pawn.IsAI))
             {
-                if (Pawn.LocalInstance?.ControllerStateMachine != null)
+                if (_pawn.ControllerStateMachine != null)
                 {
-                    Rigidbody playerRb = Pawn.LocalInstance.ControllerStateMachine.Rigidbody;
+                    Rigidbody playerRb = _pawn.ControllerStateMachine.Rigidbody;
                     if (playerRb != null)
                     {
                         _originalConstraints = playerRb.constraints;
@@ -49,9 +49,9 @@ namespace ZALVIFEN
 
             if ((_pawn.isClient && _pawn.isOwned) || (_pawn.isServer && _pawn.IsAI))
             {
-                if (Pawn.LocalInstance?.ControllerStateMachine != null)
+                if (_pawn.ControllerStateMachine != null)
                 {
-                    Rigidbody playerRb = Pawn.LocalInstance.ControllerStateMachine.Rigidbody;
+                    Rigidbody playerRb = _pawn.ControllerStateMachine.Rigidbody;
                     if (playerRb != null)
                     {
                         playerRb.constraints = _originalConstraints;
