@@ -10,12 +10,12 @@ using UnityEngine.Rendering;
 //                                       stay empty; the rest is free ground tests set their own objects on
 //   north       |x| < 12, z > 16        the corridor's far end, kept empty
 //   west        x < -12, -12 < z < 16   pawn body (PawnCourse: block, ladder, bench; Props: crate)
-//   east        x > 12, -12 < z < 16    world interactions (World: books, orbs)
+//   east        x > 12, -12 < z < 16    world interactions (World: books, orbs; fire corner, z < -6)
 //   south       |x| < 12, z < -12       pawn systems (Items: stands, x < 4), spells (Spells: wand rack, x > 4)
 //   south-west  x < -12, z < -12        economy (Economy: shop, lost items; basement below; AstralPlane: get-off totem)
 //   south-east  x > 12, z < -12         dungeon and rounds (Dungeon, Rounds: circles)
 //   north-west  x < -12, z > 16         the other NPCs
-//   north-east  x > 12, z > 16          puzzles (x < 22), presentation (x > 22)
+//   north-east  x > 12, z > 16          traps and triggers (World, x < 22), presentation (x > 22: water and tall grass)
 namespace Host
 {
     // The game scene: the hub the players start in, the game's UI, the game and network managers and the
@@ -118,7 +118,8 @@ namespace Host
             Build.Add<BoxCollider>(floor).size = size;
         }
 
-        // The hub: a floor to stand on and the start position the host's player is spawned at.
+        // The hub: a stone floor to stand on, with a patch of water and one of tall grass, and the start position the
+        // host's player is spawned at.
         private static void Hub()
         {
             GameObject hub = Build.Object("Hub");
@@ -129,6 +130,14 @@ namespace Host
             Items.Hub(hub);
             Death.Hub(hub);
             World.Hub(hub);
+            World.Traps();
+            foreach ((string surface, float x) in new[] { ("Water", 26f), ("TallGrass", 30f) })
+            {
+                GameObject patch = Build.Object(surface, hub, new Vector3(x, 0.01f, 28f));
+                patch.layer = GroundLayer;
+                patch.tag = surface;
+                Build.Add<BoxCollider>(patch).size = new Vector3(3f, 0.02f, 3f);
+            }
         }
 
         private static Component HubBounds()

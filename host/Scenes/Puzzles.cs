@@ -262,6 +262,10 @@ namespace Host
             Build.Set(puzzle, "orbPrefab", Orb());
             Build.Set(puzzle, "uiProgressIcon", Symbol("OrbIcon"));
             Build.Set(puzzle, "playersRoomShape", "Box");
+            // The gate across the corner's open (west) side, closed while the orbs fly.
+            GameObject gate = Build.Object("ClosingGate", root, new Vector3(-1.95f, 0f, 0f));
+            gate.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
+            Build.SetList(puzzle, "doors", World.ClosingGate(gate));
             Build.Wire(puzzle, 1, root);
             return root;
         }

@@ -134,16 +134,13 @@ namespace Host
             return Done(script);
         }
 
-        // A lit bomb that explodes (an explosion hitbox) when its fuse runs out.
-        public static Component TimedBomb(Vector3 position, bool autoStart, float duration = 3f)
+        // A bomb that explodes (a blast that hurts and throws) as soon as a flame lights it.
+        public static Component TimedBomb(Vector3 position)
         {
             GameObject bomb = Begin("TimedBomb", position);
             Build.Add<SphereCollider>(bomb).radius = 0.3f;
             Build.Add<Rigidbody>(bomb).isKinematic = true;
-            Component script = Bomb(bomb, Explosion(3f, 40));
-            Build.Set(script, "autoStart", autoStart);
-            Build.Set(script, "defaultDuration", duration);
-            return Done(script);
+            return Done(Bomb(bomb, Explosion(3f, 40)));
         }
 
         // A bomb's fuse (TimedBomb) on its body: the root that flickers, its look, the fuse that burns down and
@@ -178,24 +175,12 @@ namespace Host
             return prefab;
         }
 
-        // An explosion: a short-lived hitbox sphere that hurts and pushes what it catches.
+        // An explosion: a short-lived push zone that hurts and throws what it catches away from its centre.
         public static NetworkIdentity Explosion(float radius, int damage)
         {
-            GameObject explosion = SphereTrigger("Explosion", radius, "HitboxBase", out Component hitbox, 0.2f);
+            GameObject explosion = SphereTrigger("Explosion", radius, "PushZoneHitbox", out Component hitbox, 0.2f);
             Build.Set(hitbox, "damage", damage);
             return explosion.GetComponent<NetworkIdentity>();
-        }
-
-        // A push (PushZone), or a push that also hurts (PushZoneHitbox): a short-lived sphere that throws what is in it away from its centre.
-        public static Component PushZone(Vector3 position, string kind = "PushZone", float radius = 2f)
-        {
-            GameObject zone = Begin(kind, position);
-            SphereCollider sphere = Build.Add<SphereCollider>(zone);
-            sphere.radius = radius;
-            sphere.isTrigger = true;
-            Component script = Build.Script(zone, kind);
-            Build.Set(script, "ttl", 0.2f);
-            return Done(script);
         }
 
         // A trigger volume that sends a pawn walking into it to its target.
@@ -248,18 +233,17 @@ namespace Host
             return Done(script);
         }
 
-        // A portcullis: its blocker stands while closed, its gate slides into the floor when it opens.
-        public static Component ClosingGate(Vector3 position, bool closed)
+        // A portcullis on its object (a part of what closes it): its blocker stands while closed, its gate
+        // slides into the floor when it opens.
+        public static Component ClosingGate(GameObject gate)
         {
-            GameObject gate = Begin("ClosingGate", position);
             Component script = Build.Script(gate, "ClosingGate");
             GameObject blocker = Build.Object("Blocker", gate);
             Box(blocker, new Vector3(3f, 3f, 0.3f), false).center = new Vector3(0f, 1.5f, 0f);
             Build.Set(script, "blockerObject", blocker);
             Build.Set(script, "gateAnimTransform", Build.Object("Gate", gate).transform);
-            Build.Set(script, "isClosed", closed);
             Build.Set(script, "gateHeight", 3f);
-            return Done(script);
+            return script;
         }
 
         // A lever (or button): interacting with it sets off its triggerables.
@@ -309,7 +293,10 @@ namespace Host
             GameObject tap = Begin("TriggerWaterStream", position);
             Component script = Build.Script(tap, "TriggerWaterStream");
             Build.Set(script, "_knobTarget", Build.Object("Knob", tap).transform);
-            Build.Set(script, "_waterStreamPs", Build.Add<ParticleSystem>(Build.Object("Stream", tap)));
+            ParticleSystem stream = Build.Add<ParticleSystem>(Build.Object("Stream", tap));
+            ParticleSystem.MainModule main = stream.main;
+            main.playOnAwake = false;
+            Build.Set(script, "_waterStreamPs", stream);
             Build.Set(script, "_lerpRotation", true);
             Build.Set(script, "_onRotation", new Vector3(0f, 0f, 90f));
             Build.Set(script, "_lerpDuration", 0.5f);
@@ -378,17 +365,16 @@ namespace Host
             return Done(script);
         }
 
-        // A flame (torch, brazier): while lit it sets alight what is in its trigger.
-        public static Component Igniter(Vector3 position, bool lit)
+        // A flame (torch, brazier) on its object: while lit it sets alight what is in its trigger.
+        public static Component Igniter(GameObject flame, bool lit)
         {
-            GameObject flame = Begin("Igniter", position);
             SphereCollider sphere = Build.Add<SphereCollider>(flame);
             sphere.radius = 0.75f;
             sphere.isTrigger = true;
             Component script = Build.Script(flame, "Igniter");
             Build.Set(script, "startIgnited", lit);
             Build.SetList(script, "litObjects", Build.Object("Flame", flame));
-            return Done(script);
+            return script;
         }
 
         // Water (a basin, a fountain): puts out what enters it.
@@ -487,6 +473,40 @@ namespace Host
 
             Toilet(new Vector3(26f, 0f, 0f), hub);
             LockableDoor(new Vector3(28f, 0f, 10f), true, hub);
+        }
+
+        // The hub's traps and triggers, each an object of its own as a level's are (a flame or water tells what
+        // enters it by its root): in the north-east court (GameScene.cs) the dart and gate plates, the spikes, the
+        // lever with its bars, wheel and tap, the platform, the fake wall, the sticky and slow floors and a stuck
+        // barrel over a physical button that sets alight what weighs it down; south of the brewing corner the fire:
+        // a fire pot to shove about, a basin, a barrel, a torch that brings a barrel once lit, and a bomb.
+        public static readonly Vector3 DartPlatePosition = new Vector3(13.5f, 0f, 18f);
+        public static readonly Vector3 GatePlatePosition = new Vector3(17f, 0f, 18f);
+        public static readonly Vector3 LeverPosition = new Vector3(17f, 1.2f, 23f);
+
+        public static void Traps()
+        {
+            PressurePlate(DartPlatePosition, DartTrap(new Vector3(13.5f, 1f, 22.5f), Quaternion.LookRotation(Vector3.back)));
+            PressurePlate(GatePlatePosition, AnimatedTransform(new Vector3(17f, 0f, 20f), true));
+            SpikeTrap(new Vector3(20.5f, 0f, 18f));
+            Lever(LeverPosition, Toggle(new Vector3(15.5f, 0f, 24.5f), new Vector3(0f, 2f, 0f), true),
+                Rotator(new Vector3(18.5f, 0f, 24.5f), Vector3.zero, new Vector3(0f, 90f, 0f), new Vector3(0f, 180f, 0f)), WaterStream(new Vector3(17f, 1f, 25f)));
+            MovingPlatform(new Vector3(13.5f, 0.1f, 25f), 4f, Vector3.zero, new Vector3(0f, 0f, 5f));
+            FakeWall(new Vector3(17f, 0f, 29.5f));
+            Build.Set(StickyZone(new Vector3(20.5f, 0.5f, 21.5f)), "initialTtl", float.MaxValue);
+            SlowZone(new Vector3(20.5f, 0.5f, 26f), new Vector3(3f, 1f, 3f));
+            Rigidbody stuck = Barrel(new Vector3(20.5f, 1.5f, 29.5f), stuck: true);
+            PhysicsButton(new Vector3(20.5f, 0f, 29.5f), AddTags(stuck.GetComponent(Build.ScriptType("TaggableObject")), ZALVIFEN.TagReferences.BurningTag));
+
+            Extinguisher(new Vector3(16f, 0.5f, -9f), new Vector3(2f, 1f, 2f));
+            Barrel(new Vector3(18f, 0.25f, -9f));
+            GameObject pot = Begin("FirePot", new Vector3(20f, 0.2f, -9f));
+            Props.Body(pot, new Vector3(0.5f, 0.4f, 0.5f), 5f);
+            Build.Set(Igniter(Build.Object("Fire", pot, new Vector3(0f, 0.4f, 0f)), true), "reigniteOnRoundEnd", true);
+            Done(Build.Script(pot, "PhysicsPropInteractable"));
+            Vector3 torch = new Vector3(22f, 1f, -9f);
+            IgniteSpawner(torch + new Vector3(0f, -0.5f, -2f), Done(Igniter(Begin("Torch", torch), false)));
+            TimedBomb(new Vector3(29f, 0.3f, -9f));
         }
 
         // The network manager spawns (and restores saved) props by their prefab's asset id.
@@ -774,7 +794,8 @@ namespace Host
             return Build.Script(prefab, "SpringFollow");
         }
 
-        // A networked object filled in before it wakes (as a loaded prefab is), then woken by Done.
+        // A networked object filled in before it wakes (as a loaded prefab is), then woken by Done; one of a scene
+        // sleeps until the server spawns the scene's objects, as Mirror's scene objects do.
         public static GameObject Begin(string name, Vector3 position, GameObject parent = null)
         {
             GameObject go = Build.Object(name, parent, position);
@@ -786,7 +807,7 @@ namespace Host
         public static Component Done(Component script)
         {
             Build.Wire(script, 1, script.gameObject);
-            script.gameObject.SetActive(true);
+            script.gameObject.SetActive(NetworkServer.active);
             return script;
         }
 

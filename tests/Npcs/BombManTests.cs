@@ -20,8 +20,9 @@ public class BombManTests
         GameObject bombMan = SpawnFacingPawn(world, "BombMan", 5f);
 
         RunUntilIn<Alert.AttackState>(world, bombMan, 100);
-        world.RunUntil(() => Object.FindFirstObjectByType<TimedBomb>() != null, 50);
-        TimedBomb bomb = Object.FindFirstObjectByType<TimedBomb>();
+        TimedBomb Thrown() => System.Array.Find(Object.FindObjectsByType<TimedBomb>(FindObjectsSortMode.None), b => b.name == "Bomb(Clone)");
+        world.RunUntil(() => Thrown() != null, 50);
+        TimedBomb bomb = Thrown();
         Assert.True(bomb.NetworkisLit);
         RunUntilIn<Alert.RunAwayState>(world, bombMan, 100);
         world.RunUntil(() => hits > 0, 300);

@@ -68,23 +68,27 @@ public class SoundTests
     }
 
     [Fact]
-    public void Steps_in_water_splash_and_start_its_loop_which_stops_back_on_stone()
+    public void Steps_in_the_hubs_water_and_tall_grass_show_their_effect_and_play_their_loop_which_stops_back_on_stone()
     {
         using GameWorld world = GameWorld.StartInHub();
-        var water = new GameObject("Puddle") { tag = "Water", layer = GameScene.GroundLayer };
-        water.transform.position = Spot + new Vector3(0f, 0.01f, 4f);
-        water.AddComponent<BoxCollider>().size = new Vector3(3f, 0.02f, 3f);
-        world.GoTo(Spot);
-        int Splashes() => Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Count(p => p.name == "WaterStepVfx(Clone)");
         EventInstance Loop() => RenderingTests.Field<EventInstance>(world.Pawn.GetComponentInChildren<ViewStateMoveJump>(true).FootstepComponent, "surfaceLoopInstance");
+        foreach (string surface in new[] { "Water", "TallGrass" })
+        {
+            Vector3 patch = GameObject.FindWithTag(surface).transform.position;
+            int Steps() => Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Count(p => p.name == surface + "StepVfx(Clone)");
+            world.GoTo(new Vector3(patch.x, 0f, patch.z - 4f));
 
-        world.Do("set Move 0 1");
-        world.RunUntil(() => Splashes() > 0, 150);
-        Assert.Equal(PLAYBACK_STATE.PLAYING, State(Loop()));
-        world.RunUntil(() => world.Pawn.transform.position.z > Spot.z + 7f, 150);
-        world.Frames(40);
-        world.Do("set Move 0 0");
-        Assert.Equal(PLAYBACK_STATE.STOPPED, State(Loop()));
+            world.Do("set Move 0 1");
+            world.RunUntil(() => Steps() > 0, 150);
+            Assert.Equal(PLAYBACK_STATE.PLAYING, State(Loop()));
+            Loop().getDescription(out EventDescription loop);
+            loop.getPath(out string path);
+            Assert.Equal("event:/Footsteps/" + surface + "Loop", path);
+            world.RunUntil(() => world.Pawn.transform.position.z > patch.z + 2.5f, 150);
+            world.Do("set Move 0 0");
+            world.Frames(40);
+            Assert.Equal(PLAYBACK_STATE.STOPPED, State(Loop()));
+        }
     }
 
     [Fact]

@@ -26,14 +26,16 @@ public class TreasurePuzzleTests
     private static GameObject[] Orbs => GameObject.FindObjectsByType<NetworkPhysicsPropDestroy>(FindObjectsSortMode.None).Where(o => o.name.StartsWith("TreasureOrb")).Select(o => o.gameObject).ToArray();
 
     [Fact]
-    public void Kicking_every_orb_before_the_hourglass_runs_out_completes_the_orbs_and_brings_the_reward()
+    public void Kicking_every_orb_before_the_hourglass_runs_out_completes_the_orbs_opens_the_gate_they_closed_and_brings_the_reward()
     {
         using GameWorld world = GameWorld.StartInHub();
         var puzzle = Enter<TreasureRoomPuzzleOrbs>(world);
         GameObject hourglass = puzzle.transform.Find("Hourglass").gameObject;
+        GameObject gate = puzzle.transform.Find("ClosingGate/Blocker").gameObject;
         Assert.True(hourglass.activeSelf);
         world.RunUntil(() => Orbs.Length == 3, 100);
         Assert.Equal("0/3", UIManager.Instance.uiGame.uiGameRound.GetComponentsInChildren<TMPro.TMP_Text>(true).Single(t => t.name == "treasureRoomProgressText").text);
+        world.RunUntil(() => gate.activeSelf && puzzle.transform.Find("ClosingGate/Gate").localPosition.y > -0.01f, 50);
 
         foreach (GameObject orb in Orbs)
         {
@@ -47,6 +49,7 @@ public class TreasurePuzzleTests
         Assert.True(puzzle.IsCompleted);
         world.RunUntil(() => RewardAt(puzzle), 150);
         Assert.False(hourglass.activeSelf);
+        world.RunUntil(() => !gate.activeSelf, 50);
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public class ProjectileSpellTests
         Rigidbody crate = Wands.Crate(InAim);
         world.Do("say achoo");
         world.RunUntil(() => Wands.HasTag(crate, "Defaced"), 100);
-        AreaStickyZone snot = Assert.Single(Wands.All<AreaStickyZone>());
+        AreaStickyZone snot = Assert.Single(Wands.All<AreaStickyZone>(), z => z.name == "Snot(Clone)");
         world.Frames(20);
         Assert.True(Vector3.Distance(snot.transform.position, crate.position) < 1f);
     }

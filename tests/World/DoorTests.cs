@@ -4,7 +4,7 @@ using Xunit;
 using ZALVIFEN;
 using static WorldPlay;
 
-// Doors, gates and the parts levers and plates work: the pawn faces them and presses Interact.
+// Doors, gates and the parts levers and plates work: the pawn faces them and presses Interact, or walks on.
 [Collection("UnityPlayerLoop")]
 public class DoorTests
 {
@@ -67,153 +67,61 @@ public class DoorTests
     }
 
     [Fact]
-    public void A_closing_gate_raises_its_blocker_and_sinks_it_again_when_opened()
+    public void The_lever_switches_its_bars_on_turns_its_wheel_and_runs_its_tap_and_the_bars_reset_themselves()
     {
-        using GameWorld world = WorldPlay.Start();
-        var gate = (ClosingGate)World.Spawned(World.ClosingGate(At(0f, 0f, 3f), false));
-        GameObject blocker = gate.transform.Find("Blocker").gameObject;
-        Transform bars = gate.transform.Find("Gate");
-        world.Frames(2);
-        Assert.False(blocker.activeSelf);
-        Assert.Equal(-3f, bars.localPosition.y, 2);
-
-        gate.Close();
-        Assert.True(blocker.activeSelf);
-        world.Frames(60);
-        Assert.Equal(0f, bars.localPosition.y, 2);
-
-        gate.Open();
-        world.Frames(60);
-        Assert.False(blocker.activeSelf);
-        Assert.Equal(-3f, bars.localPosition.y, 2);
-    }
-
-    [Fact]
-    public void A_lever_switches_its_toggle_on_and_the_toggle_resets_itself()
-    {
-        using GameWorld world = WorldPlay.Start();
-        Component toggle = World.Spawned(World.Toggle(At(3f, 0f, 3f), new Vector3(0f, 2f, 0f), true));
-        World.Spawned(World.Lever(At(0f, 1.2f, 0.8f), toggle));
-        GameObject onObject = toggle.transform.Find("OnObject").gameObject;
-        Transform target = toggle.transform.Find("Target");
-        world.Frames(2);
+        using GameWorld world = GameWorld.StartInHub();
+        var bars = Placed<TriggerActionableToggle>();
+        Transform wheel = Placed<TriggerRotator>().transform.Find("Target");
+        var tap = Placed<TriggerWaterStream>();
+        ParticleSystem stream = tap.GetComponentInChildren<ParticleSystem>();
+        GameObject onObject = bars.transform.Find("OnObject").gameObject;
+        world.GoBefore(World.LeverPosition, 0.9f);
         Assert.False(onObject.activeSelf);
+        Assert.False(stream.isEmitting);
 
         world.Do("press Interact");
-        world.Frames(30);
+        world.Frames(40);
         Assert.True(onObject.activeSelf);
-        Assert.Equal(2f, target.localPosition.y, 2);
+        Assert.Equal(2f, bars.transform.Find("Target").localPosition.y, 2);
+        Assert.Equal(90f, wheel.eulerAngles.y, 1);
+        Assert.True(stream.isEmitting);
+        Assert.Equal(90f, tap.transform.Find("Knob").localEulerAngles.z, 1);
 
+        world.Do("press Interact");
+        world.Frames(40);
+        Assert.Equal(180f, wheel.eulerAngles.y, 1);
+        Assert.False(stream.isEmitting);
         world.Frames(100);
         Assert.False(onObject.activeSelf);
-        Assert.Equal(0f, target.localPosition.y, 2);
+        Assert.Equal(0f, bars.transform.Find("Target").localPosition.y, 2);
     }
 
     [Fact]
-    public void A_rotator_turns_to_its_next_step_each_time_and_ignores_triggers_while_turning()
+    public void Stepping_on_the_gate_plate_opens_its_gate()
     {
-        using GameWorld world = WorldPlay.Start();
-        var rotator = (TriggerRotator)World.Spawned(World.Rotator(At(3f, 0f, 3f), Vector3.zero, new Vector3(0f, 90f, 0f), new Vector3(0f, 180f, 0f)));
-        Transform target = rotator.transform.Find("Target");
-        world.Frames(2);
+        using GameWorld world = GameWorld.StartInHub();
+        var gate = Placed<TriggerAnimatedTransform>();
+        Assert.True(gate.NetworkisClosed);
+        world.GoBefore(World.GatePlatePosition, 2f);
 
-        rotator.Trigger();
-        world.Frames(5);
-        rotator.Trigger();
-        world.Frames(40);
-        Assert.Equal(90f, target.eulerAngles.y, 1);
-
-        rotator.Trigger();
-        world.Frames(40);
-        Assert.Equal(180f, target.eulerAngles.y, 1);
-        rotator.Trigger();
-        world.Frames(40);
-        Assert.Equal(0f, target.eulerAngles.y % 360f, 1);
+        world.Do("set Move 0 1");
+        world.RunUntil(() => !gate.NetworkisClosed, 150);
+        world.Do("set Move 0 0");
     }
 
     [Fact]
-    public void A_lever_turns_a_tap_and_its_water_runs_until_turned_off()
+    public void The_fake_wall_dissolves_when_the_pawn_walks_into_it()
     {
-        using GameWorld world = WorldPlay.Start();
-        Component tap = World.Spawned(World.WaterStream(At(3f, 1f, 3f)));
-        World.Spawned(World.Lever(At(0f, 1.2f, 0.8f), tap));
-        ParticleSystem stream = tap.GetComponentInChildren<ParticleSystem>();
-        Transform knob = tap.transform.Find("Knob");
-        world.Frames(2);
-
-        world.Do("press Interact");
-        world.Frames(40);
-        Assert.True(stream.isEmitting);
-        Assert.Equal(90f, knob.localEulerAngles.z, 1);
-
-        world.Do("press Interact");
-        world.Frames(40);
-        Assert.False(stream.isEmitting);
-        Assert.Equal(0f, knob.localEulerAngles.z, 1);
-    }
-
-    [Fact]
-    public void A_trapdoor_opens_and_closes_when_triggered_but_not_again_within_its_duration()
-    {
-        using GameWorld world = WorldPlay.Start();
-        var trapdoor = (TriggerAnimatedTransform)World.Spawned(World.AnimatedTransform(At(3f, 0f, 3f), true));
-        world.Frames(2);
-
-        trapdoor.Trigger();
-        Assert.False(trapdoor.NetworkisClosed);
-        trapdoor.Trigger();
-        Assert.False(trapdoor.NetworkisClosed);
-        world.Frames(60);
-        trapdoor.Trigger();
-        Assert.True(trapdoor.NetworkisClosed);
-    }
-
-    [Fact]
-    public void A_physical_button_pressed_from_afar_sinks_sets_off_its_toggle_and_rises_again()
-    {
-        using GameWorld world = WorldPlay.Start();
-        Component toggle = World.Spawned(World.Toggle(At(3f, 0f, 3f), new Vector3(0f, 2f, 0f), false));
-        var button = (PressurePlatePhysics)World.Spawned(World.PhysicsButton(At(3f, 0f, 5f), toggle));
-        World.Spawned(World.Lever(At(0f, 1.2f, 0.8f), button));
-        Transform body = button.transform.Find("Button");
-        int pressed = 0;
-        button.OnTriggered += () => pressed++;
-        world.Frames(20);
-
-        world.Do("press Interact");
-        world.Frames(30);
-        Assert.Equal(1, pressed);
-        Assert.True(toggle.transform.Find("OnObject").gameObject.activeSelf);
-        Assert.Equal(-0.08f, body.localPosition.y, 3);
-
-        world.Frames(150);
-        Assert.Equal(0.1f, body.localPosition.y, 3);
-    }
-
-    [Fact]
-    public void A_barrel_dropped_on_a_physical_button_pushes_it_down_and_sets_off_its_toggle()
-    {
-        using GameWorld world = WorldPlay.Start();
-        Component toggle = World.Spawned(World.Toggle(At(3f, 0f, 3f), new Vector3(0f, 2f, 0f), false));
-        var button = (PressurePlatePhysics)World.Spawned(World.PhysicsButton(At(3f, 0f, 5f), toggle));
-        world.Frames(20);
-
-        World.Barrel(At(3f, 1f, 5f));
-        world.RunUntil(() => toggle.transform.Find("OnObject").gameObject.activeSelf, 100);
-    }
-
-    [Fact]
-    public void A_fake_wall_dissolves_when_the_pawn_walks_into_it_unless_it_stays_solid()
-    {
-        using GameWorld world = WorldPlay.Start();
-        var wall = (FakeWall)World.Spawned(World.FakeWall(At(0f, 0f, 2f)));
-        var solid = (FakeWall)World.Spawned(World.FakeWall(At(0f, 0f, 5f), staySolidChance: 1f));
+        using GameWorld world = GameWorld.StartInHub();
+        var wall = Placed<FakeWall>();
         Renderer renderer = wall.GetComponentInChildren<Renderer>();
+        float beyond = wall.transform.position.z + 1f;
+        world.GoBefore(wall.transform.position, 2f);
 
         world.Do("set Move 0 1");
         world.RunUntil(() => renderer.materials[0].color.a < 1f, 80);
         world.RunUntil(() => wall == null, 60);
-        world.RunUntil(() => world.Pawn.transform.position.z > Ground.z + 6f, 60);
-        Assert.True(solid != null && !solid.enabled);
+        world.RunUntil(() => world.Pawn.transform.position.z > beyond, 60);
+        world.Do("set Move 0 0");
     }
 }

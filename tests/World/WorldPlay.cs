@@ -1,3 +1,4 @@
+using System.Linq;
 using Host;
 using UnityEngine;
 using ZALVIFEN;
@@ -25,6 +26,12 @@ internal static class WorldPlay
     {
         return System.Array.Find(Object.FindObjectsByType<T>(FindObjectsSortMode.None), p => Vector3.Distance(p.transform.position, position) < 0.5f);
     }
+
+    // The one piece of that kind the hub places.
+    public static T Placed<T>(System.Func<T, bool> which = null) where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(which ?? (_ => true));
+
+    // The fire corner's flame pot, which the grab spell drags about.
+    public static Rigidbody FirePot => GameObject.Find("FirePot").GetComponent<Rigidbody>();
 
     // A prop held out before the pawn's eyes (as it would lie on a shelf), picked up with Interact.
     public static T PickUp<T>(GameWorld world, GameObject prefab) where T : NetworkPuppetProp
