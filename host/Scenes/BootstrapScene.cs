@@ -2,7 +2,6 @@ using FMODUnity;
 using Photon.Voice.Unity;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 
 namespace Host
 {
@@ -16,12 +15,6 @@ namespace Host
         public static void Create()
         {
             Build.Add<EventSystem>(Build.Object("EventSystem"));
-
-            GameObject input = Build.Object("InputManager");
-            Component inputManager = Build.Script(input, "InputManager");
-            InputActionAsset actions = InputActions.Asset;
-            Build.Set(inputManager, "_inputActions", actions);
-            Build.Set(inputManager, "_inputMappings", InputActions.Mappings(actions));
 
             GameObject services = Build.Object("Services");
             Component audio = Build.Script(services, "AudioManager");

@@ -32,6 +32,7 @@ namespace Host
         public static void Create()
         {
             Component preAwake = Build.Script(Build.Object("ScenePreAwake"), "ScenePreAwake");
+            InputActions.Manager();
             Component tagLayers = Build.Script(Build.Object("TagLayerManager"), "TagLayerManager");
             Component uiManager = GameUi.Create(out GameObject settings);
             Presentation.Create(uiManager);

@@ -27,7 +27,9 @@ namespace Host
         public static Component Create(out GameObject settings)
         {
             Component uiManager = Manager(out GameObject canvas, out settings);
-            Component uiGame = Panel("UIGame", canvas);
+            Component uiGame = Build.Script(Ui.Node("UIGame", canvas), "UIGame");
+            LoadingScreen(uiGame);
+            Build.Wire(uiGame);
             Build.Set(uiManager, "uiGame", uiGame);
             OverlayEffects(uiGame);
             Statuses.Bar(uiGame);
@@ -43,6 +45,15 @@ namespace Host
             Component panel = Build.Script(Ui.Node(script, canvas), script);
             Build.Wire(panel);
             return panel;
+        }
+
+        // The loading screen: one fader over its canvas group, the animated text on it.
+        private static void LoadingScreen(Component uiGame)
+        {
+            GameObject screen = Ui.Fader("LoadingScreen", uiGame.gameObject);
+            Build.Set(uiGame, "loadingScreenFader", screen);
+            Build.Set(uiGame, "loadingScreenCanvasGroup", screen);
+            Build.Set(uiGame, "loadingScreenText", Ui.Text("LoadingText", screen));
         }
 
         // The full-screen overlay the drunk status blends in, with its material.

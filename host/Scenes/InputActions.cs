@@ -63,8 +63,18 @@ namespace Host
             return asset;
         }
 
+        // The input manager each content scene holds, made before the scene's UI that reads it on waking: once
+        // the scene's scripts are awake it tells the scene's UI the input mode.
+        public static Component Manager()
+        {
+            Component inputManager = Build.Script(Build.Object("InputManager"), "InputManager");
+            Build.Set(inputManager, "_inputActions", Asset);
+            Build.Set(inputManager, "_inputMappings", Mappings(Asset));
+            return inputManager;
+        }
+
         // The input manager's mappings: each InputTarget to the action of its name.
-        public static object[] Mappings(InputActionAsset asset)
+        private static object[] Mappings(InputActionAsset asset)
         {
             Type target = Build.ScriptType("InputTarget");
             Type mapping = Build.ScriptType("InputMapping");

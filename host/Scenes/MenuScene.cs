@@ -19,6 +19,7 @@ namespace Host
         public static void Create()
         {
             Component preAwake = Build.Script(Build.Object("ScenePreAwake"), "ScenePreAwake");
+            InputActions.Manager();
             Component uiManager = GameUi.Manager(out GameObject canvas, out GameObject settings);
             Build.SetList(preAwake, "_managers", uiManager);
 

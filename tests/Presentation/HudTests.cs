@@ -7,7 +7,8 @@ using Xunit;
 using ZALVIFEN;
 
 // Job 32, the in-game HUD: the tooltip with its input prompt and the crosshair over what the pawn looks at,
-// the spell charges of the wand in hand, the screen overlays of statuses, the unstuck countdown and the version.
+// the spell charges of the wand in hand, the loading screen and the screen overlays of statuses and hits, the
+// unstuck countdown, the book's page turns and the version.
 [Collection("UnityPlayerLoop")]
 public class HudTests
 {
@@ -97,6 +98,24 @@ public class HudTests
     }
 
     [Fact]
+    public void The_hub_comes_in_with_the_loading_text_and_the_overlays_gone_and_a_hit_in_a_round_flashes_the_damage_overlay()
+    {
+        using GameWorld world = DungeonPlay.StartInHub();
+        world.Frames(50);
+        Assert.False(Child(Game, "LoadingText").activeInHierarchy);
+        Assert.All(Game.uiOverlayEffects.GetComponentsInChildren<CanvasGroup>(true), overlay => Assert.False(overlay.gameObject.activeSelf));
+
+        DungeonPlay.EnterDungeon(world);
+        CanvasGroup damaged = Child(Game.uiOverlayEffects, "damagedOverlayFader").GetComponent<CanvasGroup>();
+        world.Pawn.Hurtbox.OnHit(10);
+        world.Frames(2);
+        Assert.True(damaged.gameObject.activeSelf);
+        Assert.InRange(damaged.alpha, 0.5f, 1f);
+        world.Frames(20);
+        Assert.False(damaged.gameObject.activeSelf);
+    }
+
+    [Fact]
     public void Unstuck_counts_down_on_the_hud_moving_cancels_it_and_staying_still_sends_the_pawn_to_a_spawn_point()
     {
         using GameWorld world = GameWorld.StartInHub();
@@ -124,10 +143,12 @@ public class HudTests
     }
 
     [Fact]
-    public void The_open_book_dims_the_page_turn_it_cannot_take()
+    public void The_open_book_shows_its_page_turn_keys_and_dims_the_page_turn_it_cannot_take()
     {
         using GameWorld world = GameWorld.StartInHub();
         UIBook book = Game.uiBook;
+        Assert.Equal("Left Button", Child(book, "inputIconPagePrev").GetComponentInChildren<TMP_Text>(true).text);
+        Assert.Equal("Right Button", Child(book, "inputIconPageNext").GetComponentInChildren<TMP_Text>(true).text);
         world.GoTo(new Vector3(World.GrimoirePosition.x, 0f, World.GrimoirePosition.z - 0.9f));
         world.Do("press Interact");
         world.Frames(5);

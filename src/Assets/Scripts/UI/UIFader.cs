@@ -47,9 +47,15 @@ namespace ZALVIFEN
             Fade(1f, fade, delay);
         }
 
+        // A hidden fader told to fade out shows at full first (a hit's flash, a subtitle), then fades.
         public void FadeOut(bool fade = true, float delay = -1f)
         {
             StopFade();
+            if (fade && !gameObject.activeSelf)
+            {
+                gameObject.SetActive(true);
+                CanvasGroup.alpha = 1f;
+            }
             Fade(0f, fade, delay);
         }
 
