@@ -34,6 +34,7 @@ namespace Host
             PlayerLoop.Reset();
             ClearStaticEvents();
             NameLayers();
+            UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline = Presentation.Pipeline();
             Application.SetDataFolder(dataFolder);
             InstallStreamingAssets();
             Application.logMessageReceived += OnLog;

@@ -16,6 +16,10 @@ namespace Host
             GameObject root = Build.Object("UIManager");
             Component uiManager = Build.Script(root, "UIManager");
             canvas = Ui.Canvas("MainCanvas", root);
+            var screen = (RectTransform)canvas.transform;
+            screen.anchorMin = Vector2.zero;
+            screen.anchorMax = Vector2.one;
+            screen.sizeDelta = Vector2.zero;
             Build.Set(uiManager, "mainCanvas", canvas);
             settings = SettingsPanel.Create(canvas, InputActions.Asset);
             Build.Set(uiManager, "uiSettings", settings);

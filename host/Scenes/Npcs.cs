@@ -112,6 +112,7 @@ namespace Host
             Build.Set(targetingScript, "targetingOriginTr", prefab.transform);
             Build.Set(targetingScript, "lineOfSightOriginTr", prefab.transform);
             Build.Script(prefab, "NpcToggler");
+            Build.Script(prefab, "GenericCullable");
             Build.Set(npc, "lookTargetTransform", model.transform.Find("Head"));
             Build.Set(npc, "deathDuration", 0f);
             Component machine = Build.Script(prefab, machineType);

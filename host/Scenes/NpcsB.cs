@@ -106,6 +106,8 @@ namespace Host
             Build.Set(machine, "_grabCastPoint", Build.Object("GrabCastPoint", prefab, new Vector3(0f, 0.8f, 0.8f)).transform);
             Build.Set(machine, "_grabFollowTransform", Build.Object("GrabFollow", prefab, new Vector3(0f, 0.5f, 0.6f)).transform);
             Build.Set(machine, "_tentacleLocalPosition", new Vector3(0f, 0.5f, 0f));
+            // Its waiting drives its animator, so its cullable leaves that alone.
+            Build.Set(prefab.GetComponent(Build.ScriptType("GenericCullable")), "cullAnimators", false);
 
             // The chest it passes for: a box a pawn can take hold of.
             GameObject chest = Build.Object("PropHolder", prefab, new Vector3(0f, 0.4f, 0f));

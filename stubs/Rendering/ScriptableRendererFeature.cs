@@ -3,15 +3,42 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering.Universal
 {
+    // A renderer creates its data's features; rendering a camera asks each active feature for its passes, which run nothing.
     public abstract class ScriptableRenderer
     {
         private readonly List<ScriptableRenderPass> _activePasses = new List<ScriptableRenderPass>();
+        private readonly List<ScriptableRendererFeature> _features = new List<ScriptableRendererFeature>();
+
+        public ScriptableRenderer(ScriptableRendererData data)
+        {
+            foreach (ScriptableRendererFeature feature in data.rendererFeatures)
+            {
+                if (feature != null)
+                {
+                    feature.Create();
+                    _features.Add(feature);
+                }
+            }
+        }
 
         internal IReadOnlyList<ScriptableRenderPass> activePasses => _activePasses;
 
         public void EnqueuePass(ScriptableRenderPass pass)
         {
             _activePasses.Add(pass);
+        }
+
+        internal void Render()
+        {
+            _activePasses.Clear();
+            var renderingData = new RenderingData();
+            foreach (ScriptableRendererFeature feature in _features)
+            {
+                if (feature != null && feature.isActive)
+                {
+                    feature.AddRenderPasses(this, ref renderingData);
+                }
+            }
         }
     }
 

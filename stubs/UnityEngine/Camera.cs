@@ -44,6 +44,9 @@ namespace UnityEngine
             }
         }
 
+        // Stand-in only: the cameras that render this frame.
+        internal static Camera[] Rendering => _cameras.FindAll(c => c.isActiveAndEnabled).ToArray();
+
         internal override void OnStandInAdded() => _cameras.Add(this);
         internal override void OnStandInRemoved() => _cameras.Remove(this);
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Host;
 using ProxyCulling;
 using UnityEngine;
@@ -8,67 +7,37 @@ using Xunit;
 using ZALVIFEN;
 using ZALVIFEN.Utilities;
 
-// Job 34, culling for the main camera: lights, the dungeon's rooms and other objects are culled by whether the
-// camera sees them and how far they are; the GPU proxy culling sizes its targets and buffers for the camera.
+// Job 34, culling for the main camera as the scene holds it: the hub's torch and its NPCs are culled by whether the
+// camera sees them and how far they are, the dungeon's rooms likewise, and the GPU proxy culling sizes its targets
+// and buffers for the camera and the hub's pillars.
 [Collection("UnityPlayerLoop")]
 public class CullingTests
 {
-    private static readonly Vector3 Spot = new Vector3(26f, 0f, 20f);
-
     [Fact]
-    public void A_light_goes_out_when_the_camera_turns_away_or_walks_far_off_and_comes_back_in_view_and_near()
+    public void The_hubs_torch_and_shopkeeper_are_culled_while_the_pawn_is_far_and_come_back_as_it_nears()
     {
         using GameWorld world = GameWorld.StartInHub();
-        world.GoTo(Spot);
-        var torch = new GameObject("Torch");
-        torch.transform.position = Spot + new Vector3(0f, 2f, 8f);
-        Light light = torch.AddComponent<Light>();
-        light.range = 3f;
-        light.intensity = 2f;
-        torch.AddComponent<RegisterLightForCulling>();
-        Aims.Look(world, Vector3.forward);
-        world.Frames(30);
-        Assert.True(light.enabled);
-        Assert.Equal(2f, light.intensity);
-
-        Aims.Look(world, Vector3.back);
-        world.Frames(15);
-        Assert.InRange(light.intensity, 0.1f, 1.9f);
-        world.Frames(20);
-        Assert.False(light.enabled);
-
-        Aims.Look(world, Vector3.forward);
-        world.Frames(30);
-        Assert.True(light.enabled);
-        Assert.Equal(2f, light.intensity);
-
-        world.GoTo(Spot + new Vector3(0f, 0f, -40f));
-        Aims.Look(world, Vector3.forward);
-        world.Frames(30);
-        Assert.False(light.enabled);
-    }
-
-    [Fact]
-    public void An_object_with_culled_parts_hides_them_while_the_camera_looks_away()
-    {
-        using GameWorld world = GameWorld.StartInHub();
-        world.GoTo(Spot);
-        var statue = new GameObject("Statue");
-        statue.transform.position = Spot + new Vector3(0f, 1f, 6f);
-        var body = new GameObject("Body");
-        body.transform.SetParent(statue.transform, false);
-        Presentation.Solid(body, Vector3.one);
-        statue.AddComponent<GenericCullable>();
-        Aims.Look(world, Vector3.forward);
+        Light torch = GameObject.Find("Torch").GetComponent<Light>();
+        GenericCullable shopkeeper = GameObject.Find("Shopkeeper").GetComponent<GenericCullable>();
+        Animator model = shopkeeper.GetComponentInChildren<Animator>();
+        Aims.ToArena(world);
+        world.LookAt(torch.transform.position);
+        world.Frames(40);
+        Assert.False(torch.enabled);
+        world.LookAt(shopkeeper.transform.position);
         world.Frames(5);
-        Assert.True(body.GetComponent<MeshRenderer>().enabled);
+        Assert.False(model.enabled);
 
-        Aims.Look(world, Vector3.back);
+        world.GoTo(Presentation.TorchPosition + new Vector3(-4f, -2.5f, -6f));
+        world.LookAt(torch.transform.position);
+        world.Frames(40);
+        Assert.True(torch.enabled);
+        Assert.Equal(2f, torch.intensity);
+
+        world.GoBefore(Npcs.ShopkeeperSpot, 4f);
+        world.LookAt(shopkeeper.transform.position);
         world.Frames(5);
-        Assert.False(body.GetComponent<MeshRenderer>().enabled);
-        Aims.Look(world, Vector3.forward);
-        world.Frames(5);
-        Assert.True(body.GetComponent<MeshRenderer>().enabled);
+        Assert.True(model.enabled);
     }
 
     [Fact]
@@ -93,31 +62,14 @@ public class CullingTests
     }
 
     [Fact]
-    public void The_proxy_culling_sizes_its_targets_from_the_camera_and_its_buffers_from_the_proxies()
+    public void The_proxy_culling_sizes_its_targets_from_the_camera_and_its_buffers_from_the_hubs_pillars()
     {
         using GameWorld world = GameWorld.StartInHub();
-        var system = new GameObject("ProxyCulling");
-        system.SetActive(false);
-        var culling = system.AddComponent<ProxyCullingSystem>();
-        void Set(string field, object value) => typeof(ProxyCullingSystem).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(culling, value);
-        T Get<T>(string field) => (T)typeof(ProxyCullingSystem).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(culling);
-        var compute = new ComputeShader();
-        Set("m_ProxyMaterial", new Material(Shader.Find("Hidden/ProxyID")));
-        Set("m_VisibilityComputeShader", compute);
-        Set("m_TargetCamera", Camera.main);
-        Set("m_RenderScale", 0.5f);
-        for (int i = 0; i < 3; i++)
-        {
-            var wall = new GameObject("ProxyWall" + i);
-            wall.transform.position = Spot + new Vector3(i * 2f, 1f, 6f);
-            Presentation.Solid(wall, Vector3.one);
-            wall.AddComponent<GeometryProxyCullable>().geometryRenderer = wall.GetComponent<MeshRenderer>();
-        }
-        system.SetActive(true);
+        var culling = Object.FindFirstObjectByType<ProxyCullingSystem>();
         world.Frames(10);
 
-        RenderTexture ids = Get<RenderTexture>("m_ProxyIDTexture");
+        RenderTexture ids = RenderingTests.Field<RenderTexture>(culling, "m_ProxyIDTexture");
         Assert.Equal((Camera.main.pixelWidth / 2, Camera.main.pixelHeight / 2), (ids.width, ids.height));
-        Assert.Equal(3, Get<GraphicsBuffer>("m_AllVisibilityInfosBuffer").count);
+        Assert.Equal(3, RenderingTests.Field<GraphicsBuffer>(culling, "m_AllVisibilityInfosBuffer").count);
     }
 }
