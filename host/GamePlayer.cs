@@ -37,6 +37,7 @@ namespace Host
             PlayerLoop.Reset();
             ClearStaticEvents();
             NameLayers();
+            UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline = Presentation.Pipeline();
             Application.SetDataFolder(dataFolder);
             InstallStreamingAssets();
             Application.logMessageReceived += OnLog;
