@@ -33,6 +33,7 @@ namespace Host
             Component uiManager = Manager(out GameObject canvas, out settings);
             Component uiGame = Build.Script(Ui.Node("UIGame", canvas), "UIGame");
             LoadingScreen(uiGame);
+            Book(uiGame);
             Build.Wire(uiGame);
             Build.Set(uiManager, "uiGame", uiGame);
             OverlayEffects(uiGame);
@@ -58,6 +59,21 @@ namespace Host
             Build.Set(uiGame, "loadingScreenFader", screen);
             Build.Set(uiGame, "loadingScreenCanvasGroup", screen);
             Build.Set(uiGame, "loadingScreenText", Ui.Text("LoadingText", screen));
+        }
+
+        // The book's panel: its fader over its own canvas group, closed until a book is opened.
+        private static void Book(Component uiGame)
+        {
+            GameObject panel = Ui.Fader("UIBook", uiGame.gameObject);
+            Component book = Build.Script(panel, "UIBook");
+            Build.Set(book, "fader", panel);
+            Build.Set(book, "canvasGroup", panel);
+            CanvasGroup group = panel.GetComponent<CanvasGroup>();
+            group.alpha = 0f;
+            group.interactable = false;
+            group.blocksRaycasts = false;
+            Build.Wire(book);
+            Build.Set(uiGame, "uiBook", book);
         }
 
         // The full-screen overlay the drunk status blends in, with its material.

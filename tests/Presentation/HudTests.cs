@@ -147,6 +147,7 @@ public class HudTests
     {
         using GameWorld world = GameWorld.StartInHub();
         UIBook book = Game.uiBook;
+        Assert.False(book.IsOpen);
         Assert.Equal("Left Button", Child(book, "inputIconPagePrev").GetComponentInChildren<TMP_Text>(true).text);
         Assert.Equal("Right Button", Child(book, "inputIconPageNext").GetComponentInChildren<TMP_Text>(true).text);
         world.GoTo(new Vector3(World.GrimoirePosition.x, 0f, World.GrimoirePosition.z - 0.9f));
