@@ -58,13 +58,13 @@ namespace Host
             GameObject wand = Prop(WandName, 0.3f, new Vector3(0.05f, 0.05f, 0.4f));
             var spells = new System.Collections.Generic.List<Component>();
 
-            Add(wand, spells, "PushSpell", "SPELL_BAS_PUSH", Projectile("PushProjectile", "ProjectilePush", 0.5f),
+            Add(wand, spells, "PushSpell", "SPELL_BAS_PUSH", Projectile("PushProjectile", "ProjectilePush", 0.5f, 20f, ("pushForce", 80f)),
                 ("charges", 3), ("chargeRegenInterval", 3f), ("chargesRegenPerInterval", 1), ("cooldown", 0.5f));
             Add(wand, spells, "GrabSpell", "SPELL_BAS_GRAB", GrabHand());
-            Add(wand, spells, "FreezeSpell", "SPELL_BAS_FREEZE", Projectile("FreezeProjectile", "ProjectileFreeze", 0.3f), ("cooldown", 2f));
+            Add(wand, spells, "FreezeSpell", "SPELL_BAS_FREEZE", Projectile("FreezeProjectile", "ProjectileFreeze", 0.3f, 20f, ("ttl", 6f)), ("cooldown", 2f));
             Add(wand, spells, "TaggerSpell", "SPELL_BAS_TAG", Projectile("TagProjectile", "ProjectileTag", 0.3f, 20f,
                 ("tagsToApply", new[] { ZALVIFEN.TagRegistry.GetOrCreate("Marked") })));
-            Add(wand, spells, "TornadoSpell", "SPELL_ARC_TORNADO", Projectile("TornadoProjectile", "ProjectileTornado", 1.5f, 3f, ("ttl", 8f)), ("cooldown", 5f));
+            Add(wand, spells, "TornadoSpell", "SPELL_ARC_TORNADO", Projectile("TornadoProjectile", "ProjectileTornado", 1.5f, 3f, ("ttl", 8f), ("upwardForce", 60f)), ("cooldown", 5f));
             Add(wand, spells, "TeleportSpell", "SPELL_ARC_TELEPORT", Teleporter(), ("cooldown", 3f));
             Add(wand, spells, "AchooSpell", "SPELL_BAS_ACHOO", Projectile("Sneeze", "ProjectileSpawnFollower", 0.2f, 15f,
                 ("followerPrefab", Snot()), ("minMaxSize", new Utilities.RangeFloat(0.5f, 1f))), ("spawnOffset", new Vector3(0f, 0f, 0.6f)));

@@ -11,14 +11,20 @@ public class ProjectileSpellTests
     private static readonly Vector3 InAim = new Vector3(0.4f, 1.3f, 4f);
 
     [Fact]
-    public void Push_drives_the_crate_away()
+    public void Push_throws_the_hubs_crate_and_the_shopkeeper_a_metre_and_more()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
-        Rigidbody crate = Wands.Crate(InAim);
-        world.Do("say push");
-        world.RunUntil(() => crate.linearVelocity.z > 0.1f, 50);
-        Assert.True(Wands.HasTag(crate, "Moved"));
+        foreach (string name in new[] { "Crate", "Shopkeeper" })
+        {
+            Transform target = GameObject.Find(name).transform;
+            Vector3 start = target.position;
+            world.GoTo(start + Vector3.left * 3f);
+            world.LookAt(target.GetComponent<Collider>().bounds.center);
+            world.Do("say push");
+            world.Frames(150);
+            Assert.True(Vector3.Distance(target.position, start) > 1f, name + " moved " + Vector3.Distance(target.position, start));
+        }
     }
 
     [Fact]
@@ -34,14 +40,18 @@ public class ProjectileSpellTests
     }
 
     [Fact]
-    public void Freeze_holds_the_crate_in_place()
+    public void Freeze_holds_the_crate_for_its_time_then_lets_it_go()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
         Rigidbody crate = Wands.Crate(InAim);
         world.Do("say freeze");
         world.RunUntil(() => Wands.HasTag(crate, "Frozen"), 50);
+        world.Frames(200);
         Assert.NotNull(crate.GetComponent<SpringJoint>());
+
+        world.RunUntil(() => !Wands.HasTag(crate, "Frozen"), 100);
+        Assert.Null(crate.GetComponent<SpringJoint>());
     }
 
     [Fact]
@@ -55,13 +65,15 @@ public class ProjectileSpellTests
     }
 
     [Fact]
-    public void Tornado_lifts_the_crate_it_reaches()
+    public void Tornado_lifts_the_hubs_crate_off_the_floor()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
-        Rigidbody crate = Wands.Crate(new Vector3(0.4f, 0.8f, 3f));
+        Transform crate = GameObject.Find("Crate").transform;
+        world.GoBefore(crate.position, 3f);
+        world.LookAt(crate.position);
         world.Do("say tornado");
-        world.RunUntil(() => crate.linearVelocity.y > 0.5f, 200);
+        world.RunUntil(() => crate.position.y > 1f, 200);
     }
 
     [Fact]

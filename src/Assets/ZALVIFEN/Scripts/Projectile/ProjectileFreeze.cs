@@ -55,6 +55,7 @@ namespace ZALVIFEN
 
 			PerformAOEFreeze(target.transform.position);
 			frozenTargets.Add(targetRigidbody);
+			stopMoving = true;
 		}
 
 		private void PerformAOEFreeze(Vector3 centerPosition)
