@@ -95,7 +95,7 @@ namespace Host
             return type != null ? pawn.GetComponentInChildren(type, true) : null;
         }
 
-        private static object Settings(GameObject pawn, string state, string field)
+        public static object Settings(GameObject pawn, string state, string field)
         {
             Component script = State(pawn, state);
             return script?.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(script);

@@ -95,6 +95,8 @@ namespace Host
             Object.DestroyImmediate(pawn.GetComponent(Build.ScriptType("PlayerInputProvider")));
             input = Build.Script(pawn, "AIInputProvider");
             Build.Set(pawn.GetComponent(Build.ScriptType("Pawn")), "_inputProvider", input);
+            // The AI steers in the world's directions: no camera turns its moves.
+            Build.Set(PawnCourse.Settings(pawn, "ControllerStateMoveJump", "_movementSettings"), "adjustInputsToCameraAngle", false);
             return pawn;
         }
 

@@ -5,24 +5,26 @@ using ZALVIFEN;
 using ZALVIFEN.Npc.Fairy;
 using ZALVIFEN.Npc.HealFairy;
 
-// Job 20, the spells that summon a helper: an AI pawn in the caster's likeness, or a fairy.
+// Job 20, the spells that summon a helper: an AI pawn in the caster's likeness, or a fairy. The AI pawn is
+// summoned with the camera facing south, where moves turned by the player's camera would go the wrong way.
 [Collection("UnityPlayerLoop")]
 public class SummonSpellTests
 {
     private static Pawn Summoned() => Wands.All<PawnAIFollower>().Select(f => f.Pawn).SingleOrDefault();
 
     [Fact]
-    public void Decoy_walks_off_ahead_and_vanishes()
+    public void Decoy_walks_off_where_the_caster_looks_and_vanishes()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
+        Aims.Look(world, Vector3.back);
         world.Do("say decoy");
         world.RunUntil(() => Summoned() != null, 10);
         Pawn decoy = Summoned();
         Assert.True(decoy.IsAI);
         Vector3 start = decoy.transform.position;
         world.Frames(200);
-        Assert.True(decoy.transform.position.z - start.z > 1f);
+        Assert.True(start.z - decoy.transform.position.z > 1f);
         world.RunUntil(() => decoy == null, 300);
     }
 
@@ -31,15 +33,16 @@ public class SummonSpellTests
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
+        Aims.Look(world, Vector3.back);
         world.Do("say companion");
         world.RunUntil(() => Summoned() != null, 10);
         Pawn companion = Summoned();
-        world.Do("set Move 0 -1");
+        world.Do("set Move 0 1");
         world.Frames(100);
         world.Do("set Move 0 0");
         world.Frames(50);
         Assert.True(world.Pawn.transform.position.z < -5f);
-        Assert.True(companion.transform.position.z < world.Pawn.transform.position.z + 2f);
+        Assert.True(Vector3.Distance(companion.transform.position, world.Pawn.transform.position) < 3f);
 
         world.Do("say companion");
         world.RunUntil(() => companion == null, 200);
