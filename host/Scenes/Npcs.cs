@@ -103,6 +103,7 @@ namespace Host
             GameObject model = Build.Object("Model", prefab);
             Build.Add<Animator>(model);
             Build.Script(model, "AnimationEvents");
+            Build.Add<SkinnedMeshRenderer>(Build.Object("Body", model));
             Build.Object("Head", model, new Vector3(0f, Height - 0.2f, 0f));
 
             Component npc = Build.Script(prefab, "NpcBehaviour");

@@ -63,6 +63,7 @@ namespace Host
             Build.Script(view, "PawnViewStateMachine");
             States(view, "ViewState");
             Transform[] bones = Model(view, pawnView);
+            Build.Append(Build.Script(pawn, "PawnMaterial"), "rendererSetups", ("targetRenderer", view.GetComponentInChildren<SkinnedMeshRenderer>()));
             Component puppetInteractable = Puppet(view, bones);
             Build.Script(view, "NetworkPuppetCustom");
             TextMeshPro nameTag = Build.Add<TextMeshPro>(Build.Object("NameTag", view, new Vector3(0f, Height + 0.4f, 0f)));
@@ -118,6 +119,9 @@ namespace Host
             Animator animator = Build.Add<Animator>(model);
             Build.Add<NetworkAnimator>(model).animator = animator;
             Build.Script(model, "AnimationEvents");
+            // The body's mesh: skin, clothes and eyes (the third, whose iris PawnMaterial lights).
+            SkinnedMeshRenderer skin = Build.Add<SkinnedMeshRenderer>(Build.Object("Body", model));
+            skin.sharedMaterials = new[] { new Material(Shader.Find("Standard")), new Material(Shader.Find("Standard")), new Material(Shader.Find("Standard")) };
 
             GameObject hips = Build.Object("Hips", model, new Vector3(0f, 0.95f, 0f));
             GameObject spine = Build.Object("Spine", hips, new Vector3(0f, 0.3f, 0f));

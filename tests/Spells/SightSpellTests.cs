@@ -6,17 +6,19 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 20, the second half's spells that show what is hidden: the astral eye (rich valuables and other beings
-// through walls) and detection (the voice puzzles about).
+// Job 20, the second half's spells that show what is hidden: the astral eye (monsters, other pawns and rich
+// valuables through walls, cast in the dungeon) and detection (the voice puzzles about).
 [Collection("UnityPlayerLoop")]
 public class SightSpellTests
 {
     [Fact]
-    public void Astral_eye_shows_the_rich_valuables_about_for_a_while()
+    public void Astral_eye_shows_the_monsters_allies_and_rich_valuables_about_for_a_while()
     {
-        using GameWorld world = GameWorld.StartInHub();
+        using GameWorld world = DungeonPlay.StartInHub();
         Wands.Take(world);
-        Aims.ToArena(world);
+        DungeonPlay.EnterDungeon(world);
+        Renderer monster = Npcs.Spawn("Guard", Aims.AheadOnFloor(world, 8f)).GetComponentInChildren<SkinnedMeshRenderer>();
+        Renderer ally = Aims.Ally(Aims.AheadOnFloor(world, 4f)).GetComponentInChildren<SkinnedMeshRenderer>();
         MeshRenderer rich = Aims.Valuable(Aims.AheadOnFloor(world, 6f), 80);
         MeshRenderer poor = Aims.Valuable(Aims.AheadOnFloor(world, 6f) + Vector3.right * 2f, 10);
         List<Renderer> shown = null;
@@ -26,6 +28,8 @@ public class SightSpellTests
         {
             world.Do("say astral eye");
             world.RunUntil(() => shown != null, 10);
+            Assert.Contains(monster, shown);
+            Assert.Contains(ally, shown);
             Assert.Contains(rich, shown);
             Assert.DoesNotContain(poor, shown);
             AstralEyeSpell eye = Wands.Spell<AstralEyeSpell>(world);
