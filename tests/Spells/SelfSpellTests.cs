@@ -57,7 +57,7 @@ public class SelfSpellTests
     }
 
     [Fact]
-    public void Blink_takes_the_caster_ten_metres_ahead()
+    public void Blink_takes_the_caster_ten_metres_ahead_onto_its_feet()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
@@ -65,6 +65,11 @@ public class SelfSpellTests
         world.Do("say blink");
         world.RunUntil(() => world.Pawn.transform.position.z - start.z > 5f, 20);
         Assert.Equal(start.z + 10f, world.Pawn.transform.position.z, 0);
+        for (int frame = 0; frame < 50; frame++)
+        {
+            world.Frames(1);
+            Assert.IsType<ControllerStateMoveJump>(world.State());
+        }
     }
 
     [Fact]

@@ -198,13 +198,13 @@ namespace ZALVIFEN
             )
             {
                 Vector3 wallDestination = hit.point - (direction * 0.5f);
-                wallDestination.y = startPosition.y;
+                wallDestination.y = casterPawn.transform.position.y;
                 return wallDestination;
             }
             else
             {
                 Vector3 destination = startPosition + (direction * (maxBlinkDistance + 1f));
-                destination.y = startPosition.y;
+                destination.y = casterPawn.transform.position.y;
                 return destination;
             }
         }
