@@ -73,12 +73,19 @@ public class SelfSpellTests
     }
 
     [Fact]
-    public void Up_dog_lifts_the_caster()
+    public void Up_dog_lifts_the_caster_no_faster_than_its_cap_and_holds_it_aloft()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
+        float last = world.Pawn.transform.position.y;
         world.Do("say up dog");
-        world.RunUntil(() => world.Pawn.transform.position.y > 1f, 50);
+        for (int frame = 0; frame < 100; frame++)
+        {
+            Assert.True(world.Pawn.transform.position.y - last < 15f * Time.fixedDeltaTime + 0.01f);
+            last = world.Pawn.transform.position.y;
+            world.Frames(1);
+        }
+        Assert.True(world.Pawn.transform.position.y > 3f);
     }
 
     [Fact]
