@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Mirror;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -43,9 +44,9 @@ namespace Host
                 SteamAPI.SetLocalUser(steamUser, 0);
             }
 
-            SceneManager.RegisterScene(BootstrapSceneName, BootstrapScene.Create);
-            SceneManager.RegisterScene(MenuSceneName, MenuScene.Create);
-            SceneManager.RegisterScene(GameSceneName, GameScene.Create);
+            SceneManager.RegisterScene(BootstrapSceneName, () => AsBuilt(BootstrapScene.Create));
+            SceneManager.RegisterScene(MenuSceneName, () => AsBuilt(MenuScene.Create));
+            SceneManager.RegisterScene(GameSceneName, () => AsBuilt(GameScene.Create));
             SceneManager.LoadScene(BootstrapSceneName);
         }
 
@@ -55,6 +56,20 @@ namespace Host
             {
                 PlayerLoop.Step();
                 ReleaseHeld();
+            }
+        }
+
+        // A scene as the build holds it: Mirror's scene post-process leaves its networked objects inactive, to
+        // wake when the server spawns them.
+        private static void AsBuilt(Action create)
+        {
+            create();
+            foreach (NetworkIdentity identity in UnityEngine.Object.FindObjectsByType<NetworkIdentity>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            {
+                if (identity.netId == 0)
+                {
+                    identity.gameObject.SetActive(false);
+                }
             }
         }
 

@@ -23,8 +23,10 @@ namespace Host
         public static Vector3 MushroomShelf => BasementOrigin + new Vector3(-3f, 0.5f, 0f);
         public static readonly Vector3 LostItemsPoint = new Vector3(-28f, 0.5f, -15f);
 
-        // Where a player stands to face a listing (index), the sell counter or the restock counter.
-        public static Vector3 ListingStand(int index) => ShopOrigin + new Vector3(index - 1f, 0f, 0f);
+        // Where a player stands to face a listing (index; the ingredient's is the last), the sell counter or the
+        // restock counter.
+        private const float IngredientListingX = -3.5f;
+        public static Vector3 ListingStand(int index) => ShopOrigin + new Vector3(index < 3 ? index - 1f : IngredientListingX, 0f, 0f);
         public static Vector3 SellStand => ShopOrigin + new Vector3(2.5f, 0f, 0f);
         public static Vector3 RestockStand => ShopOrigin + new Vector3(-2.5f, 0f, 0f);
 
@@ -35,6 +37,7 @@ namespace Host
         public static GameObject GoldPrefab { get; private set; }
         public static GameObject ValuablePrefab { get; private set; }
         public static GameObject StatuePrefab { get; private set; }
+        public static GameObject ChalicePrefab { get; private set; }
         public static GameObject IngredientPrefab { get; private set; }
         public static GameObject[] ShopItemPrefabs { get; private set; }
         public static GameObject BasementHatch { get; private set; }
@@ -46,9 +49,11 @@ namespace Host
         {
             _prefabs.Clear();
             GoldPrefab = Gold("Gold", 5);
-            ValuablePrefab = Prop("Vase", 0, 40);
+            ValuablePrefab = Defaceable(Prop("Vase", 0, 40), true);
             StatuePrefab = PhysicsObject("Statue", new Vector3(0.3f, 0.6f, 0.3f));
             Build.Set(Build.Script(StatuePrefab, "ValuableObject"), "value", 60);
+            Defaceable(StatuePrefab, false);
+            ChalicePrefab = Defaceable(Prop("Chalice", 0, 120), true);
             IngredientPrefab = Ingredient("Mushroom");
 
             Component valuables = Build.Script(Build.Object("ValuableObjectManager"), "ValuableObjectManager");
@@ -82,8 +87,9 @@ namespace Host
             }
         }
 
-        // After the spells: the shop sells the spells' wand (Spells.WandPrefab), its listings standing their
-        // items on end (a wand upright, in sight over the counter).
+        // After the spells: the shop sells the spells' wand (Spells.WandPrefab) among its utilities and the
+        // mushroom at the counter's far end, its listings standing their items on end (a wand upright, in sight
+        // over the counter).
         public static void Shop()
         {
             ShopItemPrefabs = new[] { Prop("Lantern", 2, 10), Prop("Rope", 3, 10), Spells.WandPrefab };
@@ -94,9 +100,9 @@ namespace Host
             World.Box(Build.Object("Counter", shop, new Vector3(0f, 0.5f, 1.5f)), new Vector3(8.5f, 1f, 1f), false);
 
             var listings = new List<Component>();
-            for (int i = 0; i < 3; i++)
+            foreach (float x in new[] { -1f, 0f, 1f, IngredientListingX })
             {
-                GameObject listing = Build.Object("Listing" + i, shop, new Vector3(i - 1f, 1.05f, 1.5f));
+                GameObject listing = Build.Object("Listing" + listings.Count, shop, new Vector3(x, 1.05f, 1.5f));
                 listing.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
                 Component shopListing = Build.Script(listing, "ShopListing");
                 GameObject soldOut = Build.Object("SoldOut", listing);
@@ -107,19 +113,20 @@ namespace Host
 
             Type sectionType = Build.ScriptType("Shop").GetNestedType("Section");
             object utilities = Activator.CreateInstance(sectionType);
-            Build.Set(utilities, "listings", listings);
+            Build.Set(utilities, "listings", listings.Take(3).ToList());
             foreach (GameObject item in ShopItemPrefabs)
             {
                 Build.Append(utilities, "propPool", ("prop", item), ("weight", 1f));
             }
             Build.Set(script, "utilitiesSection", utilities);
-            foreach (string empty in new[] { "wandSection", "ingredientSection" })
-            {
-                object section = Activator.CreateInstance(sectionType);
-                Build.Set(section, "listings", new object[0]);
-                Build.Set(section, "propPool", new object[0]);
-                Build.Set(script, empty, section);
-            }
+            object ingredients = Activator.CreateInstance(sectionType);
+            Build.Set(ingredients, "listings", listings.Skip(3).ToList());
+            Build.Append(ingredients, "propPool", ("prop", IngredientPrefab), ("weight", 1f));
+            Build.Set(script, "ingredientSection", ingredients);
+            object wands = Activator.CreateInstance(sectionType);
+            Build.Set(wands, "listings", new object[0]);
+            Build.Set(wands, "propPool", new object[0]);
+            Build.Set(script, "wandSection", wands);
 
             Build.Set(script, "sellItemInteractable", Counter("SellCounter", shop, new Vector3(2.5f, 1.2f, 1.5f)));
             Build.Set(script, "restockInteractable", Counter("RestockBell", shop, new Vector3(-2.5f, 1.2f, 1.5f)));
@@ -176,14 +183,16 @@ namespace Host
             return controller;
         }
 
-        // The dungeon's halls: each holds a gold pile and a vase, and a spot where a task scroll may lie with the
-        // room tasks it hands out.
+        // The dungeon's halls: each holds a gold pile, a vase and a statue (the great hall a chalice too), and a
+        // spot where a task scroll may lie with the room tasks it hands out.
         public static void Furnish()
         {
+            Rooms.Spawnable(Rooms.Halls[2], ChalicePrefab, new Vector3(0.25f, 0f, -0.25f));
             foreach (GameObject hall in Rooms.Halls)
             {
                 Rooms.Spawnable(hall, GoldPrefab, new Vector3(0.25f, 0f, 0.25f));
                 Rooms.Spawnable(hall, ValuablePrefab, new Vector3(-0.25f, 0f, 0.25f));
+                Rooms.Spawnable(hall, StatuePrefab, new Vector3(-0.25f, 0f, -0.25f));
                 Component room = hall.GetComponent(Build.ScriptType("GameplayRoom"));
                 Component point = Build.Script(Build.Object("TaskPoint", hall, Rooms.Floor(new Vector3(0f, 0f, -0.25f))), "RoomPoint");
                 Build.Set(point, "pointType", "Task");
@@ -235,6 +244,20 @@ namespace Host
             Build.Set(Build.Script(prefab, "ValuableObject"), "value", value);
             Build.Script(prefab, "NetworkPhysicsPropDestroy");
             Build.Script(prefab, "TaggableObject");
+            return prefab;
+        }
+
+        // A valuable the stream defaces while a round is on, each step of it scoring a fifth of its worth: a vessel
+        // it fills (a tenth at a time, until half full; tipped over it pours out), or a surface it soils.
+        private static GameObject Defaceable(GameObject prefab, bool vessel)
+        {
+            Component target = Build.Script(prefab, "DefaceStreamTarget");
+            Build.Set(target, "valuable", prefab.GetComponent(Build.ScriptType("ValuableObject")));
+            Build.Set(target, "isFillType", vessel);
+            if (vessel)
+            {
+                Build.Set(target, "liquidComponent", Build.Script(Build.Object("Liquid", prefab), "Liquid"));
+            }
             return prefab;
         }
 

@@ -11,9 +11,11 @@ namespace Host
     // and a pedestal that puts one out (InteractableSpawnItem).
     public static class Items
     {
-        // The hub's stands: one a prefab, in a row (in the pawn systems' region, GameScene.cs).
+        // The hub's stands: one a prefab, in rows (in the pawn systems' region, GameScene.cs).
         public static readonly Vector3 FirstStand = new Vector3(-11f, 0f, -20f);
         public const float StandSpacing = 1.4f;
+        public const float RowSpacing = 2.5f;
+        public const int StandsInRow = 11;
 
         // The item prefabs of the game scene last built, in the order of the hub's stands.
         public static List<GameObject> Prefabs { get; private set; }
@@ -34,8 +36,17 @@ namespace Host
                 Potion("Invisibility", "PotionEffectStatus", ("status", Statuses.Get("StatusInvisibiliySO")), ("customDuration", 10f)),
                 RevivePotion(),
                 Consumable("Bread", "PotionEffectHp", ("healAmount", 10)),
+                StatusPotion("Bounce", "StatusDoubleJumpSO"),
+                StatusPotion("Volatility", "StatusExplodeSO"),
+                StatusPotion("Flight", "StatusFlyingSO"),
+                StatusPotion("Nerdiness", "StatusNerdySO"),
+                StatusPotion("Polymorph", "StatusPolymorphSO"),
+                StatusPotion("Silence", "StatusSilencedSO"),
             };
         }
+
+        // Where the stand of an item (by its index) stands: in rows of StandsInRow, each row behind the one before.
+        public static Vector3 StandPosition(int index) => FirstStand + new Vector3(index % StandsInRow * StandSpacing, 0f, index / StandsInRow * -RowSpacing);
 
         // A prop any hand or inventory slot takes: a small prop body, the puppet prop the hand muscle holds, and
         // its name in the item data.
@@ -89,6 +100,9 @@ namespace Host
             return prefab;
         }
 
+        // A potion that gives its status for the status's own time.
+        private static GameObject StatusPotion(string name, string status) => Potion(name, "PotionEffectStatus", ("status", Statuses.Get(status)));
+
         // A potion of chance: one of several statuses, by weight.
         private static GameObject RandomStatusPotion()
         {
@@ -129,7 +143,7 @@ namespace Host
         {
             for (int i = 0; i < Prefabs.Count; i++)
             {
-                GameObject stand = Stand(Prefabs[i].name + "Stand", hub, FirstStand + new Vector3(i * StandSpacing, 0f, 0f));
+                GameObject stand = Stand(Prefabs[i].name + "Stand", hub, StandPosition(i));
                 Component getItem = Build.Script(stand, "InteractableGetItem");
                 Build.Set(getItem, "networkPuppetProp", Prefabs[i]);
                 if (Prefabs[i].name == "Bread")
@@ -141,7 +155,7 @@ namespace Host
                 }
             }
 
-            GameObject pedestal = Stand("Pedestal", hub, FirstStand + new Vector3(Prefabs.Count * StandSpacing, 0f, 0f));
+            GameObject pedestal = Stand("Pedestal", hub, StandPosition(Prefabs.Count));
             Component spawnItem = Build.Script(pedestal, "InteractableSpawnItem");
             Build.Set(spawnItem, "networkPrefab", Get("PotionHp"));
             Build.Set(spawnItem, "spawnTransform", Build.Object("SpawnPoint", pedestal, new Vector3(0f, 1.7f, 0f)).transform);

@@ -287,20 +287,29 @@ namespace Host
             return _orb;
         }
 
-        // A balance tipped by the weights in its pans, to hold level for a while.
+        // A balance tipped by the weights in its pans, to hold level for a while: the beam turns on its hinge above
+        // its middle, each pan hangs (swinging little) on a hinge from an end of the beam; beside the plate, clear of
+        // the loose weights.
         private static GameObject Balance()
         {
             GameObject root = Treasure("TreasureRoomPuzzleBalance", out Component puzzle);
-            GameObject beam = Build.Object("Beam", root, new Vector3(0f, 1.2f, 0.5f));
+            GameObject beam = Build.Object("Beam", root, new Vector3(1.4f, 1.2f, 0.5f));
             World.Renderer(beam);
-            Build.Set(puzzle, "balanceRigidbody", Body(beam));
+            World.Box(beam, new Vector3(0.1f, 0.1f, 2.2f), false);
+            Rigidbody beamBody = Hinged(beam, new Vector3(0f, 0.5f, 0f), 4f, 2f);
+            Build.Set(puzzle, "balanceRigidbody", beamBody);
             foreach ((string side, float z) in new[] { ("Left", 1f), ("Right", -1f) })
             {
                 GameObject pan = Build.Object("Pan" + side, beam, new Vector3(0f, -0.4f, z));
-                Build.Set(puzzle, $"balancePan{side}Rigidbody", Body(pan));
+                World.Box(pan, new Vector3(0.6f, 0.05f, 0.6f), false);
+                Build.Set(puzzle, $"balancePan{side}Rigidbody", Hinged(pan, new Vector3(0f, 0.4f, 0f), 2f, 50f));
+                HingeJoint hanger = pan.GetComponent<HingeJoint>();
+                hanger.connectedBody = beamBody;
+                hanger.autoConfigureConnectedAnchor = false;
+                hanger.connectedAnchor = new Vector3(0f, 0f, z);
                 Build.Set(puzzle, $"balancePan{side}SpawnTransform", Build.Object("Spawn", pan).transform);
             }
-            Build.Set(puzzle, "balanceLevelRenderer", World.Renderer(Build.Object("LevelLight", root, new Vector3(0f, 2f, 0.5f))));
+            Build.Set(puzzle, "balanceLevelRenderer", World.Renderer(Build.Object("LevelLight", root, new Vector3(1.4f, 2f, 0.5f))));
             Build.Set(puzzle, "randomWeightObjectsRange", new IntRange(2, 4));
             Build.SetList(puzzle, "randomPanWeightObjectsPrefab", Weight());
             Build.Set(puzzle, "panSpawnRadius", 0.2f);
@@ -312,12 +321,14 @@ namespace Host
             return root;
         }
 
-        // The balance's moving parts turn on their hinges; no hinge solver is here, so they are weightless bodies.
-        private static Rigidbody Body(GameObject go)
+        private static Rigidbody Hinged(GameObject go, Vector3 anchor, float mass, float angularDamping)
         {
             Rigidbody body = Build.Add<Rigidbody>(go);
-            body.useGravity = false;
-            body.mass = 2f;
+            body.mass = mass;
+            body.angularDamping = angularDamping;
+            HingeJoint hinge = Build.Add<HingeJoint>(go);
+            hinge.anchor = anchor;
+            hinge.axis = Vector3.right;
             return body;
         }
 

@@ -358,14 +358,14 @@ namespace Host
             return Done(script);
         }
 
-        // A toilet: what is dropped into its bowl spins down the drain, clogging it; its handle flushes. The
-        // bowl reaches below the floor, as nothing holds a body up here while it spins.
+        // A toilet: a prop dropped into its bowl spins down the drain, clogging it; the handle on its tank behind
+        // the bowl flushes. The bowl reaches below the floor, as nothing holds a body up here while it spins.
         public static Component Toilet(Vector3 position, GameObject parent = null)
         {
             GameObject toilet = Begin("Toilet", position, parent);
             Box(toilet, new Vector3(0.8f, 3f, 0.8f), true).center = new Vector3(0f, -0.5f, 0f);
             Component script = Build.Script(toilet, "FlushCloggedComponent");
-            GameObject handle = Build.Object("Handle", toilet, new Vector3(0f, 1f, -0.5f));
+            GameObject handle = Build.Object("Handle", toilet, new Vector3(0f, 1f, 0.5f));
             handle.layer = PropLayer;
             Box(handle, new Vector3(0.3f, 0.3f, 0.3f), false);
             Component interactable = Build.Script(handle, "Interactable");
@@ -375,6 +375,7 @@ namespace Host
             Build.Set(script, "cloggedObj", Build.Object("Clogged", toilet));
             Build.Set(script, "flushSpinDuration", 0.5f);
             Build.Set(script, "spinRadius", 0.2f);
+            Build.Set(script, "triggerLayer", (LayerMask)(1 << PropLayer));
             return Done(script);
         }
 
@@ -459,6 +460,8 @@ namespace Host
         public static readonly Vector3 FloatingOrbPosition = new Vector3(18f, 1.5f, 10f);
         public static readonly Vector3 CauldronPosition = new Vector3(20f, 0f, 0f);
         public static readonly Vector3 FirstHubProp = new Vector3(16f, 0.15f, -4f);
+        public static readonly Vector3 ToiletPosition = new Vector3(26f, 0f, 0f);
+        public static readonly Vector3 HubDoorPosition = new Vector3(28f, 0f, 10f);
 
         public static void Hub(GameObject hub)
         {
@@ -485,8 +488,8 @@ namespace Host
             }
             Register(herb, brew, glow, sludge, bottle, props[0], props[5], props[6], props[7], props[8], props[9]);
 
-            Toilet(new Vector3(26f, 0f, 0f), hub);
-            LockableDoor(new Vector3(28f, 0f, 10f), true, hub);
+            Toilet(ToiletPosition, hub);
+            LockableDoor(HubDoorPosition, true, hub);
         }
 
         // The network manager spawns (and restores saved) props by their prefab's asset id.
@@ -604,10 +607,11 @@ namespace Host
             return data;
         }
 
-        // A prefab's copy placed in the world: in a scene (under its parent) it spawns with the scene, else now.
+        // A prefab's copy placed in the world: one placed with a scene (a parent given) spawns with the scene, else
+        // now. Either lies at the root, where the game's code finds a networked object by what it hits (transform.root).
         public static T Place<T>(GameObject prefab, Vector3 position, GameObject parent = null) where T : Component
         {
-            GameObject go = Object.Instantiate(prefab, position, Quaternion.identity, parent != null ? parent.transform : null);
+            GameObject go = Object.Instantiate(prefab, position, Quaternion.identity);
             go.name = prefab.name;
             return parent != null ? go.GetComponent<T>() : Spawned(go.GetComponent<T>());
         }

@@ -1,5 +1,6 @@
 // Stand-in for Unity's joints (UnityEngine): Joint, SpringJoint (pulls with its spring each fixed step), HingeJoint (after each
-// fixed step puts its body back on the hinge, turning only about its axis), ConfigurableJoint (keeps its values).
+// fixed step puts its body back on the hinge, turning only about its axis, and pushes the body it hangs from back as much at
+// the hinge), ConfigurableJoint (keeps its values).
 using System;
 
 namespace UnityEngine
@@ -168,8 +169,9 @@ namespace UnityEngine
         }
     }
 
-    // The hinge is fixed where the body stood when it last was kinematic (or first stepped): the anchor's place,
-    // the axis and the body's rest pose, kept in the connected body's space (or the world's).
+    // The hinge is fixed where the body stood when it last was kinematic (or first stepped): the connected anchor's
+    // place (the anchor's, unless set by hand), the axis and the body's rest pose, kept in the connected body's space
+    // (or the world's).
     public class HingeJoint : Joint
     {
         private bool _fixed;
@@ -179,7 +181,8 @@ namespace UnityEngine
         private Vector3 _restArm;
 
         // Pushes moved the body's centre of mass: it is turned about the hinge to where its centre went, and
-        // keeps of its motion only the turning about the hinge (its angular momentum about the axis).
+        // keeps of its motion only the turning about the hinge (its angular momentum about the axis). What the
+        // hinge took of its motion goes to the connected body at the hinge.
         internal override void Constrain()
         {
             Rigidbody own = RawGameObject.GetComponent<Rigidbody>();
@@ -194,7 +197,7 @@ namespace UnityEngine
             if (own.isKinematic || !_fixed)
             {
                 _fixed = !own.isKinematic;
-                _pivot = toFrame * (WorldAnchor - origin);
+                _pivot = toFrame * (WorldConnectedAnchor - origin);
                 _hingeAxis = toFrame * t.TransformDirection(axis).normalized;
                 _restRotation = toFrame * t.rotation;
                 _restArm = toFrame * (own.worldCenterOfMass - WorldAnchor);
@@ -219,10 +222,15 @@ namespace UnityEngine
             float inertiaAbout = Vector3.Dot(inertia, Vector3.Scale(localAxis, localAxis));
             float momentum = inertiaAbout * Vector3.Dot(own.angularVelocity, a) + own.mass * Vector3.Dot(Vector3.Cross(arm, own.linearVelocity), a);
             float spin = Mathf.Clamp(momentum / (inertiaAbout + own.mass * arm.sqrMagnitude), -own.maxAngularVelocity, own.maxAngularVelocity);
+            Vector3 before = own.linearVelocity;
             t.rotation = Quaternion.AngleAxis(angle, a) * frame * _restRotation;
             t.position += pivot - WorldAnchor;
             own.angularVelocity = a * spin;
             own.linearVelocity = Vector3.Cross(a * spin, own.worldCenterOfMass - pivot);
+            if (connectedBody != null)
+            {
+                connectedBody.AddForceAtPosition(own.mass * (before - own.linearVelocity), pivot, ForceMode.Impulse);
+            }
         }
     }
 

@@ -26,7 +26,8 @@ namespace UnityEngine
 
         // Stand-in only: one frame. Time advances by FrameDeltaTime; pending scene loads; Start; FixedUpdate
         // (+ physics step and trigger/collision messages, WaitForFixedUpdate); Update; Invoke and coroutines;
-        // LateUpdate; end of frame (WaitForEndOfFrame, then objects Destroyed this frame go).
+        // Start of what they brought to life; LateUpdate; end of frame (WaitForEndOfFrame, then objects
+        // Destroyed this frame go).
         internal static bool InFrame;
 
         public static void Step()
@@ -81,6 +82,7 @@ namespace UnityEngine
             Broadcast("Update");
             Scheduler.RunInvokes();
             Scheduler.RunFrame();
+            RunStarts();
             PreLateUpdate?.Invoke();
             Broadcast("LateUpdate");
             ParticleSystem.UpdateAll();

@@ -15,7 +15,7 @@ public static class ItemSteps
 
     public static void GoToStand(this GameWorld world, int stand)
     {
-        world.GoBefore(Items.FirstStand + new Vector3(stand * Items.StandSpacing, 0f, 0f), 1f);
+        world.GoBefore(Items.StandPosition(stand), 1f);
     }
 
     public static NetworkPuppetProp Take(this GameWorld world, string item)

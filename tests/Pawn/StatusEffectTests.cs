@@ -6,8 +6,8 @@ using Xunit;
 using ZALVIFEN;
 
 // Each status effect given to the local pawn in the hub as spells, potions and hitboxes give it (PawnStatus
-// with the status's settings asset from the pawn's library): its effect on the pawn, then its end when its
-// time runs out.
+// with the status's settings asset from the pawn's library), or got from its potion at the hub's stands: its
+// effect on the pawn, then its end when its time runs out.
 [Collection("UnityPlayerLoop")]
 public class StatusEffectTests : IDisposable
 {
@@ -26,7 +26,17 @@ public class StatusEffectTests : IDisposable
         return status;
     }
 
-    private void RunOut(StatusSO status) => _world.RunUntil(() => !Pawn.PawnStatus.HasStatus(status), 250);
+    // The potion of a status taken from its stand and drunk: the status comes after the casting time.
+    private StatusSO Drink(string potion, string settings)
+    {
+        var status = (StatusSO)Statuses.Get(settings);
+        _world.Take(potion);
+        _world.Do("press Use");
+        _world.RunUntil(() => Pawn.PawnStatus.HasStatus(status), 80);
+        return status;
+    }
+
+    private void RunOut(StatusSO status) => _world.RunUntil(() => !Pawn.PawnStatus.HasStatus(status), 300);
 
     // The speed the pawn walks forward at, once up to speed; then it stops.
     private float Walk()
@@ -40,10 +50,10 @@ public class StatusEffectTests : IDisposable
     }
 
     [Fact]
-    public void Double_jump_gives_an_extra_air_jump()
+    public void A_potion_of_bounce_gives_an_extra_air_jump()
     {
         ControllerJumpComponent jump = Pawn.ControllerStateMachine.MoveJumpState.JumpComponent;
-        StatusSO status = Give("StatusDoubleJumpSO");
+        StatusSO status = Drink("PotionBounce", "StatusDoubleJumpSO");
         Assert.Equal(1, jump.AdditiveMaxInAirJumpCount);
 
         RunOut(status);
@@ -61,9 +71,9 @@ public class StatusEffectTests : IDisposable
     }
 
     [Fact]
-    public void Explode_blasts_the_pawn_when_it_runs_out()
+    public void A_potion_of_volatility_blasts_the_pawn_when_it_runs_out()
     {
-        StatusSO status = Give("StatusExplodeSO");
+        StatusSO status = Drink("PotionVolatility", "StatusExplodeSO");
         Assert.Empty(UnityEngine.Object.FindObjectsByType<HitboxHit>(FindObjectsSortMode.None));
 
         RunOut(status);
@@ -96,10 +106,16 @@ public class StatusEffectTests : IDisposable
     }
 
     [Fact]
-    public void Flying_puts_the_controller_in_flight()
+    public void A_potion_of_flight_lets_the_pawn_fly_up_where_it_looks()
     {
-        StatusSO status = Give("StatusFlyingSO");
+        StatusSO status = Drink("PotionFlight", "StatusFlyingSO");
+        _world.Frames(2);
         Assert.IsType<ControllerStateFlying>(Pawn.ControllerStateMachine.CurrentState);
+        _world.LookAt(Pawn.PawnCamera.camTransform.position + new Vector3(0f, 1f, -1f));
+        _world.Do("set Move 0 1");
+        _world.Frames(50);
+        _world.Do("set Move 0 0");
+        Assert.True(Pawn.transform.position.y > 2f);
 
         RunOut(status);
         _world.Frames(2);
@@ -138,9 +154,9 @@ public class StatusEffectTests : IDisposable
     }
 
     [Fact]
-    public void Polymorph_turns_the_pawn_into_a_creature()
+    public void A_potion_of_polymorph_turns_the_pawn_into_a_creature()
     {
-        StatusSO status = Give("StatusPolymorphSO");
+        StatusSO status = Drink("PotionPolymorph", "StatusPolymorphSO");
         Assert.True(Pawn.IsPolymorphed);
         Assert.NotNull(UnityEngine.Object.FindFirstObjectByType<PolymorphFollower>());
         Assert.IsType<ControllerStatePolymorphed>(Pawn.ControllerStateMachine.CurrentState);
@@ -150,6 +166,16 @@ public class StatusEffectTests : IDisposable
         Assert.False(Pawn.IsPolymorphed);
         Assert.Null(UnityEngine.Object.FindFirstObjectByType<PolymorphFollower>());
         Assert.IsNotType<ControllerStatePolymorphed>(Pawn.ControllerStateMachine.CurrentState);
+    }
+
+    [Fact]
+    public void A_potion_of_nerdiness_pitches_and_wobbles_the_pawns_voice()
+    {
+        Drink("PotionNerdiness", "StatusNerdySO");
+        _world.Frames(2);
+        float Effect(string field) => (float)typeof(PawnVoice).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Pawn.Voice);
+        Assert.Equal(1.5f, Effect("_pitchEffect"));
+        Assert.Equal(0.5f, Effect("_wobbleEffect"));
     }
 
     [Fact]
@@ -174,11 +200,12 @@ public class StatusEffectTests : IDisposable
     }
 
     [Fact]
-    public void Silenced_stops_voice_spells_slows_the_pawn_and_shows_its_overlay()
+    public void A_potion_of_silence_stops_voice_spells_slows_the_pawn_and_shows_its_overlay()
     {
         float normal = Walk();
         CanvasGroup overlay = UIManager.Instance.uiGame.uiOverlayEffects.transform.Find("silencedOverlayFader").GetComponent<CanvasGroup>();
-        StatusSO status = Give("StatusSilencedSO", 2f);
+        StatusSO status = Drink("PotionSilence", "StatusSilencedSO");
+        _world.GoTo(GameScene.HubSpawn);
         Assert.Equal(1, Pawn.SilencedLocks);
         Assert.True(Walk() < normal - 0.25f);
         Assert.Equal(1f, overlay.alpha);

@@ -69,7 +69,7 @@ public class TreasurePuzzleTests
     }
 
     [Fact]
-    public void The_balance_starts_tipped_towards_its_heavier_pan_and_held_level_long_enough_completes()
+    public void The_balance_stays_tipped_towards_its_heavier_pan_until_weights_laid_in_the_lighter_level_it()
     {
         using GameWorld world = GameWorld.StartInHub();
         var puzzle = Enter<TreasureRoomPuzzleBalance>(world);
@@ -77,24 +77,25 @@ public class TreasurePuzzleTests
         Rigidbody left = beam.Find("PanLeft").GetComponent<Rigidbody>(), right = beam.Find("PanRight").GetComponent<Rigidbody>();
         Rigidbody heavier = left.mass > right.mass ? left : right, lighter = heavier == left ? right : left;
         Assert.True(heavier.position.y < lighter.position.y);
-        Assert.True(heavier.transform.Find("Spawn").childCount > lighter.transform.Find("Spawn").childCount);
+        int missing = heavier.transform.Find("Spawn").childCount - lighter.transform.Find("Spawn").childCount;
+        Assert.True(missing > 0);
         Renderer levelLight = puzzle.transform.Find("LevelLight").GetComponent<Renderer>();
 
         world.RunUntil(() => !beam.GetComponent<Rigidbody>().isKinematic, 100);
-        world.Frames(5);
+        world.Frames(150);
         Assert.False(levelLight.enabled);
-        // The pans' weights even out and the beam settles level on its hinge (no hinge solver here).
-        beam.localRotation = Quaternion.identity;
-        world.Frames(100);
-        Assert.True(levelLight.enabled);
-        beam.localRotation = Quaternion.Euler(20f, 0f, 0f);
-        world.Frames(5);
-        beam.localRotation = Quaternion.identity;
-        world.Frames(100);
-        Assert.False(puzzle.IsCompleted);
-        world.Frames(60);
+        Assert.True(heavier.position.y < lighter.position.y);
 
-        Assert.True(puzzle.IsCompleted);
+        Rigidbody[] loose = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Where(b => b.name.StartsWith("Weight")).Take(missing).ToArray();
+        Assert.Equal(missing, loose.Length);
+        foreach (Rigidbody weight in loose)
+        {
+            weight.position = lighter.position + Vector3.up * 0.3f;
+            weight.linearVelocity = Vector3.zero;
+            world.Frames(10);
+        }
+        world.RunUntil(() => levelLight.enabled, 200);
+        world.RunUntil(() => puzzle.IsCompleted, 250);
         world.RunUntil(() => RewardAt(puzzle), 150);
     }
 

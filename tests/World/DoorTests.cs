@@ -1,3 +1,4 @@
+using System.Linq;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -9,61 +10,60 @@ using static WorldPlay;
 public class DoorTests
 {
     [Fact]
-    public void A_locked_door_unlocks_after_its_unlock_time_and_locks_again()
+    public void The_hubs_locked_door_stays_shut_until_unlocked_beside_its_lock_and_then_swings_open_on_its_hinge()
     {
-        using GameWorld world = WorldPlay.Start();
-        var door = (LockableDoor)World.LockableDoor(At(0f, 0f, 0.8f), true);
-        world.Frames(2);
+        using GameWorld world = GameWorld.StartInHub();
+        var door = HubPiece<LockableDoor>(World.HubDoorPosition);
+        Vector3 hinge = door.transform.TransformPoint(new Vector3(-0.5f, 0f, 0f));
         Assert.True(door.IsLocked && door.DoorRigidbody.isKinematic);
 
+        world.GoBefore(World.HubDoorPosition, 1.5f);
+        world.Do("set Move 0 1");
+        world.Frames(80);
+        Assert.True(world.Pawn.transform.position.z < World.HubDoorPosition.z);
+        Assert.True(Quaternion.Angle(door.InitialRotation, door.transform.rotation) < 0.01f);
+
+        world.Do("set Move 0 0");
+        world.Frames(40);
+        world.GoBefore(door.LockTransform.position, 0.5f);
+        world.LookAt(world.Pawn.PawnCamera.camTransform.position + Vector3.forward);
         world.Do("press Interact");
         world.Frames(50);
         Assert.True(door.IsLocked);
         world.RunUntil(() => !door.IsLocked, 60);
-        Assert.False(door.DoorRigidbody.isKinematic);
 
+        world.GoBefore(World.HubDoorPosition, 1.5f);
+        world.Do("set Move 0 1");
+        world.RunUntil(() => world.Pawn.transform.position.z > World.HubDoorPosition.z + 1f, 150);
+        Assert.True(Quaternion.Angle(door.InitialRotation, door.transform.rotation) > 45f);
+        Assert.True(Vector3.Angle(Vector3.up, door.transform.up) < 1f);
+        Assert.True(Vector3.Distance(hinge, door.transform.TransformPoint(new Vector3(-0.5f, 0f, 0f))) < 0.01f);
+    }
+
+    [Fact]
+    public void A_dungeon_door_is_locked_only_from_beside_its_lock_and_then_holds_the_pawn_back()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        LockableDoor door = Object.FindObjectsByType<LockableDoor>(FindObjectsSortMode.None)
+            .Where(d => d.transform.position.y < 0f).OrderBy(d => Vector3.Distance(d.transform.position, world.Pawn.transform.position)).First();
+        Assert.False(door.CanLock(world.Pawn.netIdentity));
+
+        Vector3 lockAt = door.LockTransform.position;
+        world.GoTo(new Vector3(lockAt.x, door.transform.position.y, lockAt.z) - door.transform.forward * 0.5f);
+        world.LookAt(lockAt);
         world.Do("press Interact");
         world.RunUntil(() => door.IsLocked, 150);
         Assert.True(door.DoorRigidbody.isKinematic);
-    }
+        Assert.True(Quaternion.Angle(door.InitialRotation, door.transform.rotation) < 0.01f);
 
-    [Fact]
-    public void A_door_that_needs_a_key_refuses_to_unlock_and_an_open_door_is_only_locked_from_beside_its_lock()
-    {
-        using GameWorld world = WorldPlay.Start();
-        var locked = (LockableDoor)World.LockableDoor(At(0f, 0f, 0.8f), true);
-        var open = (LockableDoor)World.LockableDoor(At(3f, 0f, 0.8f), false);
-        locked.AbleToUnlock = false;
-        world.Frames(2);
-
-        Assert.False(locked.CanUnlock(world.Pawn.netIdentity));
-        world.Do("press Interact");
-        world.Frames(150);
-        Assert.True(locked.IsLocked);
-
-        Assert.False(open.CanLock(world.Pawn.netIdentity));
-        Assert.False(open.TryLock(world.Pawn.netIdentity));
-    }
-
-    [Fact]
-    public void An_unlocked_door_swings_open_on_its_hinge_when_the_pawn_walks_into_it_and_a_locked_one_stays_shut()
-    {
-        using GameWorld world = WorldPlay.Start();
-        var open = (LockableDoor)World.LockableDoor(At(0f, 0f, 1.5f), false);
-        var locked = (LockableDoor)World.LockableDoor(At(0f, 0f, 6f), true);
-        Vector3 hinge = At(-0.5f, 0f, 1.5f);
-        world.Frames(2);
-
+        Vector3 middle = door.transform.position;
+        world.GoTo(middle - door.transform.forward * 1.5f);
+        world.LookAt(middle + Vector3.up);
         world.Do("set Move 0 1");
-        world.RunUntil(() => world.Pawn.transform.position.z > At(0f, 0f, 4f).z, 150);
-        Assert.True(Quaternion.Angle(open.InitialRotation, open.transform.rotation) > 45f);
-        Assert.True(Vector3.Angle(Vector3.up, open.transform.up) < 1f);
-        Assert.True(Vector3.Distance(hinge, open.transform.TransformPoint(new Vector3(-0.5f, 0f, 0f))) < 0.01f);
-
         world.Frames(100);
-        Assert.True(world.Pawn.transform.position.z < At(0f, 0f, 6f).z);
-        Assert.True(Quaternion.Angle(locked.InitialRotation, locked.transform.rotation) < 0.01f);
-        Assert.True(Vector3.Distance(At(0f, 0f, 6f), locked.transform.position) < 0.001f);
+        Assert.True(Vector3.Dot(world.Pawn.transform.position - middle, door.transform.forward) < 0f);
+        Assert.True(door.IsLocked);
     }
 
     [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 using ZALVIFEN;
 using static WorldPlay;
 
-// Zones and elements that act on what enters them: sticky and slowing areas, the toilet, flames and
+// Zones and elements that act on what enters them: sticky and slowing areas, the hub's toilet, flames and
 // water, stuck props and the tags objects carry.
 [Collection("UnityPlayerLoop")]
 public class ZoneTests
@@ -45,20 +45,27 @@ public class ZoneTests
     }
 
     [Fact]
-    public void A_barrel_dropped_into_the_toilet_is_flushed_for_score_and_clogs_it()
+    public void The_hubs_toilet_flushes_a_herb_dropped_in_for_score_and_clogs_but_leaves_the_pawn_standing_at_it()
     {
-        using GameWorld world = WorldPlay.Start();
-        var toilet = (FlushCloggedComponent)World.Spawned(World.Toilet(At(0f, 0f, 1.2f)));
-        world.Frames(2);
+        using GameWorld world = GameWorld.StartInHub();
+        var toilet = HubPiece<FlushCloggedComponent>(World.ToiletPosition);
+        Vector3 herbAt = World.FirstHubProp + Vector3.right;
+        NetworkPuppetProp herb = HubPiece<NetworkPuppetProp>(herbAt);
+        world.GoBefore(herbAt, 1f);
+        world.LookAt(herbAt);
+        world.Do("press Interact");
+        world.RunUntil(() => herb.CurrentState.state == PropState.BeingHeld, 20);
+        world.GoBefore(World.ToiletPosition, 0.7f);
         Assert.True(toilet.GetComponentInChildren<Interactable>().CanInteract(world.Pawn.netIdentity));
         int score = GameManager.Instance.RoundScore;
 
-        Rigidbody barrel = World.Barrel(At(0f, 0.6f, 1.2f));
-        world.RunUntil(() => barrel == null, 150);
+        world.Do("press Drop");
+        world.RunUntil(() => herb == null, 150);
 
         Assert.True(toilet.NetworkisClogged);
         Assert.Equal(score + 10, GameManager.Instance.RoundScore);
         Assert.False(toilet.GetComponentInChildren<Interactable>().CanInteract(world.Pawn.netIdentity));
+        Assert.True(world.Pawn != null);
     }
 
     [Fact]
