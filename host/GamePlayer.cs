@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Mirror;
 using Photon.Voice.Unity;
 using Steamworks;
 using TMPro;
@@ -47,9 +48,9 @@ namespace Host
                 SteamAPI.SetLocalUser(steamUser, 0);
             }
 
-            SceneManager.RegisterScene(BootstrapSceneName, BootstrapScene.Create);
-            SceneManager.RegisterScene(MenuSceneName, MenuScene.Create);
-            SceneManager.RegisterScene(GameSceneName, GameScene.Create);
+            SceneManager.RegisterScene(BootstrapSceneName, () => AsBuilt(BootstrapScene.Create));
+            SceneManager.RegisterScene(MenuSceneName, () => AsBuilt(MenuScene.Create));
+            SceneManager.RegisterScene(GameSceneName, () => AsBuilt(GameScene.Create));
             SceneManager.LoadScene(BootstrapSceneName);
         }
 
@@ -59,6 +60,20 @@ namespace Host
             {
                 PlayerLoop.Step();
                 ReleaseHeld();
+            }
+        }
+
+        // A scene as the build holds it: Mirror's scene post-process leaves its networked objects inactive, to
+        // wake when the server spawns them.
+        private static void AsBuilt(Action create)
+        {
+            create();
+            foreach (NetworkIdentity identity in UnityEngine.Object.FindObjectsByType<NetworkIdentity>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            {
+                if (identity.netId == 0)
+                {
+                    identity.gameObject.SetActive(false);
+                }
             }
         }
 
