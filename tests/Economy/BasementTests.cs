@@ -56,10 +56,11 @@ public class BasementTests
         using GameWorld world = DungeonPlay.StartInHub(round: 2, score: 1290);
         Wands.Take(world);
         DungeonPlay.EnterDungeon(world);
-        Vector3[] sides = { Vector3.forward, Vector3.back, Vector3.left, Vector3.right };
-        (Vector3 at, Vector3 away) = Object.FindObjectsByType<DefaceStreamTarget>(FindObjectsSortMode.None).Where(t => t.transform.position.y < 0f)
-            .SelectMany(t => sides.Select(d => (at: t.GetComponent<Collider>().bounds.center, away: d)))
-            .First(p => !Physics.Raycast(p.at + p.away * 0.3f, p.away, 2.5f));
+        // Stood south of it, where the pawn faces as it comes in (turning the camera does not turn the body).
+        Vector3 away = Vector3.back;
+        Vector3 at = Object.FindObjectsByType<DefaceStreamTarget>(FindObjectsSortMode.None).Where(t => t.transform.position.y < 0f)
+            .Select(t => t.GetComponent<Collider>().bounds.center)
+            .First(p => !Physics.Raycast(p + away * 0.3f, away, 2.5f));
         world.GoTo(new Vector3(at.x, Rooms.Floor(Vector3.up * Rooms.EntranceDepth).y, at.z) + away * 2.1f);
         world.LookAt(at);
         world.Do("say stream");

@@ -17,7 +17,7 @@ public class CullingTests
     public void The_hubs_torch_and_shopkeeper_are_culled_while_the_pawn_is_far_and_come_back_as_it_nears()
     {
         using GameWorld world = GameWorld.StartInHub();
-        Light torch = GameObject.Find("Torch").GetComponent<Light>();
+        Light torch = GameObject.Find("WallTorch").GetComponent<Light>();
         GenericCullable shopkeeper = GameObject.Find("Shopkeeper").GetComponent<GenericCullable>();
         Animator model = shopkeeper.GetComponentInChildren<Animator>();
         Aims.ToArena(world);

@@ -20,7 +20,9 @@ public class ProjectileSpellTests
             Transform target = GameObject.Find(name).transform;
             Vector3 start = target.position;
             world.GoTo(start + Vector3.left * 3f);
-            world.LookAt(target.GetComponent<Collider>().bounds.center);
+            // At its top: aimed lower, the push's wind may meet the floor by the crate first and stop there.
+            Bounds bounds = target.GetComponent<Collider>().bounds;
+            world.LookAt(bounds.center + Vector3.up * bounds.extents.y);
             world.Do("say push");
             world.Frames(150);
             Assert.True(Vector3.Distance(target.position, start) > 1f, name + " moved " + Vector3.Distance(target.position, start));
