@@ -53,10 +53,10 @@ namespace Host
                 Transform root = Dungeon.Find(panel).transform;
                 Transform fader = root.Find("uiFader");
                 fader.gameObject.SetActive(false);
-                Transform group = root.Find("canvasGroup") ?? fader;
-                group.SetParent(fader, false);
+                Transform group = root.Find("canvasGroup");
+                group?.SetParent(fader, false);
                 root.Find("continueButton").name = button;
-                root.Find(button).SetParent(group, false);
+                root.Find(button).SetParent(group ?? fader, false);
             }
         }
     }
