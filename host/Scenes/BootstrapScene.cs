@@ -1,8 +1,8 @@
 using FMODUnity;
 using Photon.Voice.Unity;
+using POpusCodec.Enums;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 
 namespace Host
 {
@@ -16,12 +16,6 @@ namespace Host
         public static void Create()
         {
             Build.Add<EventSystem>(Build.Object("EventSystem"));
-
-            GameObject input = Build.Object("InputManager");
-            Component inputManager = Build.Script(input, "InputManager");
-            InputActionAsset actions = InputActions.Asset;
-            Build.Set(inputManager, "_inputActions", actions);
-            Build.Set(inputManager, "_inputMappings", InputActions.Mappings(actions));
 
             GameObject services = Build.Object("Services");
             Component audio = Build.Script(services, "AudioManager");
@@ -59,11 +53,12 @@ namespace Host
         }
 
         // The voice chat connection with its microphone recorder and the speech recogniser it feeds, and the
-        // analysis of the microphone's voice that the pawn reads.
+        // analysis of the microphone's voice that the pawn reads (the recorder's frames at the 16 kHz it assumes).
         private static Component Voice(GameObject services)
         {
             GameObject go = Build.Object("Voice", services);
             Recorder recorder = Build.Add<Recorder>(go);
+            Build.Set(recorder, "samplingRate", SamplingRate.Sampling16000);
             VoskSpeechToText vosk = Build.Add<VoskSpeechToText>(go);
             Component processor = Build.Script(go, "BaseVoiceProcessor");
             Build.Set(Build.Script(go, "VoiceDSP"), "_processor", processor);

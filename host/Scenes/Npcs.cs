@@ -96,6 +96,7 @@ namespace Host
             GameObject model = Build.Object("Model", prefab);
             Build.Add<Animator>(model);
             Build.Script(model, "AnimationEvents");
+            Build.Add<SkinnedMeshRenderer>(Build.Object("Body", model));
             Build.Object("Head", model, new Vector3(0f, Height - 0.2f, 0f));
 
             Component npc = Build.Script(prefab, "NpcBehaviour");
@@ -105,6 +106,7 @@ namespace Host
             Build.Set(targetingScript, "targetingOriginTr", prefab.transform);
             Build.Set(targetingScript, "lineOfSightOriginTr", prefab.transform);
             Build.Script(prefab, "NpcToggler");
+            Build.Script(prefab, "GenericCullable");
             Build.Set(npc, "lookTargetTransform", model.transform.Find("Head"));
             Build.Set(npc, "deathDuration", 0f);
             Component machine = Build.Script(prefab, machineType);

@@ -19,8 +19,10 @@ public class BombManTests
 
         InRoom(world, bombMan, Vector3.forward);
         RunUntilIn<Alert.AttackState>(world, bombMan, 100);
-        world.RunUntil(() => UnityEngine.Object.FindFirstObjectByType<TimedBomb>() != null, 50);
-        Assert.True(UnityEngine.Object.FindFirstObjectByType<TimedBomb>().NetworkisLit);
+        TimedBomb Thrown() => System.Array.Find(UnityEngine.Object.FindObjectsByType<TimedBomb>(FindObjectsSortMode.None), b => b.name == "Bomb(Clone)");
+        world.RunUntil(() => Thrown() != null, 50);
+        TimedBomb bomb = Thrown();
+        Assert.True(bomb.NetworkisLit);
         RunUntilIn<Alert.RunAwayState>(world, bombMan, 100);
         world.RunUntil(() => hits() > 0, 300);
     }

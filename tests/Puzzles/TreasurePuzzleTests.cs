@@ -9,9 +9,6 @@ using ZALVIFEN;
 [Collection("UnityPlayerLoop")]
 public class TreasurePuzzleTests
 {
-    private const float E4 = 4000f / 12f;
-    private const float A3 = 4000f / 18f;
-
     private static T Enter<T>(GameWorld world) where T : Component
     {
         PuzzleRoom.Place(world, Puzzles.PuzzleRoom);
@@ -26,14 +23,16 @@ public class TreasurePuzzleTests
     private static GameObject[] Orbs => GameObject.FindObjectsByType<NetworkPhysicsPropDestroy>(FindObjectsSortMode.None).Where(o => o.name.StartsWith("TreasureOrb")).Select(o => o.gameObject).ToArray();
 
     [Fact]
-    public void Kicking_every_orb_before_the_hourglass_runs_out_completes_the_orbs_and_brings_the_reward()
+    public void Kicking_every_orb_before_the_hourglass_runs_out_completes_the_orbs_opens_the_gate_they_closed_and_brings_the_reward()
     {
         using GameWorld world = GameWorld.StartInHub();
         var puzzle = Enter<TreasureRoomPuzzleOrbs>(world);
         GameObject hourglass = puzzle.transform.Find("Hourglass").gameObject;
+        GameObject gate = puzzle.transform.Find("ClosingGate/Blocker").gameObject;
         Assert.True(hourglass.activeSelf);
         world.RunUntil(() => Orbs.Length == 3, 100);
         Assert.Equal("0/3", UIManager.Instance.uiGame.uiGameRound.GetComponentsInChildren<TMPro.TMP_Text>(true).Single(t => t.name == "treasureRoomProgressText").text);
+        world.RunUntil(() => gate.activeSelf && puzzle.transform.Find("ClosingGate/Gate").localPosition.y > -0.01f, 50);
 
         foreach (GameObject orb in Orbs)
         {
@@ -47,6 +46,7 @@ public class TreasurePuzzleTests
         Assert.True(puzzle.IsCompleted);
         world.RunUntil(() => RewardAt(puzzle), 150);
         Assert.False(hourglass.activeSelf);
+        world.RunUntil(() => !gate.activeSelf, 50);
     }
 
     [Fact]
@@ -69,7 +69,7 @@ public class TreasurePuzzleTests
     }
 
     [Fact]
-    public void The_balance_starts_tipped_towards_its_heavier_pan_and_held_level_long_enough_completes()
+    public void The_balance_stays_tipped_towards_its_heavier_pan_until_weights_laid_in_the_lighter_level_it()
     {
         using GameWorld world = GameWorld.StartInHub();
         var puzzle = Enter<TreasureRoomPuzzleBalance>(world);
@@ -77,24 +77,25 @@ public class TreasurePuzzleTests
         Rigidbody left = beam.Find("PanLeft").GetComponent<Rigidbody>(), right = beam.Find("PanRight").GetComponent<Rigidbody>();
         Rigidbody heavier = left.mass > right.mass ? left : right, lighter = heavier == left ? right : left;
         Assert.True(heavier.position.y < lighter.position.y);
-        Assert.True(heavier.transform.Find("Spawn").childCount > lighter.transform.Find("Spawn").childCount);
+        int missing = heavier.transform.Find("Spawn").childCount - lighter.transform.Find("Spawn").childCount;
+        Assert.True(missing > 0);
         Renderer levelLight = puzzle.transform.Find("LevelLight").GetComponent<Renderer>();
 
         world.RunUntil(() => !beam.GetComponent<Rigidbody>().isKinematic, 100);
-        world.Frames(5);
+        world.Frames(150);
         Assert.False(levelLight.enabled);
-        // The pans' weights even out and the beam settles level on its hinge (no hinge solver here).
-        beam.localRotation = Quaternion.identity;
-        world.Frames(100);
-        Assert.True(levelLight.enabled);
-        beam.localRotation = Quaternion.Euler(20f, 0f, 0f);
-        world.Frames(5);
-        beam.localRotation = Quaternion.identity;
-        world.Frames(100);
-        Assert.False(puzzle.IsCompleted);
-        world.Frames(60);
+        Assert.True(heavier.position.y < lighter.position.y);
 
-        Assert.True(puzzle.IsCompleted);
+        Rigidbody[] loose = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Where(b => b.name.StartsWith("Weight")).Take(missing).ToArray();
+        Assert.Equal(missing, loose.Length);
+        foreach (Rigidbody weight in loose)
+        {
+            weight.position = lighter.position + Vector3.up * 0.3f;
+            weight.linearVelocity = Vector3.zero;
+            world.Frames(10);
+        }
+        world.RunUntil(() => levelLight.enabled, 200);
+        world.RunUntil(() => puzzle.IsCompleted, 250);
         world.RunUntil(() => RewardAt(puzzle), 150);
     }
 
@@ -109,17 +110,12 @@ public class TreasurePuzzleTests
         Rigidbody ball = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Single(b => b.name.StartsWith("MazeBall"));
         Assert.InRange(ball.position.y - wheel.position.y, 0.1f, 0.3f);
 
-        world.Sing(E4, 40);
+        world.Do("sing E:4 300");
+        world.Frames(39);
         Assert.Equal(world.Pawn.PlayerName, puzzle.transform.Find("LoudestPawn").GetComponent<TMPro.TMP_Text>().text);
         Assert.StartsWith("MIDI: 64", puzzle.transform.Find("Pitch").GetComponent<TMPro.TMP_Text>().text);
         Assert.InRange(wheel.localEulerAngles.z, 180f, 359f);
-        for (int i = 0; i < 20 && !puzzle.IsCompleted; i++)
-        {
-            world.Sing(E4, 25);
-        }
-
-        Assert.True(puzzle.IsCompleted);
-        world.Sing(0f, 30);
+        world.RunUntil(() => puzzle.IsCompleted, 260);
         world.RunUntil(() => RewardAt(puzzle), 200);
         Assert.True(ball == null);
     }
@@ -132,9 +128,10 @@ public class TreasurePuzzleTests
         Transform wheel = puzzle.transform.Find("Maze/Wheel");
         world.Frames(70);
 
-        world.Sing(A3, 60);
+        world.Do("sing A:3 60");
+        world.Frames(59);
         Assert.InRange(wheel.localEulerAngles.z, 1f, 90f);
-        world.Sing(0f, 200);
+        world.Frames(200);
         float stopped = wheel.localEulerAngles.z;
         world.Frames(20);
         Assert.Equal(stopped, wheel.localEulerAngles.z, 2);

@@ -57,7 +57,7 @@ public class SelfSpellTests
     }
 
     [Fact]
-    public void Blink_takes_the_caster_ten_metres_ahead()
+    public void Blink_takes_the_caster_ten_metres_ahead_onto_its_feet()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
@@ -65,15 +65,27 @@ public class SelfSpellTests
         world.Do("say blink");
         world.RunUntil(() => world.Pawn.transform.position.z - start.z > 5f, 20);
         Assert.Equal(start.z + 10f, world.Pawn.transform.position.z, 0);
+        for (int frame = 0; frame < 50; frame++)
+        {
+            world.Frames(1);
+            Assert.IsType<ControllerStateMoveJump>(world.State());
+        }
     }
 
     [Fact]
-    public void Up_dog_lifts_the_caster()
+    public void Up_dog_lifts_the_caster_no_faster_than_its_cap_and_holds_it_aloft()
     {
         using GameWorld world = GameWorld.StartInHub();
         Wands.Take(world);
+        float last = world.Pawn.transform.position.y;
         world.Do("say up dog");
-        world.RunUntil(() => world.Pawn.transform.position.y > 1f, 50);
+        for (int frame = 0; frame < 100; frame++)
+        {
+            Assert.True(world.Pawn.transform.position.y - last < 15f * Time.fixedDeltaTime + 0.01f);
+            last = world.Pawn.transform.position.y;
+            world.Frames(1);
+        }
+        Assert.True(world.Pawn.transform.position.y > 3f);
     }
 
     [Fact]
