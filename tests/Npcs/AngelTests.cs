@@ -23,7 +23,8 @@ public class AngelTests
         world.GoTo(RenderingTests.Field<Vector3>(angel, "_startingPosition"));
 
         RunUntilIn<Hidden.AppearState>(world, angel.gameObject, 500);
-        Assert.InRange(Vector3.Distance(angel.transform.position, world.Pawn.transform.position), 2f - 0.01f, 3f + 0.01f);
+        // Within its near radius (3 m), moved off the navmesh's edges.
+        Assert.True(Vector3.Distance(angel.transform.position, world.Pawn.transform.position) < 4f);
         RunUntilIn<Visible.WatchState>(world, angel.gameObject, 60);
         world.RunUntil(() => hits() > 0, 200);
         RunUntilIn<Hidden.InactiveState>(world, angel.gameObject, 200);

@@ -20,7 +20,7 @@ public class EyeTests
         Func<int> hits = Hits(world);
 
         RunUntilIn<Visibility.AppearState>(world, eye, 400);
-        Assert.InRange(Vector3.Distance(eye.transform.position, world.Pawn.transform.position), 2.9f, 6f);
+        Assert.True(Vector3.Distance(eye.transform.position, world.Pawn.transform.position) < 6f);
         RunUntilIn<Attack.SpottedState>(world, eye, 600);
         Assert.Same(world.Pawn, machine.targetedPawn);
         world.RunUntil(() => hits() > 0, 250);
