@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Mirror;
 using UnityEngine;
 using Utilities;
 
@@ -40,15 +41,19 @@ namespace Host
 
         // The dungeon's rooms with NPCs of their own, special rooms (one at most a dungeon) two rooms or more from the
         // entrance: the catacomb the merchant waits in, the ritual room with the scroll's goblins and the celestial
-        // statue's gargoyle, and the crypt a squad of "us" enemies roams.
+        // statue's gargoyle, and the crypt a squad of "us" enemies roams, with a niche that brings a mimic or a cursed couch.
         public static GameObject[] DungeonRooms()
         {
+            GameObject crypt = SpecialRoom("Crypt", (Spawner("UsEnemySpawner", ("usEnemyPrefab", Prefab("UsEnemy")),
+                ("randomPositionRange", new Vector3(1.5f, 0f, 1.5f))), new Vector3(0.5f, 0f, 1f), 180f));
+            Component niche = Build.Script(Build.Object("RandomEntitySpawner", crypt, Rooms.Floor(new Vector3(1f, 0f, 0f))), "RandomEntitySpawner");
+            Build.Append(niche, "entries", ("prefab", Prefab("Mimic").GetComponent<NetworkIdentity>()), ("weight", 1f));
+            Build.Append(niche, "entries", ("prefab", Prefab("CursedCouch").GetComponent<NetworkIdentity>()), ("weight", 1f));
             return new[]
             {
                 SpecialRoom("Catacomb", (Prefab("CatacombMerchant"), new Vector3(0.5f, 0f, 1.2f), 180f)),
                 SpecialRoom("RitualRoom", (GoblinSpawner(), new Vector3(0.5f, 0f, 0.8f), 180f), (GargoyleSpawner(), new Vector3(1.2f, 0f, 1.2f), 225f)),
-                SpecialRoom("Crypt", (Spawner("UsEnemySpawner", ("usEnemyPrefab", Prefab("UsEnemy")), ("randomPositionRange", new Vector3(1.5f, 0f, 1.5f))),
-                    new Vector3(0.5f, 0f, 1f), 180f)),
+                crypt,
             };
         }
 

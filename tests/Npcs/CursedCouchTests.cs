@@ -14,7 +14,8 @@ public class CursedCouchTests
     public void The_couch_springs_to_life_chases_and_rams_the_pawn()
     {
         using GameWorld world = InDungeon(level: 0, seed: 34);
-        GameObject couch = Find<CursedCouchStateMachine>();
+        // The one the NPC spawner brought, not the crypt niche's.
+        GameObject couch = Array.Find(All<CursedCouchStateMachine>(), c => RoomOf(c.transform) != "Crypt");
         Func<int> hits = Hits(world);
 
         InRoom(world, couch, Vector3.forward);

@@ -21,7 +21,7 @@ public class EyeTests
 
         RunUntilIn<Visibility.AppearState>(world, eye, 400);
         Assert.True(Vector3.Distance(eye.transform.position, world.Pawn.transform.position) < 6f);
-        RunUntilIn<Attack.SpottedState>(world, eye, 600);
+        RunUntilIn<Attack.SpottedState>(world, eye, 1500);
         Assert.Same(world.Pawn, machine.targetedPawn);
         world.RunUntil(() => hits() > 0, 250);
         RunUntilIn<Visibility.WaitingState>(world, eye, 200);

@@ -22,6 +22,8 @@ public static class NpcTest
 
     public static GameObject Find<T>() where T : Component => Object.FindFirstObjectByType<T>().gameObject;
 
+    public static string RoomOf(Component thing) => DungeonManager.Instance.Generator.GetRoomAtPosition(thing.transform.position + Vector3.up).roomType;
+
     public static GameObject[] All<T>() where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Select(c => c.gameObject).ToArray();
 
     // Stands the pawn on a point of the NPC's room (a room voxel, as Rooms.Floor takes it; the dungeon's NPCs stand in
