@@ -17,7 +17,7 @@ public class JesterTests
         GameObject jester = Find<JesterStateMachine>();
         Func<int> hits = Hits(world);
 
-        InRoom(world, jester, Vector3.forward);
+        InRoom(world, jester, Vector3.forward, reach: 2.5f);
         RunUntilIn<Alert.ChaseState>(world, jester, 200);
         Assert.True(jester.GetComponent<JesterStateMachine>().isChasing);
         RunUntilIn<Alert.AttackState>(world, jester, 200);
