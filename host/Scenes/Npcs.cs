@@ -303,6 +303,7 @@ namespace Host
             Component slow = Build.Script(goo, "AreaSlowZone");
             Build.Set(slow, "areaCollider", gooReach);
             Build.Set(slow, "pullCenterForce", 0f);
+            Build.Set(slow, "snapshotEvent", FMODUnity.EventReference.Find("snapshot:/InSlowZone"));
             Component lava = Build.Script(prefab, "SlimeLavaSpawner");
             Build.Set(lava, "_areaSlowZone", slow);
             Component grower = Build.Script(prefab, "SlimeGrower");

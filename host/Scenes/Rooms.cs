@@ -211,7 +211,7 @@ namespace Host
             trigger.size = new Vector3(3f, 3f, 1f);
             Build.Set(gameplayDoor, "doorTrigger", door);
             Build.Set(gameplayDoor, "doorSpawnLocation", Build.Object("DoorSpawn", door).transform);
-            Build.Set(gameplayDoor, "doorNetObject", World.LockableDoorPrefab(VoxelSize).GetComponent(Build.ScriptType("LockableDoor")));
+            Build.Set(gameplayDoor, "doorNetObject", World.LockableDoorPrefab(VoxelSize - 0.7f).GetComponent(Build.ScriptType("LockableDoor")));
             return door;
         }
     }
