@@ -183,16 +183,19 @@ namespace Host
             return controller;
         }
 
-        // The dungeon's halls: each holds a gold pile, a vase and a statue (the great hall a chalice too), and a
-        // spot where a task scroll may lie with the room tasks it hands out.
+        // The dungeon's halls: each holds a gold pile, a vase and a statue (the great hall a chalice too), in a voxel
+        // out of its doors' swing where it has one (the crossing has none), and a spot where a task scroll may lie with
+        // the room tasks it hands out.
         public static void Furnish()
         {
-            Rooms.Spawnable(Rooms.Halls[2], ChalicePrefab, new Vector3(0.25f, 0f, -0.25f));
-            foreach (GameObject hall in Rooms.Halls)
+            Vector3[] goods = { new Vector3(0f, 0f, 1f), Vector3.zero, new Vector3(1f, 0f, 0f) };
+            Rooms.Spawnable(Rooms.Halls[2], ChalicePrefab, goods[2] + new Vector3(0.25f, 0f, -0.25f));
+            for (int i = 0; i < Rooms.Halls.Length; i++)
             {
-                Rooms.Spawnable(hall, GoldPrefab, new Vector3(0.25f, 0f, 0.25f));
-                Rooms.Spawnable(hall, ValuablePrefab, new Vector3(-0.25f, 0f, 0.25f));
-                Rooms.Spawnable(hall, StatuePrefab, new Vector3(-0.25f, 0f, -0.25f));
+                GameObject hall = Rooms.Halls[i];
+                Rooms.Spawnable(hall, GoldPrefab, goods[i] + new Vector3(0.25f, 0f, 0.25f));
+                Rooms.Spawnable(hall, ValuablePrefab, goods[i] + new Vector3(-0.25f, 0f, 0.25f));
+                Rooms.Spawnable(hall, StatuePrefab, goods[i] + new Vector3(-0.25f, 0f, -0.25f));
                 Component room = hall.GetComponent(Build.ScriptType("GameplayRoom"));
                 Component point = Build.Script(Build.Object("TaskPoint", hall, Rooms.Floor(new Vector3(0f, 0f, -0.25f))), "RoomPoint");
                 Build.Set(point, "pointType", "Task");

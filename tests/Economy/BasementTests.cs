@@ -56,11 +56,12 @@ public class BasementTests
         using GameWorld world = DungeonPlay.StartInHub(round: 2, score: 1290);
         Wands.Take(world);
         DungeonPlay.EnterDungeon(world);
-        // Stood south of it, where the pawn faces as it comes in (turning the camera does not turn the body).
+        // Stood south of it, where the pawn faces as it comes in (turning the camera does not turn the body), with room
+        // for the pawn there.
         Vector3 away = Vector3.back;
         Vector3 at = Object.FindObjectsByType<DefaceStreamTarget>(FindObjectsSortMode.None).Where(t => t.transform.position.y < 0f)
             .Select(t => t.GetComponent<Collider>().bounds.center)
-            .First(p => !Physics.Raycast(p + away * 0.3f, away, 2.5f));
+            .First(p => !Physics.SphereCast(p + away * 0.8f, 0.5f, away, out _, 2f));
         world.GoTo(new Vector3(at.x, Rooms.Floor(Vector3.up * Rooms.EntranceDepth).y, at.z) + away * 2.1f);
         world.LookAt(at);
         world.Do("say stream");
