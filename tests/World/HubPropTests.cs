@@ -54,10 +54,10 @@ public class HubPropTests
         using GameWorld world = WorldPlay.Start();
         PickUp<NetworkPuppetPropInstrument>(world, World.Instrument());
         var hands = world.Pawn.View.StateMachine.HandIKComponent;
+        world.RunUntil(() => hands.RightHandState.CurrentState == HandState.Holding, 150);
 
-        Input.SetKey(KeyCode.Alpha3, true);
-        world.Frames(2);
-        Input.SetKey(KeyCode.Alpha3, false);
+        // Its fourth note (the first three number keys are the inventory slots' too).
+        world.Do("key 4");
 
         Assert.Equal(HandState.Casting, hands.RightHandState.CurrentState);
     }
