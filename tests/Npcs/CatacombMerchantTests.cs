@@ -17,7 +17,7 @@ public class CatacombMerchantTests
         using GameWorld world = InDungeon(level: 0, seed: 15);
         GameObject merchant = Find<CatacombMerchantStateMachine>();
         var machine = merchant.GetComponent<CatacombMerchantStateMachine>();
-        Assert.Equal("Catacomb", DungeonManager.Instance.Generator.GetRoomAtPosition(merchant.transform.position + Vector3.up).roomType);
+        Assert.Equal("Catacomb", RoomOf(merchant.transform));
         Assert.True(machine.IsHidden);
 
         InRoom(world, merchant, new Vector3(0.5f, 0f, 0.8f));

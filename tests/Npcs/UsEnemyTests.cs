@@ -15,7 +15,7 @@ public class UsEnemyTests
         using GameWorld world = InDungeon(level: 0, seed: 3);
         GameObject[] squad = All<UsEnemyStateMachine>();
         Assert.InRange(squad.Length, 3, 6);
-        Assert.Equal("Crypt", DungeonManager.Instance.Generator.GetRoomAtPosition(squad[0].transform.position + Vector3.up).roomType);
+        Assert.Equal("Crypt", RoomOf(squad[0].transform));
 
         InRoom(world, squad[0], new Vector3(0.5f, 0f, 0f));
         world.RunUntil(() => System.Array.TrueForAll(squad, In<Alert.ChaseVoiceState>), 300);
