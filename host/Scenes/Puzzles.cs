@@ -313,7 +313,9 @@ namespace Host
                 hanger.connectedAnchor = new Vector3(0f, 0f, z);
                 Build.Set(puzzle, $"balancePan{side}SpawnTransform", Build.Object("Spawn", pan).transform);
             }
-            Build.Set(puzzle, "balanceLevelRenderer", World.Renderer(Build.Object("LevelLight", root, new Vector3(1.4f, 2f, 0.5f))));
+            MeshRenderer levelLight = World.Renderer(Build.Object("LevelLight", root, new Vector3(1.4f, 2f, 0.5f)));
+            levelLight.enabled = false;
+            Build.Set(puzzle, "balanceLevelRenderer", levelLight);
             Build.Set(puzzle, "randomWeightObjectsRange", new IntRange(2, 4));
             Build.SetList(puzzle, "randomPanWeightObjectsPrefab", Weight());
             Build.Set(puzzle, "panSpawnRadius", 0.2f);

@@ -16,6 +16,7 @@ public class FetchTests
         using GameWorld world = InDungeon(level: 1, seed: 10);
         GameObject fetch = Find<FetchStateMachine>();
         Assert.Equal(world.Pawn.CostumeId, fetch.GetComponent<Pawn>().CostumeId);
+        Assert.DoesNotContain(world.Player.Log, line => line.Contains("State failed to initialize"));
         Func<int> hits = Hits(world);
 
         InRoom(world, fetch, Vector3.forward, reach: 2f);

@@ -41,9 +41,26 @@ namespace ZALVIFEN
 			_statesInitialized = true;
 
 			foreach (T state in GetComponentsInChildren<T>(true))
-				RegisterState(state);
+			{
+				if (OwnsState(state))
+					RegisterState(state);
+			}
 
 			OnInitializeCustomStates();
+		}
+
+		// A state under another machine nested in this one (a pawn's controller and view under a fetch) is that machine's.
+		private bool OwnsState(T state)
+		{
+			foreach (NetworkBehaviour behaviour in ((Component)(object)state).GetComponentsInParent<NetworkBehaviour>(true))
+			{
+				for (Type type = behaviour.GetType(); type != null; type = type.BaseType)
+				{
+					if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(NetworkStateMachine<>))
+						return behaviour == this;
+				}
+			}
+			return true;
 		}
 
 		public void RegisterState<TState>(TState state) where TState : T
