@@ -45,12 +45,13 @@ namespace Host
             Component blink = Add(wand, spells, "BlinkSpell", "SPELL_BAS_BLINK", null);
             Build.Set(blink, "wallLayer", Walls);
             Build.Set(blink, "playerLayer", (LayerMask)LayerMask.GetMask("Entity"));
-            // Its lift and its barked jump are impulses on the pawn's mass of 1: the speeds its defaults (750, 500) give a pawn
-            // of 50, the lift its 15 m/s cap.
+            // Its lift, its barked jump and its push while rising are sized for the pawn's mass of 1: what its defaults
+            // (750, 500, 200) give a pawn of 50, the lift its 15 m/s cap.
             Component updraft = Add(wand, spells, "UpdraftSpell", "SPELL_BAS_UPDOG", null, ("cooldown", 6f));
             Build.Set(updraft, "vfxPrefab", Effect("UpdraftVfx"));
             Build.Set(updraft, "initialUpwardForce", 15f);
             Build.Set(updraft, "jumpImpulse", 10f);
+            Build.Set(updraft, "continuousUpwardForce", 4f);
             Build.Set(Add(wand, spells, "IlluminationSpell", "SPELL_BAS_ILLUMINATION", null), "spellLight", Build.Add<Light>(Build.Object("SpellLight", wand, new Vector3(0f, 0f, 0.3f))));
             Component astralEye = Add(wand, spells, "AstralEyeSpell", "SPELL_ARC_ASTRAL_EYE", null, ("cooldown", 8f));
             Build.Set(astralEye, "astralEyeRenderFeature", Build.Asset("RenderObjectsToTextureFeature", "AstralEyeFeature"));
