@@ -81,6 +81,11 @@ public class FlyPolymorphRagdollTests
         world.RunUntil(() => world.State() is ControllerStateMoveJump, 100);
         Assert.False(pawn.Blackboard.IsRagdollMode);
         Assert.InRange(pawn.transform.position.z, 1f, 6f);
+        // It stands where it lay, on the floor under it.
+        world.Frames(10);
+        Assert.InRange(pawn.transform.position.y, -0.1f, 0.1f);
+        Assert.True(pawn.Blackboard.IsGrounded);
+        Assert.IsType<ControllerStateMoveJump>(world.State());
     }
 
     [Fact]

@@ -264,13 +264,18 @@ namespace ZALVIFEN
         private float GroundHeightBelow(Vector3 position)
         {
             Vector3 origin = position + Vector3.up * 0.5f;
-            if (Physics.Raycast(origin, Vector3.down, out RaycastHit hit, _settings.groundCheckDistance + 0.5f, _settings.groundLayers, QueryTriggerInteraction.Ignore)
-                && !hit.collider.transform.IsChildOf(Pawn.transform))
+            float nearest = float.PositiveInfinity;
+            float height = position.y;
+            foreach (RaycastHit hit in Physics.RaycastAll(origin, Vector3.down, _settings.groundCheckDistance + 0.5f, _settings.groundLayers, QueryTriggerInteraction.Ignore))
             {
-                return hit.point.y + _settings.groundOffset;
+                if (hit.distance < nearest && !hit.collider.transform.IsChildOf(Pawn.transform))
+                {
+                    nearest = hit.distance;
+                    height = hit.point.y + _settings.groundOffset;
+                }
             }
 
-            return position.y;
+            return height;
         }
 
         private void StartGetUp()
