@@ -26,7 +26,7 @@ namespace Host
         }
 
         // The round's timer turns yellow then red as time runs out; the alert meter takes a colour per level; the
-        // summary at the round's end plays its three animations and spells the nights left.
+        // summary at the round's end plays its three animations, titles its scores and spells the nights left.
         private static void RoundUi()
         {
             Component timer = Dungeon.Find("UIGameTimer");
@@ -45,6 +45,14 @@ namespace Host
                 Build.Set(roundEnd, clip, new AnimationClip { name = clip, length = 1.5f });
             }
             Build.SetList(roundEnd, "numericWordsLocalisationKeys", "NUMBER_0", "NUMBER_1", "NUMBER_2", "NUMBER_3", "NUMBER_4", "NUMBER_5");
+            foreach ((string field, string key) in new[] { ("noStats", "UI_ROUND_END_NO_STATS"), ("scoreGained", "UI_ROUND_END_SCORE_GAINED"),
+                ("deadPlayersSingular", "UI_ROUND_END_DEAD_PLAYER"), ("deadPlayersPlural", "UI_ROUND_END_DEAD_PLAYERS"), ("finalScore", "UI_ROUND_END_FINAL_SCORE"),
+                ("totalScore", "UI_ROUND_END_TOTAL_SCORE"), ("nightsLeftPlural", "UI_ROUND_END_NIGHTS_LEFT"), ("nightsLeftFinal", "UI_ROUND_END_NIGHTS_LEFT_FINAL"),
+                ("nightsLeftOver", "UI_ROUND_END_NIGHTS_LEFT_OVER"), ("nightsLeftPluralSub", "UI_ROUND_END_NIGHTS_LEFT_SUB"),
+                ("nightsLeftFinalSub", "UI_ROUND_END_NIGHTS_LEFT_FINAL_SUB"), ("nightsLeftOverSub", "UI_ROUND_END_NIGHTS_LEFT_OVER_SUB") })
+            {
+                Build.Set(roundEnd, field + "LocalisationKey", key);
+            }
 
             // Each panel starts hidden; its continue button has its own name and sits in the panel's canvas group, inside its
             // fader: out of sight and of the pointer's reach while the panel is closed.

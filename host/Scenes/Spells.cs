@@ -97,6 +97,7 @@ namespace Host
             Build.Set(voice, "spellData", Data("Voice", string.Empty, null));
             Build.Set(voice, "spells", spells);
             Component prop = Build.Script(wand, "NetworkPuppetWandProp");
+            Build.Set(prop, "networkIdentity", wand.GetComponent<NetworkIdentity>());
             Build.Set(prop, "spell", voice);
             Build.Set(prop, "wandTip", Build.Object("WandTip", wand, new Vector3(0f, 0f, 0.25f)).transform);
             Build.Set(prop, "vfxTip", Build.Object("VfxTip", wand, new Vector3(0f, 0f, 0.3f)).transform);

@@ -45,6 +45,8 @@ public class RoundTests
         world.RunUntil(() => GameManager.Instance.IsPositionInHub(world.Pawn.transform.position), 10);
         world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.Lobby, 300);
         Assert.Equal(200, GameManager.Instance.TotalScore);
+        Assert.Equal(new[] { "TWO NIGHTS LEFT", "Meet the quota before they run out", "Score Gained", "Dead Wizards: 0", "Final Score", "Total Score" },
+            UIManager.Instance.uiGame.uiGameRoundEnd.GetComponentsInChildren<TMPro.TMP_Text>(true).Where(t => t.name.Contains("Title") || t.name.StartsWith("nightsLeft")).Select(t => t.text));
         Assert.Equal(DungeonManager.DungeonState.Waiting, DungeonManager.Instance.CurrentDungeonState);
         Assert.Empty(DungeonManager.Instance.Generator.AllRooms);
         Assert.True(GameManager.Instance.IsPositionInHub(world.Pawn.transform.position));

@@ -31,6 +31,7 @@ public class ShopTests
         Assert.False(item.IsShopItem);
         Assert.Equal(0u, shop.ListingObjectNetIds[0]);
         Assert.True(shop.transform.Find("Listing0/SoldOut").gameObject.activeSelf);
+        Assert.Equal("Purchase", Object.FindAnyObjectByType<ZALVIFEN.Npc.Shopkeeper.ShopkeeperStateMachine>()._npcBehaviour.Animator.GetCurrentStateName(1));
     }
 
     [Fact]

@@ -6,7 +6,7 @@ using ZALVIFEN;
 
 // Valuables: looking at one shows its worth (by value tiers, props with the plain sparkle); bumping into
 // one marks the player as its recent interactor, passed on to the valuables touching it, for ten seconds;
-// the dungeon's gold piles pay their gold.
+// the dungeon's gold piles pay their gold; the chalice's tooltip names it.
 [Collection("UnityPlayerLoop")]
 public class ValuablesTests
 {
@@ -55,6 +55,17 @@ public class ValuablesTests
 
         Assert.True(gold == null);
         Assert.Equal(5, GameManager.Instance.Gold);
+    }
+
+    [Fact]
+    public void Looking_at_the_chalice_shows_its_name()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        ShopTests.Stand(world, Economy.CounterEndStand);
+        ShopTests.Spawn(Economy.ChalicePrefab, Economy.CounterEnd, still: true);
+        world.Frames(10);
+
+        Assert.Equal("Chalice", UIManager.Instance.uiTooltip.GetComponentsInChildren<UIInputPrompt>(true).First().Text.text);
     }
 
     private static string[] Sparkles(GameObject valuable)
