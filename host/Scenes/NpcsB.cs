@@ -84,6 +84,7 @@ namespace Host
             Build.Set(machine, "colliderCrouchHeight", 1f);
             Build.Set(machine, "colliderCrouchCenter", new Vector3(0f, 0.5f, 0f));
             Build.Set(machine, "_shop", shop);
+            Build.Set(machine, "purchaseDefaultVoiceSfx", FMODUnity.EventReference.Find("event:/Voice/Shopkeeper/Purchase"));
             return Finish(prefab);
         }
 

@@ -31,7 +31,9 @@ public class ShopTests
         Assert.False(item.IsShopItem);
         Assert.Equal(0u, shop.ListingObjectNetIds[0]);
         Assert.True(shop.transform.Find("Listing0/SoldOut").gameObject.activeSelf);
-        Assert.Equal("Purchase", Object.FindAnyObjectByType<ZALVIFEN.Npc.Shopkeeper.ShopkeeperStateMachine>()._npcBehaviour.Animator.GetCurrentStateName(1));
+        var shopkeeper = Object.FindAnyObjectByType<ZALVIFEN.Npc.Shopkeeper.ShopkeeperStateMachine>();
+        Assert.Equal("Purchase", shopkeeper._npcBehaviour.Animator.GetCurrentStateName(1));
+        Assert.Equal("event:/Voice/Shopkeeper/Purchase", Voice(shopkeeper));
     }
 
     [Fact]
@@ -128,6 +130,14 @@ public class ShopTests
         world.RunUntil(() => trader.CurrentItem == null, 100);
         Assert.Equal(1, task.CurrentProgress);
         Assert.True(Vector3.Distance(traded.transform.position, merchant.transform.position) < 2f);
+    }
+
+    // The path of the line the shopkeeper speaks last.
+    private static string Voice(Component shopkeeper)
+    {
+        RenderingTests.Field<FMOD.Studio.EventInstance>(shopkeeper, "currentVoiceSfx").getDescription(out FMOD.Studio.EventDescription description);
+        description.getPath(out string path);
+        return path;
     }
 
     private static NetworkPuppetProp Listing(Shop shop, int index)
