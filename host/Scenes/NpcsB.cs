@@ -142,10 +142,13 @@ namespace Host
             // Its waiting drives its animator, so its cullable leaves that alone.
             Build.Set(prefab.GetComponent(Build.ScriptType("GenericCullable")), "cullAnimators", false);
 
-            // The chest it passes for: a box a pawn can take hold of.
-            GameObject chest = Build.Object("PropHolder", prefab, new Vector3(0f, 0.4f, 0f));
+            // The chest it passes for: a box a pawn can take hold of, standing on the floor from its holder, which the
+            // mimic keeps at its feet.
+            GameObject chest = Build.Object("PropHolder", prefab);
             chest.layer = World.PropLayer;
-            Build.Add<BoxCollider>(chest).size = new Vector3(0.8f, 0.8f, 0.6f);
+            BoxCollider box = Build.Add<BoxCollider>(chest);
+            box.size = new Vector3(0.8f, 0.8f, 0.6f);
+            box.center = new Vector3(0f, 0.4f, 0f);
             Build.Set(machine, "_propHolderTransform", chest.transform);
             Build.Set(machine, "_propInteractable", Build.Script(chest, "PhysicsPropInteractable"));
             return Finish(prefab);

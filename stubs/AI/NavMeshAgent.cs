@@ -1,4 +1,5 @@
-// Stand-in for Unity's NavMeshAgent (UnityEngine.AI): each frame, after Update, it moves its transform straight toward its destination at its speed.
+// Stand-in for Unity's NavMeshAgent (UnityEngine.AI): each frame, after Update, it moves its transform straight toward its destination at its speed;
+// a destination is brought to the nearest point of the NavMesh, as Unity's agent does.
 using System.Collections.Generic;
 
 namespace UnityEngine.AI
@@ -6,6 +7,9 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         private const float ArriveEpsilon = 0.001f;
+
+        // How far from a destination the nearest point of the NavMesh is looked for.
+        private const float DestinationReach = 5f;
 
         private static readonly List<NavMeshAgent> s_Active = new List<NavMeshAgent>();
 
@@ -82,8 +86,13 @@ namespace UnityEngine.AI
                 return false;
             }
 
-            _destination = target;
-            _path.SetStraight(transform.position, target);
+            if (!NavMesh.SamplePosition(target, out NavMeshHit hit, DestinationReach, NavMesh.AllAreas))
+            {
+                return false;
+            }
+
+            _destination = hit.position;
+            _path.SetStraight(transform.position, _destination);
             _hasPath = true;
             return true;
         }

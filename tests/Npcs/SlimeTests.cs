@@ -20,4 +20,17 @@ public class SlimeTests
         world.RunUntil(() => world.Pawn.Rigidbody.linearDamping >= 5f, 200);
         Assert.True(world.Pawn.ControllerStateMachine.JumpComponent.airMovementLocks > 0);
     }
+
+    [Fact]
+    public void A_slime_chases_a_pawn_standing_on_it_from_the_floor()
+    {
+        using GameWorld world = InDungeon(level: 0, seed: 1);
+        GameObject slime = Find<SlimeStateMachine>();
+        float floor = slime.transform.position.y;
+
+        world.GoTo(slime.transform.position + Vector3.up);
+        RunUntilIn<Alert.ChaseState>(world, slime, 100);
+        world.Frames(100);
+        Assert.InRange(slime.transform.position.y, floor - 0.3f, floor + 0.3f);
+    }
 }

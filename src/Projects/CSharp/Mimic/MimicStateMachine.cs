@@ -566,7 +566,7 @@ namespace ZALVIFEN.Npc.Mimic
                 if (pawn == null) return;
                 _sm.GrabbedPawn = null;
 
-                Vector3 impulse = (_sm.transform.forward + _sm.transform.up).normalized * _settings.releaseForce;
+                Vector3 impulse = (_sm.transform.forward + _sm.transform.up).normalized * _settings.releaseForce * Pawn.MassCorrectedForce;
                 pawn.SvAddExternalImpulse(impulse);
                 pawn.SvSetRagdoll(impulse);
             }
