@@ -53,6 +53,7 @@ namespace Host
             {
                 Build.Set(roundEnd, field + "LocalisationKey", key);
             }
+            Build.Set(Dungeon.Find("UIGameOver"), "nightNumberLocalisationKey", "UI_NIGHT_NUMBER");
 
             // Each panel starts hidden; its continue button has its own name and sits in the panel's canvas group, inside its
             // fader: out of sight and of the pointer's reach while the panel is closed.

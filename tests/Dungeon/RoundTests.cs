@@ -114,6 +114,7 @@ public class RoundTests
         world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.AstralPlane, 300);
         world.RunUntil(() => UIManager.Instance.uiGame.uiGameOver.IsOpen, 2500);
         Assert.Equal("100 / 1300", UIManager.Instance.uiGame.uiGameOver.totalScoreText.text);
+        Assert.Equal("Night 3", UIManager.Instance.uiGame.uiGameOver.nightText.text);
         world.RunUntil(() => GameManager.Instance.CurrentGameState == GameManager.GameState.Lobby, 500);
         Assert.Equal(0, GameManager.Instance.TotalScore);
         Assert.Equal(0, GameManager.Instance.CurrentRound);
