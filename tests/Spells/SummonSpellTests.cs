@@ -29,6 +29,23 @@ public class SummonSpellTests
     }
 
     [Fact]
+    public void A_kicked_decoy_bursts_and_pushes_the_crate_and_the_pawn_beside_it()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Wands.Take(world);
+        Rigidbody crate = GameObject.Find("Crate").GetComponent<Rigidbody>();
+        world.GoTo(crate.position + new Vector3(-1f, -crate.position.y, -1.2f));
+        world.Do("say decoy");
+        world.RunUntil(() => Summoned() != null, 10);
+        Pawn decoy = Summoned();
+        world.LookAt(decoy.transform.position + Vector3.up * 0.5f);
+        world.Do("press Kick");
+        world.RunUntil(() => decoy == null, 50);
+        world.RunUntil(() => crate.linearVelocity.x > 0.05f, 10);
+        Assert.True(world.Pawn.Rigidbody.linearVelocity.z < -1f && world.Pawn.Rigidbody.linearVelocity.y > 1f);
+    }
+
+    [Fact]
     public void Companion_follows_the_caster_while_held_and_leaves_when_released()
     {
         using GameWorld world = GameWorld.StartInHub();
