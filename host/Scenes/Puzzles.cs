@@ -293,19 +293,20 @@ namespace Host
 
         // A balance tipped by the weights in its pans, to hold level for a while: the beam turns on its hinge above
         // its middle, each pan hangs (swinging little) on a hinge from an end of the beam; beside the plate, clear of
-        // the loose weights.
+        // the loose weights and of the room's wall. The beam's bar runs behind the pans, so a weight let go over a pan
+        // falls into it, and a pan holds its weights and those laid beside them.
         private static GameObject Balance()
         {
             GameObject root = Treasure("TreasureRoomPuzzleBalance", out Component puzzle);
-            GameObject beam = Build.Object("Beam", root, new Vector3(1.4f, 1.2f, 0.5f));
+            GameObject beam = Build.Object("Beam", root, new Vector3(1.5f, 1.2f, 0f));
             World.Renderer(beam);
-            World.Box(beam, new Vector3(0.1f, 0.1f, 2.2f), false);
+            World.Box(beam, new Vector3(0.1f, 0.1f, 2.2f), false).center = new Vector3(0.6f, 0f, 0f);
             Rigidbody beamBody = Hinged(beam, new Vector3(0f, 0.5f, 0f), 4f, 2f);
             Build.Set(puzzle, "balanceRigidbody", beamBody);
             foreach ((string side, float z) in new[] { ("Left", 1f), ("Right", -1f) })
             {
                 GameObject pan = Build.Object("Pan" + side, beam, new Vector3(0f, -0.4f, z));
-                World.Box(pan, new Vector3(0.6f, 0.05f, 0.6f), false);
+                World.Box(pan, new Vector3(1f, 0.05f, 1.2f), false);
                 Build.Set(puzzle, $"balancePan{side}Rigidbody", Hinged(pan, new Vector3(0f, 0.4f, 0f), 2f, 50f));
                 HingeJoint hanger = pan.GetComponent<HingeJoint>();
                 hanger.connectedBody = beamBody;
@@ -313,7 +314,7 @@ namespace Host
                 hanger.connectedAnchor = new Vector3(0f, 0f, z);
                 Build.Set(puzzle, $"balancePan{side}SpawnTransform", Build.Object("Spawn", pan).transform);
             }
-            MeshRenderer levelLight = World.Renderer(Build.Object("LevelLight", root, new Vector3(1.4f, 2f, 0.5f)));
+            MeshRenderer levelLight = World.Renderer(Build.Object("LevelLight", root, new Vector3(1.5f, 2f, 0f)));
             levelLight.enabled = false;
             Build.Set(puzzle, "balanceLevelRenderer", levelLight);
             Build.Set(puzzle, "randomWeightObjectsRange", new IntRange(2, 4));

@@ -68,17 +68,36 @@ public class TreasurePuzzleTests
         Assert.True(puzzle.transform.Find("Hourglass").gameObject.activeSelf);
     }
 
+    // The pawn grabs a loose weight (Fire held), walks it, held ahead at eye height, up to the pan until it hangs
+    // over the pan's middle, and lets it go: it falls into the pan.
+    private static void LayInPan(GameWorld world, Rigidbody weight, Rigidbody pan)
+    {
+        world.GoTo(weight.position + new Vector3(-0.8f, -weight.position.y, 0f));
+        world.LookAt(weight.position);
+        world.Do("hold Fire 300");
+        Vector3 ahead = Vector3.ProjectOnPlane(pan.position - world.Pawn.transform.position, Vector3.up).normalized;
+        world.LookAt(world.Pawn.LookOrigin + ahead);
+        world.Do("set Move 0 0.15");
+        world.RunUntil(() => Vector3.Dot(weight.position - pan.position, ahead) > -0.1f, 200);
+        world.Do("set Move 0 0");
+        Assert.True(world.Pawn.GrabInteractions.GrabbedRb == weight);
+        world.RunUntil(() => !world.Pawn.GrabInteractions.IsGrabbing, 300);
+        world.Frames(50);
+        Assert.InRange(weight.position.y - pan.position.y, 0f, 0.4f);
+    }
+
     [Fact]
     public void The_balance_stays_tipped_towards_its_heavier_pan_until_weights_laid_in_the_lighter_level_it()
     {
         using GameWorld world = GameWorld.StartInHub();
+        Random.InitState(2); // the balance's pans drawn two weights apart
         var puzzle = Enter<TreasureRoomPuzzleBalance>(world);
         Transform beam = puzzle.transform.Find("Beam");
         Rigidbody left = beam.Find("PanLeft").GetComponent<Rigidbody>(), right = beam.Find("PanRight").GetComponent<Rigidbody>();
         Rigidbody heavier = left.mass > right.mass ? left : right, lighter = heavier == left ? right : left;
         Assert.True(heavier.position.y < lighter.position.y);
         int missing = heavier.transform.Find("Spawn").childCount - lighter.transform.Find("Spawn").childCount;
-        Assert.True(missing > 0);
+        Assert.Equal(2, missing);
         Renderer levelLight = puzzle.transform.Find("LevelLight").GetComponent<Renderer>();
 
         world.RunUntil(() => !beam.GetComponent<Rigidbody>().isKinematic, 100);
@@ -90,9 +109,7 @@ public class TreasurePuzzleTests
         Assert.Equal(missing, loose.Length);
         foreach (Rigidbody weight in loose)
         {
-            weight.position = lighter.position + Vector3.up * 0.3f;
-            weight.linearVelocity = Vector3.zero;
-            world.Frames(10);
+            LayInPan(world, weight, lighter);
         }
         world.RunUntil(() => levelLight.enabled, 200);
         world.RunUntil(() => puzzle.IsCompleted, 250);
