@@ -134,7 +134,7 @@ namespace Host
             World.Traps();
             foreach ((string surface, float x) in new[] { ("Water", 26f), ("TallGrass", 30f) })
             {
-                GameObject patch = Build.Object(surface, hub, new Vector3(x, 0.01f, 28f));
+                GameObject patch = Build.Object(surface, hub, new Vector3(x, 0.01f, 26f));
                 patch.layer = GroundLayer;
                 patch.tag = surface;
                 Build.Add<BoxCollider>(patch).size = new Vector3(3f, 0.02f, 3f);

@@ -119,7 +119,6 @@ namespace Host
                 GameObject floor = Build.Object("Floor", geometry, Floor(voxel) - new Vector3(0f, FloorHeight / 2f, 0f));
                 floor.layer = GameScene.GroundLayer;
                 floor.tag = "Stone";
-                Build.Add<BoxCollider>(floor).size = new Vector3(VoxelSize, FloorHeight, VoxelSize);
                 Presentation.Solid(floor, new Vector3(VoxelSize, FloorHeight, VoxelSize));
                 foreach (Vector3Int side in new[] { Vector3Int.forward, Vector3Int.back, Vector3Int.left, Vector3Int.right })
                 {

@@ -129,6 +129,19 @@ public class RenderingTests
     }
 
     [Fact]
+    public void The_pawn_walking_at_the_ruins_pillar_stops_against_it()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        Vector3 pillar = GameObject.Find("Hub").transform.Find("Pillar").position;
+        world.GoTo(new Vector3(pillar.x - 2f, 0f, pillar.z));
+        world.LookAt(new Vector3(pillar.x, world.Pawn.LookOrigin.y, pillar.z));
+        world.Do("set Move 0 1");
+        world.Frames(100);
+        world.Do("set Move 0 0");
+        Assert.InRange(world.Pawn.transform.position.x, pillar.x - 1f, pillar.x - 0.25f);
+    }
+
+    [Fact]
     public void The_pipelines_ambient_pass_packs_the_hubs_volume_with_its_profiles_colours_into_its_buffer()
     {
         using GameWorld world = GameWorld.StartInHub();
