@@ -77,7 +77,7 @@ namespace Host
             GameObject aiPawn = AiPawn();
             var besideCaster = new (string, object)[] { ("spawnLocation", "OnCaster"), ("applyLookTransform", false), ("spawnOffset", new Vector3(0f, 0f, 1.2f)) };
             Component decoy = Add(wand, spells, "AIDecoySpell", "SPELL_ARC_DECOY", aiPawn, besideCaster.Append(("cooldown", 10f)).ToArray());
-            Build.Set(decoy, "explosionVfxPrefab", Vfx("DecoyExplosionVfx"));
+            Build.Set(decoy, "explosionVfxPrefab", Effect("DecoyExplosionVfx", true));
             Build.Set(decoy, "explosionPrefab", Network(World.SphereTrigger("DecoyExplosion", 2f, "PushZone", out _)));
             Add(wand, spells, "AIFollowerSpell", "SPELL_ARC_FOLLOWER", aiPawn, besideCaster);
             Component possession = Add(wand, spells, "MimicPossessionSpell", "SPELL_ARC_MIMIC_POSSESSION", Mimic("PossessionMimic"), ("cooldown", 5f));

@@ -43,6 +43,7 @@ public class SummonSpellTests
         world.RunUntil(() => decoy == null, 50);
         world.RunUntil(() => crate.linearVelocity.x > 0.05f, 10);
         Assert.True(world.Pawn.Rigidbody.linearVelocity.z < -1f && world.Pawn.Rigidbody.linearVelocity.y > 1f);
+        Assert.Contains(Wands.All<Transform>(), t => t.name.StartsWith("DecoyExplosionVfx"));
     }
 
     [Fact]
