@@ -224,8 +224,12 @@ namespace ZALVIFEN
 		}
 
 		[Command(requiresAuthority = false)]
-		private void CmdOnInteract(NetworkIdentity identity)
+		private void CmdOnInteract(NetworkIdentity identity, NetworkConnectionToClient sender = null)
 		{
+			if (sender == null || identity == null || identity.connectionToClient != sender || !CanInteract(identity))
+			{
+				return;
+			}
 			OnInteract(identity);
 		}
 
