@@ -189,7 +189,7 @@ namespace ZALVIFEN
 
         private void OnDestroy()
         {
-            Instance = null;
+            if (Instance == this) Instance = null;
         }
         
         public override void OnStartServer()
@@ -998,6 +998,10 @@ namespace ZALVIFEN
                 }
 
                 Debug.Log($"[DungeonManager] Client generation validated successfully with seed: {receivedConfig.seed}");
+
+                // Advance the generator random the same way the server does when it creates the title,
+                // so room initialization stays identical; the server title is kept.
+                NameGenerator.GenerateName(gen.Rand);
              
                 yield return StartCoroutine(PerformClientPostGenerationSetup(gen));
                 
