@@ -86,7 +86,10 @@ namespace ZALVIFEN {
     }
     
     [Command(requiresAuthority = false)]
-    private void CmdOnInteract(NetworkIdentity identity) {
+    private void CmdOnInteract(NetworkIdentity identity, NetworkConnectionToClient sender = null) {
+      if (identity == null || identity.connectionToClient != sender || !CanInteract(identity) || identity.GetComponent<Pawn>() == null) {
+        return;
+      }
       SvOnInteract(identity);
     }
     
