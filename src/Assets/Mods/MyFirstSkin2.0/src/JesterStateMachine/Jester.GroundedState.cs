@@ -112,7 +112,7 @@ namespace ZALVIFEN.Npc.Jester
             
             sm.RegisterState(new SearchEndState(settings._searchEndSettings)
                 .AddComponent(new StateWaitRangeComponent(settings._searchEndSettings.durationRange, sm.EnqueueTransition<Roaming.IdleState>))
-                .AddComponent(new StateNpcOnTargetFoundComponent(sm._npcBehaviour.targeting, sm.EnqueueTransition<Roaming.IdleState>))
+                .AddComponent(new StateNpcOnTargetFoundComponent(sm._npcBehaviour.targeting, sm.EnqueueTransition<Alert.SpottedState>))
                 .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour, sm.EnqueueTransition<NoticedState>))
             );
 
