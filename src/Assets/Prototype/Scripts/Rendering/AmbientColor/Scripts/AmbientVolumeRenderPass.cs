@@ -445,12 +445,21 @@ namespace AmbientLightVolumes
                     int instanceID = volume.GetInstanceID();
                     m_ActiveVolumeSlots[instanceID] = slot;
                     volume.VolumeIndex = slot;
-                    UpdateSingleVolume(volume, slot);
                 }
                 else if (volume != null && volume.isActiveAndEnabled)
                 {
                     volume.VolumeIndex = -1;
                     Debug.LogWarning($"[AmbientVolumeRenderFeature] Reached maximum volume capacity ({m_MaxVolumeCapacity}). Volume '{volume.name}' will not be processed.");
+                }
+            }
+
+            // 모든 슬롯 할당 후 데이터를 기록하여 부모 인덱스가 현재 빌드 기준이 되도록 함
+            for (int i = 0; i < volumes.Count; i++)
+            {
+                var volume = volumes[i];
+                if (volume != null && volume.isActiveAndEnabled && m_ActiveVolumeSlots.TryGetValue(volume.GetInstanceID(), out int assignedSlot))
+                {
+                    UpdateSingleVolume(volume, assignedSlot);
                 }
             }
 
@@ -727,11 +736,9 @@ namespace AmbientLightVolumes
                                 };
                             }
 
-                            if (m_SDFTexturesDirty || !m_SDFTextureHandles[i].IsValid())
-                            {
-                                m_SDFTextureHandles[i] = renderGraph.ImportTexture(m_SDFRTHandles[i], m_CachedSDFInfo, new ImportResourceParams());
-                                builder.UseTexture(m_SDFTextureHandles[i], AccessFlags.Read);
-                            }
+                            // 렌더 그래프 핸들은 프레임마다 유효하므로 매 프레임 임포트
+                            m_SDFTextureHandles[i] = renderGraph.ImportTexture(m_SDFRTHandles[i], m_CachedSDFInfo, new ImportResourceParams());
+                            builder.UseTexture(m_SDFTextureHandles[i], AccessFlags.Read);
                         }
                         else
                         {
