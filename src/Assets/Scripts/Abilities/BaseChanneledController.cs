@@ -81,7 +81,7 @@ namespace ZALVIFEN
 
         protected virtual void Update()
         {
-            if (isServer && stopTimer > 0f)
+            if (isServer && stopTimer >= 0f)
             {
                 float nextTimer = stopTimer - Time.deltaTime;
                 
