@@ -106,6 +106,12 @@ namespace ZALVIFEN
                 sfxEventTargetFillLoopInstance.stop(STOP_MODE.IMMEDIATE);
                 sfxEventTargetFillLoopInstance.release();
             }
+
+            if (sfxEventImpactLoopInstance.isValid())
+            {
+                sfxEventImpactLoopInstance.stop(STOP_MODE.IMMEDIATE);
+                sfxEventImpactLoopInstance.release();
+            }
         }
 
         private void OnDisable()
