@@ -434,7 +434,7 @@ namespace ZALVIFEN
                         dungeonGenerator,
                         currentDoor,
                         nextDoor,
-                        maxPathPoints / roomPath.Count,
+                        Mathf.Max(2, maxPathPoints / roomPath.Count),
                         verticalOffset
                     );
                     detailedPath.AddRange(roomConnectionPath);
