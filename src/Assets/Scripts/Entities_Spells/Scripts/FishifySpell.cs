@@ -59,7 +59,8 @@ namespace ZALVIFEN
                 if (targetPawn != null && !targetPawn.IsPolymorphed)
                     return;
 
-                SvEndPolymorph(targetPawn, null);
+                NetworkServer.spawned.TryGetValue(activePolymorphFishNetId, out NetworkIdentity fishIdentity);
+                SvEndPolymorph(targetPawn, fishIdentity);
             }
         }
 
@@ -238,9 +239,41 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdPerformFishifyTarget(NetworkIdentity targetNetworkIdentity, Vector3 rayDirection)
+        private void CmdPerformFishifyTarget(NetworkIdentity targetNetworkIdentity, Vector3 rayDirection, NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterSender(sender))
+                return;
+            if (targetNetworkIdentity == null || !IsWithinFishifyRange(targetNetworkIdentity))
+                return;
+            if (!targetNetworkIdentity.TryGetComponent(out NetworkPhysicsPropDestroy _))
+                return;
+            if (targetNetworkIdentity.TryGetComponent(out TaggableObject taggableObj) &&
+                taggableObj.HasTag(TagReferences.ImmovableTag))
+                return;
             PerformFishifyTarget(targetNetworkIdentity, rayDirection);
+        }
+
+        private bool IsCasterSender(NetworkConnectionToClient sender)
+        {
+            // a call made on the server itself comes without a sender
+            return sender == null || (NetworkcasterIdentity != null && NetworkcasterIdentity.connectionToClient == sender);
+        }
+
+        private bool IsWithinFishifyRange(NetworkIdentity target)
+        {
+            if (casterPawn == null || target == null)
+                return false;
+            float range = maxFishifyDistance + sphereCastRadius;
+            Vector3 origin = casterPawn.LookOrigin;
+            Collider[] colliders = target.GetComponentsInChildren<Collider>();
+            if (colliders.Length == 0)
+                return (target.transform.position - origin).sqrMagnitude <= range * range;
+            foreach (Collider col in colliders)
+            {
+                if (col.bounds.SqrDistance(origin) <= range * range)
+                    return true;
+            }
+            return false;
         }
 
         private void PerformFishifyTarget(NetworkIdentity targetNetworkIdentity, Vector3 rayDirection)
@@ -378,8 +411,10 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdPolymorphPawn(uint pawnNetId)
+        private void CmdPolymorphPawn(uint pawnNetId, NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterSender(sender))
+                return;
             if (!NetworkServer.spawned.TryGetValue(pawnNetId, out NetworkIdentity targetPawnIdentity))
                 return;
 
@@ -388,6 +423,9 @@ namespace ZALVIFEN
                 return;
 
             if (targetPawn.IsPolymorphed)
+                return;
+
+            if (!IsWithinFishifyRange(targetPawnIdentity))
                 return;
 
             targetPawn.IsPolymorphed = true;
