@@ -221,7 +221,7 @@ namespace ZALVIFEN {
 			SetActiveIfChanged(connectingPanel, false);
 
 			// 3. Determine and show the appropriate panel and buttons
-			if (!NetworkClient.isConnected && !NetworkServer.active) {
+			if (!NetworkClient.active && !NetworkServer.active) {
 				// IDLE / START PANEL
 				SetActiveIfChanged(startPanel, true);
 				SetButtonActiveIfChanged(_hostButtonInstance, true);
