@@ -93,7 +93,7 @@ namespace ZALVIFEN.Npc.CursedCouch
             
             private void OnFireInputPressed()
             {
-                if (IsAttacking)
+                if (stateMachine.CurrentState is AttackState)
                     return;
                 
                 if (_settings.enableAttack && stateMachine.CurrentState is not AttackState)

@@ -78,7 +78,7 @@ namespace ZALVIFEN.Npc.Guard
 
             private void OnFireInputPressed()
             {
-                if (IsAttacking)
+                if (stateMachine.CurrentState is AttackState)
                     return;
 
                 if (stateMachine.CurrentState is not AttackState)
@@ -90,16 +90,18 @@ namespace ZALVIFEN.Npc.Guard
 
         public class AttackState : NpcState
         {
+            private static int _attackingCount;
+
             public override void EnterState(IState fromState)
             {
                 base.EnterState(fromState);
-                SetAttacking(true);
+                SetAttacking(++_attackingCount > 0);
             }
 
             public override void ExitState(IState toState)
             {
                 base.ExitState(toState);
-                SetAttacking(false);
+                SetAttacking(--_attackingCount > 0);
             }
         }
     }
