@@ -20,6 +20,7 @@ namespace ZALVIFEN
         
         private float _baseIntensity;
         private float _baseRange;
+        private bool _hasViewAuthority;
         
         private void Awake()
         {
@@ -48,6 +49,8 @@ namespace ZALVIFEN
         
         private void OnStartViewAuthority(Pawn pawn)
         {
+            _hasViewAuthority = true;
+            
             if (_light == null)
             {
                 return;
@@ -58,6 +61,8 @@ namespace ZALVIFEN
         
         private void OnStopViewAuthority(Pawn pawn)
         {
+            _hasViewAuthority = false;
+            
             if (_light == null)
             {
                 return;
@@ -93,7 +98,7 @@ namespace ZALVIFEN
                 return;
             }
             
-            _light.enabled = newValue;
+            _light.enabled = newValue || _hasViewAuthority;
         }
         
         private void OnLightSettingsChanged(float oldValue, float newValue)
