@@ -290,7 +290,7 @@ namespace ZALVIFEN
             }
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         private void CmdSetVisibility(bool visible)
         {
             syncedVisibility = visible;
