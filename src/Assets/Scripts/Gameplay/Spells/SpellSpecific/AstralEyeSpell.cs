@@ -162,6 +162,7 @@ namespace ZALVIFEN
 
             SetEffectAlpha(0f);
             ClearExistingRenderers();
+            RemoveSfxSnapshot();
 
             if (activeVfxInstance != null)
             {
