@@ -18,8 +18,9 @@ namespace ZALVIFEN
         // Per-round state
         private bool _hasBrokenAnything;
 
-        // Captured delegates — stored so we can unsubscribe without tracking which task instance subscribed.
+        // Captured delegates and the task instance they were made for — stored so we can unsubscribe them.
         // This handles the "previous round's task is still active when next round's subscribes" case.
+        private GameplayTask _subscribedTask;
         private Action _onScoreModified;
         private Action<NetworkPhysicsPropDestroy, Mirror.NetworkIdentity> _onPropDestroyed;
         private Action _onRoundFinished;
@@ -41,6 +42,8 @@ namespace ZALVIFEN
 
         public override void SubscribeToProgressEvents(GameplayTask runtimeTask)
         {
+            UnsubscribeFromProgressEvents(_subscribedTask);
+            _subscribedTask = runtimeTask;
             _hasBrokenAnything = false;
 
             _onScoreModified = () =>
@@ -78,6 +81,9 @@ namespace ZALVIFEN
 
         public override void UnsubscribeFromProgressEvents(GameplayTask runtimeTask)
         {
+            if (runtimeTask != _subscribedTask)
+                return;
+
             if (_onScoreModified != null)
             {
                 GameManager.OnRoundScoreModified -= _onScoreModified;
