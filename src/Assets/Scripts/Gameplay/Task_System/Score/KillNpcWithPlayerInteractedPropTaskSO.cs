@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
 
@@ -24,6 +25,9 @@ namespace ZALVIFEN
         private NetworkPuppetProp[] validPropPrefabs;
 
         private Action<NpcBehaviour, NetworkIdentity> _handler;
+
+        private readonly Dictionary<GameplayTask, Action<NpcBehaviour, NetworkIdentity>> _handlers =
+            new Dictionary<GameplayTask, Action<NpcBehaviour, NetworkIdentity>>();
 
         public override bool CanBeCreated() => true;
 
@@ -72,16 +76,26 @@ namespace ZALVIFEN
             };
 
             runtimeTask.SetProgressHandler(_handler);
+            _handlers[runtimeTask] = _handler;
             NpcBehaviour.OnKilled += _handler;
         }
 
         public override void UnsubscribeFromProgressEvents(GameplayTask runtimeTask)
         {
-            if (_handler != null)
+            Action<NpcBehaviour, NetworkIdentity> handler = null;
+            if (runtimeTask == null)
+                handler = _handler;
+            else
+                _handlers.TryGetValue(runtimeTask, out handler);
+
+            if (handler != null)
             {
-                NpcBehaviour.OnKilled -= _handler;
+                NpcBehaviour.OnKilled -= handler;
                 runtimeTask?.SetProgressHandler(null);
-                _handler = null;
+                if (runtimeTask != null)
+                    _handlers.Remove(runtimeTask);
+                if (_handler == handler)
+                    _handler = null;
             }
         }
     }
