@@ -109,6 +109,11 @@ namespace UnityEngine
 
         public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
+        // Renders nothing: no frame is drawn here.
+        public void Render()
+        {
+        }
+
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 view = worldToCameraMatrix.MultiplyPoint3x4(position);

@@ -40,6 +40,7 @@ namespace ZALVIFEN
             if (renderCamera != null)
             {
                 renderCamera.targetTexture = _texture;
+                renderCamera.Render();
             }
 
             ApplyToRenderer();
