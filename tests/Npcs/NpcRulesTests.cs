@@ -73,6 +73,20 @@ public class NpcRulesTests
     }
 
     [Fact]
+    public void A_speed_change_keeps_the_alert_level_bonus()
+    {
+        using GameWorld world = InDungeon(level: 0, seed: 2);
+        var npc = Object.FindFirstObjectByType<GuardStateMachine>().GetComponent<NpcBehaviour>();
+        world.Frames(2);
+        GameManager.Instance.ModifyChaosAlertMeter(1.2f);
+        float alerted = npc.Speed;
+
+        npc.ModifySpeed(1f);
+        npc.ModifySpeed(-1f);
+        Assert.Equal(alerted, npc.Speed, 3);
+    }
+
+    [Fact]
     public void A_blow_pushes_the_npc_away_and_a_knock_down_blow_stuns_it()
     {
         using GameWorld world = InDungeon(level: 0, seed: 2);

@@ -1106,18 +1106,18 @@ namespace ZALVIFEN
         public void ModifySpeed(float speed)
         {
             walkSpeed += speed;
-            _currentWalkSpeed = walkSpeed;
+            _currentWalkSpeed += speed;
             runSpeed += speed;
-            _currentRunSpeed = runSpeed;
+            _currentRunSpeed += speed;
             UpdateSpeed();
         }
 
         public void SetWalkRunSpeed(float newWalk, float newRun)
         {
+            _currentWalkSpeed += newWalk - walkSpeed;
             walkSpeed = newWalk;
-            _currentWalkSpeed = newWalk;
+            _currentRunSpeed += newRun - runSpeed;
             runSpeed = newRun;
-            _currentRunSpeed = newRun;
             UpdateSpeed();
         }
 
