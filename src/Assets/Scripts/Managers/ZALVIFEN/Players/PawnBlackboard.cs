@@ -186,7 +186,7 @@ namespace ZALVIFEN
                         TargetRpcSetViewState(connectionToClient, value);
                     }
 
-                    OnViewStateChanged(oldStateId, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnViewStateChanged(oldStateId, value); }
                 }
             }
         }
@@ -211,7 +211,7 @@ namespace ZALVIFEN
                         TargetRpcSetRightHandWeight(connectionToClient, value);
                     }
 
-                    OnRightHandWeightChanged(oldWeight, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnRightHandWeightChanged(oldWeight, value); }
                 }
             }
         }
@@ -236,7 +236,7 @@ namespace ZALVIFEN
                         TargetRpcSetLeftHandWeight(connectionToClient, value);
                     }
 
-                    OnLeftHandWeightChanged(oldWeight, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnLeftHandWeightChanged(oldWeight, value); }
                 }
             }
         }
@@ -262,7 +262,7 @@ namespace ZALVIFEN
                         TargetRpcSetGroundedState(connectionToClient, value);
                     }
 
-                    OnGroundedStateChanged(oldState, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnGroundedStateChanged(oldState, value); }
                 }
             }
         }
@@ -288,7 +288,7 @@ namespace ZALVIFEN
                         TargetRpcSetCrouchState(connectionToClient, value);
                     }
 
-                    OnCrouchStateChanged(oldState, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnCrouchStateChanged(oldState, value); }
                 }
             }
         }
@@ -323,7 +323,7 @@ namespace ZALVIFEN
                         TargetRpcSetSprintState(connectionToClient, value);
                     }
 
-                    OnSprintStateChanged(oldState, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnSprintStateChanged(oldState, value); }
                 }
             }
         }
@@ -375,7 +375,7 @@ namespace ZALVIFEN
                         TargetRpcSetStamina(connectionToClient, value);
                     }
 
-                    OnStaminaChanged(oldStamina, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnStaminaChanged(oldStamina, value); }
                 }
             }
         }
@@ -401,7 +401,7 @@ namespace ZALVIFEN
                         TargetRpcSetMaxStamina(connectionToClient, value);
                     }
 
-                    OnMaxStaminaChanged(oldMaxStamina, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnMaxStaminaChanged(oldMaxStamina, value); }
                 }
             }
         }
@@ -427,7 +427,7 @@ namespace ZALVIFEN
                         TargetRpcSetRegenRate(connectionToClient, value);
                     }
 
-                    OnStaminaRegenRateChanged(oldRegenRate, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnStaminaRegenRateChanged(oldRegenRate, value); }
                 }
             }
         }
@@ -450,7 +450,7 @@ namespace ZALVIFEN
                         TargetRpcSetRagdollMode(connectionToClient, value);
                     }
 
-                    OnRagdollModeChanged(oldState, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnRagdollModeChanged(oldState, value); }
                 }
             }
         }
@@ -473,7 +473,7 @@ namespace ZALVIFEN
                         TargetRpcSetViewingTaskList(connectionToClient, value);
                     }
 
-                    OnViewingTaskListChanged(oldState, value);
+                    if (!(HasAuthority && isServer && isClient)) { OnViewingTaskListChanged(oldState, value); }
                 }
             }
         }
@@ -513,7 +513,7 @@ namespace ZALVIFEN
                     TargetRpcSetNearestEntityNetId(connectionToClient, value);
                 }
 
-                OnNearestEntityNetIdChanged(oldNetId, value);
+                if (!(HasAuthority && isServer && isClient)) { OnNearestEntityNetIdChanged(oldNetId, value); }
             }
         }
 
@@ -542,7 +542,7 @@ namespace ZALVIFEN
                 {
                     Vector3 oldBoard = _aimTargetPosition;
                     _aimTargetPosition = val;
-                    OnAimTargetChanged(oldBoard, val);
+                    if (!(isServer && isClient)) { OnAimTargetChanged(oldBoard, val); }
                 }
             }
         }
@@ -559,7 +559,7 @@ namespace ZALVIFEN
                 {
                     Vector3 oldDirection = _aimDirection;
                     _aimDirection = value;
-                    OnAimDirectionChanged(oldDirection, value);
+                    if (!(isServer && isClient)) { OnAimDirectionChanged(oldDirection, value); }
                 }
             }
         }
