@@ -2305,6 +2305,9 @@ namespace ZALVIFEN
 		{
 			if (networkObject == null || !NetworkServer.active)
 				return;
+
+			if (!networkObject.TryGetComponent(out SpawnedObjectTracker _))
+				return;
 				
 			NetworkServer.Destroy(networkObject.gameObject);
 		}
