@@ -29,4 +29,15 @@ public class AngelTests
         world.RunUntil(() => hits() > 0, 200);
         RunUntilIn<Hidden.InactiveState>(world, angel.gameObject, 200);
     }
+
+    [Fact]
+    public void With_no_pawn_near_its_post_the_angel_stays_hidden()
+    {
+        using GameWorld world = InDungeon(level: 1, seed: 39);
+        var angel = Object.FindFirstObjectByType<AngelStateMachine>();
+
+        RunUntilIn<Hidden.AppearStartState>(world, angel.gameObject, 500);
+        RunUntilIn<Hidden.InactiveState>(world, angel.gameObject, 5);
+        Assert.True(angel.isWaiting);
+    }
 }

@@ -132,6 +132,8 @@ namespace ZALVIFEN.Npc.Angel {
                     }
                     
                     _validPawns.Clear();
+                } else {
+                    _sm.EnqueueTransition<InactiveState>();
                 }
             }
             
