@@ -64,7 +64,10 @@ namespace ZALVIFEN
             int findCount = Physics.OverlapSphereNonAlloc(_npcBehaviour.transform.position, _settings.detectRange, findColliders, _settings.hideableSpotLayer);
 
             if (findCount == 0)
+            {
+                NearestHideable = null;
                 return;
+            }
 
             PawnEmoteInteractTrigger nearestValidHideable = null;
             float nearestDistance = float.MaxValue;
