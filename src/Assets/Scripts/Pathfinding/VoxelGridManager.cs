@@ -118,12 +118,9 @@ namespace DungeonGeneration {
             Vector3 currentMin = dungeonBounds.min;
             Vector3 currentMax = dungeonBounds.max;
 
-            Vector3 newMin = Vector3.Min( currentMin, newVoxelPos );
-            Vector3 newMax = Vector3.Max( currentMax, newVoxelPos );
-
             Vector3 incrementalBuffer = Vector3.one * VoxelScale * 2f;
-            newMin -= incrementalBuffer;
-            newMax += incrementalBuffer;
+            Vector3 newMin = Vector3.Min( currentMin, newVoxelPos - incrementalBuffer );
+            Vector3 newMax = Vector3.Max( currentMax, newVoxelPos + incrementalBuffer );
 
             dungeonBounds = new Bounds( ( newMin + newMax ) * 0.5f, newMax - newMin );
         }
@@ -201,12 +198,12 @@ namespace DungeonGeneration {
 
         public void SetVoxelState( Vector3 pos, VoxelState state ) {
             Vector3 gridPos = GetGridPosition( pos );
-            if( state == VoxelState.Obstacle ) {
+            if( state == VoxelState.Air ) {
                 if( !voxelGrid.ContainsKey( gridPos ) ) {
                     voxelGrid.Add( gridPos, null );
                 }
             }
-            else if( state == VoxelState.Air ) {
+            else if( state == VoxelState.Obstacle ) {
                 voxelGrid.Remove( gridPos );
             }
         }
