@@ -340,6 +340,13 @@ namespace ZALVIFEN {
 					// If task text doesn't match, recreate the item
 					if (needsRecreate) {
 
+						_taskItems.RemoveAt(index);
+						foreach (var pair in _taskToItemMap) {
+							if (pair.Value == existingItem) {
+								_taskToItemMap.Remove(pair.Key);
+								break;
+							}
+						}
 						_taskToItemMap.Remove(task);
 						Destroy(existingItem.gameObject);
 					}
