@@ -167,6 +167,12 @@ namespace ZALVIFEN
                     isPouringOutParticles = true;
                     RpcStartPourOutParticles();
                 }
+
+                if (fillProgress <= 0f && isPouringOutParticles)
+                {
+                    isPouringOutParticles = false;
+                    RpcStopPourOutParticles();
+                }
             }
             else
             {
