@@ -121,8 +121,11 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdApplyProtection(uint pawnNetId)
+        private void CmdApplyProtection(uint pawnNetId, NetworkConnectionToClient sender = null)
         {
+            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+                return;
+
             ApplyProtection(pawnNetId);
         }
 
