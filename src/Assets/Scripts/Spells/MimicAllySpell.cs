@@ -240,9 +240,9 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdMimicTarget(NetworkIdentity targetNetworkIdentity)
+        private void CmdMimicTarget(NetworkIdentity targetNetworkIdentity, NetworkConnectionToClient sender = null)
         {
-            if (targetNetworkIdentity == null)
+            if (targetNetworkIdentity == null || NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
             {
                 return;
             }
@@ -680,9 +680,9 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdStopSpell(uint targetNetId)
+        private void CmdStopSpell(uint targetNetId, NetworkConnectionToClient sender = null)
         {
-            if (!activeTransforms.TryGetValue(targetNetId, out TargetTransformData transformData))
+            if (!activeTransforms.TryGetValue(targetNetId, out TargetTransformData transformData) || !IsTargetSender(transformData, sender))
             {
                 return;
             }
@@ -698,9 +698,9 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdSetMovementInput(uint targetNetId, Vector3 moveInput)
+        private void CmdSetMovementInput(uint targetNetId, Vector3 moveInput, NetworkConnectionToClient sender = null)
         {
-            if (!activeTransforms.TryGetValue(targetNetId, out TargetTransformData transformData))
+            if (!activeTransforms.TryGetValue(targetNetId, out TargetTransformData transformData) || !IsTargetSender(transformData, sender))
             {
                 return;
             }
@@ -716,9 +716,9 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdSetCameraDirection(uint targetNetId, Vector3 cameraForward, Vector3 cameraRight)
+        private void CmdSetCameraDirection(uint targetNetId, Vector3 cameraForward, Vector3 cameraRight, NetworkConnectionToClient sender = null)
         {
-            if (!activeTransforms.TryGetValue(targetNetId, out TargetTransformData transformData))
+            if (!activeTransforms.TryGetValue(targetNetId, out TargetTransformData transformData) || !IsTargetSender(transformData, sender))
             {
                 return;
             }
@@ -729,9 +729,9 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdJump(uint targetNetId)
+        private void CmdJump(uint targetNetId, NetworkConnectionToClient sender = null)
         {
-            if (!activeTransforms.TryGetValue(targetNetId, out TargetTransformData transformData))
+            if (!activeTransforms.TryGetValue(targetNetId, out TargetTransformData transformData) || !IsTargetSender(transformData, sender))
             {
                 return;
             }
@@ -754,6 +754,11 @@ namespace ZALVIFEN
 
                 RpcPlayJumpSfx(transformData.mimicProp.CurrentProp.transform.position);
             }
+        }
+
+        private bool IsTargetSender(TargetTransformData transformData, NetworkConnectionToClient sender)
+        {
+            return transformData.targetIdentity != null && (sender == null || transformData.targetIdentity.connectionToClient == sender);
         }
 
         [ClientRpc]
