@@ -504,8 +504,12 @@ namespace ZALVIFEN
         [Command]
         private void CmdSetCurrentTarget(NetworkIdentity target)
         {
-            if (target != null && IsTradeableTarget(target))
+            if (target != null && IsTradeableTarget(target) && casterPawn != null)
             {
+                float allowedDistance = IsAstralEyeActive() ? astralEyeSpell.sphereRadius : maxTradeDistance;
+                if (Vector3.Distance(casterPawn.LookOrigin, target.transform.position) > allowedDistance + sphereCastRadius)
+                    return;
+
                 currentTarget = target;
                 isOffering = true;
                 offerStartTime = Time.time;
