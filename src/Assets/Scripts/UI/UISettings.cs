@@ -337,6 +337,7 @@ namespace ZALVIFEN
             {
                 voiceManager.OnMicrophoneDevicesChanged += OnMicrophoneDevicesChanged;
                 voiceManager.OnMicrophoneDeviceChanged += OnMicrophoneDeviceChanged;
+                voiceManager.OnLocalisationsChanged -= RefreshVoiceLanguages;
                 voiceManager.OnLocalisationsChanged += RefreshVoiceLanguages;
             }
         }
@@ -622,8 +623,9 @@ namespace ZALVIFEN
             SetVoiceCastHold(voiceCastHoldSetting.GetValue());
             SetInventoryAutoHide(inventoryAutoHideSetting.GetValue());
 
-            SetToggleCrouch(toggleCrouchSetting.GetValue());
-            SetToggleSprint(toggleSprintSetting.GetValue());
+            bool gamepad = InputManager.Instance != null && InputManager.Instance.InputMode == InputMode.Gamepad;
+            SetToggleCrouch(gamepad ? controllerToggleCrouchSetting.GetValue() : toggleCrouchSetting.GetValue());
+            SetToggleSprint(gamepad ? controllerToggleSprintSetting.GetValue() : toggleSprintSetting.GetValue());
             SetVhs(vhsSetting.GetValue());
         }
 
