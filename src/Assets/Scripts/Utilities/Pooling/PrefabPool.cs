@@ -14,6 +14,7 @@ namespace Pooling
         private static readonly Dictionary<GameObject, Stack<GameObject>> Available = new Dictionary<GameObject, Stack<GameObject>>();
         private static readonly Dictionary<GameObject, GameObject> InstanceToPrefab = new Dictionary<GameObject, GameObject>();
         private static readonly HashSet<GameObject> Idle = new HashSet<GameObject>();
+        private static readonly Dictionary<GameObject, int> Generation = new Dictionary<GameObject, int>();
         private static PoolRoot _root;
 
         public static void Initialize(IEnumerable<PrefabPoolLibrary.PooledPrefab> pooledPrefabs)
@@ -110,8 +111,15 @@ namespace Pooling
 
         private static IEnumerator DespawnRoutine(GameObject instance, float delay)
         {
+            int generation;
+            Generation.TryGetValue(instance, out generation);
             yield return new WaitForSeconds(delay);
-            Despawn(instance);
+            int current;
+            Generation.TryGetValue(instance, out current);
+            if (current == generation)
+            {
+                Despawn(instance);
+            }
         }
 
         private static GameObject CreateInstance(GameObject prefab)
@@ -129,6 +137,7 @@ namespace Pooling
             instance.transform.SetParent(GetRoot().transform, false);
             Available[InstanceToPrefab[instance]].Push(instance);
             Idle.Add(instance);
+            Generation[instance] = Generation.TryGetValue(instance, out int released) ? released + 1 : 1;
         }
 
         private static PoolRoot GetRoot()
@@ -154,6 +163,7 @@ namespace Pooling
             Available.Clear();
             InstanceToPrefab.Clear();
             Idle.Clear();
+            Generation.Clear();
         }
     }
 }
