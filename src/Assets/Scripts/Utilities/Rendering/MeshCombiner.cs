@@ -46,6 +46,7 @@ public class MeshCombiner : MonoBehaviour
             }
 
             Matrix4x4 toCombined = worldToLocal * filter.transform.localToWorldMatrix;
+            bool flipWinding = toCombined.determinant < 0f;
             int vertexOffset = vertices.Count;
 
             Vector3[] meshVertices = mesh.vertices;
@@ -70,9 +71,11 @@ public class MeshCombiner : MonoBehaviour
                     slot = materials.Count - 1;
                 }
 
-                foreach (int index in mesh.GetTriangles(subMesh))
+                int[] triangles = mesh.GetTriangles(subMesh);
+                for (int t = 0; t < triangles.Length; t++)
                 {
-                    subMeshes[slot].Add(vertexOffset + index);
+                    int source = flipWinding && t % 3 != 0 ? t + (t % 3 == 1 ? 1 : -1) : t;
+                    subMeshes[slot].Add(vertexOffset + triangles[source]);
                 }
             }
 
