@@ -144,6 +144,7 @@ namespace ZALVIFEN
             _dropCoroutine = null;
         }
 
+        [ClientRpc]
         private void RpcPlayDropAnimation()
         {
             if (Animator != null)
