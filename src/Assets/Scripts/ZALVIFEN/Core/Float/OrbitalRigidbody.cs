@@ -29,7 +29,7 @@ namespace ZALVIFEN
         public Transform OrbitTarget
         {
             get => orbitTarget;
-            set => orbitTarget = value;
+            set { orbitTarget = value; IsOrbiting = value != null; }
         }
 
         public float OrbitRadius
@@ -67,7 +67,7 @@ namespace ZALVIFEN
 
         private void FixedUpdate()
         {
-            if (orbitTarget == null) return;
+            if (orbitTarget == null || !IsOrbiting) return;
 
             UpdateOrbit();
         }
