@@ -747,10 +747,28 @@ namespace ZALVIFEN
                         ((targetRigidbody != null && pawn.GrabInteractions.GrabbedRb == targetRigidbody) ||
                          objectNetId != 0 && pawn.GrabInteractions.GrabbedObject.netId == objectNetId))
                     {
-                        pawn.GrabInteractions.ReleaseGrab();
+                        if (pawn.GrabInteractions.isLocalPlayer)
+                        {
+                            pawn.GrabInteractions.ReleaseGrab();
+                        }
+                        else
+                        {
+                            pawn.GrabInteractions.ReleaseRemoteGrab();
+                        }
                     }
                 }
             }
+        }
+
+        private void ReleaseRemoteGrab()
+        {
+            if (TryGetNetworkIdentityFromNetId(_grabbedObject.netId, out NetworkIdentity grabbedIdentity) &&
+                grabbedIdentity.TryGetComponent(out IGrabable<NetworkIdentity> grabbable) && grabbable != null)
+            {
+                grabbable.ReleaseGrab(this.netIdentity);
+            }
+
+            ClearGrabbedObject();
         }
 
         private void EnableClientIgnoreCollision()
