@@ -75,6 +75,9 @@ namespace ZALVIFEN
 
         private void FixedUpdate()
         {
+            if (!isServer)
+                return;
+
             // Only run the trap if it isn't already doing it
             if (coroutine != null)
                 return;
