@@ -156,6 +156,7 @@ namespace ZALVIFEN
             if (isServer)
             {
                 isOn = !isOn;
+                resetTimer = 0f;
 
                 if (_setActiveObj != null)
                     _setActiveObj.SetActive(isOn);
@@ -197,10 +198,10 @@ namespace ZALVIFEN
         private void OnIsOnChanged(bool oldValue, bool newValue)
         {
             if (_setActiveObj != null)
-                _setActiveObj.SetActive(isOn);
+                _setActiveObj.SetActive(newValue);
 
             // Take a hit from the server, we should update visuals now
-            if (isOn)
+            if (newValue)
             {
                 BeginLerpAnim();
 
