@@ -70,8 +70,8 @@ namespace ZALVIFEN
             if (!_isActive)
             {
                 _isActive = true;
-                _inactiveTimer = 0f;
             }
+            _inactiveTimer = 0f;
 
             // Handle active note
             int newMidi;
@@ -101,7 +101,8 @@ namespace ZALVIFEN
 
         private void OnSync(int o, int n)
         {
-            UnpackData(n, out _midi, out _noteLength, out _volume, out _isActive);
+            if (!isLocalPlayer)
+                UnpackData(n, out _midi, out _noteLength, out _volume, out _isActive);
             _frequency = FrequencyFromMidi(_midi);
         }
 
