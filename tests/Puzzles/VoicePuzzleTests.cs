@@ -65,6 +65,19 @@ public class VoicePuzzleTests
         Assert.False(puzzle.IsCompleted);
     }
 
+    [Fact]
+    public void Falling_silent_breaks_the_hold_of_the_right_note()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        var puzzle = EnterPitch(world);
+
+        SingShown(world, puzzle, 35);
+        world.Frames(40);
+        SingShown(world, puzzle, 35);
+        Assert.Equal("E:4:1.00", Text(puzzle, "Target"));
+        Assert.False(puzzle.IsCompleted);
+    }
+
     // The tablet's words, as it shows them (each coloured by whether it has been spoken yet).
     private static string[] Words(ParagraphVoicePuzzle tablet, out int spoken)
     {

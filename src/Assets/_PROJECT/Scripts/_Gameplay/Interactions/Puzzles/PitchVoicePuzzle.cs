@@ -70,7 +70,7 @@ namespace ZALVIFEN
             if (_completed || _stages.Length == 0) return;
 
             PruneNullPawns();
-            if (!TryGetLoudestPawn(out var loudest)) return;
+            if (!TryGetLoudestPawn(out var loudest)) { _currentStageDuration = 0f; return; }
 
             var targetStage = _stages[_stage];
             int targetMidi = (targetStage.Octave + 1) * 12 + (int)targetStage.Note;
