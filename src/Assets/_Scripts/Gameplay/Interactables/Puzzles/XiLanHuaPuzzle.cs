@@ -177,7 +177,7 @@ namespace ZALVIFEN
 
             this.FadeArchMaterials();
             this.FadeDoorMaterials();
-            this.RotateDoors(open: false);
+            this.RotateDoors(open: this.state == XiLanHuaPuzzleState.Open);
 
             // Subscribe to language change event
             if (Service.Get(out VoiceManager voiceManager))
@@ -289,7 +289,7 @@ namespace ZALVIFEN
                 Debug.Log("[XiLanHuaPuzzle] [GOOD] Unregister voice command for " + other.gameObject.name);
                 pawn.Voice.OnVoiceResult -= OnVoiceCommand;
 
-                if (UIManager.Instance?.uiChat != null)
+                if (UIManager.Instance?.uiChat != null && this.numPlayersInTrigger <= 1)
                 {
                     UIManager.Instance.uiChat.OnMessageSendVoice -= OnVoiceCommand;
                 }
@@ -329,6 +329,11 @@ namespace ZALVIFEN
                         if (audioManager != null)
                         {
                             audioManager.PlayEvent(this.activateSfx, default, 1f, true, this.transform);
+                            if (this.idleLoopInstance.isValid())
+                            {
+                                this.idleLoopInstance.stop(STOP_MODE.ALLOWFADEOUT);
+                                this.idleLoopInstance.release();
+                            }
                             this.idleLoopInstance = audioManager.PlayLoopingEvent(this.idleLoopSfx, default, 1f, true, this.transform);
                         }
 
