@@ -436,15 +436,15 @@ namespace ZALVIFEN
                 return;
             }
 
-            if (_currentPageIndex >= UnlockedPages.Count - 1)
+            if ((_currentPageIndex < 0 || _currentPageIndex >= UnlockedPages.Count - 1) && _currentPage == null)
             {
                 return;
             }
 
-            if (_currentPageIndex >= UnlockedPages.Count - 1 && _currentPage != null)
+            if ((_currentPageIndex < 0 || _currentPageIndex >= UnlockedPages.Count - 1) && _currentPage != null)
             {
                 _currentPageIndex = UnlockedPages.IndexOf(_currentPage.Id);
-                if (_currentPageIndex >= UnlockedPages.Count - 1)
+                if (_currentPageIndex < 0 || _currentPageIndex >= UnlockedPages.Count - 1)
                 {
                     return;
                 }
