@@ -523,7 +523,7 @@ namespace ZALVIFEN
                 }
             }
 
-            if (!hasValidLevitation)
+            if (!hasValidLevitation && Time.time - startTime > pickupWindow)
             {
                 StopController();
                 return;
