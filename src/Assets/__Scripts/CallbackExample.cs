@@ -217,6 +217,7 @@ public class CallbackExample : MonoBehaviour
 
                     // spawn key
                     GameObject playerKey = Instantiate(KeyPrefab, roomPosition + mousePosition, Quaternion.identity);
+                    this.keys.Add(playerKey);
 
                     var keyRenderer = playerKey.GetComponentInChildren<Renderer>();
                     keyRenderer.material.color = DungeonGenerator.GetKeyColor(current_node.keyIDs[j]);
