@@ -66,7 +66,7 @@ public class FollowTransformAndRotation : MonoBehaviour
                 Vector3 relativeOffset = _target.TransformDirection(_offset);
 
                 // Apply the relative offset to the position
-                transform.position += relativeOffset;
+                transform.position = _target.position + relativeOffset;
             }
         }
         else if (_followToLastPosition && _hasLastKnownPosition && !_hasReachedLastPosition)
