@@ -194,7 +194,7 @@ namespace ZALVIFEN
         /// <summary>
         /// Command to request goblin spawn from client
         /// </summary>
-        [Command]
+        [Command(requiresAuthority = false)]
         private void CmdSpawnGoblin()
         {
             if (!CanSpawnMore())
