@@ -142,7 +142,7 @@ namespace BAP.HFSM
         {
             StateTrigger trigger = _current.Trigger;
 
-            while (_enteredCount < _current.Behaviours.Count)
+            while (_phase == Phase.Entering && _enteredCount < _current.Behaviours.Count)
             {
                 if (trigger.EnterBlocked || _pendingTrigger.HasValue)
                     break;
@@ -152,7 +152,7 @@ namespace BAP.HFSM
                 behaviour.OnEnter();
             }
 
-            if (trigger.EnterBlocked)
+            if (_phase != Phase.Entering || trigger.EnterBlocked)
                 return false;
 
             _phase = Phase.Active;
