@@ -78,6 +78,7 @@ namespace ZALVIFEN
         private float lastJumpTime = 0f;
         private float jumpCooldown = 0.5f;
         private NetworkIdentity targetPropIdentity;
+        private bool awaitingPossessTarget;
 
         Vector3 lastSentCameraForward = Vector3.forward;
         Vector3 lastSentCameraRight = Vector3.right;
@@ -117,10 +118,11 @@ namespace ZALVIFEN
 
         public override void OnSpellActivate()
         {
-            // Set cast start time (server only)
+            // Set cast start time and await the target (server only)
             if (isServer)
             {
                 castStartTime = Time.time;
+                awaitingPossessTarget = true;
             }
 
             GetSpawnPositionRotation(out var spawnPosition, out var spawnRotation);
@@ -257,11 +259,22 @@ namespace ZALVIFEN
 
 
         [Command(requiresAuthority = false)]
-        private void CmdPossessTarget(NetworkIdentity targetProp)
+        private void CmdPossessTarget(NetworkIdentity targetProp, NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender) || !awaitingPossessTarget)
+            {
+                return;
+            }
+            awaitingPossessTarget = false;
+
             if (targetProp == null)
             {
                 Debug.LogWarning("Target prop is null");
+                return;
+            }
+
+            if (!IsValidPossessTarget(targetProp))
+            {
                 return;
             }
             
@@ -271,6 +284,34 @@ namespace ZALVIFEN
             
             // Spawn the mimic prop on the server
             SpawnObject();
+        }
+
+        private bool IsCasterConnection(NetworkConnectionToClient sender)
+        {
+            return casterIdentity != null && (sender == null || sender == casterIdentity.connectionToClient);
+        }
+
+        private bool IsValidPossessTarget(NetworkIdentity targetProp)
+        {
+            if (casterPawn == null || targetProp == casterIdentity
+                || !targetProp.TryGetComponent<NetworkPhysicsPropDestroy>(out _)
+                || targetProp.TryGetComponent<Pawn>(out _)
+                || targetProp.TryGetComponent<NpcBehaviour>(out _)
+                || (targetProp.TryGetComponent<TaggableObject>(out var taggable) && taggable.HasTag(TagReferences.ImmovableTag)))
+            {
+                return false;
+            }
+
+            Vector3 origin = casterPawn.LookOrigin;
+            float reach = maxPossessDistance + sphereCastRadius;
+            foreach (var collider in targetProp.GetComponentsInChildren<Collider>())
+            {
+                if (collider.bounds.SqrDistance(origin) <= reach * reach)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         [Server]
@@ -668,14 +709,22 @@ namespace ZALVIFEN
         }
         
         [Command(requiresAuthority = false)]
-        private void CmdStopSpell()
+        private void CmdStopSpell(NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender))
+            {
+                return;
+            }
             StopSpell();
         }
         
         [Command(requiresAuthority = false)]
-        private void CmdSetMovementInput(Vector3 moveInput)
+        private void CmdSetMovementInput(Vector3 moveInput, NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender))
+            {
+                return;
+            }
             currentMoveDirection = moveInput;
             currentInputMagnitude = moveInput.magnitude;
             
@@ -688,15 +737,24 @@ namespace ZALVIFEN
         }
         
         [Command(requiresAuthority = false)]
-        private void CmdSetCameraDirection(Vector3 cameraForward, Vector3 cameraRight)
+        private void CmdSetCameraDirection(Vector3 cameraForward, Vector3 cameraRight, NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender))
+            {
+                return;
+            }
             currentCameraForward = cameraForward;
             currentCameraRight = cameraRight;
         }
         
         [Command(requiresAuthority = false)]
-        private void CmdJump()
+        private void CmdJump(NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender))
+            {
+                return;
+            }
+
             // Check jump cooldown
             if (Time.time - lastJumpTime < jumpCooldown)
             {
@@ -756,6 +814,7 @@ namespace ZALVIFEN
         [Command]
         private void CmdFizzled()
         {
+            awaitingPossessTarget = false;
             RpcFizzled();
         }
         #endregion
