@@ -199,6 +199,10 @@ namespace ZALVIFEN
                 }
 
                 TickTarget();
+                if (_target != newTarget)
+                {
+                    return;
+                }
             }
 
             OnTargetChanged?.Invoke(oldTarget, newTarget);
