@@ -61,6 +61,7 @@ namespace ZALVIFEN.Npc.Fetch
         private Material _eyeOriginalMaterialInst;
         private Material _eyeScreamMaterialInst;
         private bool _isLerpingLayerWeight;
+        private float _layerWeightLerpStartTime;
         private float _currentLayerWeight;
         private float _targetLayerWeight;
         private int _upperOverrideLayerIndex;
@@ -183,7 +184,7 @@ namespace ZALVIFEN.Npc.Fetch
         {
             if (_isLerpingLayerWeight)
             {
-                var t = Mathf.Clamp01((Time.time / _layerWeightLerpDuration));
+                var t = Mathf.Clamp01(((Time.time - _layerWeightLerpStartTime) / _layerWeightLerpDuration));
                 _currentLayerWeight = Mathf.Lerp(_currentLayerWeight, _targetLayerWeight, t);
                 _npcBehaviour.Animator.SetLayerWeight(_upperOverrideLayerIndex, _currentLayerWeight);
 
@@ -410,6 +411,7 @@ namespace ZALVIFEN.Npc.Fetch
             else
             {
                 _targetLayerWeight = 0f;
+                _layerWeightLerpStartTime = Time.time;
                 _isLerpingLayerWeight = true;
             
                 _npcBehaviour.Animator.CrossFadeInFixedTime("None", 0.5f, _upperOverrideLayerIndex);
