@@ -17,6 +17,7 @@ namespace ZALVIFEN
         private static readonly List<GameplayTag> _tempTagsList2 = new List<GameplayTag>(16);
         private static readonly List<(GameplayTag tag, TagBehaviourSO behavior)> _keysToRemoveCache = new List<(GameplayTag, TagBehaviourSO)>(8);
         private static readonly List<TagBehaviourSO> _tempBehaviorsList = new List<TagBehaviourSO>(8);
+        private static readonly List<TagBehaviourSO> _tickBehaviorsList = new List<TagBehaviourSO>(8);
 
         [SyncVar(hook = nameof(OnTagsBitmaskChanged))]
         private ulong tagsBitmask;
@@ -85,12 +86,13 @@ namespace ZALVIFEN
                 var tag = Tags[i];
 
                 // Check each behavior for this tag
-                for (int j = 0; j < tag.Behaviors.Count; j++)
+                GetAllBehaviorsForTag(tag, _tickBehaviorsList);
+                for (int j = 0; j < _tickBehaviorsList.Count; j++)
                 {
-                    var behavior = tag.Behaviors[j];
+                    var behavior = _tickBehaviorsList[j];
 
                     // Skip if not tickable
-                    if (!behavior.IsTickable)
+                    if (behavior == null || !behavior.IsTickable)
                         continue;
 
                     var key = (tag, behavior);
@@ -136,7 +138,7 @@ namespace ZALVIFEN
         {
             base.OnStartClient();
 
-            if (tagsBitmask != 0)
+            if (tagsBitmask != 0 && !isServer)
             {
                 ProcessInitialTags();
             }
@@ -501,9 +503,9 @@ namespace ZALVIFEN
                 List<Material> materialList = new List<Material>(originalMaterials[kvp.Key]);
 
                 // Apply materials based on the sorted priority list
-                for (int j = 0; j < activeMaterialOverrides.Count; j++)
+                for (int j = 0; j < materialList.Count && activeMaterialOverrides.Count > 0; j++)
                 {
-                    materialList[j] = activeMaterialOverrides[j].material;
+                    materialList[j] = activeMaterialOverrides[0].material;
                 }
 
                 // Assign the materials to the renderer
@@ -580,6 +582,8 @@ namespace ZALVIFEN
                     for (int i = 0; i < materials.Length; i++)
                     {
                         Material mat = materials[i];
+                        if (mat == null)
+                            continue;
                         mat.DisableKeyword("_EMISSIONOVERLAY_ON");
                         mat.SetTexture("_EmissionOverlayTexture", null);
                         mat.SetColor("_EmissionOverlayColor", Color.clear);
@@ -618,7 +622,7 @@ namespace ZALVIFEN
                 for (int i = 0; i < kvp.Key.materials.Length; i++)
                 {
                     Material currentMaterial = kvp.Key.materials[i];
-                    if (!currentMaterial.HasProperty("_EmissionOverlayTexture"))
+                    if (currentMaterial == null || !currentMaterial.HasProperty("_EmissionOverlayTexture"))
                     {
                         continue;
                     }
