@@ -47,7 +47,14 @@ namespace ZALVIFEN
             // Subscribe to grounded state changes
             Pawn.Blackboard.OnGroundedStateChangedEvent += OnGroundedStateChanged;
             Pawn.Blackboard.OnLandedEvent += OnLanded;
+        }
+
+        public override void OnEnterState(IState fromState = null)
+        {
+            base.OnEnterState(fromState);
+
             // Subscribe to Footstep Animation event handling
+            Pawn.View.AnimationEvents.OnFootstep -= OnFootstep;
             Pawn.View.AnimationEvents.OnFootstep += OnFootstep;
         }
 
@@ -58,6 +65,7 @@ namespace ZALVIFEN
             // Unsubscribe from events
             Pawn.Blackboard.OnGroundedStateChangedEvent -= OnGroundedStateChanged;
             Pawn.Blackboard.OnLandedEvent -= OnLanded;
+            Pawn.View.AnimationEvents.OnFootstep -= OnFootstep;
 
             // Stop sounds
             if (surfaceLoopInstance.isValid())
