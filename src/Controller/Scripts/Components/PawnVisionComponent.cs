@@ -378,7 +378,6 @@ namespace ZALVIFEN
                         // Found new highest priority - reset angle tracking
                         if (priority > highestPriority)
                         {
-                            highestPriority = priority;
                             hasNewPriority = true;
                         }
                     }
@@ -405,6 +404,8 @@ namespace ZALVIFEN
 
                     if (shouldSelect)
                     {
+                        if (usePriority)
+                            highestPriority = priorityFunc(component);
                         nearestAngle = angle;
                         nearestComponent = component;
                         hitCollider = col;
