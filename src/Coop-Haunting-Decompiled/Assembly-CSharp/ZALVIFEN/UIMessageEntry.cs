@@ -26,6 +26,7 @@ namespace ZALVIFEN
         // Shows the message, or refreshes it in place when it is already shown.
         public void Initialise(string title, string progress, string points, int identifier)
         {
+            bool isNewMessage = !IsShown || identifier == -1 || Identifier != identifier;
             Identifier = identifier;
 
             if (titleText != null)
@@ -41,7 +42,7 @@ namespace ZALVIFEN
                 pointsText.text = points;
             }
 
-            if (!IsShown)
+            if (isNewMessage)
             {
                 ShownSince = Time.time;
             }
