@@ -130,6 +130,7 @@ namespace ZALVIFEN
             rotating = false;
             currentStep = 0;
             GetTargetRotation(currentStep);
+            _target.rotation = targetRotation;
         }
 
         [ClientRpc]
