@@ -123,6 +123,24 @@ public class TaskTests
     }
 
     [Fact]
+    public void A_freed_sword_tells_its_listeners_once_who_freed_it()
+    {
+        using GameWorld world = GameWorld.StartInHub();
+        DungeonPlay.EnterDungeon(world);
+        GameObject sword = Object.Instantiate(Tasks.StuckSword(), InFront(world), Quaternion.identity);
+        var unstick = sword.GetComponent<UnstickTrigger>();
+        var freedBy = new System.Collections.Generic.List<NetworkIdentity>();
+        unstick.onUnstick = new UnityEngine.Events.UnityEvent<NetworkIdentity>();
+        unstick.onUnstick.AddListener(freedBy.Add);
+        NetworkServer.Spawn(sword);
+        world.Frames(5);
+        world.Do("press Interact");
+        world.Frames(5);
+
+        Assert.Equal(new[] { world.Pawn.netIdentity }, freedBy);
+    }
+
+    [Fact]
     public void Keeping_a_stream_on_the_basin_counts_its_seconds()
     {
         using GameWorld world = GameWorld.StartInHub();

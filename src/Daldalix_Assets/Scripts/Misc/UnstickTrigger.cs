@@ -113,7 +113,8 @@ namespace ZALVIFEN
         [ClientRpc]
         void RpcUnstick()
         {
-            Unstick();
+            if (isClientOnly)
+                Unstick();
 
             if (Service.Get<AudioManager>(out var audioManager))
                 if (!unstickEvent.IsNull)
@@ -131,7 +132,8 @@ namespace ZALVIFEN
         [ClientRpc]
         void RpcStick()
         {
-            Stick();
+            if (isClientOnly)
+                Stick();
 
             if (Service.Get<AudioManager>(out var audioManager))
                 if (!stickEvent.IsNull)
