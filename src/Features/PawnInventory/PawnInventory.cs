@@ -59,10 +59,12 @@ namespace ZALVIFEN
                 propInteractions.OnHandPropsChanged += OnHandPropsChangedPersist;
             }
 
+            _suppressPersist = true;
             while (inventoryItems.Count < MaxInventorySize)
             {
                 inventoryItems.Add(InventoryItem.Empty);
             }
+            _suppressPersist = false;
 
             if (!string.IsNullOrEmpty(pawn?.PlayerId))
             {
