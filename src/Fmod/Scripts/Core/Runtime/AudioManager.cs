@@ -511,6 +511,7 @@ namespace ZALVIFEN
                 _activeReverbSnapshot.stop(STOP_MODE.ALLOWFADEOUT);
                 _activeReverbSnapshot.release();
             }
+            _currentReverbIndex = -1;
         }
         private void ApplyReverbConfig(AudioMixer mixer, RoomReverbConfig from, RoomReverbConfig to, float t)
         {
