@@ -174,6 +174,11 @@ namespace ZALVIFEN
                 leftSidePage.transform.localRotation = leftSideClosedPageRotation;
                 rightSidePage.transform.localRotation = rightSideClosedPageRotation;
             }
+            else
+            {
+                openPageLerp = true;
+                openPageLerpTime = 0f;
+            }
 
             if (Service.Get(out AudioManager audioManager))
             {
