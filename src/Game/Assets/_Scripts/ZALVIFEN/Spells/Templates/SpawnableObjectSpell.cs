@@ -14,6 +14,8 @@ namespace ZALVIFEN
 
         protected List<T> activeSpawnedObjects = new List<T>();
 
+        private float pendingVerticalAngle;
+
         /// <summary>
         /// Spawns the spell's prefab on the server
         /// </summary>
@@ -199,11 +201,13 @@ namespace ZALVIFEN
         protected virtual void SpawnSingleObject(Vector3 position, Quaternion rotation)
         {
             // Apply vertical randomness for single projectiles too
+            pendingVerticalAngle = 0f;
             var projectileData = spellData.objectToSpawnPrefab.GetComponent<BaseProjectile>()?.ProjectileData;
             if (projectileData != null && projectileData.verticalDegreeRandomness > 0f)
             {
                 float verticalRandomness = Random.Range(-projectileData.verticalDegreeRandomness, projectileData.verticalDegreeRandomness);
                 rotation = ApplyVerticalRandomness(rotation, verticalRandomness);
+                pendingVerticalAngle = verticalRandomness;
             }
 
             GameObject spawnedObject = Instantiate(spellData.objectToSpawnPrefab, position, rotation);
@@ -327,6 +331,11 @@ namespace ZALVIFEN
             if (spawnable is IInstantSpellSpawnable instantSpawnable)
             {
                 GetFireDirection(spawnable.transform.position, out Vector3 direction);
+                if (pendingVerticalAngle != 0f)
+                {
+                    direction = Quaternion.AngleAxis(pendingVerticalAngle, Vector3.Cross(Vector3.up, direction)) * direction;
+                    pendingVerticalAngle = 0f;
+                }
                 instantSpawnable.Fire(direction);
                 return;
             }
