@@ -104,7 +104,10 @@ namespace ZALVIFEN
             }
             else
             {
-                CmdSetFullCharges();
+                if (isServer)
+                    SetFullCharges();
+                else
+                    CmdSetFullCharges();
                 OnCastFailed();
                 OnSpellDeactivate();
             }
@@ -212,7 +215,7 @@ namespace ZALVIFEN
             
             if (shrinkedObjects.ContainsKey(targetIdentity))
             {
-                CmdSetFullCharges();
+                SetFullCharges();
                 OnCastFailed();
                 return;
             }
@@ -298,7 +301,7 @@ namespace ZALVIFEN
             if (pawn.PawnStatus != null && pawn.PawnStatus.HasStatus(pawnShrinkStatusSO))
             {
                 Debug.Log($"Pawn {pawnIdentity.gameObject.name} is already shrinked");
-                CmdSetFullCharges();
+                SetFullCharges();
                 OnCastFailed();
                 return;
             }
@@ -319,7 +322,7 @@ namespace ZALVIFEN
             if (shrinkedNpcs.ContainsKey(npcIdentity))
             {
                 Debug.Log($"NPC {npcIdentity.gameObject.name} is already shrinked");
-                CmdSetFullCharges();
+                SetFullCharges();
                 OnCastFailed();
                 return;
             }
@@ -389,7 +392,10 @@ namespace ZALVIFEN
         
         private void OnCastFailed()
         {
-            CmdFizzled();
+            if (isServer)
+                RpcFizzled();
+            else
+                CmdFizzled();
         }
         
         [Command]
