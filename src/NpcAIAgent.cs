@@ -235,7 +235,9 @@ namespace ZALVIFEN
         
         public void ResetPath()
         {
-            _destination = Vector3.zero;
+            _destination = transform.position;
+            _nextPathCalculationTime = -1f;
+            _pathPending = false;
             _path.ClearCorners();
             _pathCorners = new Vector3[0];
             _currentCornerIndex = 0;
