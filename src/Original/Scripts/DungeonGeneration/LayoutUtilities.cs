@@ -44,7 +44,8 @@ namespace DungeonGeneration
             Vector3 rotatedSize = rotation * worldBounds.center;
 
             Vector3 voxelCenter = WorldToVoxelGrid(worldPosition + rotatedSize);
-            Vector3 voxelSize = worldBounds.size / DungeonGenerator.voxelScale;
+            Vector3 rotatedExtent = rotation * worldBounds.size;
+            Vector3 voxelSize = new Vector3(Mathf.Abs(rotatedExtent.x), Mathf.Abs(rotatedExtent.y), Mathf.Abs(rotatedExtent.z)) / DungeonGenerator.voxelScale;
 
             return new Bounds(voxelCenter, voxelSize);
         }
