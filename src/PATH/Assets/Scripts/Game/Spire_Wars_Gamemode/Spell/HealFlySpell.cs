@@ -390,7 +390,7 @@ namespace ZALVIFEN {
 			
 			// Heal if target still exists and caster is close enough to it - regardless of why flight stopped
 			if (casterPawn != null && targetPawn != null) {
-				float finalDistance = Vector3.Distance(casterPawn.transform.position, targetPawn.transform.position);
+				float finalDistance = Vector3.Distance(casterPawn.transform.position, targetPawn.transform.position + Vector3.up * flyHeightOffset);
 				
 				if (finalDistance <= healDistance) {
 					CmdHealTargetAfterFlight(targetPawn.netId);
