@@ -389,7 +389,7 @@ namespace ZALVIFEN.Npc.Mimic
                 base.OnExitState(toState);
                 if (!_sm.isServer) return;
                 
-                if (!grabbed) GrabPawn();
+                if (!(toState is EatingState)) _sm.GrabbedPawn = null;
             }
 
             private void GrabPawn()
