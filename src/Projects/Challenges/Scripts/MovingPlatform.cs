@@ -73,7 +73,7 @@ namespace ZALVIFEN
             _worldPosition = transform.position;
             _initialRotation = transform.rotation;
             _startPosition = _worldPosition + (_initialRotation * waypoints[0]);
-            _targetPosition = _worldPosition + (_initialRotation * waypoints[1]);
+            _targetPosition = _worldPosition + (_initialRotation * waypoints[reverse && loop ? waypoints.Count - 1 : 1]);
         }
         private void OnEnable()
         {
