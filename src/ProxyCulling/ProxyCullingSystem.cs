@@ -646,6 +646,14 @@ namespace ProxyCulling
                 if (proxy.IsVisible != shouldBeVisible)
                 {
                     proxy.SetVisibility(shouldBeVisible);
+                    if (shouldBeVisible)
+                    {
+                        m_CurrentlyVisibleProxies.Remove(proxy);
+                    }
+                    else
+                    {
+                        m_CurrentlyVisibleProxies.Add(proxy);
+                    }
                 }
             }
         }
