@@ -218,6 +218,7 @@ namespace ZALVIFEN
 
             // Calculate target scale
             Vector3 startScale = originalAnimatorScale * currentScale;
+            float startScaleMultiplier = currentScale;
             Vector3 targetScale = originalAnimatorScale * targetScaleMultiplier;
             
             float elapsedTime = 0f;
@@ -261,8 +262,8 @@ namespace ZALVIFEN
                 if (animatorTransform != null && targetRigidbody != null)
                 {
                     // Scale animation
-                    Vector3 currentScale = Vector3.Lerp(startScale, targetScale, scaleT);
-                    animatorScale = currentScale;
+                    currentScale = Mathf.Lerp(startScaleMultiplier, targetScaleMultiplier, scaleT);
+                    animatorScale = originalAnimatorScale * currentScale;
 
                     // Position animation - move to target object's bounds center
                     Collider targetCollider = targetRigidbody.GetComponentInChildren<Collider>();
@@ -271,8 +272,8 @@ namespace ZALVIFEN
                         Bounds targetBounds = targetCollider.bounds;
                         Vector3 targetCenter = targetBounds.center;
                         
-                        // Convert world position to local position relative to this object
-                        Vector3 targetLocalPosition = animatorTransform.InverseTransformPoint(targetCenter);
+                        // Convert world position to local position relative to the animator's parent
+                        Vector3 targetLocalPosition = animatorTransform.parent != null ? animatorTransform.parent.InverseTransformPoint(targetCenter) : targetCenter;
                         
                         // Interpolate from current position to target position
                         Vector3 currentPosition = Vector3.Lerp(animatorTransform.localPosition, targetLocalPosition, scaleT);
