@@ -84,10 +84,13 @@ namespace ProxyCulling
             ProxyCullable[] existingCullables = Object.FindObjectsByType<ProxyCullable>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             foreach (var cullable in existingCullables)
             {
-                Add(cullable);
+                if (cullable.isActiveAndEnabled)
+                {
+                    Add(cullable);
+                }
             }
 
-            MarkClean(); // Reset dirty state after repopulation
+            MarkDirty(); // Repopulated collection needs a GPU update
         }
 
         public static void MarkDirty()
