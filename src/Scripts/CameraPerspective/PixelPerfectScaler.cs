@@ -120,8 +120,8 @@ public class PixelPerfectScaler : MonoBehaviour
                 break;
         }
         
-        _lastCanvasWidth = canvasPixelWidth;
-        _lastCanvasHeight = canvasPixelHeight;
+        _lastCanvasWidth = canvasPixelRect.width;
+        _lastCanvasHeight = canvasPixelRect.height;
 
         if (canvasPixelWidth <= 0 || canvasPixelHeight <= 0)
         {
