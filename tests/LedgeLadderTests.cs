@@ -65,7 +65,7 @@ public class LedgeLadderTests
         world.RunUntil(() => world.State() is ControllerStateLadderClimbing, 10);
         Assert.Same(ladder.GetComponent<Ladder>(), ((ControllerStateLadderClimbing)world.State()).CurrentLadder);
         world.Do("set Move 0 1");
-        world.Frames(20);
+        world.Frames(45);
         Assert.IsType<ViewStateLadderClimbing>(world.Pawn.View.StateMachine.CurrentState);
         Assert.True(world.Pawn.transform.position.y > 0.5f);
         world.Do("press Jump");

@@ -121,16 +121,20 @@ namespace ZALVIFEN
         private void HandleClimbingInput()
         {
             Vector3 moveInput = InputProvider.Get3DMoveInput();
+            float ladderLength = Vector3.Distance(
+                _currentLadder.BottomReference.position,
+                _currentLadder.TopPosition
+            );
 
             if (Mathf.Abs(moveInput.z) > 0.1f)
             {
                 if (moveInput.z > 0 && !_isAtTop)
                 {
-                    _climbProgress += _settings.climbSpeed * Time.deltaTime;
+                    _climbProgress += _settings.climbSpeed * Time.deltaTime / ladderLength;
                 }
                 else if (moveInput.z < 0 && !_isAtBottom)
                 {
-                    _climbProgress -= _settings.climbSpeed * Time.deltaTime;
+                    _climbProgress -= _settings.climbSpeed * Time.deltaTime / ladderLength;
                 }
             }
         }
