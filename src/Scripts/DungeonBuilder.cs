@@ -182,8 +182,8 @@ public class DungeonBuilder
         // If doorA is marked exterior and doorB is not, use doorB for positioning
         Door usePositionDoor = doorA;
         RoomData useRoom = roomA;
-        if (doorB != null && doorB.doorType != null && !doorB.doorType.isExterior &&
-            usePositionDoor.doorType != null && usePositionDoor.doorType.isExterior)
+        if (doorB != null && (usePositionDoor == null || (doorB.doorType != null && !doorB.doorType.isExterior &&
+            usePositionDoor.doorType != null && usePositionDoor.doorType.isExterior)))
         {
             usePositionDoor = doorB;
             useRoom = roomB;
@@ -217,9 +217,9 @@ public class DungeonBuilder
         Vector3 doorLocalOffset = new Vector3(0, 0.5f, 0);
         Quaternion doorRotation = Quaternion.LookRotation(forwardVector);
 
-        if (doorA.referenceTransform != null || doorB.referenceTransform != null)
+        if (doorA?.referenceTransform != null || doorB?.referenceTransform != null)
         {
-            if (doorA.referenceTransform != null)
+            if (doorA?.referenceTransform != null)
             {
                 worldPosition = doorA.referenceTransform.position;
             }
