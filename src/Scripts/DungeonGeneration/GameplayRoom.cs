@@ -184,7 +184,7 @@ public class GameplayRoom : MonoBehaviour, INetworkObjectSpawner
                 break;
 
             case MonoBehaviour[] monoBehaviourArray:
-                var remappedArray = new MonoBehaviour[monoBehaviourArray.Length];
+                var remappedArray = (MonoBehaviour[])monoBehaviourArray.Clone();
                 for (int i = 0; i < monoBehaviourArray.Length; i++)
                 {
                     var sourceComp = monoBehaviourArray[i];
