@@ -67,6 +67,9 @@ namespace ZALVIFEN
             if (!isActive)
                 return;
 
+            if (LinkedTeleportOnTrigger != null && IsOnTriggerCooldown())
+                return;
+
             if (netIdentity == null)
                 return;
 
@@ -116,6 +119,8 @@ namespace ZALVIFEN
         [Server]
         void SvOnTriggerEnter(NetworkIdentity identity)
         {
+            if (LinkedTeleportOnTrigger != null && IsOnTriggerCooldown())
+                return;
             SvTeleport(identity);
         }
 
@@ -145,8 +150,12 @@ namespace ZALVIFEN
             RpcOnTeleported();
         }
 
-        float _lastTriggerTime;
+        [SerializeField]
+        private float triggerCooldown = 1f;
+
+        float _lastTriggerTime = float.NegativeInfinity;
         public void SetTriggerCooldown() => _lastTriggerTime = Time.time;
+        private bool IsOnTriggerCooldown() => Time.time - _lastTriggerTime < triggerCooldown;
 
         [ClientRpc]
         void RpcOnTeleported()
