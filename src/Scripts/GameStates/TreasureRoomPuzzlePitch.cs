@@ -276,7 +276,7 @@ namespace ZALVIFEN
 
         void OnPuzzleComplete()
         {
-            if (!puzzleIsActive)
+            if (!puzzleIsActive || isCompleted)
                 return;
 
             isCompleted = true;
