@@ -20,12 +20,13 @@ namespace ZALVIFEN
         [Tooltip("Past this distance other peers snap their ragdoll onto the received pose")]
         [SerializeField] private float _snapDistance = 3f;
 
-        [SyncVar] private Vector3 _rootPosition;
+        [SyncVar(hook = nameof(OnRootPositionChanged))] private Vector3 _rootPosition;
         [SyncVar] private Quaternion _rootRotation = Quaternion.identity;
         [SyncVar] private Vector3 _rootVelocity;
 
         private bool _initialized;
         private float _sendTimer;
+        private bool _poseReceived;
 
         public bool IsInitialized => _initialized;
         public Vector3 RootPosition => _rootPosition;
@@ -85,8 +86,15 @@ namespace ZALVIFEN
 
         private void FixedUpdate()
         {
-            if (!_initialized || _pawn == null || !_pawn.Blackboard.IsRagdollMode)
+            if (!_initialized || _pawn == null)
                 return;
+
+            if (!_pawn.Blackboard.IsRagdollMode)
+            {
+                _poseReceived = false;
+                _sendTimer = _sendInterval;
+                return;
+            }
 
             Rigidbody root = RootRigidbody;
             if (root == null)
@@ -107,7 +115,13 @@ namespace ZALVIFEN
                 return;
             }
 
-            FollowPose(root);
+            if (_poseReceived)
+                FollowPose(root);
+        }
+
+        private void OnRootPositionChanged(Vector3 oldValue, Vector3 newValue)
+        {
+            _poseReceived = true;
         }
 
         [Command]
@@ -121,6 +135,7 @@ namespace ZALVIFEN
             _rootPosition = position;
             _rootRotation = rotation;
             _rootVelocity = velocity;
+            _poseReceived = true;
         }
 
         private void FollowPose(Rigidbody root)
