@@ -166,8 +166,11 @@ public class PawnView : NetworkBehaviour
             PuppetRootRigidbody.transform.position = stateMachine.Pawn.transform.position;
 
         UpdateInAirSfxEvent();
-        UpdatePlayerNameAlpha();
-        UpdatePlayerNamePosition();
+        if (_playerNameText != null)
+        {
+            UpdatePlayerNameAlpha();
+            UpdatePlayerNamePosition();
+        }
         UpdateLookAtIKWeight();
     }
 
@@ -294,7 +297,8 @@ public class PawnView : NetworkBehaviour
 
     private void SetPlayerNameDeathState(bool isDead)
     {
-        _playerNameText.color = isDead ? _nameDeadColor : _nameColor;
+        if (_playerNameText != null)
+            _playerNameText.color = isDead ? _nameDeadColor : _nameColor;
     }
 
     private void UpdateLookAtIKWeight()
