@@ -93,7 +93,7 @@ namespace ZALVIFEN
 
         List<GameObject> spawnedOrbs;
 
-        float currentMaxDuration;
+        [SyncVar] float currentMaxDuration;
 
         float nextClockTickTime;
 
