@@ -59,6 +59,10 @@ namespace ZALVIFEN
             GameManager.ClOnPlayerDisconnected -= RemoveSpectatedPlayer;
             GameManager.ClOnPlayerNameChanged -= UpdatePlayerName;
             UIManager.OnInputModeChangedAction -= OnInputModeChanged;
+            if (InputManager.Instance != null)
+            {
+                RemoveInputListeners();
+            }
         }
 
         public void Localise(Translator translator)
