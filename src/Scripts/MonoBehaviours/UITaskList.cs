@@ -180,6 +180,21 @@ namespace ZALVIFEN
                     if (taskItemIsDifferent)
                     {
                         _taskToItemMap.Remove(task);
+
+                        GameplayTask oldTask = null;
+                        foreach (var pair in _taskToItemMap)
+                        {
+                            if (pair.Value == existingItem)
+                            {
+                                oldTask = pair.Key;
+                                break;
+                            }
+                        }
+                        if (oldTask != null)
+                        {
+                            _taskToItemMap.Remove(oldTask);
+                        }
+                        _taskItems.RemoveAt(index);
                     
                         Destroy(existingItem.gameObject);
                     }
