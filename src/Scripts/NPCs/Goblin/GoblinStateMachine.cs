@@ -252,7 +252,7 @@ namespace ZALVIFEN.Npc.Goblin
 
         public bool HasNearbyGoblinWithCollectedItem(Vector3 playerPosition)
         {
-            if (_cachedNearbyGoblinHasItem) return true;
+            _cachedNearbyGoblinHasItem = false;
             if (NpcManager.Instance == null) return false;
 
             var nearbyGoblins = NpcManager.Instance.GetGoblinsNearPosition(
