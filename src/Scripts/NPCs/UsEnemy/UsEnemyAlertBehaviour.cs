@@ -183,6 +183,7 @@ namespace ZALVIFEN.Npc.UsEnemy
             protected Settings _settings;
             protected float voiceRepeatTimer = 0f;
             private bool isListeningForVoice = false;
+            private NetworkConnectionToClient listeningConnection;
 
             public ChaseVoiceState() { }
             public ChaseVoiceState(UsEnemyStateMachine sm, Settings settings)
@@ -249,6 +250,7 @@ namespace ZALVIFEN.Npc.UsEnemy
                     if (connection != null)
                     {
                         _sm.TargetStartVoiceListening(connection);
+                        listeningConnection = connection;
                         isListeningForVoice = true;
                     }
                 }
@@ -256,16 +258,16 @@ namespace ZALVIFEN.Npc.UsEnemy
 
             private void StopListeningForVoice()
             {
-                if (_sm._npcBehaviour.targeting.PawnTarget != null && isListeningForVoice)
+                if (isListeningForVoice)
                 {
-                    var targetPawn = _sm._npcBehaviour.targeting.PawnTarget;
-                    var connection = targetPawn.connectionToClient;
+                    var connection = listeningConnection;
                     
                     if (connection != null)
                     {
                         _sm.TargetStopVoiceListening(connection);
-                        isListeningForVoice = false;
                     }
+                    listeningConnection = null;
+                    isListeningForVoice = false;
                 }
             }
         }
