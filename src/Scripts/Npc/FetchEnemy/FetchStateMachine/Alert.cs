@@ -241,6 +241,7 @@ namespace ZALVIFEN.Npc.Fetch
         {
             private FetchStateMachine _stateMachine;
             private Settings _settings;
+            private float _attackEndTime;
 
             public ScreamStateComponent(FetchStateMachine stateMachine, Settings settings)
             {
@@ -255,6 +256,7 @@ namespace ZALVIFEN.Npc.Fetch
                 if(!_stateMachine.isServer) return;
 
                 _stateMachine._npcBehaviour.RpcPlayAnimation(_settings.animationStateName);
+                _attackEndTime = Time.time + _settings.attackDuration;
                 SpawnHitbox();
             }
 
@@ -285,7 +287,7 @@ namespace ZALVIFEN.Npc.Fetch
                 }
 
                 // Spawn
-                if(onTarget && _stateMachine.hitboxObj == null) {
+                if(onTarget && _stateMachine.hitboxObj == null && Time.time < _attackEndTime) {
                     SpawnHitbox();
                 }
 
