@@ -265,10 +265,10 @@ namespace Host
             Build.Set(machine, "_eyeRenderer", eye);
             Build.Set(machine, "_eyeScreamMaterial", new Material(Shader.Find("Standard")));
             Set(machine, "_roamingSettings.idleDurationRange", new RangeFloat(2f, 4f));
-            Set(machine, "_cautionSettings._retreatSettings.wanderingSettings.maxDurationRange", new RangeFloat(3f, 4f));
-            Set(machine, "_cautionSettings._retreatSettings.wanderingSettings.minWanderRadius", 6f);
-            Set(machine, "_cautionSettings._retreatSettings.wanderingSettings.wanderRadius", 10f);
-            Set(machine, "_cautionSettings._retreatSettings.wanderingSettings.minAngleFromTarget", 0f);
+            Set(machine, "_cautionSettings._fleeSettings.wanderingSettings.maxDurationRange", new RangeFloat(3f, 4f));
+            Set(machine, "_cautionSettings._fleeSettings.wanderingSettings.minWanderRadius", 6f);
+            Set(machine, "_cautionSettings._fleeSettings.wanderingSettings.wanderRadius", 10f);
+            Set(machine, "_cautionSettings._fleeSettings.wanderingSettings.minAngleFromTarget", 0f);
             Set(machine, "_alertSettings._spottedSettings.duration", 1f);
             Set(machine, "_alertSettings._followSettings.followTargetSettings.minDistance", 1.5f);
             Set(machine, "_alertSettings._followSettings.followTargetSettings.minAngleFromTarget", 0f);

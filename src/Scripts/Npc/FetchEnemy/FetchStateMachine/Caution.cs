@@ -37,9 +37,9 @@ namespace ZALVIFEN.Npc.Fetch
             );
 
             sm.RegisterState(new FleeState(sm, settings._fleeSettings)
-                .AddComponent(new StateWaitRangeComponent(settings._retreatSettings.wanderingSettings.maxDurationRange, sm.EnqueueTransition<DespawnState>))
-                .AddComponent(new StateNpcTargetingOverrideComponent(sm._npcBehaviour, settings._retreatSettings.targetingOverrideSettings))
-                .AddComponent(new StateNpcWanderingComponent(sm._npcBehaviour, settings._retreatSettings.wanderingSettings, sm.EnqueueTransition<DespawnState>))
+                .AddComponent(new StateWaitRangeComponent(settings._fleeSettings.wanderingSettings.maxDurationRange, sm.EnqueueTransition<DespawnState>))
+                .AddComponent(new StateNpcTargetingOverrideComponent(sm._npcBehaviour, settings._fleeSettings.targetingOverrideSettings))
+                .AddComponent(new StateNpcWanderingComponent(sm._npcBehaviour, settings._fleeSettings.wanderingSettings, sm.EnqueueTransition<DespawnState>))
             );
 
             sm.RegisterState(new DespawnState(sm));
