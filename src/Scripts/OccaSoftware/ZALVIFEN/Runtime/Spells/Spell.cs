@@ -710,9 +710,15 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        public void CmdSetFullCharges()
+        public void CmdSetFullCharges(NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender)) return;
             SetFullCharges();
+        }
+
+        private bool IsCasterConnection(NetworkConnectionToClient sender)
+        {
+            return sender == null || (casterIdentity != null && casterIdentity.connectionToClient == sender);
         }
 
         public void SetFullCharges()
@@ -721,20 +727,23 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        public void CmdSetCurrentCharges(int charges)
+        public void CmdSetCurrentCharges(int charges, NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender)) return;
             SetCurrentCharges(charges);
         }
 
         [Command(requiresAuthority = false)]
-        public void CmdSetCasting(bool c)
+        public void CmdSetCasting(bool c, NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender)) return;
             isCasting = c;
         }
 
         [Command(requiresAuthority = false)]
-        public void CmdSetCastDataTime()
+        public void CmdSetCastDataTime(NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender)) return;
             lastCastTime = NetworkTime.time;
             regenerationStartTime = 0;
             lastPerSecondChargeTime = Time.time;
