@@ -209,7 +209,7 @@ namespace ZALVIFEN
 			if (!isServer || hasExploded) return;
 
 			// Check if attached prop is destroyed
-			if (attachedProp != null && attachedProp.gameObject == null)
+			if (!ReferenceEquals(attachedProp, null) && attachedProp == null)
 			{
 				// Prop was destroyed, explode at current position
 				Explode();
