@@ -349,8 +349,8 @@ namespace ZALVIFEN
             // Apply jump force
             Vector3 currentVelocity = Rigidbody.linearVelocity;
 
-            // Clear vertical velocity for consistent air jumps
-            if (!groundedJump && _settings.resetVerticalVelocityOnAirJump)
+            // Keep existing vertical velocity on air jumps when not resetting it
+            if (!groundedJump && !_settings.resetVerticalVelocityOnAirJump)
             {
                 currentVelocity.y = 0f;
             }
