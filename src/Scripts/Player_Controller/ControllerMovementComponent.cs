@@ -56,6 +56,7 @@ namespace ZALVIFEN
         private float _maxAccelForceFactor = 1f;
         private Vector3 _goalVel;
         private Vector3 _previousVelocity;
+        private float _lastAccelSampleTime = -1f;
         private Vector3 _lastGroundedMoveInput = Vector3.zero;
         private Vector3 _targetDirection = Vector3.forward;
 
@@ -148,6 +149,12 @@ namespace ZALVIFEN
 
             Blackboard.IsSprinting = false;
             Blackboard.IsCrouching = false;
+
+            if (_hasHidingLock)
+            {
+                Blackboard.IsHidingLocks--;
+                _hasHidingLock = false;
+            }
 
             Blackboard.ApplyingForce = 0f;
             Blackboard.GoalVelocity = Vector3.zero;
@@ -469,16 +476,20 @@ namespace ZALVIFEN
                     break;
 
                 case LookDirectionOptions.Acceleration:
-                    Vector3 currentVelocity = GetCurrentVelocity();
-                    currentVelocity.y = 0f;
+                    if (Time.fixedTime != _lastAccelSampleTime)
+                    {
+                        Vector3 currentVelocity = GetCurrentVelocity();
+                        currentVelocity.y = 0f;
 
-                    _workVec.Set(
-                        (currentVelocity.x - _previousVelocity.x) / Time.fixedDeltaTime,
-                        0f,
-                        (currentVelocity.z - _previousVelocity.z) / Time.fixedDeltaTime
-                    );
+                        _workVec.Set(
+                            (currentVelocity.x - _previousVelocity.x) / Time.fixedDeltaTime,
+                            0f,
+                            (currentVelocity.z - _previousVelocity.z) / Time.fixedDeltaTime
+                        );
 
-                    _previousVelocity = currentVelocity;
+                        _previousVelocity = currentVelocity;
+                        _lastAccelSampleTime = Time.fixedTime;
+                    }
                     _lookVec = _workVec;
                     break;
 
