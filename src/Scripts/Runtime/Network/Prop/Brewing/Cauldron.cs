@@ -288,10 +288,9 @@ namespace ZALVIFEN
 
         void RemoveIngredient(NetworkIdentity entity)
         {
-            if (entity.TryGetComponent(out NetworkPhysicsPropDestroy propDestroy))
+            if (currentIngredients.Remove(entity) && entity.TryGetComponent(out NetworkPhysicsPropDestroy propDestroy))
                 propDestroy.InvulnerableLocks--;
 
-            currentIngredients.Remove(entity);
             anyIngredients = currentIngredients.Count > 0;
 
             if (isServer && state == State.Brewing)
