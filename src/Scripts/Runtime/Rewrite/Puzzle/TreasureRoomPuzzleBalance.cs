@@ -73,6 +73,7 @@ namespace ZALVIFEN
         private bool isCurrentlyBalanced;
         private float balanceStartTime = -1f;
         private List<Rigidbody> spawnedPanWeightRbs;
+        private List<GameObject> spawnedPanWeightObjects;
         private List<GameObject> spawnedWeightObjects;
 
         private void Awake()
@@ -84,6 +85,7 @@ namespace ZALVIFEN
         public override void OnStartServer()
         {
             spawnedPanWeightRbs = new List<Rigidbody>();
+            spawnedPanWeightObjects = new List<GameObject>();
             spawnedWeightObjects = new List<GameObject>();
             SetUpInitialPanUnbalance();
         }
@@ -133,6 +135,7 @@ namespace ZALVIFEN
                 weightObjRb.TryGetComponent<IGrabable<NetworkIdentity>>(out var grabable);
                 grabable.IsGrabable = !weightObjRb.isKinematic;
                 spawnedPanWeightRbs.Add(weightObjRb);
+                spawnedPanWeightObjects.Add(weightObj);
             }
             return totalMass;
         }
@@ -141,11 +144,11 @@ namespace ZALVIFEN
         {
             if (isServer)
             {
-                for (int i = 0; i < spawnedPanWeightRbs.Count; i++)
+                for (int i = 0; i < spawnedPanWeightObjects.Count; i++)
                 {
-                    Rigidbody weightRb = spawnedPanWeightRbs[i];
-                    weightRb.TryGetComponent<IGrabable<NetworkIdentity>>(out var grabable);
-                    RpcSetPropGrabbable(weightRb.gameObject, grabable.IsGrabable);
+                    GameObject weightObj = spawnedPanWeightObjects[i];
+                    weightObj.TryGetComponent<IGrabable<NetworkIdentity>>(out var grabable);
+                    RpcSetPropGrabbable(weightObj, grabable.IsGrabable);
                 }
             }
         }
