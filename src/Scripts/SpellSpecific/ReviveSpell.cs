@@ -184,6 +184,7 @@ namespace ZALVIFEN
 		private List<Pawn> _additionalDeadPawns = new List<Pawn>();
 		private List<Vector3> _additionalDeadPawnPositions = new List<Vector3>();
 		private List<uint> _additionalDeadPawnNetIds = new List<uint>();
+		private uint _serverChantTargetNetId;
 
 		public override bool IsInstantCast => true;
 
@@ -362,6 +363,7 @@ namespace ZALVIFEN
 			}
 
 			_additionalDeadPawnNetIds.Clear();
+			_serverChantTargetNetId = targetPawnNetId;
 
 			float findRadius = 1.0f;
 			Collider[] nearbyColliders = Physics.OverlapSphere(
@@ -685,6 +687,7 @@ namespace ZALVIFEN
 			}
 
 			_additionalDeadPawnNetIds.Clear();
+			_serverChantTargetNetId = 0;
 
 			_chantProgress = 0f;
 			RpcStopChantEffects();
@@ -1075,12 +1078,18 @@ namespace ZALVIFEN
 		}
 
 		[Command(requiresAuthority = false)]
-		private void CmdReviveTarget(uint pawnNetId)
+		private void CmdReviveTarget(uint pawnNetId, NetworkConnectionToClient sender = null)
 		{
+			if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient) || pawnNetId != _serverChantTargetNetId)
+			{
+				return;
+			}
+			_serverChantTargetNetId = 0;
+
 			if (NetworkServer.spawned.TryGetValue(pawnNetId, out NetworkIdentity identity))
 			{
 				Pawn targetPawn = identity.GetComponent<Pawn>();
-				if (targetPawn != null && targetPawn.Hurtbox != null)
+				if (targetPawn != null && targetPawn.IsDead && targetPawn.Hurtbox != null)
 				{
 					targetPawn.Hurtbox.SvDoRevive();
 
