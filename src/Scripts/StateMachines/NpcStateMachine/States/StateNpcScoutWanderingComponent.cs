@@ -60,7 +60,9 @@ namespace ZALVIFEN
     {
       if (_transitionPending)
       {
-        return; // do not update while transition is pending
+        _transitionPending = false;
+        _transitionAction?.Invoke(); // perform the delayed transition instead of updating
+        return;
       }
 
       // update animation based on NPC movement state
