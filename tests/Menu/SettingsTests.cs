@@ -67,6 +67,20 @@ public class SettingsTests
     }
 
     [Fact]
+    public void Closing_the_options_while_a_rebind_waits_for_a_key_gives_the_controls_back()
+    {
+        using GameWorld world = MenuSteps.ToMainMenu();
+        world.Click("Options");
+        world.Click("ControlsTab");
+        world.Do("click JumpKey");
+        Assert.True(MenuSteps.Setting<Transform>("JumpKey").Find("PressKey").gameObject.activeSelf);
+        world.Click("CloseSettings");
+        world.Frames(100);
+        Assert.True(InputManager.Instance.GetActionByInputTarget(InputTarget.Move).enabled && InputManager.Instance.UIClearAction.enabled);
+        Assert.False(MenuSteps.Setting<Transform>("JumpKey").Find("PressKey").gameObject.activeSelf);
+    }
+
+    [Fact]
     public void VSync_locks_the_frame_rate_limit_which_applies_again_when_it_is_off()
     {
         using GameWorld world = MenuSteps.ToMainMenu();

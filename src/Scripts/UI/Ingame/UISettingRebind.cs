@@ -284,7 +284,7 @@ namespace ZALVIFEN
 
         protected void OnDisable()
         {
-            m_RebindOperation?.Dispose();
+            m_RebindOperation?.Cancel(); // Runs CleanUp and OnBindFinished via OnCancel.
             m_RebindOperation = null;
 
             s_RebindActionUIs.Remove(this);
