@@ -276,7 +276,7 @@ namespace ZALVIFEN
             }
         }
 
-        [Command]
+        [Command(requiresAuthority = false)]
         private void CmdSpawnUsEnemy()
         {
             if (!enabled) return;
