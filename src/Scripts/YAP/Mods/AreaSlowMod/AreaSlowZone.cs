@@ -255,6 +255,12 @@ namespace ZALVIFEN
         {
             if (rb == null)
             {
+                if (_rbInZone.TryGetValue(rb, out var lostData) && lostData.playingSnapshot && _activeSnapshot.isValid())
+                {
+                    _activeSnapshot.stop(STOP_MODE.ALLOWFADEOUT);
+                    _activeSnapshot.release();
+                }
+
                 _rbInZone.Remove(rb);
                 return;
             }
