@@ -333,7 +333,7 @@ namespace ZALVIFEN
             if (IsEmitting && controller != null && !isDestroying)
             {
                 collisionPointsList.Clear();
-                for (int i = 0; i < trajectoryPointCount; i++)
+                for (int i = 0; i < streamPositions.Length; i++)
                 {
                     collisionPointsList.Add(streamPositions[i]);
                 }
