@@ -34,6 +34,15 @@ namespace ZALVIFEN
             _meshFilter.sharedMesh = _mesh;
         }
 
+        private void OnDestroy()
+        {
+            if (_mesh != null)
+            {
+                Destroy(_mesh);
+                _mesh = null;
+            }
+        }
+
         // Sets the points (local space) and their thicknesses, drawing all of them.
         public void SetPoints(Vector3[] points, float[] thicknesses)
         {
