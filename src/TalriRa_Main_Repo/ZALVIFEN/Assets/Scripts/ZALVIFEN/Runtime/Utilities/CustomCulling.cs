@@ -153,6 +153,11 @@ namespace ZALVIFEN.Utilities
                 {
                     int index = tempToRemove[k];
                     int lastIndex = sphereCount - 1;
+                    var removedCullable = cullables[index];
+                    if (removedCullable != null && cullableMap != null)
+                    {
+                        cullableMap.Remove(removedCullable);
+                    }
 
                     // Swap-with-last removal from arrays
                     if (index < lastIndex)
