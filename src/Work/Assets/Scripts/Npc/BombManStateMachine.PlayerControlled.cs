@@ -76,7 +76,7 @@ namespace ZALVIFEN.Npc.BombMan
 
             private void OnFireInputPressed()
             {
-                if (IsAttacking) return;
+                if (stateMachine.CurrentState is AttackState) return;
                 if (_settings.enableAttack && !(stateMachine.CurrentState is AttackState))
                     stateMachine.EnqueueTransition<AttackState>();
             }
