@@ -943,7 +943,7 @@ namespace ZALVIFEN
 
             // Initialize with proper state - don't rely on SetLockState logic, set directly
             lockState = new LockStateData(
-                false,
+                true,
                 isLocked,
                 false,
                 false,
@@ -969,7 +969,7 @@ namespace ZALVIFEN
                 false,
                 false,
                 needsKey,
-                LockType.LockAndKey,
+                needsKey ? LockType.LockAndKey : LockType.Slider,
                 ApproachSide.Both,
                 false,
                 false,
