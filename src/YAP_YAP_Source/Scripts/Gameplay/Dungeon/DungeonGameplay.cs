@@ -84,7 +84,7 @@ namespace ZALVIFEN
 				}
 			}
 
-			Instance = null;
+			if (Instance == this) Instance = null;
 			GameManager.SvOnAlertLevelChanged -= OnAlertLevelChanged;
 		}
 
