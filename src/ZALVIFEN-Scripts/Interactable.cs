@@ -175,8 +175,10 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        void CmdOnInteract(NetworkIdentity identity)
+        void CmdOnInteract(NetworkIdentity identity, NetworkConnectionToClient sender = null)
         {
+            if (identity == null || sender == null || identity.connectionToClient != sender) { return; }
+            if (!CanInteract(identity)) { return; }
             SvOnInteract(identity);
         }
 
@@ -267,8 +269,10 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        void CmdOnHoldInteract(NetworkIdentity identity)
+        void CmdOnHoldInteract(NetworkIdentity identity, NetworkConnectionToClient sender = null)
         {
+            if (identity == null || sender == null || identity.connectionToClient != sender) { return; }
+            if (!CanHoldInteract(identity)) { return; }
             SvOnHoldInteract(identity);
         }
 
