@@ -169,6 +169,17 @@ public class StatusEffectTests : IDisposable
     }
 
     [Fact]
+    public void A_polymorph_that_wears_off_leaves_the_pawn_no_longer_hiding()
+    {
+        StatusSO status = Drink("PotionPolymorph", "StatusPolymorphSO");
+        Assert.True(Pawn.Blackboard.IsHiding);
+
+        RunOut(status);
+        _world.Frames(2);
+        Assert.Equal(0, Pawn.Blackboard.IsHidingLocks);
+    }
+
+    [Fact]
     public void A_potion_of_nerdiness_pitches_and_wobbles_the_pawns_voice()
     {
         Drink("PotionNerdiness", "StatusNerdySO");

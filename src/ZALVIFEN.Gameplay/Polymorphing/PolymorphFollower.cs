@@ -91,7 +91,7 @@ namespace ZALVIFEN
                 isInitialized = true;
             }
 
-            if (targetPawn.isLocalPlayer)
+            if (targetPawn != null && targetPawn.isLocalPlayer)
             {
                 InputProvider provider = targetPawn.GetComponent<InputProvider>();
                 if (provider != null)
@@ -113,7 +113,7 @@ namespace ZALVIFEN
             }
 
             // Revert effect
-            if (isClient)
+            if (isClient && targetPawn != null)
             {
                 if (transformVfx != null)
                 {
@@ -153,6 +153,7 @@ namespace ZALVIFEN
                 }
 
                 targetPawn.PolymorphFollower = null;
+                targetPawn = null;
             }
         }
 
@@ -262,7 +263,7 @@ namespace ZALVIFEN
             {
                 Apply(newNetId);
             }
-            else
+            else if (!isServer)
             {
                 Revert();
             }
