@@ -598,7 +598,7 @@ namespace ZALVIFEN
             var tasks = new StringBuilder();
             tasks.AppendLine("<b>Objectives</b>");
             tasks.AppendLine();
-            foreach (var task in ActiveTasks.OrderBy(t => t.isActivated).Reverse().ToList())
+            foreach (var task in ActiveTasks.OrderBy(t => t != null && t.isActivated).Reverse().ToList())
                 if (task != null)
                     tasks.AppendLine(task.GetFormattedString(translator));
             return tasks.ToString();
@@ -615,7 +615,7 @@ namespace ZALVIFEN
             if (translator == null) return "Localisation missing.";
 
             var sb = new StringBuilder();
-            foreach (var task in ActiveTasks.Where(t => t.CurrentProgress > 0).ToList())
+            foreach (var task in ActiveTasks.Where(t => t != null && t.CurrentProgress > 0).ToList())
                 if (task != null)
                     sb.AppendLine(task.GetFormattedString(translator));
             return sb.ToString();
