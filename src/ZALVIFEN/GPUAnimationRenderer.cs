@@ -68,9 +68,13 @@ namespace ZALVIFEN
                 int start = b * BatchSize;
                 int length = Mathf.Min(BatchSize, _visibleCount - start);
                 MaterialPropertyBlock block = _batchBlocks[b] ??= new MaterialPropertyBlock();
+                block.Clear();
                 block.SetVectorArray(AnimTimeId, Slice(_animTimes, start, length));
                 block.SetVectorArray(AnimIndexId, Slice(_animIndices, start, length));
                 block.SetVectorArray(AnimWeightId, Slice(_animWeights, start, length));
+                Matrix4x4[] batchMatrices = new Matrix4x4[length];
+                System.Array.Copy(_matrices, start, batchMatrices, 0, length);
+                Graphics.DrawMeshInstanced(mesh, 0, material, batchMatrices, length, block);
             }
         }
 

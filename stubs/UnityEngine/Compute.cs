@@ -11,6 +11,10 @@ namespace UnityEngine
         public static void ExecuteCommandBuffer(UnityEngine.Rendering.CommandBuffer buffer)
         {
         }
+
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties)
+        {
+        }
     }
 
     public sealed class GraphicsBuffer : IDisposable
