@@ -22,6 +22,8 @@ namespace ZALVIFEN
 			public ValuableObject valuable;
 
 			public TaggableObject taggable;
+
+			public int count;
 		}
 
 		[Header("References")]
@@ -198,14 +200,21 @@ namespace ZALVIFEN
 				return;
 			}
 			Transform transform = other.transform.root;
-			if (transform == _selfRoot || _tracked.ContainsKey(transform))
+			if (transform == _selfRoot)
 			{
+				return;
+			}
+			if (_tracked.TryGetValue(transform, out var existing))
+			{
+				existing.count++;
+				_tracked[transform] = existing;
 				return;
 			}
 			Tracked value = new Tracked
 			{
 				collider = other,
-				root = transform
+				root = transform,
+				count = 1
 			};
 			if (transform.TryGetComponent<IIgnitable>(out var component) || other.transform.TryGetComponent<IIgnitable>(out component))
 			{
@@ -235,9 +244,17 @@ namespace ZALVIFEN
 			if (!other.CompareTag("IgnoreCollision"))
 			{
 				Transform key = other.transform.root;
-				if (_tracked.ContainsKey(key))
+				if (_tracked.TryGetValue(key, out var entry))
 				{
-					_tracked.Remove(key);
+					entry.count--;
+					if (entry.count > 0)
+					{
+						_tracked[key] = entry;
+					}
+					else
+					{
+						_tracked.Remove(key);
+					}
 				}
 			}
 		}
