@@ -245,8 +245,13 @@ namespace ZALVIFEN
         /// <param name="normal">Surface normal.</param>
         /// <param name="parentNetId">NetworkIdentity of the parent object (0 if unparented).</param>
         [Command(requiresAuthority = false)]
-        private void CmdSpawnGraffiti(Vector3 position, Vector3 normal, uint parentNetId)
+        private void CmdSpawnGraffiti(Vector3 position, Vector3 normal, uint parentNetId, NetworkConnectionToClient sender = null)
         {
+            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+                return;
+            if (casterPawn != null && Vector3.Distance(casterPawn.LookOrigin, position) > maxGraffitiDistance)
+                return;
+
             if (casterPawn != null)
             {
                 if (_starInteractor == null)
