@@ -170,6 +170,7 @@ namespace ZALVIFEN
                         float furthestDistance = float.MaxValue;
                         foreach (var candidate in spawnPoints)
                         {
+                            if (nearbyPlayers.Count == 0) break;
                             float distance = Mathf.Abs(nearbyPlayers.Min(pawn => Vector3.Distance(pawn.transform.position, candidate.position)) - minimumDistanceToPlayers);
                             if (distance < furthestDistance)
                             {
