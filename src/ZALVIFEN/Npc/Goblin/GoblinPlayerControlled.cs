@@ -98,7 +98,7 @@ namespace ZALVIFEN.Npc.Goblin
             private void OnFireInputPressed()
             {
                 // Guard against double firing
-                if (GoblinPlayerControlled.IsAttacking) return;
+                if (stateMachine.CurrentState is AttackState) return;
 
                 if (_settings.enableAttack && !(stateMachine.CurrentState is AttackState))
                 {
