@@ -177,6 +177,11 @@ namespace ZALVIFEN
 
             if (PropInteractions.NetworkCurrentRightHandNetworkProp != null)
             {
+                if (!isHolding && !_hasStartedThrow)
+                {
+                    _throwHoldStartTime = 0f;
+                }
+
                 if (isHolding && !_hasStartedThrow)
                 {
                     if (_throwHoldStartTime == 0f)
