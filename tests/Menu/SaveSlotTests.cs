@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 using ZALVIFEN;
@@ -36,5 +37,24 @@ public class SaveSlotTests
         Assert.True(slots[1].transform.Find("EmptySave").gameObject.activeSelf);
         Assert.True(Service.Get(out SaveManager saves));
         Assert.False(saves.TryGetSlot(1, out _));
+    }
+
+    [Fact]
+    public void A_game_whose_save_file_was_lost_mid_write_is_shown_from_its_backup()
+    {
+        using GameWorld world = MenuSteps.ToMainMenu();
+        world.Click("Play");
+        world.RunUntil(() => world.Player.CanClick("SaveSlot"), 500);
+        world.Do("click SaveSlot 2");
+        world.RunUntil(() => world.Player.Log.Contains(">STATE_GAME_ACTIVE") && world.Pawn != null, 1000);
+        MenuSteps.LeaveGame(world);
+        string saves = Path.Combine(UnityEngine.Application.persistentDataPath, "saves");
+        Assert.True(File.Exists(Path.Combine(saves, "save_slot_1.bak.json")));
+        File.Delete(Path.Combine(saves, "save_slot_1.json"));
+
+        world.Restart();
+        world.Click("Play");
+        world.RunUntil(() => world.Player.CanClick("SaveSlot"), 500);
+        Assert.True(MenuSteps.Slots()[1].transform.Find("SaveInfo").gameObject.activeSelf);
     }
 }

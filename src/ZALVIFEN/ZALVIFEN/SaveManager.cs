@@ -242,7 +242,7 @@ namespace ZALVIFEN
                 string path = GetSlotPath(i);
                 string backupPath = GetBackupPath(i);
 
-                if (File.Exists(path))
+                if (File.Exists(path) || File.Exists(backupPath))
                 {
                     if (TryLoadGameData(path, out GameData data))
                     {
