@@ -492,8 +492,7 @@ namespace ZALVIFEN
                     TryJoinOrCreateRoom();
                     break;
                 default:
-                    Debug.LogWarning($"[Voice] Unhandled join fail code: {returnCode}. Falling back to fresh join.");
-                    TryJoinOrCreateRoom();
+                    Debug.LogWarning($"[Voice] Unhandled join fail code: {returnCode}. Not retrying join.");
                     break;
             }
         }
