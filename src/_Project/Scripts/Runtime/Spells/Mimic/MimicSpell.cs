@@ -367,14 +367,24 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdStopSpell()
+        private void CmdStopSpell(NetworkConnectionToClient sender = null)
         {
+            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+            {
+                return;
+            }
+
             StopSpell();
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdSetMovementInput(Vector3 moveInput)
+        private void CmdSetMovementInput(Vector3 moveInput, NetworkConnectionToClient sender = null)
         {
+            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+            {
+                return;
+            }
+
             currentMoveDirection = moveInput;
             currentInputMagnitude = moveInput.magnitude;
 
@@ -393,8 +403,13 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdJump()
+        private void CmdJump(NetworkConnectionToClient sender = null)
         {
+            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+            {
+                return;
+            }
+
             if (Time.time - lastJumpTime < jumpCooldown)
             {
                 return;
