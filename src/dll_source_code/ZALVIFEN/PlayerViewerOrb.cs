@@ -466,7 +466,7 @@ namespace ZALVIFEN
                     SwitchToNextPlayer();
                 }
 
-                yield return new WaitForSeconds(switchCooldown);
+                yield return new WaitForSeconds(viewDuration + switchCooldown);
 
                 // Keep cycling while there are valid players among remaining players
                 while (isViewing && AnyValidPlayersToViewExists())
@@ -500,7 +500,11 @@ namespace ZALVIFEN
             RebuildValidPlayersToViewBuffer();
             if (_validViewPlayersBuffer.Count <= 1)
             {
-                // No more valid players, or we're keeping the current player. Don't end the session. 
+                // No more valid players, or only one remains and we keep viewing it. Don't end the session. 
+                if (_validViewPlayersBuffer.Count == 1)
+                {
+                    currentPlayerId = _validViewPlayersBuffer[0].Key;
+                }
                 return;
             }
 
