@@ -238,7 +238,7 @@ public class ParagraphVoicePuzzle : NetworkBehaviour, IPuzzle
     if (!((UnityEngine.Object) gameObject != (UnityEngine.Object) null) || !gameObject.TryGetComponent<Pawn>(out component))
       return;
     component.Voice.OnVoiceResult -= new Action<string>(this.OnVoiceCommand);
-    if ((UnityEngine.Object) UIManager.Instance?.uiChat != (UnityEngine.Object) null)
+    if (this.nearbyPlayers <= 1 && (UnityEngine.Object) UIManager.Instance?.uiChat != (UnityEngine.Object) null)
       UIManager.Instance.uiChat.OnMessageSendVoice -= new Action<string>(this.OnVoiceCommand);
     --this.nearbyPlayers;
     this.CheckAndSetColor();
