@@ -759,7 +759,7 @@ namespace ZALVIFEN
                 return;
             }
 
-            var cancelOpt = _lobbyTypeSetting.PropertySelectable;
+            var cancelOpt = _lobbyTypeSetting != null ? _lobbyTypeSetting.PropertySelectable : null;
 
             for (var i = 0; i < slotCount; i++)
             {
