@@ -8,7 +8,7 @@ using UnityEngine.UI;
 using Xunit;
 using ZALVIFEN;
 
-// Job 21: the dungeon generated from the room templates (placement, the extraction room as a special room,
+// The dungeon generated from the room templates (placement, the extraction room as a special room,
 // dead ends capping the open doors, the doors built between rooms), repeatable per seed; the networked
 // objects and random parts the rooms spawn when the round starts; a hand-made layout picked in the panel.
 [Collection("UnityPlayerLoop")]

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 24: paths through the generated dungeon: the guidance path from the player's room to the extraction
+// Paths through the generated dungeon: the guidance path from the player's room to the extraction
 // room (door to door, as the guidance spell asks for it) and the A* path over the dungeon's voxel grid.
 [Collection("UnityPlayerLoop")]
 public class PathingTests

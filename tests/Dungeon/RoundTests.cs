@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 22: a round from the hub's dungeon circle to extraction, its timer and alert level, the death penalty,
+// A round from the hub's dungeon circle to extraction, its timer and alert level, the death penalty,
 // and the quota at the end of the last night (game over) or met early (the astral circle).
 [Collection("UnityPlayerLoop")]
 public class RoundTests

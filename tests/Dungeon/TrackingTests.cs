@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 23: the room the player is in (with its name on the HUD), the minimap of the dungeon's rooms with the
+// The room the player is in (with its name on the HUD), the minimap of the dungeon's rooms with the
 // player's marker, and the compass pointing at the extraction circle while a round is on.
 [Collection("UnityPlayerLoop")]
 public class TrackingTests

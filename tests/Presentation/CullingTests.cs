@@ -7,7 +7,7 @@ using Xunit;
 using ZALVIFEN;
 using ZALVIFEN.Utilities;
 
-// Job 34, culling for the main camera as the scene holds it: the hub's torch and its NPCs are culled by whether the
+// Culling for the main camera as the scene holds it: the hub's torch and its NPCs are culled by whether the
 // camera sees them and how far they are, the dungeon's rooms likewise, and the GPU proxy culling sizes its targets
 // and buffers for the camera and the hub's pillars.
 [Collection("UnityPlayerLoop")]

@@ -6,8 +6,8 @@ using UnityEngine.UI;
 using Xunit;
 using ZALVIFEN;
 
-// Job 32, the host's dungeon panel: its list of debug rooms (filtered by name), one of which the round's dungeon can
-// be made of: here the puzzle room, whose puzzles (job 31) the dungeon then counts as they are solved.
+// The host's dungeon panel: its list of debug rooms (filtered by name), one of which the round's dungeon can
+// be made of: here the puzzle room, whose puzzles the dungeon then counts as they are solved.
 [Collection("UnityPlayerLoop")]
 public class DungeonPanelTests
 {

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 using ZALVIFEN;
 
-// Job 32, the in-game HUD: the tooltip with its input prompt and the crosshair over what the pawn looks at,
+// The in-game HUD: the tooltip with its input prompt and the crosshair over what the pawn looks at,
 // the spell charges of the wand in hand, the loading screen and the screen overlays of statuses and hits, the
 // unstuck countdown, the book's page turns and the version.
 [Collection("UnityPlayerLoop")]

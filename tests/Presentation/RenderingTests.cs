@@ -9,7 +9,7 @@ using UnityEngine.UI;
 using Xunit;
 using ZALVIFEN;
 
-// Job 35, the rendering helpers as the scene holds them, by what they compute (nothing is drawn here): the
+// The rendering helpers as the scene holds them, by what they compute (nothing is drawn here): the
 // hourglass's fill, the settings' pixel-perfect view's render size, the shader binder's material values, the hub's
 // bats handed to their renderer, the hub's ruin combined by material, and the hub's ambient volume packed into the
 // buffer of the pipeline's ambient pass.

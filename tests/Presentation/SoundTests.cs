@@ -8,7 +8,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 33, music and sound: the music the audio manager plays (lobby, a guard's chase over it, the dungeon's
+// Music and sound: the music the audio manager plays (lobby, a guard's chase over it, the dungeon's
 // ambience), sounds muffled by the level between them and the listener, footsteps by surface, and a prop's sounds.
 [Collection("UnityPlayerLoop")]
 public class SoundTests

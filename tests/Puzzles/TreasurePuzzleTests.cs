@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 31, the treasure room's puzzles, each started by stepping onto its pressure plate: the orbs to break
+// The treasure room's puzzles, each started by stepping onto its pressure plate: the orbs to break
 // in time, the balance to hold level, and the pitch maze whose wheel the sung pitch turns.
 [Collection("UnityPlayerLoop")]
 public class TreasurePuzzleTests

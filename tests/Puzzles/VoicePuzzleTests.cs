@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 31, the puzzle room's voice puzzles: the notes sung in turn and held (the voice's pitch as the game
+// The puzzle room's voice puzzles: the notes sung in turn and held (the voice's pitch as the game
 // analyses it), and the tablet of spell words spoken before its time runs out.
 [Collection("UnityPlayerLoop")]
 public class VoicePuzzleTests

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 using ZALVIFEN;
 
-// Job 31, the XiLanHua puzzles of the puzzle room: the door that shows three symbols to speak as the words its
+// The XiLanHua puzzles of the puzzle room: the door that shows three symbols to speak as the words its
 // signs give, and the chest that shows a glyph and listens for the word it stands for.
 [Collection("UnityPlayerLoop")]
 public class XiLanHuaTests

@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 20, the second half's spells cast at what the pawn looks at: a prop (lock, fishify, anti-gravity, trade,
+// The spells cast at what the pawn looks at: a prop (lock, fishify, anti-gravity, trade,
 // graffiti), an ally (disguise, heal, revive), or the floor ahead (mine).
 [Collection("UnityPlayerLoop")]
 public class AimedSpellTests

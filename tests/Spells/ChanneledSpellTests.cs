@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 20, the spells held while channeled: spoken once they start, spoken again they stop.
+// The spells held while channeled: spoken once they start, spoken again they stop.
 [Collection("UnityPlayerLoop")]
 public class ChanneledSpellTests
 {

@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 20, the spells that put the caster into a prop: possessing one looked at, or a scout eye conjured.
+// The spells that put the caster into a prop: possessing one looked at, or a scout eye conjured.
 [Collection("UnityPlayerLoop")]
 public class MimicSpellTests
 {

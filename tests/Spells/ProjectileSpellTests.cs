@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 20, the spells that fire a projectile from the wand: each is spoken with the wand in hand, at a
+// The spells that fire a projectile from the wand: each is spoken with the wand in hand, at a
 // crate floating in the line of the pawn's aim.
 [Collection("UnityPlayerLoop")]
 public class ProjectileSpellTests

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 20, the second half's spells that need a round under way: guidance (the way out of the dungeon) and
+// The spells that need a round under way: guidance (the way out of the dungeon) and
 // revive (pawns only die in a round).
 [Collection("UnityPlayerLoop")]
 public class RoundSpellTests

@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 20, the second half's spells the caster casts on itself: speed, protection and shrink (looking down),
+// The spells the caster casts on itself: speed, protection and shrink (looking down),
 // burn, blink, updraft, light.
 [Collection("UnityPlayerLoop")]
 public class SelfSpellTests

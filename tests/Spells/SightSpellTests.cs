@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 20, the second half's spells that show what is hidden: the astral eye (monsters, other pawns and rich
+// The spells that show what is hidden: the astral eye (monsters, other pawns and rich
 // valuables through walls, cast in the dungeon) and detection (the voice puzzles about).
 [Collection("UnityPlayerLoop")]
 public class SightSpellTests

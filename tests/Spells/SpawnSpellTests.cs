@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 20, the spells that conjure something into the world where the wand points or the pawn looks.
+// The spells that conjure something into the world where the wand points or the pawn looks.
 [Collection("UnityPlayerLoop")]
 public class SpawnSpellTests
 {

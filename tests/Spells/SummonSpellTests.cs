@@ -5,7 +5,7 @@ using ZALVIFEN;
 using ZALVIFEN.Npc.Fairy;
 using ZALVIFEN.Npc.HealFairy;
 
-// Job 20, the spells that summon a helper: an AI pawn in the caster's likeness, or a fairy. The AI pawn is
+// The spells that summon a helper: an AI pawn in the caster's likeness, or a fairy. The AI pawn is
 // summoned with the camera facing south, where moves turned by the player's camera would go the wrong way.
 [Collection("UnityPlayerLoop")]
 public class SummonSpellTests

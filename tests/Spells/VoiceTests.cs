@@ -4,8 +4,8 @@ using UnityEngine;
 using Xunit;
 using ZALVIFEN;
 
-// Job 17: the microphone's words recognised into spell words and voice commands, the voice that moves the face
-// (job 12) and shows the speaking icon, and the voice chat's speakers placed on the speaking player's pawn.
+// The microphone's words recognised into spell words and voice commands, the voice that moves the face
+// and shows the speaking icon, and the voice chat's speakers placed on the speaking player's pawn.
 [Collection("UnityPlayerLoop")]
 public class VoiceTests
 {
