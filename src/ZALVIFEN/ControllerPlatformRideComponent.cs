@@ -64,16 +64,16 @@ namespace ZALVIFEN
             }
             else if (State.Pawn.isServer)
             {
-                if (Blackboard.PlatformIdentity.netId != 0 && NetworkServer.spawned.TryGetValue(Blackboard.PlatformIdentity.netId, out NetworkIdentity platformNetId))
+                if (Blackboard.PlatformIdentity.netId != 0 && NetworkServer.spawned.TryGetValue(Blackboard.PlatformIdentity.netId, out NetworkIdentity platformIdentity))
                 {
-                    if (platformNetId.TryGetComponent(out CompoundRigidbodySync compoundRigidbodySync) && compoundRigidbodySync.Rigidbodies.Length > 0 &&
+                    if (platformIdentity.TryGetComponent(out CompoundRigidbodySync compoundRigidbodySync) && compoundRigidbodySync.Rigidbodies.Length > 0 &&
                         Blackboard.PlatformIdentity.rigidbodyIndex < compoundRigidbodySync.Rigidbodies.Length)
                     {
                         priorPlatformRb = compoundRigidbodySync.Rigidbodies[Blackboard.PlatformIdentity.rigidbodyIndex];
                     }
                     else
                     {
-                        priorPlatformRb = platformNetId.GetComponentInChildren<Rigidbody>();
+                        priorPlatformRb = platformIdentity.GetComponentInChildren<Rigidbody>();
                     }
                 }
                 else

@@ -503,9 +503,9 @@ namespace ZALVIFEN
         private void RpcOnPossessBegin(uint casterNetId, uint propNetId, uint followNetId)
         {
             // get cached rigidbody from the prop
-            if (NetworkClient.spawned.TryGetValue(propNetId, out NetworkIdentity propNetId2))
+            if (NetworkClient.spawned.TryGetValue(propNetId, out NetworkIdentity propIdentity))
             {
-                cachedRigidbody = propNetId2.GetComponent<Rigidbody>();
+                cachedRigidbody = propIdentity.GetComponent<Rigidbody>();
                 if (cachedRigidbody != null && isServer)
                 {
                     cachedRigidbody.interpolation = RigidbodyInterpolation.Interpolate;
@@ -516,30 +516,30 @@ namespace ZALVIFEN
                 {
                     VfxManager.Instance.SpawnVfx(posessVfx, CasterIdentity.transform.position, CasterIdentity.transform.rotation, null, 2f);
                 }
-                VfxManager.Instance.SpawnVfx(startVfx, propNetId2.transform.position, propNetId2.transform.rotation, propNetId2.transform, 2f);
+                VfxManager.Instance.SpawnVfx(startVfx, propIdentity.transform.position, propIdentity.transform.rotation, propIdentity.transform, 2f);
                 // Play sound effect (also the VO)
                 if (Service.Get<AudioManager>(out var audioManager))
                 {
-                    audioManager.PlayEvent(posessSfx, propNetId2.transform.position, 1f, true);
+                    audioManager.PlayEvent(posessSfx, propIdentity.transform.position, 1f, true);
                 }
 
                 // disable any action mechanics on the prop
-                if (propNetId2.TryGetComponent<NetworkPuppetProp>(out var puppetProp))
+                if (propIdentity.TryGetComponent<NetworkPuppetProp>(out var puppetProp))
                 {
                     puppetProp.CanUseAction += (networkIdentity, prop) => false;
                 }
             }
             
             // get the follow transform, likely the prop
-            if (NetworkClient.spawned.TryGetValue(followNetId, out NetworkIdentity followNetId2))
+            if (NetworkClient.spawned.TryGetValue(followNetId, out NetworkIdentity followIdentity))
             {
-                 mimicProp = followNetId2.GetComponent<MimicProp>();
+                 mimicProp = followIdentity.GetComponent<MimicProp>();
             }
             
             // Handle local player camera target switching and nametag height adjustment
-            if (NetworkClient.spawned.TryGetValue(casterNetId, out NetworkIdentity casterNetId2))
+            if (NetworkClient.spawned.TryGetValue(casterNetId, out NetworkIdentity casterNetIdentity))
             {
-                var pawn = casterNetId2.GetComponent<Pawn>();
+                var pawn = casterNetIdentity.GetComponent<Pawn>();
                 if (pawn != null)
                 {
                     // lower the name tag by 0.5f + 0.5f (for the pawn y positioning thus -1f
@@ -547,15 +547,15 @@ namespace ZALVIFEN
                     
                     if (pawn.HasViewAuthority && CameraManager.Instance != null)
                     {
-                        if (NetworkClient.spawned.TryGetValue(followNetId, out NetworkIdentity followNetId3))
+                        if (NetworkClient.spawned.TryGetValue(followNetId, out NetworkIdentity followTargetIdentity))
                         {
-                            CameraManager.Instance.SetFollowTarget(followNetId3.transform);
+                            CameraManager.Instance.SetFollowTarget(followTargetIdentity.transform);
                         }
                         else
                         {
-                            if (propNetId2 != null)
+                            if (propIdentity != null)
                             {
-                                CameraManager.Instance.SetFollowTarget(propNetId2.transform);
+                                CameraManager.Instance.SetFollowTarget(propIdentity.transform);
                             }
                         }
                     }

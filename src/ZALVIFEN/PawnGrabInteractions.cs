@@ -181,8 +181,8 @@ namespace ZALVIFEN
             }
             else
             {
-                if (_grabbedObject.netId != 0 && NetworkClient.spawned.TryGetValue(_grabbedObject.netId, out NetworkIdentity receivedGrabbedNetId) &&
-                    receivedGrabbedNetId.TryGetComponent<IGrabable<NetworkIdentity>>(out var receivedGrabbable) && receivedGrabbable != null)
+                if (_grabbedObject.netId != 0 && NetworkClient.spawned.TryGetValue(_grabbedObject.netId, out NetworkIdentity receivedGrabbedIdentity) &&
+                    receivedGrabbedIdentity.TryGetComponent<IGrabable<NetworkIdentity>>(out var receivedGrabbable) && receivedGrabbable != null)
                 {
                     receivedGrabbable.ReleaseGrab(this.netIdentity);
 
