@@ -177,15 +177,15 @@ namespace ZALVIFEN
 				return;
 			}
 			entitySpawnPoints.Shuffle(generator.randomSeed);
-			int num = 0;
-			int num2 = Mathf.Min(UnityEngine.Random.Range(frogMaxSpawns.min, frogMaxSpawns.max), entitySpawnPoints.Count);
-			for (int i = 0; i < num2; i++)
+			int spawned = 0;
+			int frogCount = Mathf.Min(UnityEngine.Random.Range(frogMaxSpawns.min, frogMaxSpawns.max), entitySpawnPoints.Count);
+			for (int i = 0; i < frogCount; i++)
 			{
-				Transform transform = entitySpawnPoints[i];
-				GameManager.SpawnNetworkPrefab(frogNpcPrefab, transform.position, transform.rotation, true);
-				num++;
+				Transform spawnPoint = entitySpawnPoints[i];
+				GameManager.SpawnNetworkPrefab(frogNpcPrefab, spawnPoint.position, spawnPoint.rotation, true);
+				spawned++;
 			}
-			Debug.Log(string.Format("[DungeonGameplay] Spawned {0} frogs", num));
+			Debug.Log(string.Format("[DungeonGameplay] Spawned {0} frogs", spawned));
 		}
 
 		private List<Transform> GetEntitySpawnPoints(DungeonGenerator generator)

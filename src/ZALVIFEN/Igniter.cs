@@ -216,21 +216,21 @@ namespace ZALVIFEN
 				root = transform,
 				count = 1
 			};
-			if (transform.TryGetComponent<IIgnitable>(out var component) || other.transform.TryGetComponent<IIgnitable>(out component))
+			if (transform.TryGetComponent<IIgnitable>(out var ignitable) || other.transform.TryGetComponent<IIgnitable>(out ignitable))
 			{
-				value.ignitable = component;
+				value.ignitable = ignitable;
 			}
-			if (transform.TryGetComponent<NpcBehaviour>(out var component2))
+			if (transform.TryGetComponent<NpcBehaviour>(out var npc))
 			{
-				value.npc = component2;
+				value.npc = npc;
 			}
-			if (transform.TryGetComponent<TaggableObject>(out var component3))
+			if (transform.TryGetComponent<TaggableObject>(out var taggable))
 			{
-				value.taggable = component3;
+				value.taggable = taggable;
 			}
-			if (transform.TryGetComponent<ValuableObject>(out var component4))
+			if (transform.TryGetComponent<ValuableObject>(out var valuable))
 			{
-				value.valuable = component4;
+				value.valuable = valuable;
 			}
 			if (value.ignitable != null || value.npc != null || value.taggable != null)
 			{
@@ -278,11 +278,11 @@ namespace ZALVIFEN
 					_toRemove.Add(item.Key);
 					continue;
 				}
-				bool flag = false;
+				bool ignitedTarget = false;
 				if (value.ignitable != null)
 				{
 					value.ignitable.SetIgnited(ignited: true);
-					flag = true;
+					ignitedTarget = true;
 				}
 				if (base.isServer)
 				{
@@ -306,7 +306,7 @@ namespace ZALVIFEN
 						if (!value.taggable.HasTag(TagReferences.BurningTag))
 						{
 							value.taggable.AddTag(TagReferences.BurningTag);
-							flag = true;
+							ignitedTarget = true;
 						}
 						if (!value.taggable.HasTag(TagReferences.BurntTag))
 						{
@@ -314,7 +314,7 @@ namespace ZALVIFEN
 						}
 					}
 				}
-				if (flag)
+				if (ignitedTarget)
 				{
 					this.OnIgnitedTarget?.Invoke(value.root);
 				}
@@ -346,9 +346,9 @@ namespace ZALVIFEN
 			}
 			else
 			{
-				if (Service.Get<AudioManager>(out var audioManager2))
+				if (Service.Get<AudioManager>(out var audioManager))
 				{
-					audioManager2.PlayEvent(extinguishEvent, base.transform.position);
+					audioManager.PlayEvent(extinguishEvent, base.transform.position);
 				}
 				if (extinguishVfxPrefab != null)
 				{
@@ -367,10 +367,10 @@ namespace ZALVIFEN
 			{
 				for (int i = 0; i < litObjects.Length; i++)
 				{
-					GameObject gameObject = litObjects[i];
-					if (!(gameObject == null))
+					GameObject litObject = litObjects[i];
+					if (!(litObject == null))
 					{
-						gameObject.SetActive(newValue);
+						litObject.SetActive(newValue);
 					}
 				}
 			}
@@ -378,10 +378,10 @@ namespace ZALVIFEN
 			{
 				for (int j = 0; j < unlitObjects.Length; j++)
 				{
-					GameObject gameObject2 = unlitObjects[j];
-					if (!(gameObject2 == null))
+					GameObject unlitObject = unlitObjects[j];
+					if (!(unlitObject == null))
 					{
-						gameObject2.SetActive(!newValue);
+						unlitObject.SetActive(!newValue);
 					}
 				}
 			}
@@ -389,10 +389,10 @@ namespace ZALVIFEN
 			{
 				for (int k = 0; k < litComponents.Length; k++)
 				{
-					MonoBehaviour monoBehaviour = litComponents[k];
-					if (!(monoBehaviour == null))
+					MonoBehaviour litComponent = litComponents[k];
+					if (!(litComponent == null))
 					{
-						monoBehaviour.enabled = newValue;
+						litComponent.enabled = newValue;
 					}
 				}
 			}
