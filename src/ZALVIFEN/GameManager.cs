@@ -1024,7 +1024,7 @@ namespace ZALVIFEN
 		private void TickAlertMeterLoop()
 		{
 			float alertMeterT = alertMeterByRoundDurationCurve.Evaluate(roundTimeElapsed / baseRoundDuration);
-			timeAlertMeter = alertMeterT * 3; // max alert level
+			timeAlertMeter = alertMeterT * MaxAlertLevel;
 
 			InternalSetAlertMeter();
 

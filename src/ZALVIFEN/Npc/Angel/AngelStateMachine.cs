@@ -67,7 +67,7 @@ namespace ZALVIFEN.Npc.Angel {
         }
         
         private void OnAlertLevelChanged(GameManager.AlertLevel oldLevel, GameManager.AlertLevel newLevel) {
-            int index = Utilities.Utility.MapToArrayIndex((int) newLevel, 3, inactiveWaitDurationAlertLevelMult.Length);
+            int index = Utilities.Utility.MapToArrayIndex((int) newLevel, GameManager.MaxAlertLevel, inactiveWaitDurationAlertLevelMult.Length);
             float levelMultiplier = inactiveWaitDurationAlertLevelMult[index];
             
             _inactiveWaitRangeComponent.SpeedMultiplier = levelMultiplier;

@@ -127,7 +127,7 @@ namespace ZALVIFEN.Npc.Eye
         private void OnAlertLevelChanged(GameManager.AlertLevel oldLevel, GameManager.AlertLevel newLevel)
         {
             var index =
-                Utility.MapToArrayIndex((int)newLevel, 3,
+                Utility.MapToArrayIndex((int)newLevel, GameManager.MaxAlertLevel,
                     inactiveWaitDurationAlertLevelMult.Length);
             var mult = inactiveWaitDurationAlertLevelMult[index];
             _inactiveWaitRangeComponent.SpeedMultiplier = mult;
