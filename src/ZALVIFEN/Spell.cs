@@ -72,7 +72,7 @@ namespace ZALVIFEN
                 if (isCasting) return 0;
                 if (lastCastTime <= 0) return 0;
                 float effectiveDuration = EffectiveCooldownDuration;
-                return Mathf.Clamp((float)((double)effectiveDuration - (NetworkTime.time - lastCastTime)), 0f, effectiveDuration);
+                return Mathf.Clamp((float)(effectiveDuration - (NetworkTime.time - lastCastTime)), 0f, effectiveDuration);
             }
         }
         public float CooldownProgress
@@ -95,7 +95,7 @@ namespace ZALVIFEN
                 if (isCasting) return 0;
                 if (RegenerationStartTime <= 0) return 0; // Not regenerating
                 float effectiveInterval = EffectiveRegenerationInterval;
-                return Mathf.Clamp((float)((double)effectiveInterval - (NetworkTime.time - RegenerationStartTime)), 0f, effectiveInterval);
+                return Mathf.Clamp((float)(effectiveInterval - (NetworkTime.time - RegenerationStartTime)), 0f, effectiveInterval);
             }
         }
         public float RegenerationProgress

@@ -207,7 +207,7 @@ namespace ZALVIFEN
 
 			SetHpText(hp, maxHp);
 
-			_hpFillAmount = (float)hp / (float)maxHp;
+			_hpFillAmount = (float)hp / maxHp;
 			SetFillProgress(_hpFillAmount);
 			SetFillShadowProgress(_hpFillAmount);
 		}
