@@ -99,8 +99,7 @@ namespace DungeonGeneration
             else if (door is Door doorComponent)
             {
                 var parentGameObject = doorComponent.parent.gameObject;
-                var template = GetOrCreateRoomTemplate(parentGameObject);
-                return template;
+                return GetOrCreateRoomTemplate(parentGameObject);
             }
             return null;
         }

@@ -219,8 +219,7 @@ namespace ZALVIFEN
             
             int points = GetScaledTaskPoints(task.SourceSO);
             string key = task.SourceSO.RewardLocalisationKey;
-            var str= global::Utilities.Utility.TryFormat(translator.Translate(key), points);
-            return str;
+            return global::Utilities.Utility.TryFormat(translator.Translate(key), points);
         }
 
         // This method is called on the server when a task is completed

@@ -200,8 +200,7 @@ namespace ZALVIFEN
 
         private Quaternion GetSpawnRotation()
         {
-            Quaternion baseRotation = transform.rotation;
-            return baseRotation;
+            return transform.rotation;
         }
 
         /// <summary>
