@@ -241,7 +241,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdPerformFishifyTarget(NetworkIdentity targetNetworkIdentity, Vector3 rayDirection, NetworkConnectionToClient sender = null)
         {
-            if (!IsCasterSender(sender))
+            if (!IsCasterConnection(sender))
                 return;
             if (targetNetworkIdentity == null || !IsWithinFishifyRange(targetNetworkIdentity))
                 return;
@@ -251,12 +251,6 @@ namespace ZALVIFEN
                 taggableObj.HasTag(TagReferences.ImmovableTag))
                 return;
             PerformFishifyTarget(targetNetworkIdentity, rayDirection);
-        }
-
-        private bool IsCasterSender(NetworkConnectionToClient sender)
-        {
-            // a call made on the server itself comes without a sender
-            return sender == null || (NetworkcasterIdentity != null && NetworkcasterIdentity.connectionToClient == sender);
         }
 
         private bool IsWithinFishifyRange(NetworkIdentity target)
@@ -413,7 +407,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdPolymorphPawn(uint pawnNetId, NetworkConnectionToClient sender = null)
         {
-            if (!IsCasterSender(sender))
+            if (!IsCasterConnection(sender))
                 return;
             if (!NetworkServer.spawned.TryGetValue(pawnNetId, out NetworkIdentity targetPawnIdentity))
                 return;

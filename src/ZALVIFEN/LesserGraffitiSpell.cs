@@ -247,7 +247,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdSpawnGraffiti(Vector3 position, Vector3 normal, uint parentNetId, NetworkConnectionToClient sender = null)
         {
-            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+            if (NetworkcasterIdentity == null || !IsCasterConnection(sender))
                 return;
             if (casterPawn != null && Vector3.Distance(casterPawn.LookOrigin, position) > maxGraffitiDistance)
                 return;

@@ -242,7 +242,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdMimicTarget(NetworkIdentity targetNetworkIdentity, NetworkConnectionToClient sender = null)
         {
-            if (targetNetworkIdentity == null || NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+            if (targetNetworkIdentity == null || NetworkcasterIdentity == null || !IsCasterConnection(sender))
             {
                 return;
             }

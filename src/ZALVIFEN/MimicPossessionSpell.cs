@@ -261,7 +261,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdPossessTarget(NetworkIdentity targetProp, NetworkConnectionToClient sender = null)
         {
-            if (!IsCasterConnection(sender) || !awaitingPossessTarget)
+            if (casterIdentity == null || !IsCasterConnection(sender) || !awaitingPossessTarget)
             {
                 return;
             }
@@ -284,11 +284,6 @@ namespace ZALVIFEN
             
             // Spawn the mimic prop on the server
             SpawnObject();
-        }
-
-        private bool IsCasterConnection(NetworkConnectionToClient sender)
-        {
-            return casterIdentity != null && (sender == null || sender == casterIdentity.connectionToClient);
         }
 
         private bool IsValidPossessTarget(NetworkIdentity targetProp)
@@ -711,7 +706,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdStopSpell(NetworkConnectionToClient sender = null)
         {
-            if (!IsCasterConnection(sender))
+            if (casterIdentity == null || !IsCasterConnection(sender))
             {
                 return;
             }
@@ -721,7 +716,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdSetMovementInput(Vector3 moveInput, NetworkConnectionToClient sender = null)
         {
-            if (!IsCasterConnection(sender))
+            if (casterIdentity == null || !IsCasterConnection(sender))
             {
                 return;
             }
@@ -739,7 +734,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdSetCameraDirection(Vector3 cameraForward, Vector3 cameraRight, NetworkConnectionToClient sender = null)
         {
-            if (!IsCasterConnection(sender))
+            if (casterIdentity == null || !IsCasterConnection(sender))
             {
                 return;
             }
@@ -750,7 +745,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdJump(NetworkConnectionToClient sender = null)
         {
-            if (!IsCasterConnection(sender))
+            if (casterIdentity == null || !IsCasterConnection(sender))
             {
                 return;
             }

@@ -369,7 +369,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdStopSpell(NetworkConnectionToClient sender = null)
         {
-            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+            if (NetworkcasterIdentity == null || !IsCasterConnection(sender))
             {
                 return;
             }
@@ -380,7 +380,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdSetMovementInput(Vector3 moveInput, NetworkConnectionToClient sender = null)
         {
-            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+            if (NetworkcasterIdentity == null || !IsCasterConnection(sender))
             {
                 return;
             }
@@ -405,7 +405,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdJump(NetworkConnectionToClient sender = null)
         {
-            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+            if (NetworkcasterIdentity == null || !IsCasterConnection(sender))
             {
                 return;
             }

@@ -123,7 +123,7 @@ namespace ZALVIFEN
         [Command(requiresAuthority = false)]
         private void CmdApplyProtection(uint pawnNetId, NetworkConnectionToClient sender = null)
         {
-            if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient))
+            if (NetworkcasterIdentity == null || !IsCasterConnection(sender))
                 return;
 
             ApplyProtection(pawnNetId);

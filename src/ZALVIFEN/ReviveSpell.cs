@@ -1080,7 +1080,7 @@ namespace ZALVIFEN
 		[Command(requiresAuthority = false)]
 		private void CmdReviveTarget(uint pawnNetId, NetworkConnectionToClient sender = null)
 		{
-			if (NetworkcasterIdentity == null || (sender != null && sender != NetworkcasterIdentity.connectionToClient) || pawnNetId != _serverChantTargetNetId)
+			if (NetworkcasterIdentity == null || !IsCasterConnection(sender) || pawnNetId != _serverChantTargetNetId)
 			{
 				return;
 			}

@@ -716,7 +716,8 @@ namespace ZALVIFEN
             SetFullCharges();
         }
 
-        private bool IsCasterConnection(NetworkConnectionToClient sender)
+        // A call made on the server itself comes without a sender.
+        protected bool IsCasterConnection(NetworkConnectionToClient sender)
         {
             return sender == null || (casterIdentity != null && casterIdentity.connectionToClient == sender);
         }
