@@ -76,7 +76,6 @@ namespace ZALVIFEN.Npc.BombMan
 
             private void OnFireInputPressed()
             {
-                if (stateMachine.CurrentState is AttackState) return;
                 if (_settings.enableAttack && !(stateMachine.CurrentState is AttackState))
                     stateMachine.EnqueueTransition<AttackState>();
             }

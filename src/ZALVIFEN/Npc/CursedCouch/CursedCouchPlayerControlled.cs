@@ -93,9 +93,6 @@ namespace ZALVIFEN.Npc.CursedCouch
             
             private void OnFireInputPressed()
             {
-                if (stateMachine.CurrentState is AttackState)
-                    return;
-                
                 if (_settings.enableAttack && stateMachine.CurrentState is not AttackState)
                 {
                     stateMachine.EnqueueTransition<AttackState>();

@@ -128,7 +128,7 @@ namespace ZALVIFEN.Npc.Goatman
             private void OnFireInputPressed()
             {
                 // Ignore attack input while already attacking or movement is locked
-                if (stateMachine.CurrentState is AttackState || GoatmanPlayerControlled.IsMoveLocked)
+                if (GoatmanPlayerControlled.IsMoveLocked)
                     return;
 
                 if (_settings.enableAttack && stateMachine.CurrentState is not AttackState)

@@ -98,8 +98,6 @@ namespace ZALVIFEN.Npc.Goblin
             private void OnFireInputPressed()
             {
                 // Guard against double firing
-                if (stateMachine.CurrentState is AttackState) return;
-
                 if (_settings.enableAttack && !(stateMachine.CurrentState is AttackState))
                 {
                     stateMachine.EnqueueTransition<AttackState>();

@@ -78,9 +78,6 @@ namespace ZALVIFEN.Npc.Guard
 
             private void OnFireInputPressed()
             {
-                if (stateMachine.CurrentState is AttackState)
-                    return;
-
                 if (stateMachine.CurrentState is not AttackState)
                 {
                     stateMachine.EnqueueTransition<AttackState>();
