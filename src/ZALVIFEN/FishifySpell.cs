@@ -258,16 +258,9 @@ namespace ZALVIFEN
             if (casterPawn == null || target == null)
                 return false;
             float range = maxFishifyDistance + sphereCastRadius;
-            Vector3 origin = casterPawn.LookOrigin;
-            Collider[] colliders = target.GetComponentsInChildren<Collider>();
-            if (colliders.Length == 0)
-                return (target.transform.position - origin).sqrMagnitude <= range * range;
-            foreach (Collider col in colliders)
-            {
-                if (col.bounds.SqrDistance(origin) <= range * range)
-                    return true;
-            }
-            return false;
+            if (target.GetComponentInChildren<Collider>() == null)
+                return (target.transform.position - casterPawn.LookOrigin).sqrMagnitude <= range * range;
+            return IsWithinReach(target, range);
         }
 
         private void PerformFishifyTarget(NetworkIdentity targetNetworkIdentity, Vector3 rayDirection)

@@ -297,16 +297,7 @@ namespace ZALVIFEN
                 return false;
             }
 
-            Vector3 origin = casterPawn.LookOrigin;
-            float reach = maxPossessDistance + sphereCastRadius;
-            foreach (var collider in targetProp.GetComponentsInChildren<Collider>())
-            {
-                if (collider.bounds.SqrDistance(origin) <= reach * reach)
-                {
-                    return true;
-                }
-            }
-            return false;
+            return IsWithinReach(targetProp, maxPossessDistance + sphereCastRadius);
         }
 
         [Server]

@@ -722,6 +722,18 @@ namespace ZALVIFEN
             return sender == null || (casterIdentity != null && casterIdentity.connectionToClient == sender);
         }
 
+        // Whether one of the target's colliders lies within reach of the caster's eyes.
+        protected bool IsWithinReach(NetworkIdentity target, float reach)
+        {
+            Vector3 origin = casterPawn.LookOrigin;
+            foreach (Collider collider in target.GetComponentsInChildren<Collider>())
+            {
+                if (collider.bounds.SqrDistance(origin) <= reach * reach)
+                    return true;
+            }
+            return false;
+        }
+
         public void SetFullCharges()
         {
             currentCharges = MaxCharges;
