@@ -566,9 +566,9 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        void CmdSetInactive()
+        void CmdSetInactive(NetworkConnectionToClient sender = null)
         {
-            if (!isActiveAstralEyeSpell) return;
+            if (!isActiveAstralEyeSpell || !IsCasterConnection(sender)) return;
 
             NetworkisActiveAstralEyeSpell = false;
             OnActiveAstralEyeSpellChanged(true, false);

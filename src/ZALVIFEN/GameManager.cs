@@ -616,8 +616,10 @@ namespace ZALVIFEN
 		}
 
 		[Command(requiresAuthority = false)]
-		public void CmdHostExecuteGameOver()
+		public void CmdHostExecuteGameOver(NetworkConnectionToClient sender = null)
 		{
+			// Only the host's own client (or a call made on the server itself) may end the game.
+			if (sender != null && sender != NetworkServer.localConnection) return;
 			SvExecuteGameOver();
 		}
 
@@ -2266,10 +2268,11 @@ namespace ZALVIFEN
 		#region Props Syncing
 
 		[Command(requiresAuthority = false)]
-		public void CmdRequestSpawnNetworkPrefab(uint assetId, Vector3 position, Quaternion rotation)
+		public void CmdRequestSpawnNetworkPrefab(uint assetId, Vector3 position, Quaternion rotation, NetworkConnectionToClient sender = null)
 		{
 			if (!NetworkServer.active)
 				return;
+			if (sender != null && sender != NetworkServer.localConnection) return;
 			if (!Service.Get(out YapNetworkManager networkManager)) return;
             
             // Try to find the prefab in the NetworkManager spawnPrefabs using assetId

@@ -200,7 +200,8 @@ namespace ZALVIFEN {
 		/// Only validates the target exists - no validation of "closest target" since spell can only hit one target.
 		/// </summary>
 		[Command(requiresAuthority = false)]
-		private void CmdApplyHealFly(uint pawnNetId) {
+		private void CmdApplyHealFly(uint pawnNetId, NetworkConnectionToClient sender = null) {
+			if (!IsCasterConnection(sender)) return;
 			// Don't validate charges here - charge was already consumed before cast
 			
 			// Verify the target exists
@@ -429,7 +430,8 @@ namespace ZALVIFEN {
 		/// Server command to heal target after flight completes
 		/// </summary>
 		[Command(requiresAuthority = false)]
-		private void CmdHealTargetAfterFlight(uint pawnNetId) {
+		private void CmdHealTargetAfterFlight(uint pawnNetId, NetworkConnectionToClient sender = null) {
+			if (!IsCasterConnection(sender)) return;
 			if (!NetworkServer.spawned.TryGetValue(pawnNetId, out NetworkIdentity targetIdentity))
 				return;
 			
@@ -551,7 +553,8 @@ namespace ZALVIFEN {
 		/// Server command to handle fizzle - resets parent spell charges and notifies all clients.
 		/// </summary>
 		[Command(requiresAuthority = false)]
-		private void CmdFizzled() {
+		private void CmdFizzled(NetworkConnectionToClient sender = null) {
+			if (!IsCasterConnection(sender)) return;
 			// Reset parent spell charges on server
 			if (parentSpell != null && !parentSpell.HasInfiniteCharges) {
 				parentSpell.SetCurrentCharges(parentSpell.MaxCharges);
@@ -564,7 +567,8 @@ namespace ZALVIFEN {
 		/// Command to set Flying animator parameter on server (for network synchronization)
 		/// </summary>
 		[Command(requiresAuthority = false)]
-		private void CmdSetFlyingAnimatorParameter(uint pawnNetId, bool isFlying) {
+		private void CmdSetFlyingAnimatorParameter(uint pawnNetId, bool isFlying, NetworkConnectionToClient sender = null) {
+			if (!IsCasterConnection(sender)) return;
 			RpcSetFlyingAnimatorParameter(pawnNetId, isFlying);
 		}
 		

@@ -677,13 +677,13 @@ namespace ZALVIFEN
             }
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdRetrieveItemFromInventory(uint propNetId, bool toHands, bool rightHand)
         {
             ServerRetrieveItemFromInventory(propNetId, toHands, rightHand);
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdCycleMainHandItem(bool scrollUp)
         {
             if (inventoryItems.Count == 0) return;
@@ -725,7 +725,7 @@ namespace ZALVIFEN
             ServerRetrieveItemFromInventory(targetItem.propNetId, true, true);
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdStoreHandItemInInventory(bool rightHand)
         {
             var propInHand = rightHand ? propInteractions.NetworkCurrentRightHandNetworkProp : propInteractions.NetworkCurrentLeftHandNetworkProp;
@@ -737,7 +737,7 @@ namespace ZALVIFEN
             }
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdDropItemFromInventory(uint propNetId)
         {
             var prop = SvGetPropFromNetId(propNetId);
@@ -752,7 +752,7 @@ namespace ZALVIFEN
             }
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdMoveItemInInventory(uint sourcePropNetId, int targetSlotIndex)
         {
             int sourceSlotIndex = inventoryItems.FindIndex(item => item.propNetId == sourcePropNetId);
@@ -776,7 +776,7 @@ namespace ZALVIFEN
             inventoryItems[targetSlotIndex] = sourceSlot;
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdSwapSlotWithRightHand(int slotIndex)
         {
             if (slotIndex < 0 || slotIndex >= MaxInventorySize)
@@ -821,13 +821,13 @@ namespace ZALVIFEN
             }
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdAttemptPickup(NetworkPuppetProp prop)
         {
             ServerTryPickup(prop, CurrentMainHandSlot);
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdCycleSlot(bool cycleForward)
         {
             NetworkCurrentMainHandSlot = cycleForward ? CurrentMainHandSlot - 1 : CurrentMainHandSlot + 1;
@@ -844,7 +844,7 @@ namespace ZALVIFEN
             SelectSlotWithMainHand(CurrentMainHandSlot);
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdSelectSlotWithMainHand(int slotIndex)
         {
             if (CurrentMainHandSlot == slotIndex)
@@ -881,7 +881,7 @@ namespace ZALVIFEN
             }
         }
 
-        [Command(requiresAuthority = false)]
+        [Command]
         public void CmdSwitchHands()
         {
             if (propInteractions.NetworkCurrentLeftHandNetworkProp == null && propInteractions.NetworkCurrentRightHandNetworkProp == null)

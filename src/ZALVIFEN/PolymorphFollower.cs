@@ -56,6 +56,7 @@ namespace ZALVIFEN
 
             targetPawn = pawn;
             NetworktargetPawnNetId = pawn.netId;
+            netIdentity.AssignClientAuthority(pawn.connectionToClient);
             Networkduration = polymorphDuration;
             NetworkstartTime = Time.time;
 

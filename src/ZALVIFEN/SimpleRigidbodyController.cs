@@ -298,7 +298,7 @@ namespace ZALVIFEN
 			_rigidbody.AddForce(rideSuspensionForce);
 		}
 
-		[Command(requiresAuthority = false)]
+		[Command]
 		public void CmdSetMoveInput(Vector3 input)
 		{
 			SetMoveInput(input);
@@ -311,7 +311,7 @@ namespace ZALVIFEN
 		
 		public void Jump()
 		{
-			// Commands can be sent by any client
+			// Commands are accepted only from the client that owns this object
 			CmdJump();
 		}
 
@@ -320,7 +320,7 @@ namespace ZALVIFEN
 			CmdUse();
 		}
 
-		[Command(requiresAuthority = false)]
+		[Command]
 		private void CmdJump()
 		{
 			if (isGrounded)
@@ -333,7 +333,7 @@ namespace ZALVIFEN
 			}
 		}
 
-		[Command(requiresAuthority = false)]
+		[Command]
 		private void CmdUse()
 		{
 			OnUse();
@@ -380,7 +380,7 @@ namespace ZALVIFEN
 			// Default no op
 		}
 
-		[Command(requiresAuthority = false)]
+		[Command]
 		public void CmdSetSprinting(bool sprinting)
 		{
 			// The server has authority over movement,

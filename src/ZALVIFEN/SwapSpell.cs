@@ -106,8 +106,9 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdSwapWith(NetworkIdentity targetIdentity)
+        private void CmdSwapWith(NetworkIdentity targetIdentity, NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender)) return;
             if (!IsSwappableTarget(targetIdentity) ||
                 Vector3.Distance(casterPawn.transform.position, targetIdentity.transform.position) > maxSwapDistance)
             {
@@ -145,8 +146,9 @@ namespace ZALVIFEN
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdStopSwap()
+        private void CmdStopSwap(NetworkConnectionToClient sender = null)
         {
+            if (!IsCasterConnection(sender)) return;
             OnSpellDeactivate();
         }
 
