@@ -335,10 +335,10 @@ namespace ZALVIFEN.Npc.Goblin
 
                 if (hasLOS)
                 {
-                    var toGoblinForDot = (player.transform.position - transform.position).normalized;
+                    var toGoblinForDot = (transform.position - player.transform.position).normalized;
                     toGoblinForDot.y = 0;
 
-                    var playerForwardHorizontal = transform.forward;
+                    var playerForwardHorizontal = eyeTransform.forward;
                     playerForwardHorizontal.y = 0;
 
                     const float toleranceDot = 0.7f;
