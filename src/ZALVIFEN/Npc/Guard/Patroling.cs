@@ -23,7 +23,8 @@ namespace ZALVIFEN.Npc.Guard
             sm.RegisterState(new MovePointState(sm)
                 .AddComponent(new StateNpcFollowPositionComponent(sm._npcBehaviour, sm.EnqueueTransition<PathPointState>, alwaysUpdateInterval: 0.5f))
                 .AddComponent(new StateNpcOnTargetDistTriggerComponent(sm._npcBehaviour.targeting, sm._cautionSettings.targetDistanceToAlert, sm.EnqueueTransition<Alert.AlertedState>))
-                .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour, sm.EnqueueTransition<Caution.NoticedState>)));
+                .AddComponent(new StateNpcOnInterestEventComponent(sm._npcBehaviour, sm.EnqueueTransition<Caution.NoticedState>))
+                .AddComponent(new StateNpcOnAggroComponent(sm._npcBehaviour, sm.EnqueueTransition<Alert.AlertedState>)));
                 
         }
         
