@@ -608,6 +608,8 @@ namespace Host
             Component script = Build.Script(orb, "FloatingOrb");
             Build.Set(script, "orbRenderer", Renderer(orb));
             Build.Set(script, "disabledMaterial", new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "OrbDisabled" });
+            Build.Set(script, "breakVFX", Spells.Vfx("OrbBreakVfx"));
+            Build.Set(script, "disableVFX", Spells.Vfx("OrbDisableVfx"));
             return Done(script);
         }
 

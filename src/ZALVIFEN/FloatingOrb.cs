@@ -64,7 +64,6 @@ namespace ZALVIFEN
         {
             currentState = OrbState.Broken;
             heightMaintainer.enabled = false;
-            RpcBreakOrb();
         }
 
         [Server]
@@ -72,7 +71,6 @@ namespace ZALVIFEN
         {
             currentState = OrbState.Disabled;
             heightMaintainer.enabled = false;
-            RpcDisableOrb();
         }
 
         [ClientRpc]

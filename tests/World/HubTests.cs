@@ -112,4 +112,19 @@ public class HubTests
 
         Assert.True(orb.transform.position.y < 1f);
     }
+
+    [Fact]
+    public void A_knock_that_puts_the_floating_orb_out_shows_its_effect_once()
+    {
+        using GameWorld world = WorldPlay.Start();
+        var orb = HubPiece<FloatingOrb>(World.FloatingOrbPosition);
+        world.Frames(100);
+
+        Rigidbody barrel = World.Barrel(orb.transform.position + new Vector3(-1f, 0f, 0f));
+        barrel.useGravity = false;
+        barrel.linearVelocity = new Vector3(12f, 0f, 0f);
+        world.Frames(30);
+
+        Assert.Single(Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None), p => p.name.StartsWith("Orb") && p.name.EndsWith("(Clone)"));
+    }
 }
