@@ -125,8 +125,8 @@ namespace ZALVIFEN {
             if (timerActive && correctWordsCount > 0) {
                 double elapsed = NetworkTime.time - timerStartTime;
                 if (elapsed >= chestTimer) {
-                    ResetProgress();
                     RpcOnTimerExpired();
+                    ResetProgress();
                 }
             }
         }
