@@ -164,7 +164,7 @@ namespace ZALVIFEN
                 if (_setActiveCollider != null)
                     _setActiveCollider.enabled = isOn;
 
-                RpcOnTrigger();
+                RpcOnTrigger(isOn);
             }
         }
 
@@ -189,10 +189,10 @@ namespace ZALVIFEN
         }
 
         [ClientRpc]
-        private void RpcOnTrigger()
+        private void RpcOnTrigger(bool on)
         {
             if (Service.Get(out AudioManager audioManager))
-                audioManager.PlayEvent(isOn ? _onEvent : _offEvent, transform.position);
+                audioManager.PlayEvent(on ? _onEvent : _offEvent, transform.position);
         }
 
         private void OnIsOnChanged(bool oldValue, bool newValue)
