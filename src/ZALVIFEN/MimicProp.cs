@@ -186,10 +186,11 @@ namespace ZALVIFEN
                 if (!_currentProp.TryGetComponent(out ValuableObject valuableObject) && onlyDestroyValuableObject)
                 {
                     // This is not a ValuableObject and onlyDestroyValuableObject is true, so don't destroy it
-                    // Just clean up references without destroying the object
+                    // Just clean up references and make it destructible again without destroying the object
                     if (_physPropDestroy != null)
                     {
                         _physPropDestroy.OnDestroyed -= OnPhysicsPropDestroyed;
+                        _physPropDestroy.invincible = false;
                     }
                     _currentProp = null;
                     _physPropDestroy = null;
