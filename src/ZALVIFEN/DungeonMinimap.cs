@@ -439,8 +439,8 @@ namespace ZALVIFEN
         {
             if (currentPlayerRoom == room)
             {
-                UpdateRoomRendering(room);
                 currentPlayerRoom = null;
+                UpdateRoomRendering(room);
             }
         }
 

@@ -61,4 +61,23 @@ public class TrackingTests
         Assert.False(activeFrame.activeSelf);
         Assert.Equal(0, map.childCount);
     }
+
+    [Fact]
+    public void The_minimap_outlines_only_the_room_the_player_is_in()
+    {
+        using GameWorld world = DungeonPlay.StartInHub();
+        DungeonPlay.Play(world, 5);
+        RoomData entrance = world.Pawn.CurrentRoom;
+        Transform map = DungeonManager.Instance.Minimap.minimapContainer;
+
+        Door door = entrance.Doors.First(d => d.spawnedDoor != null);
+        world.Pawn.SvTeleport(entrance.transform.position + door.position.GetVoxelWorldPos(entrance.rotation) + Vector3.down * 1.5f, false, false);
+        CameraManager.Instance.ForceLookAtDirection(door.direction.GetVoxelWorldDir(entrance.rotation));
+        world.Do("set Move 0 1");
+        world.RunUntil(() => world.Pawn.CurrentRoom != entrance, 200);
+        world.Do("set Move 0 0");
+
+        Outline[] lit = map.Cast<Transform>().Where(t => t.name.StartsWith("Minimap_")).Select(t => t.GetComponent<Outline>()).Where(o => o != null && o.enabled).ToArray();
+        Assert.Equal("Minimap_" + world.Pawn.CurrentRoom.gameObject.name, Assert.Single(lit).name);
+    }
 }
