@@ -22,7 +22,13 @@ namespace DungeonGeneration
                 return null;
             }
             
-            // Clamp to available floor range
+            foreach (FloorPieceConfig config in floorConfigs)
+            {
+                if (config != null && config.floorLevel == floorLevel)
+                    return config;
+            }
+            
+            // No config for this floor level: clamp to available floor range
             floorLevel = Mathf.Clamp(floorLevel, 0, floorConfigs.Length - 1);
             return floorConfigs[floorLevel];
         }
