@@ -20,7 +20,7 @@ namespace ZALVIFEN
 
             if (id < 0 || id >= MaxTags || (_tags[id] != null && _tags[id] != tag))
             {
-                id = FindFreeID();
+                id = FindFreeID(tag.name);
                 if (id < 0)
                 {
                     Debug.LogError($"[TagRegistry] No free ID left for tag {tag.name}; at most {MaxTags} tags");
@@ -67,15 +67,23 @@ namespace ZALVIFEN
 
             tag = ScriptableObject.CreateInstance<GameplayTag>();
             tag.name = tagName;
+            // Registered unnamed on creation: register again by its name.
+            Unregister(tag);
+            tag.AssignID(-1);
+            Register(tag);
             return tag;
         }
 
-        private static int FindFreeID()
+        // The first free ID from the one the name hashes to, so that a tag takes the same bit on every machine
+        // whatever order the tags load in (names that hash to the same ID still go by load order).
+        private static int FindFreeID(string tagName)
         {
+            int start = (int)((uint)DeterministicHash.GetStringHash(tagName) % MaxTags);
             for (int i = 0; i < MaxTags; i++)
             {
-                if (_tags[i] == null)
-                    return i;
+                int id = (start + i) % MaxTags;
+                if (_tags[id] == null)
+                    return id;
             }
             return -1;
         }

@@ -107,4 +107,16 @@ public class ZoneTests
         Assert.True(tags.HasTag(TagReferences.FrozenTag));
         Assert.False(tags.HasTag(TagReferences.BurningTag));
     }
+
+    [Fact]
+    public void A_tag_takes_the_same_bit_on_every_start_whichever_tag_the_game_meets_first()
+    {
+        using GameWorld world = GameWorld.Boot();
+        Assert.NotNull(TagReferences.DefacedTag);
+        int shrunk = TagReferences.ShrunkTag.TagID;
+
+        world.Restart();
+
+        Assert.Equal(shrunk, TagReferences.ShrunkTag.TagID);
+    }
 }
