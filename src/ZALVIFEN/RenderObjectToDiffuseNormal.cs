@@ -30,6 +30,10 @@ namespace ZALVIFEN
         {
             if (targetRoot == null)
             {
+                if (renderCamera != null)
+                {
+                    renderCamera.enabled = false;
+                }
                 return;
             }
 
@@ -44,6 +48,7 @@ namespace ZALVIFEN
             {
                 renderCamera.targetTexture = _diffuse;
                 renderCamera.transform.LookAt(targetRoot.transform);
+                renderCamera.enabled = true;
             }
 
             if (_graphic != null && _graphic.material != null)
