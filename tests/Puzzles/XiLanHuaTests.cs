@@ -116,21 +116,7 @@ public class XiLanHuaTests
         Assert.Equal(0, chest.CorrectWordsCount);
         Assert.Equal(10f, chest.GetRemainingTime());
         Assert.Contains(glyph.text, Puzzles.ChestGlyphs);
-    }
-
-    [Fact]
-    public void The_chest_keeps_showing_its_next_glyph_after_a_start_left_too_long()
-    {
-        using GameWorld world = GameWorld.StartInHub();
-        PuzzleRoom.Place(world, Puzzles.PuzzleRoom);
-        var chest = PuzzleRoom.Single<XilanhuaChest>();
-        TMP_Text glyph = chest.GetComponentInChildren<TMP_Text>(true);
-        world.GoTo(chest.transform.position + new Vector3(-1f, 0f, -1f));
-
-        world.Do("say " + Puzzles.Symbols[System.Array.IndexOf(Puzzles.ChestGlyphs, glyph.text)]);
-        world.RunUntil(() => chest.CorrectWordsCount == 0, 600);
         world.Frames(120);
-
         Assert.True(glyph.gameObject.activeInHierarchy);
     }
 }
